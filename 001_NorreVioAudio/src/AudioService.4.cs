@@ -1,0 +1,205 @@
+using System.Buffers;
+using System.Collections.Immutable;
+using NorreVio.Core;
+using NorreVio.Core.Contracts;
+using NorreVio.Core.Domain;
+
+namespace NorreVio.Audio;
+
+/// <summary>An application Audio Service owning source inspection, waveform analysis, and preparation.</summary>
+public sealed partial class AudioService :
+  IAudioSourceImporter,
+  IAudioWaveform,
+  IManagedAudioCompressor,
+  IAudioPreview,
+  IAudioService,
+  IAudioSampleListening
+{
+  private sealed partial class PreviewOperation : IPreviewOperation
+  {
+    private readonly AudioService owner;
+    private readonly Action<PreviewState> changed;
+    private readonly object sync = new();
+    private readonly CancellationTokenSource cancellation = new();
+    private PreviewState state;
+    private PreviewStage? cancelled;
+    private ILocalRenderPlayback? render;
+
+    internal PreviewOperation(
+      AudioService owner,
+      PreviewRequest request,
+      Task predecessor,
+      Action<PreviewState> changed)
+    {
+      this.owner = owner;
+      Request = request;
+      this.changed = changed;
+      state = new(request, PreviewStage.Preparing);
+      Completion = Task.Run(() => Run(predecessor));
+    }
+
+    public PreviewRequest Request { get; }
+    public PreviewState State { get { lock (sync) return state; } }
+    public Task<PreviewResult> Completion { get; }
+
+    public void Cancel(PreviewStage outcome = PreviewStage.Canceled)
+    {
+      lock (sync)
+      {
+        if (
+          state.Stage is PreviewStage.Stopped or PreviewStage.Canceled
+          or PreviewStage.Superseded or PreviewStage.Failed || cancelled.HasValue)
+          return;
+        cancelled = outcome == PreviewStage.Superseded ? outcome : PreviewStage.Canceled;
+        state = state with { Stage = PreviewStage.Cancelling };
+        cancellation.Cancel();
+        ((IMonitoringPlayback?)render)?.Cancel();
+      }
+    }
+
+    private void Publish(PreviewState next)
+    {
+      lock (sync)
+      {
+        if (cancelled.HasValue)
+          return;
+        state = next;
+      }
+      changed(next);
+    }
+  }
+
+  private sealed partial class MonitoringOperation : IGameplayMonitoringOperation
+  {
+    public async Task ExecuteLocalAsync(PcmClip clip)
+    {
+      Task<LocalRenderResult>? completion = null;
+      Task<LocalRenderStart>? startTask = null;
+      var startObserved = false;
+      var publication = Task.CompletedTask;
+      LocalRenderResult? result = null;
+      PresentationText? error = null;
+
+      try
+      {
+        try
+        {
+          bool start;
+          lock (sync)
+            start = !cancelled;
+          if (start)
+          {
+            var renderer = owner.PreviewRenderer
+              ?? throw ExceptionPresentation.Attach(
+                new InvalidOperationException("Local output is not configured."),
+                PresentationText.Text(
+                "Monitoring.Detail.NotConfigured",
+                "Local output is not configured."));
+            var render = renderer.Start(
+              request.OperationId.ToString(),
+              new(request.OperationId.ToString(), clip.SampleRate, clip.Channels, clip.Samples.AsMemory()),
+              request.LocalOutput);
+            lock (sync)
+            {
+              this.render = render;
+              if (cancelled)
+                CancelRender();
+            }
+            publication = PublishChange(render);
+          }
+          if (this.render is not null)
+          {
+            completion = this.render.Completion;
+            startTask = this.render.Started;
+            await Task.WhenAny(
+              startTask,
+              completion,
+              cancelledSignal.Task).ConfigureAwait(false);
+            if (cancelledSignal.Task.IsCompleted)
+            {
+              CancelRender();
+            }
+            else if (startTask.IsCompleted)
+            {
+              startObserved = true;
+              var started = await startTask.ConfigureAwait(false);
+              // Resolve replacement and publication as one operation-gate section.
+              lock (owner.gate)
+              {
+                lock (sync)
+                {
+                  if (!cancelled && started.Started &&
+                      request.Policy == PlaybackPolicy.InterruptBoth)
+                    foreach (var operation in replaced)
+                      operation.Cancel();
+                  if (!cancelled)
+                    state = state with
+                    {
+                      Stage = started.Started
+                        ? MonitoringStage.Playing
+                        : MonitoringStage.Cancelled,
+                      Endpoint = started.Endpoint,
+                      Detail = started.Error
+                    };
+                  Publish();
+                }
+              }
+            }
+            await Task.WhenAny(completion, cancelledSignal.Task).ConfigureAwait(false);
+            if (cancelledSignal.Task.IsCompleted) CancelRender();
+            result = await completion.ConfigureAwait(false);
+          }
+        }
+        catch (Exception operational)
+        {
+          error = Join(error, PresentationText.Text(
+            "Monitoring.Detail.Failure",
+            $"Local Monitoring failed: {operational.Message}",
+            ExceptionPresentation.For(operational)));
+        }
+      }
+      finally
+      {
+        if (this.render is not null && result is null)
+        {
+          CancelRender();
+          try
+          {
+            result = await (completion ?? this.render.Completion).ConfigureAwait(false);
+          }
+          catch (Exception observed)
+          {
+            error = Join(error, PresentationText.Text(
+              "Monitoring.Detail.Retirement",
+              $"Local retirement unconfirmed: {observed.Message}",
+              ExceptionPresentation.For(observed)));
+          }
+        }
+      }
+
+      if (this.render is null && publication == Task.CompletedTask)
+        playback.LocalPublication(
+          State.VariantId ?? Guid.Empty,
+          new(false, 0, 0, 0, 0, error?.Canonical ?? "Local rendering did not begin."));
+      var pendingStart = startTask is not null && !startTask.IsCompleted;
+      var pendingPublication = !publication.IsCompleted;
+      if (!pendingPublication) await publication.ConfigureAwait(false);
+      if (!pendingStart) await StartObserved().ConfigureAwait(false);
+      lock (sync)
+      {
+        this.completion.TrySetResult(Propagate(pendingStart || pendingPublication));
+        Publish();
+      }
+      if (pendingStart) await StartObserved().ConfigureAwait(false);
+      if (pendingPublication) await publication.ConfigureAwait(false);
+      lock (sync)
+      {
+        retirement.TrySetResult(Propagate(false));
+        Publish();
+      }
+      lock (owner.gate)
+        if (retirement.Task.Result.Retired)
+          owner.localOutputs.Remove(state.PlaybackId);
+    }
+  }
+}

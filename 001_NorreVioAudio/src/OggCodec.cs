@@ -1,0 +1,8 @@
+namespace NorreVio.Audio;
+
+internal enum OggCodec
+{
+    None,
+    Vorbis,
+    Opus,
+}

@@ -1,0 +1,3 @@
+namespace NorreVio.Reporting.Client;
+
+public sealed record CommunityPublishProgress(string Stage, long ConfirmedBytes, long TotalBytes);

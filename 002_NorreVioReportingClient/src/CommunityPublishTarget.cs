@@ -1,0 +1,3 @@
+namespace NorreVio.Reporting.Client;
+
+public sealed record CommunityPublishTarget(Guid ItemId, int BaseVersion);

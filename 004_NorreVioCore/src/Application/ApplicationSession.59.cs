@@ -1,0 +1,94 @@
+using NorreVio.Core.Contracts;
+using NorreVio.Core.Context;
+using NorreVio.Core.Domain;
+using NorreVio.Core.Interpretation;
+using NorreVio.Core.Localization;
+using NorreVio.Core.Settings;
+using System.Collections.Immutable;
+
+namespace NorreVio.Core.Application;
+
+public sealed partial class ApplicationSession {
+  private async Task<(RestorationEvaluation Evaluation, ApplicationCommandResult? Result, ApplicationCommandResult? HideResult)> RestoreStartupAsync(CancellationToken cancellation) {
+    var initial = this.settings;
+    var context = restorationContext;
+    var inputIntent = profileIntentSequence;
+    var settingsSaved = false;
+    lock (gate) {
+      RequireSettings3();
+      if (!SuccessorLifecycleEnabled || activeProfile is not null || WorkspaceEditingProfile is not null || protectiveClear is not null)
+        return (new(RestorationEligibility.ExternalChange), null, null);
+      initial = this.settings;
+      context = restorationContext;
+      inputIntent = profileIntentSequence;
+      settingsSaved = settingsSave.State.State == SaveState.Saved;
+      if (initial.RestoreIntent is { } initialIntent
+          && successorMigrations.TryGetValue(initialIntent.ProfileId, out var initialMigration)
+          && !initialMigration.Success)
+        return (new(
+          RestorationEligibility.MigrationUnresolved), null, null);
+    }
+    RestorationEvaluation evaluation;
+    try {
+      evaluation = Profile8LifecycleEnabled
+        ? await RestorationEvaluator.EvaluateVersionedAsync(
+            initial, settingsSaved, store,
+            overlayHostAvailability == OverlayHostAvailability.Available,
+            LoadSuccessorReadinessAsync, () => Attached(inputIntent), cancellation)
+          .ConfigureAwait(false)
+        : await RestorationEvaluator.EvaluateAsync(
+            initial, settingsSaved, store,
+            overlayHostAvailability == OverlayHostAvailability.Available,
+            LoadReadinessAsync, () => Attached(inputIntent), cancellation)
+          .ConfigureAwait(false);
+    } catch (Exception error) when (error is not OutOfMemoryException) {
+      lock (gate) {
+        restorationDiagnostic = "Startup restoration unavailable: " + error.Message;
+        Publish(null, null, null, null, default(ImmutableArray<ProfileDocument>));
+      }
+      return (new(RestorationEligibility.Unavailable),
+        null, null);
+    }
+    if (!evaluation.ProfileEligible) return (evaluation, null, null);
+    if (initial.SettingsSchemaRevision is 4 or 5 or 6 or 7
+        && initial.RestoreIntent!.OperatingMode is ProfileOperatingMode.Compatibility6
+          or ProfileOperatingMode.Manual6) {
+      return await RestoreStartupInteractionAsync(initial, context, evaluation,
+          () => Attached(inputIntent), cancellation).ConfigureAwait(false);
+    }
+    var id = initial.RestoreIntent!.ProfileId;
+    Task<bool> restoreTask;
+    lock (gate) {
+      if (!Attached(inputIntent))
+        return (new(RestorationEligibility.ExternalChange,
+          evaluation.Evidence), null, null);
+      var intent = ReserveActivationRequest();
+      var restore = new StartupActivation(
+        initial, context, evaluation.Evidence,
+        initial.RestoreIntent.OverlayVisible, cancellation);
+      restoreTask = TrackInteraction(() => StartActivationAsync(ref intent, restore));
+    }
+    bool activated;
+    try { activated = await restoreTask.ConfigureAwait(false); } catch (Exception error) when (error is not OutOfMemoryException) {
+      lock (gate) { restorationDiagnostic = "Startup activation failed: " + error.Message; Publish(null, null, null, null, default(ImmutableArray<ProfileDocument>)); }
+      activated = false;
+    }
+    ApplicationCommandResult activationResult;
+    lock (gate) activationResult = CommandResult(activated && activeProfile == id
+      ? ApplicationCommandDisposition.Success
+      : ApplicationCommandDisposition.RestoreFailed, id,
+      context.ContextGeneration,
+      activated ? "RestoredProfile" : activationDiagnostic ?? lifecycleError ?? "RestorationActivationFailed");
+    ApplicationCommandResult? visibility = null;
+    if (activated &&
+        initial.RestoreIntent.OverlayVisible &&
+        evaluation.Evidence?.Profile8?.Behavior
+          .Visibility != OverlayVisibility.OnDemand &&
+        activationResult.Current.OverlayEligibility ==
+          OverlayEligibility.None)
+      visibility = await RequestOverlayVisibilityAsync(id,
+        activationResult.Current.ContextGeneration)
+      .ConfigureAwait(false);
+    return (evaluation, activationResult, visibility);
+  }
+}

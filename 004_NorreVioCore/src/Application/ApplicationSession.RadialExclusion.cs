@@ -1,0 +1,10 @@
+using NorreVio.Core.Contracts;
+using NorreVio.Core.Domain;
+using NorreVio.Core.Navigation;
+
+namespace NorreVio.Core.Application;
+
+public sealed partial class ApplicationSession
+{
+    private sealed record ReservedPageCycle(Guid Source, int Primary, long Cycle);
+}

@@ -1,0 +1,5 @@
+using NorreVio.Core.Contracts;
+
+namespace NorreVio.Core.Application;
+
+public sealed record PlaybackSnapshot(Guid Id, PlaybackStage Stage);

@@ -1,0 +1,10 @@
+using NorreVio.Core.Domain;
+
+namespace NorreVio.Core.Application;
+
+public enum ProfileAudioReadiness
+{
+	Preparing,
+	Ready,
+	NeedsAttention
+}

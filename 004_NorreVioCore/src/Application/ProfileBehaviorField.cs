@@ -1,0 +1,11 @@
+using System.Collections.Immutable;
+using NorreVio.Core.Domain;
+
+namespace NorreVio.Core.Application;
+
+public enum ProfileBehaviorField
+{
+	Visibility,
+	OnDemandTimeoutMilliseconds,
+	TacticalMouseEnabled
+}

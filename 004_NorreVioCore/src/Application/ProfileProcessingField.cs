@@ -1,0 +1,10 @@
+using System.Collections.Immutable;
+using NorreVio.Core.Domain;
+
+namespace NorreVio.Core.Application;
+
+public enum ProfileProcessingField
+{
+	PitchSemitones,
+	Speed
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Collections.Immutable;
+using NorreVio.Core.Profiles;
+
+namespace NorreVio.Core.Application;
+
+/// <summary>Outcome of an atomic reorder, preserving the destination insertion intent.</summary>
+public sealed record ReorderResult(
+    Guid OperationId,
+    ReorderDisposition Disposition,
+    string Reason,
+    ReorderCollection Collection,
+    ImmutableArray<Guid> OrderedMembers,
+    ImmutableArray<Guid> EffectiveOrder,
+    ProfileApplicationState State,
+    ReorderDurability Durability)
+{
+    public bool Accepted => Disposition is ReorderDisposition.Applied or ReorderDisposition.Idempotent or ReorderDisposition.Recovered;
+}

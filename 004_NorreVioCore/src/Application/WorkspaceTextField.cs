@@ -1,0 +1,9 @@
+namespace NorreVio.Core.Application;
+
+public enum WorkspaceTextField
+{
+	ProfileName,
+	PageName,
+	SlotLabel,
+	VariantLabel
+}

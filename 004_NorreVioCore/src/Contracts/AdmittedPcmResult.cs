@@ -1,0 +1,38 @@
+using System.Collections.Immutable;
+using NorreVio.Core.Contracts;
+
+namespace NorreVio.Core.Contracts;
+
+public interface IAdmittedPcmOperation
+{
+    Guid PlaybackId { get; }
+    Guid OperationId { get; }
+    Task<PcmFirstPublication> FirstPublication { get; }
+    Task<PcmPlaybackCompletion> Completion { get; }
+
+    PcmAuthorizationResult AuthorizePublication(
+        ImmutableArray<IAdmittedPcmOperation> finalReplacePredecessors);
+
+    PcmAuthorizationResult AuthorizePublication(
+        ImmutableArray<IAdmittedPcmOperation> finalReplacePredecessors,
+        ImmutableArray<PcmPublicationCondition> conditions) =>
+        conditions.IsDefault || !conditions.IsEmpty
+            ? PcmAuthorizationResult.InvalidReplacementSet
+            : AuthorizePublication(finalReplacePredecessors);
+
+    void Cancel();
+}
+
+public sealed record AdmittedPcmResult(
+    PcmAdmission Admission,
+    PcmAuthorizationResult? Authorization,
+    PcmFirstPublication FirstPublication,
+    PcmPlaybackCompletion Completion,
+    PcmConsumption Consumption,
+    string? Failure = null,
+    string? CancellationFailure = null,
+    StartActivation? Activation = null)
+{
+    public ImmutableArray<AdmittedPcmResult> PreviousAttempts { get; init; } =
+        ImmutableArray<AdmittedPcmResult>.Empty;
+}

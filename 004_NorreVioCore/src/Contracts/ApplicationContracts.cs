@@ -1,0 +1,69 @@
+using System.Collections.Immutable;
+using NorreVio.Core.Domain;
+
+namespace NorreVio.Core.Contracts;
+
+public enum AppearanceEditKind
+{
+	Editor,
+	PositionDrag
+}
+
+public enum AppearanceEditorEligibility
+{
+	Eligible,
+	OverlayIneligible,
+	InteractionRequired,
+	HostUnavailable,
+	AuthoringUnavailable
+}
+
+public enum AppearanceField
+{
+	SelectedStyle,
+	Scale,
+	Orientation,
+	Position,
+	FontFamily,
+	FontSizeDip,
+	FontWeight,
+	TextRgb,
+	SecondaryTextRgb,
+	BackgroundRgb,
+	BackgroundOpacity,
+	AccentRgb,
+	BorderRgb,
+	BorderOpacity,
+	BorderWidthDip,
+	CornerRadiusDip,
+	PresetVersion
+}
+
+public enum AppearanceSaveStatus
+{
+	SavePending,
+	SaveRunning,
+	Saved,
+	SaveFailed,
+	Uncertain,
+	SavedWithCleanupWarning
+}
+
+public enum ApplicationCommandDisposition
+{
+	Accepted,
+	NoChange,
+	Pending,
+	Refused,
+	Stale,
+	Conflict,
+	Unavailable,
+	Failed
+}
+
+public enum CommitOutcome
+{
+	Committed,
+	NotCommitted,
+	Uncertain
+}

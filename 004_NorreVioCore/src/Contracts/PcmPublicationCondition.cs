@@ -1,0 +1,4 @@
+namespace NorreVio.Core.Contracts
+{
+	public sealed record PcmPublicationCondition(IAdmittedPcmOperation Operation,PcmPublicationState Expected);
+}

@@ -1,0 +1,10 @@
+namespace NorreVio.Desktop.Studio;
+
+public enum DesktopLifetimeState
+{
+    Visible,
+    Hidden,
+    Exiting,
+    ExitIssue,
+    Closed
+}

@@ -1,0 +1,8 @@
+namespace NorreVio.Desktop.Studio;
+
+using System.Windows.Controls;
+
+public partial class StudioArtwork : UserControl
+{
+    public StudioArtwork() => InitializeComponent();
+}

@@ -1,0 +1,4 @@
+using NorreVio.Core.Application;
+using System.Windows;
+
+namespace NorreVio.Desktop;

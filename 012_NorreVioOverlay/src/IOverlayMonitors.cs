@@ -1,0 +1,8 @@
+using System.Collections.Immutable;
+
+namespace NorreVio.Overlay;
+public interface IOverlayMonitors
+{
+    ImmutableArray<OverlayMonitor> Read();
+}
+public enum OverlayCorner{TopLeft,TopRight,BottomLeft,BottomRight}

@@ -1,0 +1,12 @@
+namespace V40;
+internal sealed class DiagnosticPublication(EnginePlaybackOperation operation, NativeConnection[] connections) : IDisposable
+{
+ internal EnginePlaybackOperation Operation{get;}=operation;internal NativeConnection[] Connections{get;}=connections;
+ internal PublicationEffect Effect=>Operation.FirstPublication.IsCompletedSuccessfully?Operation.FirstPublication.Result.Effect:Operation.Completion.IsCompletedSuccessfully?Operation.Completion.Result.Effect:PublicationEffect.Unknown;
+ internal FirstPublicationResult WaitForFirst(CancellationToken cancellation)=>Operation.FirstPublication.WaitAsync(cancellation).GetAwaiter().GetResult();
+ internal LogicalPlaybackResult Finish(CancellationToken cancellation)=>Operation.Completion.WaitAsync(cancellation).GetAwaiter().GetResult();
+ internal static bool ConsumedAndRetired(LogicalPlaybackResult result)=>result.Effect==PublicationEffect.Published&&result.Functional==EngineFunctionalOutcome.Succeeded&&result.Reason==EngineCompletionReason.Completed&&result.Transmission==EngineTransmissionOutcome.Consumed&&result.Cleanup.ManagedWorkJoined&&result.Cleanup.NativeRetirement==EnginePlaybackRetirement.Confirmed;
+ public void Dispose(){Operation.Cancel();var result=Operation.Completion.WaitAsync(TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();Evidence.Require(result.Cleanup.ManagedWorkJoined&&result.Cleanup.NativeRetirement==EnginePlaybackRetirement.Confirmed,"Diagnostic reference cleanup uncertain; exact native resources retained");}
+}
+internal sealed class DiagnosticPublicationFailure(DiagnosticPublication publication, Exception error):IOException("Diagnostic publication failed; owned retirement was attempted",error){internal DiagnosticPublication Publication{get;}=publication;}
+internal static class DiagnosticAcquisitionCleanup{internal static Exception? Run(Action retireReference,Action joinCapture,Action<Exception?> record){var errors=new List<Exception>();try{retireReference();}catch(Exception error){errors.Add(error);}try{joinCapture();}catch(Exception error){errors.Add(error);}try{record(errors.Count==0?null:new AggregateException(errors));}catch(Exception error){errors.Add(error);}return errors.Count==0?null:new AggregateException("Diagnostic cleanup/recording failures",errors);}internal static string FailureClass(PublicationEffect effect)=>effect switch{PublicationEffect.Published=>"Submitted acquisition interrupted",PublicationEffect.Unknown=>"Publication effect unknown; acquisition interrupted",_=>"Setup failure; confirmed no publication"};}

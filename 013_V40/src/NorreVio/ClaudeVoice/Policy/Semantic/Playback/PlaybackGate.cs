@@ -1,0 +1,21 @@
+using System;
+
+namespace NorreVio.ClaudeVoice.Policy.Semantic.Playback;
+
+internal record PlaybackGate(
+    string Operation,
+    string Endpoint,
+    string Run,
+    string Generation,
+    string OwnerHash,
+    long PriorApplicability,
+    FilePin Inputs,
+    FilePin Sample,
+    FilePin[] Binaries,
+    string ContractHash,
+    string SharedHash,
+    int Rate,
+    int Channels,
+    int Frames,
+    DateTime PreparedUtc,
+    string EvidenceClass);
