@@ -11,7 +11,7 @@ public sealed record CommunityAuthor(Guid AuthorId, string DisplayName, bool Ver
 /// <summary>커뮤니티 카탈로그 항목(목록/상세 공용).</summary>
 public sealed record CommunityEntry(Guid ItemId, int Version, string Title, string Category,
     string PrimaryLanguage, string Subject, string Description, CommunityAuthor Author,
-    int Pages, int Slots, int Variants, long PackageBytes, string CoverSha256,
+    int Pages, int Slots, int Variants, long PackageBytes, string? CoverSha256,
     DateTimeOffset PublishedUtc, long DownloadCount, bool Mine);
 
 /// <summary>커뮤니티 목록(페이지 + 다음 커서).</summary>

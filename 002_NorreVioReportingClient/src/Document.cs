@@ -16,7 +16,7 @@ public sealed record ReportConsent(string NoticeVersion, bool Reviewed, string A
 
 public sealed record ReportDocument(
     string Schema, string ClientDraftId, string CreatedUtc, ReportProduct Product, string Mode,
-    string Description, string Reproduction, string Contact, ReportIssue[] Issues,
+    string Description, string Reproduction, string? Contact, ReportIssue[] Issues,
     ReportDiagnostic[] Diagnostics, ReportAttachment[] Attachments, ReportConsent Consent,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     ReportClassification? Classification = null,

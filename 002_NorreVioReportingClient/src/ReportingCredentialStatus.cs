@@ -1,0 +1,8 @@
+namespace NorreVio.Reporting.Client;
+
+public enum ReportingCredentialStatus
+{
+    None,
+    NewDeviceOnly,
+    Authorized
+}
