@@ -14,7 +14,7 @@ public sealed record FormalValidation(string EndpointId, string Generation,
             && Generation == authority.Generation
             && ContractFingerprint == authority.Contract.Fingerprint,
             "Validation belongs to another endpoint/generation/contract");
-        if (Status is ValidationStatus.Plugin or ValidationStatus.Host)
+        if (Status is ValidationStatus.Pass or ValidationStatus.Fail)
         {
             Integrity.Require(Result is not null,
                 "Formal validation requires individual Test Sample evidence");

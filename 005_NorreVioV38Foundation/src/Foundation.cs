@@ -7,33 +7,19 @@ using System.Text.Json.Serialization;
 namespace NorreVio.V38.Foundation;
 
 public enum EndpointKind { Backend, VoiceService, Voice, AnalysisService }
-public enum EffectiveState { On, Off }
 public enum UseAction { Toggle, Use, Disable }
 public enum Availability { Available, Unavailable }
 public enum RuntimeReadiness { Unknown, Ready, ReadyUnverifiable, Stale, Incompatible, Degraded }
 public enum SynchronizationState { Synchronized, Unconfirmed }
-public enum ForeignState { None, New, Changed, Disappeared, Badge, MCP, NotOwned, Unreadable, Unresolvable }
 public enum Origin { Official, GitHub, CurrentLocal, Archived, Unknown }
 public enum ContractState { Equivalent, CurrentEquivalenceUnproven, Extended, BehaviorChanged, ReAdaptRequired }
 public enum RecoveryState { Normal, ReAdaptRecommended, VariantRequired, MigrationRequired, Blocked }
-public enum DependencyKind { Configuration, ComfyUiNode, CustomNodeRegistration, Model, External }
 public enum IntentAuthority { Current, StaleDurable, Absent }
 
 /// <summary>Specification validation failure. These are defects, not normal user input.</summary>
 public sealed class FoundationException : InvalidOperationException
 {
     public FoundationException(string message, Exception? inner = null) : base(message, inner) { }
-}
-
-internal static class Integrity
-{
-    public static void Require(bool condition, string message)
-    {
-        if(!condition) throw new FoundationException(message);
-    }
-
-    public static string Sha256(ReadOnlySpan<byte> bytes) =>
-        Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 }
 
 public sealed record EndpointObservation(
@@ -76,7 +62,7 @@ public static class UseModel
         var reasons = ImmutableArray.CreateBuilder<string>();
         if(!authority.Integrated) reasons.Add("Not integrated");
         if(!intent.DesiredUse) reasons.Add("Disabled by user");
-        if(authority.Recovery is not RecoveryState.Normal) reasons.Add("Endpoint recovery required");
+        if(authority.Recovery is not RecoveryKind.None) reasons.Add("Endpoint recovery required");
         if(observation.Availability is not Availability.Available) reasons.Add("Endpoint unavailable or binding unresolved");
         if(observation.CurrentEndpointId != authority.EndpointId) reasons.Add("Current exact binding unproven");
         if(observation.ReAdaptRequired || observation.ContractFingerprint != authority.Contract.Fingerprint)

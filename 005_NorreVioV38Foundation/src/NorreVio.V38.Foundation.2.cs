@@ -1,22 +1,19 @@
 using System.Collections.Immutable;
 namespace NorreVio.V38.Foundation;
-public enum Availability{Present,Unavailable,BindingUnresolved}
 public enum Batchability{Batchable,BatchableWithWarning,RequiresSeparatePrivilegedOperation,Blocked}
 public enum CleanupKind{Retain,DeleteCreated,RestoreReplaced,Blocked}
-public enum DeliveryOutcome{Pending,Pass,Fail,Unavailable,Deferred,Stale,Cancelled}
+public enum DeliveryOutcome{Pending,Pass,Fail,Unavailable,Deferred,Stale,Cancelled,TimedOut}
 public enum DependencyKind{Integration,Reservation,Recovery,ForeignChild}
 public enum EffectiveState{Pending,On,Off}
 public enum EndpointField{Attachment,Configuration,PrivateAuthority,ForeignMembership}
 public enum EndpointProgress{Reserved,Mutated,CommitCandidate,ContainmentRequired,Restored,Recovery,LocalRecoveryContained,ReproofRequired,Committed,Cancelled}
 public enum ExposedSystemState{OwnedStatePresent,EndpointAndOwnedStateAbsent,Ambiguous}
 public enum ForeignState{None,Known,Unknown,Superseded,Conflict}
-public enum IntentAuthority{Current,PreviousContractGeneration}
-public enum OwnershipKind{None,Reservation,MutationCleanup,Operational,OfflineRetained,Handoff,ExternallySuperseded,Ambiguous}
+public enum OwnershipKind{None,Reservation,MutationCleanup,Operational,OfflineRetained,Handoff,ExternallySuperseded,Ambiguous,CreatedEndpoint,AttachedExisting}
 public enum Reconstruction{None,AudioService,Reboot}
 public enum RecoveryKind{None,ReservationClosure,OwnedMutation,ForeignRollback,RemovalContinuation,HandoffContinuation,OperationalVerification,Ambiguous}
 public enum ResourceCondition{Absent,VerifiedCompatible,Incompatible,Ambiguous}
 public enum ResourceDisposition{Created,Borrowed,Replaced,PreExistingIncompatible}
-public enum RuntimeReadiness{Unknown,Ready,Stale,Suspended}
 public enum SharedDeltaKind{InstallMissing,DeleteCreatedIfUnneeded,RestoreReplacedIfUnneeded}
 public enum SharedFailureKind{ResourceAuthorityInvalidated,ServiceEpochInvalidated}
 public enum StructuralAction{Integrate,ReAdapt,Remove,Replace}

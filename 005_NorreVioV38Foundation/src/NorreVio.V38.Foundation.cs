@@ -31,14 +31,14 @@ public sealed record SimultaneousDiagnostic(string LogicalPlaybackId,ImmutableAr
   {
    var observation=observations.GetValueOrDefault(endpoint.IntegrationId,EndpointObservation.Unknown);
    var participation=UseModel.Evaluate(endpoint,new UserIntent(endpoint.IntegrationId,true,0,"Diagnostic lease",null),observation);
-   var outcome=participation.EffectiveUse?DeliveryOutcome.Pending:observation.Availability==EndpointAvailability.Unreachable?DeliveryOutcome.Skipped:DeliveryOutcome.Rejected;
+   var outcome=participation.EffectiveUse?DeliveryOutcome.Pending:observation.Availability==Availability.Unavailable?DeliveryOutcome.Unavailable:DeliveryOutcome.Fail;
    builder.Add(new(endpoint.IntegrationId,endpoint.EndpointId,endpoint.Generation,endpoint.Contract.Fingerprint,outcome,string.Join("; ",participation.Reasons)));
   }
   return new(playbackId,builder.ToImmutable());
  }
  public SimultaneousDiagnostic RecordDelivery(string id,string generation,DeliveryOutcome outcome,string reason,EndpointAuthority current)
  {
-  Integrity.Require(outcome is DeliveryOutcome.Acknowledged or DeliveryOutcome.TimedOut or DeliveryOutcome.Rejected or DeliveryOutcome.Cancelled,"Invalid delivery completion");
+  Integrity.Require(outcome is DeliveryOutcome.Pass or DeliveryOutcome.TimedOut or DeliveryOutcome.Fail or DeliveryOutcome.Cancelled,"Invalid delivery completion");
   var slot=Slots.Single(s=>s.IntegrationId==id);
   Integrity.Require(slot.Outcome==DeliveryOutcome.Pending,"Diagnostic slot was not admitted or already completed");
   bool exact=id==current.IntegrationId&&generation==slot.Generation&&current.Generation==slot.Generation&&current.EndpointId==slot.EndpointId&&current.Contract.Fingerprint==slot.ContractFingerprint&&current.Integrated&&current.Recovery==RecoveryKind.None;
@@ -51,7 +51,7 @@ public sealed record IndividualTestSample(string IntegrationId,string EndpointId
  public FormalValidation AcceptExistingV37Result(EndpointAuthority current,FormalValidation result)
  {
   Integrity.Require(current.IntegrationId==IntegrationId&&current.EndpointId==EndpointId&&current.Generation==Generation&&current.Contract.Fingerprint==ContractFingerprint&&current.Integrated&&current.Recovery==RecoveryKind.None,"Individual Test Sample target/generation changed");
-  Integrity.Require(result.Status is ValidationStatus.Passed or ValidationStatus.Failed,"Individual test result must be actual PASS/FAIL");
+  Integrity.Require(result.Status is ValidationStatus.Pass or ValidationStatus.Fail,"Individual test result must be actual PASS/FAIL");
   result.Validate(current);return result;
  }
 }

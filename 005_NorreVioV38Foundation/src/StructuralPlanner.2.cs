@@ -125,7 +125,7 @@ public static class StructuralPlanner
                 Integrity.Require(collection.Resources.TryGetValue(id, out var resource), "Unknown shared resource");
                 resource.Validate(); Integrity.Require(input.Expected.SharedRevisions[id] == resource.Revision, "Stale shared resource revision");
                 Integrity.Require(input.Expected.SharedFingerprints[id] == ResourceFingerprint(resource), "Stale shared provenance/dependency fingerprint");
-                Integrity.Require(resource.Condition is ResourceCondition.Missing or ResourceCondition.VerifiedCompatible, "Shared infrastructure incompatible/ambiguous");
+                Integrity.Require(resource.Condition is ResourceCondition.Absent or ResourceCondition.VerifiedCompatible, "Shared infrastructure incompatible/ambiguous");
                 if (input.Action != StructuralAction.Remove) Integrity.Require(resource.CandidateFingerprint == input.CandidateFingerprint, "Shared candidate incompatible with target");
             }
             Integrity.Require(!input.EndpointDeltas.IsDefault && input.EndpointDeltas.Select(d => d.Field).Distinct().Count() == input.EndpointDeltas.Length, "Duplicate/uninitialized endpoint delta");
@@ -146,16 +146,16 @@ public static class StructuralPlanner
         {
             var resource = collection.Resources[id];
             var required = items.Any(i => i.Input.Action != StructuralAction.Remove && i.Input.ResourceIds.Contains(id));
-            if (required && resource.Condition == ResourceCondition.Missing)
+            if (required && resource.Condition == ResourceCondition.Absent)
                 work.Add(new(id, SharedDeltaKind.InstallMissing, resource.ObservedFingerprint, resource.ExpectedFingerprint, []));
             if (!required)
             {
-                var retired = ImmutableArray.ToImmutableArray(resource.Dependencies.Where(d => d.Kind == DependencyKind.Supports && items.Any(i => i.Input.Action == StructuralAction.Remove && i.IntegrationId == d.IntegrationId && i.Input.TargetGeneration == d.Generation)));
+                var retired = ImmutableArray.ToImmutableArray(resource.Dependencies.Where(d => d.Kind == DependencyKind.Integration && items.Any(i => i.Input.Action == StructuralAction.Remove && i.IntegrationId == d.IntegrationId && i.Input.TargetGeneration == d.Generation)));
                 var cleanup = SharedCleanup.Evaluate(resource, retired);
                 // Removal packages its exact mutation in the reviewed plan. Absent or
                 // unproven infrastructure is never inferred from application cleanup.
                 if (cleanup is CleanupKind.DeleteCreated or CleanupKind.RestoreReplaced)
-                    work.Add(new(id, cleanup == CleanupKind.DeleteCreated ? SharedDeltaKind.Delete : SharedDeltaKind.RestoreReplaced, resource.ObservedFingerprint,
+                    work.Add(new(id, cleanup == CleanupKind.DeleteCreated ? SharedDeltaKind.DeleteCreatedIfUnneeded : SharedDeltaKind.RestoreReplacedIfUnneeded, resource.ObservedFingerprint,
                         resource.BeforeReplacement?.Sha256 ?? Integrity.Hash("absent"), retired));
             }
         }

@@ -9,7 +9,7 @@ public static class SharedCleanup
     public static CleanupKind Evaluate(SharedResource resource, IEnumerable<ResourceDependency> provenRetired)
     {
         resource.Validate();
-        if (resource.Condition == ResourceCondition.Missing) return CleanupKind.Retain;
+        if (resource.Condition == ResourceCondition.Absent) return CleanupKind.Retain;
         if (resource.Condition != ResourceCondition.VerifiedCompatible || resource.Disposition == ResourceDisposition.PreExistingIncompatible)
             return CleanupKind.Blocked;
         var retired = provenRetired.ToHashSet();
