@@ -12,6 +12,7 @@ public sealed class UpgradeJournal(string directory) {
     private Artifact Append<T>(string name, T value) {
         Integrity.Require(Path.GetFileName(name) == name && name.EndsWith(".json", StringComparison.Ordinal),
             "Literal journal filename required"); Integrity.Require(!Has("closure.json") || name == "revision.json", "Closed operation is immutable");
+        ObservationReadCycle.InvalidateForWrite(); // a journal write ends reuse of the current read cycle
         Directory.CreateDirectory(DirectoryPath); var location = Path.Combine(DirectoryPath, name);
         var bytes = JsonSerializer.SerializeToUtf8Bytes(value);
         using var file = new FileStream(location, FileMode.CreateNew, FileAccess.Write, FileShare.Read);

@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 using System.IO;
 using System.Runtime.CompilerServices;
-using NorreVio.V36.Requests;
-using NorreVio.V37.Purpose;
 
 namespace NorreVio.V38.Upgrades;
 
@@ -68,7 +66,7 @@ public sealed class ObservationReadCycle : IDisposable
     internal string Digest(byte[] bytes, string path, Func<string> compute)
     {
         var e = Find(bytes, path);
-        if (e?.Digest is { } d) { ObservationIO.Count("reuse.digest-hit", value: bytes.Length); return d; }
+        if (e?.Digest is { } d) { ObservationIO.Count("reuse.digest-hit", bytes: bytes.Length); return d; }
         ObservationIO.Count("reuse.digest-miss");
         var computed = compute();
         if (e is not null) e.Digest = computed;
