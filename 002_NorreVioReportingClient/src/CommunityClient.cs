@@ -169,6 +169,57 @@ public sealed class CommunityClient
             .ConfigureAwait(false)), ct);
     }
 
+    /// <summary>
+    /// Publishes a package: opens a publishing session for its exact size and SHA-256 (a new
+    /// version of the target item when one is given), uploads and finalizes it, then waits for the
+    /// service's validation.
+    /// </summary>
+    /// <param name="packagePath">Package file to publish.</param>
+    /// <param name="metadata">Listing metadata.</param>
+    /// <param name="target">Item and version to replace, or null for a new item.</param>
+    /// <param name="progress">Optional upload and validation progress.</param>
+    /// <param name="ct">Cancellation token.</param>
+    /// <returns>The session as last read; still Validating when the wait ran out.</returns>
+    public async Task<CommunitySession> PublishAsync(
+        string packagePath,
+        CommunityMetadata metadata,
+        CommunityPublishTarget? target,
+        IProgress<CommunityPublishProgress>? progress,
+        CancellationToken ct)
+    {
+        long length;
+        string sha;
+        await using (var file = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read, 65536,
+            FileOptions.Asynchronous))
+        {
+            length = file.Length;
+            if (length <= 0 || length > CommunityClient.PackageLimit)
+                throw new InvalidDataException("The Community package has an invalid length.");
+            sha = Convert.ToHexString(await SHA256.HashDataAsync(file, ct).ConfigureAwait(false));
+        }
+        var request = Guid.NewGuid();
+        var body = Wire.Encode(new
+        {
+            clientRequestId = request.ToString("D"), packageBytes = length, packageSha256 = sha, metadata,
+            itemId = target?.ItemId, baseVersion = target?.BaseVersion
+        });
+        var session = await Call(async t => Decode<CommunitySession>(await transport.Send(
+            HttpMethod.Post, Root + "publications", t, body, ct,
+            new Dictionary<string, string> { ["Idempotency-Key"] = request.ToString("D") })
+            .ConfigureAwait(false)), ct).ConfigureAwait(false);
+        if (session.ClientRequestId != request || session.PackageBytes != length || session.PackageSha256 != sha)
+            throw new InvalidDataException("The Community service opened a different publication.");
+        session = await UploadAsync(packagePath, session, length, progress, ct).ConfigureAwait(false);
+        var deadline = DateTimeOffset.UtcNow + ValidationWait;
+        while (session.State == "Validating" && DateTimeOffset.UtcNow < deadline)
+        {
+            progress?.Report(new CommunityPublishProgress("Validating", length, length));
+            await Task.Delay(PollInterval, ct).ConfigureAwait(false);
+            session = await StatusAsync(session.SessionId, ct).ConfigureAwait(false);
+        }
+        return session;
+    }
+
     // Streams the package in 512 KiB chunks from the session's confirmed offset,
     // then finalizes it with an explicit command.
     private async Task<CommunitySession> UploadAsync(

@@ -6,13 +6,13 @@ namespace NorreVio.Reporting.Contracts
         Guid ReportId,
         string Reference,
         DateTime ReceivedUtc,
-        string Subject,
+        string? Subject,
         ReportClassification Classification,
         string Status,
         string Revision,
         bool CanReply,
         bool Unread,
-        string LatestMessage,
+        string? LatestMessage,
         string ContentState,
         DateTime? ResolvedAt = null,
         DateTime? CloseDueAt = null,
@@ -33,7 +33,7 @@ namespace NorreVio.Reporting.Contracts
 
     public sealed record SupportReport(
         SupportTicket Ticket,
-        string Description,
+        string? Description,
         string? Reproduction,
         SupportAttachment[] Attachments);
 
@@ -41,7 +41,7 @@ namespace NorreVio.Reporting.Contracts
         Guid Id,
         long Sequence,
         string AuthorRole,
-        string Body,
+        string? Body,
         DateTime PublishedUtc,
         bool Unread = false);
 }

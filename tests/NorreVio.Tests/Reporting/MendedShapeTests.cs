@@ -60,4 +60,27 @@ public class MendedShapeTests
         Assert.Equal(item, entry.ItemId);
         Assert.Null(entry.CoverSha256);
     }
+
+    [Fact]
+    public void Removed_support_content_decodes_as_absent()
+    {
+        Guid report = Guid.NewGuid();
+        var ticket = $$"""
+            {"reportId":"{{report}}","reference":"NV-1042","receivedUtc":"2026-12-01T10:00:00Z","subject":null,
+             "classification":{"catalogVersion":"norrevio.report-classification/1","typeId":"technical","reasonId":"profiles-slots"},
+             "status":"UnderReview","revision":"4","canReply":true,"unread":false,"latestMessage":null,"contentState":"Removed"}
+            """;
+        var detail = Wire.Decode<SupportReport>(Encoding.UTF8.GetBytes(
+            $$"""{"ticket":{{ticket}},"description":null,"reproduction":null,"attachments":[]}"""));
+        var page = Wire.Decode<SupportMessagePage>(Encoding.UTF8.GetBytes($$"""
+            {"items":[{"id":"{{Guid.NewGuid()}}","sequence":3,"authorRole":"Support","body":null,"publishedUtc":"2026-12-02T09:00:00Z"}],
+             "throughRead":2,"nextAfter":3,"hasMore":false}
+            """));
+
+        Assert.Null(detail.Ticket.Subject);
+        Assert.Null(detail.Ticket.LatestMessage);
+        Assert.Null(detail.Description);
+        Assert.Null(Assert.Single(page.Items).Body);
+        Assert.Equal(3, page.NextAfter);
+    }
 }
