@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Infrastructure;
 namespace NorreVio.Core.Contracts;
 /// <summary>Provides PS-13 reason/detail DTOs while keeping the PS-12 body additive.</summary>
 public static class AppearanceResultPresentation

@@ -21,7 +21,17 @@ public enum CoverFailure
 	WorkerFailed,
 	TimedOut,
 	Cancelled,
-	Superseded
+	Superseded,
+	Ambiguous,
+	WorkerFault,
+	Unsupported,
+	WorkerFrame,
+	WorkerExited,
+	Platform,
+	OperationSuperseded,
+	OperationCancelled,
+	Io,
+	BudgetExceeded
 }
 
 public enum CoverHealth
@@ -33,7 +43,15 @@ public enum CoverHealth
 	Unreadable,
 	OwnershipUnavailable,
 	Damaged,
-	InvalidMetadata
+	InvalidMetadata,
+	Unavailable,
+	Corrupt,
+	Valid,
+	UnsupportedFormat,
+	Unsupported,
+	Ready,
+	Oversized,
+	Invalid
 }
 
 public enum CoverOmissionReason

@@ -25,5 +25,8 @@ public enum HealthStatus
 {
 	Unknown,
 	Good,
-	Fail
+	Fail,
+	Missing,
+	Blocked,
+	Rejected
 }

@@ -1,5 +1,4 @@
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.Audio;
 using System.Runtime.CompilerServices;
 
 namespace NorreVio.Core.Contracts;

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Infrastructure;
 
 namespace NorreVio.Core.Contracts;
 

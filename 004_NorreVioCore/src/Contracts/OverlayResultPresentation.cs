@@ -4,7 +4,6 @@
 /// </summary>
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
-using NorreVio.Core.Presentation;
 
 namespace NorreVio.Core.Contracts;
 

@@ -2,7 +2,7 @@ namespace NorreVio.Core.Contracts;
 
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.ConfigurationValidation;
+using static NorreVio.Core.Domain.ConfigurationValidation;
 using System.Runtime.CompilerServices;
 
 public static class PortabilityResultPresentation

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using NorreVio.Core.Services;
 
 namespace NorreVio.Core.Contracts;
 

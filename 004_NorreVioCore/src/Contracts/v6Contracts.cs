@@ -7,7 +7,7 @@ namespace NorreVio.Core.Contracts;
 /// </summary>
 /// <remarks>The value indicates the managed asset type: <c>Audio</c> denotes an audio asset, while
 /// <c>Image</c> denotes an image asset.</remarks>
-public enum ManagedAssetKind { Audio, Image }
+public enum ManagedAssetKind { Audio, Cover }
 
 /// <summary>
 /// Represents the resolution of a managed asset, including its type and associated metadata.

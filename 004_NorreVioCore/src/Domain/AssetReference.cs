@@ -6,6 +6,10 @@ public sealed partial record AssetReference(string Path, long Revision)
 
     public Guid? AssetId { get; init; }
 
+    public bool IsManaged => OwnerProfileId is not null || AssetId is not null;
+
+    public ManagedAudioFormat? Format => GetManagedFormat();
+
     public bool IsValidManagedReference(Guid profileId)
     {
         return OwnerProfileId == profileId && profileId != Guid.Empty && AssetId is { } assetId && assetId != Guid.Empty &&

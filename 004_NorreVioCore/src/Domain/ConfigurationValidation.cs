@@ -31,6 +31,9 @@ public static partial class ConfigurationValidation
                     GlobalAction.ToggleActiveProfile => Contracts.PresentationText.Text("Bindings.Global.ToggleActiveProfile", global.Key.ToString()),
                     _ => Contracts.PresentationText.Raw(global.Key.ToString())
                 });
+        // The Tactical next Page key may share the conventional Next Page binding: both advance the Page.
+        static bool canonical(BindingAssignment tactical, BindingAssignment page) =>
+            tactical.Action == "Tactical next Page key" && page.Action == "Page navigation";
         var assignments = profile.PositionBindings.Select(p => Presented(
             new BindingAssignment("Position " + p.Key, p.Value, Position: p.Key),
             "Bindings.Owner.Position",

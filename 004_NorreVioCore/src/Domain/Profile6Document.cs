@@ -13,7 +13,7 @@ public sealed record Profile6Document(ProfileDocument Content, ProfileAppearance
         profileId, 1, name,
         ImmutableArray.Create(new PageDocument(firstPageId, "Page 1", ImmutableArray<SlotDocument>.Empty)),
         ImmutableDictionary<int, Binding>.Empty,
-        DocumentPlayback: null,
+        NextPageBinding: null,
         PlaybackPolicy.IgnoreWhilePlaying),
       AppearancePresets.Create());
     var validation = Profile6Validation.Error(value);

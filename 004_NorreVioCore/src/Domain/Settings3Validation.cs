@@ -18,7 +18,7 @@ namespace NorreVio.Core.Domain
 				if(settings.SettingsSchemaRevision<5 && (settings.LastActiveProfileId is not null || !settings.KeepRunningInTray || settings.StartWithWindows))return "Application startup and tray preferences require Settings5.";
 				var local=settings.OverlayLocal;
 			if(local is null || !Enum.IsDefined(local.TopmostStrategy))return "Overlay local preferences require a supported Topmost strategy.";
-			if(local.PreferredMonitor is not null && !ConfigurationValidation.Valid(new(local.PreferredMonitor.DevicePath)))return "Preferred monitor requires an exact opaque device path, or null.";
+			if(local.PreferredMonitor is not null && !ConfigurationValidation.Valid(new EndpointIdentity(local.PreferredMonitor.DevicePath)))return "Preferred monitor requires an exact opaque device path, or null.";
 			if(settings.RestoreGeneration<0)return "RestoreGeneration must be a nonnegative Int64.";
 				if((settings.RestoreIntent is not null && (!Enum.IsDefined(settings.RestoreIntent.OperatingMode) || settings.RestoreIntent.OperatingMode!=ProfileOperatingMode.Unknown && settings.SettingsSchemaRevision is not (4 or 5 or 6 or 7))))return "Operating mode requires Settings4 and a supported exact value; historical writers cannot discard it.";
 				if(settings.RestoreIntent is { }intent && (intent.ProfileId==Guid.Empty || !Settings3Capabilities.SupportsProfile(settings.SettingsSchemaRevision,intent.ProfileFormatVersion) || intent.ProfileRevision<0 || !ValidHash(intent.ProfileSha256)))return "Restoration intent requires a schema-supported Profile identity, nonnegative revision and uppercase SHA-256.";

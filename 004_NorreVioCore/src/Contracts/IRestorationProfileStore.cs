@@ -1,0 +1,7 @@
+namespace NorreVio.Core.Contracts;
+
+public interface IRestorationProfileStore
+{
+    Task<RestorationProfileEvidence> ReadRestorationProfileAsync(Guid profileId,
+        CancellationToken cancellation = default);
+}

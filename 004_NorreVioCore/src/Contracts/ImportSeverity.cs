@@ -1,0 +1,10 @@
+namespace NorreVio.Core.Contracts;
+
+public enum ImportSeverity
+{
+    Warning,
+    NonBlocking,
+    Recoverable,
+    Blocking,
+    Error
+}

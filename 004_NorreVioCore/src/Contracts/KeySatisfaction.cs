@@ -1,0 +1,8 @@
+namespace NorreVio.Core.Contracts;
+
+public enum KeySatisfaction
+{
+    Simulated,
+    Uncertain,
+    Retiring
+}

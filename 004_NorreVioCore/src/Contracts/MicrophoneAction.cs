@@ -1,0 +1,8 @@
+namespace NorreVio.Core.Contracts;
+
+public enum MicrophoneAction
+{
+    Integrate,
+    Remove,
+    Forget
+}

@@ -1,0 +1,6 @@
+namespace NorreVio.Core.Contracts;
+
+public enum MicrophoneReviewStage
+{
+    Preparation
+}

@@ -1,0 +1,21 @@
+namespace NorreVio.Core.Contracts;
+
+public enum OutputEffect
+{
+    Unknown,
+    NotStarted,
+    Publishable,
+    Published,
+    NotPublished,
+    Committed,
+    CancelledBeforeCommit,
+    Refused,
+    BackendFailure,
+    Active,
+    Fired,
+    Absent,
+    Producer,
+    NoEffect,
+    SafeCollapse,
+    Failed
+}

@@ -1,0 +1,15 @@
+namespace NorreVio.Core.Contracts;
+
+public enum OverlayEligibility
+{
+    None,
+    Eligible,
+    Available,
+    Ready,
+    NoActiveProfile,
+    NoEffectiveProfile,
+    NoPages,
+    TransitionPending,
+    Closing,
+    HostUnavailable
+}

@@ -1,0 +1,12 @@
+namespace NorreVio.Core.Contracts;
+
+public enum OverlayHostOperation
+{
+    Show,
+    Hide,
+    ShowDisplay,
+    HideDisplay,
+    OpenEditor,
+    CloseEditor,
+    Retire
+}

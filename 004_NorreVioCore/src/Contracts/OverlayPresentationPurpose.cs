@@ -1,0 +1,9 @@
+namespace NorreVio.Core.Contracts;
+
+public enum OverlayPresentationPurpose
+{
+    OrdinaryOnDemand,
+    ExplicitVisibility,
+    AppearanceEditor,
+    ContextRetirement
+}

@@ -1,0 +1,15 @@
+namespace NorreVio.Core.Contracts;
+
+public enum PcmAuthorizationResult
+{
+    Authorized,
+    Granted,
+    RetryWhenObservationChanges,
+    PreexistingTransmission,
+    Preempted,
+    InvalidReplacementSet,
+    AllUnavailable,
+    DispatchFailure,
+    Closed,
+    Cancelled
+}

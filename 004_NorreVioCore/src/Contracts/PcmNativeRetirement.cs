@@ -1,0 +1,9 @@
+namespace NorreVio.Core.Contracts;
+
+public enum PcmNativeRetirement
+{
+    NotAttempted,
+    Retired,
+    Complete,
+    ObservedWithSafe
+}

@@ -1,0 +1,12 @@
+namespace NorreVio.Core.Contracts;
+
+public enum PcmPublicationState
+{
+    Unknown,
+    Pending,
+    Established,
+    Fired,
+    Absent,
+    CancelledBeforeCommit,
+    Failed
+}

@@ -1,0 +1,13 @@
+namespace NorreVio.Core.Contracts;
+
+public enum PcmTransmissionEnd
+{
+    NotTransmitted,
+    Uncertain,
+    Certain,
+    ConfirmedEnded,
+    Finished,
+    Completed,
+    RetirementPending,
+    Cancelled
+}

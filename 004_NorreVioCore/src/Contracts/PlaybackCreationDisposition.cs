@@ -1,0 +1,11 @@
+namespace NorreVio.Core.Contracts;
+
+public enum PlaybackCreationDisposition
+{
+    Unknown,
+    Pending,
+    Ignored,
+    Refused,
+    CancelledBeforeCreation,
+    FailedToCreate
+}

@@ -1,0 +1,7 @@
+namespace NorreVio.Core.Contracts;
+
+public enum PortabilityRecoveryOutcome
+{
+    ConvergedClean,
+    Uncertain
+}

@@ -1,0 +1,14 @@
+namespace NorreVio.Core.Contracts;
+
+public enum Profile8ExportStatus
+{
+    Committed,
+    Exported,
+    Written,
+    NotCommitted,
+    Uncertain,
+    Unknown,
+    Unsupported,
+    Cancelled,
+    CoverOmissionRequired
+}

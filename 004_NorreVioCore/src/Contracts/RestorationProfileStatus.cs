@@ -1,0 +1,34 @@
+namespace NorreVio.Core.Contracts;
+
+public enum RestorationProfileStatus
+{
+    Current,
+    CurrentApplication,
+    Profile6Current,
+    Valid,
+    Usable,
+    Readable,
+    Loaded,
+    Complete,
+    Missing,
+    MissingProfile,
+    MissingRegistration,
+    Unavailable,
+    VanishedBeforeCommit,
+    Cancelled,
+    Invalid,
+    InvalidProfile,
+    Corrupt,
+    Unsupported,
+    Unrecoverable,
+    Blocked,
+    Ambiguous,
+    Inconclusive,
+    Conflict,
+    ExternalChange,
+    RequiresMigration,
+    NeedsMigration,
+    LegacyRequiresMigration,
+    MigrationPending,
+    MigrationUnresolved
+}

@@ -1,0 +1,8 @@
+namespace NorreVio.Core.Contracts;
+
+public enum SaveAcknowledgementStatus
+{
+    Completed,
+    Superseded,
+    Rejected
+}

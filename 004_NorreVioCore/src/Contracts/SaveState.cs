@@ -1,0 +1,25 @@
+namespace NorreVio.Core.Contracts;
+
+public enum SaveState
+{
+    None,
+    Clean,
+    Pristine,
+    Unchanged,
+    UpToDate,
+    Dirty,
+    Pending,
+    Saving,
+    Committing,
+    Saved,
+    Durable,
+    Failed,
+    SaveFailed,
+    RetryAvailable,
+    Conflict,
+    Deleted,
+    Discarded,
+    Missing,
+    NotOpen,
+    NoProfile
+}

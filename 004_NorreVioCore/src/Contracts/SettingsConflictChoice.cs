@@ -1,0 +1,7 @@
+namespace NorreVio.Core.Contracts;
+
+public enum SettingsConflictChoice
+{
+    Local,
+    Remote
+}

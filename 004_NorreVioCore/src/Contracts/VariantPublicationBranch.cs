@@ -1,0 +1,7 @@
+namespace NorreVio.Core.Contracts;
+
+public enum VariantPublicationBranch
+{
+    Selected,
+    Local
+}

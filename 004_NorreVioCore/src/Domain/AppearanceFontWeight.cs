@@ -1,0 +1,9 @@
+namespace NorreVio.Core.Domain;
+
+public enum AppearanceFontWeight
+{
+    Normal,
+    Medium,
+    SemiBold,
+    Bold
+}

@@ -1,0 +1,13 @@
+namespace NorreVio.Core.Domain;
+
+public enum GlobalAction
+{
+    PushToTalk,
+    StopPlayback,
+    ToggleInteraction,
+    ToggleActiveProfile,
+    PlayPause,
+    CycleTimingMode,
+    PasteProfiles,
+    PasteAssets
+}

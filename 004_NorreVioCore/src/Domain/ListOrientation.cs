@@ -1,0 +1,7 @@
+namespace NorreVio.Core.Domain;
+
+public enum ListOrientation
+{
+    Vertical,
+    Horizontal
+}

@@ -1,0 +1,8 @@
+namespace NorreVio.Core.Domain;
+
+public enum ManagedAudioFormat
+{
+    Wav,
+    OggVorbis,
+    OggOpus
+}

@@ -1,0 +1,9 @@
+namespace NorreVio.Core.Domain;
+
+public enum OverlayStyle
+{
+    Classic,
+    Modern,
+    Glass,
+    Tactical
+}

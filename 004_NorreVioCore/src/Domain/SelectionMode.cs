@@ -1,0 +1,9 @@
+namespace NorreVio.Core.Domain;
+
+public enum SelectionMode
+{
+    Sequential,
+    Random,
+    Repeat,
+    InOrder
+}

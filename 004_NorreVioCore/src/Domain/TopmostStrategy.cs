@@ -1,0 +1,8 @@
+namespace NorreVio.Core.Domain;
+
+public enum TopmostStrategy
+{
+    Compatibility,
+    Event,
+    EventAndCompatibility
+}
