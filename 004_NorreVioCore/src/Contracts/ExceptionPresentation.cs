@@ -5,7 +5,7 @@ namespace NorreVio.Core.Contracts;
 public static class ExceptionPresentation
 {
     private static readonly ConditionalWeakTable<Exception, PresentationText> values = new();
-    public static T Attach<T>(T error, PresentationText text) where T : Exception { values.Add(error, text); return error; }
+    public static T Attach<T>(this T error, PresentationText text) where T : Exception { values.Add(error, text); return error; }
     public static PresentationText For(Exception error) => values.TryGetValue(error, out var text) ? text : PresentationText.Raw(error.Message);
     public static PresentationText ForTechnical(Exception error)
     {

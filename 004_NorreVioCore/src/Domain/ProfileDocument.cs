@@ -19,7 +19,7 @@ public sealed record ProfileDocument(
 
 public static class SlotOwnership
 {
-    public static IEnumerable<(SlotLocation Location, SlotDocument Slot)> EnumerateSlots(ProfileDocument profile)
+    public static IEnumerable<(SlotLocation Location, SlotDocument Slot)> EnumerateSlots(this ProfileDocument profile)
     {
         foreach (var page in profile.Pages) foreach (var slot in page.Slots) yield return (new PageLocalLocation(page.Id), slot);
         foreach (var item in profile.IndependentSlots) yield return (new IndependentLocation(), item.Slot);
