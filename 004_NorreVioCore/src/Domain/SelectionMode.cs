@@ -4,6 +4,5 @@ public enum SelectionMode
 {
     Sequential,
     Random,
-    Repeat,
-    InOrder
+    Repeat
 }
