@@ -21,7 +21,18 @@ public interface IAdmittedPcmOperation
             : AuthorizePublication(finalReplacePredecessors);
 
     void Cancel();
+
+    async Task<CleanupResult> CancelAsync(string reason)
+    {
+        Cancel();
+        var cleanup = (await Completion.ConfigureAwait(false)).Cleanup;
+        return cleanup is { CompletionObserved: true, ManagedWorkJoined: true, UnresolvedCount: 0 }
+            ? new CleanupResult(true, null)
+            : new CleanupResult(false, $"{reason} {cleanup.FirstCause}");
+    }
 }
+
+public sealed record CleanupResult(bool Success, string? Diagnostic);
 
 public sealed record AdmittedPcmResult(
     PcmAdmission Admission,

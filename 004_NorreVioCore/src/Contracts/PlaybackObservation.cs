@@ -6,6 +6,8 @@ namespace NorreVio.Core.Contracts;
 public enum PlaybackObservationSource
 {
     AdmittedOutput,
+    PcmOutput,
+    Controlled,
     TerminalPtt,
     VisibilityTimeout,
     ActiveProcessExit,
