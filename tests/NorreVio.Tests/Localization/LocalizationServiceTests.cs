@@ -12,12 +12,17 @@ public class LocalizationServiceTests
         var service = new LocalizationService();
         service.ApplyPreference("en");
 
-        Assert.Equal("Profile ready: Drums", service.Text("Profiles.Announce.Ready", "Drums"));
+        Assert.Equal("Slot Drums", service.Text("Workspace.SlotBreadcrumb", "Drums"));
         Assert.Equal("1 page", service.Count("Profiles.Card.Pages", 1));
-        Assert.Equal("3 pages", service.Count("Profiles.Card.Pages", 3));
         Assert.Equal(
-            "Profile ready: 2 errors",
-            service.Text("Profiles.Announce.Ready", new LocalizedCountMessage("Issues.Count.Errors", 2)));
+            "2 pages · 1 page slot · 0 independent slots · 3 variants",
+            service.Text(
+                "Profiles.Card.WorkingSummary",
+                new LocalizedCountMessage("Profiles.Card.Pages", 2),
+                new LocalizedCountMessage("Profiles.Card.PageSlots", 1),
+                new LocalizedCountMessage("Profiles.Card.Independent", 0),
+                new LocalizedCountMessage("Profiles.Card.Variants", 3)));
+        Assert.Equal("Variants of Kick (4)", new LocalizedCountMessage("Workspace.VariantsHeading", 4, "Kick").ToString());
     }
 
     [Fact]

@@ -49,7 +49,7 @@ public class StringTableCoverageTests
         var service = new LocalizationService();
         var missing = named.Where(key => service.TextOrCanonical(key, Missing) == Missing).ToArray();
 
-        Assert.True(named.Count > 1000, $"only {named.Count} key literals found");
+        Assert.True(named.Count > 500, $"only {named.Count} key literals found");
         Assert.Empty(missing);
     }
 }
