@@ -39,7 +39,7 @@ public static class Loc
         return new DataTemplate { VisualTree = root };
     }
 
-    public static void BindDirectionalToolTip(FrameworkElement target, object? value)
+    public static void BindDirectionalToolTip(this FrameworkElement target, object? value)
     {
         if (value is null or string)
         {
@@ -75,7 +75,7 @@ public static class Loc
         });
     }
 
-    public static void BindValue(DependencyObject target, DependencyProperty property, object? value)
+    public static void BindValue(this DependencyObject target, DependencyProperty property, object? value)
     {
         RetireDirectionalText(target, property);
         if (value is null or string)
@@ -107,7 +107,7 @@ public static class Loc
             target.ClearValue(DirectionalText.ValueProperty);
     }
 
-    public static void BindDirectionalValue(TextBlock target, object? value)
+    public static void BindDirectionalValue(this TextBlock target, object? value)
     {
         BindingOperations.ClearBinding(target, TextBlock.TextProperty);
         if (value is null or string)
