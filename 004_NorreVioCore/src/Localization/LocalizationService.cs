@@ -58,7 +58,7 @@ public sealed class LocalizationService : INotifyPropertyChanged
 
     private string Format(string template, object?[] args)
     {
-        if (args.Length == 0) return template;
+        if (args is not { Length: > 0 }) return template;
         var rendered = new object?[args.Length];
         for (var i = 0; i < args.Length; i++)
         {
