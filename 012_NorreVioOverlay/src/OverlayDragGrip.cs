@@ -4,7 +4,7 @@ public sealed partial class OverlayDragGrip:Border
 {private readonly Action<double,double>move;public OverlayDragGrip(Action<double,double>move)=>this.move=move;
  protected override AutomationPeer OnCreateAutomationPeer()=>new GripPeer(this,move);
  private sealed partial class GripPeer:FrameworkElementAutomationPeer,ITransformProvider
- {private readonly OverlayDragGrip owner;private readonly Action<double,double>move;
+ {private readonly OverlayDragGrip owner;private readonly Action<double,double>move;public GripPeer(OverlayDragGrip owner,Action<double,double>move):base(owner){this.owner=owner;this.move=move;}
   public override object GetPattern(PatternInterface pattern)=>pattern==PatternInterface.Transform?this:base.GetPattern(pattern);
   protected override string GetClassNameCore()=>"NorreVioOverlayGrip";protected override AutomationControlType GetAutomationControlTypeCore()=>AutomationControlType.Thumb;
   public bool CanMove=>owner.IsVisible&&owner.IsEnabled;public bool CanResize=>false;public bool CanRotate=>false;

@@ -16,7 +16,7 @@ public static class OverlayLayoutEngine
 {
     private static (object Key, double InnerRadius, double ReferenceRadius)? tacticalSizing;
 
-    public static StyleAesthetics Style(ProfileAppearance appearance) => appearance.SelectedStyle switch { OverlayStyle.ModernClassic => appearance.Classic, OverlayStyle.ModernHighContrast => appearance.Modern, OverlayStyle.GlassPanel => appearance.Glass, _ => appearance.Tactical };
+    public static StyleAesthetics Style(ProfileAppearance appearance) => appearance.SelectedStyle switch { OverlayStyle.Classic => appearance.Classic, OverlayStyle.Modern => appearance.Modern, OverlayStyle.Glass => appearance.Glass, _ => appearance.Tactical };
     public static Brush Brush(string rgb, double opacity = 1d) { var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(rgb)); b.Opacity = opacity; b.Freeze(); return b; }
     public static Typeface Typeface(StyleAesthetics style, out string? diagnostic) { var requested = NorreVioFonts.IsNotoSans(style.FontFamily) ? NorreVioFonts.NotoSans : Fonts.SystemFontFamilies.FirstOrDefault(f => string.Equals(f.Source, style.FontFamily, StringComparison.OrdinalIgnoreCase)); diagnostic = requested is null ? $"Font '{style.FontFamily}' unavailable; using Noto Sans without changing the Profile." : null; var weight = style.FontWeight switch { AppearanceFontWeight.Medium => FontWeights.SemiBold, AppearanceFontWeight.Bold => FontWeights.Bold, _ => FontWeights.Normal }; return new Typeface(requested ?? NorreVioFonts.Ui, FontStyles.Normal, weight, FontStretches.Normal); }
     public static FormattedText Text(string value, Typeface face, double size, Brush brush, double dpi) => new(value, Localization.LocalizationService.Current.Culture, FlowDirection.LeftToRight, face, size, brush, dpi) { Trimming = TextTrimming.None };
@@ -109,7 +109,7 @@ public static class OverlayLayoutEngine
 
     private static OverlayLayout List(OverlayView view, Size available, double scale, StyleAesthetics style, Typeface face, double font, double dpi, string? diagnostic)
 {
-        bool physical = view.EffectiveAppearance.SelectedStyle is OverlayStyle.ModernClassic or OverlayStyle.Tactical;
+        bool physical = view.EffectiveAppearance.SelectedStyle is OverlayStyle.Classic or OverlayStyle.Tactical;
         bool horizontal = view.EffectiveAppearance.Orientation == ListOrientation.Horizontal &&
             view.EffectiveAppearance.SelectedStyle != OverlayStyle.Tactical;
         double minimumWidth = physical ? 236 : 276, margin = physical ? 10 : 12, gap = physical ? 2 : 4;

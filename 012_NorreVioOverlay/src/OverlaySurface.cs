@@ -3,6 +3,7 @@ namespace NorreVio.Overlay;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using NorreVio.Localization.Wpf;
+using Localization = NorreVio.Localization;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

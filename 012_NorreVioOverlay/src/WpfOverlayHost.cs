@@ -645,7 +645,7 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
                 return Result("Stale at Dispatcher execution.");
             if (window is null || hwnd == 0 || !NativeWindow.IsWindow(hwnd))
                 return Result("No current HWND.");
-            if (request.Operation == OverlayHostOperation.HideDisplay)
+            if (request.Operation == OverlayHostOperation.Hide)
             {
                 CloseEditor();
                 animation.Stop(); Surface.RadialIndicator.Clear(); window.Hide();
@@ -661,10 +661,10 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
                 return Result("Request superseded during layout.");
             switch (request.Operation)
             {
-                case OverlayHostOperation.ShowDisplay:
+                case OverlayHostOperation.Show:
                     if (!window.IsVisible && hiddenFrameStale) BeginReveal(request);
                     window.Show(); PlaceCurrent(); break;
-                case OverlayHostOperation.HideDisplay:
+                case OverlayHostOperation.Hide:
                     CloseEditor(); window.Hide(); break;
                 case OverlayHostOperation.OpenEditor:
                 {
@@ -1440,7 +1440,7 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
             return false;
         var current = session.GetOverlaySnapshot();
         if (current.WindowGeneration != attached.WindowGeneration ||
-            current.HostAvailability != OverlayHostAvailability.Attached ||
+            current.HostAvailability != OverlayHostAvailability.Available ||
             current.PresentationProfileId != shown.PresentationProfileId ||
             current.ContextGeneration != shown.ContextGeneration)
             return false;
