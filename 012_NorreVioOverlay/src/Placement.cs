@@ -42,6 +42,8 @@ public sealed class WindowsOverlayMonitors:IOverlayMonitors
 }
 public static class NativeWindow
 {public const long NoActivate=0x08000000,Transparent=0x20,Layered=0x80000,ToolWindow=0x80;
+ public const long WS_EX_TOPMOST=0x8;public const int GWL_EXSTYLE=-20,WM_MOUSEACTIVATE=0x21,WM_SETTINGCHANGE=0x1A,WM_DISPLAYCHANGE=0x7E,WM_WTSSESSION_CHANGE=0x2B1,WM_DPICHANGED=0x2E0;public const nint MA_NOACTIVATE=3,WTS_SESSION_LOCK=0x7,WTS_SESSION_UNLOCK=0x8;public const uint NOTIFY_FOR_THIS_SESSION=0;
+ public const uint EVENT_SYSTEM_FOREGROUND=0x3,EVENT_SYSTEM_MINIMIZESTART=0x16,EVENT_SYSTEM_MINIMIZEEND=0x17,EVENT_OBJECT_SHOW=0x8002,EVENT_OBJECT_HIDE=0x8003;
  public delegate void WinEvent(nint hook,uint evt,nint window,int objectId,int childId,uint thread,uint time);
  [DllImport("user32.dll")]public static extern bool IsWindow(nint window);[DllImport("user32.dll")]public static extern bool IsWindowVisible(nint window);[DllImport("user32.dll")]public static extern nint GetForegroundWindow();
  [DllImport("user32.dll")]public static extern bool SetForegroundWindow(nint window);[DllImport("user32.dll")]public static extern uint GetWindowThreadProcessId(nint window,out uint process);
@@ -61,5 +63,6 @@ public static class NativeWindow
  [DllImport("user32.dll")]public static extern bool UnhookWinEvent(nint hook);
  public static Rect Bounds(nint window){if(!GetWindowRect(window,out var r))throw new Win32Exception();return r.Rect;}
  public static void Place(nint window,Rect bounds,bool topmost=true,bool preserveOrder=false){if(!SetWindowPos(window,topmost?-1:-2,(int)bounds.X,(int)bounds.Y,(int)bounds.Width,(int)bounds.Height,0x210|(preserveOrder?0x4u:0)))throw new Win32Exception();}
+ public static void Place(nint window,Rect bounds,bool confirmed,bool modal,bool topmost=true){Place(window,bounds,topmost,modal);if(confirmed&&Bounds(window)!=new Rect((int)bounds.X,(int)bounds.Y,(int)bounds.Width,(int)bounds.Height))throw new InvalidOperationException("Native placement was not confirmed.");}
  public static void Raise(nint window){if(!SetWindowPos(window,-1,0,0,0,0,0x213))throw new Win32Exception();}
 }
