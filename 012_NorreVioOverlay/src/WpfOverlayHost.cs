@@ -514,13 +514,13 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
         try
         {
             await foreach (var publication in subscription!
-                .Snapshots.WithCancellation(lifetimeToken))
+                .ReadAllAsync().WithCancellation(lifetimeToken))
             {
                 double queued = OverlaySurface.Now;
                 try { await dispatcher.InvokeAsync(() =>
                 {
                     Trace("PublicationDispatch", queued: queued);
-                    var view = publication.View;
+                    var view = publication.Overlay!;
                     if (disposed || retirementQueued || window is null ||
                         token?.WindowGeneration != view.WindowGeneration ||
                         view.PublicationSequence < lastPublication) return;
@@ -971,7 +971,7 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
             {
                 var result = await session.SelectInteractionProfileAsync(
                     choice.ProfileId, baseSelection).ConfigureAwait(true);
-                if (result.Disposition is not (ApplicationCommandDisposition.Applied or ApplicationCommandDisposition.Unchanged))
+                if (result.Disposition is not (ApplicationCommandDisposition.Accepted or ApplicationCommandDisposition.Ignored))
                     Diagnostic = result.DiagnosticCode;
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -1051,7 +1051,7 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
             if (view.AppearanceEntry is not { } entry || token != entry.Host) return;
             RememberExternalFocus();
             var result = await session.OpenAppearanceFromInteractionAsync(entry).ConfigureAwait(true);
-            if (result.Disposition is ApplicationCommandDisposition.Applied or ApplicationCommandDisposition.Unchanged)
+            if (result.Disposition is ApplicationCommandDisposition.Accepted or ApplicationCommandDisposition.Ignored)
             {
                 if (token == entry.Host && session.GetOverlaySnapshot().AppearanceEntry == entry &&
                     editor is { } opened && opened.Token == result.AppearanceBase?.EditToken)
@@ -1154,7 +1154,7 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
         CancelResize();
         RememberExternalFocus();
         drag = session.BeginAppearanceEdit(dragProfileId,
-            view.ContextGeneration, AppearanceEditKind.Position).Base;
+            view.ContextGeneration, AppearanceEditKind.PositionDrag).Base;
         if (drag is null) return;
         dragPointer = window!.PointToScreen(e.GetPosition(window));
         dragBounds = NativeWindow.Bounds(hwnd);
@@ -1171,7 +1171,7 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
             current.PresentationProfileId is not { } profileId)
             throw new InvalidOperationException("Settled current Interaction is required.");
         var operation = session.BeginAppearanceEdit(profileId,
-            current.ContextGeneration, AppearanceEditKind.Position).Base
+            current.ContextGeneration, AppearanceEditKind.PositionDrag).Base
             ?? throw new InvalidOperationException("Current position edit is unavailable.");
         try
         {
@@ -1190,7 +1190,7 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
                 operation.EditToken, operation.EffectiveRevision,
                 operation.BaseToken, operation.NextRequestSequence,
                 new SetAppearancePosition(position)));
-            if (result.Disposition is not (AppearanceDisposition.Applied or AppearanceDisposition.Unchanged))
+            if (result.Disposition is not (AppearanceDisposition.Accepted or AppearanceDisposition.NoChange))
                 throw new InvalidOperationException("Position not applied: " + result.Disposition);
         }
         finally
@@ -1231,7 +1231,7 @@ public sealed class WpfOverlayHost : IOverlayHost, IAsyncDisposable
             new SetAppearancePosition(position)));
         session.EndAppearanceEdit(operation.EditToken);
         Diagnostic = result.Detail;
-        if (result.Disposition is not (AppearanceDisposition.Applied or AppearanceDisposition.Unchanged))
+        if (result.Disposition is not (AppearanceDisposition.Accepted or AppearanceDisposition.NoChange))
             PlaceCurrent();
         e.Handled = true;
     }
