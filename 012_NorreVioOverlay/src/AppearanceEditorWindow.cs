@@ -114,7 +114,7 @@ public sealed class AppearanceEditorWindow : Window
             new[] { NorreVioFonts.NotoSansName }.Concat(Fonts.SystemFontFamilies.Select(family => family.Source).Order(StringComparer.CurrentCultureIgnoreCase))
                 .Distinct(StringComparer.OrdinalIgnoreCase).Select(name => new ComboBoxItem { Content = name, Tag = name }),
             value => Aesthetic(AppearanceField.FontFamily, value));
-        fontWeight = Choice(AppearanceField.FontWeight, Enum.GetValues<AppearanceFontWeight>().Select(value => Item(value, "Appearance.FontWeight." + value)),
+        fontWeight = Choice(AppearanceField.FontWeight, new[] { AppearanceFontWeight.Normal, AppearanceFontWeight.SemiBold, AppearanceFontWeight.Bold }.Select(value => Item(value, "Appearance.FontWeight." + value)),
             value => Aesthetic(AppearanceField.FontWeight, value));
         Number(AppearanceField.FontSizeDip, 12, 22, 1, value => Aesthetic(AppearanceField.FontSizeDip, value));
         foreach (var field in ColorFields)
