@@ -14,6 +14,8 @@ public enum PcmProcessingFailure
     DependencyUnavailable,
     ProcessingFailed,
     NonFiniteOutput,
+    Budget,
+    CallbackCancelled,
 }
 public enum PcmProcessingPath
 {
