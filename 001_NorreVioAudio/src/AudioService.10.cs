@@ -11,13 +11,13 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
     private sealed partial class Operation : IAudioOperation
     {
         public async Task<(PlaybackStage Stage, string? Error, bool Retry)> RunAsync(
-            AudioVariant variant, PcmClip clip, ImmutableArray<Guid> eligible)
+            VariantDocument variant, PcmClip clip, ImmutableArray<Guid> eligible)
         {
             var phaseTimer = new CancellationTokenSource();
             var deadlineCanceller = new CancellationTokenSource();
             bool admitted = false;
             ImmutableArray<IAdmittedPcmOperation> initialHandles = ImmutableArray<IAdmittedPcmOperation>.Empty;
-            PcmOutputAdmission? admission = null;
+            PcmAdmission? admission = null;
             PcmAuthorizationResult? authorization = null;
             Task<PcmFirstPublication>? firstTask = null;
             Task<PcmPlaybackCompletion>? terminalTask = null;
@@ -70,6 +70,125 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                             notTransmitted = terminal?.Transmission == PcmTransmissionEnd.NotTransmitted;
                         }
                     }
+                }
+            }
+
+            // Records the observed admission, publication and completion as this attempt's result,
+            // and consumes the selection once the output published it.
+            void FlushPcmOutput()
+            {
+                lock (owner.gate)
+                {
+                    firstObservationPending = firstTask is not null && !firstObserved;
+                    if (first is not null && observation.FirstPublication is null)
+                    {
+                        Observe(observation with { FirstPublication = new FirstPublicationObserved(observation.NativeAttempt,
+                            first.OperationId, first.Effect, first.Qpc, first.QpcFrequency,
+                            nativeAuthorized && !cancelled && !transmissionClosed && !retiring && !completion.Task.IsCompleted,
+                            first.Cause) });
+                        if (first.Effect == OutputEffect.Published && !outputStarted)
+                        {
+                            ConsumeSelection(variant.Id, VariantPublicationBranch.Selected);
+                            outputStarted = true;
+                            consumption = PcmConsumption.Consumed;
+                            if (!cancelled && !transmissionClosed && !retiring && !completion.Task.IsCompleted)
+                            {
+                                this.stage = PlaybackStage.Playing;
+                                owner.Publish(new PlaybackEvent(Id, this.stage, variant.Id));
+                                localMonitoring?.Published(first);
+                            }
+                        }
+                        else if (first.Effect != OutputEffect.Published) ReleaseSelection();
+                    }
+                    if (terminal is not null && observation.Terminal is null)
+                        Observe(observation with { Terminal = new TransmissionTerminalObserved(observation.NativeAttempt,
+                            terminal.OperationId, terminal.Reason, terminal.Functional, terminal.Transmission,
+                            terminal.CancellationRequested, terminal.Cleanup.FirstCause) });
+                    if (admission is null) return;
+                    admittedResult = new AdmittedPcmResult(admission, authorization, first!, terminal!, consumption,
+                        failure, admittedCancelFailure, activationResult) { PreviousAttempts = previousAttempts };
+                    admittedCleanup = refused || first is not null && terminal is not null
+                        && terminal.Effect != OutputEffect.Refused && terminal.Transmission != PcmTransmissionEnd.Uncertain
+                        && terminal.Cleanup is { CompletionObserved: true, ManagedWorkJoined: true, UnresolvedCount: 0, CountOverflowed: false }
+                        && terminal.Cleanup.NativeRetirement == PcmNativeRetirement.Complete
+                        ? null
+                        : PlaybackResultPresentation.Output(new OutputCleanupFailure(null!,
+                            "Admitted output observation or retirement is unresolved.",
+                            Combine(Combine(failure, admittedCancelFailure), terminal?.Cleanup.FirstCause)!,
+                            terminal?.Cleanup.CompletionObserved == true, terminal?.Cleanup.ManagedWorkJoined == true,
+                            terminal?.Cleanup.NativeRetirement == PcmNativeRetirement.Complete),
+                            PresentationText.Text("Audio.Retirement.Unresolved", "Admitted output observation or retirement is unresolved."),
+                            PlaybackResultPresentation.Join(PlaybackResultPresentation.Join(failurePresentation,
+                                PlaybackResultPresentation.Raw(admittedCancelFailure)), PlaybackResultPresentation.Raw(terminal?.Cleanup.FirstCause)));
+                }
+            }
+
+            // Observes the admitted operation to its end after the logical result, then releases the selection.
+            async Task ObservedAdmission()
+            {
+                var pending = new List<Task>();
+                if (firstTask is not null) pending.Add(firstTask);
+                if (terminalTask is not null) pending.Add(terminalTask);
+                try { await Task.WhenAll(pending).ConfigureAwait(false); }
+                catch (Exception exception) { CapturePcmOutputFailure("Admitted observation", "Audio.Retirement.AdmittedObservation", exception); }
+                ObserveOutput();
+                FlushPcmOutput();
+                lock (owner.gate)
+                {
+                    admittedPending = false;
+                    ReleaseSelection();
+                }
+            }
+
+            // A completion that arrived before the FirstPublication it must follow keeps its credit
+            // until the publication is observed.
+            bool TerminalCreditRetentionRequired()
+                => terminalTask is { IsCompleted: true } && firstTask is not null && !firstObserved;
+
+            async Task<PcmAuthorizationResult?> AwaitAuthorizationAsync()
+            {
+                await outputTurn.WaitAsync(cancellation.Token).ConfigureAwait(false);
+                try
+                {
+                    Operation[] predecessors;
+                    ImmutableArray<IAdmittedPcmOperation> resources;
+                    lock (owner.gate)
+                    {
+                        if (cancelled || terminalTask?.IsCompleted == true || !SelectionReservedLocked()) return null;
+                        predecessors = Predecessors();
+                        resources = [.. initialHandles.Concat(Handles(predecessors)).Distinct()];
+                    }
+                    preservation?.Include([.. predecessors.Select(o => o.request)]);
+                    lock (owner.gate) authorizationHandedOff = true;
+                    PcmAuthorizationResult result;
+                    try { result = admittedOperation!.AuthorizePublication(resources); }
+                    catch
+                    {
+                        lock (owner.gate)
+                        {
+                            foreach (var predecessor in predecessors) predecessor.CancelLocked();
+                            CancelLocked();
+                        }
+                        throw;
+                    }
+                    lock (owner.gate)
+                    {
+                        nativeAuthorized = result is PcmAuthorizationResult.Authorized or PcmAuthorizationResult.PreexistingTransmission;
+                        if (nativeAuthorized) localMonitoring?.Authorized();
+                        if (result == PcmAuthorizationResult.Authorized && !request.Preview)
+                        {
+                            foreach (var predecessor in predecessors) predecessor.CancelLocked();
+                            owner.CancelReplacedMonitoring(request);
+                            committed = true;
+                        }
+                    }
+                    RecordConsumption("Validated gameplay PCM; Engine authorization: " + result);
+                    return result;
+                }
+                finally
+                {
+                    outputTurn.Release();
+                    ReleasePreservation();
                 }
             }
 
@@ -243,7 +362,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                     ObserveOutput();
                     if (failure is null && !terminalObserved && SelectionReservedLocked())
                     {
-                        activationWork = request.Voice == VoiceInputMode.None
+                        activationWork = request.Voice == VoiceInputMode.Continuous
                             ? Task.FromResult(new StartActivation(true, null))
                             : activation is null
                                 ? Task.FromResult(new StartActivation(false, "Input/PTT output is not configured."))
@@ -321,6 +440,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                     while (true)
                     {
                         ObserveOutput();
+                        FlushPcmOutput();
                         if (cancelled || terminalObserved || TerminalCreditRetentionRequired() || failure is not null)
                         {
                             BeginStopping();
@@ -366,6 +486,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                                         phasePresentation = PresentationText.Text(
                                             "Audio.Retirement.TransmissionPhase",
                                             "authorized transmission");
+                                        localMonitoring?.Start(clip, variant.Id, "Authorization");
                                         StartDeadline(
                                             limits.AuthorizedTransmission + cleanupBound);
                                     }
@@ -541,7 +662,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                     {
                         lock (owner.gate)
                         {
-                            if (!cancelled && cycle.ReplacementCandidate(eligible) is { } replacement)
+                            if (!cancelled && cycle.ReplacementCandidate(eligible.ToHashSet()) is { } replacement)
                             {
                                 previousAttempts = previousAttempts.Add(admittedResult! with
                                 {

@@ -30,21 +30,21 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
         try
         {
             var identity = Evidence is null ? null : decoder as IAssetContentIdentity;
-            string? path = identity is null ? null : await identity.AcquireContentPathAsync(cancellation).ConfigureAwait(false);
+            string? path = identity?.ContentSha256(asset, cancellation);
             cancellation.ThrowIfCancellationRequested();
             var cached = path is null ? null : Evidence!.ReadSource(path);
             if (cached is not null)
-                health = new(owner, variant, asset, HealthStatus.Ready, null, null, id, new(cached.OriginalFrames, cached.OriginalSampleRate), sequence, cached.PreparedFrames, cached.PcmSha256);
+                health = new(owner, variant, asset, HealthStatus.Good, null, null, id, new(cached.OriginalFrames, cached.OriginalSampleRate), sequence, cached.PreparedFrames, cached.PcmSha256);
             else
             {
                 prepared = await decoder.DecodeAsync(asset, cancellation).ConfigureAwait(false);
                 cancellation.ThrowIfCancellationRequested();
-                health = new(owner, variant, asset, HealthStatus.Ready, null, null, id, prepared.OriginalDuration, sequence, prepared.Frames, PcmProcessor.SourceIdentity(prepared));
-                if (path is not null && path == await identity!.AcquireContentPathAsync(cancellation).ConfigureAwait(false))
+                health = new(owner, variant, asset, HealthStatus.Good, null, null, id, prepared.OriginalDuration, sequence, prepared.Frames, PcmProcessor.SourceIdentity(prepared));
+                if (path is not null && path == identity!.ContentSha256(asset, cancellation))
                     Evidence!.WriteSource(path, new(prepared.OriginalDuration.Frames, prepared.OriginalDuration.SampleRate, prepared.Frames, health.SourceSha256!));
             }
         }
-        catch (AssetException error) { health = new(owner, variant, asset, HealthStatus.Missing, error.Reason, error.Message, id, error.OriginalDuration, sequence, null, null); }
+        catch (AssetException error) { health = new(owner, variant, asset, HealthStatus.Fail, error.Reason, error.Message, id, error.OriginalDuration, sequence, null, null); }
         finally { prepared = null; }
 
         lock (gate)
@@ -54,10 +54,10 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
             if (current is not null && current.Asset == asset && current.Id == id && current.ValidationSequence == sequence)
             {
                 this.health[(owner, variant, asset)] = health;
-                current.Failed = health.Status == HealthStatus.Missing;
+                current.Failed = health.Status == HealthStatus.Fail;
                 current.AutomaticRecoveryFailed = false;
             }
-            else if (id == Guid.Empty && asset.IsValidManagedReference(owner) && health.Status == HealthStatus.Ready)
+            else if (id == Guid.Empty && asset.IsValidManagedReference(owner) && health.Status == HealthStatus.Good)
                 authoringHealth[(owner, variant, asset)] = health;
         }
         return health;

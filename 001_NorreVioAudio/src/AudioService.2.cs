@@ -84,9 +84,9 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 	private bool HasGameplayExclusion(Guid profile, VariantDocument variant, ProfileProcessing processing)
 	{
 		var known = CurrentHealth(profile, variant.Id, variant.Asset);
-		if (known?.Status == HealthStatus.Rejected) return true;
-		if (known?.Status == HealthStatus.Healthy && variant.Settings.Trim is { } stored && (known.PreparedFrames is not { } prepared || !stored.Fits(prepared))) return true;
-		if (known?.Status == HealthStatus.Healthy && variant.Settings.Trim?.Frames is { } selected && SelectionError(selected) is not null) return true;
+		if (known?.Status == HealthStatus.Fail) return true;
+		if (known?.Status == HealthStatus.Good && variant.Settings.Trim is { } stored && (known.PreparedFrames is not { } prepared || !stored.Fits(prepared))) return true;
+		if (known?.Status == HealthStatus.Good && variant.Settings.Trim?.Frames is { } selected && SelectionError(selected) is not null) return true;
 		var evidence = effectiveEvidence.GetValueOrDefault((profile, variant.Id));
 		return evidence is not null && evidence.Any(e => ReferenceEquals(e.Health, known) && e.Processing == processing
 			&& (e.Trim is null ? variant.Settings.Trim is null : variant.Settings.Trim is not null && variant.Settings.Trim.StartFrame == e.Trim.StartFrame && variant.Settings.Trim.Frames == e.Trim.Frames) && e.Error is not null);
@@ -106,7 +106,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 		for (var index = 0; index < rows.Length; index++)
 		{
 			var row = rows[index];
-			if (row.SourceHealth is not { Status: HealthStatus.Healthy } source || row.OutputFrames is not null || row.Error is not null) continue;
+			if (row.SourceHealth is not { Status: HealthStatus.Good } source || row.OutputFrames is not null || row.Error is not null) continue;
 			cancellation.ThrowIfCancellationRequested();
 			var trim = trims[row.VariantId];
 			if (Evidence is { } evidence && source.SourceSha256 is { } sourceSha256 && evidence.ReadEffective(AudioEvidenceStore.EffectiveKey(sourceSha256, profile.Processing, trim)) is { } stored)
@@ -143,7 +143,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 				{
 					var known = EffectiveSourceHealth(profile.Id, variant.Id, variant.Asset);
 					EffectiveVariantValidation row = new(location, slot.Id, variant.Id, variant.Asset, known, null, null, CurrentMembership(profile.Id, variant.Id, variant.Asset));
-					if (known?.Status == HealthStatus.Healthy)
+					if (known?.Status == HealthStatus.Good)
 					{
 						if (variant.Settings.Trim is { } stored && (known.PreparedFrames is not { } decoded || !stored.Fits(decoded)))
 						{
@@ -182,7 +182,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 		var trims = new Dictionary<Guid, VariantTrim?>();
 		foreach (var variant in SlotOwnership.EnumerateSlots(profile).SelectMany(s => s.Slot.Variants)) trims.TryAdd(variant.Id, variant.Settings.Trim);
 		cancellation.ThrowIfCancellationRequested();
-		await Parallel.ForEachAsync(Enumerable.Range(0, rows.Length).Where(i => rows[i].SourceHealth?.Status == HealthStatus.Healthy && rows[i].OutputFrames is null && rows[i].Error is null).ToArray(), new ParallelOptions { MaxDegreeOfParallelism = parallelism > 0 ? parallelism : EffectiveParallelism, CancellationToken = cancellation }, async (i, token) =>
+		await Parallel.ForEachAsync(Enumerable.Range(0, rows.Length).Where(i => rows[i].SourceHealth?.Status == HealthStatus.Good && rows[i].OutputFrames is null && rows[i].Error is null).ToArray(), new ParallelOptions { MaxDegreeOfParallelism = parallelism > 0 ? parallelism : EffectiveParallelism, CancellationToken = cancellation }, async (i, token) =>
 		{
 			var row = rows[i];
 			if (row.SourceHealth is not { } known) return;

@@ -46,7 +46,7 @@ public sealed partial class AudioService : IAudioService, IAudioSourceImporter, 
         internal bool CanStart { get { lock (sync) return state.Stage == MonitoringStage.Pending && !cancelled; } }
 
         private void Publish() => owner.Publish(new PlaybackEvent(
-            state.PlaybackId, PlaybackStage.Monitoring, state: state));
+            state.PlaybackId, PlaybackStage.Monitoring, Monitoring: state));
 
         internal void Prepared(double milliseconds)
         {
@@ -93,7 +93,7 @@ public sealed partial class AudioService : IAudioService, IAudioSourceImporter, 
                         !ReferenceEquals(o, this) && o.State.ProfileId == request.ProfileId &&
                         o.State.GroupId == request.GroupId &&
                         o.State.Stage is MonitoringStage.Starting or MonitoringStage.Playing).ToArray();
-                _ = Task.Run(() => Run(clip));
+                _ = Task.Run(() => ExecuteLocalAsync(clip));
             }
         }
 
@@ -196,12 +196,12 @@ public sealed partial class AudioService : IAudioService, IAudioSourceImporter, 
             } : previous with
             {
                 EvidenceRevision = ++configured.ValidationSequence,
-                Status = HealthStatus.Blocked, Reason = failure.Reason,
+                Status = HealthStatus.Fail, Reason = failure.Reason,
                 Detail = failure.Message, OriginalDuration = failure.OriginalDuration,
                 PreparedFrames = null, SourceSha256 = null
             };
             health[(updated.ProfileId, updated.VariantId, updated.Asset)] = updated;
-            configured.Failed = updated.Status == HealthStatus.Blocked;
+            configured.Failed = updated.Status == HealthStatus.Fail;
             Publish(new PlaybackEvent(Guid.Empty, PlaybackStage.ConfiguredVariants, updated.VariantId, updated));
         }
     }

@@ -35,7 +35,7 @@ public sealed partial class AudioService :
       Request = request;
       this.changed = changed;
       state = new(request, PreviewStage.Preparing);
-      Completion = Task.Run(() => Run(predecessor));
+      Completion = Task.Run(() => WaitAsync(predecessor));
     }
 
     public PreviewRequest Request { get; }
@@ -105,7 +105,7 @@ public sealed partial class AudioService :
               if (cancelled)
                 CancelRender();
             }
-            publication = PublishChange(render);
+            publication = ObservePublication(render);
           }
           if (this.render is not null)
           {
@@ -200,6 +200,45 @@ public sealed partial class AudioService :
       lock (owner.gate)
         if (retirement.Task.Result.Retired)
           owner.localOutputs.Remove(state.PlaybackId);
+
+      // Takes in a start that the run did not observe before it ended.
+      async Task StartObserved()
+      {
+        if (startTask is null || startObserved)
+          return;
+        startObserved = true;
+        try
+        {
+          var started = await startTask.ConfigureAwait(false);
+          lock (sync)
+            if (!started.Started)
+              state = state with { Endpoint = started.Endpoint ?? state.Endpoint, Detail = started.Error ?? state.Detail };
+        }
+        catch (Exception observed)
+        {
+          error = Join(error, PresentationText.Text(
+            "Monitoring.Detail.Start",
+            $"Local start observation failed: {observed.Message}",
+            ExceptionPresentation.For(observed)));
+        }
+      }
+
+      // Caller holds sync. Settles the terminal stage from the render result.
+      MonitoringResult Propagate(bool pending)
+      {
+        var stage = error is not null || result is { Completed: false, Cancelled: false }
+            ? MonitoringStage.Failed
+          : cancelled || result is { Cancelled: true } || result is null
+            ? MonitoringStage.Cancelled
+            : MonitoringStage.Completed;
+        state = state with
+        {
+          Stage = stage,
+          Endpoint = result?.Endpoint ?? state.Endpoint,
+          Detail = error?.Canonical ?? result?.Error ?? state.Detail
+        };
+        return new MonitoringResult(state, result!, !pending);
+      }
     }
   }
 }

@@ -159,7 +159,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
                 ? PlaybackCreationDisposition.FailedToCreate
                 : PlaybackCreationDisposition.CancelledBeforeCreation, 0,
                 null, null, null, false, new LogicalRetired(stage, false, detail, null), null,
-                PlaybackObservationSource.Admitted);
+                PlaybackObservationSource.AdmittedOutput);
         }
 
         public void Cancel()
@@ -267,7 +267,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
         public Guid Id => request.OperationId;
 
         public Binding? CapturedPttBinding => request.Preview ||
-            request.Voice != VoiceInputMode.VoicePtt ? null : request.PttBinding;
+            request.Voice != VoiceInputMode.PushToTalk ? null : request.PttBinding;
 
         public PlaybackStage Stage
         {
@@ -301,7 +301,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
             this.activation = activation;
             observation = new(request.OperationId, 0,
                 PlaybackCreationDisposition.Pending, 0, null, null, null, false, null, null,
-                owner.admittedOutput is not null ? PlaybackObservationSource.Admitted
+                owner.admittedOutput is not null ? PlaybackObservationSource.AdmittedOutput
                     : owner.output is not null ? PlaybackObservationSource.PcmOutput
                     : PlaybackObservationSource.Controlled);
             outputTurn = owner.operations.FirstOrDefault(o => o.InGroup(request))

@@ -10,7 +10,6 @@
  */
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.IO;
 using NAudio.Wave;
 using System.Buffers;
 using System.Collections.Concurrent;
@@ -111,7 +110,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
                 var result = FinishedResult(outcome, detail, ptt, !logicalWork.IsCompleted);
                 stage = result.Stage;
                 ObserveRetirement(result);
-                owner.Publish(new PlaybackEvent(Id, stage, selected, detail: result.Detail));
+                owner.Publish(new PlaybackEvent(Id, stage, selected, Detail: result.Detail));
                 // Completion resolves here, before all work is joined, and LiveAdmittedHandle
                 // returns null from now on.
                 completion.TrySetResult(result);
@@ -286,7 +285,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
             // path.
             lock (owner.gate) Observe(observation with { Terminal = new TransmissionTerminalObserved(0, null, cancelled ? PcmEndReason.ExactCancellation : error == null && playback!.Exhausted ? PcmEndReason.Natural : PcmEndReason.Backend, cancelled ? PcmFunctionalOutcome.Cancelled : error == null && playback!.Exhausted ? PcmFunctionalOutcome.AudibleCompleted : PcmFunctionalOutcome.ObservationFailed, PcmTransmissionEnd.Finished, cancelled, error) });
             // The cycle slot is released only when retiring reported no cleanup error.
-            lock (owner.gate) if (!transmitted.Value.CleanupError) cycle.Release(Id, true);
+            lock (owner.gate) if (transmitted.Value.Error is null) cycle.Release(Id, true);
             if (activation != null)
             {
                 // Here push-to-talk retirement is awaited directly, and its error and presentation

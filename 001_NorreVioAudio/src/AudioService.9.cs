@@ -1,5 +1,4 @@
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Contracts.Editing;
 using NorreVio.Core.Domain;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;

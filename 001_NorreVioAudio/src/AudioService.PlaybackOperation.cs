@@ -1,5 +1,4 @@
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Contracts.Editing;
 using NorreVio.Core.Domain;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
@@ -9,7 +8,7 @@ public sealed partial class AudioService
 {
     private sealed partial class Operation
     {
-        internal async Task RetirePttWork()
+        internal async Task ObservePttAsync(Task<string?> ptt)
         {
             try { string preserved = await preservationRelease.ConfigureAwait(false);
                 string released = await ptt.ConfigureAwait(false);
@@ -37,7 +36,7 @@ public sealed partial class AudioService
                             "Cancellation callbacks: " + cause, [ExceptionPresentation.ForTechnical(cause)])); }
             }
         }
-        internal PlaybackResult FinishLocked(bool pending)
+        internal PlaybackResult FinishedResult(PlaybackStage outcome, string? detail, Task<string?> ptt, bool pending)
         {
             lock (owner.gate)
             {

@@ -34,8 +34,8 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
 	public IPreviewOperation CreatePreview(PreviewRequest request, Task predecessorRetired, Action<PreviewState> changed)
 		=> new PreviewOperation(this, request, predecessorRetired, changed);
 	public ILocalRenderPlayback StartSampleListening(Guid id, LocalOutputPreference output)
-		=> (PreviewRenderer ?? throw new InvalidOperationException("Local listening renderer is unavailable.")
-			.Attach(PresentationText.Text("Microphones.Sample.Local.Unavailable",
+		=> (PreviewRenderer ?? throw ExceptionPresentation.Attach(new InvalidOperationException("Local listening renderer is unavailable."),
+			PresentationText.Text("Microphones.Sample.Local.Unavailable",
 				"Local listening renderer is unavailable.")))
 			.Start(id.ToString("N"), new ProcessedPcm("Try Sample", 48000, 1, TrySampleSignal.Generate()), output);
 	public PlaybackTraceCapture? PlaybackTrace { get; set; }
@@ -166,89 +166,15 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
 				current?.Asset == asset ? ++current.ValidationSequence : 0);
 		}
 	}
-	public async Task<AssetHealth> ValidateAsync(AssetValidationRequest request, CancellationToken cancellation = default)
-	{
-		cancellation.ThrowIfCancellationRequested();
-		try
-		{
-			var opusHeader = await SourceTypes.OpusHeader(request.Asset.Path, cancellation);
-			var decoded = opusHeader is not null
-				? DecodedAudio.FromOpusMetadata(48000, 1, opusHeader.DurationFrames, opusHeader.RawBytes.LongLength,
-					request.Asset.Path, OpusAvailability.DurationKnown())
-				: await decoder.DecodeAsync(new(request.ProfileId, request.Asset.Path), cancellation);
-			var selectionError = SelectionError(decoded.Frames);
-			if (BitConverter.IsLittleEndian && processor.Cache is { } cache)
-			{
-				var key = AudioCacheKey.Compute(request.Asset, request.Asset.ContentSha256);
-				ProcessedPcm? stored = null;
-				var cachedMeasurement = await cache.Lookup(key, cancellation,
-					measured => stored = measured);
-				if (cachedMeasurement is not null && stored is not null)
-				{
-					var cachedHealth = new AssetHealth(request.ProfileId, request.VariantId, request.Asset,
-						AssetState.Valid, true, null, request.MembershipId, request.EvidenceRevision);
-					if (selectionError is not null)
-						cachedHealth = cachedHealth with { State = AssetState.SelectionUnavailable,
-							Playable = false, Detail = selectionError };
-					lock (gate)
-						RecordHealth(request.ProfileId, request.VariantId, request.Asset, cachedHealth,
-							stored);
-					cancellation.ThrowIfCancellationRequested();
-					return cachedHealth;
-				}
-			}
-			var rawIdentity = AudioCacheKey.Compute(request.Asset, request.Asset.ContentSha256);
-			var report = await processor.ProcessPerformanceAsync(decoded, rawIdentity,
-				PcmProcessorForegroundAdmission.ProbeWindows, cancellation);
-			var cacheRecovery = report.Cache is { RecoveryEligible: true } cacheFailure
-				? await cacheFailure.SourceThen(_ => (decoded, rawIdentity), cancellation)
-				: null;
-			var measured = report.Audio;
-			var recoveredCache = cacheRecovery is null ? null : report.Cache;
-			cancellation.ThrowIfCancellationRequested();
-			var stateValue = selectionError is null
-				? measured is null
-					? ValidationOutcomeClassifier.ForMeasurementFailure(report.Failure?.Outcome ?? ProbeOutcome.Unclassified)
-					: recoveredCache is not null
-						? AssetState.Valid
-						: ValidationOutcomeClassifier.ForMeasuredReport(report.Snapshots)
-				: AssetState.SelectionUnavailable;
-			var acceptedValidation = stateValue is AssetState.Valid or AssetState.DurationWarning;
-			var needsLoadDiagnostic = acceptedValidation &&
-				ValidationOutcomeClassifier.RequiresLoadDiagnostic(report.Snapshots);
-			var outcome = selectionError is not null
-				? selectionError
-				: measured is null ? report.Failure?.Detail :
-					recoveredCache?.Message ??
-					(needsLoadDiagnostic ? AcceptedProbeCancellations.ColdCaptureAfterCancellation : null);
-			var state = new AssetHealth(request.ProfileId, request.VariantId, request.Asset,
-				stateValue, stateValue is AssetState.Valid or AssetState.DurationWarning,
-				outcome, request.MembershipId, request.EvidenceRevision);
-			if (stateValue == AssetState.DurationWarning)
-				state = state with { Detail = state.DurationWarning };
-			lock (gate)
-				RecordHealth(request.ProfileId, request.VariantId, request.Asset, state, measured);
-			return state;
-		}
-		catch (OperationCanceledException) { throw; }
-		catch (Exception error)
-		{
-			var state = new AssetHealth(request.ProfileId, request.VariantId, request.Asset,
-				AssetState.Invalid, false, error.Message, request.MembershipId, request.EvidenceRevision);
-			lock (gate)
-			{
-				RecordHealth(request.ProfileId, request.VariantId, request.Asset, state, null);
-			}
-			return state;
-		}
-	}
+	public Task<AssetHealth> ValidateAsync(AssetValidationRequest request, CancellationToken cancellation = default)
+		=> ValidateAssetAsync(request, cancellation);
 
 	internal static string? SelectionError(int frames)
 		=> frames <= MaximumGameplayFrames ? null :
-			FormattableString.Invariant(
+			string.Create(System.Globalization.CultureInfo.InvariantCulture,
 				$"The selected audio lasts {frames / 48000d:0.###} seconds " +
 				$"({frames} frames); gameplay permits at most 10 seconds ({MaximumGameplayFrames} frames) inclusive. " +
-				"Trim the Variant to 10 seconds or less.");
+				$"Trim the Variant to 10 seconds or less.");
 	public bool IsCurrentHealth(AssetHealth result)
 	{
 		lock (gate)
@@ -291,7 +217,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
 					"An earlier logical playback still owns an unresolved FirstPublication selection; a fresh trigger is required after observation.");
 			var candidates = assets.Where(p =>
 			{
-				return request.Preview || health.TryGetValue((request.ProfileId, p.Key, p.Value.Asset), out var h) && h.Playable;
+				return request.Preview || health.TryGetValue((request.ProfileId, p.Key, p.Value.Asset), out var h) && h.Status == HealthStatus.Good;
 			}).Select(p => p.Key).ToHashSet();
 			if (candidates.Count == 0) return new Rejected(request.OperationId, PlaybackStage.AssetInvalid, "No healthy playable candidates.");
 			var selected = cycle.Reserve(request.OperationId, candidates, random);

@@ -80,7 +80,7 @@ public sealed class ControlledPlayback
         }
     }
 
-    internal async Task<(bool Started, long Frames, bool Cancelled, string? Error)> RetireAsync()
+    internal async Task<(bool Started, long Frames, bool Delivered, string? Error)> RetireAsync()
     {
         Task callbacks;
         lock (gate)
@@ -93,7 +93,7 @@ public sealed class ControlledPlayback
         cancellation.Dispose();
         retiredSignal.TrySetResult();
         lock (gate)
-            return (cursor > 0, cursor / source.Channels, cancelled, error);
+            return (cursor > 0, cursor / source.Channels, cursor == source.Samples.Length, error);
     }
 
     internal bool Exhausted { get { lock (gate) return cursor == source.Samples.Length; } }

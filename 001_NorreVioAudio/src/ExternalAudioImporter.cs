@@ -279,14 +279,14 @@ public sealed class ExternalAudioImporter : IAudioSourceImporter
         IPreparedAudioSource
     {
         public string Path => staging.OpusPath;
-        public ManagedAudioFormat Format => ManagedAudioFormat.Opus;
+        public ManagedAudioFormat Format => ManagedAudioFormat.OggOpus;
         public OriginalAudioDuration SourceDuration => result.Source;
         public OriginalAudioDuration PreparedDuration => result.Prepared;
         public void Dispose() => staging.Dispose();
     }
 
     private sealed class OriginalSource(
-        string path, ManagedAudioFormat format = ManagedAudioFormat.Wave,
+        string path, ManagedAudioFormat format = ManagedAudioFormat.Wav,
         AudioImportStaging? staging = null) :
         IPreparedAudioSource
     {
@@ -371,7 +371,7 @@ public sealed class ExternalAudioImporter : IAudioSourceImporter
             if (pcm.Channels != channels || Math.Abs(pcm.Frames - ffmpegFrames) > 2048)
                 return null;
             return codec == OggCodec.Opus
-                ? ManagedAudioFormat.Opus : ManagedAudioFormat.CompressedOgg;
+                ? ManagedAudioFormat.OggOpus : ManagedAudioFormat.OggVorbis;
         }
         catch (Exception exception) when (exception is not OperationCanceledException
             and not OutOfMemoryException)

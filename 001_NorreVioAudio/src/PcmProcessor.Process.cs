@@ -33,7 +33,7 @@ public sealed partial class PcmProcessor
                 if (node.Value.Key != key) continue;
                 cache.Remove(node); cache.AddFirst(node);
                 run.path = PathOf(node.Value.Samples, original, settings);
-                return run.Ok(node.Value.Samples, Peak(node.Value.Samples.AsSpan()), true);
+                return run.Ok(node.Value.Samples, Peak(node.Value.Samples.Samples.AsSpan()), true);
             }
         }
 

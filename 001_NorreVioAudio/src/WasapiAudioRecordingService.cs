@@ -516,7 +516,7 @@ public sealed class WasapiAudioRecordingService : IAudioRecordingService
                                     packet.DevicePosition != expected)
                                     Trace("DevicePositionDiscontinuity",
                                         data.Length / input.BlockAlign, flags, packet);
-                                if (packet.DevicePosition is >= 0 and <=
+                                if (packet.DevicePosition >= 0 && packet.DevicePosition <=
                                     long.MaxValue - (data.Length / input.BlockAlign))
                                     nextPosition = packet.DevicePosition + data.Length / input.BlockAlign;
                                 else { nextPosition = null; Trace("DevicePositionUnavailable", 0, flags, packet); }
