@@ -42,15 +42,15 @@ public sealed partial class AudioService :
     public PreviewState State { get { lock (sync) return state; } }
     public Task<PreviewResult> Completion { get; }
 
-    public void Cancel(PreviewStage outcome = PreviewStage.Canceled)
+    public void Cancel(PreviewStage outcome = PreviewStage.Cancelled)
     {
       lock (sync)
       {
         if (
-          state.Stage is PreviewStage.Stopped or PreviewStage.Canceled
+          state.Stage is PreviewStage.Stopped or PreviewStage.Cancelled
           or PreviewStage.Superseded or PreviewStage.Failed || cancelled.HasValue)
           return;
-        cancelled = outcome == PreviewStage.Superseded ? outcome : PreviewStage.Canceled;
+        cancelled = outcome == PreviewStage.Superseded ? outcome : PreviewStage.Cancelled;
         state = state with { Stage = PreviewStage.Cancelling };
         cancellation.Cancel();
         ((IMonitoringPlayback?)render)?.Cancel();

@@ -628,7 +628,7 @@ public sealed class WasapiAudioRecordingService : IAudioRecordingService
                 if (this.cancelled && source is not null) { doomed = source; source = null; }
                 terminal = true;
                 state = new(Request, failure is not null ? RecordingCaptureStage.Failed :
-                    this.cancelled ? RecordingCaptureStage.Cancelled : RecordingCaptureStage.Completed,
+                    this.cancelled ? RecordingCaptureStage.Cancelled : RecordingCaptureStage.Captured,
                     frames, sampleRate, budget, failure);
             }
             if (doomed is not null) try { doomed.Dispose(); }
