@@ -362,7 +362,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
             request.GroupId == other.GroupId;
 
         internal bool BlocksSelection(SelectionCycle candidate) => cycle == candidate &&
-            cycle.Mode == SelectionMode.InOrder && cycle.Members.Length > 1 &&
+            cycle.Mode == SelectionMode.Sequential && cycle.Members.Length > 1 &&
             retiring && firstObservationPending;
 
         public void Launch() => Task.Run(RunAsync);
