@@ -151,16 +151,68 @@ public sealed class AudioServiceTests : IDisposable
             Assert.Contains(events, e => e.Stage == PlaybackStage.Active && e.VariantId == slot.Variants[0].Id);
     }
 
+    [Fact]
+    public async Task Sequential_slot_takes_its_variants_in_turn()
+    {
+        var first = Variant(0.5);
+        var second = Variant(0.5);
+        var slot = new SlotDocument(Guid.NewGuid(), "Slot", SelectionMode.Sequential, new GainSettings(), [first, second]);
+        service.Configure(new AudioSlot(profileId, slot));
+        foreach (var variant in slot.Variants)
+            await service.ValidateAsync(service.CaptureValidation(profileId, variant.Id, variant.Asset));
+
+        var order = new List<Guid?>();
+        for (var turn = 0; turn < 3; turn++) order.Add((await Play(slot)).VariantId);
+
+        Assert.Equal([first.Id, second.Id, first.Id], order);
+    }
+
+    [Fact]
+    public async Task Cancelling_a_playing_slot_ends_it_cancelled()
+    {
+        var slot = await ConfiguredSlot(Variant(2));
+        sink.Hold = true;
+        var operation = service.Create(new PlaybackRequest(Guid.NewGuid(), profileId, pageId, slot, 1f,
+            VoiceInputMode.Continuous, PlaybackPolicy.Concurrent));
+        await sink.Started.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        operation.Cancel();
+        var result = await operation.Completion.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal((PlaybackStage.Cancelled, true), (result.Stage, result.Started));
+        Assert.InRange(result.FramesConsumed, 1, 95_999);
+    }
+
+    [Fact]
+    public async Task Waveform_of_an_asset_spans_its_decoded_frames()
+    {
+        var variant = Variant(1);
+
+        var waveform = await service.InspectWaveformAsync(variant.Asset, CancellationToken.None);
+
+        Assert.Null(waveform.Error);
+        Assert.Equal(2_048, waveform.Peaks.Length);
+        Assert.InRange(waveform.Peaks.Max(p => p.Maximum), 0.24f, 0.26f);
+        Assert.InRange(waveform.Peaks.Min(p => p.Minimum), -0.26f, -0.24f);
+    }
+
     /// <summary>Takes each playback's blocks as fast as it is handed them.</summary>
     private sealed class Sink : IPcmConsumer
     {
         public List<float> Delivered { get; } = [];
 
-        public Task ConsumeAsync(ControlledPlayback playback, CancellationToken cancellation)
+        /// <summary>Stops after the first block until the playback is cancelled.</summary>
+        public bool Hold { get; set; }
+        public TaskCompletionSource Started { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public async Task ConsumeAsync(ControlledPlayback playback, CancellationToken cancellation)
         {
             for (var block = playback.Consume(4_800); !block.Samples.IsEmpty; block = playback.Consume(4_800))
+            {
                 lock (Delivered) Delivered.AddRange(block.Samples);
-            return Task.CompletedTask;
+                Started.TrySetResult();
+                if (Hold) await Task.Delay(Timeout.Infinite, cancellation);
+            }
         }
     }
 }
