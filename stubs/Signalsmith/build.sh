@@ -8,4 +8,5 @@ if command -v apt-get >/dev/null 2>&1 && [ ! -f /usr/include/rubberband/rubberba
   apt-get install -y -qq librubberband-dev >/dev/null
 fi
 mkdir -p bin
-gcc -O2 -shared -fPIC -Wall -o bin/NorreVio.Signalsmith.dll norrevio_signalsmith.c $(pkg-config --cflags --libs rubberband) -lm
+flags=$(pkg-config --cflags --libs rubberband 2>/dev/null || echo -lrubberband)
+gcc -O2 -shared -fPIC -Wall -o bin/NorreVio.Signalsmith.dll norrevio_signalsmith.c $flags -lm

@@ -23,6 +23,24 @@ public sealed class PcmProcessorTests
     }
 
     [Fact]
+    public void Processed_pcm_is_reused_from_the_disk_cache_by_a_later_processor()
+    {
+        var root = Directory.CreateTempSubdirectory("norrevio-cache-").FullName;
+        try
+        {
+            var source = Sine(96_000);
+            var settings = new ProcessingSettings(1, 2, 1.5f);
+            var first = new PcmProcessor { Cache = new ProcessedPcmCache(root) }.Process(new(source, 1f, settings));
+            var later = new PcmProcessor { Cache = new ProcessedPcmCache(root) }.Process(new(source, 1f, settings));
+
+            Assert.Equal((true, false, true, true), (first.Success, first.Reused, later.Success, later.Reused));
+            Assert.Equal(64_000, later.Pcm!.Frames);
+            Assert.Equal(first.Pcm!.Samples.ToArray(), later.Pcm.Samples.ToArray());
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
     public void Pitch_alone_keeps_the_length_and_moves_the_tone()
     {
         var source = Sine(48_000);
