@@ -26,7 +26,7 @@ public interface IAdmittedPcmOperation
     {
         Cancel();
         var cleanup = (await Completion.ConfigureAwait(false)).Cleanup;
-        return cleanup is { CompletionObserved: true, ManagedWorkJoined: true, UnresolvedCount: 0 }
+        return cleanup is { CompletionObserved: true, ManagedWorkJoined: true, UnresolvedCount: 0, CountOverflowed: false }
             ? new CleanupResult(true, null)
             : new CleanupResult(false, $"{reason} {cleanup.FirstCause}");
     }
