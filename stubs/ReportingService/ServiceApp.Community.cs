@@ -143,7 +143,7 @@ public static partial class ServiceApp
         {
             var request = await Body(c, 65536) is { } body ? Json.Read<PublicationRequest>(body) : null;
             if (request is null || !IsId(request.ClientRequestId) || Header(c, "Idempotency-Key") != request.ClientRequestId ||
-                request.PackageBytes is < 1 or > PackageLimit || !IsHash(request.PackageSha256))
+                request.PackageBytes is < 1 or > PackageLimit || !IsHash(request.PackageSha256) || (request.ItemId is null) != (request.BaseVersion is null))
                 return Error(400, "invalid_request");
             return Authorized(store, c, grant =>
             {
@@ -154,7 +154,7 @@ public static partial class ServiceApp
                 var publication = new Publication
                 {
                     Id = id, Tester = grant.Tester, ClientRequestId = client, Metadata = request.Metadata, Bytes = request.PackageBytes,
-                    Sha256 = request.PackageSha256, Target = request.Target, Expires = DateTimeOffset.UtcNow.AddSeconds(ReportingStore.ExpirySeconds),
+                    Sha256 = request.PackageSha256, Target = request.ItemId is { } item ? new CommunityPublishTarget(item, request.BaseVersion!.Value) : null, Expires = DateTimeOffset.UtcNow.AddSeconds(ReportingStore.ExpirySeconds),
                     Path = Path.Combine(store.Root, "publications", id.ToString("N") + ".cvo")
                 };
                 Directory.CreateDirectory(Path.GetDirectoryName(publication.Path)!);

@@ -72,7 +72,7 @@ public sealed record CommunityMetadata(string Schema, string Title, string Categ
     public const string Version = "norrevio.community.metadata/1";
 }
 public sealed record CommunityPublishTarget(Guid ItemId, int BaseVersion);
-public sealed record PublicationRequest(string ClientRequestId, CommunityMetadata Metadata, long PackageBytes, string PackageSha256, CommunityPublishTarget? Target);
+public sealed record PublicationRequest(string ClientRequestId, long PackageBytes, string PackageSha256, CommunityMetadata Metadata, Guid? ItemId, int? BaseVersion);
 public sealed record CommunityCommand(string Command);
 public sealed record CommunityRequest(string Request);
 public sealed record WithdrawRequest(string Request, int BaseVersion);
