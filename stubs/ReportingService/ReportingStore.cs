@@ -37,7 +37,7 @@ internal sealed class UploadSession
 }
 
 /// <summary>One accepted report as its tester sees it under "My reports".</summary>
-public sealed class Ticket
+internal sealed class Ticket
 {
     public required Guid ReportId, Tester;
     public required string Reference, Subject, Description;
@@ -137,12 +137,6 @@ public sealed class ReportingStore
 
     internal static string NewToken() =>
         Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    /// <summary>The ticket of an accepted report, or null.</summary>
-    public Ticket? FindTicket(Guid report)
-    {
-        lock (Gate) return Tickets.GetValueOrDefault(report);
-    }
 
     /// <summary>
     /// Adds a message to a ticket: a tester's reply through the support route, or the support
