@@ -41,7 +41,7 @@ public static partial class ServiceApp
             if (request is null) return Error(400, "invalid_request");
             return Mine(store, c, report, (_, t) =>
             {
-                if (request.ExpectedRevision != t.Revision.ToString(CultureInfo.InvariantCulture)) return Error(409, "revision_conflict");
+                if (request.ExpectedRevision != t.Revision.ToString(CultureInfo.InvariantCulture)) return Error(409, "report_revision_changed");
                 if (request.Sequences.Any(s => s < 1 || s > t.Messages.Count)) return Error(400, "invalid_request");
                 t.Read.UnionWith(request.Sequences);
                 return Reply(View(t));
@@ -54,7 +54,7 @@ public static partial class ServiceApp
             if (request is null) return Error(400, "invalid_request");
             return Mine(store, c, report, (_, t) =>
             {
-                if (request.ExpectedRevision != t.Revision.ToString(CultureInfo.InvariantCulture)) return Error(409, "revision_conflict");
+                if (request.ExpectedRevision != t.Revision.ToString(CultureInfo.InvariantCulture)) return Error(409, "report_revision_changed");
                 t.SeenRevision = t.Revision;
                 return Reply(View(t));
             });
@@ -68,7 +68,7 @@ public static partial class ServiceApp
             return Mine(store, c, report, (_, t) =>
             {
                 var command = Guid.Parse(request.CommandId);
-                if (!t.Commands.ContainsKey(command) && !View(t).CanReply) return Error(409, "ticket_closed");
+                if (!t.Commands.ContainsKey(command) && !View(t).CanReply) return Error(409, "conversation_closed");
                 return Reply(new SupportAck(store.AddMessage(report, "Tester", request.Body, command).Result));
             });
         });
@@ -88,6 +88,6 @@ public static partial class ServiceApp
         var status = t.StatusRevision > t.SeenRevision;
         return new SupportTicket(t.ReportId, t.Reference, t.ReceivedUtc, t.Subject, t.Classification, t.Status,
             t.Revision.ToString(CultureInfo.InvariantCulture), t.Status != "Closed", unread > 0 || status,
-            t.Messages.LastOrDefault()?.Body ?? "", "Available", null, null, null, null, unread, status);
+            t.Messages.LastOrDefault()?.Body ?? "", "Retained", null, null, null, null, unread, status);
     }
 }

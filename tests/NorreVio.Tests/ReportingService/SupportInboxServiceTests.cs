@@ -48,7 +48,7 @@ public class SupportInboxServiceTests(ReportingServiceFixture service)
         service.Store.AddMessage(receipt.ReportId, "Support", "Thanks, fixed in the next build.", Guid.NewGuid());
         var refused = await Assert.ThrowsAsync<ReportingApiException>(() => inbox.AcknowledgeAsync(receipt.ReportId, long.Parse(shown.Ticket.Revision), [1], None));
 
-        Assert.Equal((409, "revision_conflict"), (refused.Status, refused.Code));
+        Assert.Equal((409, "report_revision_changed"), (refused.Status, refused.Code));
         Assert.Equal(1, (await inbox.UnreadAsync(None)).Tickets);
     }
 }
