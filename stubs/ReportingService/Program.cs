@@ -9,8 +9,10 @@
  *   dotnet run --project stubs/ReportingService -- --urls https://127.0.0.1:5443 [--data DIR]
  *       [--certificate FILE.pfx] [--audience NAME] [--notice VERSION] [--trust]
  *
- * At start it writes DIR/beta-reporting.json (schema /2, localhost mode) to put beside the program, and
- * with --trust adds its certificate to the current user's root store.
+ * DIR defaults to TEMP/norrevio-reporting-service, the certificate to DIR/service.pfx (made on first
+ * start, kept after). At start it writes DIR/beta-reporting.json (schema /2, localhost mode) to put
+ * beside the program; --trust adds the certificate to the current user's root store, which is how the
+ * client, validating the server certificate the ordinary way, comes to trust it.
  */
 namespace NorreVio.ReportingService;
 
@@ -25,7 +27,7 @@ public static class Program
             var at = Array.IndexOf(args, "--" + name);
             return at >= 0 && at + 1 < args.Length ? args[at + 1] : fallback;
         }
-        var data = Path.GetFullPath(Option("data", "reporting-service-data"));
+        var data = Path.GetFullPath(Option("data", Path.Combine(Path.GetTempPath(), "norrevio-reporting-service")));
         var store = new ReportingStore(data, Option("audience", DefaultAudience), Option("notice", DefaultNotice));
         var certificate = ServiceCertificate.LoadOrCreate(Path.GetFullPath(Option("certificate", Path.Combine(data, "service.pfx"))));
         if (args.Contains("--trust")) ServiceCertificate.Trust(certificate);
