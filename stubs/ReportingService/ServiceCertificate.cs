@@ -18,7 +18,7 @@ public static class ServiceCertificate
         var certificate = Create();
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         File.WriteAllBytes(path, certificate.Export(X509ContentType.Pfx));
-        File.WriteAllBytes(Path.ChangeExtension(path, ".cer"), certificate.Export(X509ContentType.Cert));
+        File.WriteAllText(Path.ChangeExtension(path, ".cer"), certificate.ExportCertificatePem());
         return certificate;
     }
 
