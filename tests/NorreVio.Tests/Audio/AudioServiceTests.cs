@@ -196,6 +196,22 @@ public sealed class AudioServiceTests : IDisposable
         Assert.InRange(waveform.Peaks.Min(p => p.Minimum), -0.26f, -0.24f);
     }
 
+    [Fact]
+    public async Task Preview_without_a_local_output_fails_and_says_so()
+    {
+        var variant = Variant(0.5);
+        var states = new List<PreviewState>();
+
+        var preview = service.CreatePreview(new PreviewRequest(Guid.NewGuid(), profileId, 1, new PageLocalLocation(pageId),
+            Guid.NewGuid(), variant, 1f, new ProcessingSettings(), new LocalOutputPreference(LocalOutputMode.WindowsDefault)),
+            Task.CompletedTask, state => { lock (states) states.Add(state); });
+        var result = await preview.Completion.WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal(PreviewStage.Failed, result.State.Stage);
+        Assert.Contains("Local Preview output is not configured", result.State.Detail);
+        lock (states) Assert.Equal(PreviewStage.Failed, states[^1].Stage);
+    }
+
     /// <summary>Takes each playback's blocks as fast as it is handed them.</summary>
     private sealed class Sink : IPcmConsumer
     {
