@@ -516,7 +516,7 @@ public sealed class WasapiAudioRecordingService : IAudioRecordingService
                                     packet.DevicePosition != expected)
                                     Trace("DevicePositionDiscontinuity",
                                         data.Length / input.BlockAlign, flags, packet);
-                                if (packet.DevicePosition is >= 0 and <=
+                                if (packet.DevicePosition >= 0 && packet.DevicePosition <=
                                     long.MaxValue - (data.Length / input.BlockAlign))
                                     nextPosition = packet.DevicePosition + data.Length / input.BlockAlign;
                                 else { nextPosition = null; Trace("DevicePositionUnavailable", 0, flags, packet); }
@@ -628,7 +628,7 @@ public sealed class WasapiAudioRecordingService : IAudioRecordingService
                 if (this.cancelled && source is not null) { doomed = source; source = null; }
                 terminal = true;
                 state = new(Request, failure is not null ? RecordingCaptureStage.Failed :
-                    this.cancelled ? RecordingCaptureStage.Cancelled : RecordingCaptureStage.Completed,
+                    this.cancelled ? RecordingCaptureStage.Cancelled : RecordingCaptureStage.Captured,
                     frames, sampleRate, budget, failure);
             }
             if (doomed is not null) try { doomed.Dispose(); }
