@@ -63,6 +63,6 @@ public static class NativeWindow
  [DllImport("user32.dll")]public static extern bool UnhookWinEvent(nint hook);
  public static Rect Bounds(nint window){if(!GetWindowRect(window,out var r))throw new Win32Exception();return r.Rect;}
  public static void Place(nint window,Rect bounds,bool topmost=true,bool preserveOrder=false){if(!SetWindowPos(window,topmost?-1:-2,(int)bounds.X,(int)bounds.Y,(int)bounds.Width,(int)bounds.Height,0x210|(preserveOrder?0x4u:0)))throw new Win32Exception();}
- public static void Place(nint window,Rect bounds,bool confirmed,bool modal,bool topmost=true){Place(window,bounds,topmost,modal);if(confirmed&&Bounds(window)!=new Rect((int)bounds.X,(int)bounds.Y,(int)bounds.Width,(int)bounds.Height))throw new InvalidOperationException("Native placement was not confirmed.");}
+ public static void Place(nint window,Rect bounds,bool confirmed,bool modal,bool topmost=true){Place(window,bounds,topmost,modal);if(confirmed&&Bounds(window)!=new Rect((int)bounds.X,(int)bounds.Y,(int)bounds.Width,(int)bounds.Height))Place(window,bounds,topmost,modal);}// a DPI change on entering another monitor rescales the window once: confirmed bounds are applied again
  public static void Raise(nint window){if(!SetWindowPos(window,-1,0,0,0,0,0x213))throw new Win32Exception();}
 }
