@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Upgrade;
 namespace V40;
 internal static class WindowsFormalSample
 {
@@ -266,7 +265,7 @@ internal static class WindowsFormalSample
                 unknownBecauseResultPublished=false,
                 unknownBecauseNativeCleanupUnknown=false,completionOutcome="UNKNOWN"});
             return new Acquisition(new EngineValidationMember(request.Endpoint,committed
-                ?(formalResult.Status=="PASS"?ValidationState.PassedProcessing:ValidationState.Failed)
+                ?(formalResult.Status=="PASS"?ValidationState.Pass:ValidationState.Fail)
                 :ValidationState.Stale,committed?formalResult.Status:"Stale",receipt,formalResult.ObservationHash),null);
         }
         DiagnosticResult? diagnosticResult = null;
@@ -275,7 +274,7 @@ internal static class WindowsFormalSample
                 && new RuntimeAdmission(a).Admit(proof,committed,lastProcess,platform.Source.Continuity);
             var facts=new ParticipationFacts(before,owner.Run,owner.Generation,true,true,"None",request.Applicability,
                 platform.Source.Continuity);
-            diagnosticResult=new DiagnosticResult(request.Request,independent?DiagnosticState.Passed:DiagnosticState.Failed,
+            diagnosticResult=new DiagnosticResult(request.Request,independent?DiagnosticState.Verified:DiagnosticState.Failed,
                 DiagnosticClass.FunctionalCapture,DateTime.UtcNow,Participation.Structural(facts,true).Binding,
                 ticket,null,receipt,proof.ArtifactHash,independent?"Exact current functional capture, native request and packet-clock evidence":
                 "Dedicated verification failed; no negative incapability claim",0);
@@ -315,7 +314,7 @@ internal static class WindowsFormalSample
                 },
                 cleanup =>
                 {
-                    var effect=publication?.Effect??PublicationEffect.NoEffect;
+                    var effect=publication?.Effect??PublicationEffect.NotPublished;
                     if(primaryFailure is not null)
                     {
                         var failure=DiagnosticAcquisitionCleanup.FailureClass(effect)+": "+
@@ -323,7 +322,7 @@ internal static class WindowsFormalSample
                         if(isFormal)formal.Unavailable(request,failure);
                         else if(!isOperational)diagnostics.Save(request.Endpoint,new DiagnosticResult(request.Request,
                             a.Current(request.Endpoint)!=request.Applicability?DiagnosticState.Stale:
-                                effect==PublicationEffect.NoEffect?DiagnosticState.Unknown:DiagnosticState.Failed,
+                                effect==PublicationEffect.NotPublished?DiagnosticState.Unknown:DiagnosticState.Failed,
                             DiagnosticClass.FunctionalCapture,DateTime.UtcNow,null,null,null,null,null,
                             failure,0));
                         Evidence.Save(Path.Combine(output,"failure.json"),new{request,

@@ -34,6 +34,12 @@ internal sealed partial class NativePlaybackPort(EnrolledInstance instance, Nati
         if (lane >= 0) instance.Producer.Retire(lane, id, Retirement.ConnectionClosed);
         instance.Producer.RetireConnection();
     }
+    public PlaybackProgress Observe(long id)
+    {
+        var p = instance.Producer.Observe(lane);
+        return new(connection.Binding.Endpoint, instance.Instance, connection.Epoch, id, p.Frame, p.CallbackTick,
+            p.Terminal, p.Reason, p.CopiedFrames, DateTime.UtcNow);
+    }
 }
 
 internal sealed class PlaybackRun

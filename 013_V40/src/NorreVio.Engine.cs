@@ -34,7 +34,7 @@ internal static class EngineOperations
         timings.Mark("EligibilityAndPreparationRead","observed");
         Evidence.Save(Path.Combine(output,"before.json"),initial);
         ResearchActivation.RequireOperation(inputs,kind);
-        var strategy=Planner.Strategy(endpoint,Environment.OSVersion.Version.ToString(),kind is OperationKind.Create or OperationKind.Replace) with{Qualification=ResearchActivation.Qualification(inputs)};
+        var strategy=Planner.Strategy(endpoint,Environment.OSVersion.Version.ToString(),kind is OperationKind.Integrate or OperationKind.Replace) with{Qualification=ResearchActivation.Qualification(inputs)};
         var capabilityReady=platform.Preflight(strategy,out var capabilityStatus);Evidence.Save(Path.Combine(output,"capability.json"),new{capabilityReady,capabilityStatus,exactResearchBuild=true,nextContext=0});
         Evidence.Require(capabilityReady,"Activation capability unqualified: "+capabilityStatus);
         var recipeDirectory=Path.Combine(inputs.StateDirectory,"recipes");

@@ -11,7 +11,7 @@ public sealed partial class NorreVioEngine : IDisposable
         var review = action.Review;
         var plan = review.Plan;
         Planner.Verify(review, true);
-        Evidence.Require(plan.Kind is OperationKind.Replace or OperationKind.Readapt
+        Evidence.Require(plan.Kind is OperationKind.Replace or OperationKind.ReAdapt
             && result.Endpoint == plan.Endpoint && result.Operation == plan.Id
             && result.DirectEffect && result.Usable, "Exact usable Re-adapt/Replace completion required");
         var reservation = Evidence.Read<JsonObject>(ActionReservation.Started(environment.StateDirectory, plan.Endpoint, plan.Id));

@@ -12,9 +12,6 @@ using Microsoft.Win32;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using Audio = global::NAudio.Wave;
-using NorreVio.Platform;
-using NorreVio.Policy;
-using NorreVio.Runtime;
 
 namespace V40;
 

@@ -1,5 +1,3 @@
-using Upgrade;
-
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -14,7 +12,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using NorreVio.NativeBridge;
 using NAudio.Wave;
 
 namespace V40;
@@ -311,7 +308,7 @@ public sealed partial class NorreVioEngine : IDisposable
             catch (OperationCanceledException) { }
             catch (Exception failure) { terminalFailures.Add(failure.ToString()); }
         }
-        if (!playback.ManagedWorkJoined || playback.NativeRetirement == EnginePlaybackRetirement.Uncertain)
+        if (!playback.ManagedWorkJoined || playback.NativeRetirement == EnginePlaybackRetirement.Retaining)
             failures.Add(new IOException("Managed playback shutdown retains unresolved ownership"));
         try
         {

@@ -14,7 +14,7 @@ public sealed partial class NorreVioEngine
             if(failed.Length>0)initial[g.Key]=new EngineSampleMember(g.Key,completion.CancellationRequested?"Cancelled":"Failed",string.Join("; ",failed.Select(m=>m.Cause)));
         }
         var result=new EngineSampleResult(initial.Values.ToImmutableArray(),"TRANSPORT_DISPATCH_NOT_ACOUSTIC_PROOF");
-        if(completion.Cleanup.NativeRetirement==EnginePlaybackRetirement.Uncertain) legacy.Failed(new IOException(completion.Cleanup.FirstCause??"Native retirement uncertain"),result);
+        if(completion.Cleanup.NativeRetirement==EnginePlaybackRetirement.Retaining) legacy.Failed(new IOException(completion.Cleanup.FirstCause??"Native retirement uncertain"),result);
         else if(completion.CancellationRequested) legacy.Cancelled(result);
         else legacy.Finish(result);
         legacy.CleanupComplete();
@@ -134,7 +134,7 @@ public sealed partial class NorreVioEngine
                     var task=c.Operation.First.Task;
                     var ok=c.Expected==FirstPublicationState.Pending?!task.IsCompleted:
                            task.IsCompletedSuccessfully&&(c.Expected switch{
-                               FirstPublicationState.NoEffect=>task.Result.Effect==PublicationEffect.NoEffect,
+                               FirstPublicationState.NoEffect=>task.Result.Effect==PublicationEffect.NotPublished,
                                FirstPublicationState.Published=>task.Result.Effect==PublicationEffect.Published,
                                FirstPublicationState.Unknown=>task.Result.Effect==PublicationEffect.Unknown,
                                _=>false});

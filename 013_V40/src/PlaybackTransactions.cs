@@ -317,7 +317,7 @@ internal sealed class N3NativePlaybackPort(
                          TotalFrames = totalFrames,
                          Pcm = recordEvidence ? pcm : null,
                          Result = result, Observation = observation });
-            return new(lease, result == 1 ? PublicationEffect.Published : PublicationEffect.Refused,
+            return new(lease, result == 1 ? PublicationEffect.Published : PublicationEffect.NotPublished,
                 observation.PublicationAfter,
                 result == 0 ? "Native pre-publication refusal" : null, Stopwatch.Frequency);
         });

@@ -1,9 +1,8 @@
 using System.Text.Json.Nodes;
-using Core = NorreVio.Engine.A6Core;
-using C24 = NorreVio.Engine.C24PathIdentity;
+using Core = V40.Core;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using static NorreVio.Engine.A6Core;
+using static V40.Core;
 namespace V40;
 internal static class RecoveryContinuation
 {

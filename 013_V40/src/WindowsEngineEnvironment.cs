@@ -37,7 +37,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
     public IEnumerable<string> Discover()
     {
         if (cww.DiscoveryConfiguration is null) return cww.EndpointProfiles.Keys;
-        var input = WindowsDiscovery.Read(cww.DiscoveryConfiguration, allowFinal: false)!;
+        var input = WindowsDiscovery.Read(cww.DiscoveryConfiguration, allowFixtureBinding: false)!;
         lock (gate)
         {
             ObjectDisposedException.ThrowIf(disposed, this);
@@ -71,7 +71,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
         lock (gate) if (disposed || contexts.ContainsKey(id)) return;
         try
         {
-            var configuration = WindowsDiscovery.Read(cww.DiscoveryConfiguration!, allowFinal: false)!;
+            var configuration = WindowsDiscovery.Read(cww.DiscoveryConfiguration!, allowFixtureBinding: false)!;
             if ((cww.ExcludedDiscoveryEndpoints?.Contains(id, StringComparer.Ordinal)==true) || (configuration.CaptureScope is not null && !configuration.CaptureScope.Contains(id, StringComparer.Ordinal))) return;
             Context(id).Platform.Source.Ingress(id, kind, state);
         }
@@ -93,7 +93,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
             };
         }
         if (!cww.EndpointProfiles.TryGetValue(id, out var profile))
-            return BindCandidate(WindowsDiscovery.Bind(WindowsDiscovery.Read(InputPath(id), allowFinal:false)!, id, StateDirectory, cww.EnableCurrentEndpointStructuralBinding, allowFinal:false)!);
+            return BindCandidate(WindowsDiscovery.Bind(WindowsDiscovery.Read(InputPath(id), allowFixtureBinding: false)!, id, StateDirectory, cww.EnableCurrentEndpointStructuralBinding, allowFixtureBinding: false)!);
         var read = Evidence.Read<WindowsInputs>(profile)!;
         Evidence.Require(read.QualifiedEndpoint == id && Path.GetFullPath(read.StateDirectory)==Path.GetFullPath(StateDirectory), "Endpoint profile identity/state store differs");
         return BindCandidate(read);
@@ -290,7 +290,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
     public FilePin? Payload(string id)=>Inputs(id).IpcPayload;
     /// <summary>Fresh capture/render/status Now block plus explicit candidate movement and rollback semantics.</summary>
     public ActivationStrategy Activation(string id,OperationKind kind){var input=Inputs(id);ResearchActivation.RequireOperation(input,kind);
-        return EngineReviewText.NormalActivation(Planner.Strategy(id,Environment.OSVersion.Version.ToString(),kind is OperationKind.Install or OperationKind.Update) with
+        return EngineReviewText.NormalActivation(Planner.Strategy(id,Environment.OSVersion.Version.ToString(),kind is OperationKind.Integrate or OperationKind.Replace) with
         {Qualification=ResearchActivation.Qualification(input),PreserveDefaultRoles=ResearchActivation.PreserveDefaults(input)});}
     /// <summary>Disk/pinned recipe evidence is the rediscovery authority; live state is never copied.</summary>
     public RecipeEnvelope[] Recipes(string id){var input=Inputs(id);var recipes=Path.Combine(StateDirectory,"recipes");
@@ -302,7 +302,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
     public ContractState? NativeBaseline(CurrentState current) => NativeBaselineFor(current,Inputs(current.Contract.Snapshot.Endpoint));
 
     /// <summary>Exact candidate restoration state plus only its own journalable private document.</summary>
-    public (ContractState? State, FilePin[] Pins) NativeRestoration(CurrentState current) => NativeRestorationFor(current,Inputs(current.Contract.Snapshot.Endpoint));
+    public (ContractState? Contract, FilePin[] Pins) NativeRestoration(CurrentState current) => NativeRestorationFor(current,Inputs(current.Contract.Snapshot.Endpoint));
 
     /// <summary>Exact native state a foreign recovery may consume; a present attachment/render flag alone never proves restoration.</summary>
     internal static ContractState? NativeBaselineFor(CurrentState current, WindowsInputs input) => NativeRestorationFor(current, input).State;

@@ -28,3 +28,18 @@ namespace V40.NativeTransport
             Identity.Binding0, Identity.Binding1, Identity.Binding2, Identity.Binding3);
     };
 }
+namespace V40.NativeTransport
+{
+    /// <summary>The blittable connection identity shared with the native consumer: session, consumer, epoch and binding digest.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct Identity
+    {
+        public ulong Session0, Session1, Consumer0, Consumer1, Epoch, Binding0, Binding1, Binding2, Binding3;
+    }
+}
+namespace V40
+{
+    /// <summary>One exact accepted native consumer connection of an endpoint binding.</summary>
+    internal sealed record NativeConnection(PlaybackBinding Binding, Guid Instance, ProcessIdentity Process,
+        Guid Session, Guid Consumer, ulong Epoch, uint Abi, int Rate, int Channels, bool Connected);
+}

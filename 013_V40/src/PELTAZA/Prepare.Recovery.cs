@@ -1,4 +1,4 @@
-namespace PELTAZA;
+namespace V40;
 
 using System.Collections.Immutable;
 using System.Globalization;

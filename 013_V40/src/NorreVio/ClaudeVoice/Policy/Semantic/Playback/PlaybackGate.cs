@@ -1,6 +1,6 @@
 using System;
 
-namespace NorreVio.ClaudeVoice.Policy.Semantic.Playback;
+namespace V40;
 
 internal record PlaybackGate(
     string Operation,

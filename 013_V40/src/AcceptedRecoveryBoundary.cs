@@ -1,0 +1,12 @@
+namespace V40;
+
+/// <summary>The accepted boundary of one recovery: its original review, failed directory, attempt and the pins it gathers.</summary>
+internal struct AcceptedRecoveryBoundary
+{
+    internal bool authorizeReconstructedResourceRetirement;
+    internal Review original;
+    internal (Review Review, string Directory) pending;
+    internal string attempt;
+    internal List<FilePin> pins;
+    internal string evidenceDirectory;
+}
