@@ -5,7 +5,7 @@ internal struct AcceptedRecoveryBoundary
 {
     internal bool authorizeReconstructedResourceRetirement;
     internal Review original;
-    internal (Review Review, string Directory) pending;
+    internal (string Operation, string Evidence, FilePin Pin) pending;
     internal string attempt;
     internal List<FilePin> pins;
     internal string evidenceDirectory;

@@ -20,7 +20,7 @@ public sealed class PreparedEngineBatch
             && actions.Select(a => a.Endpoint).Concat(unchanged.Select(m => m.Endpoint)).Distinct(StringComparer.Ordinal).Count() == actions.Length + unchanged.Length, "Complete selection must have distinct exact owned unchanged members");
         foreach (PreparedEngineAction action in actions)
         {
-            Planner.Verify(action.Review, requireAccepted: true);
+            Planner.Verify(action.Review, filePins: true);
             Evidence.Require(action.Kind == kind.ToString() || (kind == EngineStructuralKind.Replace && action.Kind == "Replace"), "Batch member operation differs from the reviewed intent");
         }
         for (int left = 0; left < actions.Length; left++) for (int right = left + 1; right < actions.Length; right++) RequireIndependent(actions[left].Review.Plan, actions[right].Review.Plan);

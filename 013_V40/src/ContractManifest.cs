@@ -31,7 +31,10 @@ internal record ContractState(
     JsonObject Device,
     Snapshot Snapshot,
     Tree Properties,
-    TechnicalObservation? Technical = null);
+    TechnicalObservation? Technical = null)
+{
+    public TechnicalObservation? Technical { get; set; } = Technical;
+}
 
 internal record ContractProvenance(
     ContractState External,

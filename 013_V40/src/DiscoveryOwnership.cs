@@ -129,14 +129,14 @@ internal sealed class ScopedRegistrySource : IDisposable {
                     if (which == subscriptions.Count + 1) { reconcile = true; ready.Reset(); break; }
                     failurePath = required[which];
                     if (!RequiredPath(failurePath, endpoint, PriorProviderConsumed)) continue;
-                    if (subscriptions[which].Exact && !Filtered(failurePath)) source.Ingress(endpoint, NoticeKind.RegistryEvent, detail: "REGISTRY_EVENT:" + failurePath);
+                    if (subscriptions[which].Exact && !Filtered(failurePath)) source.Ingress(endpoint, NoticeKind.RegistryEvent, property: "REGISTRY_EVENT:" + failurePath);
                     try { subscriptions[which].Arm(); }
                     catch (KeyRetired) {
                         subscriptions[which].Dispose();
                         subscriptions[which] = new Subscription(root, failurePath, ValuesOnly(failurePath));
                         handles[which] = subscriptions[which].Changed;
                         if (RequiredPath(failurePath, endpoint, PriorProviderConsumed))
-                            source.Ingress(endpoint, NoticeKind.RegistryEvent, detail: "REGISTRY_KEY_LIFECYCLE:" + failurePath);
+                            source.Ingress(endpoint, NoticeKind.RegistryEvent, property: "REGISTRY_KEY_LIFECYCLE:" + failurePath);
                     }
                     Check(which);
                 }
@@ -147,7 +147,7 @@ internal sealed class ScopedRegistrySource : IDisposable {
                     var beforeSnapshot = subscriptions[index].Snapshot;
                     if (!RegistryState.Equal(afterSnapshot, beforeSnapshot)) {
                         subscriptions[index].Snapshot = afterSnapshot;
-                        source.Ingress(endpoint, AuthorityChanged(failurePath, beforeSnapshot, afterSnapshot) ? NoticeKind.RegistryEvent : NoticeKind.SessionEvent, detail: "REGISTRY:" + failurePath);
+                        source.Ingress(endpoint, AuthorityChanged(failurePath, beforeSnapshot, afterSnapshot) ? NoticeKind.RegistryEvent : NoticeKind.SessionEvent, property: "REGISTRY:" + failurePath);
                     }
                 }
             } catch (Exception ex) when (!stop.IsCancellationRequested) {

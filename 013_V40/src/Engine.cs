@@ -8,6 +8,9 @@ public record EngineOperationalResult(string Endpoint, string Outcome, string Ev
 }
 internal record EngineObservation(CurrentState State, bool SourceCurrent, bool SharedCurrent, string Recovery, long Applicability, string Continuity, FormalStatus Formal, DiagnosticResult Diagnostic = null, bool TransportReady = false)
 {
+ public FormalStatus Formal { get; set; } = Formal;
+ public DiagnosticResult Diagnostic { get; set; } = Diagnostic;
+ public bool TransportReady { get; set; } = TransportReady;
  public EngineInputCapabilities InputCapabilities { get; init; }
  public EngineRecoveryState RecoveryPresentation { get; init; }
  // An endpoint without an owner is always current.  An owned endpoint is
@@ -43,7 +46,7 @@ event Action<Notice> Changed;
   FilePin Payload(string id);
   ActivationStrategy Activation(string id, OperationKind kind);
   RecipeEnvelope[] Recipes(string id);
-  IEndpointPlatform RecoveryPlatform(string id, OperationRecoveryAuthority authority);
+  IEndpointPlatform RecoveryPlatform(string id, OperationRecoveryAuthority? authority = null);
   ContractState NativeBaseline(string id);
   ForeignProviderEndpointState PrivateEviction(CurrentState current, ContractState native);
   Task<EngineValidationMember> Test(FunctionalRequest request, bool quietConfirmed, CancellationToken cancel);

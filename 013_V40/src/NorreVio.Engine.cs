@@ -29,7 +29,7 @@ internal static class EngineOperations
         ActionReservation.CheckClear(inputs.StateDirectory,endpoint);
         var applicability=new Applicability(Path.Combine(inputs.StateDirectory,"applicability"));
         var owners=new OwnerStore(Path.Combine(inputs.StateDirectory,"owners"));
-        using var platform=new WindowsPlatform(inputs,owners,applicability,allowQualificationFault:false,installExecutableRoot:true,disableBounds:true);
+        using var platform=new WindowsPlatform(inputs,owners,applicability,false,true,true);
         var initial=platform.Read(endpoint);
         timings.Mark("EligibilityAndPreparationRead","observed");
         Evidence.Save(Path.Combine(output,"before.json"),initial);
@@ -54,7 +54,7 @@ internal static class EngineOperations
         Evidence.Save(Path.Combine(output,"machine-observation.json"),new{Environment.OSVersion.VersionString,Services=PassiveNative.Services(),Processes=PassiveNative.Processes(),initial.TargetDefaultRoles,servicesStopped=0,settingsChanged=0,resourcesCreated=0});
         ForeignProviderEndpointState? foreignProvider=null;
         if(foreignReview!=null)foreignProvider=ForeignPrivateProviders.Describe(foreignReview,new WindowsForeignPrivateStore(false,null).Read);
-        var plan=Planner.Prepare(kind,initial,Environment.OSVersion.Version.ToString(),inputPins,ipc,recipes,change:kind==OperationKind.Replace,replacement:replaced?.Contract,foreignProvider:foreignProvider) with{Activation=strategy};
+        var plan=Planner.Prepare(kind,initial,Environment.OSVersion.Version.ToString(),inputPins,ipc,recipes,explicitForeign:kind==OperationKind.Replace,canonicalForeignNative:replaced?.Contract,providerEviction:foreignProvider) with{Activation=strategy};
         timings.Mark("ContractResolutionAndMutationPlan","observed");
         var stakes=kind==OperationKind.Replace?" This operation PERMANENTLY displaces the current foreign attachment(s) "+string.Join(", ",foreignReview!.Attachments.Select(a=>a.Slot+" ("+a.Clsid+")"))+". The exact foreign-before values are precommit rollback authority; a later normal Remove restores pinned canonical native/current state, not the displaced foreign integration. Explicit operator authorization is required.":"";
         if(kind==OperationKind.Replace)stakes+=foreignProvider==null?" AttachmentOnly provider: private application state cannot be safely identified and is not modified.":" FullEndpointEviction: remove only "+foreignProvider.Endpoint+" membership from "+foreignProvider.RootPath+"/"+foreignProvider.MemberName+" and delete only child "+foreignProvider.ChildName+"; all other private/global state preserved; exact private rollback before commit only.";
@@ -69,7 +69,7 @@ internal static class EngineOperations
         var directory=Path.Combine(Path.GetDirectoryName(reviewPath)!,"operation-"+review.Plan.Id);using var passive=new PassiveObservation(Path.Combine(directory,"passive-observation.json"));
         var owners=new OwnerStore(Path.Combine(inputs.StateDirectory,"owners"));
         var applicability=new Applicability(Path.Combine(inputs.StateDirectory,"applicability"));
-        using var platform=new WindowsPlatform(inputs,owners,applicability,allowQualificationFault:true,installExecutableRoot:true,disableBounds:false);
+        using var platform=new WindowsPlatform(inputs,owners,applicability,true,true,false);
         var faults=qualificationSpec==null?(IQualificationFaultInjector)NoFaultInjector.Instance:new ControlledFaultInjector(Evidence.Read<QualificationFaultSpec>(qualificationSpec),review,passive.Dispose);
         var result=ReviewedActions.Execute(review,platform,inputs.StateDirectory,directory,inputs.IpcPayload,row=>{Console.WriteLine(Evidence.Serialize(row));Evidence.Save(Path.Combine(directory,"render.json"),row);},faults,current=>WindowsEngineEnvironment.NativeRestorationFor(current,inputs),(current,native)=>ForeignPrivateProviders.Describe(ForeignDisplacement.Recognize(current,native),new WindowsForeignPrivateStore(false,null).Read));
         if(!result.DirectEffect)throw new IOException(result.Status+": "+Evidence.Read<ExecutionResult>(Path.Combine(directory,"result.json")).Error);

@@ -162,6 +162,26 @@ public sealed partial class NorreVioEngine : IDisposable
             EngineActionResult? last = null;
             EngineOperationalResult? operational = null;
             var reports = new List<EngineIntegrationProgress>();
+            void Emit(EngineIntegrationProgress report)
+            {
+                reports.Add(report);
+                Evidence.Save(Path.Combine(path, $"progress-{reports.Count:D4}.json"), report);
+                progress?.Invoke(report);
+            }
+            EngineIntegrationOutcome Stop(string outcome, string reason)
+            {
+                var final = new EngineIntegrationOutcome(endpoint, outcome, reason, path, last, operational);
+                Evidence.Save(Path.Combine(path, "outcome.json"), final);
+                Emit(new(endpoint, "Stopped", outcome + ": " + reason, null, null, last, operational));
+                return final;
+            }
+            async Task<EngineActionResult?> ExecuteReviewedAction(PreparedEngineAction action)
+            {
+                var result = await reviewedExecution(action, cancellation).ConfigureAwait(false);
+                last = result ?? last;
+                Emit(new(endpoint, "ActionExecuted", result?.Status ?? "NotExecuted", null, null, result, null));
+                return result;
+            }
 
             // This loop deliberately consumes the Engine's newly computed
             // outcome after every step.
@@ -196,7 +216,7 @@ public sealed partial class NorreVioEngine : IDisposable
                                 "DirectEffect and usable A7 verified; independent Operational evidence/learning is pending, not PASS") with
                             { PostAction = postAction };
                         }
-                        var qualification = await QualifyIntegrationCandidate(search, cancellation).ConfigureAwait(false);
+                        var qualification = await QualifyCandidateAsync(search, cancellation).ConfigureAwait(false);
                         search = qualification.Search;
                         operational = qualification.Result;
                         Emit(new(endpoint, "OperationalQualification", operational.Outcome, search.Source, search.Candidates, null, operational));
@@ -309,7 +329,7 @@ public sealed partial class NorreVioEngine : IDisposable
                 ProtectedStreamBegun = 0,
                 Learned = false
             });
-            return new(endpoint, outcome, scope, "NotLearned") { Reason = scopeReason };
+            return new(endpoint, outcome, scope, "NotLearned", null, null, null) { Reason = scopeReason };
         }
         var request = FunctionalDiagnostics.Prepare(FunctionalPurpose.OperationalQualification, current,
             owner.Resources.Single().StableHash);

@@ -151,6 +151,14 @@ public sealed partial class NorreVioEngine : IDisposable
         var review = OperationRecovery.RestorePlan(authority, current, Environment.OSVersion.Version.ToString(), [.. environment.Pins(id), .. authority.Evidence, pending.Item3], activation);
         Evidence.Save(Path.Combine(evidenceDirectory, "review.json"), review);
         return new(original, review, authority, [.. pins, .. authority.Evidence], pending.Item2, Planner.ScopeHash(current), "Restoration");
+        ReconstructedResourceRetirement? RequireKnownMutationReconstruction(CurrentState state, ref (string Operation, string Evidence, FilePin Pin) pending)
+        {
+            var boundary = new AcceptedRecoveryBoundary { authorizeReconstructedResourceRetirement = authorizeReconstructedResourceRetirement,
+                original = original, pending = pending, attempt = attempt, pins = pins, evidenceDirectory = evidenceDirectory };
+            var retirement = PrepareReconstructedRetirement(state, ref boundary);
+            pending = boundary.pending;
+            return retirement;
+        }
     }
     public EngineActionResult Recover(PreparedEngineRecovery reviewed, string evidenceDirectory)
     {
@@ -222,7 +230,7 @@ public sealed partial class NorreVioEngine : IDisposable
             // this owned ownership/contract domain while preserving its outcome.
             Recovery.ContinueEnable(original, reviewed.EnableReview, endpoint, applicability, evidenceDirectory);
             CurrentState restored = endpoint.Read(reviewed.Endpoint);
-            QuiescentRollback.ValidateRestored(reviewed.Original.Plan, restored, enabledExpected: false);
+            QuiescentRollback.ValidateRestored(reviewed.Original.Plan, restored, enhancementFallback: false);
             Evidence.Require(Planner.ScopeHash(restored) == Planner.ScopeHash(reviewed.Original.Plan.Before),
                 "Full current before authority was not restored; Recovery remains open");
             var result = new ExecutionResult(new LocalActivationReceipt(reviewed.Original.Plan.Id,
@@ -243,7 +251,7 @@ public sealed partial class NorreVioEngine : IDisposable
                 reviewed.Endpoint, reviewed.Original.Plan.Id, reviewed.Attempt,
                 evidenceDirectory, reviewed.Mode);
             var fact = Recovery.FinishKnownMutation(reviewed.Original, reviewed.FailedDirectory,
-                evidenceDirectory, endpoint, applicability, completeRemove: true, continuationFact);
+                evidenceDirectory, endpoint, applicability, activeRemoval: true, continuationFact);
             new TruthBook(Path.Combine(environment.StateDirectory, "truth"))
                 .Direct(fact.Effect!, applicability.Current(reviewed.Endpoint));
             var terminal = new SuccessorCoordinator(owners).Complete(reviewed.Original, fact, endpoint,
@@ -284,7 +292,7 @@ public sealed partial class NorreVioEngine : IDisposable
                 ?? throw new IOException("Original interrupted evidence absent");
             Recovery.ContinueEnable(original, reviewed.EnableReview, endpoint, applicability, evidenceDirectory);
             var fact = Recovery.FinishKnownMutation(reviewed.Original, reviewed.FailedDirectory,
-                evidenceDirectory, endpoint, applicability, completeRemove: false, continuationFact);
+                evidenceDirectory, endpoint, applicability, activeRemoval: false, continuationFact);
             new TruthBook(Path.Combine(environment.StateDirectory, "truth"))
                 .Direct(fact.Effect!, applicability.Current(reviewed.Endpoint));
             var terminal = new SuccessorCoordinator(owners).Complete(reviewed.Original, fact, endpoint,
@@ -311,11 +319,11 @@ public sealed partial class NorreVioEngine : IDisposable
                 "RECOVERED_PUBLICATION_NO_MUTATION", true, terminal.Usable, evidenceDirectory));
         }
         Review review = reviewed.Restoration ?? throw new IOException("Unsupported Recovery mode");
-        Planner.Verify(review, restorationOnly: true); OperationRecovery.ValidateAuthority(reviewed.Authority);
+        Planner.Verify(review, filePins: true); OperationRecovery.ValidateAuthority(reviewed.Authority);
         var restorationAttempt = ActionReservation.BeginRecovery(environment.StateDirectory, review, evidenceDirectory, reviewed.Original.Plan.Id);
         try
         {
-            var result = new ActivationExecutor(applicability).Execute(review, endpoint, evidenceDirectory, restoration: true);
+            var result = new ActivationExecutor(applicability).Execute(review, endpoint, evidenceDirectory, verifyPins: true);
             if (result.Effect == null)
                 throw new IOException("Restoration remains Recovery: " + result.Activation.Status);
             new TruthBook(Path.Combine(environment.StateDirectory, "truth"))

@@ -75,19 +75,6 @@ public sealed partial class NorreVioEngine : IDisposable {
         next.History=[..s.History,new(attempt,review.Plan.Id,reason,message,Evidence.FileHash(Path.Combine(result.EvidenceDirectory,"result.json")))];
         return AdvanceSearch(next);
     }
-    public async Task<EngineCandidateQualification> QualifyIntegrationCandidate(EngineResolutionSearch search,CancellationToken cancellation=default){
-        RequireSearch(search);var s=search.State;var review=s.Pending??throw new InvalidOperationException("No prepared candidate");
-        Evidence.Require(s.Phase=="AwaitingOperationalEvidence","Only a committed candidate awaiting operational evidence can be qualified");
-        Planner.Verify(review,true);var observation=Observation(s.Endpoint)??throw new IOException("Exact candidate endpoint is absent");
-        Evidence.Require(observation.SourceCurrent&&Planner.MatchesRecipe(observation.State,review.Plan.Contract),"Candidate no longer has current authority and recipe equivalence");
-        ActionReservation.CheckClear(environment.StateDirectory,s.Endpoint);var generation=await new OwnerStore(Path.Combine(environment.StateDirectory,"owners")).RequireCommittedGenerationAsync(environment.StateDirectory,s.Endpoint,review.Plan,cancellation);
-        var proof=(RecipeKnowledge.Equivalent(observation.State.Contract,review.Plan.Contract)?await environment.Qualify(s.Endpoint,review.Plan.Contract,cancellation):null)??new(Guid.NewGuid().ToString("N"),null,false,false,"qualification barrier unavailable","Unsupported");
-        var qualified=Evidence.TryRead(proof.Evidence??"",out V40.OperationalStreamQualification?stream)&&stream?.ContentAndState==true||Evidence.TryRead(proof.Evidence??"",out V40.OperationalFormsQualification? forms)&&forms?.Qualified==true;
-        var outcome=generation.Role=="A7 ReviewedRecipePromotion"&&qualified&&proof.Status=="Qualified"&&proof.ExpectedFormat.Length>0&&proof.A0Feedback&&proof.BaselineRollback;
-        var fingerprint=proof.Contract is null?null:V40.Core.Id(proof.Contract);
-        Evidence.Save(Path.Combine(environment.StateDirectory,"engine-evidence","candidate-qualification-"+Guid.NewGuid().ToString("N")+".json"),new{endpoint=s.Endpoint,operation=review.Plan.Id,generation=generation.Id,observation.State.Contract,proof,outcome,fingerprint,mutationAttempted=proof.ActionCommittedAfterFreeze,formalAuthorityWriteOutsideAppeal=false});
-        return new(s.Endpoint,review.Plan.Id,generation.Id,outcome,proof.Status=="Qualified",outcome?proof.Reason:"Current exact contract/key/canonical quantization frozen A7 qualification and baseline recovery are not proven",outcome?fingerprint:null,RecipeKnowledge.EquivalenceHash(observation.State.Contract));
-    }
     public EngineResolutionSearch ContinueAfterCandidateRemoval(EngineResolutionSearch search,EngineActionResult removal){
         RequireSearch(search);var s=search.State;Evidence.Require(s.Phase=="OPERATIONAL_EVIDENCE_FAILED"&&s.Pending is not null&&removal.Endpoint==s.Endpoint&&removal.DirectEffect&&removal.Usable,"Only exact reviewed removal after failed operational evidence can restore search applicability");
         var removalReview=Evidence.Read<Review>(Path.Combine(removal.EvidenceDirectory,"review.json"));Planner.Verify(removalReview,true);
@@ -164,7 +151,7 @@ public sealed partial class NorreVioEngine : IDisposable {
             ObjectDisposedException.ThrowIf(disposed, this);
             if (!automatic) {
                 automatic = true;
-                pump = Task.Run(async () => { try { while (await catchup.Reader.WaitToReadAsync(stop.Token).ConfigureAwait(false)) { while (catchup.Reader.TryRead(out var id)) { lock (gate) queued.Remove(id); if (stop.IsCancellationRequested || Observation(id) is not { SourceCurrent: false } current) continue; try { var fresh = environment.Observe(id); Publish(fresh); if (fresh.State.Owner is not null) new OwnerStore(Path.Combine(environment.StateDirectory, "owners")).RequireCommitted(environment.StateDirectory, id, ownedProgramDrift: true); } catch when(!stop.IsCancellationRequested) { Publish(current with { SourceCurrent = false, Recovery = "SourceException" }); } } } } catch (OperationCanceledException) when (stop.IsCancellationRequested) { } catch (Exception error) { ReconciliationFailure = error; } });
+                pump = Task.Run(async () => { try { while (await catchup.Reader.WaitToReadAsync(stop.Token).ConfigureAwait(false)) { while (catchup.Reader.TryRead(out var id)) { lock (gate) queued.Remove(id); if (stop.IsCancellationRequested || Observation(id) is not { SourceCurrent: false } current) continue; try { var fresh = environment.Observe(id); Publish(fresh); if (fresh.State.Owner is not null) new OwnerStore(Path.Combine(environment.StateDirectory, "owners")).RequireCommitted(environment.StateDirectory, id); } catch when(!stop.IsCancellationRequested) { Publish(current with { SourceCurrent = false, Recovery = "SourceException" }); } } } } catch (OperationCanceledException) when (stop.IsCancellationRequested) { } catch (Exception error) { ReconciliationFailure = error; } });
             }
         }
         return ReconcileAsync(null, cancellation);

@@ -41,6 +41,36 @@ public sealed partial class NorreVioEngine : IDisposable
     readonly TaskCompletionSource<EnginePlaybackShutdown>playbackShutdown=
         new(TaskCreationOptions.RunContinuationsAsynchronously);
     bool playbackClosing;long playbackClosingTick,lastPlaybackTick;
+    internal NorreVioEngine(IEngineEnvironment environment)
+    {
+        this.environment=environment;
+        snapshot=Path.Combine(environment.StateDirectory,"engine-snapshot.json");
+        catchup=Channel.CreateUnbounded<string>(new UnboundedChannelOptions{SingleReader=true});
+        var timer=Stopwatch.StartNew();string status="NoSnapshot";bool usable=false;
+        if(File.Exists(snapshot))
+            try
+            {
+                var saved=Evidence.Read<EngineSnapshot>(snapshot);
+                Evidence.Require(saved.Schema==1&&saved.Hash==Evidence.Digest(saved.Endpoints)&&
+                    saved.Endpoints.Select(e=>e.Published.Endpoint).Distinct(StringComparer.Ordinal).Count()==saved.Endpoints.Length,
+                    "Engine presentation snapshot invalid");
+                // Hydrated presentation is history until a fresh observation replaces it.
+                foreach(var e in saved.Endpoints)
+                {
+                    Core.GuidOf(e.Published.Endpoint);
+                    endpoints[e.Published.Endpoint]=new(e.Observation with{SourceCurrent=false},e.Published);
+                    dirty.Add(e.Published.Endpoint);
+                }
+                usable=true;status="Hydrated";
+            }
+            catch(Exception e)when(e is IOException or JsonException or InvalidOperationException or ArgumentException)
+            {endpoints.Clear();dirty.Clear();status="SnapshotRejected";}
+        HydrateResolutionPresentation();
+        Startup=new(timer.Elapsed.TotalMilliseconds,endpoints.Count,usable,status);
+        environment.Changed+=SourceEvent;
+        environment.FormalReference+=ForwardFormalReference;
+        environment.FormalSourceReference+=ForwardFormalSourceReference;
+    }
     static NorreVioEngine OpenCandidate(EngineOptions options)
     {
         EngineCandidatePackage package=options.Candidate??throw new IOException(
@@ -383,7 +413,7 @@ public sealed partial class NorreVioEngine : IDisposable
                 {
                     await postAction.WaitForPublication().ConfigureAwait(false);
                     postAction.Mark("OperationalActuallyStarted");
-                    var qualified=await QualifyIntegrationCandidate(search,
+                    var qualified=await QualifyCandidateAsync(search,
                         postAction.Token).ConfigureAwait(false);
                     postAction.Mark("OperationalEvidenceAndLearningReturned");
                     try{progress?.Invoke(new(search.Endpoint,"PostActionQualification",

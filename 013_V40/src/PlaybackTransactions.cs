@@ -272,7 +272,7 @@ internal sealed class N3NativePlaybackPort(
     public bool StrongFenceCapability => WithReleaseProof(
         () => false, () => Info.Capable == 1);
 
-    public ManagedConnectionRetirement? ConnectionRetirement => WithReleaseProof(
+    public ManagedConnectionRetirement? ConnectionRetirement => WithReleaseProof<ManagedConnectionRetirement?>(
         () => new(Connection, true), () =>
         {
             N3Native.Check(N3Native.n3_connection(Context, 0, out var value));
@@ -307,7 +307,7 @@ internal sealed class N3NativePlaybackPort(
         Call(() => N3Native.Check(N3Native.n3_release(Context, (uint)lane, op)) == 1);
 
     public ManagedPublication Begin(ManagedLease lease, int totalFrames,
-        ReadOnlyMemory<float> initial, long tick) => Call(() =>
+        ReadOnlyMemory<float> initial, long tick) => Call<ManagedPublication>(() =>
         {
             var wire = new N3Native.Lease(lease);
             var pcm = initial.ToArray();

@@ -25,7 +25,7 @@ static partial class QuiescentRecoveryAudit
         var owners=new OwnerStore(Path.Combine(observed.StateDirectory,"owners")); var applicability=new Applicability(Path.Combine(observed.StateDirectory,"applicability"));
         using var platform=new WindowsPlatform(observed,owners,applicability,false,true,true);
         platform.AdmitUncommittedResources(review,created); platform.RequireSourceReady();
-        var current=(int)platform.State(review.Plan.Endpoint)==(int)EndpointContainmentState.Disabled?platform.ReadDisabled(review.Plan):platform.Read(review.Plan.Endpoint);
+        var current=(int)platform.State(review.Plan.Endpoint)==(int)EndpointState.Disabled?platform.ReadDisabled(review.Plan):platform.Read(review.Plan.Endpoint);
         Assess(review,failedDirectory,current,created,output);
     }
 }

@@ -15,7 +15,7 @@ internal static class Recovery
     Evidence.Require(Planner.ScopeHash(current) == review.CurrentScopeHash &&
       current.ExternalIntentSequence == review.ExternalIntentSequence &&
       platform.State(review.Endpoint) == review.CurrentState &&
-      review.CurrentState == HostileTreeState.Disabled, "Recovery current identity/state/intent CAS failed");
+      review.CurrentState == EndpointState.Disabled, "Recovery current identity/state/intent CAS failed");
     Evidence.Save(Path.Combine(output, "recovery-enable-started.json"), review);
     applicability.Retire(review.Endpoint, "Reviewed recovery enable", review.Operation);
     int hresult = platform.Visibility(review.Endpoint, true);

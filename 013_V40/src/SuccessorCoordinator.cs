@@ -17,7 +17,7 @@ sealed class SuccessorCoordinator
         var effect = result.Effect ?? throw new IOException("No direct effect: successor cannot be fabricated");
         // Require only the association independently proved by the receipt; public acquisition remains false.
         Evidence.Require(effect.PlanHash==review.PlanHash && effect.Operation==review.Plan.Id && effect.ActivationHash==Evidence.Digest(result.Activation) && result.Activation.Status=="COMPLETED_DIAGNOSTIC_NOT_ACQUIRED","Invalid local effect/activation authority");var pub=store.Publish(effect,review.Plan.Before.Owner);
-        timings.Mark("SuccessorPublication","observed");var current=platform.Read(effect.Endpoint) with {Owner=pub.Owner};var row=Presentation.Project(effect.Endpoint,pub.Owner,current.Contract.Device["state"].GetValue<int>());render(row);timings.Mark("Render","observed");
+        timings.Mark("SuccessorPublication","observed");var current=platform.Read(effect.Endpoint) with {Owner=pub.Owner};var row=Presentation.Project(effect.Endpoint,pub.Owner,current.Contract.Device["state"].GetValue<int>(),false,false);render(row);timings.Mark("Render","observed");
         var kindA7 = pub.Owner != null ? OperationKind.Remove : ForeignProcessing.Observe(current.Contract).Present ? OperationKind.Replace : OperationKind.Integrate;
         var baseline = kindA7 == OperationKind.Replace && nativeBaseline != null ? nativeBaseline(current) : (null, Array.Empty<FilePin>());
         var a7Baseline=baseline.State;

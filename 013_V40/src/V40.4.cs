@@ -68,7 +68,7 @@ internal static class EndpointInspection
             var input=Evidence.Read<WindowsInputs>(cls); var endpoint = input.QualifiedEndpoint; Core.GuidOf(endpoint);
             var owners=new OwnerStore(Path.Combine(input.StateDirectory,"owners")); var observations=new Applicability(Path.Combine(output,"observer",Core.GuidOf(endpoint)));
             var nativeInput = input with {}; nativeInput.EvidenceDirectory = Path.Combine(output, "native", Core.GuidOf(endpoint));
-            using var windows=new WindowsPlatform(nativeInput,owners,observations,execute:false,applyAudio:false,observeOnly:true);
+            using var windows=new WindowsPlatform(nativeInput,owners,observations,false,false,true);
             using var root=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64);
             var device=windows.Device(endpoint,CancellationToken.None,false);
             var effect=RegistryState.Read(root,Structural.Fx(endpoint)); var config=RegistryState.Read(root,Structural.Config(endpoint)); var com=RegistryState.Read(root,Structural.Com); var apo=RegistryState.Read(root,Structural.Apo); var properties=RegistryState.Read(root,EffectPolicyIntent.PropertiesPath(endpoint));

@@ -111,7 +111,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
         Trace("Context.InputsBegin",id);
         var inputs = Inputs(id) with { EvidenceDirectory = Path.Combine(StateDirectory, "engine-evidence", Core.GuidOf(id), Guid.NewGuid().ToString("N")) };
         Trace("Context.PlatformBegin",id);
-        var platform = new WindowsPlatform(inputs, new OwnerStore(Path.Combine(StateDirectory, "owners")), new Applicability(Path.Combine(StateDirectory,"applicability")), allowRelinquished: false, false, true);
+        var platform = new WindowsPlatform(inputs, new OwnerStore(Path.Combine(StateDirectory, "owners")), new Applicability(Path.Combine(StateDirectory,"applicability")), false, false, true);
         Trace("Context.PlatformEnd",id);
         try {
         var authorized = new OwnerStore(Path.Combine(StateDirectory, "owners")).Latest(id)?.Owner?.Shared.Dependencies ?? [];
@@ -155,7 +155,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
             state = owned.State; fresh = c.Platform.SourceReady && sequence == c.Platform.Source.SequenceFor(id);
         }
         var published = new FormalStore(StateDirectory).Current(state.Owner, EngineObservation.OwnerContractCurrent(state, recovery), fresh);
-        var stored = new DiagnosticStore(Path.Combine(StateDirectory, "diagnostics")).Last(id, operationalScope: true);
+        var stored = new DiagnosticStore(Path.Combine(StateDirectory, "diagnostics")).Last(id, functional: true);
         if (stored is not null)
         {
             ProcessIdentity? requester = null;
@@ -262,7 +262,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
     public IEndpointPlatform ActionPlatform(string id)
     {
         return new WindowsPlatform(Inputs(id) with { EvidenceDirectory = Path.Combine(StateDirectory, "engine-evidence", Guid.NewGuid().ToString("N")) },
-            new OwnerStore(Path.Combine(StateDirectory, "owners")), new Applicability(Path.Combine(StateDirectory,"applicability")), allowRelinquished: true, false, false);
+            new OwnerStore(Path.Combine(StateDirectory, "owners")), new Applicability(Path.Combine(StateDirectory,"applicability")), true, false, false);
     }
     /// <summary>Action platform that additionally admits the resources of an operation recovery authority.</summary>
     public IEndpointPlatform RecoveryPlatform(string id, OperationRecoveryAuthority? authority){var p=(WindowsPlatform)ActionPlatform(id);try{if(authority is not null)p.AdmitRecoveryResources(authority);return p;}catch{p.Dispose();throw;}}
@@ -354,7 +354,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
         lock (gate) { if (disposed) return; disposed = true; sources = contexts.Values.ToArray();callbacks=sourceCallbacks.ToArray(); timer = control; }
         // Explicit disable/root transition must remove pending callback authority and every native prepared/ACKed offer.
         RetireOwned([()=>discoveryWatch?.Dispose(),()=> timer?.DisposeAsync().AsTask().GetAwaiter().GetResult(),
-            ()=>Task.WhenAll(callbacks).GetAwaiter().GetResult(),..watchers.Select(w=>w.Dispose),
+            ()=>Task.WhenAll(callbacks).GetAwaiter().GetResult(),..watchers.Select(w=>(Action)w.Dispose),
             ()=>enrollment?.Dispose(),()=>{if(cww.TransportHost is null)transportHost.Dispose();},
             ..sources.SelectMany(c => (Action[])[c.Authority.Dispose, c.Platform.Dispose])]);
     }

@@ -17,6 +17,7 @@ internal sealed record WindowsInputs(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     FilePin? BindingRefresh = null)
 {
+    public string EvidenceDirectory { get; set; } = EvidenceDirectory;
     public bool FixtureBinding { get; init; }
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public FilePin? CandidateInstallation { get; init; }

@@ -17,7 +17,7 @@ internal static class BindingRefresh
  static void PinShape(FilePin pin)=>Evidence.Require(pin!=null&&!string.IsNullOrWhiteSpace(pin.Path)&&Path.IsPathFullyQualified(pin.Path)&&pin.Sha256?.Length==64&&pin.Sha256.All(Uri.IsHexDigit),"Malformed binding FilePin");
  internal static void Pin(FilePin pin){PinShape(pin);Evidence.Require(Evidence.FileHash(pin.Path).Equals(pin.Sha256,StringComparison.OrdinalIgnoreCase),"Binding dependency changed: "+pin.Path);}
  internal static void RequireBuild(string source,string target){Evidence.Require(source!=null&&target!=null,"Malformed diagnostic Windows metadata");}
- static FilePin[] Dependencies(FilePin source,WindowsDiscoveryInputs before,EngineCandidatePackage candidate,BindingEnvironment environment)=>[source,before.NativeProbe,before.NativeDll,new(candidate.AdapterPath,candidate.AdapterSha256),new(candidate.InstallationPath,candidate.InstallationSha256),environment.PolicyServer,environment.EnumeratorServer,].Distinct().ToArray();
+ static FilePin[] Dependencies(FilePin source,WindowsDiscoveryInputs before,EngineCandidatePackage candidate,BindingEnvironment environment)=>new FilePin[]{source,before.NativeProbe,before.NativeDll,new(candidate.AdapterPath,candidate.AdapterSha256),new(candidate.InstallationPath,candidate.InstallationSha256),environment.PolicyServer,environment.EnumeratorServer,}.Distinct().ToArray();
  internal static BindingRefreshPlan Prepare(FilePin source,EngineCandidatePackage candidate,string output,BindingEnvironment environment)
  {
   Pin(source);

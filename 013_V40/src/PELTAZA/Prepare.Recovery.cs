@@ -288,7 +288,7 @@ internal static class CreatedRegistryKeys
     /// same state except that the subtree's security is the value the
     /// recorded creation result named.
     /// </summary>
-    internal static ContractState Expected(Plan p, ContractState projected, string journalDirectory)
+    internal static ContractState Expected(Plan p, ContractState projected, string journalDirectory = null)
     {
         if (RetiresFx(p))
             return projected with { Snapshot = projected.Snapshot with { Fx = Evidence.Empty } };
