@@ -15,6 +15,52 @@ internal static class ContractRoles
 
 static class PostActivation
 {
+    /// <summary>
+    /// Checks the observed endpoint against the reviewed plan after (or during) activation: exact identity and
+    /// device state, every reviewed write at its projected value, created resources present (retired ones gone
+    /// at Final), no removal notice, and no unreconciled drift of a bound invariant.
+    /// </summary>
+    internal static PostActivationResult Evaluate(Plan p, CurrentState actual, string phase, int expectedState,
+        Notice[]? notices = null, ReconstructedResourceRetirement? recovery = null, string? resourceJournalPath = null)
+    {
+        var set = p.Postconditions ?? ContractRoles.For(p);
+        var expected = CreatedRegistryKeys.Expected(p, MutationProjection.Apply(p.Before.Contract, p.Mutation), resourceJournalPath);
+        bool sameDevice = RestoreStatus.SameDevice(p.Before.Contract.Device, actual.Contract.Device);
+        var device = (sameDevice ? actual.Contract.Device : expected.Device).DeepClone().AsObject();
+        device["state"] = expectedState;
+        expected = expected with { Device = device };
+        var checks = new List<InvariantResult>();
+        void Check(string name, bool satisfied, string reason) => checks.Add(new(name, satisfied, satisfied ? "Satisfied" : reason));
+        Check("EndpointIdentity", actual.Contract.Snapshot.Endpoint == p.Endpoint && sameDevice, "Endpoint identity differs from the reviewed endpoint");
+        Check("DeviceState", actual.Contract.Device["state"]?.GetValue<int>() == expectedState, $"Device state is not {expectedState}");
+        Check("FxKey", actual.Contract.Snapshot.Fx.Exists == expected.Snapshot.Fx.Exists, "FX key existence differs from the reviewed projection");
+        foreach (var e in p.Mutation.Values)
+        {
+            bool fx = e.Path == Structural.Fx(p.Endpoint);
+            var want = (fx ? expected.Snapshot.Fx : expected.Properties).Values.GetValueOrDefault(e.Name);
+            var have = (fx ? actual.Contract.Snapshot.Fx : actual.Contract.Properties).Values.GetValueOrDefault(e.Name);
+            Check("Write:" + e.Name, fx && !expected.Snapshot.Fx.Exists ? !actual.Contract.Snapshot.Fx.Exists || have == null : have == want,
+                "Reviewed write is not at its projected value");
+        }
+        foreach (var t in p.Mutation.Trees)
+            Check("Tree:" + t.Path, MutationVerification.EquivalentConfig(PriorGeneration.TreeAt(expected.Snapshot, t.Path), PriorGeneration.TreeAt(actual.Contract.Snapshot, t.Path)),
+                "Reviewed configuration tree differs from its projection");
+        foreach (var r in p.Mutation.Resources)
+        {
+            bool present = actual.Resources.Any(a => a.Path.Equals(r.Path, StringComparison.OrdinalIgnoreCase));
+            if (r.Action == "Create") Check("Resource:" + r.Path, present, "Created resource is absent");
+            else if (r.Action == "Retire" && phase == "Final") Check("Resource:" + r.Path, !present, "Retired resource remains");
+        }
+        if (recovery is not null)
+            Check("ReconstructedRetirement", recovery.Operation == p.Id, "Reconstructed retirement belongs to another operation");
+        var removed = notices?.FirstOrDefault(n => n.Endpoint == p.Endpoint && n.Kind is NoticeKind.Removed or NoticeKind.NotPresent);
+        Check("Source", removed is null, "Endpoint disappeared or source coverage failed during activation");
+        var drift = Drift(p, expected, actual, set, phase, false);
+        var unreconciled = drift.Where(d => d.Disposition is "UnknownRelevant" or "RecoveryRequired").ToArray();
+        Check("Invariants", unreconciled.Length == 0, "Unreconciled drift of bound invariants: " + string.Join(", ", unreconciled.Select(d => d.Path + "|" + d.Name)));
+        return new(p.Id, p.Endpoint, phase, expectedState, set, [.. checks], drift, actual);
+    }
+
     private static ObservedDrift[] Drift(Plan p, ContractState expected, CurrentState after, PostActivationInvariantSet set, string phase, bool compatible)
     {
         var before = Flatten(p.Before.Contract); var internalLifecycle=Flatten(expected); var available=Flatten(after.Contract);

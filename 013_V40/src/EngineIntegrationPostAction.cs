@@ -12,6 +12,7 @@ public abstract class EnginePostAction
  internal CancellationToken Token=>cancellation.Token;internal Task WaitForPublication()=>released.Task.WaitAsync(Token);
  internal void Mark(string phase){lock(gate)timing.Add(new(phase,Stopwatch.GetTimestamp(),DateTime.UtcNow));}
  internal void DisposeCancellation()=>cancellation.Dispose();
+ internal bool ContractMatches(EngineObservation o,bool sourceCurrent)=>o.State.Contract.Snapshot.Endpoint==Endpoint&&o.State.Owner is not null&&(!sourceCurrent||o.SourceCurrent);
 }
 public sealed class EngineIntegrationPostAction:EnginePostAction{internal EngineIntegrationPostAction(string endpoint,string operation,CancellationToken stop):base(endpoint,operation,stop){}public Task<EngineCandidateQualification> Completion{get;internal set;}internal override Task Retirement=>Completion;}
 public sealed class EngineOperationalPostAction:EnginePostAction{internal EngineOperationalPostAction(string endpoint,string operation,CancellationToken stop):base(endpoint,operation,stop){}public Task<EngineOperationalResult> Completion{get;internal set;}internal override Task Retirement=>Completion;}

@@ -114,7 +114,7 @@ public sealed partial class NorreVioEngine : IDisposable
             pins.AddRange(phaseFiles.Select(PinRecovery));
             string result2 = Path.Combine(pending.Item2, "result.json");
             if (File.Exists(result2)) pins.Add(PinRecovery(result2));
-            if (original.Plan.ProviderEviction != null) pins.Add(ForeignPrivateExecution.ReadRecorded(original, pending.Item2).Pin);
+            if (original.Plan.ProviderEviction != null) pins.Add(ForeignPrivateExecution.ReadRecorded(original, pending.Item2).File);
             var successor = original.Plan.Mutation.Resources.Any(r => r.Action == "Create")
                 ? OperationRecovery.Reconstruct(new(PinRecovery(originalFile), pending.Item2, "Engine adapter"), evidenceDirectory) : null;
             using var stranded = environment.RecoveryPlatform(id, successor);

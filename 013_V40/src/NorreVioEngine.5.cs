@@ -380,10 +380,10 @@ public sealed partial class NorreVioEngine : IDisposable
             var actionable = ImmutableArray.ToImmutableArray(endpoints.Values
                 .Where(e => scope is null || scope.Value.Contains(e.Published.Endpoint))
                 .Where(e => e.Observation.State.Owner is not null &&
-                    (PostOrderDispatch.TransportFacts(workflows.Values
+                    (PostOrderDispatch.TransportFacts(integrationPostActions.Values
                         .FirstOrDefault(wf => wf.ContractMatches(e.Observation, true)),
                         e.Observation, true) is TransportPreconditionFacts.PostOrderDispatchIsReady ||
-                    PostOrderDispatch.TransportFacts(workflows.Values
+                    PostOrderDispatch.TransportFacts(integrationPostActions.Values
                         .FirstOrDefault(wf => wf.ContractMatches(e.Observation, true)),
                         e.Observation, true) is TransportPreconditionFacts.OrdinaryDispatch))
                 .Select(e => e.Published.Endpoint));

@@ -308,9 +308,9 @@ public sealed partial class NorreVioEngine : IDisposable
         cancellation=linked.Token;
         try{
             var members=await Task.WhenAll(GetEndpoints()
-                .Where(endpoint=>endpoint.InputCapabilities!=null&&
-                    (scope==null||scope.Contains(endpoint.Id,StringComparer.Ordinal))).ToArray()
-                .Select(endpoint=>TestSample(endpoint.Id,quietConfirmed,cancellation))).ConfigureAwait(false);
+                .Where(endpoint=>Observation(endpoint.Endpoint)?.InputCapabilities!=null&&
+                    (scope==null||scope.Contains(endpoint.Endpoint,StringComparer.Ordinal))).ToArray()
+                .Select(endpoint=>TestSample(endpoint.Endpoint,quietConfirmed,cancellation))).ConfigureAwait(false);
             return new(members.ToImmutableArray(),FormalOverlap.Measured(members),
                 "EXACT_PER_ENDPOINT_FORMAL_RESULTS");}
         finally{lock(gate)formalGroups.Remove(retired.Task);retired.TrySetResult();}

@@ -78,6 +78,11 @@ internal sealed record CandidateClassMigration(FilePin Witness,CandidateInstalla
             Dependencies=before.Shared.Dependencies.Concat(classTransaction.Dependencies).Distinct().ToArray(),Consumers=before.Shared.Consumers},before.Shared.Consumers);
         return new(witness,target,shared);
     }
+    /// <summary>A class-B owner keeps its published migration revision while the observed surface is that same package.</summary>
+    internal static SharedRevision RetainedShared(EndpointOwner? owner, SharedRevision observed) =>
+        owner?.Shared is { Parent: not null } retained && CandidateProfile.OwnerClass(owner)=="{08599fd6-4a89-4b97-b9c9-75402589dc70}"
+            && retained.DllPath==observed.DllPath && string.Equals(retained.DllHash,observed.DllHash,StringComparison.OrdinalIgnoreCase)
+            ? retained with { Consumers=observed.Consumers } : observed;
     internal static CandidateInstallation Read(FilePin witness) {
         Evidence.Require(Evidence.FileHash(witness.Path)==witness.Sha256,"Installation witness changed");
         CandidateInstallation value=Evidence.Read<CandidateInstallation>(witness.Path);

@@ -294,7 +294,7 @@ static class MutationProjection
             {
                 Evidence.Require(prior is not null && e.Path == PriorGeneration.Config(s.Snapshot.Endpoint),
                     "Out-of-scope tree mutation");
-                prior = prior.Value with { Config = e.After };
+                prior = prior with { Config = e.After };
             }
         return s with { Snapshot = s.Snapshot with { Fx = fx, Config = config, PriorProvider = prior }, Properties = props };
     }

@@ -173,7 +173,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
                 NativeBaselineFor(state, c.Inputs) ?? throw new IOException("Exact canonical native restoration baseline is unavailable; external attachments alone do not establish a safe foreign replacement condition"));
         }
         var observation = new EngineObservation(state,fresh,c.Authority.Current&&state.Shared.Provenance is not ProvenanceKind.Unattributed,recovery,new Applicability(Path.Combine(StateDirectory,"applicability")).Current(id),c.Platform.Source.Continuity,published,stored,false)
-        {InputCapabilities=new EngineInputCapabilities(c.Inputs.IpcPayload is not null,actionAuthority,inputCapabilities.Classes,inputCapabilities.Commit,restorationIntegrity,c.Inputs.CandidateInstallation is { } display&&CandidateClassMigration.Read(display).Class=="{08599fd6-4a89-4b97-b9c9-75402589dc70}"),
+        {InputCapabilities=new EngineInputCapabilities(c.Inputs.IpcPayload is not null,actionAuthority,inputCapabilities.Operations,inputCapabilities.BindingBlocker,restorationIntegrity,c.Inputs.CandidateInstallation is { } display&&CandidateClassMigration.Read(display).Class=="{08599fd6-4a89-4b97-b9c9-75402589dc70}"),
             RecoveryPresentation=recovery=="None"?EngineReviewText.RecoveryState(new(id,"None",null,"None","No unresolved operation"),"Engine.Recovery.Reason.None"):EngineRecoveryPresentation.Read(StateDirectory,id,state.Contract.Device["state"]?.GetValue<int>())};
         Trace("Observation.FinalLockRequest",id);lock(gate) {Trace("Observation.FinalLockAcquired",id);current[id]=observation;
         observedSequences[id]=sequence; UpdateBinding(id); enrollment?.Pump(); var admission = Participation.Structural(Current(id), perVoice:true);

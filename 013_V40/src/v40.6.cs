@@ -160,6 +160,18 @@ internal static class WindowsDiscovery
         }
     }
 
+    /// <summary>Present capture endpoints (active, disabled or unplugged) inside the discovery scope.</summary>
+    internal static IEnumerable<string> Enumerate(WindowsDiscoveryInputs input)
+    {
+        using var enumerator = new MMDeviceEnumerator();
+        var ids = new List<string>();
+        foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Capture,
+            DeviceState.Active | DeviceState.Disabled | DeviceState.Unplugged))
+            using (device) ids.Add(device.ID);
+        return ids.Where(id => input.CaptureScope is null || input.CaptureScope.Contains(id, StringComparer.Ordinal))
+            .Order(StringComparer.Ordinal).ToArray();
+    }
+
     internal static WindowsInputs Bind(
         WindowsDiscoveryInputs input, string id, string stateDirectory,
         bool currentEndpointBinding = false, bool allowFixtureBinding = false)
