@@ -155,6 +155,23 @@ internal static bool SystemComponent(string binary){
  }
 internal static bool ForeignApoRegistered(string clsid){using var root=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64);return RegistryState.Read(root,$"SOFTWARE\\Classes\\AudioEngine\\AudioProcessingObjects\\{clsid}").Exists;}
 public ResourceAuthority[] Resources(string id)=>ObserveResources(id,false);
+/// <summary>Resources now present for the endpoint: its owner's, this operation's created and its borrowed ones, each
+/// returned as its recorded authority while the file still has that exact identity, length and body, otherwise as an
+/// unattributed observation. A presentation read skips files it cannot observe.</summary>
+ResourceAuthority[] ObserveResources(string id,bool presentation){
+ var known=(owners.Latest(id)?.Owner?.Resources??[]).Concat(created.Values).Concat(inputs.BorrowedResources)
+  .GroupBy(r=>r.Path,StringComparer.OrdinalIgnoreCase).Select(g=>g.Last()).ToArray();
+ var result=new List<ResourceAuthority>();
+ foreach(var r in known){
+  if(!File.Exists(r.Path))continue;
+  ResourceFileObservation o;
+  try{o=IpcResources.ObserveExact(r.Path);}
+  catch(Exception e)when(presentation&&e is IOException or System.ComponentModel.Win32Exception or UnauthorizedAccessException){continue;}
+  bool same=o.Length==r.Length&&o.StableHash==r.StableHash&&(r.FileIdentity is null||o.FileIdentity==r.FileIdentity);
+  result.Add(same?r:new ResourceAuthority(r.Path,ProvenanceKind.Unattributed,o.StableHash,o.Length,"",null,o.FileIdentity));
+ }
+ return [.. result.OrderBy(r=>r.Path,StringComparer.OrdinalIgnoreCase)];
+}
 internal static IPolicyConfig AcquirePolicy(){object? instance=null;try{instance=Activator.CreateInstance(Type.GetTypeFromCLSID(new("870af99c-171d-4f9e-af0d-e63df40c2bc9"),true)!)!;return instance as IPolicyConfig??throw new InvalidCastException("Required IPolicyConfig IID is unavailable");}catch{if(instance!=null&&Marshal.IsComObject(instance))Marshal.ReleaseComObject(instance);throw;}}
 internal static bool PreflightCore(WindowsInputs input,ActivationStrategy strategy,Func<int> defaults,Action sourceReady,Func<IPolicyConfig> acquire,out IPolicyConfig? selected,out string reason){
  selected=null;try{
