@@ -148,7 +148,7 @@ static class WindowsPlayback
             const long playback = 1;
             var runs = instances.Select(instance => new PlaybackRun(
                 playback, start, pcm.Length,
-                new((Facts(gate.Endpoint), new NativePlaybackPort(instance, TransportIdentity.From(instance, binding)))),
+                [(Facts(gate.Endpoint), new NativePlaybackPort(instance, TransportIdentity.From(instance, binding)))],
                 diagnostics)).ToArray();
             Evidence.Require(runs.All(run => run.Participation.Members.Any(member => member.Active)), "Native admission failed before PCM");
             timings.Mark("PlaybackTransportAdmitted", "observed");
