@@ -118,7 +118,7 @@ internal sealed class IntentStore(string stateDirectory)
 
 internal sealed class RecipePersistenceException(string message, Exception cause)
     : IOException(message, cause);
-internal static class KnowledgeLearning
+internal static partial class KnowledgeLearning
 {
     internal static ResolutionDecision CommittedDecision(string state, EndpointOwner owner)
     {
@@ -133,7 +133,7 @@ internal static class KnowledgeLearning
             ["evidence"]?.GetValue<string>()
             ?? throw new IOException("Committed operation evidence location absent");
         var review = Evidence.Read<Review>(Path.Combine(evidenceLocation, "review.json"));
-        Planner.Verify(review, verified: true);
+        Planner.Verify(review, filePins: true);
         Evidence.Require(
             review.Plan.Id == latest.Operation &&
             review.Plan.Endpoint == owner.Endpoint &&
