@@ -4,7 +4,7 @@ public record EngineActionResult(string Endpoint, string Operation, string Statu
 
 public record EngineBatchTarget(NorreVioEngine Engine, string Endpoint);
 public record EngineBatchExecutionMember(string Endpoint, string Operation, string Outcome, string Reason, EngineActionResult Result);
-public record EngineBatchExecution(string Batch, System.Collections.Generic.IReadOnlyList<EngineBatchExecutionMember> Members);
+public record EngineBatchExecution(string Batch, System.Collections.Generic.IReadOnlyList<EngineBatchExecutionMember> Members) { public System.Collections.Generic.IReadOnlyList<EngineBatchExecutionMember> Members { get; set; } = Members; }
 public record EngineBatchMember(string Endpoint, string Outcome, string Reason, EngineActionResult Action, EngineIntegrationOutcome Integration)
 {
     public string Disposition { get; init; }
