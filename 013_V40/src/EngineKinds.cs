@@ -7,7 +7,7 @@ public enum OperationKind { Integrate, ReAdapt, Replace, Remove, Forget, Repair,
 public enum EngineStructuralKind { Integrate, Remove, ReAdapt, Replace, Forget }
 
 /// <summary>What one source notice tells. Existence..PropertyChange are the structural endpoint notices.</summary>
-public enum NoticeKind { Existence, Added, Removed, NotPresent, State, Default, Topology, Vanished, Capability, Lifecycle, Property, PropertyChange, Unavailable, Transport, Metadata, Authority, NamespaceChanged, SourceFailure, SourceRecovered, RegistryEvent, SessionEvent }
+public enum NoticeKind { Existence, Added, Removed, NotPresent, State, Default, DefaultChanged, Topology, Vanished, Capability, Lifecycle, Property, PropertyChange, Unavailable, Transport, Metadata, Authority, NamespaceChanged, SourceFailure, SourceRecovered, RegistryEvent, SessionEvent }
 
 /// <summary>The family of facts an endpoint's truth is pending on.</summary>
 public enum FactKind { Structural, Runtime, Ownership, Intent, Operational, Recovery }
