@@ -6,7 +6,6 @@ using System.Buffers;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
-using NorreVio.Core.Audio;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using DomainModifiers = NorreVio.Core.Domain.Modifiers;

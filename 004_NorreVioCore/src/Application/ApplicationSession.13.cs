@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Threading.Channels;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Hotkeys;
 
 namespace NorreVio.Core.Application;
 

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Runtime.InteropServices;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Infrastructure;
 
 namespace NorreVio.Core.Application;
 

@@ -1,14 +1,8 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using NorreVio.Core.Assets;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Gameplay;
-using NorreVio.Core.Profiles;
-using NorreVio.Core.Services;
-using NorreVio.Core.Settings;
-using ModelAsset = NorreVio.Core.Domain.Asset;
 
 namespace NorreVio.Core.Application;
 

@@ -1,6 +1,5 @@
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.PortableMediaContainer;
 using System.Buffers;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Narration;
 
 namespace NorreVio.Core.Application;
 

@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using static NorreVio.Core.Domain.ConfigurationValidation;
-using static NorreVio.Core.Domain.Profile8Controls;
 
 namespace NorreVio.Core.Application;
 

@@ -1,9 +1,6 @@
 using System.Collections.Immutable;
-using NorreVio.Core.Audio;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Foundation;
-using NorreVio.Core.Persistence;
 
 namespace NorreVio.Core.Application;
 

@@ -1,16 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using NorreVio.Core.ConfigurationIo;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Engine;
-using NorreVio.Core.Imports;
-using NorreVio.Core.Profiles;
-using NorreVio.Core.Registry;
-using NorreVio.Core.Runtime;
 using ConfigurationBindingConflict = NorreVio.Core.Domain.ConfigurationValidation.BindingConflict;
-using EngineCommand = NorreVio.Core.Engine.EngineCommand;
-using UiApplyPipeline = NorreVio.Core.Engine.UiApplyPipeline;
 
 namespace NorreVio.Core.Application;
 

@@ -1,9 +1,6 @@
 namespace NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Persistence;
-using NorreVio.Core.Reporting;
-using NorreVio.Core.Primitives;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;

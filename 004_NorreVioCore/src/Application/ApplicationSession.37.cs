@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using NorreVio.Core.Application.Commands;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using ApplicationTask = System.Threading.Tasks.Task;

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Diagnostics;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Platform;
 namespace NorreVio.Core.Application;
 
 public sealed partial class ApplicationSession

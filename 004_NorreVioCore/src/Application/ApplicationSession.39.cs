@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using NorreVio.Core.Authoring;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 

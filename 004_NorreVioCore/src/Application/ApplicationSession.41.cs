@@ -1,9 +1,7 @@
 using System.Collections.Immutable;
 using System.Linq;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Authoring;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Persistence;
 
 namespace NorreVio.Core.Application;
 

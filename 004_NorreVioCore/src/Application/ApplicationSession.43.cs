@@ -3,10 +3,8 @@ using System.Runtime.CompilerServices;
 
 namespace NorreVio.Core.Application;
 
-using NorreVio.Core.Audio.Observability;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Messages;
 
 /// <summary>
 /// Owns in-memory application state and admits, orders, rejects, and retains transactions.

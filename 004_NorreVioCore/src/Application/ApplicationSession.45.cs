@@ -3,7 +3,6 @@ using System.Buffers;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Diagnostics;
 using NorreVio.Core.Domain;
 
 namespace NorreVio.Core.Application;

@@ -1,6 +1,5 @@
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Validation;
 using System;
 using System.Collections.Generic;
 using System.Collections.Immutable;

@@ -1,7 +1,5 @@
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Infrastructure;
-using NorreVio.Core.Persistence;
 using System.Collections.Immutable;
 using System.Linq;
 using System.Threading;

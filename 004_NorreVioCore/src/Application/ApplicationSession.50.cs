@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using NorreVio.Core.Application.RuntimeBackends;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 

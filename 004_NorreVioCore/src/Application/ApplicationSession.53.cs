@@ -1,11 +1,7 @@
 using System.Collections.Immutable;
-using NorreVio.Core.Audio;
-using NorreVio.Core.Configuration;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.ConfigurationValidation;
-using NorreVio.Core.Persistence;
-using NorreVio.Core.Runtime;
+using static NorreVio.Core.Domain.ConfigurationValidation;
 
 namespace NorreVio.Core.Application;
 

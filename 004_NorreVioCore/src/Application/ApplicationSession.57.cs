@@ -1,14 +1,7 @@
 using System.Buffers;
 using System.Collections.Immutable;
-using NorreVio.Core.Audio;
-using NorreVio.Core.AudioProcessing;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Conversions;
-using NorreVio.Core.Fingerprint;
-using NorreVio.Core.Observability;
-using NorreVio.Core.Profile6;
-using NorreVio.Core.Engines;
 
 namespace NorreVio.Core.Application;
 

@@ -1,8 +1,6 @@
 using System.Collections.Immutable;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Playback;
-using NorreVio.Core.Results;
 
 namespace NorreVio.Core.Application;
 

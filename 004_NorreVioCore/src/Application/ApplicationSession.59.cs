@@ -1,9 +1,5 @@
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Context;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Interpretation;
-using NorreVio.Core.Localization;
-using NorreVio.Core.Settings;
 using System.Collections.Immutable;
 
 namespace NorreVio.Core.Application;

@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading.Channels;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using DomainActionRow = NorreVio.Core.Domain.ActionRow;
 
 namespace NorreVio.Core.Application;
 

@@ -1,7 +1,5 @@
 using System.Runtime.ExceptionServices;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Persistence;
-using NorreVio.Core.Routing;
 
 namespace NorreVio.Core.Application;
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Contracts.Events;
 using NorreVio.Core.Domain;
 
 namespace NorreVio.Core.Application;

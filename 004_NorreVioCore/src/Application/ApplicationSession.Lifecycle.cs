@@ -1,11 +1,5 @@
-using NorreVio.Core.Audio;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Diagnostics;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Hotkeys;
-using NorreVio.Core.Lifecycle;
-using NorreVio.Core.Persistence;
-using NorreVio.Core.Platform;
 
 namespace NorreVio.Core.Application;
 

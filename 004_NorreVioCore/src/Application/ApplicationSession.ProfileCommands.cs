@@ -1,5 +1,4 @@
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Diagnostics;
 using NorreVio.Core.Domain;
 using System.Collections.Immutable;
 

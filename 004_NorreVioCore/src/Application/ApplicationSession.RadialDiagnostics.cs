@@ -1,7 +1,5 @@
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Diagnostics;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Navigation;
 using System.Threading.Channels;
 
 namespace NorreVio.Core.Application;

@@ -1,6 +1,5 @@
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Navigation;
 
 namespace NorreVio.Core.Application;
 

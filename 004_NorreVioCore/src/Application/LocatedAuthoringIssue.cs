@@ -1,6 +1,6 @@
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.ConfigurationValidation;
+using static NorreVio.Core.Domain.ConfigurationValidation;
 
 namespace NorreVio.Core.Application;
 

@@ -2,8 +2,6 @@ using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Infrastructure;
-using NorreVio.Core.Ports;
 
 namespace NorreVio.Core.Application;
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Immutable;
-using NorreVio.Core.Profiles;
 
 namespace NorreVio.Core.Application;
 
