@@ -29,11 +29,6 @@ public sealed partial class ApplicationSession {
 
     private sealed record AppearanceWrite(AppearanceFieldPath Path, Func<ProfileAppearance, object> Read, Func<ProfileAppearance, ProfileAppearance> Apply, object Value);
 
-    private sealed record AppearanceProblem(
-        AppearanceDisposition Disposition,
-        string Detail,
-        ImmutableArray<AppearanceFieldPath> Conflicts = default,
-        PresentationText? Presentation = null);
 
     private abstract record InputTarget;
 

@@ -217,12 +217,5 @@ public sealed partial class ApplicationSession
 
     private sealed record InactiveAppearance(ProfileWorkspaceToken Workspace, PageContextToken Page);
 
-    private sealed partial record InputContextState(
-        string Semantics, Guid? Profile, Guid? Page, Guid Group,
-        long PageGeneration, long ProfileIntent, long InteractionIntent,
-        bool Interaction, bool Transition, bool ProfileTransition, bool Unavailable, bool Closing, long RadialGeneration,
-        ProfileBehavior Behavior, OverlayStyle? Style, OverlayHostToken Host,
-        OverlayHostAvailability HostAvailability, long OverlayRequestSequence,
-        bool PageEligible, Guid? InputSource, bool MouseAvailable, bool ReportingSuspended);
 
 }

@@ -15,13 +15,6 @@ namespace NorreVio.Core.Application;
 
 public sealed partial class ApplicationSession
 {
-    private sealed record OrdinaryDeadline(
-        OrdinaryPresentation Presentation,
-        long Renewal,
-        long Start,
-        long DurationTicks,
-        OverlayStyle? ResetOnlyStyle,
-        long PageGeneration);
 
     private sealed record DesktopAppearanceEntry(
         PageContextToken Page,
