@@ -81,29 +81,7 @@ public sealed partial class ApplicationSession
         if (restorationRefreshSequence == long.MaxValue) { restorationDiagnostic = "Restoration request generation is exhausted."; return; }
         var refresh = restorationRefreshSequence = checked(restorationRefreshSequence + 1);
         var visible = rememberedOverlayVisibility;
-        var task = Task.Run(async () =>
-        {
-            var state = await restorationStore!.RefreshStateAsync(lifetime.Token).ConfigureAwait(false);
-            SettingsAvailability? availability = null;
-            try { availability = await settingsStore!.ObserveSettingsAvailabilityAsync(lifetime.Token).ConfigureAwait(false); } catch { }
-            lock (gate)
-            {
-                if (closing || lifetime.IsCancellationRequested || refresh != restorationRefreshSequence
-                    || context != restorationContext || !SlotReady(out var slot) || slot != context.Target)
-                    return;
-                if (SettingsLifecycleContext != context.SettingsLifecycleContext || state.WritableServerGeneration != context.ServerGeneration
-                    || state.Root != context.Root?.TypedPath || state.ActiveSlot != context.Target || state.ActiveProfile != context.ProfileId)
-                { var restored = RestorationContext(state); if (Settings4Enabled) Defer(restored, operatingState, true); else TrackRestorationIntent(restored); return; }
-                if (availability is not { } current || restorationRequests.Count >= MaximumRestorationRequests)
-                { MarkRestoration(state, RestorationResultClassification.Deferred, false); return; }
-                var request = new RestorationRequest(Guid.NewGuid(), state.ActiveProfile!.Value, context.StartupAckGeneration, context.ContextGeneration,
-                    ++restorationIdleGeneration, state.ActivationAttemptGeneration, state.ServerRuntimeId!.Value, state.WritableServerGeneration!.Value,
-                    state.ActiveSlot, current.SettingsRevision, context.ProfileRevision, state.ActivationDependencyRevision,
-                    visible.Enabled || gameplayPlaybacks.Count > 0, autosaveDurablePending, context);
-                restorationRequests[request.RequestId] = request;
-                Publish(); _ = RunRestorationAsync(request, lifetime);
-            }
-        });
+        var task = Task.Run(() => ConfirmRestorationIntentAsync(refresh, context, operatingState!, visible));
         TrackValidation(task, context.ProfileId);
     }
     private void ProfileSaveChanged(Guid id, Durability durability)

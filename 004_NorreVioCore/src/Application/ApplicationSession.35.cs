@@ -230,7 +230,7 @@ public sealed partial class ApplicationSession
         IAudioRecordingService? recording = null)
     {
         var opened = await OpenProfile8Async(audio, profiles, settings, ptt, cancellation,
-            recording, restorationProjection: true).ConfigureAwait(false);
+            recording).ConfigureAwait(false);
         if (opened.Session is not { } session)
             return new(opened, ImmutableDictionary<Guid, ProfileMigrationResult>.Empty,
                 new RestorationEvaluation(RestorationEligibility.Unavailable), null, null);
@@ -248,8 +248,8 @@ public sealed partial class ApplicationSession
         ArgumentNullException.ThrowIfNull(migrateRegisteredProfile);
         if (profiles is IProfile8ApplicationStore successor8 && successor8.Profile8ApplicationEnabled)
         {
-            return new(await OpenProfile8Async(audio, successor8, settings, ptt, cancellation, recording,
-                    restorationProjection: true).ConfigureAwait(false),
+            return new(await OpenProfile8Async(audio, successor8, settings, ptt, cancellation, recording
+                    ).ConfigureAwait(false),
                 ImmutableDictionary<Guid, ProfileMigrationResult>.Empty,
                 new RestorationEvaluation(RestorationEligibility.Unavailable), null, null);
         }
@@ -266,8 +266,7 @@ public sealed partial class ApplicationSession
                 new RestorationEvaluation(RestorationEligibility.Unavailable), null, null);
         }
         var opened = await OpenCoreAsync(audio, profiles, settings, ptt, cancellation, recording,
-            restorationProjection: true,
-            migrateProfile6: migrateRegisteredProfile, successor: false).ConfigureAwait(false);
+            migrateProfile6: migrateRegisteredProfile, successorLifecycle: true).ConfigureAwait(false);
         if (opened.Session is not { } session)
             return new(opened, ImmutableDictionary<Guid, ProfileMigrationResult>.Empty,
                 new RestorationEvaluation(RestorationEligibility.Unavailable), null, null);

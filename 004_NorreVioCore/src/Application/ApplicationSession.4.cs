@@ -253,7 +253,7 @@ public sealed partial class ApplicationSession
                 var consumersReady = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 saves[id].Delete(consumersReady.Task);
                 Publish();
-                InertTerminalRetirement? hostRetirement = claimed ? PendingTerminalRetirement() : null;
+                OverlayRetirementReceipt? hostRetirement = claimed ? PendingTerminalRetirement() : null;
                 var work = profileDeletions[id] = TrackInteraction(() => CompleteProfileDeletionAsync(
                     id, active, capturedWorking, capturedEffective, capturedContext, deletionClaim,
                     editingExit, interactionExit, affected, retiring, consumersReady, hostRetirement));

@@ -5,7 +5,7 @@ using System.Collections.Immutable;
 namespace NorreVio.Core.Application;
 
 public sealed partial class ApplicationSession {
-  private async Task<(RestorationEvaluation Evaluation, ApplicationCommandResult? Result, ApplicationCommandResult? HideResult)> RestoreStartupAsync(CancellationToken cancellation) {
+  private async Task<(RestorationEvaluation evaluation, ApplicationCommandResult? reactivation, ApplicationCommandResult? clear)> RestoreStartupContextAsync(CancellationToken cancellation) {
     var initial = this.settings;
     var context = restorationContext;
     var inputIntent = profileIntentSequence;
@@ -28,12 +28,12 @@ public sealed partial class ApplicationSession {
     try {
       evaluation = Profile8LifecycleEnabled
         ? await RestorationEvaluator.EvaluateVersionedAsync(
-            initial, settingsSaved, store,
+            initial, settingsSaved, (IRestorationProfileStore)store,
             overlayHostAvailability == OverlayHostAvailability.Available,
             LoadSuccessorReadinessAsync, () => Attached(inputIntent), cancellation)
           .ConfigureAwait(false)
         : await RestorationEvaluator.EvaluateAsync(
-            initial, settingsSaved, store,
+            initial, settingsSaved, (IRestorationProfileStore)store,
             overlayHostAvailability == OverlayHostAvailability.Available,
             LoadReadinessAsync, () => Attached(inputIntent), cancellation)
           .ConfigureAwait(false);
@@ -62,7 +62,7 @@ public sealed partial class ApplicationSession {
       var restore = new StartupActivation(
         initial, context, evaluation.Evidence,
         initial.RestoreIntent.OverlayVisible, cancellation);
-      restoreTask = TrackInteraction(() => StartActivationAsync(ref intent, restore));
+      restoreTask = TrackInteraction(() => ActivateCoreAsync(id, intent, restore));
     }
     bool activated;
     try { activated = await restoreTask.ConfigureAwait(false); } catch (Exception error) when (error is not OutOfMemoryException) {
@@ -86,5 +86,29 @@ public sealed partial class ApplicationSession {
         activationResult.Current.ContextGeneration)
       .ConfigureAwait(false);
     return (evaluation, activationResult, visibility);
+
+    bool Attached(long intent) {
+      lock (gate) return !closing && !cancellation.IsCancellationRequested && ReferenceEquals(settings, initial)
+        && restorationContext == context && profileIntentSequence == intent && activeProfile is null && protectiveClear is null;
+    }
+    Task<bool> LoadSuccessorReadinessAsync(CompleteApplicationProfile full) {
+      lock (gate) {
+        ProfileDocument? successor = null;
+        var ready = full.Profile8 is not null && effectiveProfiles.TryGetValue(full.Content.Id, out successor)
+          && CompleteProfile(successor) is { } active && SameCompleteProfile(active, full, true)
+          && !unavailableEffectiveProfiles.Contains(full.Content.Id) && ConfigurationValidation.Error(successor, settings) is null;
+        return Task.FromResult(ready && (initial.RestoreIntent?.OperatingMode is ProfileOperatingMode.Play or ProfileOperatingMode.Work
+          || SuccessorEligibilityError(successor!) is null));
+      }
+    }
+    Task<bool> LoadReadinessAsync(Profile6Document full) {
+      lock (gate) {
+        ProfileDocument? successor = null;
+        var ready = effectiveProfiles.TryGetValue(full.Content.Id, out successor) && Complete6(successor) is { } active
+          && SameProfile6(active, full, true) && !unavailableEffectiveProfiles.Contains(full.Content.Id)
+          && ConfigurationValidation.Error(successor, settings) is null;
+        return Task.FromResult(ready && SuccessorEligibilityError(successor!) is null);
+      }
+    }
   }
 }

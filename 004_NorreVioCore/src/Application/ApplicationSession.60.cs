@@ -3,7 +3,7 @@ using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 namespace NorreVio.Core.Application;public sealed partial class ApplicationSession
 {
- async Task<DocumentWrite>SaveFull7(ProfileSaveSnapshot snapshot,PendingCoverSave? coverSave)
+ async Task<DocumentWrite>SaveCompleteProfileSnapshotAsync(ProfileSaveSnapshot snapshot,PendingCoverSave? coverSave=null)
  {CompleteApplicationProfile? profile=snapshot.Full;if(profile is null)return await store.SaveAsync(snapshot.Content).ConfigureAwait(false);CompleteProfilePersistence c;
   lock(gate)if(!ReferenceEquals(snapshot.Content,profile.Content)||!profile6Persistence.TryGetValue(profile.Content.Id,out c!)||!ProfileSaveContextCurrent(snapshot,c)||c.Durable.FormatVersion!=profile.FormatVersion)return PortabilityResultPresentation.Document(new DocumentWrite(CommitOutcome.NotCommitted,"The captured complete Profile save context has retired."),"Persistence.CompleteSave.RetiredContext");
   CompleteProfileEvidence? evidence=null;try{evidence=await ReadCompleteProfileEvidenceAsync(profile).ConfigureAwait(false);}catch(Exception ex)when(ex is not OutOfMemoryException){lock(gate)if(ProfileSaveContextCurrent(snapshot,c)){c.CurrentConfirmed=false;c.Detail=$"Profile{profile.FormatVersion} reconciliation unavailable: {ex.Message}";}return PortabilityResultPresentation.Document(new DocumentWrite(CommitOutcome.Uncertain,$"Profile{profile.FormatVersion} reconciliation unavailable: {ex.Message}"),"Persistence.CompleteSave.ReconciliationUnavailable",profile.FormatVersion.ToString(CultureInfo.InvariantCulture),ExceptionPresentation.For(ex));}

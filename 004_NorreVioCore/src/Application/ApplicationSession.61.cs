@@ -7,7 +7,7 @@ namespace NorreVio.Core.Application;
 public sealed partial class ApplicationSession
 {
     /// <summary>Releases the single process-lifetime audio session after owned jobs finish.</summary>
-    public async Task<ShutdownResult> ShutdownAsync(Task[] work)
+    private async Task<ShutdownResult> ShutdownCoreAsync(Task[] work)
     {
         var errors = ImmutableArray.CreateBuilder<string>();
         try

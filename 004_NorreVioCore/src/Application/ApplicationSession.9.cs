@@ -152,7 +152,7 @@ public sealed partial class ApplicationSession
                 request.Claim = ClaimProfileTransition(ProfileTransitionReason.Deactivation, activeProfile, operationId);
                 clear = activeProfile is null ? BeginInactiveRestorationClear(restorationContext, cancellation) : BeginOrRenewRestorationClear(restorationContext, cancellation); request.Result = DeactivationPresentation.Carry(request.Result, request.Result with { SettingsOperation = clear });
                 Publish();
-                this.TrackInteraction(() => CompleteDeactivationAsync(request, clear));
+                this.TrackInteraction(() => DeactivateContextAsync(request, clear));
                 return request.Finished.Task;
             }
             catch (Exception ex) when (ex is not OutOfMemoryException) { return FinishDeactivation(request, ex is OverflowException ? DeactivateDisposition.Overflow : DeactivateDisposition.Conflict, ex is OverflowException ? DeactivateDiagnosis.Overflow : ex is OperationCanceledException ? DeactivateDiagnosis.Cancelled : DeactivateDiagnosis.RestorationWaitAborted, NorreVio.Core.Contracts.ExceptionPresentation.For(ex)); }
