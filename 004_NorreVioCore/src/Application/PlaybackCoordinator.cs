@@ -79,6 +79,26 @@ public sealed partial class PlaybackCoordinator : IPlaybackActivation
                 return release = PlaybackCoordinator.Collect(operations);
             }
         }
+
+        /// <summary>Keeps the successor's keys owned while predecessors with the same binding hand over.</summary>
+        public void Include(ImmutableArray<PlaybackRequest> predecessors)
+        {
+            lock (owner.gate)
+            {
+                if (!Applies || owner.closed) return;
+                foreach (var request in predecessors)
+                {
+                    if (request.Preview || request.PttBinding != successor.PttBinding ||
+                        Outgoing.ContainsKey(request.OperationId)) continue;
+                    Outgoing[request.OperationId] = (request, owner.demands.GetValueOrDefault(request.OperationId));
+                }
+                foreach (var scan in BindingKeys(successor.PttBinding!))
+                {
+                    if (!owner.keys.TryGetValue(scan, out var key)) owner.keys.Add(scan, key = new(scan));
+                    if (key.Preservations.Add(this)) Keys.Add(key);
+                }
+            }
+        }
     }
 
     public event Action<ImmutableArray<Guid>, string>? Failed;
