@@ -26,5 +26,7 @@ public enum TriggerDisposition
 	TemporarilyReserved,
 	InteractionDisabled,
 	Command,
-	OverlayNotPresented
+	OverlayNotPresented,
+	RadialOpened,
+	RadialUnavailable
 }

@@ -44,5 +44,7 @@ public enum AuthoringIssueCode
 	SaveFailed,
 	OperationFailure,
 	GameplayDurationExceeded,
-	GameplayProcessingFailed
+	GameplayProcessingFailed,
+	ValidationFailed,
+	VariantIneligible
 }

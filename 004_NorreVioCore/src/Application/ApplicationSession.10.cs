@@ -56,7 +56,7 @@ public sealed partial class ApplicationSession
         var distinctFailures = failures.DistinctBy(e => e.Canonical).ToArray();
         var detail = failures.Count != 0 ? PresentationText.Text("Deactivation.Detail.CleanupFailed", "Profile is inactive; cleanup failed or is uncertain: " + string.Join("; ", distinctFailures.Select(e => e.Canonical)), new PresentationTextSequence("; ", [.. distinctFailures.Cast<object>()])) :
             joined ? PresentationText.Text("Deactivation.Detail.CleanupJoined", "Profile deactivated; captured cleanup operations joined.") : PresentationText.Text("Deactivation.Detail.CleanupPending", "Profile is inactive; captured playback, Monitoring or local cleanup remains pending.");
-        request.Result = DeactivationPresentation.Attach(request.Result with { Cleanup = failures.Count != 0 ? DeactivateCleanup.Failed : joined ? DeactivateCleanup.Joined : DeactivateCleanup.Requested, Diagnosis = failures.Count != 0 ? DeactivateDiagnosis.CleanupUncertain : joined ? DeactivateDiagnosis.Refused : DeactivateDiagnosis.CleanupPending, Detail = detail.Canonical }, detail);
+        request.Result = DeactivationPresentation.Attach(request.Result with { Cleanup = failures.Count != 0 ? DeactivateCleanup.FailedOrUncertain : joined ? DeactivateCleanup.Joined : DeactivateCleanup.Pending, Diagnosis = failures.Count != 0 ? DeactivateDiagnosis.CleanupFailed : joined ? DeactivateDiagnosis.Deactivated : DeactivateDiagnosis.CleanupPending, Detail = detail.Canonical }, detail);
     }
     private async Task<bool> ObserveDeactivationCleanupAsync(DeactivationRequest request)
     {

@@ -154,7 +154,7 @@ public sealed partial class ApplicationSession
         if (settingsError is not null) return "Gameplay cannot start until the Profile configuration is valid. " + settingsError;
         var publication = profilePublication.GetValueOrDefault(id);
         if (publication?.Validation == ProfileValidationStatus.Invalid) return "Gameplay cannot start until the current Profile changes are valid. " + publication.Detail;
-        if (publication is not { Validation: ProfileValidationStatus.Valid } || publication.WorkingRevision != profile.Revision
+        if (publication is not { Validation: ProfileValidationStatus.Accepted } || publication.WorkingRevision != profile.Revision
             || !ReferenceEquals(profile, effectiveProfiles.GetValueOrDefault(id))) return "The current Profile changes are still being validated or published. Try again when validation finishes.";
         if (unavailableEffectiveProfiles.Contains(id)) return "The current Profile publication is unavailable. Recheck the reported configuration problem.";
         var save = saves.GetValueOrDefault(id)?.State;

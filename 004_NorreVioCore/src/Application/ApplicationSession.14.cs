@@ -18,14 +18,14 @@ public sealed partial class ApplicationSession {
         if (creation == PlaybackCreationDisposition.Unknown && operationResult?.Stage is
             PlaybackStage.NoPlayableVariants
             or PlaybackStage.RouteRejected or PlaybackStage.EndpointUnavailable) failed = true;
-        var disposition2 = ignored ? GameplayAttemptDisposition.SafelyIgnored
-            : failed ? GameplayAttemptDisposition.SafelyFailed : GameplayAttemptDisposition.Admitted;
+        var disposition2 = ignored ? GameplayAttemptDisposition.Ignored
+            : failed ? GameplayAttemptDisposition.Failed : GameplayAttemptDisposition.AcceptedForPreparation;
         var attempt = new GameplayAttempt(request.OperationId, owner.Target, owner.Context,
-            request.ProfileRevision, disposition2 == GameplayAttemptDisposition.Admitted ? operation.Id : null,
+            request.ProfileRevision, disposition2 == GameplayAttemptDisposition.AcceptedForPreparation ? operation.Id : null,
             disposition, disposition2,
             !failed ? null : (facts?.Retirement?.Detail ?? operationResult?.Detail ?? operation.Stage.ToString()));
         owner.Latest = attempt;
-        if (disposition2 == GameplayAttemptDisposition.Admitted)
+        if (disposition2 == GameplayAttemptDisposition.AcceptedForPreparation)
             owner.Impulse = ++gameplayImpulseSequence;
         else if (failed)
             GameplayFailure(owner, attempt, attempt.Reason!);

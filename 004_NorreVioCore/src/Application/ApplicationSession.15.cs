@@ -20,7 +20,7 @@ public sealed partial class ApplicationSession
         var prepared=audio is IAudioSourceImporter importer?await importer.PrepareImportAsync(path,token).ConfigureAwait(false):null; try{
         var source=new AssetReference(prepared?.Path??path,1); var health=await audio.ValidateAsync(new(captured.Profile.Id,variantId,source,Guid.Empty,0),token).ConfigureAwait(false);
             if(health.Status!=HealthStatus.Good && health.Reason!=AssetFailure.OriginalDurationExceeded) throw new InvalidDataException("The replacement audio could not be validated. The existing Variant was preserved. "+health.Detail);
-            var copied=await(prepared?.Format is{} format && format!=ManagedAudioFormat.WavePcm ? Portability.CopyImportAssetAsync(id,source.Path,format,token) : Portability.CopyImportAssetAsync(id,source.Path,token)).ConfigureAwait(false);
+            var copied=await(prepared?.Format is{} format && format!=ManagedAudioFormat.Wav ? Portability.CopyImportAssetAsync(id,source.Path,format,token) : Portability.CopyImportAssetAsync(id,source.Path,token)).ConfigureAwait(false);
             if(copied.Outcome!=PortabilityOutcome.Success || copied.Asset is null)throw new IOException(copied.Detail ?? "The replacement audio was not durably copied.");
             Task edit; lock(gate){ if(!importCandidates.TryGetValue(id,out var current)||!ReferenceEquals(current.Profile,captured.Profile)||importGenerations.GetValueOrDefault(id)!=generation||closing)throw new InvalidOperationException("The candidate context changed while copying; no Variant was retargeted.");
             edit=EditImportCandidateAsync(id,p=>{var old=SlotOwnership.ResolveSlot(p,target);if(!VariantEditable(old,variantId)){if(add)return p;

@@ -253,7 +253,7 @@ public sealed partial class ApplicationSession
                         var id = Guid.NewGuid();
                         workspaceRequestId = id;
                         workspaceResult = AdmitWorkspaceLocked(
-                            new(Profile8LifecycleEnabled ? ProfileWorkspaceAccess.Profile8 : ProfileWorkspaceAccess.ReadOnly,
+                            new(Profile8LifecycleEnabled ? ProfileWorkspaceAccess.ReadOnly8 : ProfileWorkspaceAccess.ReadOnly7,
                                 home, id, null, complete, null, null, null),
                             id, expiredWorkspace);
                         Publish();

@@ -176,7 +176,7 @@ public sealed partial class ApplicationSession
     var pending=preparing.Pending||publication?.Validation==ProfileValidationStatus.Pending;
     var error=valid+invalid<variants.Length?preparing.Error:null;error??=publication?.PublishedValidationError??publication?.Detail;
     var ready=!pending&&error is null&&publication is{Validation:ProfileValidationStatus.Accepted}&&valid==variants.Length;
-    return new(preparing.Id,id,document.Revision,pending?ProfileAudioReadiness.Pending:ready?ProfileAudioReadiness.Ready:ProfileAudioReadiness.Invalid,
+    return new(preparing.Id,id,document.Revision,pending?ProfileAudioReadiness.Preparing:ready?ProfileAudioReadiness.Ready:ProfileAudioReadiness.NeedsAttention,
      valid,invalid,variants.Length,error??(invalid>0?"Invalid Variants are excluded; inspect their audio health details.":
       valid<variants.Length?"Current audio validation is incomplete.":null));
    }

@@ -215,7 +215,7 @@ public sealed partial class ApplicationSession
         var issues = ImmutableArray.CreateBuilder<ProfileCopyDiagnostic>();
         if (!editorIssues.IsDefault) issues.AddRange(editorIssues);
         if (ProfileTransitionBlocked(id) || workspaceAccess.TryGetValue(id, out var access)
-            && access is not ProfileWorkspaceAccess.ReadOnly and not ProfileWorkspaceAccess.EditCapable8)
+            && access is not ProfileWorkspaceAccess.ReadOnly8 and not ProfileWorkspaceAccess.EditCapable8)
             issues.Add(ProfileCopyPresentation.Diagnostic("ProfileCopy.Capability",
                 ProfileCopyIssue.SourceChanged, "The selected document has no current complete-copy capability."));
         var source = this.effectiveProfiles.GetValueOrDefault(id);

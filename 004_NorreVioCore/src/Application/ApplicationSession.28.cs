@@ -78,7 +78,7 @@ public sealed partial class ApplicationSession
         {
             InvalidRetirementCandidate(candidate, terminalError);
             profilePublication[candidate.Id] = new(candidate.Revision, effectiveProfiles.GetValueOrDefault(candidate.Id)?.Revision, ProfileValidationStatus.Invalid, terminalError, profilePublication.GetValueOrDefault(candidate.Id)?.PublishedValidationError)
-            { InvalidField = structural is not null ? ProcessingError(new(candidate.Processing.PitchSemitones, 1f)) is null ? AuthoringField.ProcessingTempo : AuthoringField.ProcessingPitch : Complete8(candidate) is { } complete && Profile8Validation.Diagnostic(complete) is { } diagnostic && diagnostic.Message == terminalError ? ProfileDiagnosticField(diagnostic.Path) : null };
+            { InvalidField = structural is not null ? ProcessingError(new(candidate.Processing.PitchSemitones, 1f)) is null ? AuthoringField.Speed : AuthoringField.PitchSemitones : Complete8(candidate) is { } complete && Profile8Validation.Diagnostic(complete) is { } diagnostic && diagnostic.Message == terminalError ? ProfileDiagnosticField(diagnostic.Path) : null };
             return;
         }
         var validation = ValidateEffectiveWithHolds(candidate, cancellation.Token);

@@ -313,7 +313,7 @@ public sealed partial class ApplicationSession
         if (processing is not null && document.Processing != processing)
             return "Profile Pitch or Playback Speed changed during recording. Start a new recording.";
         if (!ReferenceEquals(document, effectiveProfiles.GetValueOrDefault(target.ProfileId)) ||
-            profilePublication.GetValueOrDefault(target.ProfileId) is not { Validation: ProfileValidationStatus.Valid } ||
+            profilePublication.GetValueOrDefault(target.ProfileId) is not { Validation: ProfileValidationStatus.Accepted } ||
             unavailableEffectiveProfiles.Contains(target.ProfileId))
             return "The recording Profile must have a current valid accepted configuration.";
         return null;

@@ -80,7 +80,7 @@ public sealed partial class ApplicationSession
         {
             var owned=ownedRecording;
             if(owned==null||owned.State.OperationId!=state.Request.Id||owned.Cancellation.IsCancellationRequested||owned.State.Stage==RecordingStage.Validating) return;
-            var next=state.Stage switch{RecordingCaptureStage.Recording=>RecordingStage.Recording,RecordingCaptureStage.Starting=>RecordingStage.Starting,_=>RecordingStage.Finalizing};
+            var next=state.Stage switch{RecordingCaptureStage.Recording=>RecordingStage.Capturing,RecordingCaptureStage.Starting=>RecordingStage.Starting,_=>RecordingStage.Finalizing};
             var changed=owned.State.Stage!=next;if(changed)owned.Trace(next.ToString());
             owned.State=owned.State with{Stage=next,ElapsedSeconds=state.SampleRate>0?(double)state.CapturedFrames/state.SampleRate:0,Detail=state.Detail,Signal=state.Signal};
             recordingState=owned.State;
@@ -93,7 +93,7 @@ public sealed partial class ApplicationSession
         lock(gate)
         {
             var owned=ownedRecording;
-            if(owned!=null&&owned.State.OperationId==operationId&&(owned.State.Stage is RecordingStage.Starting or RecordingStage.Recording))
+            if(owned!=null&&owned.State.OperationId==operationId&&(owned.State.Stage is RecordingStage.Starting or RecordingStage.Capturing))
             {
                 owned.State=owned.State with{Stage=RecordingStage.Finalizing,Detail="Stopping and finalizing captured audio."};
                 recordingState=owned.State;owned.Capture?.Stop();

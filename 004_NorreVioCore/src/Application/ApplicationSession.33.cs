@@ -132,8 +132,8 @@ public sealed partial class ApplicationSession
         var id = context.Workspace.ProfileId;
         if (closing || !IsWorkspaceCurrent(context.Workspace))
             return WorkspaceResult(context, workspaceResult?.ProfileId == id
-                && workspaceResult.Access is ProfileWorkspaceAccess.Editable or ProfileWorkspaceAccess.Read
-                or ProfileWorkspaceAccess.BackupChoice or ProfileWorkspaceAccess.ReadOnly
+                && workspaceResult.Access is ProfileWorkspaceAccess.EditCapable8 or ProfileWorkspaceAccess.ReadOnly8
+                or ProfileWorkspaceAccess.NeedsDraftResolution or ProfileWorkspaceAccess.ReadOnly7
                     ? WorkspaceAuthoringDisposition.ReadOnly : WorkspaceAuthoringDisposition.Stale,
                 [Issue(context, AuthoringIssueCode.StaleWorkspace,
                     "This editing context is no longer current. Open the intended Profile again.", field)
@@ -215,7 +215,7 @@ public sealed partial class ApplicationSession
     private WorkspaceAuthoringResult RefuseWorkspace(WorkspaceAuthoringContext context,
         AuthoringField? field, Exception error, bool failed = false) =>
         WorkspaceResult(context, failed ? WorkspaceAuthoringDisposition.Failed : WorkspaceAuthoringDisposition.Refused,
-            [Issue(context, failed ? AuthoringIssueCode.OperationFailure : AuthoringIssueCode.InvalidEdit,
+            [Issue(context, failed ? AuthoringIssueCode.OperationFailure : AuthoringIssueCode.InvalidValue,
                 error.Message, field)]);
 
     /// <summary>Preserves captured field/owner snapshots instead of rehydrating failure provenance to a later selection.</summary>

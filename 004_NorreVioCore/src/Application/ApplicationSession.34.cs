@@ -63,13 +63,13 @@ public sealed partial class ApplicationSession
                     { AssetReference = asset.Asset, AssetReason = asset.Reason });
         if (saves.GetValueOrDefault(id)?.State is { State: SaveState.Failed } save)
             issues.Add(new LocatedAuthoringIssue(
-                AuthoringIssueCode.ProfileSaveFailed,
+                AuthoringIssueCode.SaveFailed,
                 save.Error ?? "The accepted Profile has not been saved.", id,
                 save.ErrorRevision ?? save.CurrentRevision, AuthoringField.ProfileSave)
             {
                 Currentness = save.LastOutcome == CommitOutcome.Uncertain
-                    ? AuthoringIssueCurrentness.Unknown
-                    : AuthoringIssueCurrentness.CurrentRevision
+                    ? AuthoringIssueCurrentness.Uncertain
+                    : AuthoringIssueCurrentness.Current
             });
         return issues.ToImmutable();
     }

@@ -21,9 +21,9 @@ public sealed partial class ApplicationSession
                 return ReorderResponse(intent, ReorderDisposition.Refused,
                     MoveText("Request", "The request must identify one exact Profile and operation."), null);
             if (workspaceResult?.ProfileId == profileId
-                && workspaceResult.Access is ProfileWorkspaceAccess.ReadOnly
-                    or ProfileWorkspaceAccess.FutureVersionReadOnly
-                    or ProfileWorkspaceAccess.Corrupt
+                && workspaceResult.Access is ProfileWorkspaceAccess.ReadOnly8
+                    or ProfileWorkspaceAccess.Unsupported
+                    or ProfileWorkspaceAccess.RecoveryRequired
                     or ProfileWorkspaceAccess.ReadOnly7)
                 return ReorderResponse(intent, ReorderDisposition.ReadOnly,
                     MoveText("ReadOnly", "This Profile has no current editable capability."), null);

@@ -20,7 +20,7 @@ public sealed partial class ApplicationSession
             var fence = WorkspaceAdmission(intent.Context);
             if (fence is not null)
                 return Transfer(fence.Disposition == WorkspaceAuthoringDisposition.ReadOnly
-                        ? ReorderDisposition.UnsupportedObject : ReorderDisposition.StaleRevision,
+                        ? ReorderDisposition.UnsupportedObject : ReorderDisposition.Stale,
                     NorreVio.Core.Contracts.PresentationText.Raw(fence.Issues[0].Detail));
             var document = profiles[profileId];
             var extended = CompleteProfile(document)?.Profile8;
@@ -28,7 +28,7 @@ public sealed partial class ApplicationSession
                 return Transfer(ReorderDisposition.UnsupportedObject,
                     MoveText("TransferWorkspace", "Slot transfers require the current native Profile8 workspace."));
             if (effectiveProfiles.GetValueOrDefault(profileId)?.Revision != intent.EffectiveRevision)
-                return Transfer(ReorderDisposition.StaleRevision,
+                return Transfer(ReorderDisposition.Stale,
                     MoveText("EffectiveChanged", "The Effective Profile changed after this move was captured."));
             try
             {
@@ -42,11 +42,11 @@ public sealed partial class ApplicationSession
                 if (intent.SourceMembers.IsDefault || intent.DestinationMembers.IsDefault
                     || !sourceMembers.SequenceEqual(intent.SourceMembers)
                     || !destinationMembers.SequenceEqual(intent.DestinationMembers))
-                    return Transfer(ReorderDisposition.StaleRevision,
+                    return Transfer(ReorderDisposition.Stale,
                         MoveText("TransferMembersChanged", "Source or destination membership/order changed. Start a new move."));
                 var moved = SlotOwnership.FindSlot(document, source);
                 if (moved is null)
-                    return Transfer(ReorderDisposition.StaleRevision,
+                    return Transfer(ReorderDisposition.Stale,
                         MoveText("TransferSlotGone", "The Slot no longer belongs to the captured source."));
                 // Same collection: undo and redo replay one deterministic member order instead
                 // of relying on drag-time before/after destination semantics.
@@ -71,7 +71,7 @@ public sealed partial class ApplicationSession
                 if (insertion < 0)
                     return Transfer(ReorderDisposition.UnsupportedObject,
                         MoveText("TransferPositionGone", "The exact destination position is unavailable."));
-                if (profilePublication.GetValueOrDefault(profileId)?.Validation != ProfileValidationStatus.Succeeded
+                if (profilePublication.GetValueOrDefault(profileId)?.Validation != ProfileValidationStatus.Accepted
                     || effectiveProfiles.GetValueOrDefault(profileId)?.Revision != document.Revision
                     || unavailableEffectiveProfiles.Contains(profileId))
                     return Transfer(ReorderDisposition.UnsupportedObject,
@@ -124,7 +124,7 @@ public sealed partial class ApplicationSession
                 Commit(updated);
                 return Transfer(profilePublication[profileId].Validation switch
                 {
-                    ProfileValidationStatus.Succeeded => ReorderDisposition.Success,
+                    ProfileValidationStatus.Accepted => ReorderDisposition.Applied,
                     ProfileValidationStatus.Pending => ReorderDisposition.WarningMarkBefore,
                     _ => ReorderDisposition.WarningMarkAfter
                 }, profilePublication[profileId].Detail is { } detail
@@ -232,7 +232,7 @@ public sealed partial class ApplicationSession
     }
     private static AppearanceProblem? AppearanceLineage(OverlayStyle style, ProfileAppearance basis, ProfileAppearance effective, ProfileAppearance working)
     {
-        if (!Enum.IsDefined(style)) return new(AppearanceDisposition.UnsupportedStyle, "Unknown style.", default, NorreVio.Core.Contracts.PresentationText.Text("Appearance.Reason.UnknownStyle", "Unknown style."));
+        if (!Enum.IsDefined(style)) return new(AppearanceDisposition.Invalid, "Unknown style.", default, NorreVio.Core.Contracts.PresentationText.Text("Appearance.Reason.UnknownStyle", "Unknown style."));
         return basis.SelectedStyle == style && effective.SelectedStyle == style && working.SelectedStyle == style ? null
             : new(AppearanceDisposition.Conflict, "Selected style changed; obtain a current base.",
                 [new AppearanceFieldPath(AppearanceField.SelectedStyle, null)],

@@ -242,7 +242,7 @@ public sealed partial class ApplicationSession
 			if(row.Error is null)return false;
 			var s=SlotOwnership.FindSlot(profile,new SlotTarget(profile.Id,row.Location,row.SlotId)); return s is not null&&s.Variants.Any(v=>v.Id==row.VariantId&&v.Asset==row.Asset);
 		}
-		internal LocatedAuthoringIssue ToIssue(EffectiveVariantValidation row)=> new(row.Eligibility==VariantGameplayEligibility.DurationExceeded?AuthoringIssueCode.VariantDurationExceeded:AuthoringIssueCode.VariantIneligible,row.Error!,profile.Id,profile.Revision,AuthoringField.ProfilePublication,row.PageId,new SlotTarget(profile.Id,row.Location,row.SlotId),row.VariantId,AuthoringIssueSeverity.Error,AuthoringIssueCurrentness.Current,null,row.Asset,row.SourceHealth?.Reason,null,null){OutputFrames=row.OutputFrames,SelectedFrames=row.SelectedFrames,Processing=profile.Processing};
+		internal LocatedAuthoringIssue ToIssue(EffectiveVariantValidation row)=> new(row.Eligibility==VariantGameplayEligibility.DurationExceeded?AuthoringIssueCode.GameplayDurationExceeded:AuthoringIssueCode.VariantIneligible,row.Error!,profile.Id,profile.Revision,AuthoringField.ProfilePublication,row.PageId,new SlotTarget(profile.Id,row.Location,row.SlotId),row.VariantId,AuthoringIssueSeverity.Error,AuthoringIssueCurrentness.Current,null,row.Asset,row.SourceHealth?.Reason,null,null){OutputFrames=row.OutputFrames,SelectedFrames=row.SelectedFrames,Processing=profile.Processing};
 	}
 	private sealed class VariantMatch
 	{

@@ -33,7 +33,7 @@ public sealed partial class ApplicationSession
                     if (!CanContinueRestorationRetirement(clear))
                     {
                         var notCommitted = publication.Write?.Outcome == CommitOutcome.NotCommitted;
-                        FinishDeactivation(request, notCommitted ? DeactivateDisposition.Refused : DeactivateDisposition.Uncertain, notCommitted ? DeactivateDiagnosis.SettingsRequired : DeactivateDiagnosis.SettingsEvidence, (publication.Write is { } w ? PortabilityResultPresentation.For(w) : null) ?? PresentationText.Text("Deactivation.Detail.ProofUnconfirmed", "The protective acknowledgement and latest current null Settings proof are not both confirmed."));
+                        FinishDeactivation(request, notCommitted ? DeactivateDisposition.Refused : DeactivateDisposition.Uncertain, notCommitted ? DeactivateDiagnosis.SettingsFailed : DeactivateDiagnosis.SettingsUncertain, (publication.Write is { } w ? PortabilityResultPresentation.For(w) : null) ?? PresentationText.Text("Deactivation.Detail.ProofUnconfirmed", "The protective acknowledgement and latest current null Settings proof are not both confirmed."));
                         return request.Result.LogicalRetirementOccurred;
                     }
                     if (request.Intent.TargetProfileId is not { } targetProfileId)
@@ -105,17 +105,17 @@ public sealed partial class ApplicationSession
         bool superseded;
         lock (gate) superseded = generation != workspaceRequestGeneration || request != workspaceRequestId;
         var finalized = false;
-        if (result.Access is not (ProfileWorkspaceAccess.EditCapable or ProfileWorkspaceAccess.EditCapable8) || cancellation.IsCancellationRequested || superseded)
+        if (result.Access is not (ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8) || cancellation.IsCancellationRequested || superseded)
             finalized = await FinalizeFailedWorkspaceEntryAsync(transition).ConfigureAwait(false);
         lock (gate)
         {
             result = result with { RequestId = request };
             var stale = closing || cancellation.IsCancellationRequested || generation != workspaceRequestGeneration || (request != workspaceRequestId && !finalized);
             if (!stale)
-                stale = (result.Access is ProfileWorkspaceAccess.EditCapable or ProfileWorkspaceAccess.EditCapable8) && !WorkspaceInteractionCurrent(transition);
+                stale = (result.Access is ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8) && !WorkspaceInteractionCurrent(transition);
             if (stale)
                 return result with { Access = ProfileWorkspaceAccess.Stale, Capability = null, Detail = "A newer editing intention owns selection. " + result.Detail };
-            if (result.Access is ProfileWorkspaceAccess.EditCapable or ProfileWorkspaceAccess.EditCapable8)
+            if (result.Access is ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8)
             {
                 // Only first-entry roots are stored; repeated same-profile
                 // selection inherits the immediately previous root.

@@ -108,7 +108,7 @@ public sealed partial class ApplicationSession
                             f7.DurableSha256 = sha;
                         workspaceAccess[id] = Profile8LifecycleEnabled
                             ? ProfileWorkspaceAccess.EditCapable8
-                            : ProfileWorkspaceAccess.EditCapable;
+                            : ProfileWorkspaceAccess.EditCapable7;
                         return Ws(workspaceAccess[id], null, null, null) with
                         {
                             Document = CompleteProfile(profiles[id])

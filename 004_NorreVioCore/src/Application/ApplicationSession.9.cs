@@ -155,7 +155,7 @@ public sealed partial class ApplicationSession
                 this.TrackInteraction(() => DeactivateContextAsync(request, clear));
                 return request.Finished.Task;
             }
-            catch (Exception ex) when (ex is not OutOfMemoryException) { return FinishDeactivation(request, ex is OverflowException ? DeactivateDisposition.Overflow : DeactivateDisposition.Conflict, ex is OverflowException ? DeactivateDiagnosis.Overflow : ex is OperationCanceledException ? DeactivateDiagnosis.Cancelled : DeactivateDiagnosis.RestorationWaitAborted, NorreVio.Core.Contracts.ExceptionPresentation.For(ex)); }
+            catch (Exception ex) when (ex is not OutOfMemoryException) { return FinishDeactivation(request, DeactivateDisposition.FailedBeforeRetirement, ex is OverflowException ? DeactivateDiagnosis.GenerationExhausted : ex is OperationCanceledException ? DeactivateDiagnosis.Cancelled : DeactivateDiagnosis.UnexpectedFailure, NorreVio.Core.Contracts.ExceptionPresentation.For(ex)); }
         }
     }
     private Task<DeactivateResult> FinishDeactivation(DeactivationRequest request, DeactivateDisposition disposition, DeactivateDiagnosis diagnosis, NorreVio.Core.Contracts.PresentationText detail)

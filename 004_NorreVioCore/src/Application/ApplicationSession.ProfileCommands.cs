@@ -146,7 +146,7 @@ public sealed partial class ApplicationSession
             }
             catch (Exception raised) when (raised is not OutOfMemoryException)
             {
-                return Move(ReorderDisposition.Faulted,
+                return Move(ReorderDisposition.Failed,
                     ExceptionPresentation.For(raised),null,reorder);
             }
         }
@@ -309,7 +309,7 @@ public sealed partial class ApplicationSession
             }
             catch(Exception raised) when(raised is not OutOfMemoryException)
             {
-                return Transfer(ReorderDisposition.Faulted,
+                return Transfer(ReorderDisposition.Failed,
                     ExceptionPresentation.For(raised),
                     null,summary);
             }

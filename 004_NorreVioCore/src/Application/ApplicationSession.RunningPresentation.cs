@@ -294,12 +294,12 @@ public sealed partial class ApplicationSession
         var status = persisted.Uncertain is not null ||
             state.LastOutcome == CommitOutcome.Uncertain && state.ErrorRevision is not null
             ? AppearanceSaveStatus.Uncertain : state.ErrorRevision is not null
-            ? AppearanceSaveStatus.Failed : state.RunningRevision is not null
-            ? AppearanceSaveStatus.Saving :
-            state.PendingRevision is not null ? AppearanceSaveStatus.Pending
+            ? AppearanceSaveStatus.SaveFailed : state.RunningRevision is not null
+            ? AppearanceSaveStatus.SaveRunning :
+            state.PendingRevision is not null ? AppearanceSaveStatus.SavePending
             : confirmed ? state.CleanupDetail is null
-                ? AppearanceSaveStatus.Confirmed : AppearanceSaveStatus.Cleaning
-            : AppearanceSaveStatus.Pending;
+                ? AppearanceSaveStatus.Saved : AppearanceSaveStatus.SavedWithCleanupWarning
+            : AppearanceSaveStatus.SavePending;
         var publication = profilePublication.GetValueOrDefault(id);
         var disagrees = publication is null ||
             publication.Validation is not RestorationProfileStatus.Current ||

@@ -250,7 +250,7 @@ public sealed partial class ApplicationSession
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { FontFamily = v }),
                     fontFamily, fieldStyle);
             if (fieldValues.FontSizeDip is { } fontSize)
-                Add(AppearanceField.FontSize, a => Style(a, fieldStyle).FontSizeDip,
+                Add(AppearanceField.FontSizeDip, a => Style(a, fieldStyle).FontSizeDip,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { FontSizeDip = v }),
                     fontSize, fieldStyle);
             if (fieldValues.FontWeight is { } fontWeight)
@@ -258,15 +258,15 @@ public sealed partial class ApplicationSession
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { FontWeight = v }),
                     fontWeight, fieldStyle);
             if (fieldValues.TextColorRgb is { } textColor)
-                Add(AppearanceField.TextColor, a => Style(a, fieldStyle).TextRgb,
+                Add(AppearanceField.TextRgb, a => Style(a, fieldStyle).TextRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { TextRgb = v }),
                     textColor, fieldStyle);
             if (fieldValues.SecondaryTextColorRgb is { } secondaryTextColor)
-                Add(AppearanceField.SecondaryTextColor, a => Style(a, fieldStyle).SecondaryTextRgb,
+                Add(AppearanceField.SecondaryTextRgb, a => Style(a, fieldStyle).SecondaryTextRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { SecondaryTextRgb = v }),
                     secondaryTextColor, fieldStyle);
             if (fieldValues.BackgroundColorRgb is { } backgroundColor)
-                Add(AppearanceField.BackgroundColor, a => Style(a, fieldStyle).BackgroundRgb,
+                Add(AppearanceField.BackgroundRgb, a => Style(a, fieldStyle).BackgroundRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { BackgroundRgb = v }),
                     backgroundColor, fieldStyle);
             if (fieldValues.BackgroundOpacity is { } backgroundOpacity)
@@ -274,11 +274,11 @@ public sealed partial class ApplicationSession
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { BackgroundOpacity = v }),
                     backgroundOpacity, fieldStyle);
             if (fieldValues.AccentColorRgb is { } accentColor)
-                Add(AppearanceField.AccentColor, a => Style(a, fieldStyle).AccentRgb,
+                Add(AppearanceField.AccentRgb, a => Style(a, fieldStyle).AccentRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { AccentRgb = v }),
                     accentColor, fieldStyle);
             if (fieldValues.BorderColorRgb is { } borderColor)
-                Add(AppearanceField.BorderColor, a => Style(a, fieldStyle).BorderRgb,
+                Add(AppearanceField.BorderRgb, a => Style(a, fieldStyle).BorderRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { BorderRgb = v }),
                     borderColor, fieldStyle);
             if (fieldValues.BorderOpacity is { } borderOpacity)
@@ -286,11 +286,11 @@ public sealed partial class ApplicationSession
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { BorderOpacity = v }),
                     borderOpacity, fieldStyle);
             if (fieldValues.BorderWidthDip is { } borderWidth)
-                Add(AppearanceField.BorderWidth, a => Style(a, fieldStyle).BorderWidthDip,
+                Add(AppearanceField.BorderWidthDip, a => Style(a, fieldStyle).BorderWidthDip,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { BorderWidthDip = v }),
                     borderWidth, fieldStyle);
             if (fieldValues.CornerRadiusDip is { } cornerRadius)
-                Add(AppearanceField.CornerRadius, a => Style(a, fieldStyle).CornerRadiusDip,
+                Add(AppearanceField.CornerRadiusDip, a => Style(a, fieldStyle).CornerRadiusDip,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { CornerRadiusDip = v }),
                     cornerRadius, fieldStyle);
         }

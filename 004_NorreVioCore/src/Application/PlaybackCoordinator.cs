@@ -230,7 +230,7 @@ public sealed partial class PlaybackCoordinator : IPlaybackActivation
         PlaybackTrace?.Record(request.OperationId, "ptt.activation-request",
             ("voice", request.Voice), ("preview", request.Preview), ("scan", request.PttBinding?.ScanCode),
             ("modifiers", request.PttBinding?.Modifiers));
-        if (request.Preview || request.Voice == VoiceInputMode.None)
+        if (request.Preview || request.Voice == VoiceInputMode.Continuous)
             return new(!cancellation.IsCancellationRequested && commit());
         if (request.PttBinding is null) return new(false, "Input/PTT binding is Unbound.");
         cancellation.ThrowIfCancellationRequested();

@@ -21,5 +21,11 @@ public enum WorkspaceAuthoringDisposition
 	Stale,
 	ReadOnly,
 	Refused,
-	Failed
+	Failed,
+	RequiresExplicitReset,
+	NoEffectNoRevision,
+	PendingCommit,
+	CreatedRecording,
+	QueuedPreview,
+	OpenedMissing
 }

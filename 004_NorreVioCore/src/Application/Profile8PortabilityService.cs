@@ -147,7 +147,7 @@ public sealed class Profile8PortabilityService(IProfile8PortabilityStore store, 
         if (context.WorkingStatus == ProfileValidationStatus.Pending)
             issues.Add(new ProfileCopyDiagnostic(ProfileCopyIssue.WorkingPending,
                 "Working validation is pending."));
-        else if (context.WorkingStatus != ProfileValidationStatus.Valid
+        else if (context.WorkingStatus != ProfileValidationStatus.Accepted
             || !ReferenceEquals(context.Working, context.Effective))
             issues.Add(new ProfileCopyDiagnostic(ProfileCopyIssue.WorkingInvalid,
                 "Only a complete accepted matching Working/Effective value may be copied."));

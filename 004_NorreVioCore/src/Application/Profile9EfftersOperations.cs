@@ -21,7 +21,12 @@ public enum DeactivateDisposition { Accepted, AlreadyInactive, Clearing, Stale, 
 	Refused, FailedBeforeRetirement, Uncertain }
 
 public enum EffectiveRetirementStatus {
-	Validating, Clearing, Blocked, Invalid, Stale, Cancelled, Accepted
+	Validating, Clearing, Blocked, Invalid, Stale, Cancelled, Accepted,
+	NotStarted,
+	Started,
+	Failed,
+	RetrySave,
+	Ready
 }
 
 public enum ProfileValidationStatus { Accepted, Pending, Invalid }

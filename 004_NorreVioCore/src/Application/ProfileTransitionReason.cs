@@ -8,5 +8,7 @@ public enum ProfileTransitionReason
 	Deactivation,
 	ProtectedEmpty,
 	ProfileDeletion,
-	InvalidContext
+	InvalidContext,
+	ProfileSelect,
+	LicenseSessionClear
 }

@@ -13,5 +13,7 @@ public enum ProfileWorkspaceAccess
 	NeedsDraftResolution,
 	EditCapable8,
 	ReadOnly7,
-	ReadOnly8
+	ReadOnly8,
+	Missing,
+	Retryable
 }

@@ -13,5 +13,9 @@ public enum RecordingStage
 	Validating,
 	Published,
 	Rejected,
-	Cancelled
+	Cancelled,
+	Requested,
+	Options,
+	Review,
+	Blocked
 }

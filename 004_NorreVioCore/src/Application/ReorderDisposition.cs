@@ -12,5 +12,16 @@ public enum ReorderDisposition
 	Stale,
 	Refused,
 	ReadOnly,
-	Failed
+	Failed,
+	ReResolutionRequired,
+	UnsupportedObject,
+	BlockingIssue,
+	InvalidArgument,
+	WarningMarkBefore,
+	WarningMarkAfter,
+	StateUnavailable,
+	RevisionError,
+	Recovered,
+	IntegrityRejected,
+	Contradiction
 }

@@ -14,5 +14,5 @@ public sealed record ReorderResult(
     ProfileApplicationState State,
     ReorderDurability Durability)
 {
-    public bool Accepted => Disposition is ReorderDisposition.Applied or ReorderDisposition.Idempotent or ReorderDisposition.Recovered;
+    public bool Accepted => Disposition is ReorderDisposition.Applied or ReorderDisposition.NoChange or ReorderDisposition.Recovered;
 }
