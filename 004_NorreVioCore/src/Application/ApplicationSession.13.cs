@@ -37,7 +37,7 @@ public sealed partial class ApplicationSession
         {
             if (!SuccessorLifecycleEnabled || !structurallyInvalidProfiles.Contains(id)) return true;
             captured = effectiveProfiles.GetValueOrDefault(id);
-            if (captured is null || !ReferenceEquals(profiles.GetValueOrDefault(id), captured) || saves[id].State.State != NorreVio.Core.Contracts.SaveState.Saved)
+            if (captured is null || !ReferenceEquals(profiles.GetValueOrDefault(id), captured) || saves[id].State.State != NorreVio.Core.Contracts.SaveState.Clean)
             {
                 activationDiagnostic = "Preserve and resolve the pending working edit/save before reloading a corrected Profile.";
                 Publish();
@@ -47,13 +47,13 @@ public sealed partial class ApplicationSession
         CompleteApplicationProfile original;
         lock (gate) original = CompleteProfile(captured) ?? throw new InvalidOperationException("Complete corrected-source association is unavailable.");
         var first = await ReadCompleteProfileEvidenceAsync(original).ConfigureAwait(false);
-        if (first.Status != RestorationProfileStatus.Complete || first.Profile is not { } corrected) return false;
+        if (first.Status != RestorationProfileStatus.Loaded || first.Profile is not { } corrected) return false;
         var measured = await ValidateEffectiveWithHolds(corrected.Content, lifetime.Token, false).ConfigureAwait(false);
         var second = await ReadCompleteProfileEvidenceAsync(original).ConfigureAwait(false);
         lock (gate)
         {
             if (closing || intent < acceptedActivationRequest || intent <= activationRequestFence || deletedProfiles.Contains(id) || ProfileTransitionBlocked(id)
-                || !ReferenceEquals(profiles.GetValueOrDefault(id), captured) || !ReferenceEquals(effectiveProfiles.GetValueOrDefault(id), captured) || second.Status != RestorationProfileStatus.Complete
+                || !ReferenceEquals(profiles.GetValueOrDefault(id), captured) || !ReferenceEquals(effectiveProfiles.GetValueOrDefault(id), captured) || second.Status != RestorationProfileStatus.Loaded
                 || second.Sha256 != first.Sha256 || !measured.Valid || !audio.IsCurrentEffectiveValidation(measured)
                 || ConfigurationValidation.Error(corrected.Content, settings) is { }) return false;
             SeedCompletePersistence(corrected, second.Sha256);
@@ -88,12 +88,12 @@ public sealed partial class ApplicationSession
     {
         Publish(null, null, null, durability);
         if ((successorFirstContact is not null || VersionedSettingsEnabled) && (activeProfile == id || Settings4Enabled && WorkspaceEditingProfile == id) && protectiveClear is null
-            && durability is not null && durability.State == NorreVio.Core.Contracts.SaveState.Saved && durability.LastOutcome == CommitOutcome.Committed && durability.RunningRevision is null && durability.PendingRevision is null) TrackRestorationIntent(restorationContext);
+            && durability is not null && durability.State == NorreVio.Core.Contracts.SaveState.Clean && durability.LastOutcome == CommitOutcome.Committed && durability.RunningRevision is null && durability.PendingRevision is null) TrackRestorationIntent(restorationContext);
     }
     public ShutdownResult? InitialShutdownFailure { get; private set; }
     private bool OnlyExitSettingsConflict(ShutdownResult result) => !result.Saved && settingsStore is ISettingsConflictStore
         && settingsSave.State.State is NorreVio.Core.Contracts.SaveState.Failed && lastSettingsWrite?.SettingsVerification is
-        { Status: SettingsVerificationStatus.ConflictingBytes } && result.Documents.Where(d => d.ProfileId is null).All(d => d.State == NorreVio.Core.Contracts.SaveState.Saved) && result.OperationErrors.All(IsExitSettingsConflictError);
+        { Status: SettingsVerificationStatus.ConflictingBytes } && result.Documents.Where(d => d.ProfileId is null).All(d => d.State == NorreVio.Core.Contracts.SaveState.Clean) && result.OperationErrors.All(IsExitSettingsConflictError);
     public async Task<ExitSettingsConflict?> InspectExitSettingsConflictAsync()
     {
         ApplicationSettings local;

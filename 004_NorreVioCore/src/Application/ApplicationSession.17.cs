@@ -90,7 +90,7 @@ public sealed partial class ApplicationSession {
     /// <summary>Retained browser diagnostics are a session-owned UI state snapshot.</summary>
     public ImmutableArray<string> AssetCleanupDiagnostics { get { lock (gate)
         return [.. assetDiagnostics.Concat(ManagedAssets?.CleanupDiagnostics ?? ImmutableArray<string>.Empty).Distinct()]; } }
-    void RecordAssetDiagnostic(string detail, bool error) {
+    void RecordAssetDiagnostic(string detail, bool error = true) {
         lock (gate) { if (!assetDiagnostics.Contains(detail)) assetDiagnostics.Add(detail); if (error && !assetErrors.Contains(detail)) assetErrors.Add(detail); if (!closing) Publish(); }
     }
     static IEnumerable<(Guid VariantId, AssetReference Asset)> Assets(ProfileDocument? profile) => profile is null ? [] :

@@ -79,10 +79,10 @@ public sealed partial class ApplicationSession
             {
                 var write = await storage
                     .RetireAsync(id, asset).ConfigureAwait(false);
-                if (write.Outcome is not DocumentWriteOutcome.Saved || write.Detail is not null)
+                if (write.Outcome is not CommitOutcome.Committed || write.Detail is not null)
                     RecordAssetDiagnostic(
                             write.Detail ?? $"Asset {asset.AssetId} retirement: {write.Outcome}.",
-                            write.Outcome is not DocumentWriteOutcome.Saved);
+                            write.Outcome is not CommitOutcome.Committed);
             }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             { RecordAssetDiagnostic("Asset retirement failed: " + exception.Message, true); }
@@ -171,7 +171,7 @@ public sealed partial class ApplicationSession
                         .ConfigureAwait(false)
                     : await store.CreateAsync(profile, linked.Token)
                         .ConfigureAwait(false);
-                if (write.Outcome is not DocumentWriteOutcome.Saved)
+                if (write.Outcome is not CommitOutcome.Committed)
                     throw new IOException(
                             write.Detail
                             ?? $"Profile creation was {write.Outcome}.");
@@ -207,9 +207,8 @@ public sealed partial class ApplicationSession
                                     ProfileValidationStatus.Accepted,
                                     null, null));
                         Configure(profile, null);
-                        Publish(profile, null, changedDiagnostics:
-                                saves[profile.Id].State,
-                            publish: false);
+                        Publish(profile, null, null,
+                                saves[profile.Id].State);
                         return profile.Id;
                     }
                 }
@@ -222,7 +221,7 @@ public sealed partial class ApplicationSession
                 else
                     write = await store.DeleteAsync(profile.Id)
                         .ConfigureAwait(false);
-                if (write.Outcome is not DocumentWriteOutcome.Saved)
+                if (write.Outcome is not CommitOutcome.Committed)
                     RecordAssetDiagnostic(write.Detail
                             ?? "Unpublished Profile creation cleanup failed.",
                         true);
@@ -297,9 +296,9 @@ public sealed partial class ApplicationSession
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(
                 token, cancellation);
-            return await CopyAndEdit(
-                    target, variantId, label, path, settings,
-                    prior, linked.Token, recording, generation)
+            return await ApplyAudioAsync(
+                    variantId, target, recording, prior, path,
+                    generation, label, settings, linked.Token)
                 .ConfigureAwait(false);
         });
         TrackAssetWork(work, target.ProfileId);
@@ -359,8 +358,8 @@ public sealed partial class ApplicationSession
             ]),
             IndependentSlots = ImmutableCollectionsMarshal.AsImmutableArray([
                 .. profile.IndependentSlots.Select(slot =>
-                    slot with { Variants = ImmutableCollectionsMarshal.AsImmutableArray([
-                        .. slot.Variants.Select(map)]) })
+                    slot with { Slot = slot.Slot with { Variants = ImmutableCollectionsMarshal.AsImmutableArray([
+                        .. slot.Slot.Variants.Select(map)]) } })
             ])
         };
     private async Task RetireConverted(IProfileAssetStore storage,
@@ -372,7 +371,7 @@ public sealed partial class ApplicationSession
         {
             var write = await storage.RetireAsync(profileId,
                     copied).ConfigureAwait(false);
-            if (write.Outcome is not DocumentWriteOutcome.Saved)
+            if (write.Outcome is not CommitOutcome.Committed)
                 RecordAssetDiagnostic(write.Detail
                         ?? "Abandoned converted audio cleanup did not commit.",
                     true);

@@ -141,7 +141,7 @@ public sealed partial class ApplicationSession
         playbackCoordinator.Failed+=PttFailed;
         settingsSave=new(gate,null,snapshot=>SaveSettingsSnapshotAsync(snapshot),null,d=>
             Publish(durability:d));
-        PublishInputContext(initial:true);
+        PublishInputContext(true);
         observe=Task.Run(ObserveAudioAsync);
     }
     public ApplicationView View{get{lock(gate)return ViewLocked();}}

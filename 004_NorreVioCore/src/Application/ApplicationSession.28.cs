@@ -134,15 +134,13 @@ public sealed partial class ApplicationSession
         {
             lock (gate)
             {
-                if (closing || publishedValidationCancellation.GetValueOrDefault(id) != cancellation || ProfileContextGeneration(id) != contextGeneration || effectiveProfiles.GetValueOrDefault(id) != published || retentionStates.TryGetValue(saveKeys.GetValueOrDefault(id), out var retention) && retention.TargetRevision > published.Revision) return;
+                if (closing || publishedValidationCancellation.GetValueOrDefault(id) != cancellation || ProfileContextGeneration(id) != contextGeneration || effectiveProfiles.GetValueOrDefault(id) != published) return;
                 var previous = profilePublication.GetValueOrDefault(id);
                 if (measured is null || !measured.Complete || previous is null || !audio.IsCurrentEffectiveValidation(measured)) { InvalidateEffectiveProfile(id, measured?.Detail ?? "Audio validation is unavailable."); return; }
                 if (measured.Valid)
                 {
-                    profilePublication[id] = previous with { Status = ProfileValidationStatus.Accepted, ErrorDetail = null, Issues = EffectiveAuthoringIssues(published, measured), AudioValidation = measured }; Configure(published);
-                    var complete = CompleteProfile(published); var profile = saves[id].State.LastSuccessfulProfile;
-                    if (complete is not null && published with { Revision = profile.Revision } == profile && JsonProfileStore.Bundle(profile) == JsonProfileStore.Bundle(complete)) Clear(id);
-                    if (retrySave || ValidationRetiredProfileVersions.Contains(ProfileVersion(published))) SaveProfile(published);
+                    profilePublication[id] = previous with { Validation = ProfileValidationStatus.Accepted, Detail = null, Issues = EffectiveAuthoringIssues(published, measured), AudioValidation = measured }; Configure(published);
+                    if (retrySave) EnqueueProfileSave(published);
                 }
                 else InvalidateEffectiveProfile(id, measured.Detail ?? "Source headroom rejected");
                 Publish(published);

@@ -218,12 +218,12 @@ public sealed partial class ApplicationSession
         // empty post-prepare latch opens Complete editing; otherwise the owner fails closed and remains readable.
         try
         {
-            var prepared = await PrepareWorkspaceTargetAsync(id, transition).ConfigureAwait(false);
+            var prepared = await RequestProfileEditEntryAsync(id, transition).ConfigureAwait(false);
             if (prepared.Access is not (ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8)) return prepared;
             if (await EnterExclusiveWorkspaceInteractionAsync(id, transition).ConfigureAwait(false) is { } entryError)
                 return prepared with { Access = ProfileWorkspaceAccess.Stale, Detail = entryError };
             var evidence = await ReadWorkspaceEvidenceAsync(id, transition.Cancellation.Token).ConfigureAwait(false);
-            lock (gate) if (WorkspaceInteractionCurrent(transition) && WorkspaceRequestCurrent(transition) && evidence.Status == RestorationProfileStatus.Valid &&
+            lock (gate) if (WorkspaceInteractionCurrent(transition) && WorkspaceRequestCurrent(transition) && evidence.Status == RestorationProfileStatus.Loaded &&
                     evidence.Sha256 == profile6Persistence.GetValueOrDefault(id)?.DurableSha256 &&
                     evidence.Profile?.FormatVersion == (Profile8LifecycleEnabled ? 8 : 7))
                     return prepared;

@@ -32,7 +32,7 @@ public sealed partial class ApplicationSession
                 profilePublication.ToImmutableDictionary());
             var gameplay = GameplayPresentationLocked();
             subscriptions.Add(subscription);
-            subscription.Channel.Writer.TryWrite(new(ViewLocked(), Editor: initial)
+            subscription.Channel.Writer.TryWrite(new(ViewLocked(), Initial: initial)
             {
                 Appearance = AppearancePublicationLocked(),
                 Gameplay = gameplay, GameplaySeed = true, Overlay = OverlayViewLocked(gameplay), OverlaySeed = true
@@ -61,7 +61,7 @@ public sealed partial class ApplicationSession
         FenceAppearanceContexts();
         FenceOverlayContexts();
         FenceRadialContext();
-        PublishInputContext(publishOverlayContent: !radialMotionOnly);
+        PublishInputContext(!radialMotionOnly);
         PublishRadialInputView();
         CompactGameplayHistory();
         revision++;
@@ -125,7 +125,7 @@ public sealed partial class ApplicationSession
             if (expectedPreimage8 is null)
             {
                 var evidence = await successor8.ReadProfile8ApplicationEvidenceAsync(id).ConfigureAwait(false);
-                if (evidence is not { Status: ApplicationEvidenceStatus.Available, Profile: { } authoritative })
+                if (evidence is not { Status: RestorationProfileStatus.Loaded, Profile: { } authoritative })
                     return new(CommitOutcome.NotCommitted, evidence.Detail ?? "The exact registered Profile8 deletion preimage is unavailable.");
                 expectedPreimage8 = authoritative;
             }
@@ -136,7 +136,7 @@ public sealed partial class ApplicationSession
         if (expectedPreimage is null)
         {
             var evidence = await successor7.ReadProfile7ApplicationEvidenceAsync(id).ConfigureAwait(false);
-            if (evidence is not { Status: ApplicationEvidenceStatus.Available, Profile: { } authoritative })
+            if (evidence is not { Status: RestorationProfileStatus.Loaded, Profile: { } authoritative })
                 return new(CommitOutcome.NotCommitted, evidence.Detail ?? "The exact registered Profile7 deletion preimage is unavailable.");
             expectedPreimage = authoritative;
         }

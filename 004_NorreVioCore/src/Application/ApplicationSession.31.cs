@@ -114,7 +114,7 @@ public sealed partial class ApplicationSession
         }
     }
 
-    private void CancelRecordingLocked(string? invalidated)
+    private void CancelRecordingLocked(string? invalidated = null)
     {
         // Durable publication reconciliation owns a recording after its revision exists.
         if(ownedRecording is not{PublishedRevision:null}owned)return;
@@ -329,7 +329,7 @@ public sealed partial class ApplicationSession
             if(closing||operation.Cancellation.IsCancellationRequested||protectiveClear!=operation||operation.Context!=restorationContext||operation.IntentSequence!=profileIntentSequence||operation.RestoreGeneration!=settings.RestoreGeneration||!CurrentNullSettingsConfirmed()||!operation.Completion.IsCompletedSuccessfully)return false;
             var acknowledgement=operation.Completion.Result;
             var verification=acknowledgement?.Write?.SettingsVerification;
-            return acknowledgement is {Status:DocumentSaveStatus.Saved}&&acknowledgement.Write?.Outcome==DocumentPublicationOutcome.Published&&verification is
+            return acknowledgement is {Status:SaveAcknowledgementStatus.Completed}&&acknowledgement.Write?.Outcome==CommitOutcome.Committed&&verification is
             {
                 Status:SettingsVerificationStatus.VerifiedByIdentity,
                 RequestedGeneration:var generation,RequestedRevision:var revision,ObservedGeneration:var observedGeneration,ObservedRevision:var observedRevision,

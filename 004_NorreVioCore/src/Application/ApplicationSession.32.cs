@@ -74,7 +74,7 @@ public sealed partial class ApplicationSession
             string[] retirement = OutputRetirementLocked() is { } r ? [r.Detail] : [];
             errors.AddRange(retirement);
             return previous with
-            { Saved = errors.Count == 0 && previous.Documents.All(d => d.State is SaveState.UpToDate or SaveState.Deleted),
+            { Saved = errors.Count == 0 && previous.Documents.All(d => d.State is SaveState.Clean or SaveState.Deleted),
               OperationErrors = [.. errors], OutputRetirementErrors = [.. retirement] };
     } }
     public WorkspaceAuthoringResult SetWorkspaceText(WorkspaceAuthoringContext context, WorkspaceTextField field, string? value)

@@ -51,12 +51,12 @@ public sealed partial class ApplicationSession
                     }
                     lock (gate)
                     {
-                        if (!closing && result.Outcome == CommitOutcome.Succeeded && result.Profile8 is { } profile8 &&
+                        if (!closing && result.Outcome == CommitOutcome.Committed && result.Profile8 is { } profile8 &&
                             !profiles.ContainsKey(profile8.Content.Id))
-                        { PublishPortability8(profile8); }
-                        if (!closing && !Profile8LifecycleEnabled && result.Outcome == CommitOutcome.Succeeded && result.Profile is { } profile7 &&
+                        { PublishPortability8(profile8, false); }
+                        if (!closing && !Profile8LifecycleEnabled && result.Outcome == CommitOutcome.Committed && result.Profile is { } profile7 &&
                             !profiles.ContainsKey(profile7.Content.Id))
-                        { PublishPortability7(profile7); }
+                        { PublishPortability7(profile7, false); }
                     }
                     return result;
                 }
@@ -206,9 +206,9 @@ public sealed partial class ApplicationSession
             a.Pages.Length == b.Pages.Length && a.Pages.Zip(b.Pages).All(x =>
                 x.First.Id == x.Second.Id && x.First.Name == x.Second.Name &&
                 x.First.Slots.Length == x.Second.Slots.Length && x.First.Slots.Zip(x.Second.Slots).All(s =>
-                    SameSlot(s.First, s.Second))) &&
+                    ExactIndependentSlotMatch(s.First, s.Second))) &&
             a.IndependentSlots.Length == b.IndependentSlots.Length && a.IndependentSlots.Zip(b.IndependentSlots).All(x =>
-                x.First.DirectBinding == x.Second.DirectBinding && SameSlot(x.First.Slot, x.Second.Slot));
+                x.First.DirectBinding == x.Second.DirectBinding && ExactIndependentSlotMatch(x.First.Slot, x.Second.Slot));
 
     public Task<(RestorationEvaluation evaluation, ApplicationCommandResult? reactivation,
         ApplicationCommandResult? clear)> RestoreProfile8StartupAsync(CancellationToken cancellation = default)

@@ -24,8 +24,8 @@ public sealed partial class ApplicationSession
     }
     private bool CurrentNullSettingsConfirmed()
     {
-        if(settings.RestoreIntent is null&&settingsSave.State is{State:SaveState.Saved,RunningRevision:null,PendingRevision:null}&&
-           ReferenceEquals(lastSettingsWriteSnapshot,settings)&&lastSettingsWrite is{Outcome:CommitOutcome.Confirmed,SettingsVerification:{Status:SettingsVerificationStatus.Confirmed}v} &&v.RequestedRevision==settings.Revision&&v.ObservedRevision==settings.Revision&&v.RequestedGeneration==settings.RestoreGeneration&&v.ObservedGeneration==settings.RestoreGeneration&&Settings3Validation.ValidHash(v.ExpectedSha256)&&v.ExpectedSha256==v.ObservedSha256)
+        if(settings.RestoreIntent is null&&settingsSave.State is{State:SaveState.Clean,RunningRevision:null,PendingRevision:null}&&
+           ReferenceEquals(lastSettingsWriteSnapshot,settings)&&lastSettingsWrite is{Outcome:CommitOutcome.Committed,SettingsVerification:{Status:SettingsVerificationStatus.ConfirmedCurrent}v} &&v.RequestedRevision==settings.Revision&&v.ObservedRevision==settings.Revision&&v.RequestedGeneration==settings.RestoreGeneration&&v.ObservedGeneration==settings.RestoreGeneration&&Settings3Validation.ValidHash(v.ExpectedSha256)&&v.ExpectedSha256==v.ObservedSha256)
             return !VersionedSettingsEnabled||SettingsTargetHash(settings)==v.ExpectedSha256;
         return false;
     }
@@ -62,7 +62,7 @@ public sealed partial class ApplicationSession
         }
     }
     public static bool IsSettingsMutationConfirmed(SettingsMutationOperation operation)=>operation.Completion.IsCompletedSuccessfully
-        && operation.Completion.Result is{Status:SettingsAcknowledgement.Durable,Write:{Outcome:CommitOutcome.Confirmed,SettingsVerification:{Status:SettingsVerificationStatus.Confirmed}verification}}
+        && operation.Completion.Result is{Status:SaveAcknowledgementStatus.Completed,Write:{Outcome:CommitOutcome.Committed,SettingsVerification:{Status:SettingsVerificationStatus.ConfirmedCurrent}verification}}
         && verification.RequestedRevision==operation.Snapshot.Revision && verification.ObservedRevision==operation.Snapshot.Revision
         && verification.RequestedGeneration==operation.Snapshot.RestoreGeneration && verification.ObservedGeneration==operation.Snapshot.RestoreGeneration
         && Settings3Validation.ValidHash(operation.ExpectedSha256) && verification.ExpectedSha256==operation.ExpectedSha256 && verification.ObservedSha256==operation.ExpectedSha256;
@@ -75,7 +75,7 @@ public sealed partial class ApplicationSession
         {
             Open();
             if(!VersionedSettingsEnabled||store is not IRestorationProfileStore)return new(RestorationEligibility.Unavailable,null);
-            captured=settings;context=restorationContext;intent=profileIntentSequence;settingsSettled=settingsSave.State.State==SaveState.Saved;
+            captured=settings;context=restorationContext;intent=profileIntentSequence;settingsSettled=settingsSave.State.State==SaveState.Clean;
         }
         return await RestorationEvaluator.EvaluateVersionedAsync(captured,settingsSettled,(IRestorationProfileStore)store,
             overlayHostAvailability==OverlayHostAvailability.Available,full=>{
@@ -83,7 +83,7 @@ public sealed partial class ApplicationSession
                     &&CompleteProfile(current)is{}currentComplete&&SameCompleteProfile(currentComplete,full,true)
                     &&profile6Persistence.GetValueOrDefault(full.Content.Id) is{Uncertain:null,CurrentConfirmed:true}conflict
                     &&SameCompleteProfile(conflict.Durable,full,true)
-                    &&saves[full.Content.Id].State.State==SaveState.Saved
+                    &&saves[full.Content.Id].State.State==SaveState.Clean
                     &&!unavailableEffectiveProfiles.Contains(full.Content.Id)
                     &&ConfigurationValidation.Error(current,settings)is null
                     &&SuccessorEligibilityError(current) is null);

@@ -69,7 +69,7 @@ public sealed partial class ApplicationSession
                 var evidence = await ApplicationStore8.ReadProfile8ApplicationEvidenceAsync(id, linked.Token).ConfigureAwait(false);
                 successor8 = evidence.Profile;
                 successorHash = evidence.Sha256;
-                loaded = successor8 is not null && evidence.Status == DocumentLoadStatus.Loaded
+                loaded = successor8 is not null && evidence.Status == RestorationProfileStatus.Loaded
                     ? new(LoadStatus.Loaded, successor8.Content)
                     : new(LoadStatus.UnsupportedVersion, null, evidence.Detail ?? "Explicit native8 workspace adoption is required for this registered format.");
             }
@@ -78,7 +78,7 @@ public sealed partial class ApplicationSession
                 var evidence = await ApplicationStore7.ReadProfile7ApplicationEvidenceAsync(id, linked.Token).ConfigureAwait(false);
                 successor7 = evidence.Profile;
                 successorHash = evidence.Sha256;
-                loaded = successor7 is not null && evidence.Status == DocumentLoadStatus.Loaded
+                loaded = successor7 is not null && evidence.Status == RestorationProfileStatus.Loaded
                     ? new(LoadStatus.Loaded, successor7.Content)
                     : new(LoadStatus.UnsupportedVersion, null, evidence.Detail ?? "Explicit workspace opening is required for this registered format.");
             }
@@ -128,7 +128,7 @@ public sealed partial class ApplicationSession
                     saves.Add(id, NewQueue(id));
                     saves[id].Loaded(document.Revision);
                     effectiveProfiles.Add(id, document);
-                    RefreshAssetHolds(id, protectedAction: true);
+                    RefreshAssetHolds(id);
                     profilePublication.Add(id, new(document.Revision, document.Revision, ProfileValidationStatus.Accepted, null, null));
                     Configure(document, null);
                     Publish(document);
@@ -239,7 +239,7 @@ public sealed partial class ApplicationSession
                 var previewExited = previewed
                     ? JoinPreviewForContext(previewJoin)
                     : Task.CompletedTask;
-                var affected = operations.Where(o => o.Request.ProfileId == id).ToArray();
+                var affected = operations.Where(o => playbackProfiles.GetValueOrDefault(o) == id).ToArray();
                 foreach (var operation in affected) operation.Cancel();
                 var retiring = assets.Concat(affected.Select(o => o.Completion))
                     .Append(previewExited)

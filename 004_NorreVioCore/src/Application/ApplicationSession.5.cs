@@ -122,9 +122,8 @@ public sealed partial class ApplicationSession
                 var page = currentProfile.Pages.First(p => p.Id == pageId);
                 var candidate = new SlotDocument(Guid.Empty, label, SelectionMode.Random, new(1), []);
                 var replacement = page with { Slots = page.Slots.Add(candidate) };
-                var preserveSource = ActiveTextSource(currentProfile.TextSource, activeProfile == profileId);
                 var completeCandidate = currentProfile with { Pages = currentProfile.Pages.Replace(page, replacement) };
-                RequireCompatibleMutation(new(currentProfile.TextSource, currentProfile.TextSourceState, preserveSource, preserveSource != currentProfile.TextSourceState, completeCandidate));
+                RequireCompatibleMutation(completeCandidate);
             }
             var slot = new SlotDocument(Guid.NewGuid(), label, SelectionMode.Random, new(1), []);
             EditPage(profileId, pageId, page => page with { Slots = page.Slots.Add(slot) });
@@ -259,7 +258,7 @@ public sealed partial class ApplicationSession
                 "Working asset is not in the published Profile; correct Profile validation before Recheck."));
         }
         var request = audio.CaptureValidation(profileId, variant.Id, variant.Asset);
-        var held = HoldAssets(variant.Asset);
+        var held = HoldAssets([variant.Asset]);
         var token = ManagedAssets is null ? lifetime.Token : AssetToken(profileId);
         var task = Task.Run(async () =>
         {
@@ -340,6 +339,6 @@ public sealed partial class ApplicationSession
         {
             return HandleInputDecision(input, interactionOnly, key, early);
         }
-        return TraceTrigger(HandleInputDecision(input, interactionOnly, key), "application.input-result");
+        return TraceTrigger(HandleInputDecision(input, interactionOnly, key, null), "application.input-result");
     }
 }

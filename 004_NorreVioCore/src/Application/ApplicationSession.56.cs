@@ -18,7 +18,7 @@ public sealed partial class ApplicationSession {
    }
    var sourceFormat=prepared?.Format??default;
    var copy=sourceFormat==default?await store.CopyAsync(target.ProfileId,prepared?.Path??path,cancellation).ConfigureAwait(false):await store.CopyAsync(target.ProfileId,prepared!.Path,sourceFormat,cancellation).ConfigureAwait(false);
-   if(copy.Outcome is not ManagedAssetCopyOutcome.Copied||copy.Asset is null){
+   if(copy.Outcome is not CommitOutcome.Committed||copy.Asset is null){
     failure=AssetEditFailure(target.ProfileId,variantId,prior??new AssetReference(path,1L),copy.Detail??$"Audio copy was {copy.Outcome}.");
     return failure;
    }

@@ -8,8 +8,8 @@ namespace NorreVio.Core.Application;
 /// <summary>Single UI-facing owner of selection, savable settings, preview, conversion, and cancellation.</summary>
 public sealed partial class ApplicationSession
 {
-    public async Task<ProfileWorkspaceResult> RequestProfileEditEntryAsync(Guid id,
-        ProfileEditEntryTransition transition)
+    private async Task<ProfileWorkspaceResult> RequestProfileEditEntryAsync(Guid id,
+        WorkspaceTransition transition)
     {
         try
         {
@@ -59,9 +59,9 @@ public sealed partial class ApplicationSession
                 var admittedLifecycleVersion = Profile8LifecycleEnabled ? 8 : 7;
                 if (admittedWorkingVersion != admittedLifecycleVersion &&
                     profiles.TryGetValue(id, out var durable) &&
-                    (profilePublication.GetValueOrDefault(id)?.Validation != ProfileValidationState.Valid ||
+                    (profilePublication.GetValueOrDefault(id)?.Validation != ProfileValidationStatus.Accepted ||
                      !ReferenceEquals(durable, effectiveProfiles.GetValueOrDefault(id)) ||
-                     saves[id].State.State is not DocumentSaveState.Clean ||
+                     saves[id].State.State is not SaveState.Clean ||
                      profile6Persistence.GetValueOrDefault(id)?.Uncertain is not null))
                     return Ws(ProfileWorkspaceAccess.NeedsDraftResolution,
                         "Working, accepted Effective and physically Durable changes must resolve before edit-entry migration.");
@@ -81,7 +81,7 @@ public sealed partial class ApplicationSession
                         "Registered bytes changed since the current catalog/durable observation.");
             }
 
-            if (evidence.Status != ProfileMigrationStatus.Valid &&
+            if (evidence.Status != RestorationProfileStatus.Loaded &&
                 evidence.FormatVersion is not (6 or 7))
                 return Ws(ProfileWorkspaceAccess.RecoveryRequired,
                     evidence.Detail ?? "The target Profile is not eligible for editing.");
@@ -89,7 +89,7 @@ public sealed partial class ApplicationSession
             {
                 if (!WorkspaceRequestCurrent(transition))
                     return Ws(ProfileWorkspaceAccess.Stale, "Editing preflight was superseded.");
-                if (evidence.Status == ProfileMigrationStatus.Valid)
+                if (evidence.Status == RestorationProfileStatus.Loaded)
                 {
                     var observedVersion = evidence.Profile?.FormatVersion;
                     var expectedVersion = Profile8LifecycleEnabled ? 8 : 7;
@@ -195,5 +195,13 @@ public sealed partial class ApplicationSession
         {
             return Ws(ProfileWorkspaceAccess.RecoveryRequired, ex.Message);
         }
+
+        ProfileWorkspaceResult Ws(ProfileWorkspaceAccess access, string? detail = null,
+            Profile7MigrationResult? migration = null, Profile8MigrationResult? migration8 = null)
+            => new(access, id, Guid.Empty, null,
+                migration8?.Document is { } document8 ? new CompleteApplicationProfile(document8)
+                : migration?.Document is { } document7 ? new CompleteApplicationProfile(document7) : null,
+                migration?.Safe6, migration, detail ?? migration8?.Detail ?? migration?.Detail)
+            { ReadOnly7 = migration8?.Safe7, Migration8 = migration8 };
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class ApplicationSession {
       initial = this.settings;
       context = restorationContext;
       inputIntent = profileIntentSequence;
-      settingsSaved = settingsSave.State.State == SaveState.Saved;
+      settingsSaved = settingsSave.State.State == SaveState.Clean;
       if (initial.RestoreIntent is { } initialIntent
           && successorMigrations.TryGetValue(initialIntent.ProfileId, out var initialMigration)
           && !initialMigration.Success)

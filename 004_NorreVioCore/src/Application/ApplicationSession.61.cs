@@ -153,7 +153,7 @@ public sealed partial class ApplicationSession
 
             subscriptions.Clear();
             return new ShutdownResult(
-                errors.Count == 0 && durable.All(d => d.State is SaveState.Durable or SaveState.Deleted),
+                errors.Count == 0 && durable.All(d => d.State is SaveState.Clean or SaveState.Deleted),
                 durable,
                 errors.ToImmutable())
             {

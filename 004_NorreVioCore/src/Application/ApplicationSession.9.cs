@@ -28,10 +28,10 @@ public sealed partial class ApplicationSession
             var cascade = new List<ProfileDocument>();
             foreach (var group in review.Assignments.GroupBy(a => a.ProfileId)) {
                 var profile = profiles[group.Key];
-                var winner = CommittedPosition(profile, group); var next = NextProfileRevision(profile.Id, 1);
+                var winner = ApplyReviewedClosure(profile, [.. group]); var next = NextProfileRevision(profile.Id, 1);
                 var effective = effectiveProfiles.GetValueOrDefault(profile.Id);
                 if (effective is not null && effective != profile) {
-                    var effectiveWinner = CommittedPosition(effective, group);
+                    var effectiveWinner = ApplyReviewedClosure(effective, [.. group]);
                     if (effectiveWinner != effective) {
                         cascade.Add(effectiveWinner with { Revision = next });
                         next = NextRevision(next, $"Profile {profile.Id}");
@@ -50,7 +50,7 @@ public sealed partial class ApplicationSession
             settings = nextSettings; foreach (var effective in cascade) { effectiveProfiles[effective.Id] = effective; if (profilePublication.TryGetValue(effective.Id, out var status)) profilePublication[effective.Id] = status with { WorkingRevision = profiles[effective.Id].Revision, EffectiveRevision = effective.Revision }; if (!ReferenceEquals(profiles[effective.Id], effective)) ReevaluatePublished(effective, false); }
             foreach (var profile in changedBuilder) EvaluateWorking(profile);
             if (settingsChanged) settingsSave.Enqueue(settings.Revision, settings);
-            if (settingsChanged || changedBuilder.Count > 0) Publish(settings: settings, profileSnapshots: changedBuilder.ToImmutable());
+            if (settingsChanged || changedBuilder.Count > 0) Publish(applicationSettings: settings, changedProfiles: changedBuilder.ToImmutable());
             if (settingsChanged) RecheckImportCandidatesLocked();
             return BindingConfirmation.Applied;
         }
@@ -83,7 +83,7 @@ public sealed partial class ApplicationSession
     public async Task<DocumentLoad<ProfileDocument>> LoadForEditingResultAsync(Guid id)
     {
         if (!await LoadForEditingAsync(id).ConfigureAwait(false))
-            lock (gate) return closing ? new(LoadStatus.Closed) : deletedProfiles.Contains(id) ? new(LoadStatus.Missing, Diagnostic: "Profile removed in this session.") : loadResults.GetValueOrDefault(id) ?? new(LoadStatus.Missing);
+            lock (gate) return closing ? new(LoadStatus.Closed) : deletedProfiles.Contains(id) ? new(LoadStatus.Missing, Detail: "Profile removed in this session.") : loadResults.GetValueOrDefault(id) ?? new(LoadStatus.Missing);
         lock (gate)
         {
             if (closing) return new(LoadStatus.Closed);

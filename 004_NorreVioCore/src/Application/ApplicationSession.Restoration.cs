@@ -26,8 +26,8 @@ public sealed partial class ApplicationSession
                     {
                         restorationDiagnostic = acknowledgement is
                             {
-                                Status: DocumentSaveStatus.Durable,
-                                Write.Outcome: DocumentWriteOutcome.Applied,
+                                Status: SaveAcknowledgementStatus.Completed,
+                                Write.Outcome: CommitOutcome.Committed,
                             }
                             ? null
                             : acknowledgement?.Write?.Detail ??

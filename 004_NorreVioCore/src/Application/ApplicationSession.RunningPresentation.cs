@@ -302,7 +302,7 @@ public sealed partial class ApplicationSession
             : AppearanceSaveStatus.SavePending;
         var publication = profilePublication.GetValueOrDefault(id);
         var disagrees = publication is null ||
-            publication.Validation is not RestorationProfileStatus.Current ||
+            publication.Validation is not ProfileValidationStatus.Accepted ||
             CompleteProfile(profiles.GetValueOrDefault(id)) is not { } candidate ||
             CompleteProfile(effectiveProfiles.GetValueOrDefault(id)) is not { } effective ||
             !SameCompleteProfile(candidate, effective, true);

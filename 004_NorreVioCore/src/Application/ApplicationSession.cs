@@ -24,7 +24,7 @@ public sealed partial class ApplicationSession
                     "Persistence.CompleteSave.CoverContextMismatch");
             }
             var result = await SaveCompleteProfileSnapshotAsync(pending.Target, pending).ConfigureAwait(false);
-            if (result.Outcome != CommitOutcome.Confirmed) return result;
+            if (result.Outcome != CommitOutcome.Committed) return result;
             lock (gate)
             {
                 if (ReferenceEquals(pendingCoverSaves.GetValueOrDefault(snapshot.Content.Id), pending))
