@@ -127,7 +127,7 @@ public sealed partial class ApplicationSession
 
     /// <summary>Validates one captured edit envelope without mutating its Profile.</summary>
     private WorkspaceAuthoringResult? WorkspaceAdmission(
-        WorkspaceAuthoringContext context, AuthoringField? field)
+        WorkspaceAuthoringContext context, AuthoringField? field = null)
     {
         var id = context.Workspace.ProfileId;
         if (closing || !IsWorkspaceCurrent(context.Workspace))

@@ -138,6 +138,13 @@ public sealed partial class ApplicationSession
             CollectionPresentation(state.Working?.Content), CollectionPresentation(state.Effective?.Content), state,
             new ReorderDurability(intent.RequestId, acceptedRevision, state.Save, state.Durable?.Content.Revision,
                 state.DurableSha256));
+
+        ImmutableArray<Guid> CollectionPresentation(ProfileDocument? profile)
+        {
+            if (profile is null) return [];
+            try { return ReorderMembers(profile, intent.Collection); }
+            catch (ArgumentException) { return []; }
+        }
     }
 
     private static ImmutableArray<Guid> ReorderMembers(ProfileDocument profile, ReorderCollection collection)

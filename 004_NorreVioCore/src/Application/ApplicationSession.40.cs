@@ -83,6 +83,7 @@ public sealed partial class ApplicationSession
             try
             {
                 var moving = intent.Selected.ToHashSet();
+                VariantDocument Variant(Guid id) => sourceSlot.Variants.Single(v => v.Id == id);
                 var withdrawn = intent.Selected.Select(Variant).ToImmutableArray();
                 var afterSource = ProfileWithSlot(workingProfile, sourceTarget, sourceSlot with
                 {
@@ -119,6 +120,11 @@ public sealed partial class ApplicationSession
                 return Refuse(reorder, ReorderDisposition.RevisionError, NorreVio.Core.Contracts.ExceptionPresentation.For(exception));
             }
         }
+
+        ReorderResult Refuse(ReorderIntent request, ReorderDisposition disposition,
+            NorreVio.Core.Contracts.PresentationText reason, long? accepted = null)
+            => NorreVio.Core.Contracts.WorkspaceMovePresentation.Attach(
+                ReorderResponse(request, disposition, reason.Canonical, accepted), reason);
     }
 
     private void RequireSelectionCurrent(ProfileDocument profile, WorkspaceSelectionIntent intent)
@@ -139,7 +145,7 @@ public sealed partial class ApplicationSession
                 return profile with { Pages = Reorder(profile.Pages, p => p.Id) };
             case ReorderCollectionKind.PageSlots:
             {
-                var index = ArraySearch.FindIndex(profile.Pages, p => p.Id == collection.Page);
+                var index = ArraySearch.FindIndex(profile.Pages, p => p.Id == collection.PageId);
                 var page = profile.Pages[index];
                 return profile with { Pages = profile.Pages.SetItem(index, page with { Slots = Reorder(page.Slots, s => s.Id) }) };
             }
@@ -153,6 +159,9 @@ public sealed partial class ApplicationSession
             default:
                 throw MoveArgument("OwnerMismatch", "The collection kind and exact owner do not match. Transfers between owners are not supported.");
         }
+
+        ImmutableArray<T> Reorder<T>(ImmutableArray<T> items, Func<T, Guid> id)
+            => [.. order.Select(member => items.Single(item => id(item) == member))];
     }
 
     /// <summary>Captures one Slot relocation as an immutable intent: the Variants travel with it

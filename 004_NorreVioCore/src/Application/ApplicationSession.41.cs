@@ -143,6 +143,16 @@ public sealed partial class ApplicationSession
                     NorreVio.Core.Contracts.ExceptionPresentation.For(exception));
             }
         }
+
+        SlotTransferResult Transfer(ReorderDisposition disposition, NorreVio.Core.Contracts.PresentationText reason,
+            long? accepted = null)
+        {
+            var state = GetProfileState(intent.Context.Workspace.ProfileId);
+            return NorreVio.Core.Contracts.WorkspaceMovePresentation.Attach(new SlotTransferResult(intent.RequestId,
+                disposition, reason.Canonical, intent, SafeReorderMembers(intent.Source, in state),
+                SafeReorderMembers(intent.Destination, in state), state, new ReorderDurability(intent.RequestId, accepted,
+                    state.Save, state.Durable?.Content.Revision, state.DurableSha256)), reason);
+        }
     }
     private static SlotTarget TransferTarget(ReorderCollection collection, Guid slot) =>
         collection switch

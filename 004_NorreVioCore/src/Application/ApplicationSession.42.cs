@@ -105,10 +105,10 @@ public sealed partial class ApplicationSession
 
     private TriggerResult HandleTrigger(in InputHandlingContext context, in InputTargetResolution resolution)
     {
-        RuntimeInputDescriptor input = context.Input;
-        RuntimeKeyDescriptor key = context.Key;
+        NormalizedInput input = context.Input;
+        RadialKeyObservation key = context.Key;
         InputTarget? target = resolution.DirectTarget;
-        EarlyInputSignal? early = context.EarlyInput;
+        EarlyKeyboardCapture? early = context.EarlyInput;
         if (early is not null && target is not PositionInputTarget and not HideOverlayInputTarget)
             return new(TriggerDisposition.Unbound);
         if (target is null) return new(TriggerDisposition.Unbound);
@@ -258,7 +258,7 @@ public sealed partial class ApplicationSession
         }
     }
 
-    private static ImmutableArray<Guid> SafeReorderMembers(ReorderCollection collection, in WorkspaceCommitted state)
+    private static ImmutableArray<Guid> SafeReorderMembers(ReorderCollection collection, in ProfileApplicationState state)
     {
         try
         {

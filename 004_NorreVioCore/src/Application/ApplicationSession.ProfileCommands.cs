@@ -34,31 +34,31 @@ public sealed partial class ApplicationSession
                 intent.Context.Workspace.ProfileId != profileId ||
                 intent.Selected.IsDefaultOrEmpty)
             {
-                return Move(ReorderDisposition.Refused,
+                return ReorderResult(ReorderDisposition.Refused,
                     MoveText("Request","The request must identify one exact Profile and operation."),
                     null,
-                    reorder);
+                    new(reorder));
             }
             WorkspaceAuthoringResult? admission = WorkspaceAdmission(intent.Context);
             if (admission is not null)
             {
-                return Move(admission.Disposition == WorkspaceAuthoringDisposition.ReadOnly
+                return ReorderResult(admission.Disposition == WorkspaceAuthoringDisposition.ReadOnly
                         ? ReorderDisposition.BlockingIssue
                         : ReorderDisposition.ReResolutionRequired,
                     PresentationText.Raw(admission.Issues[0].Detail),
                     null,
-                    reorder);
+                    new(reorder));
             }
             if (!profiles.TryGetValue(profileId,out ProfileDocument? document) ||
                 CompleteProfile(document) is not
                 { FormatVersion: 7 or 8 })
-                return Move(ReorderDisposition.BlockingIssue,
+                return ReorderResult(ReorderDisposition.BlockingIssue,
                     MoveText("WorkspaceRequired","A current complete Profile workspace is required."),
                     null,
-                    reorder);
+                    new(reorder));
             if (effectiveProfiles.GetValueOrDefault(profileId)?.Revision!=effective)
-                return Move(ReorderDisposition.ReResolutionRequired,
-                    MoveText("ProfileChanged","The Profile changed after the move was captured. Review the current order and retry."),null,reorder);
+                return ReorderResult(ReorderDisposition.ReResolutionRequired,
+                    MoveText("ProfileChanged","The Profile changed after the move was captured. Review the current order and retry."),null,new(reorder));
             ImmutableArray<Guid> current;
             try
             {
@@ -66,17 +66,17 @@ public sealed partial class ApplicationSession
             }
             catch(ArgumentException raised)
             {
-                return Move(ReorderDisposition.Refused,
+                return ReorderResult(ReorderDisposition.Refused,
                     ExceptionPresentation.For(raised),
                     null,
-                    reorder);
+                    new(reorder));
             }
             if(!current.SequenceEqual(intent.OrderedMembers) ||
                 !intent.Selected.All(current.Contains))
-                return Move(ReorderDisposition.ReResolutionRequired,
+                return ReorderResult(ReorderDisposition.ReResolutionRequired,
                     MoveText("MembersChanged","The exact collection membership or order changed."),
                     null,
-                    reorder);
+                    new(reorder));
             Guid? anchor=destination is ReorderDestination.Before before
                 ? before.AnchorId
                 : destination is ReorderDestination.After after
@@ -87,22 +87,22 @@ public sealed partial class ApplicationSession
                  ReorderDestination.After or
                  ReorderDestination.AtStart or
                  ReorderDestination.AtEnd))
-                return Move(ReorderDisposition.Refused,
+                return ReorderResult(ReorderDisposition.Refused,
                     MoveText("UnknownDestination","Unknown reorder destination."),
                     null,
-                    reorder);
+                    new(reorder));
             if(anchor is { } absentCheck &&
                 !current.Contains(absentCheck))
-                return Move(ReorderDisposition.ReResolutionRequired,
+                return ReorderResult(ReorderDisposition.ReResolutionRequired,
                     MoveText("DestinationGone","The destination is no longer a member of this collection."),
                     null,
-                    reorder);
+                    new(reorder));
             if(anchor is { } selectedCheck &&
                 intent.Selected.Contains(selectedCheck))
-                return Move(ReorderDisposition.NoChange,
+                return ReorderResult(ReorderDisposition.NoChange,
                     MoveText("SelectionAnchor","Drop outside the selected items to move them."),
                     null,
-                    reorder);
+                    new(reorder));
             HashSet<Guid> selected=[.. intent.Selected];
             ImmutableArray<Guid> remainder=[.. current.Where(id=>!selected.Contains(id))];
             int index=destination switch
@@ -114,21 +114,21 @@ public sealed partial class ApplicationSession
             };
             ImmutableArray<Guid> final=remainder.InsertRange(index,intent.Selected);
             if(final.SequenceEqual(current))
-                return Move(ReorderDisposition.NoChange,
+                return ReorderResult(ReorderDisposition.NoChange,
                     MoveText("NoChange","The item already occupies this position."),
                     null,
-                    reorder);
+                    new(reorder));
             if(profilePublication.GetValueOrDefault(profileId) is not { Validation: ProfileValidationStatus.Accepted } ||
                     effectiveProfiles.GetValueOrDefault(profileId)?.Revision!=document.Revision ||
                     unavailableEffectiveProfiles.Contains(profileId))
-                return Move(ReorderDisposition.Refused,
-                    MoveText("PendingEdits","Resolve the current pending or invalid Profile edits before changing order. Your draft is retained."),null,reorder);
+                return ReorderResult(ReorderDisposition.Refused,
+                    MoveText("PendingEdits","Resolve the current pending or invalid Profile edits before changing order. Your draft is retained."),null,new(reorder));
             try
             {
                 ProfileDocument next=Reordered(document,intent.Collection,final);
                 Commit(next,null);
                 ProfilePublicationState published=profilePublication[profileId];
-                return Move(published.Validation switch
+                return ReorderResult(published.Validation switch
                 {
                     ProfileValidationStatus.Accepted=>ReorderDisposition.Applied,
                     ProfileValidationStatus.Pending=>ReorderDisposition.PendingValidation,
@@ -137,17 +137,17 @@ public sealed partial class ApplicationSession
                     ? MoveText("OrderApplied","Order applied. Saving is reported separately.")
                     : PresentationText.Raw(published.Detail),
                     profiles[profileId].Revision,
-                    reorder);
+                    new(reorder));
             }
             catch (Exception raised) when (AuthoringRefusal(raised))
             {
-                return Move(ReorderDisposition.Refused,
-                    ExceptionPresentation.For(raised),null,reorder);
+                return ReorderResult(ReorderDisposition.Refused,
+                    ExceptionPresentation.For(raised),null,new(reorder));
             }
             catch (Exception raised) when (raised is not OutOfMemoryException)
             {
-                return Move(ReorderDisposition.Failed,
-                    ExceptionPresentation.For(raised),null,reorder);
+                return ReorderResult(ReorderDisposition.Failed,
+                    ExceptionPresentation.For(raised),null,new(reorder));
             }
         }
     }
@@ -245,11 +245,13 @@ public sealed partial class ApplicationSession
                             "Tactical allows at most 12 Slots on each Page. These Slots do not fit on this Page."),
                         null,summary);
                 HashSet<Guid> moving=[.. intent.Selected];
-                ImmutableArray<SlotDocument> selectedDocuments=[.. intent.Selected.Select(SlotDocument)];
+                SlotDocument ResolveSourceSlot(Guid s)=>SlotOwnership.FindSlot(document,TransferTarget(intent.Collection,s))
+                    ?? throw MoveInvalidOperation("TransferSlotGone","The Slot no longer belongs to the captured source.");
+                ImmutableArray<SlotDocument> selectedDocuments=[.. intent.Selected.Select(ResolveSourceSlot)];
                 ProfileDocument next=document;
                 if(intent.Collection.Kind==ReorderCollectionKind.PageSlots)
                 {
-                    int page=Array.FindIndex(next.Pages.ToArray(),intent.Collection.SamePage);
+                    int page=Array.FindIndex(next.Pages.ToArray(),p=>p.Id==intent.Collection.PageId);
                     PageDocument source=next.Pages[page];
                     next=next with{Pages=next.Pages.SetItem(page,source with
                     {
@@ -266,7 +268,7 @@ public sealed partial class ApplicationSession
                 }
                 if(destination.Kind==ReorderCollectionKind.PageSlots)
                 {
-                    int page=Array.FindIndex(next.Pages.ToArray(),destination.SamePage);
+                    int page=Array.FindIndex(next.Pages.ToArray(),p=>p.Id==destination.PageId);
                     PageDocument target=next.Pages[page];
                     next=next with{Pages=next.Pages.SetItem(page,target with
                     {
@@ -313,6 +315,16 @@ public sealed partial class ApplicationSession
                     ExceptionPresentation.For(raised),
                     null,summary);
             }
+        }
+
+        SlotTransferResult Transfer(ReorderDisposition disposition, PresentationText reason, long? accepted,
+            SlotTransferIntent summary)
+        {
+            var state = GetProfileState(intent.Context.Workspace.ProfileId);
+            return WorkspaceMovePresentation.Attach(new SlotTransferResult(intent.RequestId, disposition,
+                reason.Canonical, summary, SafeReorderMembers(intent.Collection, in state),
+                SafeReorderMembers(destination, in state), state, new ReorderDurability(intent.RequestId, accepted,
+                    state.Save, state.Durable?.Content.Revision, state.DurableSha256)), reason);
         }
     }
 }

@@ -235,12 +235,12 @@ public sealed partial class ApplicationSession
                 var current = get(working);
                 if (Different(current, get(basis)) && Different(current, value)) return;
                 working = set(working, value);
-                writes.Add(new(field, style, AppearanceWriteMode.Conflict, new()));
+                writes.Add(new(new(field, style), a => get(a)!, a => set(a, value), value!));
                 return;
             }
             if (!Different(get(basis), value)) return;
             working = set(working, value);
-            writes.Add(new(field, style, AppearanceWriteMode.Change, new() { Value = value }));
+            writes.Add(new(new(field, style), a => get(a)!, a => set(a, value), value!));
         }
 
         void AddFields(OverlayStyle fieldStyle, AppearanceAestheticFields fieldValues)
@@ -257,15 +257,15 @@ public sealed partial class ApplicationSession
                 Add(AppearanceField.FontWeight, a => Style(a, fieldStyle).FontWeight,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { FontWeight = v }),
                     fontWeight, fieldStyle);
-            if (fieldValues.TextColorRgb is { } textColor)
+            if (fieldValues.TextRgb is { } textColor)
                 Add(AppearanceField.TextRgb, a => Style(a, fieldStyle).TextRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { TextRgb = v }),
                     textColor, fieldStyle);
-            if (fieldValues.SecondaryTextColorRgb is { } secondaryTextColor)
+            if (fieldValues.SecondaryTextRgb is { } secondaryTextColor)
                 Add(AppearanceField.SecondaryTextRgb, a => Style(a, fieldStyle).SecondaryTextRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { SecondaryTextRgb = v }),
                     secondaryTextColor, fieldStyle);
-            if (fieldValues.BackgroundColorRgb is { } backgroundColor)
+            if (fieldValues.BackgroundRgb is { } backgroundColor)
                 Add(AppearanceField.BackgroundRgb, a => Style(a, fieldStyle).BackgroundRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { BackgroundRgb = v }),
                     backgroundColor, fieldStyle);
@@ -273,11 +273,11 @@ public sealed partial class ApplicationSession
                 Add(AppearanceField.BackgroundOpacity, a => Style(a, fieldStyle).BackgroundOpacity,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { BackgroundOpacity = v }),
                     backgroundOpacity, fieldStyle);
-            if (fieldValues.AccentColorRgb is { } accentColor)
+            if (fieldValues.AccentRgb is { } accentColor)
                 Add(AppearanceField.AccentRgb, a => Style(a, fieldStyle).AccentRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { AccentRgb = v }),
                     accentColor, fieldStyle);
-            if (fieldValues.BorderColorRgb is { } borderColor)
+            if (fieldValues.BorderRgb is { } borderColor)
                 Add(AppearanceField.BorderRgb, a => Style(a, fieldStyle).BorderRgb,
                     (a, v) => WithStyle(a, fieldStyle, Style(a, fieldStyle) with { BorderRgb = v }),
                     borderColor, fieldStyle);
