@@ -20,118 +20,8 @@ public sealed partial class ApplicationSession
         var preparation = new PreparingProfile(profile, ProfileContextGeneration(id), this.lifetime.Token);
         this.preparingProfiles[id] = preparation;
         var held = HoldAssets(SlotOwnership.EnumerateSlots(profile).SelectMany(s => s.Item2.Variants).Select(v => v.Asset));
-        var work = Task.Run(async () =>
-        {
-            using var cancellation = CancellationTokenSource.CreateLinkedTokenSource(
-                preparation.Cancellation.Token, this.lifetime.Token);
-            AudioAttachment[] attachments;
-            lock (this.gate)
-            {
-                if (!this.preparingProfiles.TryGetValue(id, out var current) || !ReferenceEquals(current, preparation))
-                {
-                    foreach (var read in held) read.Dispose();
-                    return;
-                }
-                attachments = OrderedAudioReads(profile, pitch: false)
-                    .Select(r => r with { Asset = r.Asset with { Stream = held.First(h => h.Asset == r.Asset).Open() } })
-                    .ToArray();
-            }
-            try
-            {
-                var effective = await this.audio.PrepareProfileEffectiveAudioAsync(
-                    profile, attachments, cancellation.Token).ConfigureAwait(false);
-                if (cancellation.IsCancellationRequested) return;
-                PreparingProfile? current;
-                ProfilePublicationState? state = null;
-                lock (this.gate)
-                {
-                    if (!this.preparingProfiles.TryGetValue(id, out current)
-                        || !ReferenceEquals(current, preparation)) return;
-                    this.preparingProfiles.Remove(id);
-                    profilePublication.TryGetValue(id, out var old);
-                    state = new ProfilePublicationState(
-                        profile.Content == old?.Profile.Content ? old.Profile : profile.NormalizationProfile(),
-                        old?.Error is null && old is not null ? old.Validation : ProfileValidationStatus.Pending, old?.Detail,
-                        effective, null);
-                    profilePublication[id] = state;
-                    InvalidateProfileAssetWork(id);
-                    refreshRequested = true;
-                    if (profiles.GetValueOrDefault(id) == preparation.Profile
-                        && effectiveProfiles.GetValueOrDefault(id) == preparation.Profile)
-                        ScheduleTemplateRepair(id);
-                }
-                if (state is not null) ReportProfilePublication(id, state);
-                StartProcessingPass(id, preparation);
-            }
-            catch (OperationCanceledException)
-            {
-            }
-            catch (InvalidAudioContainerException ex)
-            {
-                PreparingProfile? current;
-                ProfilePublicationState? state = null;
-                lock (this.gate)
-                {
-                    if (!this.preparingProfiles.TryGetValue(id, out current)
-                        || !ReferenceEquals(current, preparation)) return;
-                    this.preparingProfiles.Remove(id);
-                    var safe = AudioValidationFeedback.Safe(ex.Message,
-                        "One or more variant files are invalid or unsupported; review each variant and choose a replacement.");
-                    profilePublication[id] = state = new ProfilePublicationState(
-                        profile.NormalizationProfile(), ProfileValidationStatus.Invalid, safe); refreshRequested = true;
-                    InvalidateProfileAssetWork(id);
-                    InvalidateProcessingRepair(id);
-                }
-                if (state is not null) ReportProfilePublication(id, state);
-            }
-            catch (Exception ex) when (ex is IOException or InvalidDataException or InvalidOperationException
-                or NotSupportedException or UnauthorizedAccessException or AudioProcessingException)
-            {
-                PreparingProfile? current;
-                ProfilePublicationState? state = null;
-                lock (this.gate)
-                {
-                    if (!this.preparingProfiles.TryGetValue(id, out current)
-                        || !ReferenceEquals(current, preparation)) return;
-                    this.preparingProfiles.Remove(id);
-                    var safe = AudioValidationFeedback.Safe(ex.Message,
-                        "Profile audio validation failed before saving");
-                    profilePublication[id] = state = new ProfilePublicationState(
-                        profile.NormalizationProfile(), ProfileValidationStatus.Invalid, safe); refreshRequested = true;
-                    InvalidateProfileAssetWork(id);
-                    InvalidateProcessingRepair(id);
-                }
-                if (state is not null) ReportProfilePublication(id, state);
-            }
-            catch (Exception ex)
-            {
-                if (IsInvalidAudioException(ex))
-                {
-                    PreparingProfile? current;
-                    ProfilePublicationState? state = null;
-                    lock (this.gate)
-                    {
-                        if (!this.preparingProfiles.TryGetValue(id, out current)
-                            || !ReferenceEquals(current, preparation)) return;
-                        this.preparingProfiles.Remove(id);
-                        profilePublication[id] = state = new ProfilePublicationState(
-                            profile.NormalizationProfile(), ProfileValidationStatus.Invalid,
-                            "One or more variant files are invalid or corrupt."); refreshRequested = true;
-                        InvalidateProfileAssetWork(id);
-                        InvalidateProcessingRepair(id);
-                    }
-                    if (state is not null) ReportProfilePublication(id, state);
-                    return;
-                }
-                throw;
-            }
-            finally
-            {
-                if (this.preparingProfiles.TryGetValue(id, out var current) && ReferenceEquals(current, preparation))
-                    this.preparingProfiles.Remove(id);
-                foreach (var read in held) read.Dispose();
-            }
-        });
+        var run = new ProfilePreparationRun { session = this, id = id, preparation = preparation, profile = profile, held = held };
+        var work = Task.Run(run.RunAsync);
         TrackValidation(work, id);
     }
 
@@ -142,53 +32,12 @@ public sealed partial class ApplicationSession
             && processing.PitchSemitones == 0f && processing.Speed == 1f) return;
         var cancellation = preparation.Cancellation.Token;
         var held = HoldAssets(SlotOwnership.EnumerateSlots(profile).SelectMany(s => s.Item2.Variants).Select(v => v.Asset));
-        var workUnit = Task.Run(async () =>
-        {
-            using var work = CancellationTokenSource.CreateLinkedTokenSource(cancellation, lifetime.Token);
-            AudioAttachment[] attachments;
-            lock (gate)
-            {
-                attachments = OrderedAudioReads(profile)
-                    .Select(r => r with { Asset = r.Asset with { Stream = held.First(h => h.Asset == r.Asset).Open() } })
-                    .ToArray();
-            }
-            var processed = await this.audio.PrepareProfileEffectiveAudioAsync(profile, attachments, work.Token).ConfigureAwait(false);
-            lock (gate)
-            {
-                if (!work.IsCancellationRequested && processingVerdicts
-                    && profilePublication.ContainsKey(id) && profiles.GetValueOrDefault(id) == profile
-                    && effectiveProfiles.GetValueOrDefault(id) == profile
-                    && ReferenceEquals(preparingProfiles.GetValueOrDefault(id), preparation)
-                    && this.audio.IsCurrentProfileEffectiveValidation(processed) && RevealsNewProcessingVerdict(id, processed))
-                {
-                    profilePublication[id] = profilePublication[id] with { AudioValidation = processed };
-                    refreshRequested = true;
-                    InvalidateProfileAssetWork(id);
-                }
-                if (this.profiles.GetValueOrDefault(id) == profile
-                    && ReferenceEquals(this.preparingProfiles.GetValueOrDefault(id), preparation)
-                    && this.effectiveProfiles.GetValueOrDefault(id) == profile
-                    && processed.Error is null
-                    && ProvisionalIndicesMatchEffective(id, profile.Processing, processed.Variants))
-                    ScheduleTemplateRepair(id);
-                else if (this.profiles.GetValueOrDefault(id) == profile
-                    && this.preparingProfiles.GetValueOrDefault(id) is { } drift
-                    && !ReferenceEquals(drift, preparation) && !drift.Pending && drift.Error is null
-                    && SameAudioPreparation(drift.Profile, profile))
-                    _ = Task.Run(() => PrepareProfileAudio(id, retryFailure: true));
-            }
-        });
+        var run = new ProcessingPassRun { session = this, id = id, preparation = preparation, profile = profile,
+            cancellation = cancellation, held = held };
+        var workUnit = Task.Run(run.RunAsync);
         this.validationWork.Add(workUnit);
         this.processingPassWork[workUnit] = id;
-        workUnit.ContinueWith(_ =>
-        {
-            lock (this.gate)
-            {
-                this.validationWork.Remove(workUnit);
-                this.processingPassWork.Remove(workUnit);
-                foreach (var read in held) read.Dispose();
-            }
-        }, TaskScheduler.Default);
+        workUnit.ContinueWith(run.ForgetWork, TaskScheduler.Default);
     }
 
     private bool RevealsNewProcessingVerdict(Guid id, EffectiveAudioValidation processed)

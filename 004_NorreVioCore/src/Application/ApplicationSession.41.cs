@@ -224,11 +224,17 @@ public sealed partial class ApplicationSession
                         null, [], "Waveform inspection is unavailable in this composition."),
                     NorreVio.Core.Contracts.PresentationText.Text(
                         "Audio.Waveform.Unavailable", "Waveform inspection is unavailable in this composition.")));
-            var held = HoldAssets(expectedAsset);
+            var held = HoldAssets([expectedAsset]);
             var linked = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, cancellation);
-            var operation = inspector.ProbeAsync(expectedAsset, linked.Token);
+            var operation = InspectAsync();
             TrackValidation(operation, target.ProfileId);
             return operation;
+
+            async Task<AudioWaveform> InspectAsync()
+            {
+                try { return await inspector.InspectWaveformAsync(expectedAsset, linked.Token).ConfigureAwait(false); }
+                finally { linked.Dispose(); ReleaseAssets(held); }
+            }
         }
     }
     private static readonly int PreparationParallelism = Math.Clamp(Environment.ProcessorCount / 2, 1, 4);
