@@ -153,7 +153,7 @@ public sealed partial class ApplicationSession
             slot.Variants.IsEmpty ||
             !ReferenceEquals(profiles.GetValueOrDefault(profile.Id), profile) ||
             profilePublication.GetValueOrDefault(profile.Id) is not { } publication ||
-            publication.Validation != EffectiveProfileValidation.Complete ||
+            publication.Validation != ProfileValidationStatus.Accepted ||
             publication.AudioValidation is not { Complete: true } validation ||
             publication.WorkingRevision != profile.Revision ||
             publication.PublishedValidationError is not null ||

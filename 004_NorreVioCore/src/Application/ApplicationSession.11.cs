@@ -12,7 +12,7 @@ public sealed partial class ApplicationSession
         long rev=NextRevision(settings.Revision,"Settings");var owned=ownedRecording;if(owned!=null&&next.RecordingInput!=owned.State.Endpoint)CancelRecordingLocked("The recording microphone selection changed. Start a new recording.");
         bool importChanged=settings.Bindings.Count!=next.Bindings.Count||settings.Bindings.Any(b=>next.Bindings.GetValueOrDefault(b.Key)!=b.Value);
         settings=ForSettingsMutation(next with{Revision=rev});if(!settings.MonitoringEnabled)CancelMonitoringLocked();settingsSave.Enqueue(settings.Revision,settings);
-        Publish(settings:settings,saveState:settingsSave.State);if(importChanged)RecheckImportCandidatesLocked();
+        Publish(applicationSettings:settings,durability:settingsSave.State);if(importChanged)RecheckImportCandidatesLocked();
     }
 
     public PreviewState Preview { get { lock (gate) return previewState; } }
@@ -41,7 +41,7 @@ public sealed partial class ApplicationSession
         CancelPreviewLocked(PreviewStage.Replaced,false);
         var request=new PreviewRequest(Guid.NewGuid(),target.ProfileId,profile.Revision,target.Location,target.SlotId,variant,settings.MasterGain,variant.Settings.Resolve(slot.Defaults,profile.Processing),settings.LocalOutput){UseOriginal=useOriginal};
         previewState=new(request,PreviewStage.Preparing);
-        var held=HoldAssets(variant.Asset);IPreviewOperation operation;try{operation=backend.CreatePreview(request,previewJoin, PreviewChanged);}catch{ReleaseAssets(held);throw;}
+        var held=HoldAssets([variant.Asset]);IPreviewOperation operation;try{operation=backend.CreatePreview(request,previewJoin, PreviewChanged);}catch{ReleaseAssets(held);throw;}
         preview=operation;previewJoin=ObservePreview(operation,held);Publish();return operation;}
     }
     void PreviewChanged(PreviewState state){lock(gate){if(preview?.Request.Id!=state.Request.Id||preview.State!=state)return;previewState=state;if(!closing)Publish();}}

@@ -101,7 +101,7 @@ public sealed partial class ApplicationSession
                     interactionState = false;
                     request.Playbacks = operations.Where(o => playbackProfiles.GetValueOrDefault(o) == candidate.Id).ToArray();
                     request.Monitoring = monitoringOperations.Where(m => m.State.ProfileId == candidate.Id).ToArray();
-                    AcceptEffective(candidate, appliesAudio: false);
+                    AcceptEffective(candidate, deferTechnical: true);
                     profilePublication[candidate.Id] = profilePublication[candidate.Id] with
                     {
                         Issues = EffectiveAuthoringIssues(candidate, measured),
@@ -204,7 +204,7 @@ public sealed partial class ApplicationSession
     private void RecordContextRetirementFailure(Guid id, string detail)
     {
         contextRetirementFailures[id] = contextRetirementFailures.TryGetValue(id, out var prior) ? prior + "; " + detail : detail;
-        lifecycleError = RetirementError();
+        lifecycleError = RetirementError([]);
     }
     private void FenceInvalidEffectiveContext(Guid id, string detail)
     {

@@ -100,7 +100,7 @@ public sealed partial class ApplicationSession {
         bool retired = facts?.Retirement is not null || playback.Result is not null;
         bool actuallyEnded = terminal?.Certainty == PcmTransmissionEnd.ConfirmedEnded;
         bool failed = facts?.Creation == PlaybackCreationDisposition.Refused ||
-            facts?.Admission is { Disposition: not OutputAdmissionDisposition.Admitted, NativeOperationId: null };
+            facts?.Admission is { Disposition: not PcmAdmissionDisposition.Admitted, NativeOperationId: null };
         bool uncertain = terminal?.Certainty == PcmTransmissionEnd.Uncertain ||
             playback.ObservationError is not null || (!actuallyEnded && !failed &&
             (facts?.FirstPublication?.Effect == OutputEffect.Unknown ||

@@ -49,7 +49,7 @@ private PageContextToken? InteractionWorkspacePage
  private bool AppearancePageCurrent(PageContextToken page)=>PageContextCurrent(page)||InteractionWorkspacePage==page||inactiveAppearance is {} context&&context.Page==page&&InactiveAppearanceCurrent(context);
  private Task<ApplicationCommandResult> OpenInactiveAppearanceLocked(Guid profileId,long contextGeneration)
  {
-  ApplicationCommandResult Refused(ApplicationCommandDisposition disposition,string detail)=>CommandResult(disposition,profileId,contextGeneration,null,detail:detail);
+  ApplicationCommandResult Refused(ApplicationCommandDisposition disposition,string detail)=>CommandResult(disposition,profileId,contextGeneration,detail);
   if (closing||contextGeneration!=GameplayContext) return Task.FromResult(Refused(ApplicationCommandDisposition.Stale,"StaleContext"));
   if (activeProfile is not null) return Task.FromResult(Refused(ApplicationCommandDisposition.Refused,"Another Profile is active. Inactive Appearance editing cannot replace its presentation."));
   if (Profile8LifecycleEnabled&&workspaceResult?.Capability is {} workspace&&workspace.ProfileId==profileId&&IsWorkspaceCurrent(workspace)&&editingProfile==profileId)
@@ -90,7 +90,7 @@ public VariantEdit AddVariant(SlotTarget target,string label,string path,Variant
   }
  }
 public Task<AssetHealth> ReplaceAsset(SlotTarget target,Guid variantId,string path,CancellationToken cancellation=default)
- {lock(gate){if(ManagedAssets is not null)return ReplaceManagedAsset(target,variantId,path,cancellation);VariantDocument? changed=null;EditVariant(target,variantId,v=>changed=v with {Asset=new AssetReference(path,v.Asset.RevisionStamp+1)});return ValidateLocked(target.ProfileId,changed!);}}
+ {lock(gate){if(ManagedAssets is not null)return ReplaceManagedAsset(target,variantId,path,cancellation);VariantDocument? changed=null;EditVariant(target,variantId,v=>changed=v with {Asset=new AssetReference(path,v.Asset.Revision+1)});return ValidateLocked(target.ProfileId,changed!);}}
 public void ConfigureVariant(SlotTarget target,Guid variantId,string label,VariantSettings value){lock(gate)EditVariant(target,variantId,v=>v with {Label=label,Settings=value});}
 public void RenameVariant(SlotTarget target,Guid variantId,string label){lock(gate)EditVariant(target,variantId,v=>v with {Label=label});}
 public void SetVariantGain(SlotTarget target,Guid variantId,float? value){lock(gate)EditVariant(target,variantId,v=>v with {Settings=v.Settings with {Gain=value}});}

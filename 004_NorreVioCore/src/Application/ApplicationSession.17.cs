@@ -75,14 +75,14 @@ public sealed partial class ApplicationSession {
             var next = settings.LanguagePreference == preference &&
                 settings.SettingsSchemaRevision == ((ISettings3Store)settingsStore).SettingsSchemaRevision ? settings :
                 ForSettingsMutation(settings with {
-                    Revision = NextRevision(settings.Revision), LanguagePreference = preference
+                    Revision = NextRevision(settings.Revision, "Settings"), LanguagePreference = preference
                 });
             if (ConfigurationValidation.Error(next) is { } error) throw new ArgumentException(error, nameof(preference));
             string expected = SettingsTargetHash(next);
             var operation = new SettingsMutationOperation(Guid.NewGuid(), next,
                 settingsSave.EnqueueAcknowledged(next.Revision, next, false,
-                    () => SaveSettingsSnapshotAsync(next)));
-            operation.ExpectedSha256 = expected; settings = next;
+                    () => SaveSettingsSnapshotAsync(next))) { ExpectedSha256 = expected };
+            settings = next;
             Publish(null, settings, null, settingsSave.State); return operation;
         }
     }

@@ -91,7 +91,7 @@ public sealed partial class ApplicationSession
 
     bool OrdinaryCurrent(OrdinaryPresentation p) => OrdinaryOnDemand &&
         !closing && !interactionState && !interactionTransition &&
-        OverlayEligibilityLocked() is OverlayHostEligibility.Eligible &&
+        OverlayEligibilityLocked() is OverlayEligibility.Eligible &&
         p.Profile == activeProfile && p.Context == GameplayContext &&
         p.Host == overlayHostToken &&
         overlayHostAvailability == OverlayHostAvailability.Available;
@@ -168,7 +168,7 @@ public sealed partial class ApplicationSession
     TriggerResult NavigateOrdinaryPage()
     {
         if (profileTransitionPending) return new(TriggerDisposition.UnsupportedOverlap);
-        if (activeProfile is not { } id || OverlayEligibilityLocked() is not OverlayHostEligibility.Eligible)
+        if (activeProfile is not { } id || OverlayEligibilityLocked() is not OverlayEligibility.Eligible)
             return new(TriggerDisposition.Command);
         if (!OrdinaryOnDemand)
         {
@@ -247,7 +247,7 @@ public sealed partial class ApplicationSession
             appearanceEditor is null && radial is null && activeProfile == deadline.Presentation.Profile &&
             deadline.Presentation.Context == GameplayContext && deadline.Presentation.Host == overlayHostToken &&
             overlayHostAvailability == OverlayHostAvailability.Available &&
-            OverlayEligibilityLocked() is OverlayHostEligibility.Eligible &&
+            OverlayEligibilityLocked() is OverlayEligibility.Eligible &&
             pageContextGeneration == deadline.PageGeneration && visibilityRequested &&
             Complete8(effectiveProfiles.GetValueOrDefault(deadline.Presentation.Profile)) is { } profile &&
             profile.Behavior.Visibility == OverlayVisibility.OnDemand &&
@@ -335,7 +335,7 @@ public sealed partial class ApplicationSession
         RetireOrdinaryPresentation();
         if (resetPage) ResetOrdinaryPage();
         visibilityRequested = false; pendingVisibility = null;
-        if (activeProfile is not { } profile || OverlayEligibilityLocked() is not OverlayHostEligibility.Eligible ||
+        if (activeProfile is not { } profile || OverlayEligibilityLocked() is not OverlayEligibility.Eligible ||
             overlayHost is null || overlayHostToken is null ||
             overlayHostAvailability != OverlayHostAvailability.Available) { Publish(); return; }
         pendingEditor = null; hostEditorToken = null; editorOpenConfirmed = false; RetireAppearanceEditing();

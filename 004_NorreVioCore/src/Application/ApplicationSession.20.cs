@@ -99,7 +99,7 @@ public sealed partial class ApplicationSession
         lock (gate) {
             if (closing || request.Host != overlayHostToken || request.RequestSequence != hostRequestSequence ||
                 request.ProfileId != OverlayProfile || request.ContextGeneration != GameplayContext ||
-                OverlayEligibilityLocked() != OverlayIneligibility.None)
+                OverlayEligibilityLocked() != OverlayEligibility.Eligible)
                 return false;
             return request.Operation switch {
                 OverlayHostOperation.Show or OverlayHostOperation.Hide =>
@@ -212,7 +212,7 @@ public sealed partial class ApplicationSession
     private void RequestAutomaticGameplayVisibilityLocked()
     {
         if (!Profile8LifecycleEnabled || closing || interactionState || interactionTransition ||
-            activeProfile is not { } profile || OverlayEligibilityLocked() != OverlayIneligibility.None ||
+            activeProfile is not { } profile || OverlayEligibilityLocked() != OverlayEligibility.Eligible ||
             Complete8(effectiveProfiles.GetValueOrDefault(profile))?.Behavior.Visibility != OverlayVisibility.Always ||
             pendingVisibility?.Operation == OverlayHostOperation.Show ||
             (pendingVisibility is null && visibleConfirmed && overlayVisibilityKnown)) return;
@@ -261,7 +261,7 @@ public sealed partial class ApplicationSession
                 }
                 if (entering && !closing && intent == interactionIntentSequence && activeProfile == target &&
                     GameplayContext == context && interactionState && !interactionTransition && target is { } eligibleHome &&
-                    OverlayEligibilityLocked() == OverlayIneligibility.None)
+                    OverlayEligibilityLocked() == OverlayEligibility.Eligible)
                     ordinaryVisibility = RequestOverlayVisibilityAsync(eligibleHome, context);
             }
             if (ordinaryVisibility is not null) await ordinaryVisibility.ConfigureAwait(false);
@@ -307,7 +307,7 @@ public sealed partial class ApplicationSession
 
     private ApplicationCommandResult? CheckOverlayTarget(Guid profileId, long contextGeneration)
         => !closing && OverlayProfile == profileId && GameplayContext == contextGeneration
-            ? OverlayEligibilityLocked() == OverlayIneligibility.None ? null : CommandResult(ApplicationCommandDisposition.Refused, profileId, contextGeneration, "OverlayIneligible")
+            ? OverlayEligibilityLocked() == OverlayEligibility.Eligible ? null : CommandResult(ApplicationCommandDisposition.Refused, profileId, contextGeneration, "OverlayIneligible")
             : CommandResult(closing ? ApplicationCommandDisposition.Closing : ApplicationCommandDisposition.Stale, profileId, contextGeneration, closing ? "Closing" : "StaleContext");
 
     public Task<ApplicationCommandResult> OpenAppearanceFromDesktopAsync(Guid profileId, long contextGeneration)

@@ -234,8 +234,10 @@ public sealed partial class ApplicationSession
                     "Portability.Export.Ineligible")));
             }
             var storage = Portability;
-            var task = Task.Run(() => storage!.ExportProfileAsync(capture, destination, expectedDestination,
-                exportWithoutCover, overwrite, progress, cancellation));
+            var run = new im { edh = this, storage = storage, capture = capture, destination = destination,
+                expectedDestination = expectedDestination, exportWithoutCover = exportWithoutCover, overwrite = overwrite,
+                progress = progress, cancellation = cancellation };
+            var task = Task.Run(run.ExportAsync);
             TrackAssetWork(task, profileId);
             return task;
         }

@@ -95,7 +95,7 @@ public sealed partial class ApplicationSession
                 Task<ApplicationCommandResult>? overlay = null;
                 lock (gate) if (!closing && IsWorkspaceCurrent(token) && OverlayProfile == token.ProfileId &&
                         context == GameplayContext && intent == interactionIntentSequence && interactionState && !interactionTransition &&
-                        inactiveAppearance is null && OverlayEligibilityLocked() == OverlayEligibility.Ready)
+                        inactiveAppearance is null && OverlayEligibilityLocked() == OverlayEligibility.Eligible)
                     overlay = RequestOverlayVisibilityAsync(token.ProfileId, context);
                 if (overlay is not null) await overlay.ConfigureAwait(false);
                 return true;

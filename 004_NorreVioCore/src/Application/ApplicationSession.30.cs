@@ -86,7 +86,7 @@ public sealed partial class ApplicationSession
                 lock (gate)
                 {
                     if (!WorkspaceRequestCurrent(transition) || previousOwner != (activeProfile ?? WorkspaceEditingProfile) ||
-                        rejoin.Status != ProfileWorkspaceEvidenceStatus.Accepted ||
+                        rejoin.Status != RestorationProfileStatus.Loaded ||
                         rejoin.Sha256 != profile6Persistence.GetValueOrDefault(id)?.DurableSha256)
                         return "The source Profile or editing target changed while authoring work joined.";
                 }
@@ -156,7 +156,7 @@ public sealed partial class ApplicationSession
             var retired = await retirement.ConfigureAwait(false);
             lock (gate)
             {
-                if (retired.Disposition != ApplicationCommandDisposition.Accepted || retired.Cleanup != DeactivateCleanup.Joined)
+                if (retired.Disposition != DeactivateDisposition.Accepted || retired.Cleanup != DeactivateCleanup.Joined)
                     return "Previous Profile retirement is not confirmed: " + retired.Detail;
                 if (closing || transition.Cancellation.IsCancellationRequested ||
                     transition.RequestGeneration != workspaceRequestGeneration ||

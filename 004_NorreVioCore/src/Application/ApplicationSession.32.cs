@@ -176,7 +176,7 @@ public sealed partial class ApplicationSession
     public Task<WorkspaceAuthoringResult> PrepareWorkspaceRecordingAsync(WorkspaceAuthoringContext context)
         => Task.Run(() =>
         { try { SlotTarget target; lock (gate) { var refused = WorkspaceAdmission(context, AuthoringField.Recording); if (refused is not null) return refused; target = RequireSlot(context); }
-                var state = PrepareRecordingCore(target, context); lock (gate) return WorkspaceResult(context, WorkspaceAuthoringDisposition.Applied) with { Recording = new RecordingResult(state) }; }
+                var state = PrepareRecordingCore(target, context); lock (gate) return WorkspaceResult(context, WorkspaceAuthoringDisposition.Applied, []) with { Recording = new RecordingResult(state) }; }
         catch (Exception error) when (error is not OutOfMemoryException) { lock (gate) return WorkspaceAdmission(context, AuthoringField.Recording) ?? RefuseWorkspace(context, AuthoringField.Recording, error, true); } });
     public Task<WorkspaceAuthoringResult> StartPreparedWorkspaceRecordingAsync(WorkspaceAuthoringContext context, Guid operationId)
         => RunWorkspaceRecordingAsync(context, operationId);

@@ -42,7 +42,7 @@ public sealed partial class ApplicationSession
                 issues.Add(new LocatedAuthoringIssue(
                     AuthoringIssueCode.ValidationPending,
                     publication.Detail ?? "Profile validation is pending.", id, profile.Revision,
-                    AuthoringField.ProfilePublication, null, null, null, AuthoringIssueSeverity.Info));
+                    AuthoringField.ProfilePublication, null, null, null, AuthoringIssueSeverity.Information));
             if (publication.PublishedValidationError is { } publishedDetail)
                 issues.Add(new LocatedAuthoringIssue(
                     AuthoringIssueCode.ValidationFailed, publishedDetail, id,
@@ -60,7 +60,7 @@ public sealed partial class ApplicationSession
                         AuthoringIssueCode.ValidationFailed, asset.Detail ?? "Audio validation failed.", id,
                         profile.Revision, AuthoringField.AudioAsset, location is PageLocalLocation page ? page.PageId : null,
                         new SlotTarget(id, location, slot.Id), variant.Id, AuthoringIssueSeverity.Warning)
-                    { AssetReference = asset.Asset, AssetReason = asset.Reason });
+                    { Asset = asset.Asset, AssetFailure = asset.Reason });
         if (saves.GetValueOrDefault(id)?.State is { State: SaveState.Failed } save)
             issues.Add(new LocatedAuthoringIssue(
                 AuthoringIssueCode.SaveFailed,

@@ -188,7 +188,7 @@ public sealed partial class ApplicationSession
     {
         if (radial is not { } session) return;
         RetireRadial(session, false, diagnostic);
-        HideOrdinaryPresentation(coalesce: true);
+        HideOrdinaryPresentation();
     }
     private bool BeginRadial(RadialKeyObservation key)
     {
@@ -276,7 +276,7 @@ public sealed partial class ApplicationSession
             radialKeySequence = sequence;
             // A cancelled native navigator can never settle the radial selection later.
             CancelRadial("Observed Alt+Tab cancelled the Alt-controlled radial session.");
-            var relevance = candidate is null ? null : InspectInputRelevance(InputContext, key.Input.ScanCode);
+            var relevance = candidate is null ? null : InspectInputRelevance(InputContext, key.Input.ScanCode, false);
             return new(new(TriggerDisposition.Command),
                 candidate is not null && relevance is not null
                     ? new RadialShortcutGlobal(this, key, candidate.Action, relevance)

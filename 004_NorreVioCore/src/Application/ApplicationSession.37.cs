@@ -97,7 +97,7 @@ public sealed partial class ApplicationSession
             session.Device = movement.Device;
             session.LastMouseSequence = movement.Sequence;
             session.LastMouseTime = movement.NativeTime;
-            Publish(pointerChanged: true);
+            Publish(radialMotionOnly: true);
             return true;
         }
     }
@@ -125,7 +125,7 @@ public sealed partial class ApplicationSession
     private bool RadialBlocksKeyboardSlot => radial?.Phase == RadialSessionPhase.Releasing;
     private void ConsumeRadialSelection()
     {
-        if (radial is { } session) RetireRadial(session, consumeSelection: true, "First terminal Slot attempt consumed.");
+        if (radial is { } session) RetireRadial(session, selected: true, "First terminal Slot attempt consumed.");
     }
     public bool ReportTacticalGeometry(OverlayHostToken host, long publication, OverlayPageGeometry geometry)
     {
@@ -154,7 +154,7 @@ public sealed partial class ApplicationSession
     }
     public bool SampleListeningAvailable => audio is IAudioSampleListening;
     private void SetSampleListeningCleanup(PresentationText text) { sampleListeningCleanupError = text.Canonical; sampleListeningCleanupText = text; }
-    private static SampleListeningResult SampleResult(Guid id, LocalOutputPreference output, LocalRenderResult render, PresentationText text, long scheduled, long requested, long completed) => SamplePresentation.Attach(new(id, output, render, text.Canonical, scheduled, requested, completed), text);
+    private static SampleListeningResult SampleResult(Guid id, LocalOutputPreference output, LocalRenderResult render, PresentationText text, long scheduled, long requested, long completed) => SamplePresentation.Attach(new SampleListeningResult(id, output, render, text.Canonical, scheduled, requested, completed), text);
     private void CancelSampleListeningLocked()
     {
         if (sampleListeningCancellation is { } cancellation) TrackValidation(cancellation.CancelAsync());

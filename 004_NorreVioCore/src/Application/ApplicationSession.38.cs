@@ -42,8 +42,7 @@ public sealed partial class ApplicationSession
             if(ConfigurationValidation.Error(next)is{}error)throw new ArgumentException(error);
             var expected=SettingsTargetHash(next);
             var token=Guid.NewGuid();
-            var operation=new SettingsMutationOperation(token,next,settingsSave.EnqueueAcknowledged(next.Revision,next,false,()=>SaveSettingsSnapshotAsync(next,cancellation)));
-            operation.ExpectedSha256=expected;
+            var operation=new SettingsMutationOperation(token,next,settingsSave.EnqueueAcknowledged(next.Revision,next,false,()=>SaveSettingsSnapshotAsync(next,cancellation))){ExpectedSha256=expected};
             settings=next;Publish(null,settings,null,settingsSave.State,default,false);
             return operation;
         }
@@ -57,8 +56,8 @@ public sealed partial class ApplicationSession
             if(settingsStore is not ISettings3Store{SettingsSchemaRevision:5 or 6 or 7})throw new InvalidOperationException("Windows startup requires the current Settings composition.");
             next=(settings.StartWithWindows==enabled&&settings.SettingsSchemaRevision==((ISettings3Store)settingsStore).SettingsSchemaRevision)
                 ?settings:ForSettingsMutation(settings with{Revision=NextRevision(settings.Revision,"Settings"),StartWithWindows=enabled});
-            var expected=SettingsTargetHash(next);var operation=new SettingsMutationOperation(Guid.NewGuid(),next,settingsSave.EnqueueAcknowledged(next.Revision,next,false,()=>SaveSettingsSnapshotAsync(next)));
-            operation.ExpectedSha256=expected;settings=next;Publish(null,settings,null,settingsSave.State,default,false);return operation;
+            var expected=SettingsTargetHash(next);var operation=new SettingsMutationOperation(Guid.NewGuid(),next,settingsSave.EnqueueAcknowledged(next.Revision,next,false,()=>SaveSettingsSnapshotAsync(next))){ExpectedSha256=expected};
+            settings=next;Publish(null,settings,null,settingsSave.State,default,false);return operation;
         }
     }
     public static bool IsSettingsMutationConfirmed(SettingsMutationOperation operation)=>operation.Completion.IsCompletedSuccessfully

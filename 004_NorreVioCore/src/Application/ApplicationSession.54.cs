@@ -41,8 +41,8 @@ public sealed partial class ApplicationSession
                         FinishDeactivation(request, DeactivateDisposition.AlreadyInactive, DeactivateDiagnosis.VerifiedInactive, PresentationText.Text("Deactivation.Detail.InactiveConfirmed", "The same inactive context now has exact current durable null restoration proof. No playback retirement occurred."));
                         return request.Result.LogicalRetirementOccurred;
                     }
-                    request.Playback = operations.Where(o => o.TargetProfileId == targetProfileId && o.OwnerToken.OperationToken is { }).ToArray();
-                    request.Monitoring = monitoringOperations.Where(o => o.ProfileId == targetProfileId).ToArray();
+                    request.Playback = operations.Where(o => playbackProfiles.GetValueOrDefault(o) == targetProfileId).ToArray();
+                    request.Monitoring = monitoringOperations.Where(o => o.State.ProfileId == targetProfileId).ToArray();
                     request.Preview = preview is { Request.ProfileId: var owner } && owner == targetProfileId ? preview : null;
                     request.PreviewJoin = request.Preview is null ? null : previewJoin;
                     request.Recording = ownedRecording is { State.Target.ProfileId: var recordingOwner } && recordingOwner == targetProfileId ? recordingJoin : recordingJoin is { IsCompletedSuccessfully: true, Result: { Target.ProfileId: var joinOwner } recordingResult } && joinOwner == targetProfileId && recordingResult.TechnicalFailure is not null ? recordingJoin : null;

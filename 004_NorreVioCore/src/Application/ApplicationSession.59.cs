@@ -81,7 +81,7 @@ public sealed partial class ApplicationSession {
         evaluation.Evidence?.Profile8?.Behavior
           .Visibility != OverlayVisibility.OnDemand &&
         activationResult.Current.OverlayEligibility ==
-          OverlayEligibility.None)
+          OverlayEligibility.Eligible)
       visibility = await RequestOverlayVisibilityAsync(id,
         activationResult.Current.ContextGeneration)
       .ConfigureAwait(false);

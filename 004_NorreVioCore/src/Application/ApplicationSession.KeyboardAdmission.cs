@@ -19,6 +19,13 @@ public sealed class KeyboardCommandAdmission
     {
     }
 
+    internal KeyboardCommandAdmission(ApplicationSession owner, RadialKeyObservation key, Func<TriggerResult> execute,
+        PlaybackRequest request)
+        : this(owner, key, execute, request.OperationId, request.PttBinding is { } ptt
+            ? [.. PlaybackCoordinator.BindingKeys(ptt)] : ImmutableArray<int>.Empty)
+    {
+    }
+
     private KeyboardCommandAdmission(ApplicationSession owner, RadialKeyObservation key, Func<TriggerResult> execute,
         Guid commandId, ImmutableArray<int> pttKeys)
     {

@@ -29,7 +29,7 @@ public sealed record LocatedAuthoringIssue(
 
     public AuthoringField? SummaryOfField { get; init; }
 
-    public AuthoringIssueOrigin Origin { get; init; } = AuthoringIssueOrigin.Current;
+    public AuthoringIssueOrigin Origin { get; init; } = AuthoringIssueOrigin.CurrentState;
 
     public int? BindingPosition { get; init; }
 }
