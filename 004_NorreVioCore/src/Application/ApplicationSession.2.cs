@@ -95,7 +95,7 @@ public sealed partial class ApplicationSession
     private readonly HashSet<Task> conversionWork=[];
     private CancellationTokenSource overlayHostCancellation=new();
     private readonly Dictionary<Guid,Profile6Document> portabilityProfiles6=[];
-    private readonly Dictionary<Guid,(ProfileCoverReference,CoverObservation)> coverObservations=[];
+    private readonly Dictionary<Guid,(ProfileCoverReference Declared,CoverObservation Observation)> coverObservations=[];
     private readonly Dictionary<Guid,Dictionary<ProfileCoverReference,IDisposable>> applicationCoverHolds=[];
     private readonly Dictionary<Guid,PreparingProfile> preparingProfiles=[];
     private readonly Dictionary<Task,Guid> processingPassWork=[];

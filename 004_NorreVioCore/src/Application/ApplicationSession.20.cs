@@ -213,7 +213,7 @@ public sealed partial class ApplicationSession
     {
         if (!Profile8LifecycleEnabled || closing || interactionState || interactionTransition ||
             activeProfile is not { } profile || OverlayEligibilityLocked() != OverlayEligibility.Eligible ||
-            Complete8(effectiveProfiles.GetValueOrDefault(profile))?.Behavior.Visibility != OverlayVisibility.Always ||
+            Complete8(effectiveProfiles.GetValueOrDefault(profile))?.Behavior.Visibility != OverlayVisibility.AlwaysVisible ||
             pendingVisibility?.Operation == OverlayHostOperation.Show ||
             (pendingVisibility is null && visibleConfirmed && overlayVisibilityKnown)) return;
         RequestOverlayVisibilityAsync(profile, GameplayContext);

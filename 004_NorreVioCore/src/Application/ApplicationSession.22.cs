@@ -152,7 +152,7 @@ public sealed partial class ApplicationSession
                     subscriptions.Remove(subscription);
                     subscription.Channel.Writer.TryComplete();
                 }
-            }, includeInitial: false, batch: true);
+            }, overlayOnly: true);
             subscriptions.Add(subscription);
             GameplayPresentation gameplayPresentation = GameplayPresentationLocked();
             subscription.Channel.Writer.TryWrite(new Publication(ViewLocked(), null, null, null, null, default, null, null, default, null) { Gameplay = gameplayPresentation, Overlay = OverlayViewLocked(gameplayPresentation) });

@@ -88,7 +88,7 @@ public sealed partial class ApplicationSession
   profiles.Add(profile.Id,profile);effectiveProfiles.Add(profile.Id,profile);
   saves.Add(profile.Id,NewQueue(profile.Id));saves[profile.Id].Loaded(profile.Revision,null);
   profilePublication.Add(profile.Id,new(profile.Revision,profile.Revision,ProfileValidationStatus.Accepted,null,null));
-  RefreshAssetHolds(profile.Id,observe:true);Configure(profile);Publish(profile);if(select)SelectForEditing(profile.Id);
+  RefreshAssetHolds(profile.Id);Configure(profile);Publish(profile);if(select)SelectForEditing(profile.Id);
  }
  public Task<Profile7ImportWrite> ImportProfile7Async(string packagePath,IProgress<ProfilePortabilityProgress>? progress=null,CancellationToken cancellation=default)
  {
@@ -130,7 +130,7 @@ public sealed partial class ApplicationSession
   profiles.Add(profile.Id,profile);effectiveProfiles.Add(profile.Id,profile);
   saves.Add(profile.Id,NewQueue(profile.Id));saves[profile.Id].Loaded(profile.Revision,null);
   profilePublication.Add(profile.Id,new(profile.Revision,profile.Revision,ProfileValidationStatus.Accepted,null,null));
-  RefreshAssetHolds(profile.Id,observe:true);Configure(profile);Publish(profile);if(select&&WorkspaceEditingProfile is null)SelectForEditing(profile.Id);
+  RefreshAssetHolds(profile.Id);Configure(profile);Publish(profile);if(select&&WorkspaceEditingProfile is null)SelectForEditing(profile.Id);
  }
 
  public Task<Profile8ImportWrite> ImportProfile8Async(string packagePath,

@@ -60,7 +60,7 @@ public sealed partial class ApplicationSession
                         if (CopySourceCurrent(source) && audio.IsCurrentHealth(result))
                         {
                             health[(source.Id, result.VariantId)] = result;
-                            Publish(health: result);
+                            Publish(assetHealth: result);
                         }
                     }
                     if (result.Status is not HealthStatus.Good)

@@ -235,7 +235,7 @@ public sealed partial class ApplicationSession
         {
             if(store is not IRestorationProfileStore restorationStore)return null;
             var read=await restorationStore.ReadRestorationProfileAsync(id,cancellation).ConfigureAwait(false);
-            var rejected=read.Status!=RestorationEvidenceStatus.LoadableSupported||read.Complete==null||read.Complete.Content.Id!=id||!Settings3Validation.ValidHash(read.Sha256)||read.Complete.ValidationError()!=null||settingsStore is not ISettings3Store settings3||!Settings3Capabilities.SupportsProfile(settings3.SettingsSchemaRevision,read.Complete.FormatVersion);
+            var rejected=read.Status!=RestorationProfileStatus.Loaded||read.Complete==null||read.Complete.Content.Id!=id||!Settings3Validation.ValidHash(read.Sha256)||read.Complete.ValidationError()!=null||settingsStore is not ISettings3Store settings3||!Settings3Capabilities.SupportsProfile(settings3.SettingsSchemaRevision,read.Complete.FormatVersion);
             if(!rejected)rejected=operatingState?.Mode is not (ProfileOperatingMode.Authoring or ProfileOperatingMode.Configuring)&&read.Complete!.Content.Pages.Length==0&&read.Complete.Content.IndependentSlots.Length==0;
             if(rejected||operatingState==null&&overlayVisible&&read.Complete!.Content.Pages.Length==0)return null;
             profile=read.Complete!;
@@ -246,8 +246,8 @@ public sealed partial class ApplicationSession
             if(!joinedExit)
                 RequireSettings3();
             if(cancellation.IsCancellationRequested||context!=restorationContext||sequence!=restorationIntentSequence||generation!=settings.RestoreGeneration||protectiveClear!=null||currentTransition?.Invoke()==false)return null;
-            if(SuccessorLifecycleEnabled&&profile is not null&&(!profile6Persistence.TryGetValue(profile.Content.Id,out var persistence)||persistence.Uncertain!=null||!persistence.CurrentConfirmed||!SameCompleteProfile(profile,persistence.Durable,requireSlotCapabilities:true)||(persistence.DurableSha256!=null&&persistence.DurableSha256!=intent!.ProfileSha256)||saves[profile.Content.Id].State.State!=DocumentSaveDeliveryState.Saved))return null;
-            if(SuccessorLifecycleEnabled&&profile is not null&&(!effectiveProfiles.TryGetValue(profile.Content.Id,out var effective)||CompleteProfile(effective)==null||!SameCompleteProfile(profile,CompleteProfile(effective)!,requireSlotCapabilities:true)||unavailableEffectiveProfiles.Contains(profile.Content.Id)))return null;
+            if(SuccessorLifecycleEnabled&&profile is not null&&(!profile6Persistence.TryGetValue(profile.Content.Id,out var persistence)||persistence.Uncertain!=null||!persistence.CurrentConfirmed||!SameCompleteProfile(profile,persistence.Durable,includeRevision:true)||(persistence.DurableSha256!=null&&persistence.DurableSha256!=intent!.ProfileSha256)||saves[profile.Content.Id].State.State!=SaveState.Clean))return null;
+            if(SuccessorLifecycleEnabled&&profile is not null&&(!effectiveProfiles.TryGetValue(profile.Content.Id,out var effective)||CompleteProfile(effective)==null||!SameCompleteProfile(profile,CompleteProfile(effective)!,includeRevision:true)||unavailableEffectiveProfiles.Contains(profile.Content.Id)))return null;
             return QueueRestoration(context,intent,barrier:false,cancellation);
         }
     }
@@ -341,7 +341,7 @@ public sealed partial class ApplicationSession
 
     private void RetainRecheckableOutput(IAudioOperation operation,OutputCleanupFailure failure)
     {
-        if(recheckableOutputs.Any(o=>o.Handle.Id==operation.Id))return;
+        if(recheckableOutputs.Any(o=>o.Operation.Id==operation.Id))return;
         if(recheckableOutputs.Count<64)recheckableOutputs.Add((operation,failure));
         else unrecheckableOutputs=unrecheckableOutputs==ulong.MaxValue?ulong.MaxValue:unrecheckableOutputs+1;
     }
@@ -352,7 +352,7 @@ public sealed partial class ApplicationSession
         var unresolved=checked((ulong)recheckableOutputs.Count+unrecheckableOutputs);
         if(unresolved==0)unresolvedOutputs=null;
         else unresolvedOutputs=recheckableOutputs.Count>0
-            ?new(recheckableOutputs[0].Handle.Id,recheckableOutputs[0].Failure,unresolved,false)
+            ?new(recheckableOutputs[0].Operation.Id,recheckableOutputs[0].Failure,unresolved,false)
             :locked with{UnresolvedCount=unresolved};
     }
 }

@@ -30,7 +30,7 @@ public sealed partial class ApplicationSession
         (int candidates, int validated) = await RecheckRetainedOutputsAsync().ConfigureAwait(false);
         lock (gate)
         {
-            lifecycleError = RetirementError();
+            lifecycleError = RetirementError([]);
             if (!closing) Publish(null, null, null, null, default!, false);
             var errors = lifecycleError is null ? ImmutableArray<string>.Empty : ImmutableArray.Create(lifecycleError);
             return new RetirementRecheck(OutputRetirementLocked() is null
@@ -45,7 +45,7 @@ public sealed partial class ApplicationSession
         await playbackCoordinator.ReconcileAllAsync().ConfigureAwait(false);
         lock (gate)
         {
-            lifecycleError = RetirementError();
+            lifecycleError = RetirementError([]);
             if (!closing) Publish(null, null, null, null, default!, false);
         }
     }

@@ -218,11 +218,11 @@ public sealed partial class ApplicationSession : IAsyncDisposable
                 profilePublication.Add(profile.Id,
                     new ProfilePublicationState(profile.Revision,
                         profile.Revision, ProfileValidationStatus.Accepted));
-                RefreshAssetHolds(profile.Id, fork: true);
+                RefreshAssetHolds(profile.Id);
                 Configure(profile);
                 SelectForEditing(profile.Id);
                 Publish(profile,
-                    saveState: saves[profile.Id].State);
+                    durability: saves[profile.Id].State);
                 return ProfileCopyPresentation.Carry(result,
                     new ProfileDuplicateResult(assessment,
                         result.Outcome, profile, result.Detail));

@@ -211,9 +211,9 @@ public sealed partial class ApplicationSession
         .Concat(importApprovedProfiles.Values)
         .Select(BindingAssignments)
         .SelectMany(p => p.PositionBindings.Where(b => b.Value == binding)
-                .Select(b => new ReviewedAssignment(p.Id, p.Name, b.Key, b.Value))
+                .Select(b => new ReviewedAssignment(p.Id, p.Name, ReviewedAssignmentKind.Position, b.Key, null, b.Value))
             .Concat(p.NextPageBinding == binding
-                ? [new ReviewedAssignment(p.Id, p.Name, null, binding)] : [])
+                ? [new ReviewedAssignment(p.Id, p.Name, ReviewedAssignmentKind.PageNavigation, null, null, binding)] : [])
             .Concat(p.HideOverlayBinding == binding
                 ? [new ReviewedAssignment(p.Id, p.Name, ReviewedAssignmentKind.HideOverlay, null, null, binding)] : [])
             .Concat(p.TacticalKeys?.Hold is { } hold

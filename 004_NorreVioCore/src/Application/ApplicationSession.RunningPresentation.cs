@@ -81,7 +81,7 @@ public sealed partial class ApplicationSession
     long hostRequestSequence;
     long interactionIntentSequence;
     long interactionEntryIntent;
-    (Task, long, long)? interactionGameplayReturn;
+    (Task Task, long WorkspaceRequest, long ActivationRequest)? interactionGameplayReturn;
     DesktopAppearanceEntry desktopAppearanceEntry;
     Task<ApplicationCommandResult>? desktopAppearanceOpening;
     OverlayHostRequest pendingVisibility;
@@ -100,7 +100,7 @@ public sealed partial class ApplicationSession
     OverlayRetirementReceipt lastQueuedHostRetirement;
     OverlayRetirementReceipt terminalHostRetirement;
     long overlayContentRevision;
-    (Guid, long, ImmutableArray<OverlaySizingPage>)? sizingPages;
+    (Guid ProfileId, long Revision, ImmutableArray<OverlaySizingPage> Pages)? sizingPages;
     Guid? editingImportCandidate;
     Guid? editingImportPage;
     ProfileTransitionClaim currentProfileTransition;
