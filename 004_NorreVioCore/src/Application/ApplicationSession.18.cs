@@ -315,7 +315,7 @@ public sealed partial class ApplicationSession
         {
             if (closing) return Task.FromResult(new ManagedAudioConversionResult(0,0,0,true,"The Application is closing."));
             var work = Task.Run(() =>
-                ConvertProfileAudioCoreAsync(profileId, batchSize, cancellation));
+                ConvertImportedWavsAsync(profileId, cancellation, batchSize));
             conversionWork.Add(work);
             _ = work.ContinueWith(t => { lock (gate) conversionWork.Remove(t); },
                 TaskScheduler.Default);

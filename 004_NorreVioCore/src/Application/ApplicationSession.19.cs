@@ -77,7 +77,7 @@ public sealed partial class ApplicationSession
     {
         if (!Settings4Enabled || exitProfileOperation is not { } operation) return null;
         var operationResult = await RecordRestorationIntentAsync(restorationContext, rememberedOverlayVisibility,
-            true, operatingState: operation, enforceOperatingState: true).ConfigureAwait(false);
+            true, operatingState: operation, joinedExit: true).ConfigureAwait(false);
         if (operationResult is null)
             return "Last operating state could not be pinned to confirmed durable Profile data; prior Settings intent retained.";
         var acknowledgement = await operationResult.Completion.ConfigureAwait(false);

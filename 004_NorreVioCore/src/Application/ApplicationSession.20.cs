@@ -231,7 +231,7 @@ public sealed partial class ApplicationSession
         bool entering = !interactionState;
         if (!entering && activeProfile is null && workspaceResult?.Capability is { } capability && WorkspaceEditingProfile == capability.ProfileId) {
             if (!workspaceResult.InteractionGameplayReturn || !IsWorkspaceCurrent(capability))
-                return ExitWorkspaceEditingCoreAsync(capability);
+                return ExitWorkspaceEditingCoreAsync(capability, true);
             var ordinary = ActivateProfileAsync(capability.ProfileId, context);
             interactionGameplayReturn = (ordinary, workspaceRequestGeneration, activationRequestSequence);
             return ordinary;

@@ -172,7 +172,7 @@ public sealed partial class ApplicationSession
         catch (Exception error) when (error is not OutOfMemoryException) { lock (gate) return RefuseWorkspace(context, AuthoringField.AudioAsset, error, true); }
     }
     public Task<RecordingAvailability> InspectWorkspaceRecordingAsync(WorkspaceAuthoringContext context)
-        => Task.Run(() => { lock (gate) { ValidateWorkspaceRecording(context); return InspectRecordingCore(); } });
+        => Task.Run(new RecordingCheck { session = this, context = context }.Inspect);
     public Task<WorkspaceAuthoringResult> PrepareWorkspaceRecordingAsync(WorkspaceAuthoringContext context)
         => Task.Run(() =>
         { try { SlotTarget target; lock (gate) { var refused = WorkspaceAdmission(context, AuthoringField.Recording); if (refused is not null) return refused; target = RequireSlot(context); }

@@ -38,8 +38,7 @@ public sealed partial class ApplicationSession
                     generation = ProfileContextGeneration(profileId);
                     var candidates = SlotOwnership.EnumerateSlots(profiles[profileId])
                         .SelectMany(s => s.Item2.Variants)
-                        .Where(v => StorageNames.IsLegacy(v.Asset)
-                            && StorageNames.IsCanonicalWav(v.Asset.Path))
+                        .Where(v => IsConvertibleWav(v, profileId))
                         .DistinctBy(v => v.Asset)
                         .ToArray();
                     if (candidates.Length == 0)
@@ -97,7 +96,7 @@ public sealed partial class ApplicationSession
                                     v => map.TryGetValue(v.Asset, out var copied)
                                         ? v with { Asset = copied } : v);
                                 if (next != current)
-                                    CommitCore(next, expectedGeneration: generation);
+                                    CommitCore(next, null, null, admittedGeneration: generation);
                                 converted += outputs.Count;
                                 break;
                             }
