@@ -82,7 +82,7 @@ public sealed partial class ApplicationSession
                 await transition.ConfigureAwait(false);
                 lock (gate)
                 {
-                    if (!ReferenceEquals(desktopAppearanceEntry, captured) || !captured.Page.IsStillCurrent(this) ||
+                    if (!ReferenceEquals(desktopAppearanceEntry, captured) || !AppearancePageCurrent(captured.Page) ||
                         !OrdinaryOverlayEntryCurrent(captured))
                     {
                         if (ReferenceEquals(desktopAppearanceEntry, captured))

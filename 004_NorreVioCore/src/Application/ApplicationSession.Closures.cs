@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
@@ -43,4 +44,16 @@ public sealed partial class ApplicationSession
     {
         public ProfileDocument target = null!;
     }
+
+    // Frames the closures in ApplicationSession.47.cs take by reference.
+    private struct bi { public ApplicationSession dpw; }
+    private struct bo { public ApplicationSession dqh; }
+    private struct bm { public ProfileApplicationState state; }
+    private struct bw { public ProfileApplicationState state; }
+
+    private static ImmutableArray<Guid> bxa(ReorderCollection collection, ref bm a)
+        => SafeReorderMembers(collection, in a.state);
+
+    private static ImmutableArray<Guid> bxb(ReorderCollection collection, ref bw a)
+        => SafeReorderMembers(collection, in a.state);
 }
