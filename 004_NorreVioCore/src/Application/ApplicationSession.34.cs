@@ -86,12 +86,8 @@ public sealed partial class ApplicationSession
         ProfileDocument profile, EffectiveAudioValidation? measured) =>
         measured is null || measured.ProfileId != profile.Id ||
             measured.ProfileRevision != profile.Revision
-            ? [] : measured.Variants.Where(v => v.Status == HealthStatus.Fail)
-                .Select(v => new LocatedAuthoringIssue(AuthoringIssueCode.ValidationFailed,
-                    v.Detail ?? "Audio validation failed.", profile.Id, measured.ProfileRevision,
-                    AuthoringField.AudioAsset, v.PageId, new SlotTarget(profile.Id, v.Location, v.SlotId),
-                    v.VariantId, RuntimeAssets.Reference(v.Path, v.ContentSha256, 8)))
-                .ToImmutableArray();
+            ? [] : new EffectiveIssues { profile = profile } is var issues
+                ? [.. measured.Variants.Where(issues.IsCurrentError).Select(issues.ToIssue)] : [];
     public Task<ProfileExportResult> ExportInspectedProfileAsync(
         ProfileCopyReadiness inspected, string destination, bool overwrite = false,
         ImmutableArray<ProfileCopyDiagnostic> editorIssues = default,

@@ -45,7 +45,7 @@ public sealed partial class ApplicationSession {
      candidate=ProfileWithSlot(observed,target,oldSlot with{Variants=oldSlot.Variants.Add(new(variantId,label,copied,settings))}) with{Revision=NextProfileRevision(target.ProfileId,1)};
     }
     gates=await ValidateEffectiveWithHolds(candidate,cancellation,false).ConfigureAwait(false);
-    var effective=gates.Variants.SingleOrDefault(variant=>variant.Variant==variantId);
+    var effective=gates.Variants.SingleOrDefault(variant=>variant.VariantId==variantId);
     if(!gates.Valid||effective is null||effective.SourceHealth is not{Status:HealthStatus.Good}||effective.OutputFrames is not >0||effective.Error is not null||!ReferenceEquals(effective.SourceHealth,health)){
      failure=AssetEditFailure(target.ProfileId,variantId,copied,gates.Detail??effective?.Error??"Audio did not establish complete original and actual effective frame evidence for the recording.");
      return failure;
@@ -66,7 +66,7 @@ public sealed partial class ApplicationSession {
      failure=AssetEditFailure(target.ProfileId,variantId,copied,"The owning Slot or asset changed while audio was being prepared.");
      return failure;
     }
-    var slot=SlotOwnership.FindSlot(current,target);if(slot is null||prior is not null&&slot.Variants.FirstOrDefault(variant=>variant.Variant==variantId)?.Asset!=prior){
+    var slot=SlotOwnership.FindSlot(current,target);if(slot is null||prior is not null&&slot.Variants.FirstOrDefault(variant=>variant.Id==variantId)?.Asset!=prior){
      failure=AssetEditFailure(target.ProfileId,variantId,copied,"The owning Slot or asset changed while audio was being prepared.");
      return failure;
     }
@@ -84,7 +84,7 @@ public sealed partial class ApplicationSession {
     }else{
      var replacement=prior is null
       ?slot with{Variants=slot.Variants.Add(new(variantId,label,copied,settings))}
-      :slot with{Variants=slot.Variants.Replace(slot.Variants.First(variant=>variant.Variant==variantId),slot.Variants.First(variant=>variant.Variant==variantId) with{Asset=copied,Settings=slot.Variants.First(variant=>variant.Variant==variantId).Settings with{Trim=null}})};
+      :slot with{Variants=slot.Variants.Replace(slot.Variants.First(variant=>variant.Id==variantId),slot.Variants.First(variant=>variant.Id==variantId) with{Asset=copied,Settings=slot.Variants.First(variant=>variant.Id==variantId).Settings with{Trim=null}})};
      CommitCore(ProfileWithSlot(current,target,replacement),null,null,generation,null);
     }
     committed=true;
