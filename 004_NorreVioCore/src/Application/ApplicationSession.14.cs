@@ -200,7 +200,7 @@ public sealed partial class ApplicationSession {
             previousActive = activeProfile;
             candidate = selectedProfile ?? LastSuccessfullyActiveProfile;
             requestContext = GameplayContext;
-            RunBlockingStorage();
+            _ = Task.Run(() => CompleteProfileToggleAsync(previousActive, candidate, requestContext, completion));
         }
         return completion.Task;
     }

@@ -143,7 +143,7 @@ public sealed partial class ApplicationSession
 		public WorkspaceTransition owner = default!;
 		public ApplicationSession.WorkspaceRequest request = default!;
 		internal Task<ProfileWorkspaceResult> OpenTarget() => request.session.OpenWorkspaceTargetAsync(request.profileId, transition);
-		internal async Task<ProfileWorkspaceResult> CompleteAsync() => await request.session.CompleteWorkspaceRequestAsync(request.profileId, request.requestId, generation, owner, request.cancellation).ConfigureAwait(false) ?? request.Stale("The selected Workspace Profile was deleted.");
+		internal async Task<ProfileWorkspaceResult> CompleteAsync() => await request.session.SelectProfileForEditingAsync(owner, request.profileId, request.requestId, generation, request.cancellation).ConfigureAwait(false) ?? request.Stale("The selected Workspace Profile was deleted.");
 	}
 	private sealed class ProfileWorkspaceScope
 	{
