@@ -97,9 +97,10 @@ public sealed partial class ApplicationSession
    Open();
    var storage=ApplicationStore7??throw ExceptionPresentation.Attach(new InvalidOperationException("Complete Profile7 import is unavailable."),PresentationText.Text("Portability.Import.Profile7Unavailable","Complete Profile7 import is unavailable."));
    var navigation=workspaceRequestGeneration;
-   var task=Task.Run(()=>storage.ImportProfileAsync(packagePath,
-    PortabilityNamesLocked,PublicationApproved,progress,cancellation));
-   TrackAssetWork(task);
+   var run=new ImportWriteScope{storage=storage,navigation=navigation,
+    owner=new ImportScope{session=this,cancellation=cancellation,packagePath=packagePath,progress=progress}};
+   var task=Task.Run(run.WriteAsync);
+   TrackAssetWork(task, Guid.Empty);
    return task;
   }
  }
@@ -142,10 +143,10 @@ public sealed partial class ApplicationSession
    var storage=ApplicationStore8??throw ExceptionPresentation.Attach(new InvalidOperationException("Current complete Profile8 import is unavailable."),PresentationText.Text("Portability.Import.Profile8Unavailable","Current complete Profile8 import is unavailable."));
    ScheduleAutomaticPortabilityRecovery();
    var navigation=workspaceRequestGeneration;
-   var task=Task.Run(()=>storage.ImportProfile8Async(packagePath,
-    PortabilityNamesLocked,PublicationApproved,progress,
-    cancellation));
-   TrackAssetWork(task);
+   var run=new PortabilityImportRun{storage=storage,navigation=navigation,
+    request=new PortabilityImport{session=this,cancellation=cancellation,packagePath=packagePath,progress=progress!}};
+   var task=Task.Run(run.RunAsync);
+   TrackAssetWork(task, Guid.Empty);
    return task;
   }
  }

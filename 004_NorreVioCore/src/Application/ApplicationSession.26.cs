@@ -136,7 +136,7 @@ public sealed partial class ApplicationSession
             var capture = CaptureCopyLocked(profileId, editorIssues);
             if (!capture.Readiness.CanAssess)
                 return Task.FromResult(ProfileCopyPresentation.AttachResult(new(capture.Readiness, CommitOutcome.NotCommitted, null, "Correct the complete-copy diagnostics before duplicating this Profile."), "ProfileCopy.CorrectDiagnostics"));
-            if (store is not IProfileDuplicateStore duplicateStore)
+            if (store is not IProfileDuplicateStore && capture.Readiness is { Source6: null, Source7: null, Source8: null })
             {
                 ReleaseAssets(capture.Held);
                 var readiness = capture.Readiness with
@@ -147,25 +147,8 @@ public sealed partial class ApplicationSession
                 };
                 return Task.FromResult(new ProfileDuplicateResult(readiness, CommitOutcome.NotCommitted, null));
             }
-            var task = Task.Run(async () =>
-            {
-                try
-                {
-                    var assessment = await AssessCapturedCopyAsync(capture, cancellation, progress).ConfigureAwait(false);
-                    if (!assessment.CanCopy)
-                        return new ProfileDuplicateResult(assessment, CommitOutcome.NotCommitted, null, "The duplicate is not ready; every blocking copy diagnostic remains available.");
-                    progress?.Report(ProfileOperationProgressPresentation.Copy("Portability.Progress.Copying", "Creating an independent copy", 0, 1, true));
-                    var result = await duplicateStore.DuplicateProfileAsync(assessment, capture.Reads[..], capture.Audio, progress, cancellation).ConfigureAwait(false);
-                    lock (gate)
-                        health.Remove((profileId, Guid.Empty));
-                    return result;
-                }
-                finally
-                {
-                    capture.DisposeReads();
-                    ReleaseAssets(capture.Held);
-                }
-            });
+            var task = Task.Run(() => DuplicateCaptureAsync(capture, profileId,
+                () => { lock (gate) return PortabilityNamesLocked(); }, new ProfileCopyWorkOrder(cancellation, progress)));
             TrackAssetWork(task, profileId);
             return task;
         }

@@ -21,7 +21,7 @@ public sealed partial class ApplicationSession
             working = CompleteProfile(profiles.GetValueOrDefault(id));
             var effective = CompleteProfile(effectiveProfiles.GetValueOrDefault(id));
             if (working is null || !ReferenceEquals(working, effective) || working.Content.Revision != workingRevision ||
-                effectiveRevision != workingRevision || profilePublication[id].Validation != ProfilePublicationValidation.Published ||
+                effectiveRevision != workingRevision || profilePublication[id].Validation != ProfileValidationStatus.Accepted ||
                 HasPendingCoverSave(id) || coverAdmissions.Contains(id))
                 return Task.FromResult(CoverResultPresentation.Edit(
                     new ProfileCoverEditResult(false, null, null, null, CoverFailure.None, "Resolve the current draft or prior cover operation before changing the cover."),
@@ -51,7 +51,7 @@ public sealed partial class ApplicationSession
                     lock (gate) joined = saves[id].Join();
                     await joined.ConfigureAwait(false);
                     lock (gate)
-                        if (!CoverAdmissionCurrent(capability, working) || saves[id].State.State != DurableStateKind.Saved)
+                        if (!CoverAdmissionCurrent(capability, working) || saves[id].State.State != SaveState.Clean)
                             return CoverResultPresentation.Edit(
                                 new ProfileCoverEditResult(false, null, null, null, CoverFailure.None, "The captured complete draft or its durable save changed."),
                                 "Cover.Edit.DraftChanged");
@@ -99,7 +99,7 @@ public sealed partial class ApplicationSession
                                 "Cover.Edit.IntentChanged");
                         RememberComplete(adopted);
                         profiles[id] = adopted.Content;
-                        AcceptEffective(adopted.Content, false, persisted: true);
+                        AcceptEffective(adopted.Content, false);
                         RefreshAssetHolds(id, true);
                         EnqueueCoverProfileSave(adopted, operation.Value, working, image);
                         Publish(adopted.Content, null, null, saves[id].State, default, false);
@@ -284,7 +284,7 @@ public sealed partial class ApplicationSession
                     new ImportCandidateWrite(CommitOutcome.NotCommitted, null, default, "NorreVio is closing."),
                     PresentationText.Text("Portability.Import.Closing", "NorreVio is closing."));
             }
-            return await storage.ImportProfile6Async(packagePath, 100, true, progress, cancellation).ConfigureAwait(false);
+            return await storage.ImportAsync(packagePath, progress, cancellation).ConfigureAwait(false);
         });
         lock (gate) TrackValidation(task, null);
         return await task.ConfigureAwait(false);

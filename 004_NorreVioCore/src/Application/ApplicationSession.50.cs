@@ -10,7 +10,7 @@ namespace NorreVio.Core.Application;
 public sealed partial class ApplicationSession : IAsyncDisposable
 {
     private async Task<ProfileDuplicateResult> DuplicateCaptureAsync(
-        ProfileSourceCapture capture,
+        CopyCapture capture,
         Guid profileId,
         Func<ProfileCopyNames> names,
         ProfileCopyWorkOrder work)

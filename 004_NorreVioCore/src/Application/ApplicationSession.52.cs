@@ -169,7 +169,7 @@ public sealed partial class ApplicationSession
                             Diagnostics = ImmutableArray<ImportDiagnostic>.Empty
                         };
                     }
-                    published.Candidate = latest;
+                    published = published with { Candidate = latest };
                     return PortabilityResultPresentation.Import(published,
                         PortabilityResultPresentation.For(write));
                 }

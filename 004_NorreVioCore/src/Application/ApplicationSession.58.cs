@@ -27,7 +27,7 @@ public sealed partial class ApplicationSession
                 var registered = (await recoveryStore.DiscoverImportCandidatesAsync(cancellation).ConfigureAwait(false)).Candidates.FirstOrDefault(item => item.Profile.Id == captured.Profile.Id);
                 if (registered is not null)
                 {
-                    var recoveredWrite = await recoveryStore.PromoteImportCandidate7Async(registered, () => new ProfileCopyNames(captured.Profile.CopyLeader, captured.Profile.Name), _ => false, cancellation).ConfigureAwait(false);
+                    var recoveredWrite = await recoveryStore.PromoteImportCandidate7Async(registered, () => { lock (gate) return PortabilityNamesLocked(); }, _ => false, cancellation).ConfigureAwait(false);
                     lock (gate)
                     {
                         if (!ImportCurrent(id, generation, captured.Profile)) return;
@@ -112,14 +112,14 @@ public sealed partial class ApplicationSession
                 {
                     var written = snapshot.Profile8 is not null && ApplicationStore8 is { } store8
                         ? await store8.PromoteImportCandidate8Async(
-                            snapshot, () => new ProfileCopyNames(captured.Profile.CopyLeader, captured.Profile.Name),
+                            snapshot, () => { lock (gate) return PortabilityNamesLocked(); },
                             _ => false, cancellation).ConfigureAwait(false)
                         : snapshot.Profile7 is not null && ApplicationStore7 is { } store7
                         ? await store7.PromoteImportCandidate7Async(
-                            snapshot, () => new ProfileCopyNames(captured.Profile.CopyLeader, captured.Profile.Name),
+                            snapshot, () => { lock (gate) return PortabilityNamesLocked(); },
                             _ => false, cancellation).ConfigureAwait(false)
                         : await Portability.PromoteImportCandidateAsync(
-                            snapshot, () => new ProfileCopyNames(captured.Profile.CopyLeader, captured.Profile.Name),
+                            snapshot, () => { lock (gate) return PortabilityNamesLocked(); },
                             _ => false, cancellation).ConfigureAwait(false);
                     lock (gate)
                     {

@@ -17,7 +17,7 @@ public sealed class Profile7PortabilityService(IProfile7PortabilityStore store, 
         var builder = issues.ToBuilder();
         builder.AddRange(candidate.Diagnostics.Where(d => d.Severity == ImportSeverity.Warning));
         foreach (var diagnostic in (await store.ValidateImportAssetsAsync(candidate, cancellation).ConfigureAwait(false)).Diagnostics)
-            builder.Add(PortabilityResultPresentation.Diagnostic(new(diagnostic.Code == ProfileCopyIssue.AssetMissing ? ImportIssue.AssetIncomplete : ImportIssue.AssetInvalid, diagnostic.Detail, ImportSeverity.Blocking, Asset: diagnostic.Asset?.AssetId), ProfileCopyPresentation.For(diagnostic)));
+            builder.Add(PortabilityResultPresentation.Diagnostic(new(diagnostic.Code == ProfileCopyIssue.AssetMissing ? ImportIssue.AssetIncomplete : ImportIssue.AssetInvalid, diagnostic.Detail, ImportSeverity.Blocking, AssetId: diagnostic.Asset?.AssetId), ProfileCopyPresentation.For(diagnostic)));
         builder.AddRange(issues = await ApplicationSession.ValidatePortabilityAudioAsync(candidate.Profile, audio, cancellation, observe).ConfigureAwait(false));
         return builder.Distinct().ToImmutableArray();
     }

@@ -29,7 +29,7 @@ public sealed class Profile8PortabilityService(IProfile8PortabilityStore store, 
             var severity = diagnostic.Code == ProfileCopyIssue.AssetMissing
                 ? ImportIssue.AssetMissing : ImportIssue.AssetInvalid;
             issues.Add(PortabilityResultPresentation.Diagnostic(new ImportDiagnostic(severity, diagnostic.Detail,
-                ImportSeverity.Blocking, Asset: diagnostic.Asset?.AssetId), ProfileCopyPresentation.For(diagnostic)));
+                ImportSeverity.Blocking, AssetId: diagnostic.Asset?.AssetId), ProfileCopyPresentation.For(diagnostic)));
         }
         issues.AddRange(await ApplicationSession.ValidatePortabilityAudioAsync(candidate.Profile, _audio, cancellation, observe)
             .ConfigureAwait(false));
@@ -191,7 +191,7 @@ public sealed class Profile8PortabilityService(IProfile8PortabilityStore store, 
             var initial = await Assess(context, held, p => audit = p, cancellation).ConfigureAwait(false);
             if (!initial.IsEmpty)
                 return new Profile8ExportWrite(Profile8ExportStatus.NotCommitted,
-                    Diagnostics: string.Join("; ", initial.Select(i => i.Detail)));
+                    Detail: string.Join("; ", initial.Select(i => i.Detail)));
             return await _store.ExportAsync(context.Effective, destination, overwrite,
                 () => context.IsCurrent() && audit is not null
                     && _audio.IsCurrentEffectiveValidation(audit),
@@ -199,7 +199,7 @@ public sealed class Profile8PortabilityService(IProfile8PortabilityStore store, 
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or OperationCanceledException)
         {
-            return new Profile8ExportWrite(Profile8ExportStatus.NotCommitted, Diagnostics: ex.Message);
+            return new Profile8ExportWrite(Profile8ExportStatus.NotCommitted, Detail: ex.Message);
         }
         finally { foreach (var lease in held.AsEnumerable().Reverse()) lease.Dispose(); }
     }
