@@ -19,7 +19,7 @@ public sealed partial class ApplicationSession
             try { await prior.ConfigureAwait(false); }
             catch (Exception exception) when (exception is not OutOfMemoryException) { }
             using var yielded = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, cancellation, portabilityStopping.Token);
-            var entered = false; try { await portabilityOrder.WaitAsync(yielded.Token).ConfigureAwait(false); entered = true; await ProcessImportCandidateAsync(id, generation, yielded.Token).ConfigureAwait(false); } catch (OperationCanceledException) when (yielded.IsCancellationRequested) { } finally { if (entered) portabilityOrder.Release(); }
+            var entered = false; try { await portabilityOrder.WaitAsync(yielded.Token).ConfigureAwait(false); entered = true; await ApproveImportProfileCoreAsync(id, generation, yielded.Token).ConfigureAwait(false); } catch (OperationCanceledException) when (yielded.IsCancellationRequested) { } finally { if (entered) portabilityOrder.Release(); }
         });
         importWork[id] = current;
         TrackValidation(current);
