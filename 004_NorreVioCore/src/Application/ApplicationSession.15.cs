@@ -21,11 +21,11 @@ public sealed partial class ApplicationSession
         var source=new AssetReference(prepared?.Path??path,1); var health=await audio.ValidateAsync(new(captured.Profile.Id,variantId,source,Guid.Empty,0),token).ConfigureAwait(false);
             if(health.Status!=HealthStatus.Good && health.Reason!=AssetFailure.OriginalDurationExceeded) throw new InvalidDataException("The replacement audio could not be validated. The existing Variant was preserved. "+health.Detail);
             var copied=await(prepared?.Format is{} format && format!=ManagedAudioFormat.Wav ? Portability.CopyImportAssetAsync(id,source.Path,format,token) : Portability.CopyImportAssetAsync(id,source.Path,token)).ConfigureAwait(false);
-            if(copied.Outcome!=PortabilityOutcome.Success || copied.Asset is null)throw new IOException(copied.Detail ?? "The replacement audio was not durably copied.");
+            if(copied.Outcome!=CommitOutcome.Committed || copied.Asset is null)throw new IOException(copied.Detail ?? "The replacement audio was not durably copied.");
             Task edit; lock(gate){ if(!importCandidates.TryGetValue(id,out var current)||!ReferenceEquals(current.Profile,captured.Profile)||importGenerations.GetValueOrDefault(id)!=generation||closing)throw new InvalidOperationException("The candidate context changed while copying; no Variant was retargeted.");
-            edit=EditImportCandidateAsync(id,p=>{var old=SlotOwnership.ResolveSlot(p,target);if(!VariantEditable(old,variantId)){if(add)return p;
+            edit=EditImportCandidateAsync(id,p=>{var slot=SlotOwnership.ResolveSlot(p,target);var old=slot.Variants.FirstOrDefault(v=>v.Id==variantId);if(old is null){if(add)return p;
                 throw new InvalidOperationException("The selected candidate Variant is not in the current target.");}
-                var replacement=new VariantDocument(Guid.NewGuid(),old.Label,new AssetReference(copied.Asset.AssetId,copied.Asset.Revision),old.Settings,old.Enabled);return SlotOwnership.ReplaceSlot(p,target,current=>add?current with{Variants=current.Variants.Add(replacement),DefaultVariantReference=current.DefaultVariantReference is null||current.Mode==SelectionMode.Sequential?new LocalVariantReferenceDocument(replacement.Id):current.DefaultVariantReference}:current with{Variants=current.Variants.Replace(old,replacement)});}); }
+                var replacement=old with{Id=Guid.NewGuid(),Asset=copied.Asset};return ProfileWithSlot(p,target,add?slot with{Variants=slot.Variants.Add(replacement)}:slot with{Variants=slot.Variants.Replace(old,replacement)});}); }
             await edit.ConfigureAwait(false);
         }finally{ try{prepared?.Dispose();}catch(Exception cleanup)when(cleanup is not OutOfMemoryException){RecordAssetDiagnostic("Import preparation cleanup failed: "+cleanup.Message,true);}}
     }
@@ -45,7 +45,7 @@ public sealed partial class ApplicationSession
             if (audio is not IAudioPreview provider) throw new InvalidOperationException("Local Preview is unavailable.");
             CancelPreviewLocked(PreviewStage.Replaced, false);
             var request = new PreviewRequest(Guid.NewGuid(), document.Id, document.Revision, target.Location, slot.Id, variant, settings.MasterGain, variant.Settings.Resolve(slot.Defaults, document.Processing), settings.LocalOutput);
-            var assets = HoldAssets(variant.Asset);
+            var assets = HoldAssets([variant.Asset]);
             try { preview = provider.CreatePreview(request, previewJoin, PreviewChanged); } catch { ReleaseAssets(assets); throw; }
             previewState = preview.State; previewJoin = ObservePreview(preview, assets);
             Publish(null, null, null, null, default, false); return preview;
@@ -53,7 +53,7 @@ public sealed partial class ApplicationSession
     }
     public static ImmutableArray<ImportDiagnostic> ImportConfigurationDiagnostics(ProfileDocument profile, ApplicationSettings currentSettings, ProfileAppearance? appearance = null)
     {
-        var issues = ImmutableArray.CreateBuilder<ImportDiagnostic>(); void Add(string detail, SlotLocation? location = null, Guid? slot = null, Guid? variant = null, PresentationText? text = null) { text ??= PresentationText.Text("Import.Validation.Generic", detail); issues.Add(new ImportDiagnostic(ImportIssue.InvalidConfiguration, detail, ImportSeverity.Blocking, location, slot, variant, default, assetError: text)); }
+        var issues = ImmutableArray.CreateBuilder<ImportDiagnostic>(); void Add(string detail, SlotLocation? location = null, Guid? slot = null, Guid? variant = null, PresentationText? text = null) { text ??= PresentationText.Text("Import.Validation.Generic", detail); issues.Add(PortabilityResultPresentation.Diagnostic(new ImportDiagnostic(ImportIssue.InvalidConfiguration, detail, ImportSeverity.Blocking, location, slot, variant), text)); }
         if (string.IsNullOrWhiteSpace(profile.Name)) Add("Profile name is empty; enter a name.",text:PresentationText.Text("Import.Validation.ProfileName", "Profile name is empty; enter a name."));
         if (!Enum.IsDefined(profile.Policy)) Add("Choose a supported Profile playback policy.",text:PresentationText.Text("Import.Validation.Policy", "Choose a supported Profile playback policy."));
         if (!float.IsFinite(profile.Processing.PitchSemitones)) Add("Profile Pitch must be finite semitones; correct Pitch.",text:PresentationText.Text("Import.Validation.Pitch", "Profile Pitch must be finite semitones; correct Pitch."));
@@ -79,32 +79,30 @@ public sealed partial class ApplicationSession
         }
         foreach (var entry in profile.PositionBindings) if (entry.Key < 1 || !ConfigurationValidation.Valid(entry.Value)) issues.Add(PortabilityResultPresentation.Diagnostic(new ImportDiagnostic(ImportIssue.InvalidBinding, "Invalid positional binding; clear it or assign a supported normalized binding.", ImportSeverity.Blocking) { Binding = entry.Value, Position = entry.Key, Assignment = "Position " + entry.Key }, "ImportRepair.Explanation.Binding", PresentationText.Text("Bindings.Owner.Position", "Position " + entry.Key, entry.Key)));
         var navigation = profile.NextPageBinding; if (navigation is not null && !ConfigurationValidation.Valid(navigation)) issues.Add(PortabilityResultPresentation.Diagnostic(new ImportDiagnostic(ImportIssue.InvalidBinding, "Invalid Page navigation binding; clear it or assign a supported normalized binding.", ImportSeverity.Blocking) { Binding = navigation, PageNavigation = true, Assignment = "Page navigation" }, "ImportRepair.Explanation.Binding", PresentationText.Text("Bindings.Owner.PageNavigation", "Page navigation")));
-        foreach (var independent in profile.IndependentSlots) if (independent.DirectBinding is { } direct && !ConfigurationValidation.Valid(direct)) issues.Add(PortabilityResultPresentation.Diagnostic(new ImportDiagnostic(ImportIssue.InvalidBinding, "Invalid direct binding; clear it or assign a supported normalized binding.", ImportSeverity.Blocking, location: new IndependentLocation(), slot: independent.Slot.Id) { Binding = direct, Assignment = "Independent Slot '" + independent.Slot.Label + "'" }, "ImportRepair.Explanation.Binding", PresentationText.Text("Bindings.Owner.IndependentSlot", "Independent Slot '" + independent.Slot.Label + "'", independent.Slot.Label)));
+        foreach (var independent in profile.IndependentSlots) if (independent.DirectBinding is { } direct && !ConfigurationValidation.Valid(direct)) issues.Add(PortabilityResultPresentation.Diagnostic(new ImportDiagnostic(ImportIssue.InvalidBinding, "Invalid direct binding; clear it or assign a supported normalized binding.", ImportSeverity.Blocking, Location: new IndependentLocation(), SlotId: independent.Slot.Id) { Binding = direct, Assignment = "Independent Slot '" + independent.Slot.Label + "'" }, "ImportRepair.Explanation.Binding", PresentationText.Text("Bindings.Owner.IndependentSlot", "Independent Slot '" + independent.Slot.Label + "'", independent.Slot.Label)));
         foreach (var conflict in ConfigurationValidation.BindingConflicts(profile, currentSettings, true))
         {
             AddConflict(conflict.Assignment, conflict.Other); if (!conflict.Other.Action.StartsWith("Global ", StringComparison.Ordinal)) AddConflict(conflict.Other, conflict.Assignment);
         }
         var error = ConfigurationValidation.Error(profile, currentSettings, out var text); if (error is not null && issues.Count==0) Add(error, text: text);
         return issues.ToImmutable();
-        void AddConflict(BindingAssignment assignment, BindingAssignment other)
+        void AddConflict(ConfigurationValidation.BindingAssignment assignment, ConfigurationValidation.BindingAssignment other)
         {
-            var (location, page, position) = Locate(assignment.Owner);
             issues.Add(PortabilityResultPresentation.Diagnostic(
                 new ImportDiagnostic(
                     ImportIssue.BindingConflict,
-                    $"{assignment.Owner} conflicts with {other.Owner} for {ConfigurationValidation.Display(assignment.Binding.Input)}; choose one, assign a different input, or clear one binding.",
+                    $"{assignment.Action} conflicts with {other.Action} for {assignment.Binding}; choose one, assign a different input, or clear one binding.",
                     ImportSeverity.Blocking,
-                    location) {
-                    Assignment = assignment.Owner,
+                    assignment.SlotId is null ? null : new IndependentLocation(), assignment.SlotId) {
+                    Assignment = assignment.Action,
                     Binding = assignment.Binding,
-                    Other = other.Owner,
-                    OtherBinding = other.Binding,
-                    PageNavigation = page,
-                    Position = position
+                    ConflictingAssignment = other.Action,
+                    PageNavigation = assignment.Action == "Page navigation",
+                    Position = assignment.Position
                 },
                 "ImportRepair.Explanation.BindingConflict",
-                PresentationText.Text(assignment.Key, assignment.Owner, assignment.KeyArguments),
-                PresentationText.Text(other.Key, other.Owner, other.KeyArguments)));
+                PresentationText.Raw(assignment.Action),
+                PresentationText.Raw(other.Action)));
         }
     }
     internal static ImportDiagnostic? Profile8ImportConfigurationDiagnostic(Profile8Document profile)
