@@ -235,7 +235,7 @@ public sealed partial class ApplicationSession
         {
             if(store is not IRestorationProfileStore restorationStore)return null;
             var read=await restorationStore.ReadRestorationProfileAsync(id,cancellation).ConfigureAwait(false);
-            var rejected=read.Status!=RestorationProfileStatus.Loaded||read.Complete==null||read.Complete.Content.Id!=id||!Settings3Validation.ValidHash(read.Sha256)||read.Complete.ValidationError()!=null||settingsStore is not ISettings3Store settings3||!Settings3Capabilities.SupportsProfile(settings3.SettingsSchemaRevision,read.Complete.FormatVersion);
+            var rejected=read.Status is not (RestorationProfileStatus.Loaded or RestorationProfileStatus.Profile6Current)||read.Complete==null||read.Complete.Content.Id!=id||!Settings3Validation.ValidHash(read.Sha256)||read.Complete.ValidationError()!=null||settingsStore is not ISettings3Store settings3||!Settings3Capabilities.SupportsProfile(settings3.SettingsSchemaRevision,read.Complete.FormatVersion);
             if(!rejected)rejected=operatingState?.Mode is not (ProfileOperatingMode.Authoring or ProfileOperatingMode.Configuring)&&read.Complete!.Content.Pages.Length==0&&read.Complete.Content.IndependentSlots.Length==0;
             if(rejected||operatingState==null&&overlayVisible&&read.Complete!.Content.Pages.Length==0)return null;
             profile=read.Complete!;

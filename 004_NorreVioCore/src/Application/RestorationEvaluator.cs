@@ -27,7 +27,7 @@ public static class RestorationEvaluator
             .ConfigureAwait(false);
         if (!stillCurrent())
             return new RestorationEvaluation(RestorationEligibility.ExternalChange, first);
-        if (first.Status != RestorationProfileStatus.Readable)
+        if (first.Status != RestorationProfileStatus.Profile6Current)
             return new RestorationEvaluation(first.Status switch
             {
                 RestorationProfileStatus.MissingRegistration =>
@@ -66,7 +66,7 @@ public static class RestorationEvaluator
             .ReadRestorationProfileAsync(intent.ProfileId, cancellation)
             .ConfigureAwait(false);
         if (!stillCurrent() ||
-            latest.Status != RestorationProfileStatus.Readable ||
+            latest.Status != RestorationProfileStatus.Profile6Current ||
             latest.Sha256 != first.Sha256)
             return new RestorationEvaluation(RestorationEligibility.ExternalChange, latest);
         RestorationEligibility eligibility = profile.Content.Pages.Length == 0
@@ -106,7 +106,7 @@ public static class RestorationEvaluator
             intent.ProfileId, cancellation).ConfigureAwait(false);
         if (cancellation.IsCancellationRequested || !stillCurrent())
             return new RestorationEvaluation(RestorationEligibility.ExternalChange, first);
-        if (first.Status != RestorationProfileStatus.Readable)
+        if (first.Status != RestorationProfileStatus.Loaded)
             return new RestorationEvaluation(VersionedFailure(first.Status), first);
         CompleteApplicationProfile? profile = first.Complete;
         if (profile is null || profile.Content.Id != intent.ProfileId ||
@@ -150,7 +150,7 @@ public static class RestorationEvaluator
 
     private static bool SameVersionedPin(
         RestorationProfileEvidence first, RestorationProfileEvidence latest) =>
-        latest.Status == RestorationProfileStatus.Readable &&
+        latest.Status == RestorationProfileStatus.Loaded &&
         latest.Complete is { } profile &&
         profile.ValidationError() is null &&
         profile.Content.Id == first.Content.Id &&
