@@ -18,7 +18,7 @@ public sealed partial class ApplicationSession
         try
         {
             loaded = await settings.LoadAsync(cancellation).ConfigureAwait(false);
-            if (loaded.Document is null && loaded.Status != LoadStatus.Missing)
+            if (loaded.Document is null && loaded.Status is not (LoadStatus.Missing or LoadStatus.AbsentSafeDefaults))
                 return new(null, loaded.Status, [], loaded.Detail ?? "Settings are unreadable.");
             catalog = await profiles.DiscoverAsync(cancellation).ConfigureAwait(false);
         }
