@@ -1,9 +1,6 @@
 using System.Collections.Immutable;
-using NorreVio.Core.Audio;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Foundation;
-using NorreVio.Core.Persistence;
 
 namespace NorreVio.Core.Application;
 
@@ -33,7 +30,7 @@ public sealed partial class ApplicationSession
         (int candidates, int validated) = await RecheckRetainedOutputsAsync().ConfigureAwait(false);
         lock (gate)
         {
-            lifecycleError = RetirementError();
+            lifecycleError = RetirementError([]);
             if (!closing) Publish(null, null, null, null, default!, false);
             var errors = lifecycleError is null ? ImmutableArray<string>.Empty : ImmutableArray.Create(lifecycleError);
             return new RetirementRecheck(OutputRetirementLocked() is null
@@ -48,7 +45,7 @@ public sealed partial class ApplicationSession
         await playbackCoordinator.ReconcileAllAsync().ConfigureAwait(false);
         lock (gate)
         {
-            lifecycleError = RetirementError();
+            lifecycleError = RetirementError([]);
             if (!closing) Publish(null, null, null, null, default!, false);
         }
     }
@@ -77,7 +74,7 @@ public sealed partial class ApplicationSession
             string[] retirement = OutputRetirementLocked() is { } r ? [r.Detail] : [];
             errors.AddRange(retirement);
             return previous with
-            { Saved = errors.Count == 0 && previous.Documents.All(d => d.State is SaveState.UpToDate or SaveState.Deleted),
+            { Saved = errors.Count == 0 && previous.Documents.All(d => d.State is SaveState.Clean or SaveState.Deleted),
               OperationErrors = [.. errors], OutputRetirementErrors = [.. retirement] };
     } }
     public WorkspaceAuthoringResult SetWorkspaceText(WorkspaceAuthoringContext context, WorkspaceTextField field, string? value)
@@ -175,11 +172,11 @@ public sealed partial class ApplicationSession
         catch (Exception error) when (error is not OutOfMemoryException) { lock (gate) return RefuseWorkspace(context, AuthoringField.AudioAsset, error, true); }
     }
     public Task<RecordingAvailability> InspectWorkspaceRecordingAsync(WorkspaceAuthoringContext context)
-        => Task.Run(() => { lock (gate) { ValidateWorkspaceRecording(context); return InspectRecordingCore(); } });
+        => Task.Run(new RecordingCheck { session = this, context = context }.Inspect);
     public Task<WorkspaceAuthoringResult> PrepareWorkspaceRecordingAsync(WorkspaceAuthoringContext context)
         => Task.Run(() =>
         { try { SlotTarget target; lock (gate) { var refused = WorkspaceAdmission(context, AuthoringField.Recording); if (refused is not null) return refused; target = RequireSlot(context); }
-                var state = PrepareRecordingCore(target, context); lock (gate) return WorkspaceResult(context, WorkspaceAuthoringDisposition.Applied) with { Recording = new RecordingResult(state) }; }
+                var state = PrepareRecordingCore(target, context); lock (gate) return WorkspaceResult(context, WorkspaceAuthoringDisposition.Applied, []) with { Recording = new RecordingResult(state) }; }
         catch (Exception error) when (error is not OutOfMemoryException) { lock (gate) return WorkspaceAdmission(context, AuthoringField.Recording) ?? RefuseWorkspace(context, AuthoringField.Recording, error, true); } });
     public Task<WorkspaceAuthoringResult> StartPreparedWorkspaceRecordingAsync(WorkspaceAuthoringContext context, Guid operationId)
         => RunWorkspaceRecordingAsync(context, operationId);
