@@ -192,7 +192,7 @@ internal static class BetaAccessDialogs
 
         var status = Status(body);
         AutomationProperties.SetAutomationId(status, "BetaKeyStatus");
-        if (reason is BetaAccessReason.InvalidKey or BetaAccessReason.InvalidShape
+        if (reason is BetaAccessReason.InvalidKey or BetaAccessReason.KeyFormat
             or BetaAccessReason.OtherTester)
         {
             Show(status, Message(reason));
@@ -342,9 +342,8 @@ internal static class BetaAccessDialogs
         var again = Button(row, "BetaAccess.Unreachable.Retry", "BetaAccessRetry", primary: true);
         again.IsDefault = true;
 
-        // Null only if a non-canceling path other than Retry ever closes this
-        // window.
-        BetaAccessResult outcome = null;
+        // Closing without a successful Retry leaves access unavailable.
+        BetaAccessResult outcome = new(BetaAccessState.Unavailable, BetaAccessReason.Unreachable);
         var busy = false;
 
         close.Click += (_, _) => window.Close();

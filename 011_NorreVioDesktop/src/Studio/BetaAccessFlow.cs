@@ -57,7 +57,7 @@ internal static class BetaAccessFlow
 
         void CloseSplash()
         {
-            splash?.Close();
+            splash?.Close(false);
             splash = null;
         }
 
@@ -75,6 +75,8 @@ internal static class BetaAccessFlow
             return Outcome(false, nameof(BetaAccessState.Unavailable), technical);
         }
 
+        if (configuration is null && ReportDeliveryConfiguration.LegacyCopyPending())
+            await ReportDeliveryConfiguration.EnsureLegacyCopyAsync();
         var configuredReporting = (configuration ?? (() => ReportDeliveryConfiguration.Load())).Invoke();
 
         if (configuredReporting.Status != ReportDeliveryConfigurationStatus.Ready
@@ -129,7 +131,7 @@ internal static class BetaAccessFlow
                         await RestoreLanguageAsync();
                         Task<BetaAccessResult> Submit(string typed) => gate.CheckAsync(typed);
                         Task<BetaAccessResult> Retry() => gate.CheckAsync();
-                        var link = RequestLink(protocol.BaseAddress, LocalizationService.Current.CurrentLanguage);
+                        var link = RequestLink(protocol.Service, LocalizationService.Current.CurrentLanguage);
                         var reason = result.Reason;
                         while (true)
                         {

@@ -15,5 +15,89 @@ internal sealed class BetaAccessGate(ReportingApi api,string? root=null):IDispos
     internal void MarkUnreadable()=>unreadable=true;
     internal static readonly TimeSpan RequestTimeout=TimeSpan.FromSeconds(15);
     private static bool Network(Exception e)=>e is HttpRequestException||(e is IOException&&e.InnerException is System.Net.Sockets.SocketException or IOException)||e.GetType().Name=="HttpIOException";
+
+    /// <summary>The stored credential could not be read and could not be set aside: this launch cannot complete the check.</summary>
+    internal bool Stale=>unreadable;
+
+    /// <summary>
+    /// Asks the service whether this device may start: a typed key is redeemed, otherwise the stored
+    /// device credential is exchanged. The service alone decides; nothing here grants access by itself.
+    /// </summary>
+    internal async Task<BetaAccessResult> CheckAsync(string? key=null)
+    {
+        var typed=key?.Trim();
+        if(typed is not null&&!ValidKeyFormat(typed))return BetaAccessResult.Key(BetaAccessReason.KeyFormat);
+        var status=ReportingCredentialStatus.None;
+        try
+        {
+            if(typed is null)
+            {
+                try{status=await CredentialStatusAsync().ConfigureAwait(false);}
+                catch(Exception e) when(e is InvalidDataException or System.Security.Cryptography.CryptographicException or System.Text.Json.JsonException)
+                {
+                    // A protected state this build cannot read is set aside for recovery, never decrypted or overwritten.
+                    MarkUnreadable();
+                    ReleaseHeldReport();
+                    return unreadable?new(BetaAccessState.Unavailable,BetaAccessReason.None,e):new(BetaAccessState.Action,BetaAccessReason.NoLongerValid,e);
+                }
+                if(status==ReportingCredentialStatus.None)return new(BetaAccessState.Action,BetaAccessReason.FirstRun);
+                if(status==ReportingCredentialStatus.Authorized)
+                    await Task.Run(()=>identity.ExchangeSettledCredentialAsync(CancellationToken.None)).ConfigureAwait(false);
+                else
+                    await Task.Run(()=>identity.AuthenticateAsync(null,CancellationToken.None)).ConfigureAwait(false);
+            }
+            else
+            {
+                ReleaseHeldReport();
+                if(unreadable)return new(BetaAccessState.Unavailable);
+                await Task.Run(()=>identity.AuthenticateAsync(typed,CancellationToken.None)).ConfigureAwait(false);
+            }
+            return BetaAccessResult.Granted;
+        }
+        catch(ReportingApiException e) when(e.Status is 401 or 403 or 404 or 410)
+        {
+            if(e.Code.Contains("expired",StringComparison.Ordinal))return typed is null?new(BetaAccessState.Action,BetaAccessReason.Expired,e):new(BetaAccessState.NeedsKey,BetaAccessReason.Expired,e);
+            if(typed is not null)return new(BetaAccessState.NeedsKey,BetaAccessReason.InvalidKey,e);
+            return status==ReportingCredentialStatus.Authorized?new(BetaAccessState.Revoked,BetaAccessReason.None,e):new(BetaAccessState.Action,BetaAccessReason.NoLongerValid,e);
+        }
+        catch(InvalidDataException e) when(ReportingIdentity.IsTesterMismatch(e))
+        {
+            return typed is null?new(BetaAccessState.Action,BetaAccessReason.OtherTester,e):new(BetaAccessState.NeedsKey,BetaAccessReason.OtherTester,e);
+        }
+        catch(InvalidOperationException e)
+        {
+            // A device authorization left pending by an interrupted run: a fresh key settles it.
+            return new(BetaAccessState.Action,BetaAccessReason.NoLongerValid,e);
+        }
+        catch(Exception e) when(Network(e)||e is TaskCanceledException or TimeoutException)
+        {
+            return new(BetaAccessState.Unreachable,BetaAccessReason.Unreachable,e);
+        }
+        catch(ReportingApiException e)
+        {
+            return new(BetaAccessState.Remote,BetaAccessReason.None,e);
+        }
+        catch(Exception e) when(e is InvalidDataException or IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        {
+            return new(BetaAccessState.Unavailable,BetaAccessReason.None,e);
+        }
+    }
+
+    /// <summary>
+    /// Releases an unreadable stored credential the gate still holds by setting its file aside (the bytes stay beside it
+    /// for recovery); the gate stays stale while that fails.
+    /// </summary>
+    internal void ReleaseHeldReport()
+    {
+        if(!unreadable)return;
+        try
+        {
+            identity.SetAsideUnreadableCredential();
+            unreadable=false;
+        }
+        catch(Exception e) when(e is IOException or UnauthorizedAccessException)
+        {
+        }
+    }
     public void Dispose()=>api.Dispose();
 }

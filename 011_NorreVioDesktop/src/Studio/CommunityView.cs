@@ -300,10 +300,10 @@ public sealed class CommunityView : Grid, IDisposable
                 Render();
                 SetStatus(model.Community.Access switch
                 {
-                    CommunityAccess.NotConfigured => "Community.NotConfigured",
-                    CommunityAccess.NotAuthorized => "Community.NotAuthorized",
+                    CommunityAccessState.NotConfigured => "Community.NotConfigured",
+                    CommunityAccessState.NotAuthorized => "Community.NotAuthorized",
                     _ => "Community.Unavailable",
-                }, null, model.Community.Access != CommunityAccess.NotConfigured);
+                }, null, model.Community.Access != CommunityAccessState.NotConfigured);
                 return;
             }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using NorreVio.Reporting.Client;
@@ -11,6 +12,10 @@ internal sealed record ReportDeliveryConfiguration(
     ReportingConfiguration? Protocol = null,
     bool StoragePending = false)
 {
+    internal ReportDeliveryConfigurationStatus Status => Protocol is not null
+        ? ReportDeliveryConfigurationStatus.Ready
+        : StoragePending ? ReportDeliveryConfigurationStatus.StoragePending : ReportDeliveryConfigurationStatus.Unavailable;
+
     // At most one caller may copy the legacy reporting storage at a time.
     static readonly SemaphoreSlim CopyGate = new(1, 1);
 

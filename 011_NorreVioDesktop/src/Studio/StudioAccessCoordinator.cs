@@ -8,7 +8,8 @@ internal enum BetaAccessReason
     NoLongerValid = 3,
     InvalidKey = 4,
     KeyFormat = 5,
-    OtherTester = 6
+    OtherTester = 6,
+    Unreachable = 7
 }
 
 internal enum BetaAccessState
@@ -16,19 +17,18 @@ internal enum BetaAccessState
     Granted = 0,
     NeedsKey = 1,
     Unreachable = 2,
-    Unavailable = 3
+    Unavailable = 3,
+    Action = 4,
+    Remote = 5,
+    Revoked = 6
 }
 
-internal enum CommunityAccess
+internal enum CommunityAccessState
 {
     Ready = 0,
     NotConfigured = 1,
     NotAuthorized = 2,
-    Unavailable = 3
+    Unavailable = 3,
+    StoragePending = 4
 }
 
-internal enum CommunityOriginKind
-{
-    Downloaded = 0,
-    Published = 1
-}

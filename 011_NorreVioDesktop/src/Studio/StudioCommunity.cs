@@ -10,7 +10,7 @@ internal sealed class StudioCommunity : IDisposable
     private readonly SemaphoreSlim gate = new(1, 1);
     private readonly ConcurrentDictionary<string, ImageSource> covers = new(StringComparer.Ordinal);
     private readonly SemaphoreSlim coverDecode = new(1, 1);
-    internal CommunityAccess Access { get; private set; } = CommunityAccess.Unavailable;
+    internal CommunityAccessState Access { get; private set; } = CommunityAccessState.Unavailable;
     private ReportingApi? api;
     private ReportingIdentity? identity;
     private CommunityClient? client;
@@ -36,7 +36,7 @@ internal sealed class StudioCommunity : IDisposable
         await gate.WaitAsync(ct);
         try
         {
-            if (client is not null && Access == CommunityAccess.Ready)
+            if (client is not null && Access == CommunityAccessState.Ready)
             {
                 return client;
             }
@@ -47,33 +47,33 @@ internal sealed class StudioCommunity : IDisposable
             var configuration = await Task.Run(() => ReportDeliveryConfiguration.Load(null), ct);
             if (configuration.Protocol is null)
             {
-                Access = configuration.StoragePending ? CommunityAccess.StoragePending : CommunityAccess.Unavailable;
+                Access = configuration.StoragePending ? CommunityAccessState.StoragePending : CommunityAccessState.Unavailable;
                 return null;
             }
             api ??= new ReportingApi(configuration.Protocol);
             identity ??= new ReportingIdentity(api, null);
             if (!identity.HasProtectedCredential)
             {
-                Access = CommunityAccess.NotAuthorized;
+                Access = CommunityAccessState.NotAuthorized;
                 return null;
             }
             client = new CommunityClient(api, TokenAsync);
             try
             {
                 Me = await client.MeAsync(ct);
-                Access = CommunityAccess.Ready;
+                Access = CommunityAccessState.Ready;
                 return client;
             }
             catch (InvalidOperationException)
             {
                 client = null;
-                Access = CommunityAccess.NotAuthorized;
+                Access = CommunityAccessState.NotAuthorized;
                 return null;
             }
             catch (ReportingApiException e) when (e.Status is 401 or 403)
             {
                 client = null;
-                Access = CommunityAccess.NotAuthorized;
+                Access = CommunityAccessState.NotAuthorized;
                 return null;
             }
         }
@@ -81,7 +81,7 @@ internal sealed class StudioCommunity : IDisposable
                                        or IOException or TaskCanceledException) && !ct.IsCancellationRequested)
         {
             client = null;
-            Access = CommunityAccess.Unavailable;
+            Access = CommunityAccessState.Unavailable;
             LastFailure = Describe(e);
             return null;
         }
@@ -130,7 +130,7 @@ internal sealed class StudioCommunity : IDisposable
     {
         client = null;
         token = null;
-        Access = CommunityAccess.Unavailable;
+        Access = CommunityAccessState.Unavailable;
     }
 
     internal async Task<ImageSource?> CoverAsync(StudioCoverLoader loader, CommunityEntry entry, CancellationToken ct)

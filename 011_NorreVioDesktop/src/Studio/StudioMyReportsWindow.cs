@@ -423,7 +423,7 @@ internal sealed class StudioMyReportsWindow : Window
                 : await inbox.TicketsAsync(lifetime.Token);
             if (requestEpoch != epoch) { return; }
             tickets.AddRange(page.Items.Where(t => t.Status != "Closed" && tickets.All(x => x.ReportId != t.ReportId)));
-            next = page.NextCursor;
+            next = page.Next;
             RenderList();
             SetText(collectionState, T("Reporting.MyReports.ReportCount", tickets.Count));
             if (selected is null && collection.Items.Count > 0 && collection.Items[0] is ListBoxItem first)

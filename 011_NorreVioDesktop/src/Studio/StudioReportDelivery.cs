@@ -227,7 +227,103 @@ internal sealed class StudioReportDelivery : IDisposable
             return ReportTransfer.Failure(exception, discard);
         }
     }
+    /// <summary>
+    /// Sends one reviewed submission: stages the exact reviewed bytes in the protected spool (once), opens the
+    /// server upload for its draft, uploads every attachment in chunks from the confirmed prefix, finalizes
+    /// with the draft's own command and records the receipt. A resumed submission continues from the
+    /// server's confirmed ranges. Any failure leaves the protected copy for explicit inspection.
+    /// </summary>
+    internal async Task<ReportSubmissionResult> SubmitAsync(ReportDeliveryConfiguration config, ReportSubmission submission,
+        IProgress<ReportUploadProgress>? progress, CancellationToken ct)
+    {
+        try
+        {
+            Configure(config);
+            if (auth is not { } token)
+                throw new InvalidOperationException("Connect your authorized tester device before sending.");
+            var candidate = submission.Candidate;
+            var total = candidate.LogicalBytes;
+            if (submission.LocalId is null)
+            {
+                progress?.Report(Progress(ReportProgressStage.Staging, total: total));
+                submission.LocalId = await spool.StageAsync(config.Protocol!, token.TesterId, candidate,
+                    (attachment, offset, count, cancel) => submission.Attachments
+                        .Single(a => Guid.Parse(a.Manifest.Id) == Guid.Parse(attachment.AttachmentId))
+                        .ReadChunkAsync(offset, count, cancel), ct);
+            }
+            using var draft = spool.Open(submission.LocalId.Value);
+            draft.CheckBinding(config.Protocol!, token.TesterId);
+            var transfer = new ReportTransfer(api!);
+            progress?.Report(Progress(ReportProgressStage.Admitting, total: total));
+            draft.Save(draft.State with { AdmissionAttempted = true });
+            var remote = await api!.Admit(token.Token, candidate, ct);
+            draft.Save(draft.State with { SessionId = remote.SessionId, ExpiresAt = remote.ExpiresAtUtc, State = remote.State, AdmissionAttempted = true });
+            if (remote.State != "Receiving")
+                return new(await transfer.InspectAsync(draft, token, ct));
+            var notice = config.Protocol!.NoticeVersion;
+            var files = candidate.Document.Attachments;
+            var confirmedTotal = candidate.Metadata.Length + remote.Attachments.Sum(a => a.ConfirmedPrefix);
+            for (var index = 0; index < files.Length; index++)
+            {
+                var file = files[index];
+                var confirmed = remote.Attachments.Single(a => a.Manifest.AttachmentId == file.AttachmentId).ConfirmedPrefix;
+                while (confirmed < file.Length)
+                {
+                    var count = (int)Math.Min(ChunkBytes, file.Length - confirmed);
+                    var bytes = await draft.ReadAttachmentAsync(file.AttachmentId, confirmed, count, ct);
+                    var before = confirmed;
+                    var sentBefore = confirmedTotal;
+                    try
+                    {
+                        remote = await api.Chunk(token.Token, remote.SessionId, file.AttachmentId, confirmed, bytes, draft.State.MetadataHash, notice, ct,
+                            written => progress?.Report(Progress(ReportProgressStage.Uploading, true, file.Name, index + 1, files.Length,
+                                before, file.Length, sentBefore, total, written)));
+                    }
+                    finally
+                    {
+                        System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);
+                    }
+                    confirmed = remote.Attachments.Single(a => a.Manifest.AttachmentId == file.AttachmentId).ConfirmedPrefix;
+                    if (confirmed <= before)
+                        throw new InvalidDataException("The reporting service did not confirm the uploaded range.");
+                    confirmedTotal += confirmed - before;
+                    progress?.Report(Progress(ReportProgressStage.Uploading, true, file.Name, index + 1, files.Length,
+                        confirmed, file.Length, confirmedTotal, total));
+                }
+            }
+            progress?.Report(Progress(ReportProgressStage.Finalizing, total: total, confirmedTotal: total));
+            var receipt = await api.Finalize(token.Token, remote.SessionId, draft.State.FinalizeCommand, draft.State.MetadataHash, notice, ct);
+            ReportTransfer.ValidateReceipt(receipt, draft);
+            var cleaned = draft.Finish("Accepted", receipt);
+            await RefreshQuotaAsync(ct);
+            return new(ReportingPresentation.Attach(
+                new ReportingOutcome("Accepted", "The service accepted this exact report. Acceptance does not mean a person has read it."
+                    + StagedReport.CleanupMessage(cleaned), receipt),
+                ReportingPresentation.Join(new ReportingPresentationToken("Reporting.Outcome.Accepted"), StagedReport.CleanupPresentation(cleaned))));
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            LastConnectionFailure = exception;
+            return new(ReportTransfer.Failure(exception));
+        }
+    }
+
+    private static ReportUploadProgress Progress(string stage, bool measurable = false, string name = "", int index = 0, int count = 0,
+        long fileConfirmed = 0, long fileBytes = 0, long confirmedTotal = 0, long total = 0, long request = 0)
+        => ReportingPresentation.Attach(
+            new ReportUploadProgress(stage, measurable, name, index, count, fileConfirmed, fileBytes, confirmedTotal, total, request),
+            "Reporting.Progress." + stage switch
+            {
+                ReportProgressStage.Staging => "Staging",
+                ReportProgressStage.Admitting => "Admitting",
+                ReportProgressStage.Finalizing => "Finalizing",
+                _ => "Uploading",
+            });
+
     internal void RemoveExpiredBytes(Guid localId)
     { using var draft = spool.Open(localId); draft.RemoveExpiredContentExplicitly(DateTimeOffset.UtcNow); }
     public void Dispose() => api?.Dispose();
 }
+
+/// <summary>The outcome of one send, as the service and the protected copy last confirmed it.</summary>
+internal sealed record ReportSubmissionResult(ReportingOutcome Outcome);

@@ -57,7 +57,7 @@ internal static class StudioReportProfile
                     var fresh = subject with { };
                     var access = await client.AccessAsync(
                         subject.ItemId, accessCancellation.Token);
-                    fresh.SoundsReportable = access.Sounds;
+                    fresh = fresh with { SoundsReportable = access.Sounds };
                     subject = fresh;
                 }
                 catch (Exception exception) when (exception is not OutOfMemoryException)

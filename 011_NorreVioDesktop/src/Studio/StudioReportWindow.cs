@@ -700,7 +700,7 @@ internal sealed class StudioReportWindow : Window
         try
         {
             await ComposeAsync(operation.Token, true);
-            UpdateProgress(new(1, 1, ReportProgressStage.Uploading, 0, 0, 2, 2));
+            UpdateProgress(new(ReportProgressStage.Uploading));
             var progress = new Progress<ReportUploadProgress>(value =>
             {
                 if (busy && epoch == progressEpoch)
