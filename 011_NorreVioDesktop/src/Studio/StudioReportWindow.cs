@@ -542,6 +542,8 @@ internal sealed class StudioReportWindow : Window
                     Issues = [], Diagnostics = [],
                 };
             submission = new(report, StudioBugReport.Serialize(report), attachments.ToArray(), configuration.Protocol.NoticeVersion, tester, false);
+            if (currentSubject is { } recorded)
+                communityReports.RecordDraft(recorded, tester, Guid.Parse(report.ReportId), report.Classification?.ReasonId);
             reviewed = submission.Bytes;
         }
     }
