@@ -33,7 +33,7 @@ internal static class BetaAccessDialogs
             WindowStartupLocation = WindowStartupLocation.CenterOwner
         };
         Loc.Bind(window, Window.TitleProperty, "BetaAccess.Title");
-        Loc.BindLanguage(window, rematerializeVisualTree: true);
+        Loc.BindLanguage(window, true);
         window.Resources.MergedDictionaries.Add(new ResourceDictionary
         {
             Source = new Uri("/NorreVio.Desktop;component/Studio/Resources/Studio.xaml", UriKind.Relative)

@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.IO;
+using System.Net.Http;
 using System.Windows.Media;
 using NorreVio.Reporting.Client;
 

@@ -976,7 +976,7 @@ internal sealed class StudioReportWindow : Window
 
     private static InvalidDataException Invalid(LocalizedMessage display, string canonical)
         => ReportingPresentation.Attach(new InvalidDataException(canonical),
-            new(display.Key, display.Arguments));
+            new ReportingPresentationToken(display.Key, display.Arguments));
 
     private static object ErrorDisplay(Exception error)
         => ReportingText.Display(error, error.Message);
