@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using NorreVio.Persistence.Directories;
 using NorreVio.Reporting.Client;
 using NorreVio.Reporting.Contracts;
 
