@@ -41,10 +41,8 @@ internal sealed class BetaAccessGate(ReportingApi api,string? root=null):IDispos
                     return unreadable?new(BetaAccessState.Unavailable,BetaAccessReason.None,e):new(BetaAccessState.Action,BetaAccessReason.NoLongerValid,e);
                 }
                 if(status==ReportingCredentialStatus.None)return new(BetaAccessState.Action,BetaAccessReason.FirstRun);
-                if(status==ReportingCredentialStatus.Authorized)
-                    await Task.Run(()=>identity.ExchangeSettledCredentialAsync(CancellationToken.None)).ConfigureAwait(false);
-                else
-                    await Task.Run(()=>identity.AuthenticateAsync(null,CancellationToken.None)).ConfigureAwait(false);
+                // The stored credential is exchanged; an interrupted redemption or rotation is settled first.
+                await Task.Run(()=>identity.AuthenticateAsync(null,CancellationToken.None)).ConfigureAwait(false);
             }
             else
             {
@@ -66,7 +64,7 @@ internal sealed class BetaAccessGate(ReportingApi api,string? root=null):IDispos
         }
         catch(InvalidOperationException e)
         {
-            // A device authorization left pending by an interrupted run: a fresh key settles it.
+            // No stored invitation or device to settle: a fresh key does.
             return new(BetaAccessState.Action,BetaAccessReason.NoLongerValid,e);
         }
         catch(Exception e) when(Network(e)||e is TaskCanceledException or TimeoutException)
