@@ -37,7 +37,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
     public IEnumerable<string> Discover()
     {
         if (cww.DiscoveryConfiguration is null) return cww.EndpointProfiles.Keys;
-        var input = WindowsDiscovery.Read(cww.DiscoveryConfiguration, allowFinal: false)!;
+        var input = WindowsDiscovery.Read(cww.DiscoveryConfiguration, allowFixtureBinding: false)!;
         lock (gate)
         {
             ObjectDisposedException.ThrowIf(disposed, this);
@@ -71,7 +71,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
         lock (gate) if (disposed || contexts.ContainsKey(id)) return;
         try
         {
-            var configuration = WindowsDiscovery.Read(cww.DiscoveryConfiguration!, allowFinal: false)!;
+            var configuration = WindowsDiscovery.Read(cww.DiscoveryConfiguration!, allowFixtureBinding: false)!;
             if ((cww.ExcludedDiscoveryEndpoints?.Contains(id, StringComparer.Ordinal)==true) || (configuration.CaptureScope is not null && !configuration.CaptureScope.Contains(id, StringComparer.Ordinal))) return;
             Context(id).Platform.Source.Ingress(id, kind, state);
         }
@@ -93,7 +93,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
             };
         }
         if (!cww.EndpointProfiles.TryGetValue(id, out var profile))
-            return BindCandidate(WindowsDiscovery.Bind(WindowsDiscovery.Read(InputPath(id), allowFinal:false)!, id, StateDirectory, cww.EnableCurrentEndpointStructuralBinding, allowFinal:false)!);
+            return BindCandidate(WindowsDiscovery.Bind(WindowsDiscovery.Read(InputPath(id), allowFixtureBinding: false)!, id, StateDirectory, cww.EnableCurrentEndpointStructuralBinding, allowFixtureBinding: false)!);
         var read = Evidence.Read<WindowsInputs>(profile)!;
         Evidence.Require(read.QualifiedEndpoint == id && Path.GetFullPath(read.StateDirectory)==Path.GetFullPath(StateDirectory), "Endpoint profile identity/state store differs");
         return BindCandidate(read);
@@ -111,7 +111,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
         Trace("Context.InputsBegin",id);
         var inputs = Inputs(id) with { EvidenceDirectory = Path.Combine(StateDirectory, "engine-evidence", Core.GuidOf(id), Guid.NewGuid().ToString("N")) };
         Trace("Context.PlatformBegin",id);
-        var platform = new WindowsPlatform(inputs, new OwnerStore(Path.Combine(StateDirectory, "owners")), new Applicability(Path.Combine(StateDirectory,"applicability")), allowRelinquished: false, false, true);
+        var platform = new WindowsPlatform(inputs, new OwnerStore(Path.Combine(StateDirectory, "owners")), new Applicability(Path.Combine(StateDirectory,"applicability")), false, false, true);
         Trace("Context.PlatformEnd",id);
         try {
         var authorized = new OwnerStore(Path.Combine(StateDirectory, "owners")).Latest(id)?.Owner?.Shared.Dependencies ?? [];
@@ -155,7 +155,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
             state = owned.State; fresh = c.Platform.SourceReady && sequence == c.Platform.Source.SequenceFor(id);
         }
         var published = new FormalStore(StateDirectory).Current(state.Owner, EngineObservation.OwnerContractCurrent(state, recovery), fresh);
-        var stored = new DiagnosticStore(Path.Combine(StateDirectory, "diagnostics")).Last(id, operationalScope: true);
+        var stored = new DiagnosticStore(Path.Combine(StateDirectory, "diagnostics")).Last(id, functional: true);
         if (stored is not null)
         {
             ProcessIdentity? requester = null;
@@ -173,7 +173,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
                 NativeBaselineFor(state, c.Inputs) ?? throw new IOException("Exact canonical native restoration baseline is unavailable; external attachments alone do not establish a safe foreign replacement condition"));
         }
         var observation = new EngineObservation(state,fresh,c.Authority.Current&&state.Shared.Provenance is not ProvenanceKind.Unattributed,recovery,new Applicability(Path.Combine(StateDirectory,"applicability")).Current(id),c.Platform.Source.Continuity,published,stored,false)
-        {InputCapabilities=new EngineInputCapabilities(c.Inputs.IpcPayload is not null,actionAuthority,inputCapabilities.Classes,inputCapabilities.Commit,restorationIntegrity,c.Inputs.CandidateInstallation is { } display&&CandidateClassMigration.Read(display).Class=="{08599fd6-4a89-4b97-b9c9-75402589dc70}"),
+        {InputCapabilities=new EngineInputCapabilities(c.Inputs.IpcPayload is not null,actionAuthority,inputCapabilities.Operations,inputCapabilities.BindingBlocker,restorationIntegrity,c.Inputs.CandidateInstallation is { } display&&CandidateClassMigration.Read(display).Class=="{08599fd6-4a89-4b97-b9c9-75402589dc70}"),
             RecoveryPresentation=recovery=="None"?EngineReviewText.RecoveryState(new(id,"None",null,"None","No unresolved operation"),"Engine.Recovery.Reason.None"):EngineRecoveryPresentation.Read(StateDirectory,id,state.Contract.Device["state"]?.GetValue<int>())};
         Trace("Observation.FinalLockRequest",id);lock(gate) {Trace("Observation.FinalLockAcquired",id);current[id]=observation;
         observedSequences[id]=sequence; UpdateBinding(id); enrollment?.Pump(); var admission = Participation.Structural(Current(id), perVoice:true);
@@ -262,7 +262,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
     public IEndpointPlatform ActionPlatform(string id)
     {
         return new WindowsPlatform(Inputs(id) with { EvidenceDirectory = Path.Combine(StateDirectory, "engine-evidence", Guid.NewGuid().ToString("N")) },
-            new OwnerStore(Path.Combine(StateDirectory, "owners")), new Applicability(Path.Combine(StateDirectory,"applicability")), allowRelinquished: true, false, false);
+            new OwnerStore(Path.Combine(StateDirectory, "owners")), new Applicability(Path.Combine(StateDirectory,"applicability")), true, false, false);
     }
     /// <summary>Action platform that additionally admits the resources of an operation recovery authority.</summary>
     public IEndpointPlatform RecoveryPlatform(string id, OperationRecoveryAuthority? authority){var p=(WindowsPlatform)ActionPlatform(id);try{if(authority is not null)p.AdmitRecoveryResources(authority);return p;}catch{p.Dispose();throw;}}
@@ -290,7 +290,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
     public FilePin? Payload(string id)=>Inputs(id).IpcPayload;
     /// <summary>Fresh capture/render/status Now block plus explicit candidate movement and rollback semantics.</summary>
     public ActivationStrategy Activation(string id,OperationKind kind){var input=Inputs(id);ResearchActivation.RequireOperation(input,kind);
-        return EngineReviewText.NormalActivation(Planner.Strategy(id,Environment.OSVersion.Version.ToString(),kind is OperationKind.Install or OperationKind.Update) with
+        return EngineReviewText.NormalActivation(Planner.Strategy(id,Environment.OSVersion.Version.ToString(),kind is OperationKind.Integrate or OperationKind.Replace) with
         {Qualification=ResearchActivation.Qualification(input),PreserveDefaultRoles=ResearchActivation.PreserveDefaults(input)});}
     /// <summary>Disk/pinned recipe evidence is the rediscovery authority; live state is never copied.</summary>
     public RecipeEnvelope[] Recipes(string id){var input=Inputs(id);var recipes=Path.Combine(StateDirectory,"recipes");
@@ -302,7 +302,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
     public ContractState? NativeBaseline(CurrentState current) => NativeBaselineFor(current,Inputs(current.Contract.Snapshot.Endpoint));
 
     /// <summary>Exact candidate restoration state plus only its own journalable private document.</summary>
-    public (ContractState? State, FilePin[] Pins) NativeRestoration(CurrentState current) => NativeRestorationFor(current,Inputs(current.Contract.Snapshot.Endpoint));
+    public (ContractState? Contract, FilePin[] Pins) NativeRestoration(CurrentState current) => NativeRestorationFor(current,Inputs(current.Contract.Snapshot.Endpoint));
 
     /// <summary>Exact native state a foreign recovery may consume; a present attachment/render flag alone never proves restoration.</summary>
     internal static ContractState? NativeBaselineFor(CurrentState current, WindowsInputs input) => NativeRestorationFor(current, input).State;
@@ -354,7 +354,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
         lock (gate) { if (disposed) return; disposed = true; sources = contexts.Values.ToArray();callbacks=sourceCallbacks.ToArray(); timer = control; }
         // Explicit disable/root transition must remove pending callback authority and every native prepared/ACKed offer.
         RetireOwned([()=>discoveryWatch?.Dispose(),()=> timer?.DisposeAsync().AsTask().GetAwaiter().GetResult(),
-            ()=>Task.WhenAll(callbacks).GetAwaiter().GetResult(),..watchers.Select(w=>w.Dispose),
+            ()=>Task.WhenAll(callbacks).GetAwaiter().GetResult(),..watchers.Select(w=>(Action)w.Dispose),
             ()=>enrollment?.Dispose(),()=>{if(cww.TransportHost is null)transportHost.Dispose();},
             ..sources.SelectMany(c => (Action[])[c.Authority.Dispose, c.Platform.Dispose])]);
     }

@@ -1,14 +1,8 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using NorreVio.Core.Assets;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Gameplay;
-using NorreVio.Core.Profiles;
-using NorreVio.Core.Services;
-using NorreVio.Core.Settings;
-using ModelAsset = NorreVio.Core.Domain.Asset;
 
 namespace NorreVio.Core.Application;
 
@@ -158,7 +152,7 @@ public sealed partial class ApplicationSession
                     subscriptions.Remove(subscription);
                     subscription.Channel.Writer.TryComplete();
                 }
-            }, includeInitial: false, batch: true);
+            }, overlayOnly: true);
             subscriptions.Add(subscription);
             GameplayPresentation gameplayPresentation = GameplayPresentationLocked();
             subscription.Channel.Writer.TryWrite(new Publication(ViewLocked(), null, null, null, null, default, null, null, default, null) { Gameplay = gameplayPresentation, Overlay = OverlayViewLocked(gameplayPresentation) });

@@ -1,11 +1,7 @@
 using System.Collections.Immutable;
-using NorreVio.Core.Audio;
-using NorreVio.Core.Configuration;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.ConfigurationValidation;
-using NorreVio.Core.Persistence;
-using NorreVio.Core.Runtime;
+using static NorreVio.Core.Domain.ConfigurationValidation;
 
 namespace NorreVio.Core.Application;
 
@@ -147,7 +143,7 @@ public sealed partial class ApplicationSession
 		public WorkspaceTransition owner = default!;
 		public ApplicationSession.WorkspaceRequest request = default!;
 		internal Task<ProfileWorkspaceResult> OpenTarget() => request.session.OpenWorkspaceTargetAsync(request.profileId, transition);
-		internal async Task<ProfileWorkspaceResult> CompleteAsync() => await request.session.CompleteWorkspaceRequestAsync(request.profileId, request.requestId, generation, owner, request.cancellation).ConfigureAwait(false) ?? request.Stale("The selected Workspace Profile was deleted.");
+		internal async Task<ProfileWorkspaceResult> CompleteAsync() => await request.session.SelectProfileForEditingAsync(owner, request.profileId, request.requestId, generation, request.cancellation).ConfigureAwait(false) ?? request.Stale("The selected Workspace Profile was deleted.");
 	}
 	private sealed class ProfileWorkspaceScope
 	{
@@ -246,7 +242,7 @@ public sealed partial class ApplicationSession
 			if(row.Error is null)return false;
 			var s=SlotOwnership.FindSlot(profile,new SlotTarget(profile.Id,row.Location,row.SlotId)); return s is not null&&s.Variants.Any(v=>v.Id==row.VariantId&&v.Asset==row.Asset);
 		}
-		internal LocatedAuthoringIssue ToIssue(EffectiveVariantValidation row)=> new(row.Eligibility==VariantGameplayEligibility.DurationExceeded?AuthoringIssueCode.VariantDurationExceeded:AuthoringIssueCode.VariantIneligible,row.Error!,profile.Id,profile.Revision,AuthoringField.ProfilePublication,row.PageId,new SlotTarget(profile.Id,row.Location,row.SlotId),row.VariantId,AuthoringIssueSeverity.Error,AuthoringIssueCurrentness.Current,null,row.Asset,row.SourceHealth?.Reason,null,null){OutputFrames=row.OutputFrames,SelectedFrames=row.SelectedFrames,Processing=profile.Processing};
+		internal LocatedAuthoringIssue ToIssue(EffectiveVariantValidation row)=> new(row.Eligibility==VariantGameplayEligibility.DurationExceeded?AuthoringIssueCode.GameplayDurationExceeded:AuthoringIssueCode.VariantIneligible,row.Error!,profile.Id,profile.Revision,AuthoringField.ProfilePublication,row.PageId,new SlotTarget(profile.Id,row.Location,row.SlotId),row.VariantId,AuthoringIssueSeverity.Error,AuthoringIssueCurrentness.Current,null,row.Asset,row.SourceHealth?.Reason,null,null){OutputFrames=row.OutputFrames,SelectedFrames=row.SelectedFrames,Processing=profile.Processing};
 	}
 	private sealed class VariantMatch
 	{
