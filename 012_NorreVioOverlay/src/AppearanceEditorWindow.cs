@@ -207,6 +207,12 @@ public sealed class AppearanceEditorWindow : Window
     /// <summary>Shows the Appearance and measured Layout the Overlay presents.</summary>
     public void Project(OverlayView view, OverlayLayout layout)
     {
+        if (basis is { } previous && view.EffectiveProfileRevision is { } revision && revision != previous.EffectiveRevision)
+        {
+            // Another edit (such as an Overlay drag) moved the Profile on: later patches start from it.
+            basis = session.RefreshAppearanceBase(Token).Base ?? previous;
+        }
+
         body.IsEnabled = basis is not null && view.EditorGeneration == Token.EditorGeneration &&
             view.InteractionState && !view.InteractionTransition;
         if (view.EffectiveAppearance is { } current)
