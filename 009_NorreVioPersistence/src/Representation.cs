@@ -137,9 +137,9 @@ internal static class Representation
         var s = JsonSerializer.Deserialize<SettingsFile>(bytes, Options) ?? throw new JsonException("Null Settings.");
         if (s.TransmissionEndpointIds.Any(id => id is null)) throw new JsonException("Null transmission identity.");
         var value = SettingsOf(s.Revision, s.MasterGain, s.Voice, s.Bindings) with { MonitoringEnabled = s.MonitoringEnabled };
-        value.LocalOutput = new LocalOutputPreference(s.LocalOutput.Mode, s.LocalOutput.EndpointId is null ? null : new(s.LocalOutput.EndpointId));
-        value.TransmissionEndpoints = [.. s.TransmissionEndpointIds.Select(id => new EndpointIdentity(id))];
-        value.RecordingInput = s.RecordingInputId is null ? null : new(s.RecordingInputId);
+        value = value with { LocalOutput = new LocalOutputPreference(s.LocalOutput.Mode, s.LocalOutput.EndpointId is null ? null : new(s.LocalOutput.EndpointId)) };
+        value = value with { TransmissionEndpoints = [.. s.TransmissionEndpointIds.Select(id => new EndpointIdentity(id))] };
+        value = value with { RecordingInput = s.RecordingInputId is null ? null : new(s.RecordingInputId) };
         return value;
     }
 

@@ -45,12 +45,12 @@ public static class Settings3Codec
         var f=JsonSerializer.Deserialize<File3>(bytes,Options)??throw new JsonException("Null Settings3.");
         if(f.Bindings.Any(b=>b==null||b.Binding==null)||f.Bindings.Select(b=>b.Action).Distinct().Count()!=f.Bindings.Length||f.TransmissionEndpointIds.Any(id=>id==null))throw new JsonException("Null entry or duplicate global binding.");
         var settings=new ApplicationSettings(f.Revision,f.MasterGain,f.Voice,f.Bindings.ToImmutableDictionary(b=>b.Action,b=>new Binding(b.Binding.ScanCode,b.Binding.Modifiers))){MonitoringEnabled=f.MonitoringEnabled};
-        settings.LocalOutput=new LocalOutputPreference(f.LocalOutput.Mode,f.LocalOutput.EndpointId==null?null:new EndpointIdentity(f.LocalOutput.EndpointId));
-        settings.TransmissionEndpoints=f.TransmissionEndpointIds.Select(id=>new EndpointIdentity(id)).ToImmutableArray();
-        settings.RecordingInput=f.RecordingInputId==null?null:new EndpointIdentity(f.RecordingInputId);
-        settings.OverlayLocal=new OverlayLocalPreferences(f.OverlayLocal.PreferredMonitor is Monitor m?new PreferredMonitor(m.DevicePath):null,f.OverlayLocal.TopmostStrategy);
-        settings.RestoreGeneration=f.RestoreGeneration;
-        settings.RestoreIntent=f.RestoreIntent is Intent i?new RestorationIntent(i.ProfileId,i.ProfileFormatVersion,i.ProfileRevision,i.ProfileSha256,i.OverlayVisible,ProfileOperatingMode.StandardLegacy):null;
+        settings=settings with { LocalOutput = new LocalOutputPreference(f.LocalOutput.Mode,f.LocalOutput.EndpointId==null?null:new EndpointIdentity(f.LocalOutput.EndpointId)) };
+        settings=settings with { TransmissionEndpoints = f.TransmissionEndpointIds.Select(id=>new EndpointIdentity(id)).ToImmutableArray() };
+        settings=settings with { RecordingInput = f.RecordingInputId==null?null:new EndpointIdentity(f.RecordingInputId) };
+        settings=settings with { OverlayLocal = new OverlayLocalPreferences(f.OverlayLocal.PreferredMonitor is Monitor m?new PreferredMonitor(m.DevicePath):null,f.OverlayLocal.TopmostStrategy) };
+        settings=settings with { RestoreGeneration = f.RestoreGeneration };
+        settings=settings with { RestoreIntent = f.RestoreIntent is Intent i?new RestorationIntent(i.ProfileId,i.ProfileFormatVersion,i.ProfileRevision,i.ProfileSha256,i.OverlayVisible,ProfileOperatingMode.StandardLegacy):null };
         var error=ConfigurationValidation.Error(settings);if(error!=null)throw new JsonException(error);
         return settings;
     }

@@ -22,19 +22,19 @@ public static class Settings3Schema2Codec
         var value = new ApplicationSettings(wire.Revision, wire.MasterGain, wire.Voice,
             wire.Bindings.ToImmutableDictionary(b => b.Action, b => new Binding(b.Binding!.ScanCode, b.Binding.Modifiers)))
         { SettingsSchemaRevision = wire.SchemaRevision, TrayHideNoticeAttempted = wire.TrayHideNoticeAttempted, MonitoringEnabled = wire.MonitoringEnabled };
-        value.LocalOutput = new LocalOutputPreference(wire.LocalOutput.Mode,
-            wire.LocalOutput.EndpointId is null ? null : new EndpointIdentity(wire.LocalOutput.EndpointId));
-        value.TransmissionEndpoints = wire.TransmissionEndpointIds.Select(id => new EndpointIdentity(id)).ToImmutableArray();
-        value.RecordingInput = wire.RecordingInputId is null ? null : new EndpointIdentity(wire.RecordingInputId);
-        value.OverlayLocal = new OverlayLocalPreferences(
+        value = value with { LocalOutput = new LocalOutputPreference(wire.LocalOutput.Mode,
+            wire.LocalOutput.EndpointId is null ? null : new EndpointIdentity(wire.LocalOutput.EndpointId)) };
+        value = value with { TransmissionEndpoints = wire.TransmissionEndpointIds.Select(id => new EndpointIdentity(id)).ToImmutableArray() };
+        value = value with { RecordingInput = wire.RecordingInputId is null ? null : new EndpointIdentity(wire.RecordingInputId) };
+        value = value with { OverlayLocal = new OverlayLocalPreferences(
             PreferredMonitor: wire.OverlayLocal.PreferredMonitor is null
                 ? null : new PreferredMonitor(wire.OverlayLocal.PreferredMonitor.DevicePath),
-            TopmostStrategy: wire.OverlayLocal.TopmostStrategy);
-        value.RestoreGeneration = wire.RestoreGeneration;
-        value.RestoreIntent = wire.RestoreIntent is null ? null : new RestorationIntent(
+            TopmostStrategy: wire.OverlayLocal.TopmostStrategy) };
+        value = value with { RestoreGeneration = wire.RestoreGeneration };
+        value = value with { RestoreIntent = wire.RestoreIntent is null ? null : new RestorationIntent(
             wire.RestoreIntent.ProfileId, wire.RestoreIntent.ProfileFormatVersion,
             wire.RestoreIntent.ProfileRevision, wire.RestoreIntent.ProfileSha256,
-            wire.RestoreIntent.OverlayVisible, ProfileOperatingMode.ReadOnlyInspection);
+            wire.RestoreIntent.OverlayVisible, ProfileOperatingMode.ReadOnlyInspection) };
         var error = ConfigurationValidation.Error(value);
         if (error is not null) throw new JsonException(error);
         return value;

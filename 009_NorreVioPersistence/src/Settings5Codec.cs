@@ -43,12 +43,12 @@ public static class Settings5Codec
             StartWithWindows = document.StartWithWindows,
             MonitoringEnabled = document.MonitoringEnabled,
         };
-        s.LocalOutput = new(document.LocalOutput.Mode, document.LocalOutput.EndpointId is { } id ? new EndpointIdentity(id) : null);
-        s.TransmissionEndpoints = document.TransmissionEndpointIds.Select(id => new EndpointIdentity(id)).ToImmutableArray();
-        s.RecordingInput = document.RecordingInputId is { } rid ? new EndpointIdentity(rid) : null;
-        s.OverlayLocal = new(document.OverlayLocal.PreferredMonitor is not { } m ? null : new PreferredMonitor(m.DevicePath), document.OverlayLocal.TopmostStrategy);
-        s.RestoreGeneration = document.RestoreGeneration;
-        s.RestoreIntent = document.RestoreIntent is not { } i ? null : new RestorationIntent(i.ProfileId, i.ProfileFormatVersion, i.ProfileRevision, i.ProfileSha256, i.OverlayVisible, i.OperatingMode);
+        s = s with { LocalOutput = new(document.LocalOutput.Mode, document.LocalOutput.EndpointId is { } id ? new EndpointIdentity(id) : null) };
+        s = s with { TransmissionEndpoints = document.TransmissionEndpointIds.Select(id => new EndpointIdentity(id)).ToImmutableArray() };
+        s = s with { RecordingInput = document.RecordingInputId is { } rid ? new EndpointIdentity(rid) : null };
+        s = s with { OverlayLocal = new(document.OverlayLocal.PreferredMonitor is not { } m ? null : new PreferredMonitor(m.DevicePath), document.OverlayLocal.TopmostStrategy) };
+        s = s with { RestoreGeneration = document.RestoreGeneration };
+        s = s with { RestoreIntent = document.RestoreIntent is not { } i ? null : new RestorationIntent(i.ProfileId, i.ProfileFormatVersion, i.ProfileRevision, i.ProfileSha256, i.OverlayVisible, i.OperatingMode) };
         if (ConfigurationValidation.Error(s) is { } err) throw new JsonException(err);
         return s;
     }

@@ -27,12 +27,12 @@ public static class Settings6Codec
             LanguagePreference = f.LanguagePreference,
             MonitoringEnabled = f.MonitoringEnabled
         };
-        s.LocalOutput = new(f.LocalOutput.Mode, f.LocalOutput.EndpointId is { } output ? new(output) : null);
-        s.TransmissionEndpoints = [.. f.TransmissionEndpointIds.Select(id => new EndpointIdentity(id))];
-        s.RecordingInput = f.RecordingInputId is { } recording ? new(recording) : null;
-        s.OverlayLocal = new(f.OverlayLocal.PreferredMonitor is { } m ? new PreferredMonitor(m.DevicePath) : null, f.OverlayLocal.TopmostStrategy);
-        s.RestoreGeneration = f.RestoreGeneration;
-        s.RestoreIntent = f.RestoreIntent is { } i ? new(i.ProfileId, i.ProfileFormatVersion, i.ProfileRevision, i.ProfileSha256, i.OverlayVisible, i.OperatingMode) : null;
+        s = s with { LocalOutput = new(f.LocalOutput.Mode, f.LocalOutput.EndpointId is { } output ? new(output) : null) };
+        s = s with { TransmissionEndpoints = [.. f.TransmissionEndpointIds.Select(id => new EndpointIdentity(id))] };
+        s = s with { RecordingInput = f.RecordingInputId is { } recording ? new(recording) : null };
+        s = s with { OverlayLocal = new(f.OverlayLocal.PreferredMonitor is { } m ? new PreferredMonitor(m.DevicePath) : null, f.OverlayLocal.TopmostStrategy) };
+        s = s with { RestoreGeneration = f.RestoreGeneration };
+        s = s with { RestoreIntent = f.RestoreIntent is { } i ? new(i.ProfileId, i.ProfileFormatVersion, i.ProfileRevision, i.ProfileSha256, i.OverlayVisible, i.OperatingMode) : null };
         return ConfigurationValidation.Error(s) is { } error ? throw new JsonException(error) : s;
     }
     public static byte[] Encode(ApplicationSettings s)
