@@ -14,9 +14,9 @@ internal static class CvoProfile7Package
         byte[] bytes = await CvoPackage.ReadMetadata(archive, "manifest.json", cancellation).ConfigureAwait(false);
         try { new UTF8Encoding(false, true).GetCharCount(bytes); }
         catch (DecoderFallbackException exception) { throw ExceptionPresentation.Attach(new JsonException("Invalid UTF-8 package manifest.", exception), PresentationText.Text("Package.Manifest.Utf8", "Invalid UTF-8 package manifest.")); }
-        if (!(allowProfile8 && (Representation.VersionStatus(bytes, 6, 5, 4) is LoadStatus.Success ||
-                Representation.VersionStatus(bytes, 7) is LoadStatus.Success)) &&
-            Representation.VersionStatus(bytes, allowProfile8 ? 3 : 2, allowProfile8 ? 2 : 1, allowProfile8 ? 1 : null) is not LoadStatus.Success)
+        if (!(allowProfile8 && (Representation.VersionStatus(bytes, 6, 5, 4) is LoadStatus.Loaded ||
+                Representation.VersionStatus(bytes, 7) is LoadStatus.Loaded)) &&
+            Representation.VersionStatus(bytes, allowProfile8 ? 3 : 2, allowProfile8 ? 2 : 1, allowProfile8 ? 1 : null) is not LoadStatus.Loaded)
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.VersionUnsupported, "Unsupported .cvo manifest version."), PresentationText.Text("Package.Manifest.AnyVersion", "Unsupported .cvo manifest version."));
         using JsonDocument manifest = JsonDocument.Parse(bytes);
         return manifest.RootElement.GetProperty("formatVersion").GetInt32();
@@ -39,9 +39,9 @@ internal static class CvoProfile7Package
         try { new UTF8Encoding(false, true).GetCharCount(bytes); }
         catch (DecoderFallbackException exception) { throw ExceptionPresentation.Attach(new JsonException("Invalid UTF-8 manifest2.", exception), PresentationText.Text("Package.Manifest2.Utf8", "Invalid UTF-8 manifest2.")); }
         if (expectedProfileFormat is not (7 or 8) || (Representation.VersionStatus(bytes, expectedProfileFormat - 5,
-                expectedProfileFormat == 8 ? 4 : null, expectedProfileFormat == 8 ? 5 : null) is not LoadStatus.Success &&
-            (expectedProfileFormat != 8 || (Representation.VersionStatus(bytes, 6) is not LoadStatus.Success &&
-                 Representation.VersionStatus(bytes, 7) is not LoadStatus.Success))))
+                expectedProfileFormat == 8 ? 4 : null, expectedProfileFormat == 8 ? 5 : null) is not LoadStatus.Loaded &&
+            (expectedProfileFormat != 8 || (Representation.VersionStatus(bytes, 6) is not LoadStatus.Loaded &&
+                 Representation.VersionStatus(bytes, 7) is not LoadStatus.Loaded))))
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.VersionUnsupported, "The Profile7 reader requires manifest2."), PresentationText.Text("Package.Manifest2.Reader", "The Profile7 reader requires manifest2."));
         CvoManifest2 manifest = JsonSerializer.Deserialize<CvoManifest2>(bytes, CvoPackage.Json) ?? throw ExceptionPresentation.Attach(new JsonException("Null manifest2."), PresentationText.Text("Package.Manifest2.Null", "Null manifest2."));
         if (manifest.PackageType is not "NorreVio.Profile" || manifest.ProfileFormatVersion != expectedProfileFormat || manifest.PackageId == Guid.Empty || manifest.Container is not "7z" || manifest.Compression is not "LZMA2")
@@ -69,7 +69,7 @@ internal static class CvoProfile7Package
         CvoPayload2 declaredProfile = manifest.Files.Single(f => f.Role == CvoPayloadRole.Profile);
         if (profileBytes.Length != declaredProfile.Length || CvoPackage.Hash(profileBytes) != declaredProfile.Sha256)
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.Integrity, "Profile7 length or SHA-256 differs from manifest2."), PresentationText.Text("Package.Manifest2.ProfileIntegrity", "Profile7 length or SHA-256 differs from manifest2."));
-        if (Representation.VersionStatus(profileBytes, expectedProfileFormat) is not LoadStatus.Success)
+        if (Representation.VersionStatus(profileBytes, expectedProfileFormat) is not LoadStatus.Loaded)
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.VersionUnsupported, "Manifest2 requires an actual Profile7 payload."), PresentationText.Text("Package.Manifest2.ProfilePayload", "Manifest2 requires an actual Profile7 payload."));
         CompleteApplicationProfile profile = CompleteProfilePortability.Decode(profileBytes, expectedProfileFormat, true);
         if (VariantTrimming.HasTrims(profile.Content) && manifest.FormatVersion is not (4 or 5 or 6 or 7))

@@ -37,7 +37,7 @@ public sealed partial class JsonProfileStore :
             try
             {
                 byte[] receiptBytes = await files.ReadBytes(Copy7ReceiptPath(destinationProfileId), cancellation).ConfigureAwait(false);
-                if (Representation.VersionStatus(receiptBytes, 1, null, null) != LoadStatus.Supported)
+                if (Representation.VersionStatus(receiptBytes, 1, null, null) != LoadStatus.Loaded)
                 {
                     throw new JsonException("Unsupported copy operation receipt.");
                 }

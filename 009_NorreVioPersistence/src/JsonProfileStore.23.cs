@@ -105,7 +105,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                             }
                             else if (kind == PortabilityRecoveryKind.Export)
                             {
-                                if (Representation.VersionStatus(bytes, 2, 1, null) != LoadStatus.Ready)
+                                if (Representation.VersionStatus(bytes, 2, 1, null) != LoadStatus.Loaded)
                                     throw new JsonException("Unsupported operation receipt.");
                                 var export = DecodeExport7Receipt(bytes);
                                 if (export.OperationId != operation || export.ProfileId == Guid.Empty || !CvoPackage.ValidHash(export.SourceSha256))
@@ -115,7 +115,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                             }
                             else
                             {
-                                if (Representation.VersionStatus(bytes, 1, null, null) != LoadStatus.Ready)
+                                if (Representation.VersionStatus(bytes, 1, null, null) != LoadStatus.Loaded)
                                     throw new JsonException("Unsupported operation receipt.");
                                 var copy = JsonSerializer.Deserialize<Copy7Receipt>(bytes, CvoPackage.Json) ?? throw new JsonException("Null duplicate receipt.");
                                 if (copy.DestinationProfileId != operation || copy.SourceProfileId == Guid.Empty || !CvoPackage.ValidHash(copy.SourceSha256))

@@ -33,7 +33,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     {
         switch (Representation.VersionStatus(bytes, 2, 1))
         {
-            case LoadStatus.Current:
+            case LoadStatus.Loaded:
                 break;
             default:
                 throw ExceptionPresentation.Attach(new JsonException("Unsupported export receipt."),
@@ -300,7 +300,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             try { bytes = await ReadCandidateBytes(CandidateIndexPath, cancellation).ConfigureAwait(false); }
             catch (FileNotFoundException) { candidatesInitialized = true; return; }
             catch (DirectoryNotFoundException) { candidatesInitialized = true; return; }
-            if (Representation.VersionStatus(bytes, 1) != LoadStatus.Current)
+            if (Representation.VersionStatus(bytes, 1) != LoadStatus.Loaded)
                 throw new JsonException("Unsupported candidate catalog version.");
             ImportCandidateIndex index = JsonSerializer.Deserialize<ImportCandidateIndex>(bytes, CvoPackage.Json)
                 ?? throw new JsonException("Null candidate catalog.");
