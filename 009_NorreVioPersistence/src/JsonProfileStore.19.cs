@@ -139,7 +139,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     private ProfileRegistration MigrationOwnerLocked(Guid id, ProfileDocument? content, ProfileRegistration? expected)
     {
         byte[]? bytes = MigrationOptional(files.RegistryPath).GetAwaiter().GetResult(); ProfileRegistration? file = bytes is null ? null : RegistryRepresentation.Decode(bytes).Profiles.SingleOrDefault(p => p.Id == id);
-        if (file is null || file.State != ProfileLifecycleState.Active || !registry.TryGetValue(id, out ProfileRegistration? memory) || memory.State != ProfileLifecycleState.Active) throw new MigrationFailure(expected is null ? ProfileMigrationStatus.ExactIdentityMissing : ProfileMigrationStatus.OwnershipConflict, ProfileMigrationIssue.Ownership, "Profile is no longer an active official registration.");
+        if (file is null || file.State != RegistrationState.Active || !registry.TryGetValue(id, out ProfileRegistration? memory) || memory.State != RegistrationState.Active) throw new MigrationFailure(expected is null ? ProfileMigrationStatus.ExactIdentityMissing : ProfileMigrationStatus.OwnershipConflict, ProfileMigrationIssue.Ownership, "Profile is no longer an active official registration.");
         if (content is not null)
         {
             if (content.Id != id || Profile6Validation.ContentError(content) is not null) throw new MigrationFailure(ProfileMigrationStatus.InvalidProfile, ProfileMigrationIssue.Ownership, "Invalid Profile content or registered identity.");

@@ -181,7 +181,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     private void CaptureStartupInventory()
     {
         startupInventory ??= registry.Values
-            .Where(owner => owner.State == ProfileRegistrationState.Committed)
+            .Where(owner => owner.State == RegistrationState.Active)
             .SelectMany(owner => owner.Assets.Select(asset => (owner.Id, asset.Id)))
             .ToArray();
     }
@@ -251,7 +251,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     return;
                 }
                 if (!registry.TryGetValue(group.Key, out var owner) ||
-                    owner.State != ProfileRegistrationState.Committed)
+                    owner.State != RegistrationState.Active)
                 {
                     continue;
                 }
