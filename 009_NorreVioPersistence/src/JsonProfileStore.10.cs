@@ -121,7 +121,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     "Equal Profile6 revision has conflicting bytes; current bytes retained.");
             var result = await files.Write(path, 6,
                 bytes => bytes.SequenceEqual(original), () => encoded, cancellation, null, false,
-                    precondition: () =>
+                    approvePublication: () =>
                     {
                         MigrationOwnerLocked(content.Id, content, owner);
                         var currentReceipt = MigrationOptional(

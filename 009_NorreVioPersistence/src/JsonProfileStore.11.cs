@@ -49,7 +49,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 return PortabilityResultPresentation.Document(new(CommitOutcome.Failed, "Equal Profile7 revision has conflicting bytes; current bytes retained."), "Persistence.ProfileWrite.EqualRevision", ["7"]);
             Current();
             var write = await files.Write(path, DurableObjectKind.Profile, current => current.AsSpan().SequenceEqual(original), () => encoded, cancellation,
-                afterReplace: Current, migrationOwner: () => Migration7Publication(content.Id, historicalBefore, receiptBefore, encoded)).ConfigureAwait(false);
+                afterMove: Current, publication: () => Migration7Publication(content.Id, historicalBefore, receiptBefore, encoded)).ConfigureAwait(false);
             outcome = write.Outcome;
             if (outcome == CommitOutcome.Failed)
                 return PortabilityResultPresentation.Document(write with { Profile7TargetSha256 = targetHash }, PortabilityResultPresentation.For(write));

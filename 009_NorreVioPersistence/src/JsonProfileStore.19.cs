@@ -56,7 +56,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (recordBytes is null)
             {
                 cancellation.ThrowIfCancellationRequested(); recordBytes = MigrationReceiptCodec.Encode(evidence.Receipt);
-                DocumentWrite captured = await files.Write(receiptPath, 1, _ => false, () => recordBytes, cancellation, uniqueTemporary: true).ConfigureAwait(false);
+                DocumentWrite captured = await files.Write(receiptPath, 1, _ => false, () => recordBytes, cancellation, allowMissing: true).ConfigureAwait(false);
                 if (captured.Outcome != CommitOutcome.Committed) return new(captured.Outcome == CommitOutcome.Unknown ? ProfileMigrationStatus.Retryable : ProfileMigrationStatus.Failed, null, MigrationIssue(captured.Detail), "Prepared capture not confirmed; main replacement was not entered. " + captured.Detail);
                 persistenceWarning = JoinDetail(persistenceWarning, captured.Detail); receiptPresent = true;
             }
@@ -64,7 +64,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (current is null)
             {
                 cancellation.ThrowIfCancellationRequested(); targetEntered = true;
-                DocumentWrite write = await files.Write(path, 6, bytes => bytes.SequenceEqual(evidence.Source), () => evidence.Target, cancellation, 5, uniqueTemporary: false, approveOwner: () => MigrationApprove(profileId, content, owner, recordBytes, evidence.Source), replacementPublication: MigrationPublication).ConfigureAwait(false);
+                DocumentWrite write = await files.Write(path, 6, bytes => bytes.SequenceEqual(evidence.Source), () => evidence.Target, cancellation, 5, allowMissing: false, approvePublication: () => MigrationApprove(profileId, content, owner, recordBytes, evidence.Source), publication: MigrationPublication).ConfigureAwait(false);
                 persistenceWarning = JoinDetail(persistenceWarning, write.Detail);
                 byte[]? on;
                 try { await files.At(FileStage.MigrationTargetReopen, path).ConfigureAwait(false); on = await MigrationOptional(path).ConfigureAwait(false); }
@@ -77,7 +77,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             else targetEntered = true;
             await MigrationVerifyCurrent(profileId, evidence.Target, current.Content, owner, recordBytes).ConfigureAwait(false);
             byte[] verifiedBytes = MigrationReceiptCodec.Encode(evidence.Receipt with { Phase = "Verified" });
-            DocumentWrite acknowledgement = await files.Write(receiptPath, 1, bytes => bytes.SequenceEqual(recordBytes), () => verifiedBytes, CancellationToken.None, uniqueTemporary: false, approveOwner: () => MigrationApprove(profileId, current.Content, owner, recordBytes, evidence.Target), replacementPublication: MigrationPublication).ConfigureAwait(false);
+            DocumentWrite acknowledgement = await files.Write(receiptPath, 1, bytes => bytes.SequenceEqual(recordBytes), () => verifiedBytes, CancellationToken.None, allowMissing: false, approvePublication: () => MigrationApprove(profileId, current.Content, owner, recordBytes, evidence.Target), publication: MigrationPublication).ConfigureAwait(false);
             persistenceWarning = JoinDetail(persistenceWarning, acknowledgement.Detail);
             try { await files.At(FileStage.MigrationVerifiedReopen, receiptPath).ConfigureAwait(false); await MigrationRequireReceipt(profileId, verifiedBytes).ConfigureAwait(false); }
             catch (Exception exception) when (exception is not OutOfMemoryException) { return new(ProfileMigrationStatus.Retryable, null, MigrationIssue(exception), "Verified acknowledgement cannot be established; retry existing receipt. " + acknowledgement.Detail + " " + exception.Message); }
