@@ -577,7 +577,7 @@ internal static class CvoMetadata
             path,
             out Guid audioAsset,
             out var audioFormat) &&
-            audioFormat != NorreVio.Core.Domain.ManagedAudioFormat.None)
+            Enum.IsDefined(audioFormat))
         {
             return;
         }

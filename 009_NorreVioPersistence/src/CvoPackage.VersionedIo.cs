@@ -29,7 +29,7 @@ internal sealed record CvoCoverOmission(CvoCoverOmissionReason Reason, string De
 }
 internal sealed record CvoProfile7Inspection(CvoManifest2 Manifest, CompleteApplicationProfile CompleteSource,
                                              CompleteApplicationProfile CompleteProfile,
-                                             byte[]? CoverPng, CvoCoverOmission? CoverOmission)
+                                             byte[]? CoverPng, CvoCoverOmission? CoverOmission = null)
 {
     internal Profile7Document SourceProfile => CompleteSource.Profile7
         ?? throw Core.Contracts.ExceptionPresentation.Attach(new NotSupportedException("Exact Profile7 required."),

@@ -81,7 +81,7 @@ internal static class CvoProfile7Package
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.VersionUnsupported, "Hide Overlay requires CVO manifest6."), PresentationText.Text("Package.Manifest.AnyVersion", "Unsupported .cvo manifest version."));
         if (manifest.FormatVersion == 6 && profile.Content.HideOverlayBinding is null) throw ExceptionPresentation.Attach(new PackageException(ImportIssue.VersionUnsupported, "CVO manifest6 requires an explicit Hide Overlay binding."), PresentationText.Text("Package.Manifest.AnyVersion", "Unsupported .cvo manifest version."));
         if (manifest.FormatVersion == 7 && !manifest.Files.Any(f => f.Role == CvoPayloadRole.Audio && CvoPackage.CompressedAudioPath(f.Path))) throw ExceptionPresentation.Attach(new PackageException(ImportIssue.VersionUnsupported, "CVO manifest7 requires compressed audio."), PresentationText.Text("Package.Manifest.AnyVersion", "Unsupported .cvo manifest version."));
-        if (!profile.Content.EnumerateSlots().SelectMany(s => s.Slot.Variants).Select(v => v.Asset.Path).ToHashSet(StringComparer.Ordinal).SetEquals(manifest.Files.Where(f => f.Role == CvoPayloadRole.Audio).Select(f => f.Path)))
+        if (!SlotOwnership.EnumerateSlots(profile.Content).SelectMany(s => s.Slot.Variants).Select(v => v.Asset.Path).ToHashSet(StringComparer.Ordinal).SetEquals(manifest.Files.Where(f => f.Role == CvoPayloadRole.Audio).Select(f => f.Path)))
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.Corrupt, "Manifest2 must declare exactly the referenced required audio."), PresentationText.Text("Package.Manifest2.RequiredAudio", "Manifest2 must declare exactly the referenced required audio."));
         CvoPayload2[] covers = manifest.Files.Where(f => f.Role == CvoPayloadRole.Cover).ToArray();
         if (profile.Cover is null ? covers.Length > 0 : covers.Length != 1 || covers[0].Path != profile.Cover.Path || covers[0].Length != profile.Cover.Length || covers[0].Sha256 != profile.Cover.Sha256)
@@ -144,7 +144,7 @@ internal static class CvoProfile7Package
         byte[] portable = CompleteProfilePortability.Encode(profile);
         if (portable.Length > 16 * 1024 * 1024)
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.Limit, "Portable Profile7 exceeds the 16 MiB metadata ceiling."), PresentationText.Text("Package.Writer.ProfileLimit", "Portable Profile7 exceeds the 16 MiB metadata ceiling."));
-        HashSet<string> referenced = profile.Content.EnumerateSlots().SelectMany(s => s.Slot.Variants).Select(v => v.Asset.Path).ToHashSet(StringComparer.Ordinal);
+        HashSet<string> referenced = SlotOwnership.EnumerateSlots(profile.Content).SelectMany(s => s.Slot.Variants).Select(v => v.Asset.Path).ToHashSet(StringComparer.Ordinal);
         if (profile.Cover is not null) referenced.Add(profile.Cover.Path);
         if (assets.Count != referenced.Count || !referenced.SetEquals(assets.Select(a => a.Path)))
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.Corrupt, "Full7 writer requires exactly every referenced audio and cover source."), PresentationText.Text("Package.Writer.Membership", "Full7 writer requires exactly every referenced audio and cover source."));

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Localization;
 
 namespace NorreVio.Persistence;
 

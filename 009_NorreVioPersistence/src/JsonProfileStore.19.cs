@@ -7,7 +7,6 @@ using SharpCompress.Archives;
 using SharpCompress.Common;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Localization;
 
 namespace NorreVio.Persistence;
 

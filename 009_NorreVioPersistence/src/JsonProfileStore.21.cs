@@ -5,8 +5,6 @@ using System.Text.Json.Serialization;
 using System.IO.Compression;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using Localization = NorreVio.Localization.Services.LocalizationService;
-using LocalizationUiForm = NorreVio.Localization.Services.LocalizationService.UiForm;
 
 namespace NorreVio.Persistence;
 

@@ -1,9 +1,7 @@
 using System.Collections.Concurrent;
 using System.Buffers.Binary;
 using System.Buffers;
-using NorreVio.Localization;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Diagnostics;
 using NorreVio.Core.Domain;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;

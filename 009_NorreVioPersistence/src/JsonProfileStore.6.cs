@@ -8,7 +8,6 @@ using SharpCompress.Readers;
 using SharpCompress.Writers;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Localization;
 
 namespace NorreVio.Persistence;
 

@@ -15,7 +15,7 @@ namespace NorreVio.Persistence;
 
 public sealed partial class JsonProfileStore
 {
-    public async Task<CoverOperationResult> ApplyCoverAsync(CoverOperationReceipt expectedReceipt, CompleteApplicationProfile target, ManagedCover? image, bool publishDocument, CancellationToken cancellation = default)
+    public async Task<CoverOperationResult> ApplyCoverAsync(CoverOperationReceipt expectedReceipt, CompleteApplicationProfile target, NormalizedProfileCover? image, bool publishDocument, CancellationToken cancellation = default)
     {
         var ownerId = expectedReceipt.OwnerProfileId;
         var operation = ProfileOperation(ownerId);

@@ -16,6 +16,17 @@ internal static class MigrationReceiptCodec {
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow };
     internal static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
     internal static byte[] Encode(ProfileMigrationReceipt receipt) => JsonSerializer.SerializeToUtf8Bytes(receipt, Options);
+    internal static MigrationEvidence Decode(byte[] bytes, Guid id) {
+        var receipt = JsonSerializer.Deserialize<ProfileMigrationReceipt>(bytes, Options) ?? throw new JsonException("Null migration receipt.");
+        if (receipt.FormatVersion != Version || receipt.ProfileId != id || receipt.SourceFormat != 5 || receipt.TargetFormat != 6 ||
+            receipt.Phase is not ("Prepared" or "Verified") || !Encode(receipt).AsSpan().SequenceEqual(bytes))
+            throw new JsonException("Invalid or noncanonical migration receipt.");
+        var source = Convert.FromBase64String(receipt.SourceBytesBase64);
+        var evidence = Create(source, id);
+        if (Hash(source) != receipt.SourceSha256 || evidence.Receipt with { Phase = receipt.Phase } != receipt)
+            throw new JsonException("Migration receipt does not describe its exact source and target.");
+        return evidence with { Receipt = receipt };
+    }
     internal static MigrationEvidence Create(byte[] source, Guid id) {
         var document = Profile5Codec.Decode(source);
         if (document.Id != id) throw new JsonException("Source identity does not match registration.");

@@ -15,6 +15,18 @@ internal static class Profile7MigrationReceiptCodec
     }
     internal static byte[] Encode(Profile7MigrationReceipt receipt) => JsonSerializer.SerializeToUtf8Bytes(receipt, Options);
     internal static Profile7MigrationEvidence Create(byte[] source, Guid id, ProfileRegistration owner) => owner.Id != id || owner.State != RegistrationState.Active ? throw new JsonException("An active exact registered owner is required.") : Create(source, id, ConsumedOwnerHash(owner, Profile6Codec.Decode(source).Content));
+    internal static Profile7MigrationEvidence Decode(byte[] bytes, Guid id)
+    {
+        var receipt = JsonSerializer.Deserialize<Profile7MigrationReceipt>(bytes, Options) ?? throw new JsonException("Null Profile7 migration receipt.");
+        if (receipt.FormatVersion != Version || receipt.ProfileId != id || receipt.SourceFormat != 6 || receipt.TargetFormat != 7 ||
+            receipt.Phase is not ("Prepared" or "Verified") || !CvoPackage.ValidHash(receipt.SourceOwnerSha256) || !Encode(receipt).AsSpan().SequenceEqual(bytes))
+            throw new JsonException("Invalid or noncanonical Profile7 migration receipt.");
+        var source = Convert.FromBase64String(receipt.SourceBytesBase64);
+        var evidence = Create(source, id, receipt.SourceOwnerSha256);
+        if (Hashing.Hash(source) != receipt.SourceSha256 || evidence.Receipt with { Phase = receipt.Phase } != receipt)
+            throw new JsonException("Profile7 migration receipt does not describe its exact source and target.");
+        return evidence with { Receipt = receipt };
+    }
     private static Profile7MigrationEvidence Create(byte[] source, Guid id, string ownerHash)
     {
         var old = Profile6Codec.Decode(source);

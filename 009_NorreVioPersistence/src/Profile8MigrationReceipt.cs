@@ -13,5 +13,5 @@ internal sealed record Profile8MigrationReceipt(
     string TargetSha256,
     string SourceBytesBase64,
     string SourceOwnerSha256,
-    OwnedAsset ObservedCoverInventory,
+    OwnedAsset? ObservedCoverInventory,
     string Phase);

@@ -4,6 +4,17 @@ using NorreVio.Core.Domain;
 
 namespace NorreVio.Persistence;
 
+/// <summary>A profile document decoded by the codec of the format its bytes declare.</summary>
+public abstract record DecodedProfile
+{
+    public abstract ProfileFormatVersion FormatVersion { get; }
+}
+
+public sealed record DecodedProfile5(ProfileDocument Document) : DecodedProfile
+{
+    public override ProfileFormatVersion FormatVersion => ProfileFormatVersion.Profile5;
+}
+
 public sealed record DecodedProfile6(Profile6Document Document) : DecodedProfile
 {
     public override ProfileFormatVersion FormatVersion => ProfileFormatVersion.Profile6;

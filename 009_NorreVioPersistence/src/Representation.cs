@@ -63,7 +63,7 @@ internal static class Representation
 
     internal static byte[] Encode(ProfileDocument p)
     {
-        if (p.EnumerateSlots().SelectMany(s => s.Item2.Variants).Any(v => v.Asset.GetManagedFormat() is { } format && format != ManagedAudioFormat.Pcm32Wav))
+        if (SlotOwnership.EnumerateSlots(p).SelectMany(s => s.Item2.Variants).Any(v => v.Asset.GetManagedFormat() is { } format && format != ManagedAudioFormat.Wav))
             throw new ArgumentException("The historical Profile5 representation cannot store compressed audio.");
 
         var file = new ProfileFile(ProfileVersion, p.Id, p.Revision, p.Name,
