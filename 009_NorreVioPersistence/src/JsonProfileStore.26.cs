@@ -17,10 +17,10 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     IProfile8ApplicationStore, IProfile8PortabilityStore
 {
     [SupportedOSPlatform("windows")]
-    public async Task<ProfileDuplicateWrite> CreateCompleteCopyAsync(ProfileDocument source,
-        Func<ProfileNameSnapshot> currentNames, ProfileAppearance? appearance, CancellationToken cancellation,
-        IProgress<ProfileOperationProgress>? progress = null, bool approvePublication = false,
-        CompleteProfileDuplicate? complete7 = null, bool approveComplete7 = false)
+    private async Task<ProfileDuplicateWrite> DuplicateCoreAsync(ProfileDocument source, ProfileAppearance? appearance,
+        Func<ProfileCopyNames> currentNames, Func<ProfileDocument, bool> approvePublication,
+        IProgress<ProfileCopyProgress>? progress, CancellationToken cancellation,
+        CompleteApplicationProfile? complete7 = null, Func<CompleteApplicationProfile, bool>? approveComplete7 = null)
     {
         ArgumentNullException.ThrowIfNull(currentNames);
         ArgumentNullException.ThrowIfNull(approvePublication);
