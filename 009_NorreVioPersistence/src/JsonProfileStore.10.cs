@@ -287,13 +287,13 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             Revision = checked(record.Revision + 1),
             Profile = StoredImportCandidate.EncodeProfile(upgraded.Content, upgraded.Appearance)
         };
-        candidate.Phase = clearPrepared && record.Phase == ImportCandidatePhase.Prepared
-            ? ImportCandidatePhase.Validated : record.Phase;
-        candidate.PreparedProfile = clearPrepared ? null : record.PreparedProfile;
-        candidate.PreparedProfileFormatVersion =
-            clearPrepared ? null : record.PreparedProfileFormatVersion;
-        candidate.PromotionAttempt = clearPrepared ? null : record.PromotionAttempt;
-        candidate.DestinationCreated = !clearPrepared && record.DestinationCreated;
+        candidate = candidate with { Phase = clearPrepared && record.Phase == ImportCandidatePhase.Prepared
+            ? ImportCandidatePhase.Validated : record.Phase };
+        candidate = candidate with { PreparedProfile = clearPrepared ? null : record.PreparedProfile };
+        candidate =
+            candidate with { PreparedProfileFormatVersion = clearPrepared ? null : record.PreparedProfileFormatVersion };
+        candidate = candidate with { PromotionAttempt = clearPrepared ? null : record.PromotionAttempt };
+        candidate = candidate with { DestinationCreated = !clearPrepared && record.DestinationCreated };
         return candidate;
     }
 

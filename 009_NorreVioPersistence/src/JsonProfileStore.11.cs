@@ -35,6 +35,13 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             foreach (var asset in Assets(content).Distinct()) held.Add(Retain(asset));
             var path = files.ProfilePath(content.Id);
             var original = await files.ReadBytes(path, cancellation).ConfigureAwait(false);
+            bool Current()
+            {
+                Migration7SameOwner(MigrationOwnerLocked(content.Id, content, registration), registration);
+                Migration7RequireBytes(Profile7MigrationReceiptPath(content.Id), receiptBefore).GetAwaiter().GetResult();
+                Migration7RequireBytes(MigrationReceiptPath(content.Id), historicalBefore).GetAwaiter().GetResult();
+                return true;
+            }
             if (!string.Equals(Hash7(original), expectedDurableSha256, StringComparison.OrdinalIgnoreCase))
                 return PortabilityResultPresentation.Document(new(CommitOutcome.Failed, "Profile7 durable bytes changed since reconciliation; current bytes retained."), "Persistence.ProfileWrite.BytesChanged", ["7"]);
             var registeredShape = Profile7Codec.Decode(original);
@@ -48,7 +55,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (registeredShape.Content.Revision == content.Revision && !original.AsSpan().SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new(CommitOutcome.Failed, "Equal Profile7 revision has conflicting bytes; current bytes retained."), "Persistence.ProfileWrite.EqualRevision", ["7"]);
             Current();
-            var write = await files.Write(path, DurableObjectKind.Profile, current => current.AsSpan().SequenceEqual(original), () => encoded, cancellation,
+            var write = await files.Write(path, 7, current => current.AsSpan().SequenceEqual(original), () => encoded, cancellation,
                 afterMove: Current, publication: () => Migration7Publication(content.Id, historicalBefore, receiptBefore, encoded)).ConfigureAwait(false);
             outcome = write.Outcome;
             if (outcome == CommitOutcome.Failed)
@@ -159,12 +166,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         return PortabilityResultPresentation.Document(new(result.Status == CoverOperationStatus.Completed ? CommitOutcome.Published : result.Status is CoverOperationStatus.Denied or CoverOperationStatus.Conflict or CoverOperationStatus.ReceiptOnly or CoverOperationStatus.Failed ? CommitOutcome.Failed : CommitOutcome.IndeterminateDurability, result.Detail), CoverOperationPresentation.For(result));
     }
     private static ProfileCoverChangeResult DisabledCover7() => CoverResultPresentation.Change7(new(ProfileCoverChangeStatus.Failed, default, null, null, "Profile7 Application composition is not enabled."), PresentationText.Text("Cover.Operation.Application7Unavailable", "Profile7 Application composition is not enabled."));
-    private static ProfileCoverChangeResult CoverResult7(CoverOperationResult result) => CoverResultPresentation.Change7(new(result.Status, result.Receipt?.OperationId, result.Target, result.Receipt?.TargetDocument.Sha256, result.Detail), CoverOperationPresentation.For(result));
+    private static ProfileCoverChangeResult CoverResult7(CoverOperationResult result) => CoverResultPresentation.Change7(new(result.Status.ChangeStatus(), result.Receipt?.OperationId, result.Target?.Profile7, result.Receipt?.TargetDocument.Sha256, result.Detail), CoverOperationPresentation.For(result));
     private string Copy7ReceiptPath(Guid id) => Path.Combine(files.Root, "copy-operations", id.ToString("N") + ".json");
     private async Task WriteCopy7Receipt(Copy7Receipt receipt, byte[]? previous, CancellationToken cancellation)
     {
         var bytes = JsonSerializer.SerializeToUtf8Bytes(receipt, CvoPackage.Json);
-        var write = await files.Write(Copy7ReceiptPath(receipt.DestinationProfileId), DurableObjectKind.Receipt, bytes2 => previous is not null && bytes2.AsSpan().SequenceEqual(previous), () => bytes, cancellation, allowMissing: previous is null).ConfigureAwait(false);
+        var write = await files.Write(Copy7ReceiptPath(receipt.DestinationProfileId), 1, bytes2 => previous is not null && bytes2.AsSpan().SequenceEqual(previous), () => bytes, cancellation, allowMissing: previous is null).ConfigureAwait(false);
         var observed = await files.ReadBytes(Copy7ReceiptPath(receipt.DestinationProfileId), cancellation).ConfigureAwait(false);
         if (!observed.AsSpan().SequenceEqual(bytes)) throw new IOException("Duplicate operation receipt was not verified: " + write.Outcome);
     }

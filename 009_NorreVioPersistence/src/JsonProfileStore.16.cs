@@ -48,9 +48,9 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             CoverOperationResult result) =>
             CoverResultPresentation.Change8(
                 new Profile8CoverChangeResult(
-                    result.Status,
+                    result.Status.ChangeStatus(),
                     result.Receipt?.OperationId,
-                    result.CompleteTarget?.Profile8,
+                    result.Target?.Profile8,
                     result.Receipt?.TargetDocument.Sha256,
                     result.Detail),
                 CoverOperationPresentation.For(result));
@@ -106,13 +106,13 @@ public async Task<Profile8ImportStage> StageProfile8ImportAsync(
                 Revision = checked(record.Revision + 1),
                 Profile = StoredImportCandidate.EncodeProfile(source)
             };
-            updated.Phase = clearPrepared && record.Phase == ImportCandidatePhase.Prepared
+            updated = updated with { Phase = clearPrepared && record.Phase == ImportCandidatePhase.Prepared
                 ? ImportCandidatePhase.Staged
-                : record.Phase;
-            updated.PreparedProfile = clearPrepared ? null : record.PreparedProfile;
-            updated.PreparedProfileFormatVersion = clearPrepared ? null : record.PreparedVersion;
-            updated.PromotionAttempt = clearPrepared ? null : record.PromotionAttempt;
-            updated.DestinationCreated = !clearPrepared && record.DestinationCreated;
+                : record.Phase };
+            updated = updated with { PreparedProfile = clearPrepared ? null : record.PreparedProfile };
+            updated = updated with { PreparedProfileFormatVersion = clearPrepared ? null : record.PreparedVersion };
+            updated = updated with { PromotionAttempt = clearPrepared ? null : record.PromotionAttempt };
+            updated = updated with { DestinationCreated = !clearPrepared && record.DestinationCreated };
             return updated;
         }
 
@@ -222,7 +222,7 @@ public async Task<Profile8ImportStage> StageProfile8ImportAsync(
                 pins.Add(await Migration7Publication(id, receipt1, receipt2, main).ConfigureAwait(false));
                 if (receipt is not null)
                 {
-                    pins.Add(WindowsFiles.OpenRead(Profile8MigrationReceiptPath(id), openReparsePoint: false));
+                    pins.Add(WindowsFiles.OpenRead(Profile8MigrationReceiptPath(id), persistentOwnerTransition: false));
                 }
                 return pins;
             }
@@ -244,7 +244,7 @@ public async Task<Profile8ImportStage> StageProfile8ImportAsync(
                 : new DocumentWrite(CommitOutcome.RecoveryNeeded, "Receipt3 original7 and transitive lineage are retained; no backup deletion authority was granted.");
         }
 
-        public bool Profile8PortabilityEnabled { get; } = profile8ApplicationEnabled;
+        public bool Profile8PortabilityEnabled { get; }
 
         public async Task<DocumentLoad<Profile8Document>> LoadProfile8ForPortabilityAsync(Guid profileId, CancellationToken cancellation = default)
         {

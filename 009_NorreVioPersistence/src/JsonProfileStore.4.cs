@@ -20,7 +20,7 @@ if(migration.Error!=null)return current!=null?CoverOperationPresentation.Attach(
 if(current!=null&&!current.AsSpan().SequenceEqual(expectedBytes))return CoverOperationPresentation.Attach(new(CoverOperationStatus.Conflict,null,null,"Profile deletion preimage changed."),"Cover.Operation.DeletePreimage");
 lock(lifetimeGate){if(leases.Keys.Any(k=>k.Item1==owner))
 return CoverOperationPresentation.Attach(new(CoverOperationStatus.CleanupPending,null,null,"Profile readers/publication holds remain."),"Cover.Operation.ProfileReaders");}
-if(receipts.Any(r=>r.Phase<CoverOperationPhase.VerifiedTarget))return CoverOperationPresentation.Attach(new(CoverOperationStatus.CleanupPending,null,null,"Unpublished cover receipts require explicit continuation before owner deletion."),"Cover.Operation.UnpublishedBeforeDelete");
+if(receipts.Any(r=>r.Phase<CoverOperationPhase.DocumentVerified))return CoverOperationPresentation.Attach(new(CoverOperationStatus.CleanupPending,null,null,"Unpublished cover receipts require explicit continuation before owner deletion."),"Cover.Operation.UnpublishedBeforeDelete");
 foreach(var r in receipts.Where(r=>r.Phase!=CoverOperationPhase.Completed)){var result=await RecoverCoverLocked(r).ConfigureAwait(false);
 if(result.Status!=CoverOperationStatus.Completed)return result;}
 receipts=await ReadCoverReceipts(owner).ConfigureAwait(false);if(receipts.Any(r=>r.Phase!=CoverOperationPhase.Completed))return CoverOperationPresentation.Attach(new(CoverOperationStatus.CleanupPending,null,null,"Outstanding verified cover cleanup remains unresolved."),"Cover.Operation.CleanupUnresolved");
