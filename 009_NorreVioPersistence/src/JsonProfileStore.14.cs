@@ -45,7 +45,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 "The consumed registered Profile ownership changed; migration does not transfer authority.");
     }
 
-    private async Task Migration7RequireBytes(string path, byte[]? expected)
+    private async Task Migration7RequireBytes(string path, byte[]? expected = null)
     {
         byte[]? actual = await MigrationOptional(path).ConfigureAwait(false);
         if (expected is null ? actual is not null : actual is null ||
@@ -173,6 +173,60 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         foreach (Guid id in profileIds)
             await Add(Path.Combine(files.ProfileDirectory(id), "cover-operations"), PortabilityRecoveryKind.ProfileCover1, id).ConfigureAwait(false);
         return new PortabilityRecoveryCatalog(entries.ToImmutable(), notes.ToImmutable());
+
+        async Task Add(string directory, PortabilityRecoveryKind kind, Guid? owner)
+        {
+            try
+            {
+                files.CheckPath(directory);
+                if (!Directory.Exists(directory)) return;
+                using (new WindowsFiles.DirectoryPins(Path.Combine(directory, "observation"), false))
+                    foreach (var file in Directory.EnumerateFiles(directory, "*.json", SearchOption.TopDirectoryOnly))
+                    {
+                        cancellation.ThrowIfCancellationRequested();
+                        try
+                        {
+                            if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(file), "N", out var operation) || operation == Guid.Empty)
+                                throw new JsonException("Noncanonical operation receipt name.");
+                            var bytes = await files.ReadBytes(file, cancellation).ConfigureAwait(false);
+                            Guid profileId;
+                            string summary;
+                            if (kind == PortabilityRecoveryKind.ProfileCover1)
+                            {
+                                var cover = CoverReceiptCodec.Decode(bytes);
+                                if (cover.OperationId != operation || cover.OwnerProfileId != owner) throw new JsonException("Cover receipt identity mismatch.");
+                                if (cover.Phase == CoverOperationPhase.Completed) continue;
+                                profileId = cover.OwnerProfileId;
+                                summary = "Cover · " + cover.Phase;
+                            }
+                            else if (kind == PortabilityRecoveryKind.Profile7Export)
+                            {
+                                var export = DecodeExport7Receipt(bytes);
+                                if (export.OperationId != operation || export.ProfileId == Guid.Empty || !CvoPackage.ValidHash(export.SourceSha256))
+                                    throw new JsonException("Export receipt identity mismatch.");
+                                profileId = export.ProfileId;
+                                summary = "Export · retained destination observation";
+                            }
+                            else
+                            {
+                                if (Representation.VersionStatus(bytes, 1) != LoadStatus.Loaded) throw new JsonException("Unsupported operation receipt.");
+                                var copy = JsonSerializer.Deserialize<Copy7Receipt>(bytes, CvoPackage.Json) ?? throw new JsonException("Null duplicate receipt.");
+                                if (copy.DestinationProfileId != operation || copy.SourceProfileId == Guid.Empty || !CvoPackage.ValidHash(copy.SourceSha256))
+                                    throw new JsonException("Duplicate receipt identity mismatch.");
+                                profileId = copy.SourceProfileId;
+                                summary = "Duplicate · " + (copy.PreparedProfile == null ? "asset staging" : "prepared registration");
+                            }
+                            entries.Add(new PortabilityRecoveryEntry(kind, operation, profileId, CvoPackage.Hash(bytes), summary));
+                        }
+                        catch (OperationCanceledException) { throw; }
+                        catch (Exception receiptFailure) when (receiptFailure is not OutOfMemoryException)
+                        { notes.Add(kind + " receipt retained: " + receiptFailure.Message); }
+                    }
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception inventoryFailure) when (inventoryFailure is not OutOfMemoryException)
+            { notes.Add(kind + " inventory unavailable: " + inventoryFailure.Message); }
+        }
     }
     public Task<PortabilityRecoveryResult> ReconcilePortabilityAsync(PortabilityRecoveryEntry entry,
         CancellationToken cancellation = default) =>
@@ -218,7 +272,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             return new Profile8ApplicationEvidence(
                 RestorationProfileStatus.Loaded, result.Document, result.DurableSha256,
                 8, result.Document.Content.Revision, null, result.CleanupWarning)
-            { Summary = s7Summary(result.Document.Content, 8) };
+            { Summary = Summarize(result.Document.Content, 8) };
         RestorationProfileStatus status = result.Status switch
         {
             Profile8MigrationStatus.BlockedUnresolved => RestorationProfileStatus.Missing,
@@ -233,7 +287,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         if (result.Safe7 is { } safe)
             return new Profile8ApplicationEvidence(status, null, safe.SourceSha256, 7,
                 safe.Document.Content.Revision, safe, result.Detail)
-            { Summary = s7Summary(safe.Document.Content, 7) };
+            { Summary = Summarize(safe.Document.Content, 7) };
         if (status == RestorationProfileStatus.Missing)
             return new Profile8ApplicationEvidence(status, null, null, null, null, null, result.Detail);
         SemaphoreSlim order = ProfileOperation(id);
@@ -265,7 +319,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 status == RestorationProfileStatus.Blocked
                     ? RestorationProfileStatus.Blocked : status,
                 null, Hash8(bytes), (int)version, document.Revision, null,
-                result.Detail) { Summary = s7Summary(document, (int)version) };
+                result.Detail) { Summary = Summarize(document, (int)version) };
         }
         catch (FileNotFoundException)
         {

@@ -129,7 +129,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         MigrationReceiptCodec.Decode(bytes, id);
     }
 
-    private async Task<ProfileRegistration> MigrationOwner(Guid id, ProfileDocument? content, ProfileRegistration? expected, CancellationToken cancellation = default)
+    private async Task<ProfileRegistration> MigrationOwner(Guid id, ProfileDocument? content = null, ProfileRegistration? expected = null, CancellationToken cancellation = default)
     {
         await registryGate.WaitAsync(cancellation).ConfigureAwait(false);
         try { string? error = await InitializeRegistry(cancellation).ConfigureAwait(false); if (error is not null) throw new MigrationFailure(ProfileMigrationStatus.OwnershipConflict, ProfileMigrationIssue.Ownership, error); return MigrationOwnerLocked(id, content, expected); }

@@ -256,7 +256,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     continue;
                 }
                 var read = await ReadCleanupProfile(group.Key).ConfigureAwait(false);
-                if (read.Status != LoadStatus.Succeeded || read.Document.Id != group.Key)
+                if (read.Status != LoadStatus.Success || read.Document.Id != group.Key)
                 {
                     continue;
                 }
@@ -334,15 +334,15 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     internal static ProfileCatalogSummary Summarize(ProfileDocument content,
         int format) =>
         new(content.Id, content.Name, content.Pages.Length,
-            Slots: content.EnumerateSlots().Count(),
-            Variants: content.EnumerateSlots().Sum(static s => s.Slot.Variants.Length),
+            SlotCount: content.EnumerateSlots().Count(),
+            VariantCount: content.EnumerateSlots().Sum(static s => s.Slot.Variants.Length),
             format, content.Revision);
 
     internal static ProfileCatalogSummary SummarizeProfile7(ProfileDocument content,
         int format) =>
         new(content.Id, content.Name, content.Pages.Length,
-            Slots: content.EnumerateSlots().Count(),
-            Variants: content.EnumerateSlots().Sum(static s => s.Slot.Variants.Length),
+            SlotCount: content.EnumerateSlots().Count(),
+            VariantCount: content.EnumerateSlots().Sum(static s => s.Slot.Variants.Length),
             format, content.Revision);
 
     private sealed class CoverLease : IDisposable

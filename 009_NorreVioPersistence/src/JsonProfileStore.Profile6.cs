@@ -40,7 +40,7 @@ public sealed partial class JsonProfileStore
         if (result.Success && result.Document is not null)
             return new Profile7ApplicationEvidence(RestorationProfileStatus.Usable, result.Document,
                 result.DurableSha256, 7, result.Document.Content.Revision, null, result.CleanupWarning)
-                { Summary = SummaryOf(result.Document.Content, 7) };
+                { Summary = Summarize(result.Document.Content, 7) };
 
         var status = result.Status switch {
             Profile7MigrationStatus.Missing => RestorationProfileStatus.Missing,
@@ -54,7 +54,7 @@ public sealed partial class JsonProfileStore
         if (result.Safe6 is not null)
             return new Profile7ApplicationEvidence(status, null, result.Safe6.SourceSha256,
                 6, result.Safe6.Content.Revision, result.Safe6, result.Detail)
-                { Summary = SummaryOf(result.Safe6.Content, 6) };
+                { Summary = Summarize(result.Safe6.Content, 6) };
         if (status == RestorationProfileStatus.Missing) return new(status, null, null, null, null, null, result.Detail);
         var ownership = ProfileOperation(id);
         var entered = false;
@@ -73,7 +73,7 @@ public sealed partial class JsonProfileStore
             return new Profile7ApplicationEvidence(version == ProfileFormatVersion.Profile5
                 && status == RestorationProfileStatus.Unsupported ? RestorationProfileStatus.Unsupported : status,
                 null, Hash7(bytes), (int)version, decoded.Revision, null, result.Detail)
-                { Summary = SummaryOf(decoded, (int)version) };
+                { Summary = Summarize(decoded, (int)version) };
         } catch (FileNotFoundException) {
             return new Profile7ApplicationEvidence(RestorationProfileStatus.Corrupt, null, null, null, null, null,
                 "The registered Profile document is missing.");
