@@ -38,7 +38,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (write.Outcome != CommitOutcome.Published) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = hash }, PortabilityResultPresentation.For(write));
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id), default).ConfigureAwait(false)).SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new(CommitOutcome.Ambiguous, "Created Profile8 could not be independently reopened."){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.ReopenCreated", "8");
-            var candidate = new Dictionary<Guid, ProfileRegistration>(registry) { [snapshot.Content.Id] = new(snapshot.Content.Id, RegistrationState.Active) };
+            var candidate = new Dictionary<Guid, ProfileRegistration>(registry) { [snapshot.Content.Id] = new(snapshot.Content.Id, RegistrationState.Active, []) };
             var registered = await WriteRegistry(candidate, cancellation, null, registryBytes ?? []).ConfigureAwait(false);
             outcome = registered.Outcome;
             if (outcome != CommitOutcome.Published) return PortabilityResultPresentation.Document(new(outcome, "Complete Profile8 retained without confirmed official registration. " + registered.Detail){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.RegistrationUnconfirmed", "8", PortabilityResultPresentation.For(registered));

@@ -103,7 +103,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     }
                     copy7Receipt = new Copy7Receipt(
                         1, destination, source.Id, CvoPackage.Hash(CompleteProfilePortability.Encode(complete7)),
-                        required.Select(asset => capture.Item1[asset.AssetId!.Value]).ToArray(), copiedCover);
+                        required.Select(asset => capture.Item1[asset.AssetId!.Value]).ToArray(), copiedCover, null!);
                     await WriteCopy7Receipt(copy7Receipt, null, cancellation).ConfigureAwait(false);
                 }
                 progress?.Report(ProfileOperationProgressPresentation.Copy(
@@ -167,12 +167,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                             cancellation.ThrowIfCancellationRequested();
                             files.CheckPath(temp);
                             files.CheckPath(target);
-                            using (new WindowsFiles.DirectoryPins(target, locked: false))
+                            using (new WindowsFiles.DirectoryPins(target, requireHardLinkFree: false))
                             {
                                 File.Move(temp, target);
                                 committed.RemoveAt(committed.Count - 1);
                                 committed.Add((target, owned.Sha256, owned.Length));
-                                published.Add(new WindowsFiles.DirectoryPins(target, locked: false));
+                                published.Add(new WindowsFiles.DirectoryPins(target, requireHardLinkFree: false));
                                 var published_stream = WindowsFiles.OpenRead(target);
                                 published.Add(published_stream);
                                 if (published_stream.Length != owned.Length ||
@@ -214,7 +214,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 if (copiedCover is not null)
                 {
                     var cover_path = CoverPath(destination, copiedCover);
-                    var owned_cover = new OwnedAsset(copiedCover.AssetId, copiedCover.Sha256, copiedCover.Length);
+                    var owned_cover = new OwnedAsset(copiedCover.AssetId, copiedCover.Sha256, copiedCover.Length, false);
                     await CopyCandidateBytes(coverStream!, cover_path, owned_cover, cancellation).ConfigureAwait(false);
                     committed.Add((cover_path, copiedCover.Sha256, copiedCover.Length));
                     published.Add(new WindowsFiles.DirectoryPins(cover_path, false));
@@ -315,8 +315,10 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 progress?.Report(ProfileOperationProgressPresentation.Copy(
                     "Portability.Progress.Registering", "Registering owned copy", required.Length, required.Length));
                 var registryWrite = await WriteRegistry(registrations, cancellation,
-                        approve: () => complete7 is null ? approvePublication : approveComplete7,
-                        previousDelete: deletedRegistryBytes)
+                        approvePublication: () => complete7 is null
+                            ? CopyProfileCurrent(held) && approvePublication(duplicate!)
+                            : held.OfType<CopyProfile7Proof>().Single().Approve(copiedCover is not null, false) && approveComplete7!(complete7.WithCover(duplicate!, copiedCover!)),
+                        expectedBytes: deletedRegistryBytes)
                     .ConfigureAwait(false);
                 commitOutcome = registryWrite.Outcome;
                 detail = ProfileCopyPresentation.JoinDetail(detail, ProfileCopyPresentation.RawDetail(registryWrite.Detail));
@@ -350,13 +352,13 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             }
             catch (Exception failure) when (failure is not OutOfMemoryException)
             {
-                failureDiagnostic ??=
+                failureDiagnostic ??= ProfileCopyPresentation.Attach(
                     new ProfileCopyDiagnostic(
                             lastAsset is null ? ProfileCopyIssue.RegistrationNotCommitted :
                             failure is FileNotFoundException or DirectoryNotFoundException ?
                                 ProfileCopyIssue.MissingAsset : ProfileCopyIssue.AssetUnreadable,
-                            failure.Message, lastAsset)
-                        .Attach(ExceptionPresentation.For(failure));
+                            failure.Message, lastAsset),
+                        ExceptionPresentation.For(failure));
                 detail = ProfileCopyPresentation.JoinDetail(detail,
                     ExceptionPresentation.For(failure));
             }
@@ -398,7 +400,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
 
         Exception Failure(ProfileCopyIssue issue, PresentationText text, AssetReference? asset)
         {
-            failureDiagnostic = new ProfileCopyDiagnostic(issue, text.Canonical, asset).Attach(text);
+            failureDiagnostic = ProfileCopyPresentation.Attach(new ProfileCopyDiagnostic(issue, text.Canonical, asset), text);
             return new IOException(text.Canonical).Attach(text);
         }
     }

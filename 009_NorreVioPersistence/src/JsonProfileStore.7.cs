@@ -192,7 +192,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 return new DocumentWrite(CommitOutcome.Invalid, "Profile identity is already registered.");
             await files.CreateProfileDirectory(snapshot.Id).ConfigureAwait(false);
             var write = await files.Write(files.ProfilePath(snapshot.Id), 5, _ => false,
-                    () => Representation.Encode(snapshot), cancellation, graphOperation: true)
+                    () => Representation.Encode(snapshot), cancellation)
                 .ConfigureAwait(false);
             if (write.Outcome != CommitOutcome.Committed) return write;
             var updated = new Dictionary<Guid, ProfileRegistration>(registry)

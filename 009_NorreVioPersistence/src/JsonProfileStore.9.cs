@@ -177,7 +177,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         await Migration7RequireBytes(Profile8MigrationReceiptPath(id), null).ConfigureAwait(false);
         byte[] current = await MigrationOptional(files.ProfilePath(id), CancellationToken.None).ConfigureAwait(false);
         if (current != null && ProfileCodecs.IdentifyComplete(current) is
-            ProfileFormatVersion.Profile7 or ProfileFormatVersion.Profile7MigrationRefused)
+            ProfileFormatVersion.Profile7 or ProfileFormatVersion.Profile8)
             throw new IOException("Complete Profile deletion requires its typed cover/migration closure; generic owner cleanup refused.");
     }
 
