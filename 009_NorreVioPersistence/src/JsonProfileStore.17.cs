@@ -41,7 +41,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             throw ExceptionPresentation.Attach(new PackageException(ImportIssue.PayloadHashMismatch, "Present payload differs from manifest SHA-256: " + payload.Path), PresentationText.Text("Portability.Import.PayloadDigest", "Present payload differs from manifest SHA-256: " + payload.Path, payload.Path));
         }
       }
-      var successor = !Profile6PortabilityEnabled ? null : package.Candidate is { } loadedSettings ? new Profile6Document(package.Profile, loadedSettings) : Profile6Portability.ConvertImport5(package.Profile);
+      var successor = !Profile6PortabilityEnabled ? null : package.Appearance is { } loadedSettings ? new Profile6Document(package.Profile, loadedSettings) : Profile6Portability.ConvertImport5(package.Profile);
       await candidateGate.WaitAsync(cancellation).ConfigureAwait(false); acquired = true;
       await InitializeCandidates(cancellation).ConfigureAwait(false);
       if (candidateIndexError is not null) return CandidateFailure(ImportIssue.DurabilityUnknown, candidateIndexError, null);
@@ -85,7 +85,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
   }
 
   async Task<StoredImportCandidate?> RecognizeRegisteredCandidate(StoredImportCandidate candidate, CancellationToken cancellation, List<IDisposable>? retained = null) {
-    if (candidate.PreparedProfile is null || !registry!.TryGetValue(candidate.Document.Id,out var member) || member.State!=ActivationState.Active) return null;
+    if (candidate.PreparedProfile is null || !registry!.TryGetValue(candidate.Document.Id,out var member) || member.State!=RegistrationState.Active) return null;
     var original = candidate.PreparedDocument;
     if (retained is null) {
       if(!await HasPromotionOrigin(candidate,files.ProfileDirectory(original.Id),cancellation).ConfigureAwait(false)) return null;

@@ -57,16 +57,16 @@ public sealed partial class JsonProfileStore
                     var owner = CoverOwner(ownerId);
                     var changed = !Current(token) || !receipt.PreviousDocument.Matches(await files.ReadBytes(files.ProfilePath(ownerId), default).ConfigureAwait(false));
                     if (changed) return CoverOperationPresentation.Attach(new CoverOperationResult(CoverOperationStatus.Conflict, receipt, null, "Owner/document request changed before admission."), "Cover.Operation.AdmissionChanged");
-                    var existing = owner.Assets.FirstOrDefault(x => x.AssetId == cover.AssetId);
+                    var existing = owner.Assets.FirstOrDefault(x => x.Id == cover.AssetId);
                     if (existing is not null && !CoverMatches(existing, cover, false)) return CoverOperationPresentation.Attach(new CoverOperationResult(CoverOperationStatus.Conflict, receipt, null, "New inventory identity is foreign or Retiring."), "Cover.Operation.ForeignInventory");
-                    if (registry.Values.Any(x => x.ProfileId != ownerId && x.Assets.Any(a => a.AssetId == cover.AssetId))) return CoverOperationPresentation.Attach(new CoverOperationResult(CoverOperationStatus.Conflict, receipt, null, "Asset belongs to another owner."), "Cover.Operation.OtherOwner");
+                    if (registry.Values.Any(x => x.Id != ownerId && x.Assets.Any(a => a.Id == cover.AssetId))) return CoverOperationPresentation.Attach(new CoverOperationResult(CoverOperationStatus.Conflict, receipt, null, "Asset belongs to another owner."), "Cover.Operation.OtherOwner");
                     if (existing is null)
                     {
                         var updated = new Dictionary<Guid, ProfileRegistration>(registry);
                         updated[ownerId] = owner with { Assets = [.. owner.Assets, new OwnedAsset(cover.AssetId, cover.Sha256, cover.Length, false, null)] };
                         await WriteCoverRegistry(registryBytes, updated).ConfigureAwait(false);
                     }
-                    if (!CoverMatches(CoverOwner(ownerId).Assets.FirstOrDefault(x => x.AssetId == cover.AssetId), cover, false))
+                    if (!CoverMatches(CoverOwner(ownerId).Assets.FirstOrDefault(x => x.Id == cover.AssetId), cover, false))
                         throw ExceptionPresentation.Attach(new IOException("Admission reopen mismatch."), PresentationText.Text("Cover.Operation.AdmissionReopen", "Admission reopen mismatch."));
                     RememberCover(ownerId, cover);
                 }
@@ -90,11 +90,11 @@ public sealed partial class JsonProfileStore
                 var managedWarning = ManagedError(target.Content);
                 if (managedWarning != null) return new CoverOperationResult(CoverOperationStatus.Conflict, receipt, null, managedWarning);
                 var owned = receipt.NewCover;
-                if (owned is not null && !CoverMatches(owner.Assets.FirstOrDefault(x => x.AssetId == owned.AssetId), owned, false)) return CoverOperationPresentation.Attach(new CoverOperationResult(CoverOperationStatus.Conflict, receipt, null, "Admitted cover ownership changed before reference publication."), "Cover.Operation.PublicationOwnership");
+                if (owned is not null && !CoverMatches(owner.Assets.FirstOrDefault(x => x.Id == owned.AssetId), owned, false)) return CoverOperationPresentation.Attach(new CoverOperationResult(CoverOperationStatus.Conflict, receipt, null, "Admitted cover ownership changed before reference publication."), "Cover.Operation.PublicationOwnership");
                 var write = await files.Write(files.ProfilePath(ownerId), target.FormatVersion,
                     bytes => receipt.TargetDocument.Matches(bytes) || receipt.PreviousDocument.Matches(bytes),
                     () => targetBytes, cancellation, null, false,
-                    () => Current(token), async () => { await registryGate.WaitAsync(cancellation).ConfigureAwait(false); return new Release(registryGate); }).ConfigureAwait(false);
+                    () => Current(token)).ConfigureAwait(false);
                 await files.At(FileStage.CoverDocumentReopen, files.ProfilePath(ownerId)).ConfigureAwait(false);
                 var after = await files.ReadBytes(files.ProfilePath(ownerId), default).ConfigureAwait(false);
                 if (!receipt.TargetDocument.Matches(after)) return CoverOperationPresentation.Attach(new CoverOperationResult(receipt.PreviousDocument.Matches(after) ? CoverOperationStatus.Conflict : CoverOperationStatus.Unresolved, receipt, null, $"Document write not verified: {write.Outcome}. {write.Detail}"), "Cover.Operation.DocumentWriteUnverified", write.Outcome.ToString(), PortabilityResultPresentation.For(write));

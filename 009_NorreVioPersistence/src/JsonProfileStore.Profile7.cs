@@ -66,12 +66,12 @@ public sealed partial class JsonProfileStore :
                 else
                 {
                     var inspected = await CvoPackage.Inspect(
-                        archive, cancellation, discoverRequired: true).ConfigureAwait(false);
-                    external = Profile7Portability.ConvertImport(inspected.Content, inspected.Appearance);
+                        archive, cancellation, true).ConfigureAwait(false);
+                    external = Profile7Portability.ConvertImport(inspected.Profile, inspected.Appearance);
                     payloads = [.. inspected.Manifest.Files.Select(static payload =>
-                        new CvoPayload2(payload.Path, payload.Sha256, payload.Length, payload.ContentType))];
+                        new CvoPayload2(payload.Path, payload.Length, payload.Sha256, payload.Required, payload.Path == "profile.json" ? CvoPayloadRole.Profile : CvoPayloadRole.Audio))];
                     var present = archive.Entries.Select(static entry => entry.Path).ToHashSet(StringComparer.Ordinal);
-                    foreach (var payload in payloads.Where(payload => !present.Contains(payload.Path)))
+                    foreach (var payload in payloads.Where(payload => present.Contains(payload.Path)))
                     {
                         using var input = archive.OpenEntry(payload.Path, cancellation);
                         if (Convert.ToHexString(await SHA256.HashDataAsync(input, cancellation).ConfigureAwait(false)) != payload.Sha256)
@@ -93,10 +93,10 @@ public sealed partial class JsonProfileStore :
                 var assets = Assets(external.Content).DistinctBy(static asset => asset.AssetId).ToArray();
                 var ids = assets.ToDictionary(static asset => asset.AssetId!.Value, _ => Guid.NewGuid());
                 var formats = assets.ToDictionary(static asset => asset.AssetId!.Value, static asset => asset.Format);
-                var references = ids.ToDictionary(static pair => pair.Key, pair => new AssetReference(pair.Value, pair.Key, formats[pair.Key]));
+                var references = ids.ToDictionary(static pair => pair.Key, pair => new AssetReference(ManagedAudioPath.For(pair.Value, formats[pair.Key] ?? ManagedAudioFormat.Wav), 1) { OwnerProfileId = owner, AssetId = pair.Value });
                 var content = CopyDocument(external.Content, owner, external.Content.Name, references);
                 var local = external.WithCover(content, null);
-                var audio = payloads.Where(payload => actualPaths.Contains(payload.Path)).ToArray();
+                var audio = payloads.Where(payload => payload.Role == CvoPayloadRole.Audio && actualPaths.Contains(payload.Path)).ToArray();
                 var inventory = audio.Select(payload => new OwnedAsset(
                     ids[OwnedAssetPath.AssetId(payload.Path)], payload.Sha256, payload.Length, false)).ToArray();
                 await files.At(FileStage.PortabilityIdsAllocated, CandidatePath(candidateId)).ConfigureAwait(false);
@@ -105,12 +105,12 @@ public sealed partial class JsonProfileStore :
                     [StoredImportDiagnostic.From(new ImportDiagnostic(ImportIssue.MigrationIncomplete,
                         "Required staging is incomplete; no ordinary registration is permitted.", ImportSeverity.Error))],
                     inventory, null, false, null, false, null,
-                    ProfileVersion: targetVersion == 8 ? 8 : null);
+                    ProfileFormatVersion: targetVersion == 8 ? 8 : null);
                 var write = await WriteCandidate(staged, cancellation, true).ConfigureAwait(false);
-                if (write.Outcome is not CommitOutcome.Succeeded)
+                if (write.Outcome is not CommitOutcome.Committed)
                     return new(PortabilityResultPresentation.Import(new(write.Outcome, null, default, write.Detail), PortabilityResultPresentation.For(write)));
                 var reservation = await AddCandidateMembership(candidateId, cancellation).ConfigureAwait(false);
-                if (reservation.Outcome is not CommitOutcome.Succeeded)
+                if (reservation.Outcome is not CommitOutcome.Committed)
                     return new(PortabilityResultPresentation.Import(new(reservation.Outcome, null, default, reservation.Detail), PortabilityResultPresentation.For(reservation)));
                 indexed = true;
                 for (var index = 0; index < audio.Length; index++)
@@ -143,7 +143,7 @@ public sealed partial class JsonProfileStore :
                     local = local.WithCover(local.Content, descriptor);
                     staged = staged with { Profile = StoredImportCandidate.EncodeProfile(local), CoverAsset = new(assetId, cover.Sha256, cover.Length, false) };
                     write = await WriteCandidate(staged, cancellation, false).ConfigureAwait(false);
-                    if (write.Outcome is not CommitOutcome.Succeeded)
+                    if (write.Outcome is not CommitOutcome.Committed)
                         return new(PortabilityResultPresentation.Import(new(write.Outcome, staged.Public, default, write.Detail), PortabilityResultPresentation.For(write)));
                     using var stream = new MemoryStream(png, writable: false);
                     await CopyCandidateBytes(stream, CandidateCoverPath(candidateId, descriptor), staged.CoverAsset!, cancellation)
@@ -155,7 +155,7 @@ public sealed partial class JsonProfileStore :
                 var final = staged with { Phase = ImportCandidatePhase.Ready,
                     Diagnostics = [.. diagnostics.Select(StoredImportDiagnostic.From)] };
                 write = await WriteCandidate(final, cancellation, false).ConfigureAwait(false);
-                if (write.Outcome is not CommitOutcome.Succeeded)
+                if (write.Outcome is not CommitOutcome.Committed)
                     return new(PortabilityResultPresentation.Import(new(write.Outcome, staged.Public, default, write.Detail), PortabilityResultPresentation.For(write)), omission);
                 transferred = true;
                 return new(new(CommitOutcome.Succeeded, final.Public, diagnostics, null), omission, new ImportSourcePins(pins));
