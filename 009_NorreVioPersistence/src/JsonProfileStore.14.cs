@@ -230,10 +230,10 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     }
     public Task<PortabilityRecoveryResult> ReconcilePortabilityAsync(PortabilityRecoveryEntry entry,
         CancellationToken cancellation = default) =>
-        ReconcilePortabilityCore(entry, false, cancellation);
+        RecoverPortabilityOperationAsync(entry, false, cancellation);
     public Task<PortabilityRecoveryResult> ReconcileProfile8PortabilityAsync(
         PortabilityRecoveryEntry entry, CancellationToken cancellation = default) =>
-        Profile8ApplicationEnabled ? ReconcilePortabilityCore(entry, true, cancellation)
+        Profile8ApplicationEnabled ? RecoverPortabilityOperationAsync(entry, true, cancellation)
             : Task.FromResult(new PortabilityRecoveryResult(CommitOutcome.Blocked,
                 "Profile8 Application composition is not enabled.", null, null, null, null));
     public bool Profile8ApplicationEnabled { get; }

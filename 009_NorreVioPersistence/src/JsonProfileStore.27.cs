@@ -18,14 +18,14 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         {
             string receiptPath = entry.Kind switch
             {
-                PortabilityRecoveryKind.CoverOperation => Path.Combine(files.ProfileDirectory(entry.ProfileId), "cover-operations", entry.OperationId.ToString("N") + ".json"),
-                PortabilityRecoveryKind.Export7 => Export7ReceiptPath(entry.OperationId),
-                PortabilityRecoveryKind.DuplicateProfile => Copy7ReceiptPath(entry.OperationId),
+                PortabilityRecoveryKind.ProfileCover1 => Path.Combine(files.ProfileDirectory(entry.ProfileId), "cover-operations", entry.OperationId.ToString("N") + ".json"),
+                PortabilityRecoveryKind.Profile7Export => Export7ReceiptPath(entry.OperationId),
+                PortabilityRecoveryKind.ProfileDuplicate => Copy7ReceiptPath(entry.OperationId),
                 _ => throw new ArgumentException("Unknown recovery operation.")
             };
             byte[] receipt = await files.ReadBytes(receiptPath, cancellation).ConfigureAwait(false);
             if (CvoPackage.Hash(receipt) != entry.ReceiptSha256) return new(CommitOutcome.Conflict, "Retained operation changed. Refresh before reconciling its exact current receipt.");
-            if (entry.Kind == PortabilityRecoveryKind.CoverOperation)
+            if (entry.Kind == PortabilityRecoveryKind.ProfileCover1)
             {
                 bool currentProfile8 = current8 && ProfileCodecs.IdentifyComplete(await files.ReadBytes(files.ProfilePath(entry.ProfileId), cancellation).ConfigureAwait(false)) == ProfileFormatVersion.Profile8;
                 if (currentProfile8)
@@ -43,10 +43,10 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     ? CommitOutcome.Committed
                     : CommitOutcome.Conflict;
                 return PortabilityResultPresentation.Recovery(
-                    new(coverOutcome, $"{change.Status}: {change.Detail}", CoverChange: change),
+                    new(coverOutcome, $"{change.Status}: {change.Detail}", Cover: change),
                     PresentationText.Text("Cover.Operation.RecoveryDetail", $"{change.Status}: {change.Detail}", change.Status.ToString(), CoverResultPresentation.For(change)));
             }
-            if (entry.Kind == PortabilityRecoveryKind.Export7)
+            if (entry.Kind == PortabilityRecoveryKind.Profile7Export)
             {
                 if (current8)
                 {
@@ -54,12 +54,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     return PortabilityResultPresentation.Recovery(new(export8.Status == Profile8ExportStatus.Written ? CommitOutcome.Committed : export8.Status == Profile8ExportStatus.Unknown ? CommitOutcome.Unknown : CommitOutcome.Conflict, export8.Detail ?? export8.Status.ToString()) { Export8 = export8 }, PortabilityResultPresentation.For(export8) ?? PresentationText.Raw(export8.Status.ToString()));
                 }
                 var export = await RecoverProfile7ExportAsync(entry.OperationId, cancellation).ConfigureAwait(false);
-                return PortabilityResultPresentation.Recovery(new(export.Status == Profile7ExportStatus.Written ? CommitOutcome.Committed : export.Status == Profile7ExportStatus.Unknown ? CommitOutcome.Unknown : CommitOutcome.Conflict, export.Detail ?? export.Status.ToString(), Export7: export), PortabilityResultPresentation.For(export) ?? PresentationText.Raw(export.Status.ToString()));
+                return PortabilityResultPresentation.Recovery(new(export.Status == Profile7ExportStatus.Written ? CommitOutcome.Committed : export.Status == Profile7ExportStatus.Unknown ? CommitOutcome.Unknown : CommitOutcome.Conflict, export.Detail ?? export.Status.ToString(), Export: export), PortabilityResultPresentation.For(export) ?? PresentationText.Raw(export.Status.ToString()));
             }
             byte[] receiptBytes = await files.ReadBytes(receiptPath, cancellation).ConfigureAwait(false);
             var receiptDocument = JsonSerializer.Deserialize<Copy7Receipt>(receiptBytes, CvoPackage.Json);
             var duplicate = current8 && receiptDocument?.PreparedProfile is string p && ProfileCodecs.IdentifyComplete(Convert.FromBase64String(p)) == ProfileFormatVersion.Profile8 ? await RecoverProfile8DuplicateAsync(entry.OperationId, cancellation).ConfigureAwait(false) : await RecoverProfile7DuplicateAsync(entry.OperationId, cancellation).ConfigureAwait(false);
-            return new(duplicate.Outcome, duplicate.Detail ?? duplicate.Outcome.ToString(), Profile7: duplicate.Profile7, DuplicateWrite: duplicate with { DestinationProfileId = entry.OperationId }) { Profile8 = duplicate.Profile8 };
+            return new(duplicate.Outcome, duplicate.Detail ?? duplicate.Outcome.ToString(), Profile: duplicate.Profile7, Duplicate: duplicate with { DestinationProfileId = entry.OperationId }) { Profile8 = duplicate.Profile8 };
         }
         catch (Exception exception) when (exception is not OutOfMemoryException) { return PortabilityResultPresentation.Recovery(new(CommitOutcome.Conflict, exception.Message), ExceptionPresentation.For(exception)); }
     }

@@ -68,7 +68,7 @@ public Task<NorreVio.Core.Contracts.ProfileExportWrite> ExportAsync(ProfileDocum
     => ExportCoreAsync(source,null,destination,overwrite,approveSource,progress,cancellation);
 public Task<NorreVio.Core.Contracts.ProfileExportWrite> ExportAsync(Profile6Document source,string destination,bool overwrite,Func<bool>? approveSource,IProgress<NorreVio.Core.Contracts.ProfilePortabilityProgress>? progress=null,CancellationToken cancellation=default)
 {
-    if (!Profile6PortabilityEnabled) return Task.FromResult(NorreVio.Core.Contracts.PortabilityResultPresentation.Export(new NorreVio.Core.Contracts.ProfileExportWrite(NorreVio.Core.Contracts.CommitOutcome.Unresolved,null,"Profile6 portability composition is not enabled."),"ProfileCopy.Profile6Disabled"));
+    if (!Profile6PortabilityEnabled) return Task.FromResult(NorreVio.Core.Contracts.PortabilityResultPresentation.Export(new NorreVio.Core.Contracts.ProfileExportWrite(NorreVio.Core.Contracts.CommitOutcome.Failed,null,"Profile6 portability composition is not enabled."),"ProfileCopy.Profile6Disabled"));
     return ExportCoreAsync(source.Content,source.Appearance,destination,overwrite,approveSource,progress,cancellation);
 }
 private static byte[] CanonicalExport7Receipt(Export7Receipt receipt)
