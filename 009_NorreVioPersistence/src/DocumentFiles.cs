@@ -270,6 +270,9 @@ internal sealed class DocumentFiles
             throw new IOException("The exported copy differs from its source: " + destination);
     }
 
+    /// <summary>Runs one file action of a caller through the file layer.</summary>
+    internal Task InvokeAsync(Func<Task> action) => action();
+
     internal static async Task<bool> EqualBytes(Stream input, byte[] expected)
     {
         if (input.CanSeek)

@@ -113,7 +113,7 @@ public sealed partial class JsonProfileStore
             string? registryFailure = await InitializeRegistry(cancellation).ConfigureAwait(false);
             if (registryFailure != null) return (null, new ProfileCopyDiagnostic(ProfileCopyIssue.RecoveryBlocked, registryFailure));
             byte[] original = await files.ReadBytes(files.ProfilePath(source.Id), cancellation).ConfigureAwait(false);
-            ProfileFormatVersion expected = appearance == null ? ProfileFormatVersion.V5 : ProfileFormatVersion.V6;
+            ProfileFormatVersion expected = appearance == null ? ProfileFormatVersion.Profile5 : ProfileFormatVersion.Profile6;
             // The stored format must equal the requested version, so a stored Profile6 cannot be
             // copied as Profile5 content only.
             if (ProfileCodecs.Identify(original) != expected)
@@ -194,8 +194,8 @@ public sealed partial class JsonProfileStore
     }
 
     /// <summary>
-    /// Builds the copy with a new id, revision 1 and the given name, and remaps every PlayAudio
-    /// page action and independent slot asset through the map keyed by the old asset id. A
+    /// Builds the copy with a new id, revision 1 and the given name, and remaps every variant asset
+    /// of the pages' and independent slots through the map keyed by the old asset id. A
     /// referenced id missing from the map throws KeyNotFoundException.
     /// </summary>
     private static ProfileDocument CopyDocument(
@@ -209,20 +209,12 @@ public sealed partial class JsonProfileStore
             Pages = source.Pages.Select(page => page with
             {
                 Slots = page.Slots.Select(slot => CopySlot(slot, assets)).ToImmutableArray(),
-                OpenAction = page.OpenAction?.Command.Type == ActionType.PlayAudio
-                    ? page.OpenAction with
-                    { Command = page.OpenAction.Command with
-                      {
-                          AssetId = assets[page.OpenAction.Command.AssetId!.Value].AssetId,
-                          AssetName = assets[page.OpenAction.Command.AssetId.Value].AssetName
-                      } }
-                    : page.OpenAction
             }).ToImmutableArray(),
-            IndependentSlots = source.IndependentSlots.Select(slot => slot.Asset == null
-                ? slot
-                : slot with { Asset = assets[slot.Asset.AssetId!.Value] }).ToImmutableArray()
+            IndependentSlots = source.IndependentSlots.Select(slot => slot with { Slot = CopySlot(slot.Slot, assets) }).ToImmutableArray()
         };
     }
+    private static SlotDocument CopySlot(SlotDocument slot, Dictionary<Guid, AssetReference> assets) =>
+        slot with { Variants = slot.Variants.Select(v => v with { Asset = assets[v.Asset.AssetId!.Value] }).ToImmutableArray() };
     /// <summary>
     /// Deletes the profile file and then each staged file, but only after confirming its recorded
     /// length and hash; a mismatch throws, which stops the remaining deletions. Directory removal
