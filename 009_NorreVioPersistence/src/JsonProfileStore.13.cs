@@ -22,6 +22,36 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         var ordered = false; var targetEntered = false; var receiptObserved = false; var historicalObserved = false; var mainEstablished = false;
         byte[]? source = null, receipt = null, historical = null; Profile6Document? source6 = null; ProfileRegistration? owner = null; string? warning = null;
         var path = files.ProfilePath(profileId); var receiptPath = Profile7MigrationReceiptPath(profileId);
+        async Task<Profile7MigrationResult> Fail(Profile7MigrationStatus status, ProfileMigrationIssue issue, string detail)
+        {
+            SafeProfile6Inspection? safe = null;
+            if (!targetEntered && source is not null && source6 is not null && owner is not null)
+            {
+                try
+                {
+                    var current = await MigrationOptional(receiptPath).ConfigureAwait(false);
+                    if (current is null ? receiptObserved : receipt is null || !current.AsSpan().SequenceEqual(receipt)) throw new IOException("Receipt2 currentness changed.");
+                    if (current is not null)
+                    {
+                        var evidence = Profile7MigrationReceiptCodec.Decode(current, profileId);
+                        if (evidence.Receipt.Phase != "Prepared" || !evidence.Source.AsSpan().SequenceEqual(source)) throw new IOException("Receipt2 does not identify safe original6.");
+                    }
+                    await Migration7VerifyCurrent(profileId, source, source6.Content, owner, current!, historical!, false).ConfigureAwait(false);
+                    safe = new SafeProfile6Inspection(source6.Content, source6.Appearance, MigrationReceiptCodec.Hash(source), current is not null);
+                }
+                catch (MigrationFailure inspectionFailure)
+                {
+                    status = MapMigrationStatus(inspectionFailure.Status);
+                    issue = inspectionFailure.Issue;
+                    detail = JoinDetail(detail, "No safe current Profile6 inspection: " + inspectionFailure.Message);
+                }
+                catch (Exception inspectionFailure) when (inspectionFailure is not OutOfMemoryException)
+                {
+                    detail = JoinDetail(detail, "No safe current Profile6 inspection: " + inspectionFailure.Message);
+                }
+            }
+            return new(status, null, issue, detail, warning, safe, null);
+        }
         try
         {
             if (!alreadyOrdered) { await order.WaitAsync(cancellation).ConfigureAwait(false); ordered = true; }
@@ -89,7 +119,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     await files.At(FileStage.MigrationSourceCaptured, path).ConfigureAwait(false);
                     evidence = Profile7MigrationReceiptCodec.Create(source!, profileId, owner!); cancellation.ThrowIfCancellationRequested();
                     receipt = Profile7MigrationReceiptCodec.Encode(evidence.Receipt);
-                    var capture = await files.Write(receiptPath, 2, _ => false, () => receipt!, cancellation, null, true, () => false, () => Migration7Publication(profileId, null, null, source!)).ConfigureAwait(false);
+                    var capture = await files.Write(receiptPath, 2, _ => false, () => receipt!, cancellation, null, true, () => Migration7Approve(profileId, source!, content, owner!, null!, historical!), () => Migration7Publication(profileId, null, null, source!)).ConfigureAwait(false);
                     warning = JoinDetail(warning, capture.Detail);
                     if (capture.Outcome != CommitOutcome.Committed) return await Fail(capture.Outcome == CommitOutcome.Unknown ? Profile7MigrationStatus.MigrationRequired : Profile7MigrationStatus.RecoveryRequired, MigrationIssue(capture.Detail), "Prepared2 capture was not confirmed; target replacement was not entered. " + capture.Detail).ConfigureAwait(false);
                 }
@@ -99,7 +129,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 if (current is null)
                 {
                     cancellation.ThrowIfCancellationRequested();
-                    var write = await files.Write(path, 7, _ => false, () => evidence.Target, cancellation, 6, false, () => false, () => Migration7Publication(profileId, null, null, source!), afterMove: () => Migration7Approve(profileId, source!, source6!.Content, owner!, receipt!, null, null)).ConfigureAwait(false);
+                    var write = await files.Write(path, 7, bytes => bytes.AsSpan().SequenceEqual(evidence.Source), () => evidence.Target, cancellation, 6, false, () => Migration7Approve(profileId, evidence.Source, content, owner!, receipt!, historical!), () => Migration7Publication(profileId, null, null, source!)).ConfigureAwait(false);
                     warning = JoinDetail(warning, write.Detail);
                     byte[]? rearmed;
                     try { await files.At(FileStage.MigrationTargetReopen, path).ConfigureAwait(false); rearmed = await MigrationOptional(path).ConfigureAwait(false); }
@@ -112,7 +142,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 else { targetEntered = true; }
                 await Migration7VerifyCurrent(profileId, evidence.Target, current.Content, owner!, receipt!, historical, true).ConfigureAwait(false);
                 var verified = Profile7MigrationReceiptCodec.Encode(evidence.Receipt with { Phase = "Verified" });
-                var acknowledgment = await files.Write(receiptPath, 2, _ => false, () => verified, CancellationToken.None, null, false, () => false, () => Migration7Publication(profileId, null, null, evidence.Target)).ConfigureAwait(false);
+                var acknowledgment = await files.Write(receiptPath, 2, bytes => bytes.AsSpan().SequenceEqual(receipt!), () => verified, CancellationToken.None, null, false, () => Migration7Approve(profileId, evidence.Target, current.Content, owner!, receipt!, historical!), () => Migration7Publication(profileId, historical, null, evidence.Target)).ConfigureAwait(false);
                 warning = JoinDetail(warning, acknowledgment.Detail);
                 try { await files.At(FileStage.MigrationVerifiedReopen, receiptPath).ConfigureAwait(false); await Migration7RequireBytes(receiptPath, verified).ConfigureAwait(false); Profile7MigrationReceiptCodec.Decode(verified, profileId); }
                 catch (Exception exception) when (exception is not OutOfMemoryException) { return new(Profile7MigrationStatus.MigrationRequired, null, MigrationIssue(exception), "Verified2 acknowledgement is not proven; reconcile this same transaction. " + acknowledgment.Detail + " " + exception.Message); }

@@ -14,8 +14,8 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     {
         internal bool Approve(bool includeCover, bool retainRegistry = true)
         {
-            using var registryDirectory = new WindowsFiles.DirectoryPins(wd.files.RegistryPath, false);
-            var registrationStream = WindowsFiles.OpenRead(wd.files.RegistryPath, false);
+            using var registryDirectory = new WindowsFiles.DirectoryPins(store.files.RegistryPath, false);
+            var registrationStream = WindowsFiles.OpenRead(store.files.RegistryPath, false);
             using var registrationProof = new MemoryStream();
             try
             {
@@ -27,21 +27,21 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 else registrationStream.Dispose();
             }
             var owner = RegistryRepresentation.Decode(registrationProof.ToArray()).Profiles
-                .SingleOrDefault(p => p.Id == we.Content.Id);
+                .SingleOrDefault(p => p.Id == source.Content.Id);
             if (owner is null || owner.State is not RegistrationState.Active
-                || wg.Values.Any(a => !owner.Assets.Any(b => b == a && !b.Retiring))) return false;
-            if (includeCover && we.Cover is ProfileCoverReference cover
+                || inventory.Values.Any(a => !owner.Assets.Any(b => b == a && !b.Retiring))) return false;
+            if (includeCover && source.Cover is ProfileCoverReference cover
                 && !CoverMatches(owner.Assets.FirstOrDefault(a => a.Id == cover.AssetId), cover, false)) return false;
-            pins.Add(new WindowsFiles.DirectoryPins(wd.files.ProfilePath(we.Content.Id), false));
-            var profileStream = WindowsFiles.OpenRead(wd.files.ProfilePath(we.Content.Id), false);
+            pins.Add(new WindowsFiles.DirectoryPins(store.files.ProfilePath(source.Content.Id), false));
+            var profileStream = WindowsFiles.OpenRead(store.files.ProfilePath(source.Content.Id), false);
             pins.Add(profileStream);
             using var profileProof = new MemoryStream();
             profileStream.CopyTo(profileProof);
             var bytes = profileProof.ToArray();
-            if (wh is not null)
-                foreach (var guard in wh)
+            if (migration is not null)
+                foreach (var guard in migration)
                 {
-                    var observed = wd.MigrationOptional(guard.Key).GetAwaiter().GetResult();
+                    var observed = store.MigrationOptional(guard.Key).GetAwaiter().GetResult();
                     if ((guard.Value is null) != (observed is null)
                         || guard.Value is not null && !observed!.AsSpan().SequenceEqual(guard.Value)) return false;
                     if (guard.Value is not null)
@@ -51,8 +51,8 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                         if (!DocumentFiles.EqualBytes(guardStream, guard.Value).GetAwaiter().GetResult()) return false;
                     }
                 }
-            return bytes.AsSpan().SequenceEqual(wf)
-                || bytes.AsSpan().SequenceEqual(CompleteProfilePortability.Encode(we, false));
+            return bytes.AsSpan().SequenceEqual(original)
+                || bytes.AsSpan().SequenceEqual(CompleteProfilePortability.Encode(source, false));
         }
 
         public void Dispose()

@@ -15,6 +15,14 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
 {
     private sealed partial class at
     {
+        public JsonProfileStore agt = null!;
+        public Guid profileId;
+        public bool targetEntered, receiptObserved;
+        public byte[]? source, receipt, historical;
+        public Profile6Document? source6;
+        public ProfileRegistration? owner;
+        public string receiptPath = "";
+        public string? warning;
         public async Task<Profile7MigrationResult> ah(Profile7MigrationStatus status, string detail, ProfileMigrationIssue issue = ProfileMigrationIssue.None)
         {
             SafeProfile6Inspection? safe = null;
