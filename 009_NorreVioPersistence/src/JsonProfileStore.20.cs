@@ -453,7 +453,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         private IDisposable? retained;
 
         public LeasedReadStream(Stream stream, IDisposable lease,
-            IDisposable directories, IDisposable? candidateRead)
+            IDisposable directories, IDisposable? candidateRead = null)
         {
             this.stream = stream;
             this.directories = directories;
