@@ -23,7 +23,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (source.FormatVersion == 8)
             {
                 migration = await RegisteredProfile8MigrationCore(source.Content.Id, false, cancellation, null, true).ConfigureAwait(false);
-                if (migration.Status != Profile8MigrationStatus.Verified)
+                if (migration.Status != Profile8MigrationStatus.Current)
                 {
                     return (null, ProfileCopyPresentation.Diagnostic("ProfileCopy.MigrationRequired", ProfileCopyIssue.SourceChanged, "Official migration must be verified before complete8 copy: " + migration.Status.ToString(), null, null, null, null, migration.Status.ToString()));
                 }

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using System.Text.Json;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 
@@ -29,5 +30,205 @@ public sealed partial class JsonProfileStore
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// Inspects, and with <paramref name="migrate"/> performs, the official Profile7-to-Profile8 migration of a
+    /// registered profile: Receipt3 captures the exact source7 before the target replaces it and is acknowledged as
+    /// Verified once the reopened target is proven. With <paramref name="preserveRecoveryMarker"/> the caller already
+    /// holds the profile's operation order.
+    /// </summary>
+    private async Task<Profile8MigrationResult> RegisteredProfile8MigrationCore(Guid id, bool migrate, CancellationToken cancellation,
+        string? expectedSourceSha256 = null, bool preserveRecoveryMarker = false)
+    {
+        if (id == Guid.Empty) return new(Profile8MigrationStatus.Ambiguous, null, ProfileMigrationIssue.None, "Registered Profile identity required.");
+        var order = ProfileOperation(id);
+        var ordered = false; var targetEntered = false; var receiptObserved = false;
+        byte[]? source = null, receipt = null, receipt2 = null, receipt1 = null; Profile7Document? source7 = null; ProfileRegistration? owner = null; string? warning = null;
+        Dictionary<Guid, byte[]> coverPins = [];
+        var path = files.ProfilePath(id); var receiptPath = Profile8MigrationReceiptPath(id);
+        async Task<Profile8MigrationResult> Fail(Profile8MigrationStatus status, ProfileMigrationIssue issue, string detail)
+        {
+            SafeProfile7Inspection? safe = null;
+            if (!targetEntered && source is not null && source7 is not null && owner is not null)
+            {
+                try
+                {
+                    var current = await MigrationOptional(receiptPath).ConfigureAwait(false);
+                    if (current is not null)
+                    {
+                        var evidence = Profile8MigrationReceiptCodec.Decode(current, id);
+                        if (receipt is null || !current.AsSpan().SequenceEqual(receipt) || evidence.Receipt.Phase != "Prepared" || !evidence.Source.AsSpan().SequenceEqual(source))
+                            throw new IOException("Receipt3 does not identify the exact safe original7.");
+                    }
+                    else if (receiptObserved && receipt is not null) throw new IOException("Consumed Receipt3 disappeared.");
+                    using (await Migration8Publication(id, current!, receipt2, receipt1, source).ConfigureAwait(false))
+                    {
+                        Migration8Approve(id, source, source7.Content, owner, current, receipt2, receipt1);
+                        safe = new SafeProfile7Inspection(source7, Hash7(source), current is not null);
+                    }
+                }
+                catch (Exception inspectionFailure) when (inspectionFailure is not OutOfMemoryException)
+                {
+                    detail = JoinDetail(detail, "Safe7 unavailable: " + inspectionFailure.Message)!;
+                }
+            }
+            return new(status, null, issue, detail, warning, safe, null);
+        }
+        bool Approve(byte[] main, ProfileDocument content, byte[]? expectedReceipt)
+        {
+            var receipts = ReadCoverReceipts(id).GetAwaiter().GetResult();
+            if (receipts.Count != coverPins.Count || receipts.Any(r => !coverPins.TryGetValue(r.OperationId, out var pinned) || !CoverReceiptCodec.Encode(r).AsSpan().SequenceEqual(pinned)))
+                throw new IOException("Consumed cover operation authority changed during migration.");
+            return Migration8Approve(id, main, content, owner!, expectedReceipt, receipt2, receipt1);
+        }
+        try
+        {
+            if (!preserveRecoveryMarker) { await order.WaitAsync(cancellation).ConfigureAwait(false); ordered = true; }
+            owner = await MigrationOwner(id, null, null, cancellation).ConfigureAwait(false);
+            files.CheckPath(path); files.CheckPath(receiptPath);
+            using (new WindowsFiles.DirectoryPins(path, false))
+            {
+                receipt = await MigrationOptional(receiptPath, cancellation).ConfigureAwait(false); receiptObserved = receipt is not null;
+                Profile8MigrationEvidence? evidence = null;
+                if (receipt is not null)
+                    try { evidence = Profile8MigrationReceiptCodec.Decode(receipt, id); }
+                    catch (Exception exception) when (exception is JsonException or NotSupportedException or FormatException)
+                    { return new(Profile8MigrationStatus.BlockedCorrupt, null, ProfileMigrationIssue.InvalidReceipt, exception.Message); }
+                receipt2 = await MigrationOptional(Profile7MigrationReceiptPath(id), cancellation).ConfigureAwait(false);
+                receipt1 = await MigrationOptional(MigrationReceiptPath(id), cancellation).ConfigureAwait(false);
+                Profile7MigrationEvidence? old2; MigrationEvidence? old1;
+                try
+                {
+                    old2 = receipt2 is null ? null : Profile7MigrationReceiptCodec.Decode(receipt2, id);
+                    old1 = receipt1 is null ? null : MigrationReceiptCodec.Decode(receipt1, id);
+                }
+                catch (Exception exception) when (exception is JsonException or NotSupportedException or FormatException)
+                { return new(Profile8MigrationStatus.BlockedCorrupt, null, ProfileMigrationIssue.InvalidReceipt, "Historical receipt is invalid: " + exception.Message); }
+                var main = await MigrationOptional(path, cancellation).ConfigureAwait(false);
+                if (main is null) return new(Profile8MigrationStatus.BlockedUnresolved, null, ProfileMigrationIssue.MissingRequiredAsset, "Registered main is missing; retained sources are not restore authority.");
+                if (expectedSourceSha256 is not null && !string.Equals(MigrationReceiptCodec.Hash(main), expectedSourceSha256, StringComparison.OrdinalIgnoreCase))
+                    return new(Profile8MigrationStatus.Conflicted, null, ProfileMigrationIssue.None, "Registered source changed since the captured edit intention; no migration mutation was entered.");
+                if (evidence is null && ProfileCodecs.IdentifyComplete(main) is ProfileFormatVersion.Profile5 or ProfileFormatVersion.Profile6)
+                {
+                    if (!migrate) return new(Profile8MigrationStatus.BlockedMigratableCorpus, null, ProfileMigrationIssue.None, "Historical Profile5/6 requires the explicit Profile7 migration first.");
+                    var first = await RegisteredProfile7MigrationCore(id, true, cancellation, expectedSourceSha256, true).ConfigureAwait(false);
+                    if (!first.Success) return new(Profile8MigrationStatus.MigrationFailed, null, first.Issue, "Historical migration to Profile7 is unresolved. " + first.Detail, first.CleanupWarning);
+                    warning = first.CleanupWarning;
+                    receipt2 = await MigrationOptional(Profile7MigrationReceiptPath(id)).ConfigureAwait(false);
+                    receipt1 = await MigrationOptional(MigrationReceiptPath(id)).ConfigureAwait(false);
+                    old2 = receipt2 is null ? null : Profile7MigrationReceiptCodec.Decode(receipt2, id);
+                    old1 = receipt1 is null ? null : MigrationReceiptCodec.Decode(receipt1, id);
+                    main = await files.ReadBytes(path).ConfigureAwait(false);
+                }
+                Profile8Document? current = null;
+                if (evidence is not null)
+                {
+                    Migration8History(id, old2, old1, evidence.Source);
+                    if (main.AsSpan().SequenceEqual(evidence.Target)) current = evidence.Document;
+                    else if (evidence.Receipt.Phase == "Prepared")
+                    {
+                        if (!main.AsSpan().SequenceEqual(evidence.Source))
+                            return new(Profile8MigrationStatus.BlockedCorrupt, null, ProfileMigrationIssue.None, "Prepared3 matches neither exact source7 nor target8; current bytes preserved.");
+                        source = evidence.Source; source7 = Profile7Codec.Decode(source);
+                    }
+                    else
+                    {
+                        current = Profile8Codec.Decode(main);
+                        if (current.Content.Id != id || current.Content.Revision <= evidence.Receipt.TargetRevision)
+                            return new(Profile8MigrationStatus.BlockedCorrupt, null, ProfileMigrationIssue.None, "Verified3 requires exact target8 or a legitimate strictly newer owned Profile8.");
+                    }
+                    if ((current is null || current.Content.Revision == evidence.Receipt.TargetRevision) &&
+                        Profile7MigrationReceiptCodec.ConsumedOwnerHash(owner, evidence.Document.Content) != evidence.Receipt.SourceOwnerSha256)
+                        return new(Profile8MigrationStatus.Conflicted, null, ProfileMigrationIssue.DuplicateForbidden, "Receipt3 registered ownership changed; authority cannot transfer to a new inventory.");
+                }
+                else if (ProfileCodecs.IdentifyComplete(main) == ProfileFormatVersion.Profile8)
+                {
+                    if (receipt2 is not null || receipt1 is not null)
+                        return new(Profile8MigrationStatus.BlockedInvalidLineage, null, ProfileMigrationIssue.InvalidReceipt, "Historical receipts require exact Receipt3 lineage.");
+                    current = Profile8Codec.Decode(main);
+                }
+                else { source7 = Profile7Codec.Decode(main); source = main; Migration8History(id, old2, old1, source); }
+                var content = current?.Content ?? source7!.Content;
+                await Migration7CheckOwner(id, content, owner, cancellation).ConfigureAwait(false);
+                coverPins = (await ReadCoverReceipts(id).ConfigureAwait(false)).ToDictionary(r => r.OperationId, CoverReceiptCodec.Encode);
+                await files.At(FileStage.MigrationRegistryVerified, path).ConfigureAwait(false);
+                if (current is not null && (evidence is null || evidence.Receipt.Phase == "Verified"))
+                {
+                    await files.At(FileStage.MigrationBeforeResult, path).ConfigureAwait(false);
+                    await Migration8VerifyCurrent(id, main, current.Content, owner, receipt!, receipt2, receipt1).ConfigureAwait(false);
+                    return new(Profile8MigrationStatus.Current, current, ProfileMigrationIssue.None, null, warning, null, MigrationReceiptCodec.Hash(main));
+                }
+                if (!migrate) return await Fail(Profile8MigrationStatus.BlockedMigratableCorpus, ProfileMigrationIssue.None, "Explicit migration/reconciliation is required; inspection does not publish a successor.").ConfigureAwait(false);
+                if (evidence is null)
+                {
+                    await files.At(FileStage.MigrationSourceCaptured, path).ConfigureAwait(false);
+                    evidence = Profile8MigrationReceiptCodec.Create(source!, id, owner); cancellation.ThrowIfCancellationRequested();
+                    receipt = Profile8MigrationReceiptCodec.Encode(evidence.Receipt);
+                    var capture = await files.Write(receiptPath, Profile8MigrationReceiptCodec.Version, _ => false, () => receipt!, cancellation, null, true,
+                        () => Approve(source!, content, null), () => Migration8Publication(id, null!, receipt2, receipt1, source!)).ConfigureAwait(false);
+                    warning = JoinDetail(warning, capture.Detail);
+                    if (capture.Outcome != CommitOutcome.Committed)
+                        return await Fail(Profile8MigrationStatus.MigrationFailed, MigrationIssue(capture.Detail), "Prepared3 capture was not confirmed; target replacement was not entered. " + capture.Detail).ConfigureAwait(false);
+                }
+                await files.At(FileStage.MigrationReceiptReopen, receiptPath).ConfigureAwait(false);
+                await Migration7RequireBytes(receiptPath, receipt).ConfigureAwait(false);
+                receiptObserved = true;
+                if (current is null)
+                {
+                    cancellation.ThrowIfCancellationRequested();
+                    targetEntered = true;
+                    var write = await files.Write(path, 8, bytes => bytes.AsSpan().SequenceEqual(evidence.Source), () => evidence.Target, cancellation, 7, false,
+                        () => Approve(evidence.Source, content, receipt), () => Migration8Publication(id, receipt!, receipt2, receipt1, null!)).ConfigureAwait(false);
+                    warning = JoinDetail(warning, write.Detail);
+                    byte[]? rearmed;
+                    try { await files.At(FileStage.MigrationTargetReopen, path).ConfigureAwait(false); rearmed = await MigrationOptional(path).ConfigureAwait(false); }
+                    catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or OperationCanceledException)
+                    { return new(Profile8MigrationStatus.BlockedUnresolved, null, MigrationIssue(exception), "Target reopen unavailable: " + exception.Message); }
+                    if (rearmed is null) return new(Profile8MigrationStatus.BlockedUnresolved, null, ProfileMigrationIssue.None, "Main missing after publication attempt; retain every receipt.");
+                    if (rearmed.AsSpan().SequenceEqual(evidence.Source))
+                    {
+                        targetEntered = false;
+                        return await Fail(Profile8MigrationStatus.MigrationFailed, MigrationIssue(write.Detail), "Exact original7 remains current; Prepared3 retained. " + write.Detail).ConfigureAwait(false);
+                    }
+                    if (!rearmed.AsSpan().SequenceEqual(evidence.Target))
+                        return new(Profile8MigrationStatus.BlockedCorrupt, null, ProfileMigrationIssue.None, "Main is neither exact source7 nor target8 after publication; no restore is authorized. " + write.Detail);
+                    current = Profile8Codec.Decode(rearmed);
+                }
+                await Migration8VerifyCurrent(id, evidence.Target, current.Content, owner, receipt!, receipt2, receipt1).ConfigureAwait(false);
+                var verified = Profile8MigrationReceiptCodec.Encode(evidence.Receipt with { Phase = "Verified" });
+                var acknowledgment = await files.Write(receiptPath, Profile8MigrationReceiptCodec.Version, bytes => bytes.AsSpan().SequenceEqual(receipt), () => verified,
+                    CancellationToken.None, null, false, () => Approve(evidence.Target, current.Content, receipt),
+                    () => Migration8Publication(id, null!, receipt2, receipt1, evidence.Target)).ConfigureAwait(false);
+                warning = JoinDetail(warning, acknowledgment.Detail);
+                try
+                {
+                    await files.At(FileStage.MigrationVerifiedReopen, receiptPath).ConfigureAwait(false);
+                    await Migration7RequireBytes(receiptPath, verified).ConfigureAwait(false);
+                    Profile8MigrationReceiptCodec.Decode(verified, id);
+                }
+                catch (Exception exception) when (exception is not OutOfMemoryException)
+                {
+                    return new(Profile8MigrationStatus.MigrationFailed, null, MigrationIssue(exception),
+                        "Verified3 acknowledgement is not proven; reconcile this same transaction. " + acknowledgment.Detail + " " + exception.Message);
+                }
+                await files.At(FileStage.MigrationBeforeResult, path).ConfigureAwait(false);
+                await Migration8VerifyCurrent(id, evidence.Target, current.Content, owner, verified, receipt2, receipt1).ConfigureAwait(false);
+                return new(Profile8MigrationStatus.Migrated, current, ProfileMigrationIssue.None, null, warning, null, MigrationReceiptCodec.Hash(evidence.Target));
+            }
+        }
+        catch (MigrationFailure exception)
+        {
+            return new(Enum.TryParse<Profile8MigrationStatus>(exception.Status.ToString(), out var status) ? status : Profile8MigrationStatus.MigrationFailed,
+                null, exception.Issue, exception.Message);
+        }
+        catch (NotSupportedException exception) { return new(Profile8MigrationStatus.BlockedNewerVersion, null, ProfileMigrationIssue.None, exception.Message); }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException or FormatException)
+        { return new(targetEntered || receiptObserved ? Profile8MigrationStatus.BlockedCorrupt : Profile8MigrationStatus.InvalidSource, null, ProfileMigrationIssue.None, exception.Message); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or OperationCanceledException)
+        {
+            return await Fail(targetEntered ? Profile8MigrationStatus.BlockedUnresolved : Profile8MigrationStatus.StorageError, MigrationIssue(exception), exception.Message).ConfigureAwait(false);
+        }
+        finally { if (ordered) order.Release(); }
     }
 }

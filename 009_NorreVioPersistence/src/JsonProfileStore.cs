@@ -28,7 +28,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
 
         var result = await RegisteredProfile8MigrationCore(owner, false, cancellation, preserveRecoveryMarker: true).ConfigureAwait(false);
-        if (result.Status != Profile8MigrationStatus.VerifiedCurrent)
+        if (result.Status != Profile8MigrationStatus.Current)
             throw ExceptionPresentation.Attach(new IOException("Official Profile8 migration must be verified before cover mutation: " + result.Status + ". " + result.Detail),
                 PresentationText.Text("Cover.Operation.MigrationRequired", "Official Profile8 migration must be verified before cover mutation: " + result.Status + ". " + result.Detail, result.Status.ToString(), result.Detail));
     }
