@@ -91,7 +91,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (previous.Content.Revision == content.Revision && !original.SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new(CommitOutcome.AcknowledgedFalse, "Equal Profile8 revision has conflicting bytes; current bytes retained."), "Persistence.ProfileWrite.EqualRevision", "8");
             AssertProfile8Target(path, content);
-            var write = await files.Write(path, 8, source => source.SequenceEqual(encoded), () => { AssertProfile8Target(path, content); return encoded; }, cancellation, null, false, () => { AssertProfile8Target(path, content); return true; }, () => RegisterMigrationQuotaMutation(7, path, new(original), new(encoded), () => MigrationOwnerLocked(content.Id, content, null), MigrationRegistryPreparation)).ConfigureAwait(false);
+            var write = await files.Write(path, 8, source => source.SequenceEqual(original), () => { AssertProfile8Target(path, content); return encoded; }, cancellation, null, false, () => { AssertProfile8Target(path, content); return true; }, () => Migration7Publication(content.Id, null, null, null)).ConfigureAwait(false);
             outcome = write.Outcome;
             if (outcome == CommitOutcome.AcknowledgedFalse) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = targetHash }, PortabilityResultPresentation.For(write));
             using (await Migration7Publication(content.Id, null, null, encoded).ConfigureAwait(false))

@@ -231,4 +231,13 @@ public sealed partial class JsonProfileStore
         }
         finally { if (ordered) order.Release(); }
     }
+
+    /// <summary>Requires that a Profile8 write still targets the registered document of an active owner of this content.</summary>
+    private void AssertProfile8Target(string path, ProfileDocument content)
+    {
+        files.CheckPath(path);
+        if (!string.Equals(Path.GetFullPath(path), Path.GetFullPath(files.ProfilePath(content.Id)), StringComparison.Ordinal))
+            throw new IOException("A Profile8 write must target its own registered document.");
+        MigrationOwnerLocked(content.Id, content, null);
+    }
 }
