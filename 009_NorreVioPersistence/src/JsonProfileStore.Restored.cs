@@ -240,4 +240,101 @@ public sealed partial class JsonProfileStore
             throw new IOException("A Profile8 write must target its own registered document.");
         MigrationOwnerLocked(content.Id, content, null);
     }
+
+    /// <summary>
+    /// Copies an audio file into a registered profile as a new managed asset of the given format: the bytes are
+    /// staged in a flushed temporary file, published under the asset's canonical name and then added to the
+    /// profile's owned inventory in the registry.
+    /// </summary>
+    public async Task<ManagedAssetCopy> CopyAsync(Guid profileId, string sourceAbsolutePath, ManagedAudioFormat format,
+        CancellationToken cancellation = default)
+    {
+        if (!Path.IsPathFullyQualified(sourceAbsolutePath) || !Enum.IsDefined(format))
+            return new ManagedAssetCopy(CommitOutcome.NotCommitted, null, "An absolute source path and a managed audio format are required.");
+        var order = ProfileOperation(profileId);
+        var ordered = false;
+        string? target = null;
+        var published = false;
+        try
+        {
+            await order.WaitAsync(cancellation).ConfigureAwait(false);
+            ordered = true;
+            await registryGate.WaitAsync(cancellation).ConfigureAwait(false);
+            try
+            {
+                var failure = await InitializeRegistry(cancellation).ConfigureAwait(false);
+                if (failure is not null) return new ManagedAssetCopy(CommitOutcome.NotCommitted, null, failure);
+                if (!registry.TryGetValue(profileId, out var owner) || owner.State != RegistrationState.Active)
+                    return new ManagedAssetCopy(CommitOutcome.NotCommitted, null, "Audio can be copied only into an active registered Profile.");
+            }
+            finally { registryGate.Release(); }
+            var assetId = Guid.NewGuid();
+            target = Path.Combine(files.ProfileDirectory(profileId), "audio", ManagedAudioPath.FileName(assetId, format));
+            files.CheckPath(target);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            var temporary = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            long length = 0;
+            string sha256;
+            try
+            {
+                await files.At(FileStage.BeforeAssetCopy, target).ConfigureAwait(false);
+                await using (var input = new FileStream(sourceAbsolutePath, FileMode.Open, FileAccess.Read, FileShare.Read, ExportPresentationBudget, FileOptions.Asynchronous))
+                await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, ExportPresentationBudget, FileOptions.Asynchronous))
+                using (var digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+                {
+                    var buffer = new byte[ExportPresentationBudget];
+                    int count;
+                    while ((count = await input.ReadAsync(buffer, cancellation).ConfigureAwait(false)) > 0)
+                    {
+                        length = checked(length + count);
+                        if (length > 64L * 1024 * 1024) throw new IOException("Managed audio exceeds the 64 MiB asset ceiling.");
+                        digest.AppendData(buffer, 0, count);
+                        await output.WriteAsync(buffer.AsMemory(0, count), cancellation).ConfigureAwait(false);
+                        await files.At(FileStage.AssetChunkWritten, target).ConfigureAwait(false);
+                    }
+                    sha256 = Convert.ToHexString(digest.GetHashAndReset());
+                    await files.At(FileStage.BeforeFlush, target).ConfigureAwait(false);
+                    output.Flush(true);
+                }
+                await files.At(FileStage.BeforeAssetPublish, target).ConfigureAwait(false);
+                using (new WindowsFiles.DirectoryPins(target, false)) File.Move(temporary, target, false);
+                published = true;
+            }
+            finally
+            {
+                if (File.Exists(temporary)) File.Delete(temporary);
+            }
+            var asset = new OwnedAsset(assetId, sha256, length, false, OwnedAudio.Stored(format));
+            await catalogPublicationGate.WaitAsync(cancellation).ConfigureAwait(false);
+            try
+            {
+                await registryGate.WaitAsync(cancellation).ConfigureAwait(false);
+                try
+                {
+                    if (!registry.TryGetValue(profileId, out var owner) || owner.State != RegistrationState.Active)
+                        throw new IOException("The Profile's registration changed before the audio was registered.");
+                    var next = new Dictionary<Guid, ProfileRegistration>(registry) { [profileId] = owner with { Assets = [.. owner.Assets, asset] } };
+                    var write = await WriteRegistry(next, cancellation).ConfigureAwait(false);
+                    if (write.Outcome != CommitOutcome.Committed)
+                        return new ManagedAssetCopy(write.Outcome, null, "Copied audio is not registered: " + write.Detail);
+                }
+                finally { registryGate.Release(); }
+            }
+            finally { catalogPublicationGate.Release(); }
+            lock (lifetimeGate) audioIdentities.Add((profileId, assetId));
+            return new ManagedAssetCopy(CommitOutcome.Committed,
+                new AssetReference(ManagedAudioPath.For(assetId, format), 1) { OwnerProfileId = profileId, AssetId = assetId });
+        }
+        catch (OperationCanceledException) when (!published)
+        {
+            return new ManagedAssetCopy(CommitOutcome.NotCommitted, null, "Audio copy cancelled.");
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            if (published && target is not null)
+                try { File.Delete(target); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
+            return new ManagedAssetCopy(CommitOutcome.NotCommitted, null, exception.Message);
+        }
+        finally { if (ordered) order.Release(); }
+    }
 }
