@@ -106,7 +106,7 @@ internal sealed class DocumentFiles
             if (status != LoadStatus.Loaded)
                 return new DocumentLoad<T>(status == LoadStatus.UnsupportedVersion ? LoadStatus.UnsupportedVersion : LoadStatus.Corrupt,
                     null, "Unsupported or missing formatVersion: " + path);
-            return new DocumentLoad<T>(LoadStatus.Success, decode(bytes));
+            return new DocumentLoad<T>(LoadStatus.Loaded, decode(bytes));
         }
         catch (Exception exception) when (exception is JsonException or ArgumentException or InvalidOperationException or
                                               NotSupportedException or FormatException or OverflowException)

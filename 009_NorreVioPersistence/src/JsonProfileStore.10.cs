@@ -176,7 +176,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         {
             var bytes = await files.ReadBytes(files.ProfilePath(id))
                 .ConfigureAwait(false);
-            return new(LoadStatus.Success, DecodeCleanupProfile(bytes),
+            return new(LoadStatus.Loaded, DecodeCleanupProfile(bytes),
                 null);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)

@@ -272,7 +272,7 @@ public async Task<Profile8ImportStage> StageProfile8ImportAsync(
                         "Profile identity or required owned audio differs.");
                 }
                 return new DocumentLoad<Profile8Document>(
-                    LoadStatus.Success, profile, null);
+                    LoadStatus.Loaded, profile, null);
             }
             catch (OperationCanceledException)
             {

@@ -256,7 +256,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     continue;
                 }
                 var read = await ReadCleanupProfile(group.Key).ConfigureAwait(false);
-                if (read.Status != LoadStatus.Success || read.Document.Id != group.Key)
+                if (read.Status != LoadStatus.Loaded || read.Document.Id != group.Key)
                 {
                     continue;
                 }

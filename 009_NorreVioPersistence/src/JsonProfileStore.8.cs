@@ -27,7 +27,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
 
             var destination = files.ProfilePath(snapshot.Id);
             var previous = await files.Read(destination, 5, Representation.Profile, cancellation).ConfigureAwait(false);
-            if (previous.Status != LoadStatus.Success || previous.Document.Id != snapshot.Id) return new DocumentWrite(CommitOutcome.Ineffective, $"Registered Profile configuration must be intact before Save: {previous.Status}");
+            if (previous.Status != LoadStatus.Loaded || previous.Document.Id != snapshot.Id) return new DocumentWrite(CommitOutcome.Ineffective, $"Registered Profile configuration must be intact before Save: {previous.Status}");
             if (previous.Document.Revision > snapshot.Revision) return new DocumentWrite(CommitOutcome.Ineffective, "Stale Profile revision cannot overwrite newer durable content.");
             var encoded = Representation.Encode(snapshot);
             var result = await files.Write(destination, 5, bytes => {
@@ -70,7 +70,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         if (registryRead.Status == LoadStatus.Cancelled) throw new OperationCanceledException(cancellation);
         lock (lifetimeGate) {
             registryInitialized = true;
-            if (registryRead.Status == LoadStatus.Success) registry = registryRead.Document.Profiles.ToDictionary(p => p.Id);
+            if (registryRead.Status == LoadStatus.Loaded) registry = registryRead.Document.Profiles.ToDictionary(p => p.Id);
             else if (registryRead.Status != LoadStatus.Missing) registryError = $"Profile registry is preserved and unavailable: {registryRead.Status}. {registryRead.Detail}";
             foreach (var profile in registry.Values.Where(p => p.State == RegistrationState.Retiring || p.Assets.Any(a => a.Retiring))) Diagnose($"Profile {profile.Id} retains cleanup inventory; no startup cleanup executed.");
             if (registryError == null) CaptureStartupInventory();

@@ -337,4 +337,39 @@ public sealed partial class JsonProfileStore
         }
         finally { if (ordered) order.Release(); }
     }
+
+    /// <summary>
+    /// Physically removes a profile whose deletion intent (Retiring) is committed: its owned audio, then its
+    /// document and directories, then its registration. Anything that cannot be proven safe is retained and reported.
+    /// </summary>
+    private async Task<DocumentWrite> CleanupProfile(Guid profileId)
+    {
+        if (!registry.TryGetValue(profileId, out var profile)) return DocumentWrite.Committed;
+        foreach (var asset in profile.Assets)
+        {
+            var removed = await CleanupAsset((profileId, asset.Id), false).ConfigureAwait(false);
+            if (removed.Outcome != CommitOutcome.Committed || removed.Detail is not null) return removed;
+        }
+        await RequireLegacyOwnerCleanup(profileId).ConfigureAwait(false);
+        var path = files.ProfilePath(profileId);
+        await files.At(FileStage.BeforeDelete, path).ConfigureAwait(false);
+        var document = await files.DeleteVerified(path, null, true).ConfigureAwait(false);
+        if (document.Outcome != CommitOutcome.Committed) return CleanupPending("Deletion committed; Profile document retained: " + document.Detail);
+        try
+        {
+            foreach (var directory in new[] { Path.Combine(files.ProfileDirectory(profileId), "audio"), files.ProfileDirectory(profileId) })
+            {
+                files.CheckPath(directory);
+                WindowsFiles.RemoveEmptyDirectory(directory);
+            }
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return CleanupPending("Deletion committed; unknown Profile directory children are retained: " + exception.Message);
+        }
+        var next = new Dictionary<Guid, ProfileRegistration>(registry);
+        next.Remove(profileId);
+        var write = await WriteRegistry(next, CancellationToken.None).ConfigureAwait(false);
+        return write.Outcome == CommitOutcome.Committed ? DocumentWrite.Committed : write;
+    }
 }
