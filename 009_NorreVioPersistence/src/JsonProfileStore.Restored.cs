@@ -372,4 +372,42 @@ public sealed partial class JsonProfileStore
         var write = await WriteRegistry(next, CancellationToken.None).ConfigureAwait(false);
         return write.Outcome == CommitOutcome.Committed ? DocumentWrite.Committed : write;
     }
+
+    /// <summary>
+    /// Observes a complete profile's cover as stored: absent, owned and intact (Valid), missing, damaged, refused by the
+    /// codec, or unavailable.
+    /// </summary>
+    private async Task<CoverObservation> ObserveCompleteCoverAsync(CompleteApplicationProfile document, IProfileCoverCodec? codec,
+        CancellationToken cancellation = default)
+    {
+        if (document.Cover is not { } cover) return new CoverObservation(CoverHealth.Absent);
+        var owner = document.Content.Id;
+        try
+        {
+            await registryGate.WaitAsync(cancellation).ConfigureAwait(false);
+            try
+            {
+                await RefreshCoverRegistry(cancellation).ConfigureAwait(false);
+                if (!CoverMatches(CoverOwner(owner).Assets.FirstOrDefault(a => a.Id == cover.AssetId), cover))
+                    return new CoverObservation(CoverHealth.Unavailable, "Cover ownership is unavailable.", "The cover is not owned by this Profile's registration.");
+            }
+            finally { registryGate.Release(); }
+            byte[] png;
+            using (var stream = await VerifyCoverFile(owner, cover).ConfigureAwait(false))
+            {
+                png = new byte[stream.Length];
+                await stream.ReadExactlyAsync(png, cancellation).ConfigureAwait(false);
+            }
+            if (codec is not null && (await codec.NormalizeAsync(png, cancellation).ConfigureAwait(false)).Failure is not CoverFailure.None)
+                return new CoverObservation(CoverHealth.Unsupported, "The cover codec refused the stored image.", "The cover codec refused the stored image.");
+            return new CoverObservation(CoverHealth.Valid);
+        }
+        catch (OperationCanceledException) { throw; }
+        catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException)
+        { return new CoverObservation(CoverHealth.Missing, exception.Message, "The cover file is missing."); }
+        catch (InvalidDataException exception)
+        { return new CoverObservation(CoverHealth.Corrupt, exception.Message, "The cover file is damaged."); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        { return new CoverObservation(CoverHealth.Unavailable, exception.Message, "The cover file is unavailable."); }
+    }
 }
