@@ -347,7 +347,7 @@ public sealed partial class JsonProfileStore :
             CvoCoverOmissionReason.CodecUnavailable => CoverOmissionReason.CodecUnavailable,
             _ => omitted.CodecFailure is CoverFailure.TimedOut or CoverFailure.WorkerExited
                 ? CoverOmissionReason.CodecUnresponsive
-                : CoverOmissionReason.CodecFailed,
+                : CoverOmissionReason.DecoderFailure,
         };
 
         return PortabilityResultPresentation.Omission(

@@ -97,8 +97,8 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         {
             CoverHealth.Missing => CoverOmissionReason.Missing,
             CoverHealth.Corrupt => CoverOmissionReason.Corrupt,
-            CoverHealth.Unsupported => CoverOmissionReason.Unsupported,
-            _ => CoverOmissionReason.IoUnavailable
+            CoverHealth.Unsupported => CoverOmissionReason.DecoderFailure,
+            _ => CoverOmissionReason.Unreadable
         }, observation.Detail ?? observation.Diagnostic ?? observation.Health.ToString(), null), CoverResultPresentation.For(observation) ?? PresentationText.Raw(observation.Diagnostic ?? observation.Health.ToString())));
         try
         {
@@ -119,7 +119,7 @@ exception.Message, null), NorreVio.Core.Contracts.ExceptionPresentation.For(exce
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            return (null, PortabilityResultPresentation.Omission(new CoverOmission(CoverOmissionReason.IoUnavailable,
+            return (null, PortabilityResultPresentation.Omission(new CoverOmission(CoverOmissionReason.Unreadable,
 exception.Message, null), NorreVio.Core.Contracts.ExceptionPresentation.For(exception)));
         }
     }

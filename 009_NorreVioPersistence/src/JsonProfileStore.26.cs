@@ -53,7 +53,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     capture = await CaptureCopyAssets(source, held, cancellation, appearance)
                         .ConfigureAwait(false);
                 else
-                    capture = await CaptureCopyAssets7(complete7, held, cancellation)
+                    capture = await CaptureCopySourceAsync(complete7, held, cancellation)
                         .ConfigureAwait(false);
                 var captureFailure = capture.Item2;
                 if (captureFailure is not null)
@@ -72,7 +72,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     : required.ToDictionary(a => a.AssetId!.Value, _ => Guid.NewGuid());
                 if (complete7 is not null)
                 {
-                    (coverStream, var coverFailure) = await CaptureExportCover(complete7, cancellation).ConfigureAwait(false);
+                    (coverStream, var coverFailure) = await OpenCoverForPortabilityAsync(complete7, cancellation).ConfigureAwait(false);
                     if (coverFailure is not null)
                     {
                         return ProfileCopyPresentation.AttachWrite(
