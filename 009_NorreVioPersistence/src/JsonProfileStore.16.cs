@@ -304,7 +304,7 @@ public async Task<Profile8ImportStage> StageProfile8ImportAsync(
         private static Profile8ExportWrite Export8Result(Profile7ExportWrite result)
         {
             Profile8ExportWrite lifted = new(
-                result.Status,
+                Enum.TryParse<Profile8ExportStatus>(result.Status.ToString(), out var status) ? status : Profile8ExportStatus.Exported,
                 result.Path,
                 result.OmissionAvailable,
                 result.OmittedCover,

@@ -410,4 +410,54 @@ public sealed partial class JsonProfileStore
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         { return new CoverObservation(CoverHealth.Unavailable, exception.Message, "The cover file is unavailable."); }
     }
+
+    /// <summary>
+    /// Proves that a complete (Profile7/8) copy source is intact: its registered owned audio matches the registered
+    /// length and SHA-256, and a configured cover is owned and valid.
+    /// </summary>
+    private async Task<ProfileCopySourceValidation> ValidateCompleteCopySourceAsync(CompleteApplicationProfile source,
+        CancellationToken cancellation = default)
+    {
+        var held = new List<IDisposable>();
+        try
+        {
+            var capture = await CaptureCopySourceAsync(source, held, cancellation).ConfigureAwait(false);
+            if (capture.Item2 is not null) return new([capture.Item2]);
+            var issues = System.Collections.Immutable.ImmutableArray.CreateBuilder<ProfileCopyDiagnostic>();
+            foreach (var asset in Assets(source.Content).DistinctBy(a => a.AssetId))
+            {
+                try
+                {
+                    using var input = OpenRead(asset);
+                    var owned = capture.Item1![asset.AssetId!.Value];
+                    var hash = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellation).ConfigureAwait(false));
+                    if (input.Length != owned.Length || hash != owned.Sha256)
+                        issues.Add(ProfileCopyPresentation.Diagnostic("ProfileCopy.AssetIntegrity", ProfileCopyIssue.AssetIntegrity,
+                            "Owned audio differs from its registered SHA256 or byte length.", asset));
+                }
+                catch (OperationCanceledException) { throw; }
+                catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException)
+                { issues.Add(ProfileCopyPresentation.Attach(new ProfileCopyDiagnostic(ProfileCopyIssue.AssetMissing, exception.Message, asset), ExceptionPresentation.For(exception))); }
+                catch (Exception exception) when (exception is not OutOfMemoryException)
+                { issues.Add(ProfileCopyPresentation.Attach(new ProfileCopyDiagnostic(ProfileCopyIssue.AssetInaccessible, exception.Message, asset), ExceptionPresentation.For(exception))); }
+            }
+            var cover = await ObserveCompleteCoverAsync(source, null, cancellation).ConfigureAwait(false);
+            if (cover.Health is not (CoverHealth.Absent or CoverHealth.Valid))
+                issues.Add(ProfileCopyPresentation.Diagnostic("ProfileCopy.CoverBlocks", ProfileCopyIssue.CoverBlocksCopy,
+                    "Configured cover prevents complete duplication: " + (cover.Detail ?? cover.Health.ToString())));
+            return new ProfileCopySourceValidation(issues.ToImmutable());
+        }
+        catch (OperationCanceledException)
+        {
+            return new([ProfileCopyPresentation.Diagnostic("ProfileCopy.SourceValidationCancelled", ProfileCopyIssue.Cancelled, "Complete-copy source validation cancelled.")]);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            return new([ProfileCopyPresentation.Attach(new ProfileCopyDiagnostic(ProfileCopyIssue.RecoveryBlocked, exception.Message), ExceptionPresentation.For(exception))]);
+        }
+        finally
+        {
+            foreach (var item in held.AsEnumerable().Reverse()) item.Dispose();
+        }
+    }
 }
