@@ -460,4 +460,120 @@ public sealed partial class JsonProfileStore
             foreach (var item in held.AsEnumerable().Reverse()) item.Dispose();
         }
     }
+
+    /// <summary>
+    /// Exports a complete (Profile7/8) registered profile to a .cvo package. The exact durable source is captured with
+    /// its owned audio and cover; an unusable cover needs the caller's explicit confirmation to export without it. An
+    /// operation receipt records the destination's previous bytes and the archive's hash, so an interrupted export can
+    /// be reconciled; the package is written beside the destination, flushed, and then takes its place.
+    /// </summary>
+    private async Task<Profile7ExportWrite> Export7CoreAsync(CompleteApplicationProfile source, string destination, bool overwrite,
+        Func<bool> approveSource, ExportWithoutCoverConfirmation? exportWithoutCover, IProgress<ProfilePortabilityProgress>? progress,
+        CancellationToken cancellation, ProfileExportDestination? expectedDestination = null)
+    {
+        if ((source.FormatVersion == 8 ? !Profile8PortabilityEnabled : !Profile7PortabilityEnabled) || source.FormatVersion < 7 ||
+            !Path.IsPathFullyQualified(destination) || !destination.EndsWith(".cvo", StringComparison.OrdinalIgnoreCase))
+            return PortabilityResultPresentation.Export7(new Profile7ExportWrite(Profile7ExportStatus.NotCommitted, null, null, null,
+                "Enabled complete-profile portability and an absolute .cvo destination are required."), "Portability.Export.DestinationRequired");
+        destination = Path.GetFullPath(destination);
+        var id = source.Content.Id;
+        var order = ProfileOperation(id);
+        var held = new List<IDisposable>();
+        var ordered = false;
+        Guid operation = Guid.NewGuid();
+        string? temporary = null;
+        var replaced = false;
+        try
+        {
+            var previousSha256 = await ExportDestinationHash(destination, cancellation).ConfigureAwait(false);
+            if (expectedDestination is not null
+                    ? !string.Equals(Path.GetFullPath(expectedDestination.Path), destination, StringComparison.Ordinal) || previousSha256 != expectedDestination.PreviousSha256
+                    : previousSha256 is not null && !overwrite)
+                return PortabilityResultPresentation.Export7(new Profile7ExportWrite(Profile7ExportStatus.NotCommitted, null, null, null,
+                    "The destination differs from the one chosen; it was retained."), "Portability.Export.DestinationChanged");
+            await order.WaitAsync(cancellation).ConfigureAwait(false);
+            ordered = true;
+            if (source.FormatVersion == 8)
+            {
+                var migration = await RegisteredProfile8MigrationCore(id, false, cancellation, null, true).ConfigureAwait(false);
+                if (migration.Status != Profile8MigrationStatus.Current)
+                    return PortabilityResultPresentation.Export7(new Profile7ExportWrite(Profile7ExportStatus.NotCommitted, null, null, null,
+                        "Official migration must be verified before export: " + migration.Status + ". " + migration.Detail), "Portability.Export.MigrationRequired");
+            }
+            var durable = await files.ReadBytes(files.ProfilePath(id), cancellation).ConfigureAwait(false);
+            var sourceSha256 = CvoPackage.Hash(durable);
+            if (!durable.AsSpan().SequenceEqual(CompleteProfilePortability.Encode(source)) || !approveSource())
+                return PortabilityResultPresentation.Export7(new Profile7ExportWrite(Profile7ExportStatus.NotCommitted, null, null, null,
+                    "The exported Profile differs from its durable registered document."), "Portability.Export.SourceChanged");
+            var sources = new List<CvoArchiveSource>();
+            foreach (var asset in Assets(source.Content).DistinctBy(a => a.AssetId))
+            {
+                var input = OpenRead(asset);
+                held.Add(input);
+                sources.Add(new CvoArchiveSource(asset.Path, input, input.Length));
+            }
+            var profile = source;
+            var (cover, omission) = await OpenCoverForPortabilityAsync(source, cancellation).ConfigureAwait(false);
+            if (cover is not null)
+            {
+                held.Add(cover);
+                sources.Add(new CvoArchiveSource(source.Cover!.Path, cover, cover.Length));
+            }
+            else if (omission is not null)
+            {
+                if (exportWithoutCover is null || exportWithoutCover.ProfileId != id || exportWithoutCover.Revision != source.Content.Revision ||
+                    exportWithoutCover.SourceSha256 != sourceSha256 || exportWithoutCover.Destination != destination || exportWithoutCover.Overwrite != overwrite)
+                    return PortabilityResultPresentation.Export7(new Profile7ExportWrite(Profile7ExportStatus.CoverOmissionRequired, null,
+                        new ExportWithoutCoverConfirmation(operation, id, source.Content.Revision, sourceSha256, destination, overwrite, omission), omission,
+                        omission.Detail), PortabilityResultPresentation.For(omission));
+                profile = source.WithCover(source.Content, null!);
+            }
+            temporary = destination + "." + operation.ToString("N") + ".tmp";
+            var receipt = new Export7Receipt(2, operation, id, source.Content.Revision, sourceSha256, destination, temporary, previousSha256,
+                null, null, omission!);
+            var receiptBytes = await WriteExport7Receipt(receipt, null, cancellation).ConfigureAwait(false);
+            progress?.Report(new ProfilePortabilityProgress("Writing", 0, sources.Sum(s => s.Length)));
+            await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, ExportPresentationBudget, FileOptions.Asynchronous))
+            {
+                await CvoProfile7Package.WriteAsync(output, profile, sources, cancellation).ConfigureAwait(false);
+                output.Flush(true);
+                output.Position = 0;
+                receipt = receipt with { ArchiveSha256 = Convert.ToHexString(await SHA256.HashDataAsync(output, cancellation).ConfigureAwait(false)), ArchiveLength = output.Length };
+            }
+            await WriteExport7Receipt(receipt, receiptBytes, cancellation).ConfigureAwait(false);
+            var prior = temporary + ".previous";
+            if (previousSha256 is not null)
+            {
+                if (await ExportDestinationHash(destination, cancellation).ConfigureAwait(false) != previousSha256)
+                    return PortabilityResultPresentation.Export7(new Profile7ExportWrite(Profile7ExportStatus.NotCommitted, null, null, omission,
+                        "The destination changed during export; it was retained.") { OperationId = operation }, "Portability.Export.DestinationChanged");
+                File.Move(destination, prior);
+            }
+            File.Move(temporary, destination, false);
+            replaced = true;
+            if (await ExportDestinationHash(destination, CancellationToken.None).ConfigureAwait(false) != receipt.ArchiveSha256)
+                return PortabilityResultPresentation.Export7(new Profile7ExportWrite(Profile7ExportStatus.Uncertain, null, null, omission,
+                    "The published package could not be confirmed.") { OperationId = operation }, "Portability.Export.Unconfirmed");
+            if (File.Exists(prior)) File.Delete(prior);
+            var finalBytes = await files.ReadBytes(Export7ReceiptPath(operation), CancellationToken.None).ConfigureAwait(false);
+            await files.DeleteVerified(Export7ReceiptPath(operation), input => DocumentFiles.EqualBytes(input, finalBytes), true).ConfigureAwait(false);
+            progress?.Report(new ProfilePortabilityProgress("Written", sources.Sum(s => s.Length), sources.Sum(s => s.Length)));
+            return new Profile7ExportWrite(Profile7ExportStatus.Success, destination, null, omission) { OperationId = operation };
+        }
+        catch (OperationCanceledException) when (!replaced)
+        {
+            return new Profile7ExportWrite(Profile7ExportStatus.Cancelled, null, null, null, "Export cancelled; the destination was retained.") { OperationId = operation };
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            return PortabilityResultPresentation.Export7(new Profile7ExportWrite(replaced ? Profile7ExportStatus.Uncertain : Profile7ExportStatus.NotCommitted,
+                null, null, null, exception.Message) { OperationId = operation }, ExceptionPresentation.For(exception));
+        }
+        finally
+        {
+            foreach (var item in held.AsEnumerable().Reverse()) item.Dispose();
+            if (!replaced && temporary is not null && File.Exists(temporary)) File.Delete(temporary);
+            if (ordered) order.Release();
+        }
+    }
 }
