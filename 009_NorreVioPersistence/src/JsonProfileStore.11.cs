@@ -131,7 +131,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         try
         {
             var receipt = await ReadCoverReceipt(owner, operation).ConfigureAwait(false);
-            return CoverResult7(await ContinueCoverChangeAsync(receipt, target, image, cancellation).ConfigureAwait(false));
+            return CoverResult7(await ApplyCoverAsync(receipt, target, image, true, cancellation).ConfigureAwait(false));
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
@@ -144,7 +144,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         try
         {
             var receipt = await ReadCoverReceipt(owner, operation).ConfigureAwait(false);
-            return CoverResult7(await ContinueCoverChangeAsync(receipt, target, image, cancellation, false).ConfigureAwait(false));
+            return CoverResult7(await ApplyCoverAsync(receipt, target, image, false, cancellation).ConfigureAwait(false));
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {

@@ -156,7 +156,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         try
         {
             var receipt = await ReadCoverReceipt(owner, operation).ConfigureAwait(false);
-            return CoverResult8(await ContinueCoverChangeAsync(receipt, target, image, cancellation, true).ConfigureAwait(false));
+            return CoverResult8(await ApplyCoverAsync(receipt, target, image, true, cancellation).ConfigureAwait(false));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
@@ -169,7 +169,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         try
         {
             var receipt = await ReadCoverReceipt(owner, operation).ConfigureAwait(false);
-            return CoverResult8(await ContinueCoverChangeAsync(receipt, target, image, cancellation, false).ConfigureAwait(false));
+            return CoverResult8(await ApplyCoverAsync(receipt, target, image, false, cancellation).ConfigureAwait(false));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

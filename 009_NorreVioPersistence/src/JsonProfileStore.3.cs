@@ -122,7 +122,7 @@ async Task<CoverOperationResult> RecoverCoverLocked(CoverOperationReceipt receip
         catch(Exception ex) when(ex is not OutOfMemoryException)
         {return CoverOperationPresentation.Attach(new(CoverOperationStatus.Unresolved,null,null,ex.Message),ExceptionPresentation.For(ex));}
         finally{order.Release();}
-        return await ContinueCoverChangeAsync(receipt,target,image,cancellation,true);
+        return await ApplyCoverAsync(receipt, target, image, true, cancellation);
     }
 
 
