@@ -576,4 +576,31 @@ public sealed partial class JsonProfileStore
             if (ordered) order.Release();
         }
     }
+
+    /// <summary>
+    /// Reads one stored import candidate: a supported candidate format whose members belong to that format, with an
+    /// identity, a positive revision, its diagnostics and inventory, and a profile its format's codec accepts.
+    /// </summary>
+    private static StoredImportCandidate DecodeCandidate(byte[] bytes)
+    {
+        if (Representation.VersionStatus(bytes, 5, 4, 3) != LoadStatus.Loaded && Representation.VersionStatus(bytes, 2, 1) != LoadStatus.Loaded)
+            throw new JsonException("Unsupported import candidate format version.");
+        using (var document = JsonDocument.Parse(bytes))
+        {
+            var root = document.RootElement;
+            var version = root.GetProperty("formatVersion").GetInt32();
+            if ((version == 1 && root.TryGetProperty("preparedProfileFormatVersion", out _)) ||
+                (version is not (3 or 4 or 5) && (root.TryGetProperty("coverAsset", out _) || root.TryGetProperty("coverRetired", out _))) ||
+                (version == 5) != root.TryGetProperty("profileFormatVersion", out _))
+                throw new JsonException("Import candidate members do not belong to its format version.");
+        }
+        var record = JsonSerializer.Deserialize<StoredImportCandidate>(bytes, CvoPackage.Json) ?? throw new JsonException("Null import candidate.");
+        if (record.Id == Guid.Empty || record.Revision < 1 || record.Diagnostics is null || record.Assets is null ||
+            record.Diagnostics.Any(d => d is null) || record.Assets.Any(a => a is null || a.Id == Guid.Empty || !CvoPackage.ValidHash(a.Sha256)) ||
+            !Enum.IsDefined(record.Phase) || (record.FormatVersion == 5 && record.ProfileFormatVersion != 8))
+            throw new JsonException("Invalid import candidate identity, revision, diagnostics or inventory.");
+        _ = record.Document;
+        StoredDiagnosticPresentation.Decode(record);
+        return record;
+    }
 }
