@@ -123,9 +123,9 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                         if (!importCandidates.TryGetValue(id, out record)) return;
                     }
                     string directory = CandidateDirectory(id);
-                    bool hasInventory = record.AudioInventory.Length != 0 || record.CoverAsset is not null;
-                    OwnedAsset[] referenceAudio = record.AudioInventory.Length == 0
-                        ? [] : record.AudioInventory;
+                    bool hasInventory = record.Assets.Length != 0 || record.CoverAsset is not null;
+                    OwnedAsset[] referenceAudio = record.Assets.Length == 0
+                        ? [] : record.Assets;
                     ImmutableHashSet<string> ignoredChildren = ImmutableHashSet.CreateRange(StringComparer.Ordinal,
                         OwnedCandidateTemporaryNames().Append(Path.GetFileName(directory)));
                     ImmutableArray<string> ownedAudio = referenceAudio.Select(OwnedAudio.AudioFileName).ToImmutableArray();
@@ -160,10 +160,9 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     return;
                 }
             }
-            catch (Exception error) when (!ExceptionClassification.IsProcessFatal(error))
+            catch (Exception error) when (error is not OutOfMemoryException)
             {
-                ReportBackground(error, KnownProblems.ImportCleanup,
-                    candidateId: id.ToString("D"), target: CandidateDirectory(id));
+                Diagnose("Import candidate " + id.ToString("D") + " cleanup retained " + CandidateDirectory(id) + ": " + error.Message);
             }
             finally
             {

@@ -15,7 +15,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     private readonly Dictionary<(Guid ProfileId, Guid AssetId), ProfileCoverReference> coverIdentities = new();
     private readonly HashSet<(Guid ProfileId, Guid AssetId)> audioIdentities = new();
     private readonly HashSet<Guid> candidateCleanupQueued = [];
-    private readonly HashSet<Guid> candidateCleanupAgain = [];
+    private HashSet<Guid> candidateCleanupAgain = [];
     private readonly Dictionary<(Guid ProfileId, Guid CandidateId), int> candidateReads = new();
     private readonly SemaphoreSlim candidateGate = new(1, 1);
     private readonly Dictionary<Guid, StoredImportCandidate> importCandidates = new();
