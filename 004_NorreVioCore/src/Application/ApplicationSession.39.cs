@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using NorreVio.Core.Authoring;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 
@@ -22,9 +21,9 @@ public sealed partial class ApplicationSession
                 return ReorderResponse(intent, ReorderDisposition.Refused,
                     MoveText("Request", "The request must identify one exact Profile and operation."), null);
             if (workspaceResult?.ProfileId == profileId
-                && workspaceResult.Access is ProfileWorkspaceAccess.ReadOnly
-                    or ProfileWorkspaceAccess.FutureVersionReadOnly
-                    or ProfileWorkspaceAccess.Corrupt
+                && workspaceResult.Access is ProfileWorkspaceAccess.ReadOnly8
+                    or ProfileWorkspaceAccess.Unsupported
+                    or ProfileWorkspaceAccess.RecoveryRequired
                     or ProfileWorkspaceAccess.ReadOnly7)
                 return ReorderResponse(intent, ReorderDisposition.ReadOnly,
                     MoveText("ReadOnly", "This Profile has no current editable capability."), null);
@@ -139,6 +138,13 @@ public sealed partial class ApplicationSession
             CollectionPresentation(state.Working?.Content), CollectionPresentation(state.Effective?.Content), state,
             new ReorderDurability(intent.RequestId, acceptedRevision, state.Save, state.Durable?.Content.Revision,
                 state.DurableSha256));
+
+        ImmutableArray<Guid> CollectionPresentation(ProfileDocument? profile)
+        {
+            if (profile is null) return [];
+            try { return ReorderMembers(profile, intent.Collection); }
+            catch (ArgumentException) { return []; }
+        }
     }
 
     private static ImmutableArray<Guid> ReorderMembers(ProfileDocument profile, ReorderCollection collection)

@@ -1,9 +1,7 @@
 using System.Collections.Immutable;
 using System.Linq;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Authoring;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Persistence;
 
 namespace NorreVio.Core.Application;
 
@@ -22,7 +20,7 @@ public sealed partial class ApplicationSession
             var fence = WorkspaceAdmission(intent.Context);
             if (fence is not null)
                 return Transfer(fence.Disposition == WorkspaceAuthoringDisposition.ReadOnly
-                        ? ReorderDisposition.UnsupportedObject : ReorderDisposition.StaleRevision,
+                        ? ReorderDisposition.UnsupportedObject : ReorderDisposition.Stale,
                     NorreVio.Core.Contracts.PresentationText.Raw(fence.Issues[0].Detail));
             var document = profiles[profileId];
             var extended = CompleteProfile(document)?.Profile8;
@@ -30,7 +28,7 @@ public sealed partial class ApplicationSession
                 return Transfer(ReorderDisposition.UnsupportedObject,
                     MoveText("TransferWorkspace", "Slot transfers require the current native Profile8 workspace."));
             if (effectiveProfiles.GetValueOrDefault(profileId)?.Revision != intent.EffectiveRevision)
-                return Transfer(ReorderDisposition.StaleRevision,
+                return Transfer(ReorderDisposition.Stale,
                     MoveText("EffectiveChanged", "The Effective Profile changed after this move was captured."));
             try
             {
@@ -44,11 +42,11 @@ public sealed partial class ApplicationSession
                 if (intent.SourceMembers.IsDefault || intent.DestinationMembers.IsDefault
                     || !sourceMembers.SequenceEqual(intent.SourceMembers)
                     || !destinationMembers.SequenceEqual(intent.DestinationMembers))
-                    return Transfer(ReorderDisposition.StaleRevision,
+                    return Transfer(ReorderDisposition.Stale,
                         MoveText("TransferMembersChanged", "Source or destination membership/order changed. Start a new move."));
                 var moved = SlotOwnership.FindSlot(document, source);
                 if (moved is null)
-                    return Transfer(ReorderDisposition.StaleRevision,
+                    return Transfer(ReorderDisposition.Stale,
                         MoveText("TransferSlotGone", "The Slot no longer belongs to the captured source."));
                 // Same collection: undo and redo replay one deterministic member order instead
                 // of relying on drag-time before/after destination semantics.
@@ -73,7 +71,7 @@ public sealed partial class ApplicationSession
                 if (insertion < 0)
                     return Transfer(ReorderDisposition.UnsupportedObject,
                         MoveText("TransferPositionGone", "The exact destination position is unavailable."));
-                if (profilePublication.GetValueOrDefault(profileId)?.Validation != ProfileValidationStatus.Succeeded
+                if (profilePublication.GetValueOrDefault(profileId)?.Validation != ProfileValidationStatus.Accepted
                     || effectiveProfiles.GetValueOrDefault(profileId)?.Revision != document.Revision
                     || unavailableEffectiveProfiles.Contains(profileId))
                     return Transfer(ReorderDisposition.UnsupportedObject,
@@ -126,7 +124,7 @@ public sealed partial class ApplicationSession
                 Commit(updated);
                 return Transfer(profilePublication[profileId].Validation switch
                 {
-                    ProfileValidationStatus.Succeeded => ReorderDisposition.Success,
+                    ProfileValidationStatus.Accepted => ReorderDisposition.Applied,
                     ProfileValidationStatus.Pending => ReorderDisposition.WarningMarkBefore,
                     _ => ReorderDisposition.WarningMarkAfter
                 }, profilePublication[profileId].Detail is { } detail
@@ -144,6 +142,16 @@ public sealed partial class ApplicationSession
                 return Transfer(ReorderDisposition.StateUnavailable,
                     NorreVio.Core.Contracts.ExceptionPresentation.For(exception));
             }
+        }
+
+        SlotTransferResult Transfer(ReorderDisposition disposition, NorreVio.Core.Contracts.PresentationText reason,
+            long? accepted = null)
+        {
+            var state = GetProfileState(intent.Context.Workspace.ProfileId);
+            return NorreVio.Core.Contracts.WorkspaceMovePresentation.Attach(new SlotTransferResult(intent.RequestId,
+                disposition, reason.Canonical, intent, SafeReorderMembers(intent.Source, in state),
+                SafeReorderMembers(intent.Destination, in state), state, new ReorderDurability(intent.RequestId, accepted,
+                    state.Save, state.Durable?.Content.Revision, state.DurableSha256)), reason);
         }
     }
     private static SlotTarget TransferTarget(ReorderCollection collection, Guid slot) =>
@@ -216,11 +224,17 @@ public sealed partial class ApplicationSession
                         null, [], "Waveform inspection is unavailable in this composition."),
                     NorreVio.Core.Contracts.PresentationText.Text(
                         "Audio.Waveform.Unavailable", "Waveform inspection is unavailable in this composition.")));
-            var held = HoldAssets(expectedAsset);
+            var held = HoldAssets([expectedAsset]);
             var linked = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, cancellation);
-            var operation = inspector.ProbeAsync(expectedAsset, linked.Token);
+            var operation = InspectAsync();
             TrackValidation(operation, target.ProfileId);
             return operation;
+
+            async Task<AudioWaveform> InspectAsync()
+            {
+                try { return await inspector.InspectWaveformAsync(expectedAsset, linked.Token).ConfigureAwait(false); }
+                finally { linked.Dispose(); ReleaseAssets(held); }
+            }
         }
     }
     private static readonly int PreparationParallelism = Math.Clamp(Environment.ProcessorCount / 2, 1, 4);
@@ -234,7 +248,7 @@ public sealed partial class ApplicationSession
     }
     private static AppearanceProblem? AppearanceLineage(OverlayStyle style, ProfileAppearance basis, ProfileAppearance effective, ProfileAppearance working)
     {
-        if (!Enum.IsDefined(style)) return new(AppearanceDisposition.UnsupportedStyle, "Unknown style.", default, NorreVio.Core.Contracts.PresentationText.Text("Appearance.Reason.UnknownStyle", "Unknown style."));
+        if (!Enum.IsDefined(style)) return new(AppearanceDisposition.Invalid, "Unknown style.", default, NorreVio.Core.Contracts.PresentationText.Text("Appearance.Reason.UnknownStyle", "Unknown style."));
         return basis.SelectedStyle == style && effective.SelectedStyle == style && working.SelectedStyle == style ? null
             : new(AppearanceDisposition.Conflict, "Selected style changed; obtain a current base.",
                 [new AppearanceFieldPath(AppearanceField.SelectedStyle, null)],

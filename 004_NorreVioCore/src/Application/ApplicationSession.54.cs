@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Events;
 using System.Buffers;
 
 namespace NorreVio.Core.Application;
@@ -34,7 +33,7 @@ public sealed partial class ApplicationSession
                     if (!CanContinueRestorationRetirement(clear))
                     {
                         var notCommitted = publication.Write?.Outcome == CommitOutcome.NotCommitted;
-                        FinishDeactivation(request, notCommitted ? DeactivateDisposition.Refused : DeactivateDisposition.Uncertain, notCommitted ? DeactivateDiagnosis.SettingsRequired : DeactivateDiagnosis.SettingsEvidence, (publication.Write is { } w ? PortabilityResultPresentation.For(w) : null) ?? PresentationText.Text("Deactivation.Detail.ProofUnconfirmed", "The protective acknowledgement and latest current null Settings proof are not both confirmed."));
+                        FinishDeactivation(request, notCommitted ? DeactivateDisposition.Refused : DeactivateDisposition.Uncertain, notCommitted ? DeactivateDiagnosis.SettingsFailed : DeactivateDiagnosis.SettingsUncertain, (publication.Write is { } w ? PortabilityResultPresentation.For(w) : null) ?? PresentationText.Text("Deactivation.Detail.ProofUnconfirmed", "The protective acknowledgement and latest current null Settings proof are not both confirmed."));
                         return request.Result.LogicalRetirementOccurred;
                     }
                     if (request.Intent.TargetProfileId is not { } targetProfileId)
@@ -42,8 +41,8 @@ public sealed partial class ApplicationSession
                         FinishDeactivation(request, DeactivateDisposition.AlreadyInactive, DeactivateDiagnosis.VerifiedInactive, PresentationText.Text("Deactivation.Detail.InactiveConfirmed", "The same inactive context now has exact current durable null restoration proof. No playback retirement occurred."));
                         return request.Result.LogicalRetirementOccurred;
                     }
-                    request.Playback = operations.Where(o => o.TargetProfileId == targetProfileId && o.OwnerToken.OperationToken is { }).ToArray();
-                    request.Monitoring = monitoringOperations.Where(o => o.ProfileId == targetProfileId).ToArray();
+                    request.Playback = operations.Where(o => playbackProfiles.GetValueOrDefault(o) == targetProfileId).ToArray();
+                    request.Monitoring = monitoringOperations.Where(o => o.State.ProfileId == targetProfileId).ToArray();
                     request.Preview = preview is { Request.ProfileId: var owner } && owner == targetProfileId ? preview : null;
                     request.PreviewJoin = request.Preview is null ? null : previewJoin;
                     request.Recording = ownedRecording is { State.Target.ProfileId: var recordingOwner } && recordingOwner == targetProfileId ? recordingJoin : recordingJoin is { IsCompletedSuccessfully: true, Result: { Target.ProfileId: var joinOwner } recordingResult } && joinOwner == targetProfileId && recordingResult.TechnicalFailure is not null ? recordingJoin : null;
@@ -106,17 +105,17 @@ public sealed partial class ApplicationSession
         bool superseded;
         lock (gate) superseded = generation != workspaceRequestGeneration || request != workspaceRequestId;
         var finalized = false;
-        if (result.Access is not (ProfileWorkspaceAccess.EditCapable or ProfileWorkspaceAccess.EditCapable8) || cancellation.IsCancellationRequested || superseded)
+        if (result.Access is not (ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8) || cancellation.IsCancellationRequested || superseded)
             finalized = await FinalizeFailedWorkspaceEntryAsync(transition).ConfigureAwait(false);
         lock (gate)
         {
             result = result with { RequestId = request };
             var stale = closing || cancellation.IsCancellationRequested || generation != workspaceRequestGeneration || (request != workspaceRequestId && !finalized);
             if (!stale)
-                stale = (result.Access is ProfileWorkspaceAccess.EditCapable or ProfileWorkspaceAccess.EditCapable8) && !WorkspaceInteractionCurrent(transition);
+                stale = (result.Access is ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8) && !WorkspaceInteractionCurrent(transition);
             if (stale)
                 return result with { Access = ProfileWorkspaceAccess.Stale, Capability = null, Detail = "A newer editing intention owns selection. " + result.Detail };
-            if (result.Access is ProfileWorkspaceAccess.EditCapable or ProfileWorkspaceAccess.EditCapable8)
+            if (result.Access is ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8)
             {
                 // Only first-entry roots are stored; repeated same-profile
                 // selection inherits the immediately previous root.
