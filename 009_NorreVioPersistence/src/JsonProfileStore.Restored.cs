@@ -603,4 +603,61 @@ public sealed partial class JsonProfileStore
         StoredDiagnosticPresentation.Decode(record);
         return record;
     }
+
+    /// <summary>
+    /// Copies an audio file into an import candidate's staging as a new owned asset of the given format and records it
+    /// in the candidate's inventory, so a repair can reference it before the candidate is promoted.
+    /// </summary>
+    public async Task<CandidateAssetWrite> CopyImportAssetAsync(Guid candidateId, string sourcePath, ManagedAudioFormat format,
+        CancellationToken cancellation = default)
+    {
+        if (!Path.IsPathFullyQualified(sourcePath) || !Enum.IsDefined(format))
+            return new CandidateAssetWrite(CommitOutcome.NotCommitted, null, "An absolute source path and a managed audio format are required.");
+        string? target = null;
+        var written = false;
+        try
+        {
+            await candidateGate.WaitAsync(cancellation).ConfigureAwait(false);
+            try
+            {
+                await InitializeCandidates(cancellation).ConfigureAwait(false);
+                if (candidateIndexError is not null) return new CandidateAssetWrite(CommitOutcome.NotCommitted, null, candidateIndexError);
+                if (!importCandidates.TryGetValue(candidateId, out var record) || CandidateOwner(record.Document.Id) != record)
+                    return new CandidateAssetWrite(CommitOutcome.NotCommitted, null, "The import candidate cannot take new audio in its current phase.");
+                var assetId = Guid.NewGuid();
+                target = CandidateAssetPath(candidateId, assetId, format);
+                files.CheckPath(target);
+                Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+                long length;
+                string sha256;
+                await using (var input = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read, ExportPresentationBudget, FileOptions.Asynchronous))
+                {
+                    length = input.Length;
+                    if (length > 64L * 1024 * 1024) throw new IOException("Managed audio exceeds the 64 MiB asset ceiling.");
+                    sha256 = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellation).ConfigureAwait(false));
+                    input.Position = 0;
+                    var asset = new OwnedAsset(assetId, sha256, length, false, OwnedAudio.Stored(format));
+                    written = true;
+                    await CopyCandidateBytes(input, target, asset, cancellation).ConfigureAwait(false);
+                    var next = record with { Revision = checked(record.Revision + 1), Assets = [.. record.Assets, asset] };
+                    var write = await WriteCandidate(next, cancellation).ConfigureAwait(false);
+                    if (write.Outcome != CommitOutcome.Committed)
+                        return new CandidateAssetWrite(write.Outcome, null, "Copied audio is not recorded in the candidate: " + write.Detail);
+                }
+                written = false;
+                return new CandidateAssetWrite(CommitOutcome.Committed,
+                    new AssetReference(ManagedAudioPath.For(assetId, format), 1) { OwnerProfileId = record.Document.Id, AssetId = assetId });
+            }
+            finally { candidateGate.Release(); }
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            return new CandidateAssetWrite(exception is OperationCanceledException ? CommitOutcome.NotCommitted : CommitOutcome.Failed, null, exception.Message);
+        }
+        finally
+        {
+            if (written && target is not null && File.Exists(target))
+                try { File.Delete(target); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
+        }
+    }
 }
