@@ -660,4 +660,65 @@ public sealed partial class JsonProfileStore
                 try { File.Delete(target); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
         }
     }
+
+    /// <summary>
+    /// Exports a Profile5/6 document to a CVO1 package (manifest1 with the profile and every referenced WAV): the
+    /// durable registered source is captured with its owned audio, the package is written beside the destination,
+    /// flushed and then takes the destination's place.
+    /// </summary>
+    private async Task<ProfileExportWrite> ExportCoreAsync(ProfileDocument source, ProfileAppearance? appearance, string destination,
+        bool overwrite, Func<bool>? approveSource, IProgress<ProfilePortabilityProgress>? progress, CancellationToken cancellation)
+    {
+        if (!Path.IsPathFullyQualified(destination) || !destination.EndsWith(".cvo", StringComparison.OrdinalIgnoreCase))
+            return new ProfileExportWrite(CommitOutcome.NotCommitted, null, "Choose an absolute .cvo destination.");
+        destination = Path.GetFullPath(destination);
+        if (File.Exists(destination) && !overwrite)
+            return new ProfileExportWrite(CommitOutcome.NotCommitted, null, "The destination exists; it was retained.");
+        var order = ProfileOperation(source.Id);
+        var held = new List<IDisposable>();
+        var ordered = false;
+        var temporary = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            await order.WaitAsync(cancellation).ConfigureAwait(false);
+            ordered = true;
+            var profileBytes = appearance is null ? Profile6Portability.EncodeV5(source) : Profile6Codec.Encode(new Profile6Document(source, appearance));
+            var durable = await files.ReadBytes(files.ProfilePath(source.Id), cancellation).ConfigureAwait(false);
+            if (!durable.AsSpan().SequenceEqual(profileBytes) || approveSource?.Invoke() == false)
+                return new ProfileExportWrite(CommitOutcome.NotCommitted, null, "The exported Profile differs from its durable registered document.");
+            var entries = new List<CvoArchiveSource>();
+            var payloads = new List<CvoPayload> { new("profile.json", profileBytes.Length, CvoPackage.Hash(profileBytes), true) };
+            foreach (var asset in Assets(source).DistinctBy(a => a.AssetId))
+            {
+                var input = OpenRead(asset);
+                held.Add(input);
+                payloads.Add(new CvoPayload(asset.Path, input.Length, Convert.ToHexString(await SHA256.HashDataAsync(input, cancellation).ConfigureAwait(false)), true));
+                input.Position = 0;
+                entries.Add(new CvoArchiveSource(asset.Path, input, input.Length));
+            }
+            var manifest = JsonSerializer.SerializeToUtf8Bytes(new CvoManifest("NorreVio.Profile", 1, appearance is null ? 5 : 6, Guid.NewGuid(), "7z", "LZMA2", [.. payloads]), CvoPackage.Json);
+            entries.Insert(0, new CvoArchiveSource("profile.json", new MemoryStream(profileBytes, false), profileBytes.Length));
+            entries.Insert(0, new CvoArchiveSource("manifest.json", new MemoryStream(manifest, false), manifest.Length));
+            progress?.Report(new ProfilePortabilityProgress("Writing", 0, entries.Sum(e => e.Length)));
+            await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, ExportPresentationBudget, FileOptions.Asynchronous))
+            {
+                await CvoArchive.WriteAsync(output, entries, cancellation).ConfigureAwait(false);
+                output.Flush(true);
+            }
+            File.Move(temporary, destination, overwrite);
+            progress?.Report(new ProfilePortabilityProgress("Written", entries.Sum(e => e.Length), entries.Sum(e => e.Length)));
+            return new ProfileExportWrite(CommitOutcome.Committed, destination);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            return PortabilityResultPresentation.Export(new ProfileExportWrite(exception is OperationCanceledException ? CommitOutcome.NotCommitted : CommitOutcome.Failed,
+                null, exception.Message), ExceptionPresentation.For(exception));
+        }
+        finally
+        {
+            foreach (var item in held.AsEnumerable().Reverse()) item.Dispose();
+            if (File.Exists(temporary)) File.Delete(temporary);
+            if (ordered) order.Release();
+        }
+    }
 }
