@@ -721,4 +721,44 @@ public sealed partial class JsonProfileStore
             if (ordered) order.Release();
         }
     }
+
+    /// <summary>
+    /// Saves an edited import candidate over the stored one when the stored revision is still the one the edit started
+    /// from; the candidate keeps its identity and target, and its profile is stored by the codec of its format.
+    /// </summary>
+    private async Task<ImportCandidateWrite> SaveImportCandidateCore(ImportCandidate snapshot, long expectedRevision, bool profile8,
+        CancellationToken cancellation)
+    {
+        await candidateGate.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            await InitializeCandidates(cancellation).ConfigureAwait(false);
+            if (candidateIndexError is not null) return CandidateFailure(ImportIssue.DurabilityUnknown, candidateIndexError, null);
+            if (!importCandidates.TryGetValue(snapshot.Id, out var record) || record.Revision != expectedRevision || snapshot.Revision != expectedRevision)
+                return CandidateFailure(ImportIssue.CandidateChanged, "The import candidate changed; review the current candidate.",
+                    PresentationText.Text("Portability.Import.CandidateChanged", "The import candidate changed; review the current candidate."));
+            if (snapshot.Profile.Id != record.Document.Id || profile8 != (record.ProfileVersion == 8))
+                return CandidateFailure(ImportIssue.Refused, "An import candidate keeps its target identity and format.",
+                    PresentationText.Text("Portability.Import.CandidateIdentity", "An import candidate keeps its target identity and format."));
+            var profile = profile8 ? StoredImportCandidate.EncodeProfile(snapshot.Profile8!)
+                : record.FormatVersion == 3 ? StoredImportCandidate.EncodeProfile(snapshot.Profile7!)
+                : StoredImportCandidate.EncodeProfile(snapshot.Profile, snapshot.Appearance);
+            var next = record with
+            {
+                Revision = checked(record.Revision + 1),
+                Profile = profile,
+                Diagnostics = [.. snapshot.Diagnostics.Select(StoredImportDiagnostic.From)],
+            };
+            var write = await WriteCandidate(next, cancellation).ConfigureAwait(false);
+            if (write.Outcome != CommitOutcome.Committed)
+                return PortabilityResultPresentation.Import(new ImportCandidateWrite(write.Outcome, record.Public, default, write.Detail), PortabilityResultPresentation.For(write));
+            var saved = next.Public;
+            return new ImportCandidateWrite(CommitOutcome.Committed, saved, saved.Diagnostics);
+        }
+        catch (Exception exception) when (exception is JsonException or ArgumentException or IOException or UnauthorizedAccessException)
+        {
+            return CandidateFailure(ImportIssue.Refused, exception.Message, ExceptionPresentation.For(exception));
+        }
+        finally { candidateGate.Release(); }
+    }
 }
