@@ -270,6 +270,48 @@ internal sealed class DocumentFiles
             throw new IOException("The exported copy differs from its source: " + destination);
     }
 
+    /// <summary>
+    /// Removes a tree whose ownership is anchored by one file. Files named in <paramref name="owned"/> are deleted
+    /// wherever they lie below the directory; with nothing owned left to delete, the anchor and then the emptied
+    /// directories go. Unknown files are never deleted. False when the removal is incomplete or interrupted.
+    /// </summary>
+    internal async Task<bool> RemoveAnchoredDurableTree(string directory, string anchor, IReadOnlyCollection<string> owned,
+        IReadOnlyCollection<string> ignored, Func<bool>? checkCancellation = null)
+    {
+        CheckPath(directory);
+        if (!Directory.Exists(directory)) return true;
+        var anchorPath = Path.GetFullPath(anchor);
+        var ownedNames = owned.ToHashSet(StringComparer.Ordinal);
+        var unknown = false;
+        foreach (var file in Directory.EnumerateFiles(directory, "*", SearchOption.AllDirectories).ToArray())
+        {
+            if (checkCancellation?.Invoke() == true) return false;
+            if (Path.GetFullPath(file) == anchorPath) continue;
+            if (!ownedNames.Contains(Path.GetFileName(file))) { unknown = true; continue; }
+            if ((await DeleteVerified(file, null, true).ConfigureAwait(false)).Outcome != CommitOutcome.Committed) return false;
+        }
+        if (unknown || ownedNames.Count != 0) return !unknown;
+        if (checkCancellation?.Invoke() == true) return false;
+        if ((await DeleteVerified(anchorPath, null, true).ConfigureAwait(false)).Outcome != CommitOutcome.Committed) return false;
+        foreach (var child in Directory.EnumerateDirectories(directory, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length).ToArray())
+        {
+            if (Directory.EnumerateFileSystemEntries(child).Any()) return false;
+            WindowsFiles.RemoveEmptyDirectory(child);
+        }
+        if (Directory.EnumerateFileSystemEntries(directory).Any(entry => !ignored.Contains(Path.GetFileName(entry)))) return false;
+        WindowsFiles.RemoveEmptyDirectory(directory);
+        FlushDirectory(Path.GetDirectoryName(Path.GetFullPath(directory))!);
+        return true;
+    }
+
+    /// <summary>Makes the entries of a directory durable before its members are judged.</summary>
+    internal Task EnsureComplete(string directory)
+    {
+        CheckPath(directory);
+        FlushDirectory(Path.GetFullPath(directory));
+        return Task.CompletedTask;
+    }
+
     /// <summary>Runs one file action of a caller through the file layer.</summary>
     internal Task InvokeAsync(Func<Task> action) => action();
 
