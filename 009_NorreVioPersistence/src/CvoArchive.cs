@@ -34,7 +34,9 @@ internal static class CvoArchive
                 throw CvoArchiveException.Localized(ImportIssue.DuplicatePath, "Archive.CollidingPath",
                     "Repeated or colliding package path: " + entry.Path, null, entry.Path);
         }
-        using var staged = new MemoryStream();
+        var direct = output.CanRead && output.CanSeek && output.CanWrite && output.Position == 0 && output.Length == 0;
+        using var buffer = direct ? null : new MemoryStream();
+        var staged = buffer ?? output;
         var options = new SevenZipWriterOptions(CompressionType.LZMA2)
         {
             CompressHeader = false,
@@ -53,8 +55,12 @@ internal static class CvoArchive
         if (written.Length != entries.Count || entries.Any(e => !written.Any(w => w.Path == e.Path && w.Length == e.Length)))
             throw CvoArchiveException.Localized(ImportIssue.MalformedStructure, "Archive.WrittenMembership",
                 "The written package does not hold exactly the requested members.");
-        staged.Position = 0;
-        await staged.CopyToAsync(output, cancellation).ConfigureAwait(false);
+        if (buffer is not null)
+        {
+            buffer.Position = 0;
+            await buffer.CopyToAsync(output, cancellation).ConfigureAwait(false);
+        }
+        else output.Position = output.Length;
         await output.FlushAsync(cancellation).ConfigureAwait(false);
     }
 }
