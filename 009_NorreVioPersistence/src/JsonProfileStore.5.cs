@@ -33,7 +33,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     {
         switch (Representation.VersionStatus(bytes, 2, 1))
         {
-            case LoadStatus.Current:
+            case LoadStatus.Loaded:
                 break;
             default:
                 throw ExceptionPresentation.Attach(new JsonException("Unsupported export receipt."),
@@ -123,9 +123,9 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                         if (!importCandidates.TryGetValue(id, out record)) return;
                     }
                     string directory = CandidateDirectory(id);
-                    bool hasInventory = record.AudioInventory.Length != 0 || record.CoverAsset is not null;
-                    OwnedAsset[] referenceAudio = record.AudioInventory.Length == 0
-                        ? [] : record.AudioInventory;
+                    bool hasInventory = record.Assets.Length != 0 || record.CoverAsset is not null;
+                    OwnedAsset[] referenceAudio = record.Assets.Length == 0
+                        ? [] : record.Assets;
                     ImmutableHashSet<string> ignoredChildren = ImmutableHashSet.CreateRange(StringComparer.Ordinal,
                         OwnedCandidateTemporaryNames().Append(Path.GetFileName(directory)));
                     ImmutableArray<string> ownedAudio = referenceAudio.Select(OwnedAudio.AudioFileName).ToImmutableArray();
@@ -160,10 +160,9 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     return;
                 }
             }
-            catch (Exception error) when (!ExceptionClassification.IsProcessFatal(error))
+            catch (Exception error) when (error is not OutOfMemoryException)
             {
-                ReportBackground(error, KnownProblems.ImportCleanup,
-                    candidateId: id.ToString("D"), target: CandidateDirectory(id));
+                Diagnose("Import candidate " + id.ToString("D") + " cleanup retained " + CandidateDirectory(id) + ": " + error.Message);
             }
             finally
             {
@@ -300,7 +299,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             try { bytes = await ReadCandidateBytes(CandidateIndexPath, cancellation).ConfigureAwait(false); }
             catch (FileNotFoundException) { candidatesInitialized = true; return; }
             catch (DirectoryNotFoundException) { candidatesInitialized = true; return; }
-            if (Representation.VersionStatus(bytes, 1) != LoadStatus.Current)
+            if (Representation.VersionStatus(bytes, 1) != LoadStatus.Loaded)
                 throw new JsonException("Unsupported candidate catalog version.");
             ImportCandidateIndex index = JsonSerializer.Deserialize<ImportCandidateIndex>(bytes, CvoPackage.Json)
                 ?? throw new JsonException("Null candidate catalog.");
