@@ -6,7 +6,6 @@ using System.IO;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Audio;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 
@@ -418,7 +417,6 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         return true;
     }
 
-    private sealed record TimeoutDraftState(StudioTimeoutDraft Draft, object? ErrorDisplay);
     private static void AddDiagnostic(List<StudioDiagnosticRow> diagnosticRows, string id, string summary, string detail, StudioDestination destination, Guid? profile = null, AuthoringIssueSeverity severity = AuthoringIssueSeverity.Error) { if (!string.IsNullOrWhiteSpace(detail)) diagnosticRows.Add(new(id, summary, detail, destination, profile) { Severity = severity }); }
     private sealed record DeviceLines(object[] Values)
     {

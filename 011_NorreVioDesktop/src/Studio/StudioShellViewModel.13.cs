@@ -9,17 +9,12 @@ using NorreVio.Audio;
 using NorreVio.Cover.Windows;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Capabilities;
-using NorreVio.Desktop.MicrophoneIntegration;
-using NorreVio.Core.Diagnostics;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Identity;
 using NorreVio.Input;
 using NorreVio.Localization.Wpf;
 using NorreVio.Localization;
 using NorreVio.Persistence;
 using NorreVio.Reporting.Client;
-using static NorreVio.Localization.LocalizationKeys;
 using NorreVio.Reporting.Contracts;
 
 namespace NorreVio.Desktop.Studio;

@@ -21,7 +21,7 @@ using LocalizedMessage = NorreVio.Localization.LocalizedMessage;
 
 namespace NorreVio.Desktop.Studio;
 
-public sealed class StudioShellViewModel : INotifyPropertyChanged, IAsyncDisposable
+public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyncDisposable
 {
 
     private async Task ConfirmBindingReviewAsync(Guid reviewId, bool accept)

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Platform;
 using NorreVio.Input;
 using NorreVio.Localization;
 using NorreVio.Overlay;

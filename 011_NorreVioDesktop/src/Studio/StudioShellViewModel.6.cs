@@ -2,7 +2,6 @@ using System.ComponentModel;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Localization;
 using NorreVio.Input;
 using NorreVio.Localization;
 using NorreVio.MicrophoneIntegration;

@@ -2,15 +2,12 @@ using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
-using NorreVio.Audio.File;
-using NorreVio.Audio.Selection;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using NorreVio.Desktop.Studio;
 using NorreVio.Input;
 using NorreVio.Localization;
-using NorreVio.Persistence.Assets;
 
 namespace NorreVio.Desktop.Studio;
 
