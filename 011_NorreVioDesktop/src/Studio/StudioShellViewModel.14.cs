@@ -217,6 +217,6 @@ public sealed partial class StudioShellViewModel
         return facts;
 
         void Add(string section, string key, object? value) =>
-            facts.Add(new BugReportObservation(section, key, value));
+            facts.Add(new BugReportObservation(section, key, value is IFormattable formattable ? formattable.ToString(null, CultureInfo.InvariantCulture) : value?.ToString() ?? "unavailable"));
     }
 }

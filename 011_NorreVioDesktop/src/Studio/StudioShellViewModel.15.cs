@@ -143,7 +143,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         }
     }
 
-    private async Task<StudioCommunityExport> ExportCommunityAsync(StudioInspectionExportIntent? intent, string? path, IProgress<ProfilePortabilityProgress> progress, CancellationToken ct)
+    internal async Task<StudioCommunityExport> ExportCommunityAsync(StudioInspectionExportIntent? intent, string? path, IProgress<ProfilePortabilityProgress> progress, CancellationToken ct)
     {
         dispatcher.VerifyAccess();
         StudioCommunityExport result;

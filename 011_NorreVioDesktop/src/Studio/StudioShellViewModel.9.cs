@@ -49,7 +49,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         sensitiveNames.AddRange(recordingEndpoints.Select(static endpoint => endpoint.Endpoint.Name));
         sensitiveNames.AddRange(outputEndpoints.Select(static endpoint => endpoint.Endpoint.Name));
         var environment = !view.InteractionState ? view.ActiveProfile is null ? Workspace?.IsReadOnly == false ? "Editing" : "Inactive" : "Gameplay" : "Interaction";
-        return new StudioBugReport(CurrentIssues.ToArray(), environment, sensitiveNames, null, redact => Observations(projection, view, state, profile, full, endpoints, endpointResults, retainedMicrophoneIssues, dpi, redact));
+        return new StudioBugReport(CurrentIssues.ToArray(), environment, sensitiveNames, null, redact => CollectBugReportObservations(view, projection, profile, full, state, settings, endpoints, endpointResults, retainedMicrophoneIssues, dpi, redact));
     }
     private static string BindingFact(NorreVio.Core.Domain.Binding? binding) => binding is null ? "unassigned" : $"scan={binding.ScanCode}; modifiers={binding.Modifiers}";
     private static string Known(string value, params string[] allowed) => allowed.Contains(value, StringComparer.Ordinal) ? value : "Unrecognized (private provider text excluded)";
