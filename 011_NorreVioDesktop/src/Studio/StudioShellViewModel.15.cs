@@ -21,7 +21,7 @@ using LocalizedMessage = NorreVio.Localization.LocalizedMessage;
 
 namespace NorreVio.Desktop.Studio;
 
-public sealed class StudioShellViewModel : INotifyPropertyChanged, IAsyncDisposable
+public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyncDisposable
 {
 
     private async Task ConfirmBindingReviewAsync(Guid reviewId, bool accept)
@@ -143,7 +143,7 @@ public sealed class StudioShellViewModel : INotifyPropertyChanged, IAsyncDisposa
         }
     }
 
-    private async Task<StudioCommunityExport> ExportCommunityAsync(StudioInspectionExportIntent? intent, string? path, IProgress<ProfilePortabilityProgress> progress, CancellationToken ct)
+    internal async Task<StudioCommunityExport> ExportCommunityAsync(StudioInspectionExportIntent? intent, string? path, IProgress<ProfilePortabilityProgress> progress, CancellationToken ct)
     {
         dispatcher.VerifyAccess();
         StudioCommunityExport result;
