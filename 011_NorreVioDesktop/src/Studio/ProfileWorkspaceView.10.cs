@@ -27,7 +27,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
 {
     /// <summary>Snapshot of the variant card currently being shown.</summary>
     private sealed partial record VariantDetailContext(Guid Profile, long Revision, SlotTarget Slot, Guid? Variant,
-        AssetReference Asset, ProfileProcessing Processing, long Selection, long? SourceEvidence, float MasterGain, LocalOutputPreference Output);
+        AssetReference? Asset, ProfileProcessing Processing, long Selection, long? SourceEvidence, float MasterGain, LocalOutputPreference Output);
 
     /// <summary>One binding row of the workspace, with its display texts and physical binding.</summary>
     private record BindingRow(WorkspaceBindingField Kind, int? Position, Guid? SlotId, string Display,

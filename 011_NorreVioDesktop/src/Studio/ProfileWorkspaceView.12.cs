@@ -11,14 +11,11 @@
  */
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media.Effects;
 using NorreVio.Core.Application;
-using NorreVio.Core.CommandPolicy;
-using NorreVio.Core.Diagnostics;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Keyboard;
-using NorreVio.Core.Playback;
 using NorreVio.Localization.Wpf;
 using WindowsKeyboard = System.Windows.Input.Keyboard;
 

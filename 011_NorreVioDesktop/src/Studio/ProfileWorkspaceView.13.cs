@@ -8,7 +8,7 @@ using System.Windows.Input;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.ConfigurationValidation;
+using static NorreVio.Core.Domain.ConfigurationValidation;
 
 namespace NorreVio.Desktop.Studio;
 

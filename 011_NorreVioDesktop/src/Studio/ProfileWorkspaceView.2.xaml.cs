@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
-using NorreVio.Desktop.Diagnostics;
 using NorreVio.Localization.Wpf;
 
 namespace NorreVio.Desktop.Studio;

@@ -1,12 +1,6 @@
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.ConfigurationValidation;
-using NorreVio.Core.Ports;
-using NorreVio.Desktop.Accessibility;
-using NorreVio.Desktop.Input;
-using NorreVio.Desktop.Interop;
-using NorreVio.Desktop.Visual;
-using NorreVio.Desktop.Visuals;
+using static NorreVio.Core.Domain.ConfigurationValidation;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 using Microsoft.Win32;
@@ -19,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using OverlayPreview = NorreVio.Desktop.Visuals.CompactOverlayPreview;
 namespace NorreVio.Desktop.Studio;
 
 /// <summary>Embedded configuration authoring surface.</summary>

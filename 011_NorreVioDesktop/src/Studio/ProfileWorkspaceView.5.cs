@@ -21,9 +21,6 @@ using System.Windows.Threading;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Validation;
-using NorreVio.Desktop.Windows;
-using NorreVio.Input.Contracts;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 using NorreVio.Persistence;
@@ -225,11 +222,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         }
         var sources = files.ToArray();
         e.Effects = DragDropEffects.Copy;
-        LastAction = ImportWavsAsync(
-            target.Panel,
-            sources,
-            clear: (Keyboard.Modifiers & ModifierKeys.Control) != 0,
-            target.Context);
+        LastAction = ImportVariants(sources);
     }
 
     private static object BindingOwnerText(BindingRow row) => row.Kind switch

@@ -1,7 +1,6 @@
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Desktop.Theming;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 using System.Collections.Immutable;

@@ -4,11 +4,9 @@ using System.Windows.Automation;
 using System.Windows.Data;
 using System.Threading.Tasks;
 using System.Windows.Media;
-using NorreVio.Audio.Sources;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Issues;
 using NorreVio.Localization;
 
 namespace NorreVio.Desktop.Studio;

@@ -11,8 +11,6 @@ namespace NorreVio.Desktop.Studio;
 
 public partial class ProfileWorkspaceView
 {
-    private (NorreVio.Core.Application.WorkspaceAuthoringContext Context, NorreVio.Core.Domain.AssetReference Source, long Generation)? trimDraft;
-    private bool trimSubmitting;
 
     private void BeginTrimDraft()
     {
@@ -25,8 +23,8 @@ public partial class ProfileWorkspaceView
     {
         var draft = trimDraft;
         trimDraft = null;
-        if (draft is not null && draft.Value.Generation == selectionGeneration
-            && draft.Value.Source == SelectedVariant?.Asset)
+        if (draft is not null && draft.Value.Selection == selectionGeneration
+            && draft.Value.Asset == SelectedVariant?.Asset)
             SubmitTrim(waveform!.Trim, draft.Value.Context);
         else
             ProjectWaveform();

@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using NorreVio.Audio;
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
-using NorreVio.Desktop.MicrophoneIntegration;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 using Loc = NorreVio.Localization.Wpf.Loc;

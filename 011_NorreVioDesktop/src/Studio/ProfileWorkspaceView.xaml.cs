@@ -152,7 +152,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable {
     Button resetTrim = default!;
     DispatcherTimer? waveformPulse;
     bool trimSubmitting;
-    (WorkspaceAuthoringContext Context, AssetReference Frozen, long CurrentRevision)? trimDraft;
+    (WorkspaceAuthoringContext Context, AssetReference Asset, long Selection)? trimDraft;
     Guid? waveformPreview;
     long waveformPreviewStart;
     internal const double WideMinimumWidth = 1800, WideMinimumHeight = 960;
