@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using NorreVio.Core;
 using NorreVio.Core.Domain;
 using NorreVio.Localization.Wpf;
 
