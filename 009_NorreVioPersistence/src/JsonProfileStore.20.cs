@@ -181,7 +181,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     private void CaptureStartupInventory()
     {
         startupInventory ??= registry.Values
-            .Where(owner => owner.State == ProfileRegistrationState.Committed)
+            .Where(owner => owner.State == RegistrationState.Active)
             .SelectMany(owner => owner.Assets.Select(asset => (owner.Id, asset.Id)))
             .ToArray();
     }
@@ -251,12 +251,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     return;
                 }
                 if (!registry.TryGetValue(group.Key, out var owner) ||
-                    owner.State != ProfileRegistrationState.Committed)
+                    owner.State != RegistrationState.Active)
                 {
                     continue;
                 }
                 var read = await ReadCleanupProfile(group.Key).ConfigureAwait(false);
-                if (read.Status != LoadStatus.Succeeded || read.Document.Id != group.Key)
+                if (read.Status != LoadStatus.Loaded || read.Document.Id != group.Key)
                 {
                     continue;
                 }
@@ -334,15 +334,15 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     internal static ProfileCatalogSummary Summarize(ProfileDocument content,
         int format) =>
         new(content.Id, content.Name, content.Pages.Length,
-            Slots: content.EnumerateSlots().Count(),
-            Variants: content.EnumerateSlots().Sum(static s => s.Slot.Variants.Length),
+            SlotCount: content.EnumerateSlots().Count(),
+            VariantCount: content.EnumerateSlots().Sum(static s => s.Slot.Variants.Length),
             format, content.Revision);
 
     internal static ProfileCatalogSummary SummarizeProfile7(ProfileDocument content,
         int format) =>
         new(content.Id, content.Name, content.Pages.Length,
-            Slots: content.EnumerateSlots().Count(),
-            Variants: content.EnumerateSlots().Sum(static s => s.Slot.Variants.Length),
+            SlotCount: content.EnumerateSlots().Count(),
+            VariantCount: content.EnumerateSlots().Sum(static s => s.Slot.Variants.Length),
             format, content.Revision);
 
     private sealed class CoverLease : IDisposable
@@ -453,7 +453,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         private IDisposable? retained;
 
         public LeasedReadStream(Stream stream, IDisposable lease,
-            IDisposable directories, IDisposable? candidateRead)
+            IDisposable directories, IDisposable? candidateRead = null)
         {
             this.stream = stream;
             this.directories = directories;
