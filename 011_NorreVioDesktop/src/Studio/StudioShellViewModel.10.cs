@@ -206,12 +206,12 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             SettingsBindingConfirmation = outcome;
             BindingStatusMessage = outcome switch
             {
-                BindingConfirmation.Confirmed => new("Settings.Binding.Saved"),
+                BindingConfirmation.Applied => new("Settings.Binding.Saved"),
                 BindingConfirmation.Cancelled => new("Settings.Binding.CancelledNoClear"),
                 BindingConfirmation.Superseded => new("Settings.Binding.Superseded"),
                 _ => new("Settings.Binding.NotApplied2")
             };
-            if (outcome != BindingConfirmation.Confirmed || generation != settingsCaptureGeneration) return;
+            if (outcome != BindingConfirmation.Applied || generation != settingsCaptureGeneration) return;
             var after = session.CaptureSettingsSnapshot();
             if (after.Settings.Profiles.Count != SettingsSnapshot.Profiles.Count)
                 BindingStatusMessage = new("Settings.Binding.OtherUnchangedFailed");
@@ -385,7 +385,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         if (id is not { } profileId) return false;
         var state = Projection?.ProfilePublication.GetValueOrDefault(profileId);
         var preparation = session.AudioPreparation(profileId);
-        if (state is { Validation: not ProfileValidationStatus.Final } && preparation is not { Status: ProfileAudioReadiness.Usable } && !IsConvertingAudio(profileId))
+        if (state is { Validation: not ProfileValidationStatus.Accepted } && preparation is not { Status: ProfileAudioReadiness.Ready } && !IsConvertingAudio(profileId))
             return IsConvertingAudio(old);
         return true;
     }

@@ -20,6 +20,8 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
 {
     private sealed partial class abb
     {
+        public StudioShellViewModel ggs;
+        public long sequence;
         internal async Task ObserveDevicesAsync()
         {
             ggs.DeviceObservationDetails = null;

@@ -48,7 +48,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             {
                 BindingConfirmation.Applied => new LocalizedMessage("Settings.Binding.Applied", this.SettingsSaveSummary),
                 BindingConfirmation.Cancelled => new LocalizedMessage("Settings.Binding.AssignmentCancelled"),
-                BindingConfirmation.ChangedCandidate => new LocalizedMessage("Settings.Binding.Changed"),
+                BindingConfirmation.RefreshRequired => new LocalizedMessage("Settings.Binding.Changed"),
                 _ => new LocalizedMessage("Settings.Binding.Resolved")
             };
             this.bindingAppliedStatus = result == BindingConfirmation.Applied;

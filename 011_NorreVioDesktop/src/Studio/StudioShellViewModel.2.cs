@@ -346,15 +346,17 @@ namespace NorreVio.Desktop.Studio
 
         private async Task ReadAsync()
         {
-            using var _ = Thread.CurrentThread.BeginCulturePolicy(
-                Strings.Current);
             try
             {
-                while (await subscription!.Reader.WaitForStateAsync())
+                DesktopProjection? reduced = null;
+                await foreach (var publication in subscription!.ReadAllAsync(lifetime.Token))
                 {
-                    if (Equals(WindowsIdentity.GetCurrent().User,
-                            subscription.Reader.State.User))
-                    covers?.ReloadNow();
+                    var present = false;
+                    if (!ReducePublication(publication, ref present, ref reduced)) continue;
+                    while (subscription.TryRead(out var next) && ReducePublication(next, ref present, ref reduced)) { }
+                    if (!present || reduced is not { } captured) continue;
+                    try { ApplySeed(captured, captured.Application.Profiles.ToDictionary(id => id, session.GetProfileState)); }
+                    catch (Exception exception) when (exception is not OutOfMemoryException) { HandleCurrentFailure(exception); }
                 }
             }
             catch (OperationCanceledException) when (disposed) { }

@@ -135,7 +135,7 @@ public sealed partial class StudioShellViewModel
             if (!deviceObservationPending && deviceObservationSequence > 0)
             {
                 var output = session.Settings.LocalOutput;
-                if (output?.Mode == LocalOutputMode.Device
+                if (output?.Mode == LocalOutputMode.SpecificEndpoint
                     && !outputEndpoints.Any(candidate => candidate == output.Endpoint))
                 {
                     Add(
@@ -438,7 +438,7 @@ public sealed partial class StudioShellViewModel
             }
 
             if (DeactivationResult is { Disposition: DeactivateDisposition.Commit or DeactivateDisposition.Retiring }
-                   or { Cleanup: DeactivateCleanup.Uncertain }
+                   or { Cleanup: DeactivateCleanup.FailedOrUncertain }
                 && (session.View.ContextGeneration == DeactivationResult.OriginalContextGeneration
                     || session.View.ContextGeneration == DeactivationResult.CurrentContextGeneration))
             {
@@ -457,6 +457,13 @@ public sealed partial class StudioShellViewModel
             }
 
             return rows.DistinctBy(i => i.Id).ToArray();
+
+            void Add(string id, IssueCopy category, AuthoringIssueSeverity severity, IssueCopy item, IssueCopy problem,
+                IssueCopy impact, IssueCopy resolution, string technical, StudioDestination destination,
+                Guid? profileId = null, string? setting = null, string? endpointId = null, LocatedAuthoringIssue? issue = null) =>
+                rows.Add(StudioIssuePresentation.Attach(new StudioCurrentIssue(id, category.Canonical, severity, item.Canonical,
+                    problem.Canonical, impact.Canonical, resolution.Canonical, technical ?? "", destination, profileId, issue,
+                    setting, endpointId), category, item, problem, impact, resolution));
         }
     }
 }

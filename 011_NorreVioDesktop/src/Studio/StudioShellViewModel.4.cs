@@ -47,9 +47,9 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         get
         {
             var choices = new List<StudioOutputChoice> { new StudioOutputChoice(new LocalOutputPreference(LocalOutputMode.WindowsDefault, null), "Windows default — resolve for each new operation", true).Choice(MicrophoneText.T("Choice.Default"), MicrophoneText.T("Choice.DefaultDescription")) };
-            choices.AddRange(outputEndpoints.Where(e => e.Available).Select(e => new StudioOutputChoice(new LocalOutputPreference(LocalOutputMode.Specific, new EndpointIdentity(e.Id)), e.Name, true)));
+            choices.AddRange(outputEndpoints.Where(e => e.Available).Select(e => new StudioOutputChoice(new LocalOutputPreference(LocalOutputMode.SpecificEndpoint, new EndpointIdentity(e.Id)), e.Name, true)));
             var chosen = session.Settings.LocalOutput;
-            if (chosen.Mode == LocalOutputMode.Specific && choices.All(c => c.Preference != chosen))
+            if (chosen.Mode == LocalOutputMode.SpecificEndpoint && choices.All(c => c.Preference != chosen))
             {
                 var endpoint = outputEndpoints.FirstOrDefault(e => e.Id == chosen.Endpoint?.Value);
                 choices.Add(new StudioOutputChoice(chosen, endpoint is null ? "Saved output · not currently verified" : endpoint.Name + " · Unavailable", false).Choice(endpoint is null ? MicrophoneText.T("Choice.SavedOutput") : MicrophoneText.T("Choice.UnavailableOutput", endpoint.Name), endpoint is null ? MicrophoneText.T("Choice.SavedOutput") : MicrophoneText.T("Choice.UnavailableOutput", endpoint.Name)));
@@ -137,39 +137,8 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         dispatcher.VerifyAccess();
         if (disposed || deviceObservationPending) return deviceObservation;
         deviceObservationPending = true;
-        var sequence = ++deviceObservationSequence;
-        deviceObservation = Core();
+        deviceObservation = new abb { ggs = this, sequence = ++deviceObservationSequence }.ObserveDevicesAsync();
         return deviceObservation;
-        async Task Core()
-        {
-            deviceObservationCopy.Reset();
-            Notify();
-            try
-            {
-                var captureDevices = recordingDevices is null ? (IReadOnlyList<RecordingEndpoint>)Array.Empty<RecordingEndpoint>() : await recordingDevices.DevicesAsync().ConfigureAwait(false);
-                var localOutputs = outputDevices is null ? Array.Empty<LocalRenderEndpoint>() : outputDevices();
-                await BeginInvokeAsync(() =>
-                {
-                    if (disposed || sequence != deviceObservationSequence) return;
-                    recordingEndpoints = captureDevices;
-                    outputEndpoints = localOutputs;
-                    deviceObservationPending = false;
-                    DeviceObservationDetails = "Microphones: " + recordingEndpoints.Count +
-                        ". Output devices: " + outputEndpoints.Count + ".";
-                    Notify();
-                });
-            }
-            catch
-            {
-                await BeginInvokeAsync(() =>
-                {
-                    if (disposed || sequence != deviceObservationSequence) return;
-                    deviceObservationPending = false;
-                    DeviceObservationDetails = "";
-                    Notify();
-                });
-            }
-        }
     }
     public Task<bool> SelectRecordingInputAsync(EndpointIdentity endpoint) => ApplySettingsAsync(nameof(session.Settings.RecordingInput), s => s.SetRecordingInput(endpoint));
     public Task<bool> SelectLocalOutputAsync(LocalOutputPreference preference) => ApplySettingsAsync(nameof(session.Settings.LocalOutput), s => s.SetLocalOutput(preference));

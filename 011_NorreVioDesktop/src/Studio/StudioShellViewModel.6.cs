@@ -62,7 +62,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         get
         {
             var o = session.GetOverlaySnapshot();
-            string state = deactivationRequestPending || session.View.ProfileTransition?.Reason == ProfileTransitionReason.Deactivate ? "Deactivating…" :
+            string state = deactivationRequestPending || session.View.ProfileTransition?.Reason == ProfileTransitionReason.Deactivation ? "Deactivating…" :
                 session.View.ProfileTransitionPending || activationRequestPending ? "Pending activation" :
                 o.InteractionTransition ? "Changing mode…" :
                 session.View.InteractionState ? "Interaction · gameplay bindings paused" : session.View.ActiveProfile is null ? "Inactive" : Keyboard.GameplayEnabled ? "Gameplay · bindings enabled" : "Gameplay unavailable · input paused";
@@ -126,7 +126,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     }
     public bool IsWorkspaceActive => Workspace is { } selected && Projection?.Application.ActiveProfile == selected.ProfileId;
     private bool WorkspaceDeactivationClearing =>
-        IsWorkspaceActive && Projection?.Application.ProfileTransition is { Reason: ProfileTransitionReason.Deactivate } clearing &&
+        IsWorkspaceActive && Projection?.Application.ProfileTransition is { Reason: ProfileTransitionReason.Deactivation } clearing &&
         clearing.TargetProfileId == Workspace?.ProfileId && clearing.ContextGeneration == Projection.Application.ContextGeneration;
     public string WorkspaceActivationLabel => deactivationRequestPending ? "Deactivating…" :
         activationRequestPending ? "Activating…" : inputModeRequestPending ? "Changing mode…" : !IsWorkspaceActive ? "Activate" :
@@ -144,7 +144,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         (IsWorkspaceActive || session.Eligibility(selected.ProfileId).CanActivate) &&
         ((IsWorkspaceActive && !session.View.InteractionState) ||
         session.GameplayAdmissionDiagnostic(selected.ProfileId) is null) && (Projection.Application.ProfileTransition is null ||
-        (!IsWorkspaceActive && Projection.Application.ProfileTransition.Reason is ProfileTransitionReason.Deactivate or ProfileTransitionReason.ClearActiveProfile));
+        (!IsWorkspaceActive && Projection.Application.ProfileTransition.Reason is ProfileTransitionReason.Deactivation or ProfileTransitionReason.ClearActiveProfile));
     internal IssueCopy? WorkspaceReadinessCopy
     {
         get
@@ -154,7 +154,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             if (SelectedProfile?.IsOpening == true)
                 return new("Opening the selected Profile Workspace.", ProfileText.T("Card.Opening"));
             var state = session.GetProfileState(selected.ProfileId);
-            if (state.Validation?.Validation == ProfileValidationStatus.Checking)
+            if (state.Validation?.Validation == ProfileValidationStatus.Pending)
                 return new(diagnostic ?? "Current Profile validation is pending.", WorkspaceText.T("ValidationChecking"));
             if (state.Validation?.Validation == ProfileValidationStatus.Invalid)
                 return new(diagnostic ?? "Current Profile changes are invalid.", WorkspaceText.T("ValidationInvalid"));
@@ -166,7 +166,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         }
     }
     public bool CanRetryDeactivation => !disposed && !deactivationRequestPending &&
-        lastDeactivateIntent is { } intent && DeactivationResult?.Disposition is DeactivateDisposition.JoinFailed or
+        lastDeactivateIntent is { } intent && DeactivationResult?.Disposition is DeactivateDisposition.FailedBeforeRetirement or
         DeactivateDisposition.Uncertain && Projection is { } applied && !applied.Application.ProfileTransitionPending &&
         applied.Application.ActiveProfile == intent.TargetProfileId && applied.Application.ContextGeneration == intent.ExpectedContextGeneration;
 
@@ -177,7 +177,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         {
             var result = DeactivationResult;
             if (result is null) return lifecycleMessage;
-            if (result.Disposition == DeactivateDisposition.Applied && result.Cleanup == DeactivateCleanup.Joined &&
+            if (result.Disposition == DeactivateDisposition.Accepted && result.Cleanup == DeactivateCleanup.Joined &&
                 session.View.ActiveProfile is not null && session.View.ContextGeneration != result.CurrentContextGeneration)
                 return lifecycleMessage;
             var profile = deactivateTargetName ?? (result.TargetProfileId is { } target && cards.TryGetValue(target, out var card) ? card.Name : null) ?? "Profile";
@@ -189,17 +189,17 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
                 DeactivateDisposition.RestorationPending => IssueCopy.Text("Lifecycle.WaitingOriginal",
                     $"Waiting for the original restoration operation. Current active Profile: {ActiveProfileName}.",
                     Projection?.Application.ActiveProfileName is { } activeName ? WorkspaceText.Name(activeName) : new LocalizedMessage("Studio.NoActiveProfile")),
-                DeactivateDisposition.Applied when result.Cleanup == DeactivateCleanup.Pending =>
+                DeactivateDisposition.Accepted when result.Cleanup == DeactivateCleanup.Pending =>
                     IssueCopy.Text("Lifecycle.CleanupPending", "Deactivated; cleanup pending. Transmission has not been confirmed stopped."),
-                DeactivateDisposition.Applied when result.Cleanup == DeactivateCleanup.Uncertain =>
+                DeactivateDisposition.Accepted when result.Cleanup == DeactivateCleanup.FailedOrUncertain =>
                     IssueCopy.Text("Lifecycle.CleanupUncertain", "Deactivated; cleanup failed or is uncertain. Stop playback and inspect the details."),
-                DeactivateDisposition.Applied when result.Cleanup == DeactivateCleanup.Joined =>
+                DeactivateDisposition.Accepted when result.Cleanup == DeactivateCleanup.Joined =>
                     IssueCopy.Text("Lifecycle.CleanupJoined", "Deactivated; playback and resource cleanup finished."),
-                DeactivateDisposition.Applied => IssueCopy.Text("Lifecycle.NoCleanup", "Deactivated; no owned cleanup."),
+                DeactivateDisposition.Accepted => IssueCopy.Text("Lifecycle.NoCleanup", "Deactivated; no owned cleanup."),
                 DeactivateDisposition.AlreadyInactive => IssueCopy.Text("Lifecycle.AlreadyInactive", "Already inactive; startup restoration has been cleared."),
-                DeactivateDisposition.JoinFailed => IssueCopy.Text("Lifecycle.RetirementFailed", "The Profile could not be deactivated and remains active. Retry or Stop playback."),
+                DeactivateDisposition.FailedBeforeRetirement => IssueCopy.Text("Lifecycle.RetirementFailed", "The Profile could not be deactivated and remains active. Retry or Stop playback."),
                 DeactivateDisposition.Uncertain => IssueCopy.Text("Lifecycle.ClearUncertain", "Restoration clear is uncertain; active context retained. Retry or Stop playback."),
-                DeactivateDisposition.Superseded => IssueCopy.Text("Lifecycle.Superseded", "Deactivate request superseded; current active context is unchanged by this result."),
+                DeactivateDisposition.Stale => IssueCopy.Text("Lifecycle.Superseded", "Deactivate request superseded; current active context is unchanged by this result."),
                 DeactivateDisposition.Unavailable => IssueCopy.Text("Lifecycle.Unavailable", "Deactivate is unavailable."),
                 _ => IssueCopy.Text("Lifecycle.Refused", "Deactivate refused.")
             };

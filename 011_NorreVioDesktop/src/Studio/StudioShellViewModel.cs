@@ -360,7 +360,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             Notify(null);
             return null;
         }
-        var result = session.SetWorkspaceBehavior(context, ProfileBehaviorField.OnDemandTimeout,
+        var result = session.SetWorkspaceBehavior(context, ProfileBehaviorField.OnDemandTimeoutMilliseconds,
             currentPublication.Working with { OnDemandTimeoutMilliseconds = milliseconds });
         LastAuthoringResult = result;
         if (result.Accepted) timeoutDrafts.Remove(id);
