@@ -191,64 +191,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         }
     }
 
-    public async Task ConfirmSettingsBindingAsync(Guid reviewId, bool accept)
-    {
-        dispatcher.VerifyAccess();
-        if (disposed || SettingsBindingReview?.Id != reviewId || !pendingSettings.Add("Binding confirmation")) return;
-        var generation = settingsCaptureGeneration;
-        var work = Task.Run(() => session.ConfirmGlobalBinding(reviewId, accept));
-        settingsWork.Add(work);
-        Notify();
-        try
-        {
-            var outcome = await work;
-            if (disposed) return;
-            SettingsBindingConfirmation = outcome;
-            BindingStatusMessage = outcome switch
-            {
-                BindingConfirmation.Applied => new("Settings.Binding.Saved"),
-                BindingConfirmation.Cancelled => new("Settings.Binding.CancelledNoClear"),
-                BindingConfirmation.Superseded => new("Settings.Binding.Superseded"),
-                _ => new("Settings.Binding.NotApplied2")
-            };
-            if (outcome != BindingConfirmation.Applied || generation != settingsCaptureGeneration) return;
-            var after = session.CaptureSettingsSnapshot();
-            if (after.Settings.Profiles.Count != SettingsSnapshot.Profiles.Count)
-                BindingStatusMessage = new("Settings.Binding.OtherUnchangedFailed");
-            else if (after.Settings.Bindings.GetValueOrDefault(after.Value.Action) != after.Value.Binding)
-                BindingStatusMessage = new("Settings.Binding.OtherUnchangedWrongAction");
-            else if (after.Settings.Profiles.Any(p => !Guid.TryParse(p.Id, out var profileId) ||
-                SettingsSnapshot.Profiles.All(q => q.Id != p.Id) ||
-                after.Settings.Bindings.GetValueOrDefault(after.Value.Action) != p.Bindings.GetValueOrDefault(after.Value.Action)))
-                BindingStatusMessage = new("Settings.Binding.OtherUnchangedProfileChanged");
-            else if (after.Settings.Profiles.GroupBy(p => p.Id, StringComparer.Ordinal).Any(g => g.Count() != 1) ||
-                SettingsSnapshot.Profiles.Any(p => after.Settings.Profiles.All(q => q.Id != p.Id)))
-                BindingStatusMessage = new("Settings.Binding.OtherUnchangedProfileMissing");
-            else
-            {
-                bindingAppliedStatus = true;
-                SettingsTechnicalDetails = null;
-                CapturedGlobalAction = null;
-                CapturedGlobalBinding = null;
-                SettingsBindingReview = null;
-                SettingsBindingConfirmation = null;
-            }
-        }
-        catch (Exception exception) when (exception is not OutOfMemoryException)
-        {
-            if (!disposed)
-            {
-                SettingsTechnicalDetails = exception.ToString();
-                BindingStatusMessage = new("Settings.Binding.ConfirmFailed");
-            }
-        }
-        finally
-        {
-            settingsWork.Remove(work);
-            pendingSettings.Remove("Binding confirmation");
-            if (!disposed) Notify();
-        }
-    }
+    public Task ConfirmSettingsBindingAsync(Guid reviewId, bool accept) => ConfirmBindingReviewAsync(reviewId, accept);
 
     public async Task ClearSettingsGlobalBindingAsync(GlobalAction action)
     {
@@ -264,56 +207,12 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         AssetReference asset,
         CancellationToken cancellation) => session.InspectWorkspaceWaveformAsync(target, variant, asset, cancellation);
 
-    public async Task<StudioWavImportResult> ImportWorkspaceWavsAsync(
+    public Task<StudioWavImportResult> ImportWorkspaceWavsAsync(
         WorkspaceAuthoringContext captured,
         IReadOnlyList<string> paths,
         Func<bool> continueGesture,
         Action<int, int> progress,
-        CancellationToken cancellation = default)
-    {
-        var imported = new List<ImportedWavAsset>();
-        var invalid = new List<string>();
-        var failures = new List<string>();
-        for (var index = 0; index < paths.Count; index++)
-        {
-            cancellation.ThrowIfCancellationRequested();
-            var path = paths[index];
-            progress(index + 1, paths.Count);
-            try
-            {
-                // ApplicationSession.ImportAssetsAsync owns audio inspection:
-                // it opens the selected path, obtains an exclusive loaded sample
-                // source, and forwards that source to workspace import. Never
-                // request an unbounded Ogg playback conversion or hold a waveform
-                // stream's sharing reservation across the authoring commit.
-                imported.Add((await session.ImportAssetsAsync(captured, [path], cancellation))[0]);
-            }
-            catch (ArgumentException exception)
-            {
-                await HandleIssue(exception);
-                invalid.Add($"{Path.GetFileName(path)}: {StudioText.Safe(exception.Message)}");
-            }
-            catch (IOException exception)
-            {
-                await HandleIssue(exception);
-                failures.Add($"{Path.GetFileName(path)}: {StudioText.Safe(exception.Message)}");
-            }
-            catch (UnauthorizedAccessException exception)
-            {
-                await HandleIssue(exception);
-                failures.Add($"{Path.GetFileName(path)}: {StudioText.Safe(exception.Message)}");
-            }
-
-            async Task HandleIssue(Exception exception)
-            {
-                // Continuing per-file failures runs in the capture owner's causal
-                // context; abort rather than publishing another file concurrently.
-                if (!continueGesture()) throw new ConversationCaptureChangedException(exception);
-                await Task.Delay(25, cancellation);
-            }
-        }
-        return new(imported, invalid, failures);
-    }
+        CancellationToken cancellation = default) => ImportFilesAsync(captured, paths, cancellation, continueGesture, progress);
 
     public bool WindowsStartupAvailable => windowsStartup is not null;
     public bool WindowsStartupNeedsAttention { get; private set; }

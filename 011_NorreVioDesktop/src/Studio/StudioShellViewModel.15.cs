@@ -32,7 +32,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             return;
         }
 
-        var confirmation = Task.Run(() => this.session.ConfirmDefaultBindingAssignmentAsync(reviewId, accept));
+        var confirmation = Task.Run(() => this.session.ConfirmGlobalBinding(reviewId, accept));
         this.settingsWork.Add(confirmation);
         try
         {
@@ -186,85 +186,5 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         }
 
         return result;
-    }
-
-    private async Task<StudioWavImportResult> ImportWavesAsync(
-        IReadOnlyList<string>? paths, SlotTarget target, WorkspaceAuthoringContext captured, CancellationToken cancellation,
-        Func<bool> continueGesture, Action<int, int> progress)
-    {
-        if (!this.IsNavigationCurrent(captured))
-        {
-            return new StudioWavImportResult(0, 0, true, WorkspaceText.C("Import.Files.StaleContext"), []);
-        }
-
-        if (paths is not { Count: > 0 })
-        {
-            return new StudioWavImportResult(0, 0, false, UnavailableCopy(), ImmutableArray<Diagnostic>.Empty);
-        }
-
-        WorkspaceAuthoringResult created = await RunNavigationAuthoringAsync(
-            "Import files",
-            session => session.CreateProfileAsync(captured.ProfileId!, cancellation),
-            captured);
-        if (!created.Succeeded || created.Presentation is null)
-        {
-            string technicalDetail = created.ToString();
-            IssueCopy detail = technicalDetail.Equals("unavailable", StringComparison.OrdinalIgnoreCase)
-                ? UnavailableCopy()
-                : new IssueCopy(technicalDetail);
-            return new StudioWavImportResult(0, paths.Count, created.Outcome == ProductOutcome.Cancelled, detail, ImmutableArray<Diagnostic>.Empty);
-        }
-
-        AudioToolchain audio = this.session.DiagnosticEnvironment.Audio;
-        int imported = 0;
-        int failed = 0;
-        var files = new System.Collections.Generic.List<StudioWavImportFile>(paths.Count);
-        for (int index = 0; index < paths.Count; index++)
-        {
-            try
-            {
-                if (!this.IsNavigationCurrent(captured)
-                    || cancellation.IsCancellationRequested
-                    || !this.session.IsCurrent(created.Capability!))
-                {
-                    return new StudioWavImportResult(imported, failed + (paths.Count - index), true, UnavailableCopy(), ImmutableArray.CreateRange(files));
-                }
-
-                WorkspaceAuthoringResult result = await RunNavigationAuthoringAsync(
-                    "Import files",
-                    session => session.ImportWavAsync(created.Capability!, target, paths[index], audio, cancellation),
-                    WorkspaceAuthoringContext.From(created.Capability!));
-                if (result.Succeeded
-                    && (!IsNavigationCurrent(captured)
-                        || cancellation.IsCancellationRequested
-                        || !this.session.IsCurrent(created.Capability!)))
-                {
-                    return new StudioWavImportResult(imported, failed + (paths.Count - index), true, UnavailableCopy(), ImmutableArray.CreateRange(files));
-                }
-
-                bool success = result.Succeeded;
-                imported += success ? 1 : 0;
-                failed += success ? 0 : 1;
-                files.Add(StudioWavImportFile.From(paths[index], success, result.ToString()));
-            }
-            catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
-            {
-                return new StudioWavImportResult(imported, failed + paths.Count - index, true, null, ImmutableArray.CreateRange(files));
-            }
-            catch (Exception exception) when (exception is not OutOfMemoryException)
-            {
-                failed++;
-                files.Add(StudioWavImportFile.From(paths[index], false, exception.ToString()));
-            }
-            finally
-            {
-                if (!cancellation.IsCancellationRequested && this.IsNavigationCurrent(captured))
-                {
-                    progress(index + 1, paths.Count);
-                }
-            }
-        }
-
-        return new StudioWavImportResult(imported, failed, false, imported == 0 ? new IssueCopy(WorkspaceText.C("Import.Files.NoneImported").Technical, WorkspaceText.C("Import.Files.NoneImported").Inline) : null, ImmutableArray.CreateRange(files));
     }
 }

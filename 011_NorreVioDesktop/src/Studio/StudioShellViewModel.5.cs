@@ -85,11 +85,11 @@ static string DiagnosticKey(string value)=>Convert.ToHexString(System.Security.C
 public bool IsInactiveProfileIntentCurrent(StudioInactiveProfileIntent intent)=>!disposed&&intent.Navigation==navigationGeneration&&Destination==StudioDestination.Profiles&&Workspace is {IsReadOnly:true}workspace&&workspace.ProfileId==intent.ProfileId&&WorkspacePresentation.State==StudioProfileState.Inactive
 &&!IsConvertingAudio(intent.ProfileId)&&session.GetProfileState(intent.ProfileId).Effective?.Content.Revision==intent.EffectiveRevision;
 /// <summary>Duplicate after an explicit current-intent Preparation capture.</summary>
-public async System.Threading.Tasks.Task<StudioPortabilityOperation> DuplicateAsync(StudioInactiveProfileIntent intent){var operation=StartPortability("Duplicate",intent.Name,source:intent.ProfileId);await RunPortability(operation,()=>session.DuplicateProfileAsync(intent.ProfileId,intent.EffectiveRevision,cancellationToken:operation.Cancellation.Token));return operation;}
+public async System.Threading.Tasks.Task<StudioPortabilityOperation> DuplicateAsync(StudioInactiveProfileIntent intent){var operation=StartPortability("Duplicate",intent.Name,profileId:intent.ProfileId);await RunPortability(operation,()=>session.DuplicateProfileAsync(intent.ProfileId,intent.EffectiveRevision,cancellationToken:operation.Cancellation.Token));return operation;}
 /// <summary>Delete a reviewed inactive Profile.</summary>
 public async System.Threading.Tasks.Task<StudioPortabilityOperation> DeleteAsync(StudioInactiveProfileIntent intent)
 {
-var operation=StartPortability("Delete",intent.Name,source:intent.ProfileId);
+var operation=StartPortability("Delete",intent.Name,profileId:intent.ProfileId);
 await RunPortability(operation,async ()=>{if(!IsInactiveProfileIntentCurrent(intent)){operation.StatusCopy=PortabilityText.C("Status.StaleDelete","Stale deletion confirmation. Reopen Delete from the current Profile.");return;}
 await session.DeleteProfileAsync(intent.ProfileId);operation.Deleted=true;operation.StatusCopy=PortabilityText.C("Status.Deleted","Profile deletion durably confirmed.");timeoutDrafts.Remove(intent.ProfileId);if(!disposed&&intent.Navigation==navigationGeneration&&Workspace?.ProfileId==intent.ProfileId)Navigate(StudioDestination.Profiles);});return operation;
 }
@@ -102,5 +102,5 @@ public bool IsInspectionExportCurrent(StudioInspectionExportIntent intent)=>!dis
 &&session.InspectProfileCopy(intent.Source.ProfileId) is {CanAssess:true}assessment&&ReferenceEquals(assessment.Source,intent.Source.Source);
 /// <summary>Export a copy of the captured Profile to the chosen path.</summary>
 public async System.Threading.Tasks.Task<StudioPortabilityOperation> ExportAsync(StudioInspectionExportIntent intent,string path,bool overwrite,ImmutableArray<ProfileCopyDiagnostic> editorIssues=default,ExportWithoutCoverConfirmation omission=null,ProfileExportDestination expectedDestination=null)
-{editorIssues=(editorIssues.IsDefault?ImmutableArray<ProfileCopyDiagnostic>.Empty:editorIssues).AddRange(TimeoutCopyIssues());var operation=StartPortability("Export",intent.Name,source:intent.Source.ProfileId);await RunPortability(operation,()=>session.ExportProfileCopyAsync(intent.Source.ProfileId,path,overwrite,editorIssues,omission,expectedDestination,operation.Cancellation.Token));return operation;}
+{editorIssues=(editorIssues.IsDefault?ImmutableArray<ProfileCopyDiagnostic>.Empty:editorIssues).AddRange(TimeoutCopyIssues());var operation=StartPortability("Export",intent.Name,profileId:intent.Source.ProfileId);await RunPortability(operation,()=>session.ExportProfileCopyAsync(intent.Source.ProfileId,path,overwrite,editorIssues,omission,expectedDestination,operation.Cancellation.Token));return operation;}
 }

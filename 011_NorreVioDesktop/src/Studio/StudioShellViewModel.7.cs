@@ -39,7 +39,8 @@ activationDetail=ex.ToString();
 lifecycleMessage=IssueCopy.Text("Lifecycle.GameplayFailed","The Profile could not enter Gameplay. Review its current issues before retrying.");}}finally{
 if(!disposed){
 activationRequestPending=false;
-Notify();}}}
+Notify();}}
+bool WorkspaceCurrent(Guid id)=>!disposed&&navigationGeneration==requestedNavigation&&session.WorkspaceRequestVersion==requestedWorkspaceVersion&&Workspace?.ProfileId==id;}
     async System.Threading.Tasks.Task StopPlaybackCoreAsync(){
 BeginLifecycleObservation(session.View.ActiveProfile);
 try{await session.StopPlaybackAsync();}catch(Exception ex) when(ex is not OutOfMemoryException) {

@@ -320,7 +320,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             return null;
         }
         var state = session.GetProfileState(source.Collection.ProfileId);
-        if (state.Validation is not { Validation: not ValidationStatus.Blocked }
+        if (state.Validation is not { Validation: not ProfileValidationStatus.Invalid }
             || state.Effective?.Content.Revision != source.WorkingRevision)
         {
             return null;
@@ -392,7 +392,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             return null;
         }
         var state = session.GetProfileState(collection.ProfileId);
-        if (state.Validation is not { Validation: not ValidationStatus.Blocked }
+        if (state.Validation is not { Validation: not ProfileValidationStatus.Invalid }
             || state.Effective?.Content.Revision != context.WorkingRevision)
         {
             return null;
@@ -464,7 +464,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             return;
         }
         reportingDiscovery ??= DiscoverReportingAsync();
-        reportingUnread ??= ObserveReportingUnreadAsync();
+        reportingUnread ??= PeriodicallyRefreshReportingUnreadAsync();
     }
 
     internal async Task RefreshReportingUnreadAsync()
