@@ -139,8 +139,8 @@ namespace NorreVio.Desktop.Studio
                 session.PrepareProfileInspectionAudio(profileId);
                 var evidence = observation.Evidence;
                 var observed = new ProfileWorkspaceResult(evidence.Profile?.FormatVersion == 8
-                    ? ProfileWorkspaceAccess.Editable : evidence.Safe7 is not null ? ProfileWorkspaceAccess.Safe
-                    : evidence.Safe6 is not null ? ProfileWorkspaceAccess.Recover : ProfileWorkspaceAccess.Migrate,
+                    ? ProfileWorkspaceAccess.EditCapable8 : evidence.Safe7 is not null ? ProfileWorkspaceAccess.ReadOnly7
+                    : evidence.Safe6 is not null ? ProfileWorkspaceAccess.ReadOnly6 : ProfileWorkspaceAccess.RecoveryRequired,
                     profileId, Guid.NewGuid(), null, evidence.Profile, evidence.Safe6,
                     null, evidence.Detail ?? "Enter Edit mode to change this Profile.")
                 { ReadOnly7 = evidence.Safe7 };
@@ -156,7 +156,7 @@ namespace NorreVio.Desktop.Studio
                 with { AuthoringAvailable = observed.Capability is { } identity && session.IsWorkspaceCurrent(identity) };
                 if (Workspace.AuthoringAvailable)
                     StartManagedAudioConversion(profileId);
-                if (observed.Access is not (ProfileWorkspaceAccess.ReadOnly or ProfileWorkspaceAccess.Preview or ProfileWorkspaceAccess.Editable))
+                if (observed.Access is not (ProfileWorkspaceAccess.ReadOnly6 or ProfileWorkspaceAccess.ReadOnly7 or ProfileWorkspaceAccess.ReadOnly8 or ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8))
                     ReportStudioMessage(IssueCopy.Text("Studio.Notice.ProfileAccessUnavailable",
                         "This Profile cannot be opened for editing in its current state. Review its access and recovery details."),
                         Workspace.Diagnostic, true);

@@ -148,18 +148,13 @@ new(applied.Failure+": "+applied.Detail,WorkspaceText.Join(": ",new Presentation
         ImmutableArray<ProfileCopyDiagnostic> editorIssues=default,ExportWithoutCoverConfirmation? omission=null,ProfileExportDestination? expectedDestination=null){
 editorIssues=(editorIssues.IsDefault?ImmutableArray<ProfileCopyDiagnostic>.Empty:editorIssues).AddRange(TimeoutCopyIssues());
 var operation=StartPortability("Export",intent.Name,profileId:intent.Copy.Workspace.ProfileId);
-        await RunPortability(operation,async() => {if(!IsProfileIntentCurrent(intent)){operation.StatusCopy=PortabilityText.C("Status.StaleExport","Stale workspace; reopen Export from the current Profile.");return;}
-            var task=session.ExportProfileAsync(intent.Copy.Workspace,intent.Copy.WorkingRevision,intent.Copy.EffectiveRevision,Profile7Processing.Prepare(path,overwrite),editorIssues,intent.Cover.Peek().Prepared,omission,expectedDestination,operation.Cancellation.Token);
-            for(var value=await task.WaitAsync(TimeSpan.FromSeconds(1));!value.Success;value=await task.WaitAsync(TimeSpan.FromSeconds(1))){Progress(operation,value.Progress);if(value.OmissionRequired){operation.PendingOmission=value;operation.OmissionSummary=value.Progress;operation.StatusCopy=new(value.Progress.Detail,new PresentationTextDisplay(value.Progress.Summary));return;}}
-            operation.PendingOmission=null;SetExportStatus(operation,task.Result);});
+        await RunPortability(operation,new ProfileExport{owner=this,intent=intent,operation=operation,path=path,overwrite=overwrite,editorIssues=editorIssues,omission=omission,expectedDestination=expectedDestination}.RunAsync);
         return operation;}
     static void SetExportStatus(StudioPortabilityOperation operation,ProfileExportResult result){IssueCopy value=result.Write.Detail is not null?new(result.Write.Detail,new PresentationTextDisplay(PortabilityResultPresentation.For(result.Write))):result.Success?PortabilityText.C("Status.ExportVerified","Complete .cvo destination verified."):PortabilityText.C("Status.ExportNotCommitted","Export was not committed.");operation.StatusCopy=result.Profile8?.Status==Profile8ExportStatus.CoverOmissionRequired||result.Profile7?.Status==Profile7ExportStatus.CoverOmissionRequired?PortabilityText.C("Status.CoverOmission","The optional cover is unavailable. Explicit Export without cover confirmation is required."):IssueCopy.Join(": ",new IssueCopy(result.Write.Outcome.ToString(),PortabilityText.Commit(result.Write.Outcome)),value);if(!result.Readiness.Diagnostics.IsDefaultOrEmpty)operation.StatusCopy=IssueCopy.Join("\n",operation.StatusCopy,new IssueCopy(String.Join("\n",result.Readiness.Diagnostics.Select(i=>i.Code+": "+i.Detail)),PortabilityText.CopyDiagnostics(result.Readiness.Diagnostics)));}
     public async System.Threading.Tasks.Task<StudioPortabilityOperation>DuplicateAsync(StudioProfileIntent intent,ImmutableArray<ProfileCopyDiagnostic> editorIssues=default){
 editorIssues=(editorIssues.IsDefault?ImmutableArray<ProfileCopyDiagnostic>.Empty:editorIssues).AddRange(TimeoutCopyIssues());
 var operation=StartPortability("Duplicate",intent.Name,profileId:intent.Copy.Workspace.ProfileId);
-        await RunPortability(operation,async() => {if(!IsProfileIntentCurrent(intent)){operation.StatusCopy=PortabilityText.C("Status.StaleDuplicate","Stale workspace; reopen Duplicate from the current Profile.");return;}
-            var task=session.DuplicateProfileAsync(intent.Copy.Workspace,intent.Copy.WorkingRevision,intent.Copy.EffectiveRevision,editorIssues,operation.Cancellation.Token);
-            for(var value=await task.WaitAsync(TimeSpan.FromSeconds(1));!value.Success;value=await task.WaitAsync(TimeSpan.FromSeconds(1)))Progress(operation,value.Progress);SetDuplicateStatus(operation,task.Result);});
+        await RunPortability(operation,new ProfileDuplicate{owner=this,intent=intent,operation=operation,editorIssues=editorIssues}.RunAsync);
         return operation;}
     static void SetDuplicateStatus(StudioPortabilityOperation operation,ProfileDuplicateResult result){operation.StatusCopy=IssueCopy.Join(": ",new IssueCopy(result.Outcome.ToString(),PortabilityText.Commit(result.Outcome)),result.Success?PortabilityText.C("Status.Duplicated",result.Profile.Name+" registered independently. No activation requested.",result.Profile.Name):result.Detail is not null?new IssueCopy(result.Detail,new PresentationTextDisplay(ProfileCopyPresentation.For(result))):"");if(!result.Readiness.Diagnostics.IsDefaultOrEmpty)operation.StatusCopy=IssueCopy.Join("\n",operation.StatusCopy,new IssueCopy(String.Join("\n",result.Readiness.Diagnostics.Select(i=>i.Code+": "+i.Detail)),PortabilityText.CopyDiagnostics(result.Readiness.Diagnostics)));}
     public async System.Threading.Tasks.Task<StudioPortabilityOperation>DeleteAsync(StudioProfileIntent intent){
@@ -171,18 +166,7 @@ var operation=StartPortability("Delete",intent.Name,profileId:intent.Copy.Worksp
 
     public async System.Threading.Tasks.Task<StudioPortabilityOperation>ImportAsync(string path){
 var operation=StartPortability("Import",Path.GetFileName(path));
-        await RunPortability(operation,async() => {
-            operation.ImportPreview=await session.BeginImportAsync(path,operation.Cancellation.Token);
-            if(operation.ImportPreview.Candidate.Phase!=ImportCandidatePhase.Ready){operation.StatusCopy=ImportCandidatePresentation.Diagnostics(operation.ImportPreview.Candidate);return;}
-            operation.StatusCopy=PortabilityText.C("Status.ImportPreviewed","Preview verified. Confirm the displayed Profile before commit.");Notify();
-            ImportProfileRegistrationResult result;
-            for(var value=await operation.ImportPreview.WaitAsync(TimeSpan.FromSeconds(1));!value.Success;value=await operation.ImportPreview.WaitAsync(TimeSpan.FromSeconds(1)))Progress(operation,value.Progress);
-            result=await operation.ImportPreview.Result!;
-            if(result.Profile8 is not null){operation.ImportFinalized=true;operation.StatusCopy=IssueCopy.Text("Import.Result.CopyConfirmed","Profile copy confirmed readable; root promotion is pending.");Notify();_=await operation.ImportPreview.WaitOfficialRegistrationAsync(TimeSpan.FromSeconds(1),operation.Cancellation.Token);operation.StatusCopy=IssueCopy.Text("Import.Result.RegistrationConfirmed","Profile promotion confirmed readable.");Notify();return;}
-            operation.StatusCopy=new(result.Outcome==CandidateRegistrationOutcome.DestinationOccupied?"Reopen Import; a different Profile already occupies this boundary.":result.Detail??"Durability uncertain; re-scan or reopen Import after repairing the filesystem.",new PresentationTextDisplay(ImportMessagePresentation.Registration(result)));
-            if(result.Outcome==CandidateRegistrationOutcome.OutcomeUncertain)operation.UnresolvedCandidateId=operation.ImportPreview.Candidate.Profile.Id;
-            await session.RefreshImportsAfterUncertainRegistrationAsync();
-if(!disposed)Notify();});
+        await RunPortability(operation,new abt{owner=this,operation=operation,path=path}.RunAsync);
         return operation;}
     public ImportCandidateContext?CaptureCandidate(Guid id){var value=session.CaptureImportCandidate(id);if(value is not null)candidatePresentation=(value,navigationGeneration);return value;}
     public System.Threading.Tasks.Task EnterCandidateRecoveryAsync()=>session.EnterImportRepairAsync();

@@ -45,7 +45,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             }
             card.IsActive = Projection.Application.ActiveProfile == id;
             card.IsSelectedForEditing = Projection.Application.EditingProfile == id &&
-                Projection.Application.Workspace is { Access: ProfileWorkspaceAccess.Editable or ProfileWorkspaceAccess.AuthoringPending, Capability: { } capability } workspace &&
+                Projection.Application.Workspace is { Access: ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8, Capability: { } capability } workspace &&
                 workspace.ProfileId == id &&
                 session.IsWorkspaceCurrent(capability);
             card.Changed();
@@ -61,9 +61,9 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             workspace.Capability is { } current && session.IsWorkspaceIdentityCurrent(current) ? workspace : workspaceEvidence with { Capability = null };
         if (evidence.Capability is not null) workspaceEvidence = evidence;
         if (!complete.TryGetValue(workspaceEvidence.ProfileId, out var application)) application = session.GetProfileState(workspaceEvidence.ProfileId);
-        if (evidence.Access is ProfileWorkspaceAccess.Editable or ProfileWorkspaceAccess.AuthoringPending) {
+        if (evidence.Access is ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8) {
             if (evidence.Capability is not { } capability || !session.IsWorkspaceIdentityCurrent(capability)) {
-                evidence = evidence with { Access = ProfileWorkspaceAccess.EnterEdit, Capability = null, Detail = "Enter Edit mode to change this Profile." };
+                evidence = evidence with { Access = ProfileWorkspaceAccess.ReadOnly8, Capability = null, Detail = "Enter Edit mode to change this Profile." };
             } else if (!projection.Profiles.TryGetValue(workspaceEvidence.ProfileId, out var document) ||
                        application.Working?.Content != document) return;
         }
