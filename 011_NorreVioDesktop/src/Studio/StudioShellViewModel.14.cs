@@ -74,30 +74,30 @@ public sealed partial class StudioShellViewModel
             Add("Profile", "publication", state?.Validation?.Validation);
             Add("Profile", "save", state?.Save?.State);
             Add("Profile", "pages", profile.Pages.Length);
-            Add("Profile", "pageLocalSlots", profile.Pages.Sum(page => page.PageLocal.Length));
+            Add("Profile", "pageLocalSlots", profile.Pages.Sum(page => page.Slots.Length));
             Add("Profile", "independentSlots", profile.IndependentSlots.Length);
             Add("Profile", "variants", variants.Length);
             Add("Profile", "sequentialSlots",
-                slots.Count(slot => slot.Kind == SlotKind.Sequential));
+                slots.Count(slot => slot.Mode == SelectionMode.Sequential));
             Add("Profile", "randomSlots",
-                slots.Count(slot => slot.Kind == SlotKind.Randomized));
+                slots.Count(slot => slot.Mode == SelectionMode.Random));
             Add("Profile", "playbackPolicy", profile.Policy);
             Add("Profile", "pitchSemitones", profile.Processing.PitchSemitones);
             Add("Profile", "playbackSpeed", profile.Processing.Speed);
             Add("Profile", "slotGainMinimum",
-                slots.Length == 0 ? null : slots.Min(slot => slot.Gain));
+                slots.Length == 0 ? null : slots.Min(slot => slot.Defaults.Gain));
             Add("Profile", "slotGainMaximum",
-                slots.Length == 0 ? null : slots.Max(slot => slot.Gain));
+                slots.Length == 0 ? null : slots.Max(slot => slot.Defaults.Gain));
             Add("Profile", "variantGainOverrides",
-                variants.Count(variant => variant.Gain is not null));
+                variants.Count(variant => variant.Settings.Gain is not null));
             Add("Profile", "positionBindings", profile.PositionBindings.Count);
             Add("Profile", "nextPageBinding", BindingFact(profile.NextPageBinding));
             Add("Profile", "independentBindings", profile.IndependentSlots.Count(slot =>
-                slot.SelectionBinding is not null || slot.ManualBinding is not null));
+                slot.DirectBinding is not null));
             Add("Profile", "sourceGood",
                 variants.Count(variant => Status(variant) == HealthStatus.Good));
             Add("Profile", "sourceFailed",
-                variants.Count(variant => Status(variant) == HealthStatus.Failed));
+                variants.Count(variant => Status(variant) == HealthStatus.Fail));
             Add("Profile", "sourceUnknown",
                 variants.Count(variant => Status(variant) == HealthStatus.Unknown));
             Add("Profile", "overlayStyle", full?.Appearance.SelectedStyle);

@@ -67,7 +67,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
                 o.InteractionTransition ? "Changing mode…" :
                 session.View.InteractionState ? "Interaction · gameplay bindings paused" : session.View.ActiveProfile is null ? "Inactive" : Keyboard.GameplayEnabled ? "Gameplay · bindings enabled" : "Gameplay unavailable · input paused";
             if (Keyboard.GameplayEnabled && o.OverlayEligibility == OverlayEligibility.Eligible &&
-                o.VisibilityPreference == OverlayVisibility.Visible && !o.VisibleConfirmed)
+                o.VisibilityPreference == OverlayVisibility.AlwaysVisible && !o.VisibleConfirmed)
                 state += o.HostAvailability is not OverlayHostAvailability.Available
                     ? " · Overlay unavailable" : o.VisibilityRequested && !o.ActualVisibilityKnown
                     ? " · Overlay visibility unconfirmed" : " · Overlay not shown";
@@ -76,7 +76,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
                 state += audio.Status switch
                 {
                     ProfileAudioReadiness.Ready => " · Profile audio ready",
-                    ProfileAudioReadiness.Failed => " · Audio needs attention; Review Issues",
+                    ProfileAudioReadiness.NeedsAttention => " · Audio needs attention; Review Issues",
                     _ => $" · Preparing Profile ({audio.Validated}/{audio.Total})",
                 };
             return state;

@@ -31,7 +31,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         var state = selectedProfileId is { } selectedId ? session.GetProfileState(selectedId) : null;
         var profile = state?.Working?.Content ?? Workspace?.Content;
         var full = state?.Working is { } working && working.Content == profile ? working : null;
-        var endpoints = Microphones.Rows.Select(static row => row.Endpoint).ToArray();
+        var endpoints = Microphones.Rows.Select(static row => row.State).ToArray();
         var endpointResults = Microphones.Results.Concat(Microphones.OperationIssues).Distinct().ToArray();
         var retainedMicrophoneIssues = Microphones.OperationIssues.ToArray();
         var dpi = owner is null ? new System.Windows.DpiScale(1, 1) : VisualTreeHelper.GetDpi(owner);
@@ -43,11 +43,11 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             if (cardState.Working?.Content is not { } document) continue;
             sensitiveNames.Add(document.Name);
             sensitiveNames.AddRange(document.Pages.Select(static page => page.Name));
-            foreach (var slot in SlotOwnership.EnumerateSlots(document)) { sensitiveNames.Add(slot.Slot.Label); sensitiveNames.AddRange(slot.Slot.Variants.Select(static variant => variant.Name)); }
+            foreach (var slot in SlotOwnership.EnumerateSlots(document)) { sensitiveNames.Add(slot.Slot.Label); sensitiveNames.AddRange(slot.Slot.Variants.Select(static variant => variant.Label)); }
         }
-        sensitiveNames.AddRange(endpoints.Select(static endpoint => endpoint.Endpoint.Name));
-        sensitiveNames.AddRange(recordingEndpoints.Select(static endpoint => endpoint.Endpoint.Name));
-        sensitiveNames.AddRange(outputEndpoints.Select(static endpoint => endpoint.Endpoint.Name));
+        sensitiveNames.AddRange(endpoints.Select(static endpoint => endpoint.Name));
+        sensitiveNames.AddRange(recordingEndpoints.Select(static endpoint => endpoint.Name));
+        sensitiveNames.AddRange(outputEndpoints.Select(static endpoint => endpoint.Name));
         var environment = !view.InteractionState ? view.ActiveProfile is null ? Workspace?.IsReadOnly == false ? "Editing" : "Inactive" : "Gameplay" : "Interaction";
         return new StudioBugReport(CurrentIssues.ToArray(), environment, sensitiveNames, null, redact => CollectBugReportObservations(view, projection, profile, full, state, settings, endpoints, endpointResults, retainedMicrophoneIssues, dpi, redact));
     }
@@ -78,52 +78,8 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         return session.SuspendCommandsForReporting();
     }
     internal async Task<string?> PrepareReportingAsync() => (await PrepareReportingPresentationAsync())?.Canonical;
-    internal async Task<IssueCopy?> PrepareReportingPresentationAsync()
-    {
-        string? failure = null;
-        try
-        {
-            if (CaptureReportDraft().StudioChangesPresent)
-                await FlushDebouncedFactsAsync(CancellationToken.None);
-            var sensitive = new List<string>();
-            foreach (var card in Profiles)
-            {
-                sensitive.Add(card.Name);
-                var document = session.GetProfileState(card.ProfileId).Working?.Content;
-                if (document is null) continue;
-                sensitive.Add(document.Name);
-                sensitive.AddRange(document.Pages.Select(page => page.Name));
-                foreach (var slot in SlotOwnership.EnumerateSlots(document))
-                {
-                    sensitive.Add(slot.Slot.Label);
-                    sensitive.AddRange(slot.Slot.Variants.Select(variant => variant.Name));
-                }
-            }
-            var request = new ReportingRequest(sensitive, CurrentIssues.ToArray());
-            var outcome = GeneratedDraft == null && GenerationState != ReportGenerationState.Generating
-                ? await CreateReportDraftAsync(request, CancellationToken.None)
-                : new ReportingOutcome(GeneratedDraft, null, GenerationState, GenerationFailure);
-            if (outcome.Draft is null)
-            {
-                failure = outcome.Failure is { } code ? LocalizationService.ShellText(reporting.MessageKey(code)) : UserMessage.Text("IssueReport.FinalFailed");
-                return null;
-            }
-            return new IssueCopy(IssueFailure.None, null, outcome.Draft.Title, outcome.Draft.Body);
-        }
-        catch (Exception caught) when (caught is not OperationCanceledException and not OutOfMemoryException)
-        {
-            failure = UserMessage.Text("IssueReport.FinalFailed");
-            return null;
-        }
-        finally
-        {
-            try { await CompleteReportPreparationAsync(failure); }
-            catch (Exception caught) when (failure is null && caught is not OperationCanceledException and not OutOfMemoryException)
-            {
-                SetReportCompletionResult(new IssueCopy(IssueFailure.Unavailable, Backend.ReportingFailureMessage(ReportingFailure.Unavailable, ReportProvider.Mock), null, null));
-            }
-        }
-    }
+    /// <summary>Before reporting opens, an active Profile leaves Gameplay; the failure, if any, is shown instead of the report window.</summary>
+    internal Task<IssueCopy?> PrepareReportingPresentationAsync() => OpenReportingAsync();
     public WorkspaceSelectionIntent? CaptureSelection(ReorderCollection collection, IEnumerable<Guid> selected)
     {
         dispatcher.VerifyAccess();
@@ -293,12 +249,12 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         var text = PreferredMonitorText; var value = text.Length == 0 ? null : new PreferredMonitor(text);
         if (value is not null && !ConfigurationValidation.Valid(new EndpointIdentity(value.DevicePath)))
         { preferredMonitorError = new LocalizedMessage("Settings.Monitor.Invalid"); Notify(); return false; }
-        var applied = await ApplySettingsAsync("Preferred monitor", s => s.SetOverlayLocal(new OverlayLocalPreferences(value, default), OverlayLocalField.Monitor));
+        var applied = await ApplySettingsAsync("Preferred monitor", s => s.SetOverlayLocal(new OverlayLocalPreferences(value, default), OverlayLocalField.PreferredMonitor));
         if (applied && PreferredMonitorText == text) { preferredMonitorDirty = false; preferredMonitorError = null; if (!disposed) Notify(); }
         return applied;
     }
     public Task<bool> SetSettingsTopmostAsync(NorreVio.Core.Domain.TopmostStrategy value)
-        => ApplySettingsAsync("Topmost strategy", s => s.SetOverlayLocal(new OverlayLocalPreferences(null, value), OverlayLocalField.Topmost));
+        => ApplySettingsAsync("Topmost strategy", s => s.SetOverlayLocal(new OverlayLocalPreferences(null, value), OverlayLocalField.TopmostStrategy));
     public async Task RetrySettingsSaveAsync() => await ApplySettingsAsync("Retry settings save", static s => s.RetrySave());
     public async Task RetryFailedProfileSavesAsync()
     {

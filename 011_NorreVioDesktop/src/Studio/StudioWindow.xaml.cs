@@ -187,20 +187,17 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         SupersedeWorkspace(); foreach (var card in cards.Values) CancelCover(card); Microphones.Changed -= MicrophonesChanged;
         var errors = new List<Exception>();
         async Task Attempt(Func<Task> cleanup) { try { await cleanup(); } catch (Exception exception) { errors.Add(exception); } }
-        await Attempt(() => Task.Run(clearWorkspaceAssets));
-        await Attempt(() => Task.Run(input.ReleaseLogicalKeys));
-        await Attempt(() => Task.Run(releaseMicrophoneGestures));
         await Attempt(CloseAuthoringAsync);
         hydrated.TrySetCanceled(); seeded.TrySetCanceled(); await Attempt(lifetime.CancelAsync);
         subscription?.Dispose();
         PortabilityOperation?.Cancellation.Cancel();
-        await Attempt(() => Task.Run(() => subscription?.DrainDeliveries()));
+        await Attempt(() => Task.Run(() => { while (subscription?.TryRead(out _) == true) { } }));
         PortabilityOperation?.Cancellation.Dispose();
         if (reader is not null) await Attempt(() => Task.WhenAny(reader, Task.Delay(4000)));
         if (catalogHydration is not null) await Attempt(() => Task.WhenAny(catalogHydration, Task.Delay(4000)));
         if (reportingDiscovery is not null) await Attempt(() => Task.WhenAny(reportingDiscovery, Task.Delay(4000)));
         if (reportingUnread is not null) await Attempt(() => Task.WhenAny(reportingUnread, Task.Delay(4000)));
-        await Attempt(() => { input.Changed -= InputChanged; return comparisonMidiLease.DisposeAsync().AsTask(); });
+        await AwaitPendingWorkAsync(errors);
         lifetime.Dispose();
         if (errors.Count != 0) throw new AggregateException("Studio disposal attempted all acquired cleanup.", errors);
     }
