@@ -61,7 +61,7 @@ namespace NorreVio.Desktop.Studio
                 }
 
                 var result = await ExecuteAuthoringAsync(context,
-                    c => c.ImportManagedAudioVariantAsync(context, path, cancellation), "Import audio");
+                    c => c.AddWorkspaceVariantAsync(context, Path.GetFileNameWithoutExtension(path), path, cancellation: cancellation), "Import audio");
                 if (result is null)
                 {
                     results.Add(StudioWavImportPresentation.Attach(new StudioWavImportFile(path, null, false,
@@ -73,7 +73,7 @@ namespace NorreVio.Desktop.Studio
                 ProfileDocument? document = result.State.Working?.Content;
                 bool contains = result.AddedId is { } variant && document is not null
                     && SlotOwnership.FindSlot(document, slot) is { } target
-                    && target.Variants.Any(v => v.VariantId == variant);
+                    && target.Variants.Any(v => v.Id == variant);
                 results.Add(StudioWavImportPresentation.Attach(new StudioWavImportFile(path, contains ? result.AddedId : null, contains,
                     result.Disposition + ": " + string.Join("; ", result.Issues.Select(i => i.Detail))) {
                     UserDetail = contains ? "Added to this Slot."
@@ -200,8 +200,8 @@ namespace NorreVio.Desktop.Studio
             await DeactivateAsync(intent);
             var result = session.Deactivation(intent.RequestId);
             if (session.View.ActiveProfile is null && !session.View.ProfileTransitionPending
-                && ((result is { Disposition: DeactivateDisposition.Deactivated, Cleanup: DeactivateCleanup.ReadyForEdit }
-                    or { Disposition: DeactivateDisposition.Stopped })))
+                && ((result is { Disposition: DeactivateDisposition.Accepted, Cleanup: DeactivateCleanup.Joined }
+                    or { Disposition: DeactivateDisposition.AlreadyInactive })))
                 return null;
             string? @internal = result?.Detail ?? lifecycleMessage?.Canonical;
             return IssueCopy.Text("Reporting.Open.Deactivation",

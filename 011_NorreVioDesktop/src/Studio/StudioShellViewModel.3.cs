@@ -117,7 +117,7 @@ public sealed partial class StudioShellViewModel
 
             var selected = session.Settings.RecordingInput;
             if (selected is not null && !deviceObservationPending && deviceObservationSequence > 0
-                && !recordingEndpoints.Any(candidate => candidate == selected))
+                && !recordingEndpoints.Any(candidate => candidate.Id == selected))
             {
                 Add(
                     $"Audio/RecordingInput/{selected.Value}",
@@ -136,7 +136,7 @@ public sealed partial class StudioShellViewModel
             {
                 var output = session.Settings.LocalOutput;
                 if (output?.Mode == LocalOutputMode.SpecificEndpoint
-                    && !outputEndpoints.Any(candidate => candidate == output.Endpoint))
+                    && !outputEndpoints.Any(candidate => candidate.Id == output.Endpoint?.Value))
                 {
                     Add(
                         $"Audio/ListeningOutput/{output.Endpoint}",
@@ -185,7 +185,7 @@ public sealed partial class StudioShellViewModel
             var localRecording = Recording;
             if (localRecording is not null
                 && localRecording.Stage == RecordingStage.PublishFailed
-                && !rows.Any(r => r.SourceId == $"Audio/Recording/{localRecording.OperationId}"))
+                && !rows.Any(r => r.Id == $"Audio/Recording/{localRecording.OperationId}"))
             {
                 Add(
                     $"Audio/Recording/{localRecording.OperationId}",
