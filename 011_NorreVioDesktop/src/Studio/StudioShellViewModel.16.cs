@@ -61,7 +61,7 @@ namespace NorreVio.Desktop.Studio
                 }
 
                 var result = await ExecuteAuthoringAsync(context,
-                    c => c.AddWorkspaceVariantAsync(context, Path.GetFileNameWithoutExtension(path), path, cancellation: cancellation), "Import audio");
+                    c => c.AddWorkspaceVariantAsync(context, System.IO.Path.GetFileNameWithoutExtension(path), path, cancellation: cancellation), "Import audio");
                 if (result is null)
                 {
                     results.Add(StudioWavImportPresentation.Attach(new StudioWavImportFile(path, null, false,
@@ -77,14 +77,14 @@ namespace NorreVio.Desktop.Studio
                 results.Add(StudioWavImportPresentation.Attach(new StudioWavImportFile(path, contains ? result.AddedId : null, contains,
                     result.Disposition + ": " + string.Join("; ", result.Issues.Select(i => i.Detail))) {
                     UserDetail = contains ? "Added to this Slot."
-                        : result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded
+                        : result.Disposition is WorkspaceAuthoringDisposition.Stale
                             ? "The Profile changed or is no longer editable. Open the intended Slot before trying again."
                             : "This audio file could not be added. Check that it is readable and contains supported audio, then review any Slot warnings."
                 }, contains ? "Workspace.AudioImport.File.Added"
-                    : result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded ? "Workspace.AudioImport.File.ContextChanged" : "Workspace.AudioImport.File.Failed"));
+                    : result.Disposition is WorkspaceAuthoringDisposition.Stale ? "Workspace.AudioImport.File.ContextChanged" : "Workspace.AudioImport.File.Failed"));
                 long nextRevision = context.WorkingRevision + (contains ? 1 : 0);
                 if (document?.Revision != nextRevision || !IsAuthoringContextVisible(context)
-                    || result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded
+                    || result.Disposition is WorkspaceAuthoringDisposition.Stale
                     || result.State.Save?.State == SaveState.SaveFailed)
                 {
                     stopMessage = "Import stopped after a context or save-state change. Accepted Variants are retained; remaining files were not attempted.";

@@ -332,7 +332,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         LastAuthoringResult = result;
         AuthoringStatus = $"Last action · Overlay gameplay behavior: {result.Disposition}";
         AuthoringStatusDisplay = WorkspaceText.T("Authoring.Result", WorkspaceText.T("Behavior.Heading"),
-            WorkspaceText.T(result.Disposition == WorkspaceAuthoringDisposition.CheckingDisk ? "Authoring.Checking" : result.Accepted ? "Authoring.Applied" : "Authoring.Refused"));
+            WorkspaceText.T(result.Disposition == WorkspaceAuthoringDisposition.PendingCommit ? "Authoring.Checking" : result.Accepted ? "Authoring.Applied" : "Authoring.Refused"));
         Notify(null);
         return result;
     }
