@@ -61,7 +61,7 @@ namespace NorreVio.Desktop.Studio
                 }
 
                 var result = await ExecuteAuthoringAsync(context,
-                    c => c.ImportManagedAudioVariantAsync(context, path, cancellation), "Import audio");
+                    c => c.AddWorkspaceVariantAsync(context, System.IO.Path.GetFileNameWithoutExtension(path), path, cancellation: cancellation), "Import audio");
                 if (result is null)
                 {
                     results.Add(StudioWavImportPresentation.Attach(new StudioWavImportFile(path, null, false,
@@ -73,18 +73,18 @@ namespace NorreVio.Desktop.Studio
                 ProfileDocument? document = result.State.Working?.Content;
                 bool contains = result.AddedId is { } variant && document is not null
                     && SlotOwnership.FindSlot(document, slot) is { } target
-                    && target.Variants.Any(v => v.VariantId == variant);
+                    && target.Variants.Any(v => v.Id == variant);
                 results.Add(StudioWavImportPresentation.Attach(new StudioWavImportFile(path, contains ? result.AddedId : null, contains,
                     result.Disposition + ": " + string.Join("; ", result.Issues.Select(i => i.Detail))) {
                     UserDetail = contains ? "Added to this Slot."
-                        : result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded
+                        : result.Disposition is WorkspaceAuthoringDisposition.Stale
                             ? "The Profile changed or is no longer editable. Open the intended Slot before trying again."
                             : "This audio file could not be added. Check that it is readable and contains supported audio, then review any Slot warnings."
                 }, contains ? "Workspace.AudioImport.File.Added"
-                    : result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded ? "Workspace.AudioImport.File.ContextChanged" : "Workspace.AudioImport.File.Failed"));
+                    : result.Disposition is WorkspaceAuthoringDisposition.Stale ? "Workspace.AudioImport.File.ContextChanged" : "Workspace.AudioImport.File.Failed"));
                 long nextRevision = context.WorkingRevision + (contains ? 1 : 0);
                 if (document?.Revision != nextRevision || !IsAuthoringContextVisible(context)
-                    || result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded
+                    || result.Disposition is WorkspaceAuthoringDisposition.Stale
                     || result.State.Save?.State == SaveState.SaveFailed)
                 {
                     stopMessage = "Import stopped after a context or save-state change. Accepted Variants are retained; remaining files were not attempted.";
@@ -139,8 +139,8 @@ namespace NorreVio.Desktop.Studio
                 session.PrepareProfileInspectionAudio(profileId);
                 var evidence = observation.Evidence;
                 var observed = new ProfileWorkspaceResult(evidence.Profile?.FormatVersion == 8
-                    ? ProfileWorkspaceAccess.Editable : evidence.Safe7 is not null ? ProfileWorkspaceAccess.Safe
-                    : evidence.Safe6 is not null ? ProfileWorkspaceAccess.Recover : ProfileWorkspaceAccess.Migrate,
+                    ? ProfileWorkspaceAccess.EditCapable8 : evidence.Safe7 is not null ? ProfileWorkspaceAccess.ReadOnly7
+                    : evidence.Safe6 is not null ? ProfileWorkspaceAccess.ReadOnly6 : ProfileWorkspaceAccess.RecoveryRequired,
                     profileId, Guid.NewGuid(), null, evidence.Profile, evidence.Safe6,
                     null, evidence.Detail ?? "Enter Edit mode to change this Profile.")
                 { ReadOnly7 = evidence.Safe7 };
@@ -156,7 +156,7 @@ namespace NorreVio.Desktop.Studio
                 with { AuthoringAvailable = observed.Capability is { } identity && session.IsWorkspaceCurrent(identity) };
                 if (Workspace.AuthoringAvailable)
                     StartManagedAudioConversion(profileId);
-                if (observed.Access is not (ProfileWorkspaceAccess.ReadOnly or ProfileWorkspaceAccess.Preview or ProfileWorkspaceAccess.Editable))
+                if (observed.Access is not (ProfileWorkspaceAccess.ReadOnly6 or ProfileWorkspaceAccess.ReadOnly7 or ProfileWorkspaceAccess.ReadOnly8 or ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8))
                     ReportStudioMessage(IssueCopy.Text("Studio.Notice.ProfileAccessUnavailable",
                         "This Profile cannot be opened for editing in its current state. Review its access and recovery details."),
                         Workspace.Diagnostic, true);
@@ -200,8 +200,8 @@ namespace NorreVio.Desktop.Studio
             await DeactivateAsync(intent);
             var result = session.Deactivation(intent.RequestId);
             if (session.View.ActiveProfile is null && !session.View.ProfileTransitionPending
-                && ((result is { Disposition: DeactivateDisposition.Deactivated, Cleanup: DeactivateCleanup.ReadyForEdit }
-                    or { Disposition: DeactivateDisposition.Stopped })))
+                && ((result is { Disposition: DeactivateDisposition.Accepted, Cleanup: DeactivateCleanup.Joined }
+                    or { Disposition: DeactivateDisposition.AlreadyInactive })))
                 return null;
             string? @internal = result?.Detail ?? lifecycleMessage?.Canonical;
             return IssueCopy.Text("Reporting.Open.Deactivation",

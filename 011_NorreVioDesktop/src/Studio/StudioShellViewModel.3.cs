@@ -117,7 +117,7 @@ public sealed partial class StudioShellViewModel
 
             var selected = session.Settings.RecordingInput;
             if (selected is not null && !deviceObservationPending && deviceObservationSequence > 0
-                && !recordingEndpoints.Any(candidate => candidate == selected))
+                && !recordingEndpoints.Any(candidate => candidate.Id == selected))
             {
                 Add(
                     $"Audio/RecordingInput/{selected.Value}",
@@ -135,8 +135,8 @@ public sealed partial class StudioShellViewModel
             if (!deviceObservationPending && deviceObservationSequence > 0)
             {
                 var output = session.Settings.LocalOutput;
-                if (output?.Mode == LocalOutputMode.Device
-                    && !outputEndpoints.Any(candidate => candidate == output.Endpoint))
+                if (output?.Mode == LocalOutputMode.SpecificEndpoint
+                    && !outputEndpoints.Any(candidate => candidate.Id == output.Endpoint?.Value))
                 {
                     Add(
                         $"Audio/ListeningOutput/{output.Endpoint}",
@@ -185,7 +185,7 @@ public sealed partial class StudioShellViewModel
             var localRecording = Recording;
             if (localRecording is not null
                 && localRecording.Stage == RecordingStage.PublishFailed
-                && !rows.Any(r => r.SourceId == $"Audio/Recording/{localRecording.OperationId}"))
+                && !rows.Any(r => r.Id == $"Audio/Recording/{localRecording.OperationId}"))
             {
                 Add(
                     $"Audio/Recording/{localRecording.OperationId}",
@@ -438,7 +438,7 @@ public sealed partial class StudioShellViewModel
             }
 
             if (DeactivationResult is { Disposition: DeactivateDisposition.Commit or DeactivateDisposition.Retiring }
-                   or { Cleanup: DeactivateCleanup.Uncertain }
+                   or { Cleanup: DeactivateCleanup.FailedOrUncertain }
                 && (session.View.ContextGeneration == DeactivationResult.OriginalContextGeneration
                     || session.View.ContextGeneration == DeactivationResult.CurrentContextGeneration))
             {
@@ -457,6 +457,13 @@ public sealed partial class StudioShellViewModel
             }
 
             return rows.DistinctBy(i => i.Id).ToArray();
+
+            void Add(string id, IssueCopy category, AuthoringIssueSeverity severity, IssueCopy item, IssueCopy problem,
+                IssueCopy impact, IssueCopy resolution, string technical, StudioDestination destination,
+                Guid? profileId = null, string? setting = null, string? endpointId = null, LocatedAuthoringIssue? issue = null) =>
+                rows.Add(StudioIssuePresentation.Attach(new StudioCurrentIssue(id, category.Canonical, severity, item.Canonical,
+                    problem.Canonical, impact.Canonical, resolution.Canonical, technical ?? "", destination, profileId, issue,
+                    setting, endpointId), category, item, problem, impact, resolution));
         }
     }
 }
