@@ -12,7 +12,7 @@ namespace NorreVio.Cover.Worker;
 /// </summary>
 internal static class Program
 {
-    internal const int Refused = 1, UnsupportedFormat = 2, InvalidData = 3, InputLimit = 4, UnsupportedColor = 5, OutputLimit = 6;
+    internal const int Refused = 1, UnsupportedFormat = 2, InvalidData = 3, InputLimit = 4, UnsupportedColor = 5, OutputLimit = 6, MemoryLimit = 7;
     private const int InputBytes = 16 * 1024 * 1024;
     private const long DecodedPixels = 64L * 1024 * 1024;
 
@@ -31,7 +31,16 @@ internal static class Program
         }
         if (input.Length > InputBytes)
             return Fail(InputLimit, "Input exceeds 16 MiB.");
-        int code = Normalize(input, screenshot, out byte[] png, out int width, out int height, out string? reason);
+        int code;
+        byte[] png; int width, height; string? reason;
+        try
+        {
+            code = Normalize(input, screenshot, out png, out width, out height, out reason);
+        }
+        catch (OutOfMemoryException)
+        {
+            return Fail(MemoryLimit, "Image needs more memory than the worker may use.");
+        }
         if (code != 0)
             return Fail(code, reason!);
         output.Write(Header(screenshot, width, height, png.Length));
@@ -108,13 +117,15 @@ internal static class Program
         var info = new SKImageInfo(decoded.Width, decoded.Height, SKColorType.Rgba8888, SKAlphaType.Premul, SKColorSpace.CreateSrgb());
         using var pixels = new SKBitmap();
         if (!pixels.TryAllocPixels(info))
-        { reason = "Image has too many pixels."; return InputLimit; }
+        { reason = "Image needs more memory than the worker may use."; return MemoryLimit; }
         SKCodecResult result = codec.GetPixels(info, pixels.GetPixels());
         if (result is SKCodecResult.InvalidConversion)
         { reason = "Image colour format is not supported."; return UnsupportedColor; }
         if (result is not SKCodecResult.Success)
         { reason = "Image data cannot be decoded: " + result; return InvalidData; }
-        using var normalized = new SKBitmap(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul, SKColorSpace.CreateSrgb()));
+        using var normalized = new SKBitmap();
+        if (!normalized.TryAllocPixels(new SKImageInfo(width, height, SKColorType.Rgba8888, SKAlphaType.Premul, SKColorSpace.CreateSrgb())))
+        { reason = "Image needs more memory than the worker may use."; return MemoryLimit; }
         using (var canvas = new SKCanvas(normalized))
         {
             canvas.Clear(SKColors.Transparent);

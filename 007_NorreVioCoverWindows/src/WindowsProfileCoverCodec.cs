@@ -37,7 +37,7 @@ public sealed partial class WindowsProfileCoverCodec : IProfileCoverCodec
         if (source.Length == 0 || source.Length > InputLimit)
             return Task.FromResult(new CoverCodecResult(CoverFailure.WorkerFrame, null));
         if (cancellation.IsCancellationRequested)
-            return Task.FromResult(new CoverCodecResult(CoverFailure.Timeout, null));
+            return Task.FromResult(new CoverCodecResult(CoverFailure.TimedOut, null));
         lock (QueueGate)
         {
             if (containmentUnresolved is not null)
