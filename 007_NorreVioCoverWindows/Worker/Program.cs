@@ -66,7 +66,7 @@ internal static class Program
         return start;
     }
 
-    internal static byte[] Header(bool screenshot, int width, int height, int length)
+    private static byte[] Header(bool screenshot, int width, int height, int length)
     {
         var header = new byte[40];
         BinaryPrimitives.WriteUInt32LittleEndian(header, 0x32564343u);
@@ -87,7 +87,7 @@ internal static class Program
         return buffer.ToArray();
     }
 
-    internal static int Normalize(byte[] input, bool screenshot, out byte[] png, out int width, out int height, out string? reason)
+    private static int Normalize(byte[] input, bool screenshot, out byte[] png, out int width, out int height, out string? reason)
     {
         png = []; width = height = 0; reason = null;
         ReadOnlySpan<byte> bytes = input;
