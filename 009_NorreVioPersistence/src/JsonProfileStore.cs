@@ -28,7 +28,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
 
         var result = await RegisteredProfile8MigrationCore(owner, false, cancellation, preserveRecoveryMarker: true).ConfigureAwait(false);
-        if (result.Status != Profile8MigrationStatus.VerifiedCurrent)
+        if (result.Status != Profile8MigrationStatus.Current)
             throw ExceptionPresentation.Attach(new IOException("Official Profile8 migration must be verified before cover mutation: " + result.Status + ". " + result.Detail),
                 PresentationText.Text("Cover.Operation.MigrationRequired", "Official Profile8 migration must be verified before cover mutation: " + result.Status + ". " + result.Detail, result.Status.ToString(), result.Detail));
     }
@@ -141,12 +141,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
       var observed = await files.ReadBytes(files.RegistryPath).ConfigureAwait(false); lock (lifetimeGate) { registry = RegistryRepresentation.Decode(observed).Profiles.ToDictionary(p => p.Id); registryInitialized = true; }
       if (!observed.AsSpan().SequenceEqual(bytes)) throw ExceptionPresentation.Attach(new IOException("Registry publication not verified: " + write.Outcome + ". " + write.Detail),
           PresentationText.Text("Cover.Asset.RegistryUnverified", "Registry publication not verified: " + write.Outcome + ". " + write.Detail, write.Outcome.ToString(), PortabilityResultPresentation.For(write))); }
-    private ProfileRegistration CoverOwner(Guid owner) { if (!registry.TryGetValue(owner, out var value) || value.State != ProfileLifecycleState.Active) throw ExceptionPresentation.Attach(new IOException("Exact active owner registration unavailable."), PresentationText.Text("Cover.Asset.OwnerUnavailable", "Exact active owner registration unavailable.")); return value; }
+    private ProfileRegistration CoverOwner(Guid owner) { if (!registry.TryGetValue(owner, out var value) || value.State != RegistrationState.Active) throw ExceptionPresentation.Attach(new IOException("Exact active owner registration unavailable."), PresentationText.Text("Cover.Asset.OwnerUnavailable", "Exact active owner registration unavailable.")); return value; }
     private void RememberCover(Guid owner, ProfileCoverReference? cover) { if (cover is null) return; lock (lifetimeGate) { var key = (owner, cover.AssetId); if (coverIdentities.TryGetValue(key, out var prior) && prior != cover) throw ExceptionPresentation.Attach(new IOException("Immutable cover identity changed."), PresentationText.Text("Cover.Asset.ImmutableIdentity", "Immutable cover identity changed.")); coverIdentities[key] = cover; } }
     internal IDisposable RetainCover(Guid owner, ProfileCoverReference cover)
     { using var _ = new WindowsFiles.DirectoryPins(files.RegistryPath, false); using var input = WindowsFiles.OpenRead(files.RegistryPath, false);
       using var raw = new MemoryStream(); input.CopyTo(raw); var latest = RegistryRepresentation.Decode(raw.ToArray()).Profiles.FirstOrDefault(p => p.Id == owner);
-      lock (lifetimeGate) { if (deleting.Contains((owner, cover.AssetId)) || latest is not { State: ProfileLifecycleState.Active } || !CoverMatches(latest.Assets.FirstOrDefault(a => a.Id == cover.AssetId), cover)) throw ExceptionPresentation.Attach(new IOException("Cover ownership does not permit a new hold."), PresentationText.Text("Cover.Asset.HoldRefused", "Cover ownership does not permit a new hold.")); RememberCover(owner, cover); var key = (owner, cover.AssetId); leases[key] = checked(leases.GetValueOrDefault(key) + 1); return new CoverLease(this, key); }
+      lock (lifetimeGate) { if (deleting.Contains((owner, cover.AssetId)) || latest is not { State: RegistrationState.Active } || !CoverMatches(latest.Assets.FirstOrDefault(a => a.Id == cover.AssetId), cover)) throw ExceptionPresentation.Attach(new IOException("Cover ownership does not permit a new hold."), PresentationText.Text("Cover.Asset.HoldRefused", "Cover ownership does not permit a new hold.")); RememberCover(owner, cover); var key = (owner, cover.AssetId); leases[key] = checked(leases.GetValueOrDefault(key) + 1); return new CoverLease(this, key); }
     }
     private async Task<FileStream> VerifyCoverFile(Guid owner, ProfileCoverReference cover)
     { var path = CoverPath(owner, cover); files.CheckPath(path); using var parents = new WindowsFiles.DirectoryPins(path, false); var stream = WindowsFiles.OpenRead(path, false);

@@ -75,14 +75,14 @@ public sealed partial class ApplicationSession {
             var next = settings.LanguagePreference == preference &&
                 settings.SettingsSchemaRevision == ((ISettings3Store)settingsStore).SettingsSchemaRevision ? settings :
                 ForSettingsMutation(settings with {
-                    Revision = NextRevision(settings.Revision), LanguagePreference = preference
+                    Revision = NextRevision(settings.Revision, "Settings"), LanguagePreference = preference
                 });
             if (ConfigurationValidation.Error(next) is { } error) throw new ArgumentException(error, nameof(preference));
             string expected = SettingsTargetHash(next);
             var operation = new SettingsMutationOperation(Guid.NewGuid(), next,
                 settingsSave.EnqueueAcknowledged(next.Revision, next, false,
-                    () => SaveSettingsSnapshotAsync(next)));
-            operation.ExpectedSha256 = expected; settings = next;
+                    () => SaveSettingsSnapshotAsync(next))) { ExpectedSha256 = expected };
+            settings = next;
             Publish(null, settings, null, settingsSave.State); return operation;
         }
     }
@@ -90,7 +90,7 @@ public sealed partial class ApplicationSession {
     /// <summary>Retained browser diagnostics are a session-owned UI state snapshot.</summary>
     public ImmutableArray<string> AssetCleanupDiagnostics { get { lock (gate)
         return [.. assetDiagnostics.Concat(ManagedAssets?.CleanupDiagnostics ?? ImmutableArray<string>.Empty).Distinct()]; } }
-    void RecordAssetDiagnostic(string detail, bool error) {
+    void RecordAssetDiagnostic(string detail, bool error = true) {
         lock (gate) { if (!assetDiagnostics.Contains(detail)) assetDiagnostics.Add(detail); if (error && !assetErrors.Contains(detail)) assetErrors.Add(detail); if (!closing) Publish(); }
     }
     static IEnumerable<(Guid VariantId, AssetReference Asset)> Assets(ProfileDocument? profile) => profile is null ? [] :

@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using static NorreVio.Core.Domain.ConfigurationValidation;
-using static NorreVio.Core.Domain.Profile8Controls;
 
 namespace NorreVio.Core.Application;
 
@@ -20,7 +19,7 @@ public sealed partial class ApplicationSession
             try { await prior.ConfigureAwait(false); }
             catch (Exception exception) when (exception is not OutOfMemoryException) { }
             using var yielded = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token, cancellation, portabilityStopping.Token);
-            var entered = false; try { await portabilityOrder.WaitAsync(yielded.Token).ConfigureAwait(false); entered = true; await ProcessImportCandidateAsync(id, generation, yielded.Token).ConfigureAwait(false); } catch (OperationCanceledException) when (yielded.IsCancellationRequested) { } finally { if (entered) portabilityOrder.Release(); }
+            var entered = false; try { await portabilityOrder.WaitAsync(yielded.Token).ConfigureAwait(false); entered = true; await ApproveImportProfileCoreAsync(id, generation, yielded.Token).ConfigureAwait(false); } catch (OperationCanceledException) when (yielded.IsCancellationRequested) { } finally { if (entered) portabilityOrder.Release(); }
         });
         importWork[id] = current;
         TrackValidation(current);
@@ -79,7 +78,7 @@ public sealed partial class ApplicationSession
         {
             InvalidRetirementCandidate(candidate, terminalError);
             profilePublication[candidate.Id] = new(candidate.Revision, effectiveProfiles.GetValueOrDefault(candidate.Id)?.Revision, ProfileValidationStatus.Invalid, terminalError, profilePublication.GetValueOrDefault(candidate.Id)?.PublishedValidationError)
-            { InvalidField = structural is not null ? ProcessingError(new(candidate.Processing.PitchSemitones, 1f)) is null ? AuthoringField.ProcessingTempo : AuthoringField.ProcessingPitch : Complete8(candidate) is { } complete && Profile8Validation.Diagnostic(complete) is { } diagnostic && diagnostic.Message == terminalError ? ProfileDiagnosticField(diagnostic.Path) : null };
+            { InvalidField = structural is not null ? ProcessingError(new(candidate.Processing.PitchSemitones, 1f)) is null ? AuthoringField.Speed : AuthoringField.PitchSemitones : Complete8(candidate) is { } complete && Profile8Validation.Diagnostic(complete) is { } diagnostic && diagnostic.Message == terminalError ? ProfileDiagnosticField(diagnostic.Path) : null };
             return;
         }
         var validation = ValidateEffectiveWithHolds(candidate, cancellation.Token);
@@ -135,15 +134,13 @@ public sealed partial class ApplicationSession
         {
             lock (gate)
             {
-                if (closing || publishedValidationCancellation.GetValueOrDefault(id) != cancellation || ProfileContextGeneration(id) != contextGeneration || effectiveProfiles.GetValueOrDefault(id) != published || retentionStates.TryGetValue(saveKeys.GetValueOrDefault(id), out var retention) && retention.TargetRevision > published.Revision) return;
+                if (closing || publishedValidationCancellation.GetValueOrDefault(id) != cancellation || ProfileContextGeneration(id) != contextGeneration || effectiveProfiles.GetValueOrDefault(id) != published) return;
                 var previous = profilePublication.GetValueOrDefault(id);
                 if (measured is null || !measured.Complete || previous is null || !audio.IsCurrentEffectiveValidation(measured)) { InvalidateEffectiveProfile(id, measured?.Detail ?? "Audio validation is unavailable."); return; }
                 if (measured.Valid)
                 {
-                    profilePublication[id] = previous with { Status = ProfileValidationStatus.Accepted, ErrorDetail = null, Issues = EffectiveAuthoringIssues(published, measured), AudioValidation = measured }; Configure(published);
-                    var complete = CompleteProfile(published); var profile = saves[id].State.LastSuccessfulProfile;
-                    if (complete is not null && published with { Revision = profile.Revision } == profile && JsonProfileStore.Bundle(profile) == JsonProfileStore.Bundle(complete)) Clear(id);
-                    if (retrySave || ValidationRetiredProfileVersions.Contains(ProfileVersion(published))) SaveProfile(published);
+                    profilePublication[id] = previous with { Validation = ProfileValidationStatus.Accepted, Detail = null, Issues = EffectiveAuthoringIssues(published, measured), AudioValidation = measured }; Configure(published);
+                    if (retrySave) EnqueueProfileSave(published);
                 }
                 else InvalidateEffectiveProfile(id, measured.Detail ?? "Source headroom rejected");
                 Publish(published);

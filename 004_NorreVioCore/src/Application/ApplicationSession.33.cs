@@ -1,16 +1,8 @@
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
-using NorreVio.Core.ConfigurationIo;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Engine;
-using NorreVio.Core.Imports;
-using NorreVio.Core.Profiles;
-using NorreVio.Core.Registry;
-using NorreVio.Core.Runtime;
 using ConfigurationBindingConflict = NorreVio.Core.Domain.ConfigurationValidation.BindingConflict;
-using EngineCommand = NorreVio.Core.Engine.EngineCommand;
-using UiApplyPipeline = NorreVio.Core.Engine.UiApplyPipeline;
 
 namespace NorreVio.Core.Application;
 
@@ -135,13 +127,13 @@ public sealed partial class ApplicationSession
 
     /// <summary>Validates one captured edit envelope without mutating its Profile.</summary>
     private WorkspaceAuthoringResult? WorkspaceAdmission(
-        WorkspaceAuthoringContext context, AuthoringField? field)
+        WorkspaceAuthoringContext context, AuthoringField? field = null)
     {
         var id = context.Workspace.ProfileId;
         if (closing || !IsWorkspaceCurrent(context.Workspace))
             return WorkspaceResult(context, workspaceResult?.ProfileId == id
-                && workspaceResult.Access is ProfileWorkspaceAccess.Editable or ProfileWorkspaceAccess.Read
-                or ProfileWorkspaceAccess.BackupChoice or ProfileWorkspaceAccess.ReadOnly
+                && workspaceResult.Access is ProfileWorkspaceAccess.EditCapable8 or ProfileWorkspaceAccess.ReadOnly8
+                or ProfileWorkspaceAccess.NeedsDraftResolution or ProfileWorkspaceAccess.ReadOnly7
                     ? WorkspaceAuthoringDisposition.ReadOnly : WorkspaceAuthoringDisposition.Stale,
                 [Issue(context, AuthoringIssueCode.StaleWorkspace,
                     "This editing context is no longer current. Open the intended Profile again.", field)
@@ -223,7 +215,7 @@ public sealed partial class ApplicationSession
     private WorkspaceAuthoringResult RefuseWorkspace(WorkspaceAuthoringContext context,
         AuthoringField? field, Exception error, bool failed = false) =>
         WorkspaceResult(context, failed ? WorkspaceAuthoringDisposition.Failed : WorkspaceAuthoringDisposition.Refused,
-            [Issue(context, failed ? AuthoringIssueCode.OperationFailure : AuthoringIssueCode.InvalidEdit,
+            [Issue(context, failed ? AuthoringIssueCode.OperationFailure : AuthoringIssueCode.InvalidValue,
                 error.Message, field)]);
 
     /// <summary>Preserves captured field/owner snapshots instead of rehydrating failure provenance to a later selection.</summary>

@@ -3,10 +3,8 @@ using System.Runtime.CompilerServices;
 
 namespace NorreVio.Core.Application;
 
-using NorreVio.Core.Audio.Observability;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Messages;
 
 /// <summary>
 /// Owns in-memory application state and admits, orders, rejects, and retains transactions.
@@ -31,11 +29,6 @@ public sealed partial class ApplicationSession {
 
     private sealed record AppearanceWrite(AppearanceFieldPath Path, Func<ProfileAppearance, object> Read, Func<ProfileAppearance, ProfileAppearance> Apply, object Value);
 
-    private sealed record AppearanceProblem(
-        AppearanceDisposition Disposition,
-        string Detail,
-        ImmutableArray<AppearanceFieldPath> Conflicts = default,
-        PresentationText? Presentation = null);
 
     private abstract record InputTarget;
 

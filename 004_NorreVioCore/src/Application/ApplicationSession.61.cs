@@ -7,7 +7,7 @@ namespace NorreVio.Core.Application;
 public sealed partial class ApplicationSession
 {
     /// <summary>Releases the single process-lifetime audio session after owned jobs finish.</summary>
-    public async Task<ShutdownResult> ShutdownAsync(Task[] work)
+    private async Task<ShutdownResult> ShutdownCoreAsync(Task[] work)
     {
         var errors = ImmutableArray.CreateBuilder<string>();
         try
@@ -153,7 +153,7 @@ public sealed partial class ApplicationSession
 
             subscriptions.Clear();
             return new ShutdownResult(
-                errors.Count == 0 && durable.All(d => d.State is SaveState.Durable or SaveState.Deleted),
+                errors.Count == 0 && durable.All(d => d.State is SaveState.Clean or SaveState.Deleted),
                 durable,
                 errors.ToImmutable())
             {

@@ -1,6 +1,6 @@
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.ConfigurationValidation;
+using static NorreVio.Core.Domain.ConfigurationValidation;
 
 namespace NorreVio.Core.Application;
 
@@ -29,7 +29,7 @@ public sealed record LocatedAuthoringIssue(
 
     public AuthoringField? SummaryOfField { get; init; }
 
-    public AuthoringIssueOrigin Origin { get; init; } = AuthoringIssueOrigin.CurrentWorkspace;
+    public AuthoringIssueOrigin Origin { get; init; } = AuthoringIssueOrigin.CurrentState;
 
     public int? BindingPosition { get; init; }
 }
