@@ -11,7 +11,11 @@
  */
 using System.Collections.Generic;
 using System.Collections.Immutable;
+using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Windows.Data;
 using System.Windows.Media.Effects;
 using NorreVio.Core.Application;
@@ -263,7 +267,7 @@ public partial class ProfileWorkspaceView
                 // profile. For any other list it is that list's own collection. Without a
                 // destination there is no transfer.
                 var destination = ReferenceEquals(list, Pages) && anchor is { } pageId && displayed is { } profile
-                    ? new ReorderCollection(profile.Id, ReorderCollectionKind.Page, pageId, null)
+                    ? new ReorderCollection(profile.Id, ReorderCollectionKind.PageSlots, pageId, null)
                     : !ReferenceEquals(list, Pages) ? Collection(list) : null;
                 if (destination is null) return null;
                 // Dropping back onto the origin collection is not a transfer. On Pages, the origin

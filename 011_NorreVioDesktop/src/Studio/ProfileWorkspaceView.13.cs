@@ -199,9 +199,9 @@ public partial class ProfileWorkspaceView : System.Windows.Controls.UserControl,
         public WrapPanel buttons=null!;
         internal bool MatchesRow(BindingAssignment assignment)=>cell.Row.Kind switch{
             WorkspaceBindingField.Position=>assignment.Position==cell.Row.Position,
-            WorkspaceBindingField.Slot=>assignment.SlotId==cell.Row.SlotId,
+            WorkspaceBindingField.IndependentSlot=>assignment.SlotId==cell.Row.SlotId,
             WorkspaceBindingField.TacticalHold=>assignment.Action=="Tactical hold key",
-            WorkspaceBindingField.TacticalNextPage=>assignment.Action=="Tactical next Page key",
+            WorkspaceBindingField.TacticalNavigation=>assignment.Action=="Tactical next Page key",
             WorkspaceBindingField.HideOverlay=>assignment.Action=="Hide Overlay",
             _=>assignment.Action=="Page navigation"};
         internal bool IsRowConflict(LocatedAuthoringIssue candidate)=>MatchesBinding(candidate,cell.Row)&&candidate.BindingConflict is not null;

@@ -17,7 +17,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var rows = new List<BindingRow>();
         if (displayed is { } profile)
         {
-            rows.Add(new(WorkspaceBindingField.NextPage, null, null,
+            rows.Add(new(WorkspaceBindingField.PageNavigation, null, null,
                 "Next Page · " + BindingPresentation.Format(profile.NextPageBinding), "Next Page",
                 "Profile Page navigation", BindingPresentation.Format(profile.NextPageBinding), BindingPresentation.Format(profile.NextPageBinding))
             { PhysicalBinding = profile.NextPageBinding });
@@ -43,20 +43,20 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 var value = BindingPresentation.Format(binding);
                 var details = $"{value}\n" + string.Join("\n", profile.Pages.Select(page =>
                     $"{page.Name}: {page.Slots.ElementAtOrDefault(position - 1)?.Label ?? "No Slot at this position"}"));
-                rows.Add(new(WorkspaceBindingField.PositionSlot, position, null, $"Position {position} · {value}",
+                rows.Add(new(WorkspaceBindingField.Position, position, null, $"Position {position} · {value}",
                     $"Position {position}", slots, value, details) { PhysicalBinding = binding });
             }
             rows.AddRange(profile.IndependentSlots.Select(state => new BindingRow(
-                WorkspaceBindingField.DirectSlot, null, state.Slot.Id,
+                WorkspaceBindingField.IndependentSlot, null, state.Slot.Id,
                 $"Independent · {state.Slot.Label} · {BindingPresentation.Format(state.DirectBinding)}",
                 state.Slot.Label, "Independent Slot", BindingPresentation.Format(state.DirectBinding), BindingPresentation.Format(state.DirectBinding))
                 { PhysicalBinding = state.DirectBinding }));
         }
-        pageNavigationRow = rows.FirstOrDefault(row => row.Kind == WorkspaceBindingField.NextPage);
+        pageNavigationRow = rows.FirstOrDefault(row => row.Kind == WorkspaceBindingField.PageNavigation);
         bindingSelection = rows.FirstOrDefault(row => row.Identity == selected)
             ?? pageNavigationRow ?? rows.FirstOrDefault();
-        Items(ProfileBindingsList, rows.Where(row => row.Kind == WorkspaceBindingField.PositionSlot));
-        Items(IndependentBindingsList, rows.Where(row => row.Kind == WorkspaceBindingField.DirectSlot));
+        Items(ProfileBindingsList, rows.Where(row => row.Kind == WorkspaceBindingField.Position));
+        Items(IndependentBindingsList, rows.Where(row => row.Kind == WorkspaceBindingField.IndependentSlot));
         EmptyPositionBindings.Visibility = ProfileBindingsList.Items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         EmptyIndependentBindings.Visibility = IndependentBindingsList.Items.Count == 0
             ? Visibility.Visible : Visibility.Collapsed;
@@ -92,9 +92,9 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         }
     }
     private WorkspaceAuthoringContext? BindingContext(BindingRow row) =>
-        row.Kind == WorkspaceBindingField.DirectSlot && displayed is { } profile && row.SlotId is { } slotId
+        row.Kind == WorkspaceBindingField.IndependentSlot && displayed is { } profile && row.SlotId is { } slotId
         ? model.CaptureAuthoringContext(slot: new SlotTarget(profile.Id, new IndependentLocation(), slotId))
-        : model.CaptureAuthoringContext(row.Kind == WorkspaceBindingField.PositionSlot ? pageId : null);
+        : model.CaptureAuthoringContext(row.Kind == WorkspaceBindingField.Position ? pageId : null);
 
     private void BindingTargetChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -123,9 +123,9 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         try
         {
             ProfileBindingsList.SelectedItem =
-                bindingSelection?.Kind == WorkspaceBindingField.PositionSlot ? bindingSelection : null;
+                bindingSelection?.Kind == WorkspaceBindingField.Position ? bindingSelection : null;
             IndependentBindingsList.SelectedItem =
-                bindingSelection?.Kind == WorkspaceBindingField.DirectSlot ? bindingSelection : null;
+                bindingSelection?.Kind == WorkspaceBindingField.IndependentSlot ? bindingSelection : null;
         }
         finally { rebinding = saved; }
     }
@@ -171,7 +171,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         Grid.SetColumn(behaviorTimeoutGroup, 2);
         BehaviorFields.Children.Add(behaviorOptions);
         visibilityChoice = Choice(visibilityColumn, "OverlayVisibility", WorkspaceText.T("Behavior.Visibility"), [
-            OverlayVisibility.Toggle, OverlayVisibility.WhenHeld],
+            OverlayVisibility.AlwaysVisible, OverlayVisibility.OnDemand],
             (_, _) =>
             {
                 if (!rebinding && behaviorProfileId is { } id && model.BehaviorPublication is { } publication &&
@@ -181,7 +181,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                         publication.Working with
                         {
                             Visibility = visibilityChoice.SelectedIndex == 0
-                                ? OverlayVisibility.Toggle : OverlayVisibility.WhenHeld
+                                ? OverlayVisibility.AlwaysVisible : OverlayVisibility.OnDemand
                         });
                 }
             });
@@ -201,7 +201,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         void TacticalPreferenceChanged(object sender, RoutedEventArgs args)
         {
             if (!rebinding && behaviorProfileId is { } id && model.BehaviorPublication is
-               { Working.Visibility: OverlayVisibility.WhenHeld } publication)
+               { Working.Visibility: OverlayVisibility.OnDemand } publication)
                 model.SetBehavior(id, ProfileBehaviorField.TacticalMouse,
                    publication.Working with { TacticalMouseEnabled = tacticalPreference.IsChecked == true });
         }

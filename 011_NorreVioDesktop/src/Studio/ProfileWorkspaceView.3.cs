@@ -215,7 +215,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         {
             ShowDeck(1, Independent);
         }
-        ShowBindingTabFor(WorkspaceBindingField.TransferTarget);
+        ShowBindingTabFor(WorkspaceBindingField.IndependentSlot);
     }
     private ReorderIntent? CaptureSelectedSlotMove()
     {
@@ -234,9 +234,9 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         foreach (var (title, destination, existing) in new[]
         {
             (WorkspaceText.T("Transfer.IndependentDestination"),
-                new ReorderCollection(profile.Id, ReorderCollectionKind.Independent, null), profile.IndependentSlots.Select(static slot => (SlotDocument)slot).ToArray()),
+                new ReorderCollection(profile.Id, ReorderCollectionKind.IndependentSlots, null), profile.IndependentSlots.Select(static slot => (SlotDocument)slot).ToArray()),
         }.Concat(profile.Pages.Select(page => (WorkspaceText.T("Transfer.SkillDestination", WorkspaceText.Name(page.Label)),
-            new ReorderCollection(profile.Id, ReorderCollectionKind.Page, page.Id), page.Slots.Cast<SlotDocument>().ToArray()))).Where(static row => row.Item3.Length >= 0))
+            new ReorderCollection(profile.Id, ReorderCollectionKind.PageSlots, page.Id), page.Slots.Cast<SlotDocument>().ToArray()))).Where(static row => row.Item3.Length >= 0))
         {
             var group = new MenuItem { HeaderTemplate = Loc.DirectionalTextTemplate };
             Loc.BindValue(group, HeaderedItemsControl.HeaderProperty, title);
@@ -265,7 +265,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     }
     private SlotTransferIntent? IndependentDropIntent(DragEventArgs e) =>
         displayed is { } profile && StudioCollectionReorder.TryGetOwnedSlotDrag(e, this, out var source)
-            ? model.CaptureSlotTransfer(source, new ReorderCollection(profile.Id, ReorderCollectionKind.Independent, null), new ReorderDestination.AtEnd()) : null;
+            ? model.CaptureSlotTransfer(source, new ReorderCollection(profile.Id, ReorderCollectionKind.IndependentSlots, null), new ReorderDestination.AtEnd()) : null;
     private void CollectionOver(object sender, DragEventArgs e)
     {
         if (StudioCollectionReorder.IsVariantDrag(e))
@@ -285,7 +285,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         }
         e.Handled = true;
         e.Effects = DragDropEffects.None;
-        if (StudioCollectionReorder.TryGetOwnedSlotDrag(e, this, out var source) && source.Collection.Kind is ReorderCollectionKind.Independent)
+        if (StudioCollectionReorder.TryGetOwnedSlotDrag(e, this, out var source) && source.Collection.Kind is ReorderCollectionKind.IndependentSlots)
         {
             QueueOriginCollectionReturn(IndependentCollection);
             return;

@@ -14,6 +14,8 @@ using NorreVio.Core.Domain;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 
+using Binding = System.Windows.Data.Binding;
+
 namespace NorreVio.Desktop.Studio;
 
 public partial class ProfileWorkspaceView : UserControl, IDisposable

@@ -144,10 +144,10 @@ public partial class ProfileWorkspaceView
     {
         foreach (var registration in new[]
         {
-            ("DeletePage", NorreVio.Core.Application.ReorderCollectionKind.Page),
-            ("DeleteSlot", NorreVio.Core.Application.ReorderCollectionKind.Slot),
-            ("DeleteIndependentSlot", NorreVio.Core.Application.ReorderCollectionKind.Independent),
-            ("DeleteVariant", NorreVio.Core.Application.ReorderCollectionKind.Variant)
+            ("DeletePage", NorreVio.Core.Application.ReorderCollectionKind.Pages),
+            ("DeleteSlot", NorreVio.Core.Application.ReorderCollectionKind.PageSlots),
+            ("DeleteIndependentSlot", NorreVio.Core.Application.ReorderCollectionKind.IndependentSlots),
+            ("DeleteVariant", NorreVio.Core.Application.ReorderCollectionKind.Variants)
         })
         {
             var kind = registration.Item2;
@@ -173,17 +173,17 @@ public partial class ProfileWorkspaceView
         var collection = intent.Collection;
         return collection.Kind switch
         {
-            NorreVio.Core.Application.ReorderCollectionKind.Page => new(intent.Workspace, intent.WorkingRevision, PageId: intent.MovingId),
-            NorreVio.Core.Application.ReorderCollectionKind.Slot => new(
+            NorreVio.Core.Application.ReorderCollectionKind.Pages => new(intent.Workspace, intent.WorkingRevision, PageId: intent.MovingId),
+            NorreVio.Core.Application.ReorderCollectionKind.PageSlots => new(
                 intent.Workspace,
                 intent.WorkingRevision,
                 PageId: collection.PageId,
                 Slot: new NorreVio.Core.Domain.SlotTarget(collection.ProfileId, new NorreVio.Core.Domain.PageLocalLocation(collection.PageId!.Value), intent.MovingId)),
-            NorreVio.Core.Application.ReorderCollectionKind.Independent => new(
+            NorreVio.Core.Application.ReorderCollectionKind.IndependentSlots => new(
                 intent.Workspace,
                 intent.WorkingRevision,
                 Slot: new NorreVio.Core.Domain.SlotTarget(collection.ProfileId, new NorreVio.Core.Domain.IndependentLocation(), intent.MovingId)),
-            NorreVio.Core.Application.ReorderCollectionKind.Variant => new(intent.Workspace, intent.WorkingRevision, (collection.Slot.Location as NorreVio.Core.Domain.PageLocalLocation)?.PageId, collection.Slot, intent.MovingId),
+            NorreVio.Core.Application.ReorderCollectionKind.Variants => new(intent.Workspace, intent.WorkingRevision, (collection.Slot.Location as NorreVio.Core.Domain.PageLocalLocation)?.PageId, collection.Slot, intent.MovingId),
             _ => throw new ArgumentOutOfRangeException(nameof(intent))
         };
     }

@@ -247,15 +247,15 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         WorkspaceTextField field;
         Guid? selectedPage = null, selectedVariant = null;
         SlotTarget? selectedTarget = null;
-        if (list is null) field = WorkspaceTextField.Profile;
+        if (list is null) field = WorkspaceTextField.ProfileName;
         else if (list == Pages && label.DataContext is PageDocument selectedNamedPage)
         {
-            field = WorkspaceTextField.Page;
+            field = WorkspaceTextField.PageName;
             selectedPage = selectedNamedPage.Id;
         }
         else if ((list == Slots || list == Independent) && label.DataContext is SlotDocument selectedSlot)
         {
-            field = WorkspaceTextField.Slot;
+            field = WorkspaceTextField.SlotLabel;
             if (list == Slots && pageId is { } slotPage)
             {
                 selectedPage = slotPage;
@@ -270,7 +270,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         else if (list == Variants && label.DataContext is VariantDocument selectedRenameVariant &&
                  slotTarget is { } visibleTarget)
         {
-            field = WorkspaceTextField.Variant;
+            field = WorkspaceTextField.VariantLabel;
             selectedVariant = selectedRenameVariant.Id;
             selectedTarget = visibleTarget;
             selectedPage = (visibleTarget.Location as PageLocalLocation)?.PageId;
@@ -288,9 +288,9 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         AutomationProperties.SetAutomationId(box, "InlineRenameEditor");
         box.BindValue(AutomationProperties.NameProperty, field switch
         {
-            WorkspaceTextField.Slot => WorkspaceText.T("Rename.Slot"),
-            WorkspaceTextField.Page => WorkspaceText.T("Rename.Page"),
-            WorkspaceTextField.Variant => WorkspaceText.T("Rename.Variant"),
+            WorkspaceTextField.SlotLabel => WorkspaceText.T("Rename.Slot"),
+            WorkspaceTextField.PageName => WorkspaceText.T("Rename.Page"),
+            WorkspaceTextField.VariantLabel => WorkspaceText.T("Rename.Variant"),
             _ => WorkspaceText.T("Rename.Profile")
         });
         box.BindValue(AutomationProperties.HelpTextProperty, WorkspaceText.T("Rename.EditorHelp"));

@@ -227,10 +227,10 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
 
     private static object BindingOwnerText(BindingRow row) => row.Kind switch
     {
-        WorkspaceBindingField.OverlayTimeout => WorkspaceText.T("Binding.Position", row.Position),
-        WorkspaceBindingField.PageVoice => WorkspaceText.Name(row.OwnerLabel),
-        WorkspaceBindingField.HoldToOpen => WorkspaceText.T("Binding.HoldToOpen"),
-        WorkspaceBindingField.TacticalNextPage => WorkspaceText.T("Binding.NextPage"),
+        WorkspaceBindingField.Position => WorkspaceText.T("Binding.Position", row.Position),
+        WorkspaceBindingField.IndependentSlot => WorkspaceText.Name(row.OwnerLabel),
+        WorkspaceBindingField.TacticalHold => WorkspaceText.T("Binding.HoldToOpen"),
+        WorkspaceBindingField.TacticalNavigation => WorkspaceText.T("Binding.NextPage"),
         WorkspaceBindingField.HideOverlay => WorkspaceText.T("Binding.HideOverlay"),
         _ => WorkspaceText.T("Binding.ConventionalNextPage"),
     };
@@ -240,10 +240,10 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var key = new BindingKeyText(row.PhysicalBinding, drilldown: true);
         return row.Kind switch
         {
-            WorkspaceBindingField.HoldToOpen => WorkspaceText.T("Binding.HoldHint", key),
-            WorkspaceBindingField.TacticalNextPage => WorkspaceText.T("Binding.TacticalNextHint", key),
+            WorkspaceBindingField.TacticalHold => WorkspaceText.T("Binding.HoldHint", key),
+            WorkspaceBindingField.TacticalNavigation => WorkspaceText.T("Binding.TacticalNextHint", key),
             WorkspaceBindingField.HideOverlay => WorkspaceText.Join(" ", key, WorkspaceText.T("Binding.HideOverlayHelp")),
-            WorkspaceBindingField.OverlayTimeout when displayed is { } profile => new BindingTextParts("\n", [
+            WorkspaceBindingField.Position when displayed is { } profile => new BindingTextParts("\n", [
                 key,
                 .. profile.Pages.Select(page => WorkspaceText.T(
                 "Binding.PageSlot",
@@ -313,10 +313,10 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     private FrameworkElement CreateInlineBindingRow(BindingRow row)
     {
         var grid = new Grid();
-        var position = row.Kind == WorkspaceBindingField.OverlayTimeout;
-        var stacked = row.Kind is WorkspaceBindingField.ConventionalNextPage
-            or WorkspaceBindingField.HoldToOpen
-            or WorkspaceBindingField.TacticalNextPage
+        var position = row.Kind == WorkspaceBindingField.Position;
+        var stacked = row.Kind is WorkspaceBindingField.PageNavigation
+            or WorkspaceBindingField.TacticalHold
+            or WorkspaceBindingField.TacticalNavigation
             or WorkspaceBindingField.HideOverlay;
         if (stacked)
         {
@@ -331,8 +331,8 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var exact = BindingExactText(row);
         object owner = position
             ? row.Position.ToString()
-            : row.Kind == WorkspaceBindingField.PageVoice ? row.OwnerLabel : BindingOwnerText(row);
-        Cell(owner, 0, row.Kind == WorkspaceBindingField.PageVoice);
+            : row.Kind == WorkspaceBindingField.IndependentSlot ? row.OwnerLabel : BindingOwnerText(row);
+        Cell(owner, 0, row.Kind == WorkspaceBindingField.IndependentSlot);
         var extraColumn = 1;
         if (position)
         {
@@ -393,7 +393,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             : issue is null ? null : BindingIssueExplanation(issue);
         var helpText = !selectedCapture
             ? problem ?? BindingExactText(cell.Row)
-            : WorkspaceText.T(cell.Row.Kind is WorkspaceBindingField.HoldToOpen ? "Binding.CaptureHold" : "Binding.CaptureCombination");
+            : WorkspaceText.T(cell.Row.Kind is WorkspaceBindingField.TacticalHold ? "Binding.CaptureHold" : "Binding.CaptureCombination");
         Loc.BindDirectionalToolTip(cell.Key, helpText);
         Loc.BindValue(cell.Key, AutomationProperties.HelpTextProperty, helpText);
         if (ReferenceEquals(BindingFeedback.PlacementTarget, cell.Key)

@@ -17,6 +17,8 @@ using NorreVio.Core.Domain;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 
+using Binding = System.Windows.Data.Binding;
+
 namespace NorreVio.Desktop.Studio;
 
 public partial class ProfileWorkspaceView : UserControl, IDisposable
@@ -107,7 +109,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 reorderers[list].CaptureTransfer = (source, anchor, after) =>
                 {
                     if (displayed is not { } document || (transferPageId is null && !transferIndependent) || !transferPageSurface.IsVisible) return null;
-                    return model.CaptureSlotTransfer(source, new ReorderCollection(document.Id, transferIndependent ? ReorderCollectionKind.IndependentSlots : ReorderCollectionKind.PageLocalSlots, transferPageId), anchor is { } id ? after ? new ReorderDestination.After(id) : new ReorderDestination.Before(id) : new ReorderDestination.AtEnd());
+                    return model.CaptureSlotTransfer(source, new ReorderCollection(document.Id, transferIndependent ? ReorderCollectionKind.IndependentSlots : ReorderCollectionKind.PageSlots, transferPageId), anchor is { } id ? after ? new ReorderDestination.After(id) : new ReorderDestination.Before(id) : new ReorderDestination.AtEnd());
                 };
                 reorderers[list].SubmitTransfer = (intent) => { var task = SubmitSlotTransfer(intent); LastAction = task; return task; };
                 if (list == Pages) reorderers[list].VariantHoverRow = page => { if (IsReordering) ShowTransferCollection(page, variants: true); };
@@ -158,7 +160,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             CaptureTransfer = (source, anchor, after) =>
             {
                 if (displayed is not { } document || (transferPageId is null && !transferIndependent) || !transferPageSurface.IsVisible) return null;
-                return model.CaptureSlotTransfer(source, new ReorderCollection(document.Id, transferIndependent ? ReorderCollectionKind.IndependentSlots : ReorderCollectionKind.PageLocalSlots, transferPageId), anchor is { } id ? after ? new ReorderDestination.After(id) : new ReorderDestination.Before(id) : new ReorderDestination.AtEnd());
+                return model.CaptureSlotTransfer(source, new ReorderCollection(document.Id, transferIndependent ? ReorderCollectionKind.IndependentSlots : ReorderCollectionKind.PageSlots, transferPageId), anchor is { } id ? after ? new ReorderDestination.After(id) : new ReorderDestination.Before(id) : new ReorderDestination.AtEnd());
             },
             SubmitTransfer = intent => { var task = SubmitSlotTransfer(intent); LastAction = task; return task; },
             VariantDestination = id => !transferPageSurface.IsVisible ? null : VariantSlotTarget(transferIndependent, transferPageId, id),
@@ -218,7 +220,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         slotTarget = new SlotTarget(displayed.Id, navigationIndependent ? new IndependentLocation() : new PageLocalLocation(pageId!.Value), pending.Intent.SlotId);
         variantId = pending.RetainedVariant;
     }
-    NorreVio.Core.Application.ReorderCollection? Collection(ListBox list) => displayed is null ? null : list == Pages ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.Pages) : list == Independent ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.IndependentSlots) : list == Slots && pageId is { } id ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.PageLocalSlots, id) : list == Variants && slotTarget is { } t ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.Variants, Target: t) : null;
+    NorreVio.Core.Application.ReorderCollection? Collection(ListBox list) => displayed is null ? null : list == Pages ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.Pages) : list == Independent ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.IndependentSlots) : list == Slots && pageId is { } id ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.PageSlots, id) : list == Variants && slotTarget is { } t ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.Variants, Target: t) : null;
     void AnnounceReorder(object text)
     {
         Loc.BindDirectionalValue(reorderAnnouncement, text);

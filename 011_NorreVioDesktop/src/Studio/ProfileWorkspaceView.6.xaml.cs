@@ -13,6 +13,8 @@ using NorreVio.Core.Domain;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 
+using Binding = System.Windows.Data.Binding;
+
 namespace NorreVio.Desktop.Studio;
 
 public partial class ProfileWorkspaceView
@@ -52,8 +54,8 @@ public partial class ProfileWorkspaceView
 			UpdateLayout();
 		}
 	}
-	static bool InProcessingTab(WorkspaceBindingField kind) => kind is WorkspaceBindingField.Page or
-		WorkspaceBindingField.WhileHeld or WorkspaceBindingField.TacticalPage or WorkspaceBindingField.Hide;
+	static bool InProcessingTab(WorkspaceBindingField kind) => kind is WorkspaceBindingField.PageNavigation or
+		WorkspaceBindingField.TacticalHold or WorkspaceBindingField.TacticalNavigation or WorkspaceBindingField.HideOverlay;
 	void ApplySideBottomHeight()
 	{
 		WorkspaceBody.RowDefinitions[2].Height = new(0);
@@ -83,7 +85,7 @@ public partial class ProfileWorkspaceView
 	void ProjectTacticalKeyControls(bool editable)
 	{
 		var publication = model.BehaviorPublication;
-		var tactical = publication is null ? false : publication.Working.Visibility == OverlayVisibility.NotDisplayed && publication.Working.TacticalMouseEnabled;
+		var tactical = publication is null ? false : publication.Working.Visibility == OverlayVisibility.OnDemand && publication.Working.TacticalMouseEnabled;
 		var shown = (!tactical, tactical);
 		if (shownOverlayBindings is { } previous && (previous.Item1 != shown.Item1 || previous.Item2 != shown.Item2))
 			model.CancelBindingCapture();
@@ -116,17 +118,17 @@ public partial class ProfileWorkspaceView
 		void Project(ContentControl field, WorkspaceBindingField kind)
 		{
 			var row = rows.FirstOrDefault(r => r.Kind == kind);
-			if (row is not null && kind == WorkspaceBindingField.Page) row = row with { OwnerLabel = "Conventional · Next Page" };
+			if (row is not null && kind == WorkspaceBindingField.PageNavigation) row = row with { OwnerLabel = "Conventional · Next Page" };
 			if (!Equals(field.Tag, row))
 			{
 				field.Tag = row;
 				field.Content = row is null ? null : CreateInlineBindingRow(row);
 			}
 		}
-		Project(conventionalPageField, WorkspaceBindingField.Page);
-		Project(tacticalHoldField, WorkspaceBindingField.WhileHeld);
-		Project(tacticalPageField, WorkspaceBindingField.TacticalPage);
-		Project(hideOverlayField, WorkspaceBindingField.Hide);
+		Project(conventionalPageField, WorkspaceBindingField.PageNavigation);
+		Project(tacticalHoldField, WorkspaceBindingField.TacticalHold);
+		Project(tacticalPageField, WorkspaceBindingField.TacticalNavigation);
+		Project(hideOverlayField, WorkspaceBindingField.HideOverlay);
 	}
 	void ApplyConfigurationLayout()
 	{

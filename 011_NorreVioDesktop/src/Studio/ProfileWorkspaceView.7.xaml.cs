@@ -9,6 +9,8 @@ using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using NorreVio.Localization;
 
+using Binding = System.Windows.Data.Binding;
+
 namespace NorreVio.Desktop.Studio;
 
 public partial class ProfileWorkspaceView : UserControl, IDisposable
@@ -84,7 +86,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         {
             if (binding.Surface is not Grid reusable) continue;
             reusable.ColumnDefinitions.Clear();
-            if (binding.Row.Kind is WorkspaceBindingField.Destination or WorkspaceBindingField.Style) BindingColumns(reusable, binding.Row.Kind == WorkspaceBindingField.Destination);
+            if (binding.Row.Kind is WorkspaceBindingField.Position or WorkspaceBindingField.IndependentSlot) BindingColumns(reusable, binding.Row.Kind == WorkspaceBindingField.Position);
             else reusable.ColumnDefinitions.Add(new());
         }
         RefreshInlineBindings();

@@ -42,7 +42,7 @@ public partial class ProfileWorkspaceView
         trimSubmitting = true;
         Loc.BindValue(trimFeedback!, TextBlock.TextProperty, WorkspaceText.T("Waveform.CheckingTrim"));
         ProjectWaveform();
-        LastAction = model.TrySetTrim(context, key!.Value.asset, trim);
+        LastAction = model.ExecuteAuthoringAsync(context, session => session.SetWorkspaceTrimAsync(context, trim), "Trim");
     }
 
     private void RefreshWaveformProgress()
@@ -108,7 +108,7 @@ public partial class ProfileWorkspaceView
         Pages.AddHandler(UIElement.MouseLeftButtonUpEvent, new System.Windows.Input.MouseButtonEventHandler((_, e) =>
         {
             if (e.OriginalSource is DependencyObject source && ItemsControl.ContainerFromElement(Pages, source) is ListBoxItem)
-                ShowBindingTabFor(NorreVio.Core.Application.WorkspaceBindingField.Page);
+                ShowBindingTabFor(NorreVio.Core.Application.WorkspaceBindingField.Position);
         }), true);
         TextBlock HeaderCell(string key)
         {
@@ -191,9 +191,9 @@ public partial class ProfileWorkspaceView
 
     private void ShowBindingTabFor(NorreVio.Core.Application.WorkspaceBindingField kind)
     {
-        if (!wideLayout || kind is not (NorreVio.Core.Application.WorkspaceBindingField.Page or NorreVio.Core.Application.WorkspaceBindingField.Independent))
+        if (!wideLayout || kind is not (NorreVio.Core.Application.WorkspaceBindingField.Position or NorreVio.Core.Application.WorkspaceBindingField.IndependentSlot))
             return;
-        var target = kind == NorreVio.Core.Application.WorkspaceBindingField.Independent ? IndependentSlotsTab : PagePositionsTab;
+        var target = kind == NorreVio.Core.Application.WorkspaceBindingField.IndependentSlot ? IndependentSlotsTab : PagePositionsTab;
         if (target.IsChecked != true)
         {
             target.IsChecked = true;

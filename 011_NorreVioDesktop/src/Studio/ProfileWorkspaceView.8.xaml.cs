@@ -173,7 +173,7 @@ public partial class ProfileWorkspaceView:UserControl,IDisposable
   if(page.Id==pageId&&!navigationIndependent&&(Pages.SelectedItems.Count>1||e.AddedItems.Count==0))return;
   selectionGeneration++;pendingSelection=null;model.CancelBindingCapture();pageId=page.Id;variantId=null;navigationIndependent=false;
   slotTarget=page.Slots.FirstOrDefault() is { } target?new SlotTarget(displayed.Id,new PageLocalLocation(page.Id),target.Id):null;
-  SelectedOwnerChanged();model.SynchronizeWorkspacePage(page.Id);ShowBindingTabFor(WorkspaceBindingField.Match);
+  SelectedOwnerChanged();model.SynchronizeWorkspacePage(page.Id);ShowBindingTabFor(WorkspaceBindingField.Position);
  }
 
  private void IndependentChanged(object sender,SelectionChangedEventArgs e)

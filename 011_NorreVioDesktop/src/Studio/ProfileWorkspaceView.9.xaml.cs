@@ -68,7 +68,7 @@ sealed class ChoiceLabelConverter : IMultiValueConverter
         NorreVio.Core.Domain.SelectionMode.Sequential => WorkspaceText.T("Selection.Sequential").ToString(),
         VariantGainChoice.Inherit => WorkspaceText.T("Gain.UseSlot").ToString(),
         VariantGainChoice.Custom => WorkspaceText.T("Gain.CustomChoice").ToString(),
-        OverlayVisibility.Always => WorkspaceText.T("Behavior.Visibility.Always").ToString(),
+        OverlayVisibility.AlwaysVisible => WorkspaceText.T("Behavior.Visibility.Always").ToString(),
         OverlayVisibility.OnDemand => WorkspaceText.T("Behavior.Visibility.OnDemand").ToString(),
         _ => value?.ToString() ?? ""
     };

@@ -75,12 +75,12 @@ public partial class ProfileWorkspaceView
 
     private static bool MatchesBinding(LocatedAuthoringIssue issue, BindingRow binding) => binding.Kind switch
     {
-        WorkspaceBindingField.ProfileHotkey => issue.Field == AuthoringField.ProfileHotkey,
-        WorkspaceBindingField.ProfileNavigation => issue.Field == AuthoringField.ProfileNavigationInput,
-        WorkspaceBindingField.PageNavigation => issue.Field == AuthoringField.PageNavigation,
-        WorkspaceBindingField.TacticalShortcut => issue.Field == AuthoringField.TacticalShortcut,
-        WorkspaceBindingField.SlotAssignment => issue.Field == AuthoringField.SlotBinding && issue.Slot?.SlotId == binding.SlotId,
-        _ => issue.Field == AuthoringField.Binding && (issue.BindingPosition ?? issue.BindingConflict?.Assignment.Position) == binding.Position
+        WorkspaceBindingField.HideOverlay => issue.Field == AuthoringField.HideOverlayBinding,
+        WorkspaceBindingField.TacticalNavigation => issue.Field == AuthoringField.TacticalNavigationBinding,
+        WorkspaceBindingField.PageNavigation => issue.Field == AuthoringField.PageNavigationBinding,
+        WorkspaceBindingField.TacticalHold => issue.Field == AuthoringField.TacticalHoldBinding,
+        WorkspaceBindingField.IndependentSlot => issue.Field == AuthoringField.IndependentBinding && issue.Slot?.SlotId == binding.SlotId,
+        _ => issue.Field == AuthoringField.PositionBinding && (issue.BindingPosition ?? issue.BindingConflict?.Assignment.Position) == binding.Position
     };
 
     internal bool NavigateDiagnostic(LocatedAuthoringIssue issue)
@@ -89,8 +89,8 @@ public partial class ProfileWorkspaceView
         selectionGeneration++;
         pendingSelection = null;
         model.CancelBindingCapture();
-        bool profileScoped = issue.Field is AuthoringField.Binding or AuthoringField.ProfileHotkey or AuthoringField.SlotBinding or AuthoringField.ProfileNavigationInput or AuthoringField.PageNavigation or AuthoringField.TacticalShortcut;
-        bool behavioral = issue.Field is AuthoringField.VisibilityPreference or AuthoringField.OnDemandTimeout or AuthoringField.TacticalPreference;
+        bool profileScoped = issue.Field is AuthoringField.PositionBinding or AuthoringField.HideOverlayBinding or AuthoringField.IndependentBinding or AuthoringField.TacticalNavigationBinding or AuthoringField.PageNavigationBinding or AuthoringField.TacticalHoldBinding;
+        bool behavioral = issue.Field is AuthoringField.OverlayVisibility or AuthoringField.OnDemandTimeout or AuthoringField.TacticalMousePreference;
         if (issue.PageId is not null) pageId = issue.PageId;
         if (issue.Slot is not null) { slotTarget = issue.Slot; pageId = issue.PageId; variantId = issue.VariantId; }
         RefreshAuthoringSelection();
@@ -103,20 +103,20 @@ public partial class ProfileWorkspaceView
                 .FirstOrDefault(row => MatchesBinding(issue, row));
             if (row is null) return false;
             ShowConfigurationTabFor(InProcessingTab(row.Kind)); SelectBindingRow(row);
-            var list = row.Kind == WorkspaceBindingField.Profile ? ProfileBindingsList : row.Kind == WorkspaceBindingField.SlotAssignment ? IndependentBindingsList : null;
+            var list = row.Kind == WorkspaceBindingField.Position ? ProfileBindingsList : row.Kind == WorkspaceBindingField.IndependentSlot ? IndependentBindingsList : null;
             list?.ScrollIntoView(row); list?.UpdateLayout();
             if (inlineBindings.TryGetValue(row.Identity, out var inline)) inline.Key.BringIntoView();
         }
         else if (behavioral)
         {
-            System.Windows.FrameworkElement target = issue.Field == AuthoringField.VisibilityPreference ? visibilityChoice : issue.Field is AuthoringField.OnDemandTimeout ? timeoutSeconds : tacticalPreference;
+            System.Windows.FrameworkElement target = issue.Field == AuthoringField.OverlayVisibility ? visibilityChoice : issue.Field is AuthoringField.OnDemandTimeout ? timeoutSeconds : tacticalPreference;
             ShowConfigurationTabFor(true); target.BringIntoView();
             if (target.IsEnabled) target.Focus();
         }
-        else if (issue.Field is AuthoringField.Pitch or AuthoringField.Speed)
+        else if (issue.Field is AuthoringField.PitchSemitones or AuthoringField.Speed)
         {
             ShowConfigurationTabFor(true);
-            var target = editors[issue.Field == AuthoringField.Pitch ? "ProfilePitch" : "ProfileSpeed"];
+            var target = editors[issue.Field == AuthoringField.PitchSemitones ? "ProfilePitch" : "ProfileSpeed"];
             target.BringIntoView();
             if (target.IsEnabled) target.Focus();
         }

@@ -18,16 +18,16 @@ public partial class ProfileWorkspaceView
 
         ClearCollectionDestinations();
         var profile = displayed;
-        if (profile is null || source.Collection.Kind is not (NorreVio.Core.Application.ReorderCollectionKind.Slot or NorreVio.Core.Application.ReorderCollectionKind.Independent))
+        if (profile is null || source.Collection.Kind is not (NorreVio.Core.Application.ReorderCollectionKind.PageSlots or NorreVio.Core.Application.ReorderCollectionKind.IndependentSlots))
         {
             return;
         }
-        Mark(IndependentCollection, new NorreVio.Core.Application.ReorderCollection(profile.Id, NorreVio.Core.Application.ReorderCollectionKind.Independent, null));
+        Mark(IndependentCollection, new NorreVio.Core.Application.ReorderCollection(profile.Id, NorreVio.Core.Application.ReorderCollectionKind.IndependentSlots, null));
         foreach (var page in profile.Pages)
         {
             if (Pages.ItemContainerGenerator.ContainerFromItem(page) is System.Windows.Controls.ListBoxItem item)
             {
-                Mark(item, new NorreVio.Core.Application.ReorderCollection(profile.Id, NorreVio.Core.Application.ReorderCollectionKind.Slot, page.Id));
+                Mark(item, new NorreVio.Core.Application.ReorderCollection(profile.Id, NorreVio.Core.Application.ReorderCollectionKind.PageSlots, page.Id));
             }
         }
     }

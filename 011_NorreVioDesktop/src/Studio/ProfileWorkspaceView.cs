@@ -21,7 +21,7 @@ partial class ProfileWorkspaceView
             "PitchSlider",
             -12,
             12,
-            WorkspaceNumberField.Pitch);
+            WorkspaceNumberField.PitchSemitones);
         ProcessingField(
             IssueCopy.Text("Workspace.Field.Speed", "Playback speed · ×"),
             "ProfileSpeed",
@@ -263,8 +263,7 @@ partial class ProfileWorkspaceView
              new ProcessingDraft(ContextFor(Target(pageOnly: true)) ??
                     throw new InvalidOperationException(
                         "Workspace authoring context is unavailable"),
-                  float.IsFinite((float)slider.Value) ? (float)slider.Value : 0,
-                  model.Workspace?.Content?.Revision ?? 0, 0)
+                  float.IsFinite((float)slider.Value) ? (float)slider.Value : 0)
             { PrecedingNumericValue = focusNumericValue });
         slider.ValueChanged += (_, _) =>
         {

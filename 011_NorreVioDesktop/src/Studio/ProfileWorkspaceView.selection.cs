@@ -8,6 +8,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
+using SelectionMode = System.Windows.Controls.SelectionMode;
 
 namespace NorreVio.Desktop.Studio;
 
@@ -62,7 +63,7 @@ public partial class ProfileWorkspaceView
         return collection.Kind switch
         {
             ReorderCollectionKind.Pages => profile.Pages.FirstOrDefault(x => x.Id == id)?.Name,
-            ReorderCollectionKind.Slots => profile.Pages
+            ReorderCollectionKind.PageSlots => profile.Pages
                 .FirstOrDefault(x => x.Id == collection.PageId)?.Slots.FirstOrDefault(s => s.Id == id)?.Label,
             ReorderCollectionKind.IndependentSlots => profile.IndependentSlots
                 .FirstOrDefault(s => s.Slot.Id == id)?.Slot.Label,
