@@ -234,6 +234,22 @@ public partial class ProfilesCatalogView : UserControl, IDisposable
         }
         finally { openingRecovery = false; }
     }
+    /// <summary>Finds export and duplicate operations an earlier run left unfinished and settles each through the session.</summary>
+    async void RecoverInterruptedClick(object sender, RoutedEventArgs e)
+    {
+        RecoverInterrupted.IsEnabled = false;
+        try
+        {
+            var recovery = await Model.DiscoverRecoveryAsync();
+            foreach (var entry in recovery.Entries) await Model.ReconcileRecoveryAsync(entry);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException)
+        {
+            Model.ReportPresentationFailure(IssueCopy.Text("Studio.Notice.OperationStartFailed",
+                "The operation could not start. Check the selected Profile or file and try again. If it continues, use Send Report."), exception);
+        }
+        finally { RecoverInterrupted.IsEnabled = true; }
+    }
     void ImportClick(object sender, RoutedEventArgs e)
     {
         if (openingRecovery) return;
