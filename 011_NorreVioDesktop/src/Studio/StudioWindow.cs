@@ -36,6 +36,8 @@ public sealed partial class StudioWindow : Window
         MicrophonesButton.Click += (_, _) => model.Navigate(StudioDestination.Microphones);
         CommunityButton.Click += (_, _) => model.Navigate(StudioDestination.Community);
         SettingsButton.Click += (_, _) => model.Navigate(StudioDestination.Settings);
+        Loc.Bind(StopPlaybackButton, ContentProperty, "Bindings.Global.StopPlayback");
+        StopPlaybackButton.Click += (_, _) => _ = model.StopPlaybackAsync();
         ReviewIssuesButton.Click += (_, _) => model.ReviewIssues();
         ExitButton.Click += (_, _) => ExplicitExitRequested?.Invoke();
         model.ReviewIssuesRequested += (_, _) => ShowIssues();
