@@ -36,7 +36,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     {
         var reason = recordingObservation is null ? WorkspaceText.T("Recording.SelectSlot") : recordingAvailability is null ? WorkspaceText.T("Recording.CheckingInput") : recordingAvailability.Available ? WorkspaceText.T("Recording.ReadyInspection") : WorkspaceText.T("Recording.UnavailableInspection");
         var recording = model.Recording; var displayed = recording is { OperationId: var operation } && operation == detailRecordingOperation && recording.Target == slotTarget && recording.Processing == this.displayed?.Processing && detailRecordingSelection == selectionGeneration ? recording : null;
-        Loc.BindValue(recordingStatus, TextBlock.TextProperty, displayed is { Stage: RecordingStage.Completed, VariantId: var saved } && saved == variantId ? WorkspaceText.T("Recording.CompletedStatus", SavePresentation()) : displayed is { Stage: RecordingStage.Rejected } ? WorkspaceText.T("Recording.RejectedStatus") : displayed is { Stage: RecordingStage.Cancelled } ? WorkspaceText.T("Recording.CancelledStatus") : model.Recording?.IsActive == true ? WorkspaceText.T("Recording.ActiveStatus") : (object)"");
+        Loc.BindValue(recordingStatus, TextBlock.TextProperty, displayed is { Stage: RecordingStage.Published, VariantId: var saved } && saved == variantId ? WorkspaceText.T("Recording.CompletedStatus", SavePresentation()) : displayed is { Stage: RecordingStage.Rejected } ? WorkspaceText.T("Recording.RejectedStatus") : displayed is { Stage: RecordingStage.Cancelled } ? WorkspaceText.T("Recording.CancelledStatus") : model.Recording?.IsActive == true ? WorkspaceText.T("Recording.ActiveStatus") : (object)"");
         recordingInspectionIssue.PresentLocalized("RecordingAvailability", recordingAvailability is { Available: false } && recordingObservation is not null ? WorkspaceText.T("Recording.UnavailableTitle") : null, recordingAvailability is { Available: false } && recordingObservation is not null ? WorkspaceText.T("Recording.AvailabilityResolution", reason) : null);
     }
 
@@ -133,7 +133,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     }
 
     private bool PreviewInGameplay() => model.WorkspacePresentation.State == StudioProfileState.Gameplay;
-    private bool PreviewStartAllowed() => SelectedVariant is not null && !PreviewInGameplay() && !model.IsProfileTransitionPending && model.Workspace is { } workspace && (!workspace.IsReadOnly || workspace.Access is ProfileWorkspaceAccess.ReadOnly or ProfileWorkspaceAccess.PendingRemoval or ProfileWorkspaceAccess.TicketMissing);
+    private bool PreviewStartAllowed() => SelectedVariant is not null && !PreviewInGameplay() && !model.IsProfileTransitionPending && model.Workspace is { } workspace && (!workspace.IsReadOnly || workspace.Access is ProfileWorkspaceAccess.ReadOnly6 or ProfileWorkspaceAccess.ReadOnly7 or ProfileWorkspaceAccess.ReadOnly8);
     private void RefreshSourceRecheck()
     {
         var health = SelectedVariant is { } variant && displayed is { } profile ? model.Projection?.Health.GetValueOrDefault((profile.Id, variant.Id)) : null;

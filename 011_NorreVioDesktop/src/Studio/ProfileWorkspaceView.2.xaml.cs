@@ -21,7 +21,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 "Next Page · " + BindingPresentation.Format(profile.NextPageBinding), "Next Page",
                 "Profile Page navigation", BindingPresentation.Format(profile.NextPageBinding), BindingPresentation.Format(profile.NextPageBinding))
             { PhysicalBinding = profile.NextPageBinding });
-            if (model.Workspace?.Access is ProfileWorkspaceAccess.EditProfile or ProfileWorkspaceAccess.Read)
+            if (model.Workspace?.Access is ProfileWorkspaceAccess.EditCapable8 or ProfileWorkspaceAccess.ReadOnly8)
                 rows.Add(new(WorkspaceBindingField.HideOverlay, null, null, "Hide Overlay", "Hide Overlay",
                     "", BindingPresentation.Format(profile.HideOverlayBinding), "") { PhysicalBinding = profile.HideOverlayBinding });
             if (OverlayKeyBindings.Tactical(profile) is { } tactical)
@@ -202,7 +202,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         {
             if (!rebinding && behaviorProfileId is { } id && model.BehaviorPublication is
                { Working.Visibility: OverlayVisibility.OnDemand } publication)
-                model.SetBehavior(id, ProfileBehaviorField.TacticalMouse,
+                model.SetBehavior(id, ProfileBehaviorField.TacticalMouseEnabled,
                    publication.Working with { TacticalMouseEnabled = tacticalPreference.IsChecked == true });
         }
         timeoutError = Text(behaviorTimeoutGroup, "OnDemandTimeoutError");

@@ -22,7 +22,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     {
         behaviorProfileId = model.Workspace?.ProfileId;
         var publication = model.BehaviorPublication;
-        var behaviorAvailable = model.Workspace is { Access: ProfileWorkspaceAccess.Editable, IsReadOnly: false } && publication is not null;
+        var behaviorAvailable = model.Workspace is { Access: ProfileWorkspaceAccess.EditCapable8, IsReadOnly: false } && publication is not null;
         var tacticalEditable = publication?.Working.Visibility is OverlayVisibility.OnDemand;
         visibilityChoice.IsEnabled = timeoutSeconds.IsEnabled = behaviorAvailable;
         tacticalPreference.IsEnabled = behaviorAvailable && tacticalEditable;

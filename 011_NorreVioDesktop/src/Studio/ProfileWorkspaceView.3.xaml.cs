@@ -240,7 +240,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         recordingBody.Children.Add(state);
         recordingPhase = Text(state, "RecordingPhase", null);
         recordingPhase.FontWeight = FontWeights.SemiBold;
-        recordingPhase.BindValue(TextBlock.TextProperty, RecordingPhase(RecordingStage.AwaitingStart));
+        recordingPhase.BindValue(TextBlock.TextProperty, RecordingPhase(RecordingStage.Ready));
         recordingPhase.VerticalAlignment = VerticalAlignment.Center;
         recordingPhase.TextWrapping = TextWrapping.Wrap;
         recordingPhase.Margin = new Thickness(0, 0, 12, 0);

@@ -133,9 +133,9 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
 
     private static LocalizedMessage RecordingPhase(RecordingStage phase) => WorkspaceText.T(phase switch {
         RecordingStage.Ready => "Recording.Phase.Ready",
-        RecordingStage.Preparing => "Recording.Phase.Starting",
+        RecordingStage.Starting => "Recording.Phase.Starting",
         RecordingStage.Capturing => "Recording.Phase.Capturing",
-        RecordingStage.Finalising => "Recording.Phase.Finalizing",
+        RecordingStage.Finalizing => "Recording.Phase.Finalizing",
         RecordingStage.Validating => "Recording.Phase.Validating",
         RecordingStage.Published => "Recording.Phase.Published",
         RecordingStage.Cancelled => "Recording.Phase.Cancelled",

@@ -156,6 +156,17 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             }
         }
         return Hit(VariantPane) && slotTarget is { } saved ? Target(VariantPane, saved) : null;
+
+        bool Hit(FrameworkElement element)
+        {
+            if (!element.IsVisible) return false;
+            var point = e.GetPosition(element);
+            return point.X >= 0 && point.Y >= 0 && point.X < element.ActualWidth && point.Y < element.ActualHeight;
+        }
+
+        (FrameworkElement Panel, WorkspaceAuthoringContext Context, string Label)? Target(FrameworkElement panel, SlotTarget slot) =>
+            model.CaptureAuthoringContext(slot.Location is PageLocalLocation local ? local.PageId : null, slot) is { } context
+                ? (panel, context, SlotOwnership.FindSlot(displayed, slot)?.Label ?? "") : null;
     }
 
     private void FileOver(object sender, DragEventArgs e)

@@ -235,7 +235,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         long selection = selectionGeneration;
         ReorderResult result = await model.ExecuteReorderAsync(intent);
         if (reorderDisposed || !IsLoaded || Collection(list) != intent.Collection || selection != selectionGeneration || model.CaptureAuthoringContext()?.Workspace != intent.Workspace) return result;
-        if (result.Disposition == ReorderDisposition.Unchanged) { AnnounceReorder(WorkspaceText.T("Move.Unchanged")); return result; }
+        if (result.Disposition == ReorderDisposition.NoChange) { AnnounceReorder(WorkspaceText.T("Move.Unchanged")); return result; }
         int index = result.OrderedMembers.IndexOf(intent.MovingId);
         AnnounceReorder(result.Accepted ? WorkspaceText.T("Move.Moved", index + 1, result.OrderedMembers.Length, WorkspaceText.MoveDisposition(result.Disposition)) : WorkspaceText.MoveReason(result));
         reorderFocus = (list, intent, result.State.Working?.Content.Revision ?? intent.WorkingRevision, selection);

@@ -55,7 +55,7 @@ public partial class ProfileWorkspaceView: IDisposable
         var originalText=original is null?WorkspaceText.T("Duration.Unavailable")
             : WorkspaceText.T("Duration.Seconds",(double)original.Frames/original.SampleRate);
         var playsAsText=variantValidation?.OutputFrames is {} frames ? WorkspaceText.T("Duration.Seconds",frames/48000d)
-            : WorkspaceText.T((model.AuthoringState?.Validation?.Validation==ProfileValidationStatus.Valid)
+            : WorkspaceText.T((model.AuthoringState?.Validation?.Validation==ProfileValidationStatus.Accepted)
             ? "Duration.Calculating":"Duration.Unavailable");
         variantPlaysAsSeconds=variantValidation?.OutputFrames is {} durationFrames?durationFrames/48000d:null;
         variantPlaysAsPending=variantPlaysAsSeconds is null?playsAsText:null;

@@ -343,7 +343,7 @@ public partial class ProfileWorkspaceView
         }) as System.Windows.Media.Brush;
     }
 
-    private static string? HealthKey(NorreVio.Core.Contracts.EffectiveVariantValidation? row, NorreVio.Core.Contracts.AssetHealth? health, bool pending) => health?.Status == NorreVio.Core.Contracts.HealthStatus.Broken ? "Table.SourceProblem" : row?.Eligibility switch
+    private static string? HealthKey(NorreVio.Core.Contracts.EffectiveVariantValidation? row, NorreVio.Core.Contracts.AssetHealth? health, bool pending) => health?.Status == NorreVio.Core.Contracts.HealthStatus.Fail ? "Table.SourceProblem" : row?.Eligibility switch
     {
         NorreVio.Core.Contracts.VariantGameplayEligibility.UsableAtReducedFidelity => "Table.Ready",
         NorreVio.Core.Contracts.VariantGameplayEligibility.OutputTooLong => "Table.TooLong",

@@ -61,7 +61,7 @@ sealed class ChoiceLabelConverter : IMultiValueConverter
     }
     internal static string Label(object value) => value switch
     {
-        PlaybackPolicy.Ignore => WorkspaceText.T("Policy.Ignore").ToString(),
+        PlaybackPolicy.IgnoreWhilePlaying => WorkspaceText.T("Policy.Ignore").ToString(),
         PlaybackPolicy.Replace => WorkspaceText.T("Policy.Replace").ToString(),
         PlaybackPolicy.Concurrent => WorkspaceText.T("Policy.Concurrent").ToString(),
         NorreVio.Core.Domain.SelectionMode.Random => WorkspaceText.T("Selection.Random").ToString(),

@@ -70,7 +70,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable {
     TextBlock timeoutError = default!, tacticalEligibility = default!, behaviorIssue = default!, behaviorRuntime = default!;
     Grid behaviorOptions = default!;
     StackPanel behaviorTimeoutGroup = default!;
-    (long Sequence, WorkspaceAuthoringResult Context, Action<WorkspaceAuthoringResult>)? pendingSelection;
+    (long Revision, WorkspaceAuthoringResult Result, Action<WorkspaceAuthoringResult>? Then)? pendingSelection;
     bool? condensedSlotHeader;
     WorkspaceAuthoringResult presentedBindingResult = WorkspaceAuthoringResult.Unavailable();
     ImmutableDictionary<GlobalAction, DomainBinding> presentedGlobalBindings = ImmutableDictionary<GlobalAction, DomainBinding>.Empty;
@@ -114,7 +114,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable {
     const string InlineNameTag = "NorreVio.InlineName";
     readonly Dictionary<ListBox, StudioCollectionReorder> reorderers = [];
     TextBlock reorderAnnouncement = default!;
-    (ListBox Collection, ReorderIntent Intent, long Version, long Signature)? reorderFocus;
+    (ListBox Collection, ReorderIntent Intent, long PriorRevision, long Generation)? reorderFocus;
     bool reorderDisposed;
     readonly Border transferPageSurface;
     readonly ListBox transferPageSlots;
@@ -122,7 +122,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable {
     readonly TextBlock transferPageTitle;
     Guid? transferPageId;
     bool transferIndependent;
-    (long sequence, SlotTransferIntent intent, Guid? pageId, long version)? pendingTransferSelection;
+    (long Revision, SlotTransferIntent Intent, Guid? RetainedVariant, long AuthoringGeneration)? pendingTransferSelection;
     Guid? revealId;
     ProfileWorkspaceView.WorkspaceArrangement arrangement;
     int configurationTab;
@@ -166,7 +166,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable {
     TextBlock variantHeaderName = default!;
     StackPanel waveformGroup = default!;
     DispatcherOperation? variantTableAlignment;
-    (EffectiveAudioValidation Proof, SlotTarget Storage, Dictionary<Guid, EffectiveVariantValidation> Rows)? validationRows;
+    (EffectiveAudioValidation Result, SlotTarget Target, Dictionary<Guid, EffectiveVariantValidation> Rows)? validationRows;
 
     T Identify<T>(T control, string id, object name) where T : FrameworkElement {
         control.Name = id;
