@@ -56,8 +56,8 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             FrameworkElementFactory handle = new(typeof(StudioReorderHandle));
             handle.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((s, _) =>
             {
-                if (s is StudioReorderHandle { DataContext: IPersistentOrderedSelection item } h)
-                    h.BindMoveLabel(WorkspaceText.TextOrDefault(collection), item.Label);
+                if (s is StudioReorderHandle h)
+                { h.CollectionDisplay = collection; h.UpdateIdentity(); }
             }));
             handle.SetValue(DockPanel.DockProperty, Dock.Left);
             root.AppendChild(handle);
@@ -70,9 +70,9 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 if (ItemsControl.ContainerFromElement(list, (DependencyObject)sender) is not ListBoxItem row) return;
                 if (OwnedRename(row, e.OriginalSource as DependencyObject)) e.Handled = true;
             }));
-            label.SetBinding(TextBlock.TextProperty, new Binding(list == Pages ? nameof(NamedOrderItem.Name) : nameof(IPersistentOrderedSelection.Label)));
-            label.SetBinding(FrameworkElement.ToolTipProperty, new Binding(list == Pages ? nameof(NamedOrderItem.Name) : nameof(IPersistentOrderedSelection.Label)));
-            label.SetBinding(AutomationProperties.NameProperty, new Binding(list == Pages ? nameof(NamedOrderItem.Name) : nameof(IPersistentOrderedSelection.Label)));
+            label.SetBinding(TextBlock.TextProperty, new Binding(list == Pages ? nameof(PageDocument.Name) : nameof(SlotDocument.Label)));
+            label.SetBinding(FrameworkElement.ToolTipProperty, new Binding(list == Pages ? nameof(PageDocument.Name) : nameof(SlotDocument.Label)));
+            label.SetBinding(AutomationProperties.NameProperty, new Binding(list == Pages ? nameof(PageDocument.Name) : nameof(SlotDocument.Label)));
             label.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
             label.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
             label.SetValue(TextBlock.TextWrappingProperty, list == Variants ? TextWrapping.NoWrap : TextWrapping.WrapWithOverflow);
@@ -82,7 +82,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             if (list != Variants)
             {
                 FrameworkElementFactory count = new(typeof(TextBlock));
-                count.SetBinding(TextBlock.TextProperty, new MultiBinding { Converter = new WorkspaceReorderCountConverter(list == Pages), Bindings = { new Binding(list == Pages ? $"{nameof(PageDocument.Slots)}.{nameof(Array.Length)}" : $"{nameof(NamedOrderItem.Variants)}.{nameof(Array.Length)}"), new Binding(nameof(LocalizationService.Revision)) { Source = LocalizationService.Current } } });
+                count.SetBinding(TextBlock.TextProperty, new MultiBinding { Converter = new WorkspaceReorderCountConverter(list == Pages), Bindings = { new Binding(list == Pages ? $"{nameof(PageDocument.Slots)}.{nameof(Array.Length)}" : $"{nameof(SlotDocument.Variants)}.{nameof(Array.Length)}"), new Binding(nameof(LocalizationService.Revision)) { Source = LocalizationService.Current } } });
                 count.SetResourceReference(TextBlock.FontSizeProperty, "Studio.SmallSize");
                 count.SetResourceReference(TextBlock.ForegroundProperty, "Studio.Secondary");
                 count.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 4, 0, 0));
@@ -93,10 +93,10 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             list.DisplayMemberPath = "";
             list.ItemTemplate = new DataTemplate { VisualTree = root };
             reorderers.Add(list, new NorreVio.Desktop.Studio.StudioCollectionReorder(list, nature,
-                member => Collection(list) is { } c ? new ReorderIntent(Workspace.ProfileId, c, member, [.. list.Items.OfType<IPersistentOrderedSelection>().Select(s => s.ItemId)], displayed!.Revision, displayed!.Content.RevisionCounter) : null,
-                intent => Collection(list) == intent.Collection && !IsRenaming && displayed?.Id == intent.Workspace.ProfileId && displayed.Revision == intent.WorkingRevision && displayed.Content.RevisionCounter == intent.WorkingContentRevision && displayed.Id == intent.Workspace.ProfileId && model.CaptureAuthoringContext(pageId, slotTarget, variantId)?.Workspace == intent.Workspace && RenamingSession == null,
+                member => Collection(list) is { } c ? model.CaptureReorder(c, member) : null,
+                intent => Collection(list) == intent.Collection && nameDraft is null && model.IsReorderCurrent(intent),
                 intent => SubmitReorder(list, intent),
-                AnnounceReorder, intent => Collection(list) == intent.Collection && !IsRenaming && displayed?.Id == intent.Workspace.ProfileId && displayed.Revision == intent.WorkingRevision && displayed.Content.RevisionCounter == intent.WorkingContentRevision && displayed.Id == intent.Workspace.ProfileId && model.CaptureAuthoringContext(pageId, slotTarget, variantId)?.Workspace == intent.Workspace && RenamingSession == null && intent.Collection.Kind == ReorderCollectionKind.Variants)
+                AnnounceReorder, intent => Collection(list) == intent.Collection && nameDraft is null && model.IsReorderOwnerCurrent(intent) && intent.Collection.Kind == ReorderCollectionKind.Variants)
             {
                 CollectionDisplay = collection
             });
@@ -220,7 +220,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         slotTarget = new SlotTarget(displayed.Id, navigationIndependent ? new IndependentLocation() : new PageLocalLocation(pageId!.Value), pending.Intent.SlotId);
         variantId = pending.RetainedVariant;
     }
-    NorreVio.Core.Application.ReorderCollection? Collection(ListBox list) => displayed is null ? null : list == Pages ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.Pages) : list == Independent ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.IndependentSlots) : list == Slots && pageId is { } id ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.PageSlots, id) : list == Variants && slotTarget is { } t ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.Variants, Target: t) : null;
+    NorreVio.Core.Application.ReorderCollection? Collection(ListBox list) => displayed is null ? null : list == Pages ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.Pages) : list == Independent ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.IndependentSlots) : list == Slots && pageId is { } id ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.PageSlots, id) : list == Variants && slotTarget is { } t ? new NorreVio.Core.Application.ReorderCollection(displayed.Id, ReorderCollectionKind.Variants, Slot: t) : null;
     void AnnounceReorder(object text)
     {
         Loc.BindDirectionalValue(reorderAnnouncement, text);
