@@ -43,7 +43,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         {
             timeoutSeconds.Text = timeoutProjection;
         }
-        ProjectCompanionSlider(nameof(OnDemandTimeoutSlider), publication?.Working.OnDemandTimeoutMilliseconds is { } timeoutMilliseconds
+        ProjectCompanionSlider("OnDemandTimeoutSlider", publication?.Working.OnDemandTimeoutMilliseconds is { } timeoutMilliseconds
             ? timeoutMilliseconds / 1000d
             : null, behaviorAvailable);
         object timeoutErrorText = timeout?.Error is null || behaviorId is not { } activeId ? "" : model.TimeoutErrorDisplay(activeId);
@@ -163,7 +163,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         };
         BindingFeedback.Child = border;
         BindingFeedback.PlacementTarget = cell.Key;
-        Loc.BindLanguage(border, syncImmediately: true);
+        Loc.BindLanguage(border);
         BindingFeedback.IsOpen = IsLoaded && cell.Key.IsLoaded;
         keep.Focus();
     }
@@ -230,7 +230,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             return;
         }
         var menu = new ContextMenu();
-        Loc.BindLanguage(menu, syncImmediately: true);
+        Loc.BindLanguage(menu);
         foreach (var (title, destination, existing) in new[]
         {
             (WorkspaceText.T("Transfer.IndependentDestination"),

@@ -306,7 +306,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         box.LostKeyboardFocus += (_, _) =>
         {
             if (Window.GetWindow(this) is { IsActive: true } window &&
-                (window.FocusedElement is not DependencyObject focus || !box.IsAncestorOf(focus)))
+                (FocusManager.GetFocusedElement(window) is not DependencyObject focus || !box.IsAncestorOf(focus)))
                 _ = CommitInlineRenameAsync(draft);
         };
         box.TextChanged += (_, _) => { if (nameDraft == draft) RefreshSaveText(); };

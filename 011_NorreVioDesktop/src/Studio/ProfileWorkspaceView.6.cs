@@ -116,7 +116,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 else
                 {
                     reorderers[list].VariantDestination = controlId => !transferPageSurface.IsVisible ? null : VariantSlotTarget(transferIndependent, transferPageId, controlId);
-                    reorderers[list].SubmitVariantTransfer = (selection, intent, target) => { var task = SubmitVariantTransfer(selection, intent, target); LastAction = task; return task; };
+                    reorderers[list].SubmitVariantTransfer = (selection, intent, target) => { var task = TransferVariantsAsync(intent, selection, target); LastAction = task; return task; };
                 }
             }
         }
@@ -164,7 +164,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             },
             SubmitTransfer = intent => { var task = SubmitSlotTransfer(intent); LastAction = task; return task; },
             VariantDestination = id => !transferPageSurface.IsVisible ? null : VariantSlotTarget(transferIndependent, transferPageId, id),
-            SubmitVariantTransfer = (selection, intent, target) => { var task = SubmitVariantTransfer(selection, intent, target); LastAction = task; return task; }
+            SubmitVariantTransfer = (selection, intent, target) => { var task = TransferVariantsAsync(intent, selection, target); LastAction = task; return task; }
         };
         transferPreviewReorder.Failed += error => model.ReportPresentationFailure(IssueCopy.Text("Studio.Notice.SlotTransferFailed", "The Slot transfer could not finish. Review its current location."), error);
         reorderers[transferPageSlots] = transferPreviewReorder;

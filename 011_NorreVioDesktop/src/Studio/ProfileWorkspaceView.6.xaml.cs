@@ -228,7 +228,7 @@ public partial class ProfileWorkspaceView
 			ApplyWideBottomHeight();
 			return;
 		}
-		if (arrangement is WorkspaceArrangement.Side or WorkspaceArrangement.Tabbed)
+		if (arrangement is WorkspaceArrangement.UltraWide or WorkspaceArrangement.Tabbed)
 		{
 			ApplySideBottomHeight();
 			return;
@@ -270,7 +270,7 @@ public partial class ProfileWorkspaceView
 		AutomationProperties.SetAutomationId(variantOverflow, "VariantActionsOverflow");
 		Loc.BindValue(variantOverflow, AutomationProperties.NameProperty, WorkspaceText.T("Action.VariantMenuAccessible"));
 		var menu = new ContextMenu();
-		Loc.BindLanguage(menu, forceCurrent: true);
+		Loc.BindLanguage(menu);
 		variantOverflow.ContextMenu = menu;
 		foreach (var button in toolbar.Children.OfType<Button>())
 		{

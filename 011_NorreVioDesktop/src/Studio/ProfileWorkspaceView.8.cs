@@ -324,7 +324,7 @@ public partial class ProfileWorkspaceView
             VariantColumn.Duration => (health?.OriginalDuration ?? validation?.SourceHealth?.OriginalDuration) is { } original ? WorkspaceText.T("Table.Seconds", original.Frames / (double)original.SampleRate) : "—",
             VariantColumn.PlaysAs => validation?.OutputFrames is { } frames ? WorkspaceText.T("Table.Seconds", frames / 48_000.0) : ValidationPending ? "…" : "—",
             VariantColumn.Trim => variant.Settings.Trim is { } trim ? WorkspaceText.T("Table.Range", trim.StartFrame / 48_000.0, trim.EndFrame / 48_000.0) : "—",
-            VariantColumn.Gain => variant.Settings.Gain is { } gain ? WorkspaceText.T("Table.GainCustom", new NorreVio.Desktop.Studio.Formatting.StudioNumberText.OneDecimal(gain)) : WorkspaceText.T("Table.GainSlot", new NorreVio.Desktop.Studio.Formatting.StudioNumberText.OneDecimal(SelectedSlot?.Defaults.Gain ?? 1)),
+            VariantColumn.Gain => variant.Settings.Gain is { } gain ? WorkspaceText.T("Table.GainCustom", new StudioNumberText.OneDecimal(gain)) : WorkspaceText.T("Table.GainSlot", new StudioNumberText.OneDecimal(SelectedSlot?.Defaults.Gain ?? 1)),
             VariantColumn.Health => HealthKey(validation, health, ValidationPending) is { } key ? (accessible ? "" : "● ") + WorkspaceText.T(key) : accessible ? "" : "—",
             _ => "",
         };

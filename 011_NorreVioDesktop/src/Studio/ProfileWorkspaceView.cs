@@ -270,7 +270,7 @@ partial class ProfileWorkspaceView
             if (sliderDrafts.TryGetValue(slider, out var draft))
             {
                 draft.Version = unchecked(draft.Version + 1);
-                if (draft.Submitting) draft.QueuedValue = (float)slider.Value;
+                if (draft.Submitting) draft.Value = (float)slider.Value;
             }
         };
         void Concluded()
