@@ -270,7 +270,7 @@ public partial class ProfileWorkspaceView
         MultiBinding CellBinding(VariantColumn column, VariantCellMode mode) => new()
         {
             Converter = new VariantCellConverter(this, column, mode),
-            Bindings = { new Binding(), new Binding(nameof(VariantTable.Revision)) { Source = variantTable }, new Binding(nameof(NorreVio.Localization.LocalizationService.Revision)) { Source = NorreVio.Localization.LocalizationService.Current } }
+            Bindings = { new Binding(), new Binding(nameof(VariantTableColumns.Revision)) { Source = variantTable }, new Binding(nameof(NorreVio.Localization.LocalizationService.Revision)) { Source = NorreVio.Localization.LocalizationService.Current } }
         };
         var cells = new FrameworkElementFactory(typeof(StackPanel));
         cells.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
@@ -278,7 +278,7 @@ public partial class ProfileWorkspaceView
         cells.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
         cells.SetValue(FrameworkElement.TagProperty, VariantCellsTag);
         cells.SetValue(AutomationProperties.AutomationIdProperty, "VariantTableCells");
-        cells.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(VariantTable.CellsVisibility)) { Source = variantTable });
+        cells.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(VariantTableColumns.CellsVisibility)) { Source = variantTable });
         for (var index = 0; index < 5; index++)
         {
             var column = (VariantColumn)index;
@@ -321,10 +321,10 @@ public partial class ProfileWorkspaceView
         var (health, validation) = VariantFacts(profile, variant);
         return column switch
         {
-            VariantColumn.Duration => (health?.OriginalDuration ?? validation?.SourceHealth?.OriginalDuration) is { } original ? WorkspaceText.T("Table.Seconds", original.Frames / (double)original.SampleRate) : "—",
-            VariantColumn.PlaysAs => validation?.OutputFrames is { } frames ? WorkspaceText.T("Table.Seconds", frames / 48_000.0) : ValidationPending ? "…" : "—",
-            VariantColumn.Trim => variant.Settings.Trim is { } trim ? WorkspaceText.T("Table.Range", trim.StartFrame / 48_000.0, trim.EndFrame / 48_000.0) : "—",
-            VariantColumn.Gain => variant.Settings.Gain is { } gain ? WorkspaceText.T("Table.GainCustom", new StudioNumberText.OneDecimal(gain)) : WorkspaceText.T("Table.GainSlot", new StudioNumberText.OneDecimal(SelectedSlot?.Defaults.Gain ?? 1)),
+            VariantColumn.Duration => (health?.OriginalDuration ?? validation?.SourceHealth?.OriginalDuration) is { } original ? WorkspaceText.T("Table.Seconds", original.Frames / (double)original.SampleRate).ToString() : "—",
+            VariantColumn.PlaysAs => validation?.OutputFrames is { } frames ? WorkspaceText.T("Table.Seconds", frames / 48_000.0).ToString() : ValidationPending ? "…" : "—",
+            VariantColumn.Trim => variant.Settings.Trim is { } trim ? WorkspaceText.T("Table.Range", trim.StartFrame / 48_000.0, trim.EndFrame / 48_000.0).ToString() : "—",
+            VariantColumn.Gain => variant.Settings.Gain is { } gain ? WorkspaceText.T("Table.GainCustom", new StudioNumberText.OneDecimal(gain)).ToString() : WorkspaceText.T("Table.GainSlot", new StudioNumberText.OneDecimal(SelectedSlot?.Defaults.Gain ?? 1)).ToString(),
             VariantColumn.Health => HealthKey(validation, health, ValidationPending) is { } key ? (accessible ? "" : "● ") + WorkspaceText.T(key) : accessible ? "" : "—",
             _ => "",
         };

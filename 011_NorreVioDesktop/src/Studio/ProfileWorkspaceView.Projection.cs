@@ -104,10 +104,26 @@ public partial class ProfileWorkspaceView
     }
 
     /// <summary>The height above a shortcut list: the panel's top padding, its heading and its column headers.</summary>
-    private double HeaderHeight(FrameworkElement panel, TextBlock heading)
+    private double HeaderHeight(FrameworkElement panel, FrameworkElement heading)
     {
         var headers = heading == PositionBindingsHeading ? PositionBindingHeaders : IndependentBindingHeaders;
         return (panel is Border border ? border.Padding.Top : 0) + heading.DesiredSize.Height + heading.Margin.Top
             + heading.Margin.Bottom + headers.DesiredSize.Height;
+    }
+
+    private const string VariantCellsTag = "NorreVio.VariantCells";
+
+    /// <summary>The cell strip of the first realized Variant row, which the table header lines up with.</summary>
+    private UIElement VariantCellsElement => Tagged(Variants) ?? Variants;
+
+    private static FrameworkElement? Tagged(DependencyObject root)
+    {
+        for (var i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); i++)
+        {
+            var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
+            if (child is FrameworkElement { Tag: VariantCellsTag } cells) return cells;
+            if (Tagged(child) is { } found) return found;
+        }
+        return null;
     }
 }
