@@ -78,6 +78,14 @@ public sealed partial class ApplicationSession
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
         {
         }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            lock (gate)
+            {
+                lifecycleError = "Audio observation ended: " + error.Message;
+                if (!closing) Publish();
+            }
+        }
     }
 
     public async ValueTask DisposeAsync()
