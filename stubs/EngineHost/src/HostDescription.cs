@@ -4,7 +4,7 @@
  */
 using System.Text.Json;
 
-namespace NorreVio.Stubs.EngineHost;
+namespace NorreVio.EngineHost;
 
 /// <summary>One capture endpoint as Windows would enumerate it.</summary>
 /// <param name="Id">MMDevice id, "{0.0.1.00000000}.{guid}".</param>

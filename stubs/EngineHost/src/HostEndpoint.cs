@@ -7,7 +7,7 @@ using System.Buffers.Binary;
 using System.Text.Json.Nodes;
 using V40;
 
-namespace NorreVio.Stubs.EngineHost;
+namespace NorreVio.EngineHost;
 
 internal sealed class HostEndpoint
 {

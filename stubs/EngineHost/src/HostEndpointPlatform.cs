@@ -8,7 +8,7 @@
 using System.Text.Json;
 using V40;
 
-namespace NorreVio.Stubs.EngineHost;
+namespace NorreVio.EngineHost;
 
 internal sealed class HostEndpointPlatform : IEndpointPlatform
 {

@@ -7,7 +7,7 @@
 using System.Diagnostics;
 using V40;
 
-namespace NorreVio.Stubs.EngineHost;
+namespace NorreVio.EngineHost;
 
 internal sealed class HostPlaybackPort : IManagedPlaybackPort, IManagedPlaybackReservations
 {

@@ -6,7 +6,7 @@
  */
 using V40;
 
-namespace NorreVio.Stubs.EngineHost;
+namespace NorreVio.EngineHost;
 
 internal sealed class HostRegistry
 {
