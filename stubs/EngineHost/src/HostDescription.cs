@@ -21,6 +21,10 @@ public sealed record HostEndpointDescription(string Id, string Name)
     public int DefaultRoles { get; init; }
     /// <summary>Processing objects the driver already attached: FxProperties value name to CLSID.</summary>
     public IReadOnlyDictionary<string, string> Processing { get; init; } = new Dictionary<string, string>();
+    /// <summary>Whether the endpoint has an FxProperties key even without attached processing objects (Windows keeps one once its effects were configured).</summary>
+    public bool FxKey { get; init; }
+    /// <summary>Further string properties of the endpoint's property store (Properties value name to text), such as its audio effects policy.</summary>
+    public IReadOnlyDictionary<string, string> Properties { get; init; } = new Dictionary<string, string>();
 }
 
 /// <summary>The endpoint list of one host.</summary>

@@ -27,18 +27,16 @@ internal sealed class HostEndpoint
     public int FormFactor { get; set; }
     public int SampleRate { get; set; }
     public int Channels { get; set; }
-    /// <summary>DEVICE_STATE_*; 4 once the device is gone.</summary>
+    /// <summary>DEVICE_STATE_* (4: not present, its MMDevice and keys kept).</summary>
     public int State { get; set; }
     /// <summary>The capture roles the user chose for it; Windows gives them back when it is active again.</summary>
     public int PreferredRoles { get; set; }
     /// <summary>The device node instance: a new one each time the device arrives.</summary>
     public Guid Instance { get; set; }
-    internal bool Absent => State == 4;
 
     /// <summary>The exact inventory record ("inventory-exact") for this endpoint, as the engine's device observation carries it.</summary>
     internal JsonObject Device()
     {
-        if (Absent) return new JsonObject { ["id"] = Id, ["state"] = 4, ["mmDeviceAbsent"] = true };
         var guid = Core.GuidOf(Id);
         return new JsonObject
         {

@@ -138,10 +138,27 @@ internal sealed class HostMachine
         var device = RequireDevice(id);
         if (device.State == state) return;
         var before = CaptureDefaults();
-        var wasAbsent = device.Absent;
+        var arriving = device.State is 4 or 8 && state == EndpointState.Active;
         device.State = state;
-        if (wasAbsent) device.Instance = Guid.NewGuid();
-        Note(id, state == 4 ? NoticeKind.Removed : wasAbsent ? NoticeKind.Added : NoticeKind.State, state);
+        if (arriving) device.Instance = Guid.NewGuid();
+        Note(id, NoticeKind.State, state);
+        NoteDefaults(before);
+    }
+
+    /// <summary>Uninstalls an endpoint: its MMDevice and its MMDevices registry keys are gone.</summary>
+    internal void RemoveDevice(string id)
+    {
+        var device = RequireDevice(id);
+        var before = CaptureDefaults();
+        devices.Remove(device);
+        var fx = Structural.Fx(id);
+        Registry.DeleteTree(fx[..fx.LastIndexOf('\\')]);
+        Note(id, NoticeKind.Removed);
+        NoteDefaults(before);
+    }
+
+    void NoteDefaults(string?[] before)
+    {
         var after = CaptureDefaults();
         for (var role = 0; role < 3; role++)
             if (after[role] is { } now && now != before[role]) Note(now, NoticeKind.Default, role);
