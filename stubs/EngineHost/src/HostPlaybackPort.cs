@@ -100,8 +100,8 @@ internal sealed class HostPlaybackPort : IManagedPlaybackPort, IManagedPlaybackR
         lock (gate)
         {
             Lane(lane);
-            if (reservations[lane]?.Operation != op) return false;
-            reservations[lane] = null;
+            if (streams[lane] is { Terminal: false } live && live.Lease.Operation == op) return false;
+            if (reservations[lane]?.Operation == op) reservations[lane] = null;
             return true;
         }
     }
