@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Threading.Channels;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Hotkeys;
 
 namespace NorreVio.Core.Application;
 
@@ -38,7 +37,7 @@ public sealed partial class ApplicationSession
         {
             if (!SuccessorLifecycleEnabled || !structurallyInvalidProfiles.Contains(id)) return true;
             captured = effectiveProfiles.GetValueOrDefault(id);
-            if (captured is null || !ReferenceEquals(profiles.GetValueOrDefault(id), captured) || saves[id].State.State != NorreVio.Core.Contracts.SaveState.Saved)
+            if (captured is null || !ReferenceEquals(profiles.GetValueOrDefault(id), captured) || saves[id].State.State != NorreVio.Core.Contracts.SaveState.Clean)
             {
                 activationDiagnostic = "Preserve and resolve the pending working edit/save before reloading a corrected Profile.";
                 Publish();
@@ -48,13 +47,13 @@ public sealed partial class ApplicationSession
         CompleteApplicationProfile original;
         lock (gate) original = CompleteProfile(captured) ?? throw new InvalidOperationException("Complete corrected-source association is unavailable.");
         var first = await ReadCompleteProfileEvidenceAsync(original).ConfigureAwait(false);
-        if (first.Status != RestorationProfileStatus.Complete || first.Profile is not { } corrected) return false;
+        if (first.Status != RestorationProfileStatus.Loaded || first.Profile is not { } corrected) return false;
         var measured = await ValidateEffectiveWithHolds(corrected.Content, lifetime.Token, false).ConfigureAwait(false);
         var second = await ReadCompleteProfileEvidenceAsync(original).ConfigureAwait(false);
         lock (gate)
         {
             if (closing || intent < acceptedActivationRequest || intent <= activationRequestFence || deletedProfiles.Contains(id) || ProfileTransitionBlocked(id)
-                || !ReferenceEquals(profiles.GetValueOrDefault(id), captured) || !ReferenceEquals(effectiveProfiles.GetValueOrDefault(id), captured) || second.Status != RestorationProfileStatus.Complete
+                || !ReferenceEquals(profiles.GetValueOrDefault(id), captured) || !ReferenceEquals(effectiveProfiles.GetValueOrDefault(id), captured) || second.Status != RestorationProfileStatus.Loaded
                 || second.Sha256 != first.Sha256 || !measured.Valid || !audio.IsCurrentEffectiveValidation(measured)
                 || ConfigurationValidation.Error(corrected.Content, settings) is { }) return false;
             SeedCompletePersistence(corrected, second.Sha256);
@@ -82,41 +81,19 @@ public sealed partial class ApplicationSession
         if (restorationRefreshSequence == long.MaxValue) { restorationDiagnostic = "Restoration request generation is exhausted."; return; }
         var refresh = restorationRefreshSequence = checked(restorationRefreshSequence + 1);
         var visible = rememberedOverlayVisibility;
-        var task = Task.Run(async () =>
-        {
-            var state = await restorationStore!.RefreshStateAsync(lifetime.Token).ConfigureAwait(false);
-            SettingsAvailability? availability = null;
-            try { availability = await settingsStore!.ObserveSettingsAvailabilityAsync(lifetime.Token).ConfigureAwait(false); } catch { }
-            lock (gate)
-            {
-                if (closing || lifetime.IsCancellationRequested || refresh != restorationRefreshSequence
-                    || context != restorationContext || !SlotReady(out var slot) || slot != context.Target)
-                    return;
-                if (SettingsLifecycleContext != context.SettingsLifecycleContext || state.WritableServerGeneration != context.ServerGeneration
-                    || state.Root != context.Root?.TypedPath || state.ActiveSlot != context.Target || state.ActiveProfile != context.ProfileId)
-                { var restored = RestorationContext(state); if (Settings4Enabled) Defer(restored, operatingState, true); else TrackRestorationIntent(restored); return; }
-                if (availability is not { } current || restorationRequests.Count >= MaximumRestorationRequests)
-                { MarkRestoration(state, RestorationResultClassification.Deferred, false); return; }
-                var request = new RestorationRequest(Guid.NewGuid(), state.ActiveProfile!.Value, context.StartupAckGeneration, context.ContextGeneration,
-                    ++restorationIdleGeneration, state.ActivationAttemptGeneration, state.ServerRuntimeId!.Value, state.WritableServerGeneration!.Value,
-                    state.ActiveSlot, current.SettingsRevision, context.ProfileRevision, state.ActivationDependencyRevision,
-                    visible.Enabled || gameplayPlaybacks.Count > 0, autosaveDurablePending, context);
-                restorationRequests[request.RequestId] = request;
-                Publish(); _ = RunRestorationAsync(request, lifetime);
-            }
-        });
+        var task = Task.Run(() => ConfirmRestorationIntentAsync(refresh, context, operatingState!, visible));
         TrackValidation(task, context.ProfileId);
     }
     private void ProfileSaveChanged(Guid id, Durability durability)
     {
         Publish(null, null, null, durability);
         if ((successorFirstContact is not null || VersionedSettingsEnabled) && (activeProfile == id || Settings4Enabled && WorkspaceEditingProfile == id) && protectiveClear is null
-            && durability is not null && durability.State == NorreVio.Core.Contracts.SaveState.Saved && durability.LastOutcome == CommitOutcome.Committed && durability.RunningRevision is null && durability.PendingRevision is null) TrackRestorationIntent(restorationContext);
+            && durability is not null && durability.State == NorreVio.Core.Contracts.SaveState.Clean && durability.LastOutcome == CommitOutcome.Committed && durability.RunningRevision is null && durability.PendingRevision is null) TrackRestorationIntent(restorationContext);
     }
     public ShutdownResult? InitialShutdownFailure { get; private set; }
     private bool OnlyExitSettingsConflict(ShutdownResult result) => !result.Saved && settingsStore is ISettingsConflictStore
         && settingsSave.State.State is NorreVio.Core.Contracts.SaveState.Failed && lastSettingsWrite?.SettingsVerification is
-        { Status: SettingsVerificationStatus.ConflictingBytes } && result.Documents.Where(d => d.ProfileId is null).All(d => d.State == NorreVio.Core.Contracts.SaveState.Saved) && result.OperationErrors.All(IsExitSettingsConflictError);
+        { Status: SettingsVerificationStatus.ConflictingBytes } && result.Documents.Where(d => d.ProfileId is null).All(d => d.State == NorreVio.Core.Contracts.SaveState.Clean) && result.OperationErrors.All(MatchesLastSettingsWrite);
     public async Task<ExitSettingsConflict?> InspectExitSettingsConflictAsync()
     {
         ApplicationSettings local;
@@ -177,7 +154,7 @@ public sealed partial class ApplicationSession
         if (settingsError is not null) return "Gameplay cannot start until the Profile configuration is valid. " + settingsError;
         var publication = profilePublication.GetValueOrDefault(id);
         if (publication?.Validation == ProfileValidationStatus.Invalid) return "Gameplay cannot start until the current Profile changes are valid. " + publication.Detail;
-        if (publication is not { Validation: ProfileValidationStatus.Valid } || publication.WorkingRevision != profile.Revision
+        if (publication is not { Validation: ProfileValidationStatus.Accepted } || publication.WorkingRevision != profile.Revision
             || !ReferenceEquals(profile, effectiveProfiles.GetValueOrDefault(id))) return "The current Profile changes are still being validated or published. Try again when validation finishes.";
         if (unavailableEffectiveProfiles.Contains(id)) return "The current Profile publication is unavailable. Recheck the reported configuration problem.";
         var save = saves.GetValueOrDefault(id)?.State;
