@@ -11,6 +11,7 @@ using System.Windows;
 using NorreVio.Core;
 using NorreVio.Cover.Windows;
 using NorreVio.Desktop.Studio;
+using NorreVio.Localization;
 using NorreVio.MicrophoneIntegration;
 namespace NorreVio.Desktop;
 
@@ -20,6 +21,42 @@ namespace NorreVio.Desktop;
 public partial class App : Application
 {
     DesktopInstance? desktopInstance;
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        var args=e.Args;
+        // An installer step or the elevated engine worker runs alone and ends the process with its
+        // code, before any language, instance or product is touched.
+        if(args is ["--install-package" or "--remove-integrations",..])
+        {
+            Shutdown(await ProductInstallerStep.RunAsync(args[0],args.Skip(1).Contains("--silent"),args));return;
+        }
+        if(ProductEngineDispatch.TryParseWorkerArguments(args,out var selection,out var token,out var evidence,out var recovery,out var expectedToken,out var expectedSelection))
+        {
+            Shutdown(ProductEngineDispatch.RunWorker(selection,token,evidence,recovery,expectedToken,expectedSelection));return;
+        }
+        await StudioStartupLanguage.ApplyAsync(args,AppContext.BaseDirectory);
+        var launch=ProductLaunchRequest.Parse(args,AppContext.BaseDirectory);
+        if(launch==null)
+        {
+            StudioDiagnosticDialog.Show(new LocalizedMessage("Startup.InvalidArguments.Title"),new LocalizedMessage("Startup.InvalidArguments.Explanation"),string.Join(" ",args));
+            Shutdown(2);return;
+        }
+        // A second start only asks the running one to show its Studio.
+        desktopInstance=DesktopInstance.TryAcquire();
+        if(desktopInstance==null)
+        {
+            DesktopInstance.RequestExistingRestore();Shutdown(0);return;
+        }
+        try{await OpenProductAsync(ProductStartupOptions.Load(launch.Configuration),launch);}
+        catch(Exception error)when(error is not OutOfMemoryException)
+        {
+            new ProductStartupLog().Write("StartupAborted",error.ToString());
+            StudioDiagnosticDialog.Show(new LocalizedMessage("Startup.Failed.Title"),new LocalizedMessage("Startup.Failed.Explanation"),
+                string.Join("\n",((error as AggregateException)?.InnerExceptions??(IReadOnlyList<Exception>)[error]).Select(DiagnosticDetail.Describe)));
+            Shutdown(1);
+        }
+    }
     protected override void OnExit(ExitEventArgs e)
     {
         // Clearing the field after Dispose means a repeated OnExit does nothing more.
@@ -59,7 +96,7 @@ public partial class App : Application
                 Dispatcher,
                 coverCodec,
                 authorizeSettings3Migration:options.AuthorizeSettings3Migration,
-                playbackTraceCapture:playbackTrace?.Capture,
+                playbackTrace:playbackTrace?.Capture,
                 audioCacheRoot:options.EffectiveAudioCacheRoot);
             ShutdownMode=ShutdownMode.OnExplicitShutdown;
             MainWindow=product.Studio;
@@ -126,6 +163,9 @@ public partial class App : Application
                 Overlay=product.Overlay.GetType().FullName,
                 Input=product.Input.GetType().FullName,
                 product.ViewModel.Microphones.Status});
+            // The last active Profile comes back once the Studio exists; its outcome is logged.
+            var restored=await product.RestoreStartupAsync();
+            log.Write("StartupRestore",new{restored.Runs.Status,ColdStart=restored.ColdStart?.Disposition,restored.ColdStart?.DiagnosticCode,DefaultLaunch=restored.DefaultLaunch?.Disposition});
         }
         catch(Exception original)when(original is not OutOfMemoryException)
         {

@@ -270,7 +270,7 @@ public sealed class DesktopLifetime
                 terminalClose = true;
                 window.Close();
                 State = DesktopLifetimeState.Closed;
-                ExitResult = new DesktopExitResult(true, result);
+                ExitResult = new DesktopExitResult(true, result, null);
                 shutdownApplication();
             }
         }
