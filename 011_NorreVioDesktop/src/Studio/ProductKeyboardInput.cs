@@ -375,6 +375,65 @@ public sealed partial class ProductKeyboardInput : IAsyncDisposable
         return restart = RestartCoreAsync(stranded);
     }
 
+    // Retires the failed observer (its source, hook thread, pump and continuity check), releases a
+    // push-to-talk key left held without an observer, then starts and registers a new observer
+    // with the current scope. Returns null on success, else the reason.
+    private async Task<string?> RestartCoreAsync(bool stranded)
+    {
+        var failed = observer;
+        PassiveKeyboardObserver? next = null;
+        Volatile.Write(ref retiring, failed);
+        try
+        {
+            if (failed is not null)
+            {
+                session.CancelKeyboardCommand(failed.Source);
+                session.RetireTacticalInput(failed.Source, "Keyboard input restart retires the failed source.");
+                observerLifetime?.Cancel();
+                try { await failed.DisposeAsync(); }
+                catch (Exception error) when (error is not OutOfMemoryException) { RetirementNote?.Invoke("Failed keyboard observer retirement: " + error.Message); }
+                try { await pump; } catch (Exception error) when (error is not OutOfMemoryException) { }
+                try { await continuity; } catch (Exception error) when (error is not OutOfMemoryException) { }
+            }
+            if (ptt is not null)
+            {
+                await ptt.JoinObserverAsync();
+                if (stranded)
+                {
+                    var released = await ptt.ReleaseOwnedAsync();
+                    if (!released.IsEmpty) StrandedPttReleased?.Invoke(released);
+                }
+            }
+            if (disposed || exiting) return "Keyboard input is closing.";
+            next = createObserver();
+            Configure(next);
+            accepted = null;
+            armedMouse = null;
+            await next.StartDynamicAsync(Keys(), session.RequiredPttObservationKeys);
+            observer = next;
+            session.RegisterTacticalInput(next.Source, next.MouseAvailable, next.MouseDiagnostic);
+            ptt?.Attach(next.Physical);
+            Volatile.Write(ref inputFaulted, false);
+            Fault = null;
+            await SetCaptureScopeAsync(capture);
+            Volatile.Write(ref earlyContext, session.InputContext);
+            pump = PumpAsync(next);
+            continuity = ContinuityAsync(next, NewObserverLifetime());
+            Recovered?.Invoke();
+            return null;
+        }
+        catch (Exception error) when (error is not OutOfMemoryException)
+        {
+            if (next is not null && !ReferenceEquals(next, observer))
+                try { await next.DisposeAsync(); } catch (Exception retire) when (retire is not OutOfMemoryException) { }
+            return error.Message;
+        }
+        finally
+        {
+            Volatile.Write(ref retiring, null);
+        }
+    }
+
     // A restart may release the current push-to-talk owner only while nothing
     // demands, holds or retires it.
     internal static string? PttRestartBlocker(ApplicationSession session) =>
