@@ -1,12 +1,8 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using NorreVio.Audio.Backrooms;
-using NorreVio.Audio.Capture;
-using NorreVio.Audio.Devices;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Input;
 using NorreVio.Localization;
 using NorreVio.Persistence;
 
