@@ -156,7 +156,7 @@ public sealed class PassiveKeyboardObserver : IAsyncDisposable
     /// Whether the modifiers still stand as they did at the observation, with <paramref name="required"/> held.
     public bool AdmissionCurrent(KeyboardObservation observation, Modifiers required)
     {
-        var current = HeldModifiers;
+        var current = Others(HeldModifiers, observation);
         return Running && observation.Epoch == Epoch && (current & required) == required
             && (current & ~observation.Input.Modifiers) == Modifiers.None;
     }
@@ -164,9 +164,13 @@ public sealed class PassiveKeyboardObserver : IAsyncDisposable
     /// In the hook callback the observer's own state is exact.
     public bool RefreshModifiersAtCallback(KeyboardObservation key, InputRelevance relevance, ApplicationSession application)
     {
-        var current = HeldModifiers;
+        var current = Others(HeldModifiers, key);
         return (current & relevance.Modifiers) == relevance.Modifiers && (current & ~key.Input.Modifiers) == Modifiers.None;
     }
+
+    // A modifier key's own category is not among the modifiers of its own observation.
+    private static Modifiers Others(Modifiers held, KeyboardObservation observation) =>
+        held & ~KeyboardNormalizer.ModifierFor(observation.Input.ScanCode);
 
     /// Re-reads the modifier keys from Windows: a modifier counts as held when the observer saw it
     /// pressed and Windows still reports it down.
@@ -180,8 +184,9 @@ public sealed class PassiveKeyboardObserver : IAsyncDisposable
         if (application.RadialInputView is { SessionId: { } session, ControllingModifier: { } control }
             && (sampled & KeyboardNormalizer.ModifierFor(control)) == Modifiers.None)
             invalidated = session;
-        var admitted = (sampled & relevance.Modifiers) == relevance.Modifiers
-            && (sampled & ~observation.Input.Modifiers) == Modifiers.None;
+        var others = Others(sampled, observation);
+        var admitted = (others & relevance.Modifiers) == relevance.Modifiers
+            && (others & ~observation.Input.Modifiers) == Modifiers.None;
         return Task.FromResult(new ModifierRefresh(admitted,
             admitted ? null : $"Modifiers changed since the key was observed (observed {observation.Input.Modifiers}, now {sampled}, required {relevance.Modifiers}).",
             started, finished, invalidated));
