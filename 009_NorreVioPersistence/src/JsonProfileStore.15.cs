@@ -38,7 +38,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (write.Outcome != CommitOutcome.Published) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = hash }, PortabilityResultPresentation.For(write));
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id), default).ConfigureAwait(false)).SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new(CommitOutcome.Ambiguous, "Created Profile8 could not be independently reopened."){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.ReopenCreated", "8");
-            var candidate = new Dictionary<Guid, ProfileRegistration>(registry) { [snapshot.Content.Id] = new(snapshot.Content.Id, RegistrationState.Active) };
+            var candidate = new Dictionary<Guid, ProfileRegistration>(registry) { [snapshot.Content.Id] = new(snapshot.Content.Id, RegistrationState.Active, []) };
             var registered = await WriteRegistry(candidate, cancellation, null, registryBytes ?? []).ConfigureAwait(false);
             outcome = registered.Outcome;
             if (outcome != CommitOutcome.Published) return PortabilityResultPresentation.Document(new(outcome, "Complete Profile8 retained without confirmed official registration. " + registered.Detail){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.RegistrationUnconfirmed", "8", PortabilityResultPresentation.For(registered));
@@ -91,7 +91,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (previous.Content.Revision == content.Revision && !original.SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new(CommitOutcome.AcknowledgedFalse, "Equal Profile8 revision has conflicting bytes; current bytes retained."), "Persistence.ProfileWrite.EqualRevision", "8");
             AssertProfile8Target(path, content);
-            var write = await files.Write(path, 8, source => source.SequenceEqual(encoded), () => { AssertProfile8Target(path, content); return encoded; }, cancellation, null, false, () => { AssertProfile8Target(path, content); return true; }, () => RegisterMigrationQuotaMutation(7, path, new(original), new(encoded), () => MigrationOwnerLocked(content.Id, content, null), MigrationRegistryPreparation)).ConfigureAwait(false);
+            var write = await files.Write(path, 8, source => source.SequenceEqual(original), () => { AssertProfile8Target(path, content); return encoded; }, cancellation, null, false, () => { AssertProfile8Target(path, content); return true; }, () => Migration7Publication(content.Id, null, null, null)).ConfigureAwait(false);
             outcome = write.Outcome;
             if (outcome == CommitOutcome.AcknowledgedFalse) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = targetHash }, PortabilityResultPresentation.For(write));
             using (await Migration7Publication(content.Id, null, null, encoded).ConfigureAwait(false))
@@ -156,7 +156,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         try
         {
             var receipt = await ReadCoverReceipt(owner, operation).ConfigureAwait(false);
-            return CoverResult8(await ContinueCoverChangeAsync(receipt, target, image, cancellation, true).ConfigureAwait(false));
+            return CoverResult8(await ApplyCoverAsync(receipt, target, image, true, cancellation).ConfigureAwait(false));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
@@ -169,7 +169,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         try
         {
             var receipt = await ReadCoverReceipt(owner, operation).ConfigureAwait(false);
-            return CoverResult8(await ContinueCoverChangeAsync(receipt, target, image, cancellation, false).ConfigureAwait(false));
+            return CoverResult8(await ApplyCoverAsync(receipt, target, image, false, cancellation).ConfigureAwait(false));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

@@ -88,7 +88,7 @@ public sealed partial class ApplicationSession
   profiles.Add(profile.Id,profile);effectiveProfiles.Add(profile.Id,profile);
   saves.Add(profile.Id,NewQueue(profile.Id));saves[profile.Id].Loaded(profile.Revision,null);
   profilePublication.Add(profile.Id,new(profile.Revision,profile.Revision,ProfileValidationStatus.Accepted,null,null));
-  RefreshAssetHolds(profile.Id,observe:true);Configure(profile);Publish(profile);if(select)SelectForEditing(profile.Id);
+  RefreshAssetHolds(profile.Id);Configure(profile);Publish(profile);if(select)SelectForEditing(profile.Id);
  }
  public Task<Profile7ImportWrite> ImportProfile7Async(string packagePath,IProgress<ProfilePortabilityProgress>? progress=null,CancellationToken cancellation=default)
  {
@@ -97,9 +97,10 @@ public sealed partial class ApplicationSession
    Open();
    var storage=ApplicationStore7??throw ExceptionPresentation.Attach(new InvalidOperationException("Complete Profile7 import is unavailable."),PresentationText.Text("Portability.Import.Profile7Unavailable","Complete Profile7 import is unavailable."));
    var navigation=workspaceRequestGeneration;
-   var task=Task.Run(()=>storage.ImportProfileAsync(packagePath,
-    PortabilityNamesLocked,PublicationApproved,progress,cancellation));
-   TrackAssetWork(task);
+   var run=new ImportWriteScope{storage=storage,navigation=navigation,
+    owner=new ImportScope{session=this,cancellation=cancellation,packagePath=packagePath,progress=progress}};
+   var task=Task.Run(run.WriteAsync);
+   TrackAssetWork(task, Guid.Empty);
    return task;
   }
  }
@@ -130,7 +131,7 @@ public sealed partial class ApplicationSession
   profiles.Add(profile.Id,profile);effectiveProfiles.Add(profile.Id,profile);
   saves.Add(profile.Id,NewQueue(profile.Id));saves[profile.Id].Loaded(profile.Revision,null);
   profilePublication.Add(profile.Id,new(profile.Revision,profile.Revision,ProfileValidationStatus.Accepted,null,null));
-  RefreshAssetHolds(profile.Id,observe:true);Configure(profile);Publish(profile);if(select&&WorkspaceEditingProfile is null)SelectForEditing(profile.Id);
+  RefreshAssetHolds(profile.Id);Configure(profile);Publish(profile);if(select&&WorkspaceEditingProfile is null)SelectForEditing(profile.Id);
  }
 
  public Task<Profile8ImportWrite> ImportProfile8Async(string packagePath,
@@ -142,10 +143,10 @@ public sealed partial class ApplicationSession
    var storage=ApplicationStore8??throw ExceptionPresentation.Attach(new InvalidOperationException("Current complete Profile8 import is unavailable."),PresentationText.Text("Portability.Import.Profile8Unavailable","Current complete Profile8 import is unavailable."));
    ScheduleAutomaticPortabilityRecovery();
    var navigation=workspaceRequestGeneration;
-   var task=Task.Run(()=>storage.ImportProfile8Async(packagePath,
-    PortabilityNamesLocked,PublicationApproved,progress,
-    cancellation));
-   TrackAssetWork(task);
+   var run=new PortabilityImportRun{storage=storage,navigation=navigation,
+    request=new PortabilityImport{session=this,cancellation=cancellation,packagePath=packagePath,progress=progress!}};
+   var task=Task.Run(run.RunAsync);
+   TrackAssetWork(task, Guid.Empty);
    return task;
   }
  }
@@ -176,7 +177,7 @@ public sealed partial class ApplicationSession
     var pending=preparing.Pending||publication?.Validation==ProfileValidationStatus.Pending;
     var error=valid+invalid<variants.Length?preparing.Error:null;error??=publication?.PublishedValidationError??publication?.Detail;
     var ready=!pending&&error is null&&publication is{Validation:ProfileValidationStatus.Accepted}&&valid==variants.Length;
-    return new(preparing.Id,id,document.Revision,pending?ProfileAudioReadiness.Pending:ready?ProfileAudioReadiness.Ready:ProfileAudioReadiness.Invalid,
+    return new(preparing.Id,id,document.Revision,pending?ProfileAudioReadiness.Preparing:ready?ProfileAudioReadiness.Ready:ProfileAudioReadiness.NeedsAttention,
      valid,invalid,variants.Length,error??(invalid>0?"Invalid Variants are excluded; inspect their audio health details.":
       valid<variants.Length?"Current audio validation is incomplete.":null));
    }

@@ -42,7 +42,7 @@ public sealed partial class ApplicationSession
                 issues.Add(new LocatedAuthoringIssue(
                     AuthoringIssueCode.ValidationPending,
                     publication.Detail ?? "Profile validation is pending.", id, profile.Revision,
-                    AuthoringField.ProfilePublication, null, null, null, AuthoringIssueSeverity.Info));
+                    AuthoringField.ProfilePublication, null, null, null, AuthoringIssueSeverity.Information));
             if (publication.PublishedValidationError is { } publishedDetail)
                 issues.Add(new LocatedAuthoringIssue(
                     AuthoringIssueCode.ValidationFailed, publishedDetail, id,
@@ -60,16 +60,16 @@ public sealed partial class ApplicationSession
                         AuthoringIssueCode.ValidationFailed, asset.Detail ?? "Audio validation failed.", id,
                         profile.Revision, AuthoringField.AudioAsset, location is PageLocalLocation page ? page.PageId : null,
                         new SlotTarget(id, location, slot.Id), variant.Id, AuthoringIssueSeverity.Warning)
-                    { AssetReference = asset.Asset, AssetReason = asset.Reason });
+                    { Asset = asset.Asset, AssetFailure = asset.Reason });
         if (saves.GetValueOrDefault(id)?.State is { State: SaveState.Failed } save)
             issues.Add(new LocatedAuthoringIssue(
-                AuthoringIssueCode.ProfileSaveFailed,
+                AuthoringIssueCode.SaveFailed,
                 save.Error ?? "The accepted Profile has not been saved.", id,
                 save.ErrorRevision ?? save.CurrentRevision, AuthoringField.ProfileSave)
             {
                 Currentness = save.LastOutcome == CommitOutcome.Uncertain
-                    ? AuthoringIssueCurrentness.Unknown
-                    : AuthoringIssueCurrentness.CurrentRevision
+                    ? AuthoringIssueCurrentness.Uncertain
+                    : AuthoringIssueCurrentness.Current
             });
         return issues.ToImmutable();
     }
@@ -86,12 +86,8 @@ public sealed partial class ApplicationSession
         ProfileDocument profile, EffectiveAudioValidation? measured) =>
         measured is null || measured.ProfileId != profile.Id ||
             measured.ProfileRevision != profile.Revision
-            ? [] : measured.Variants.Where(v => v.Status == HealthStatus.Fail)
-                .Select(v => new LocatedAuthoringIssue(AuthoringIssueCode.ValidationFailed,
-                    v.Detail ?? "Audio validation failed.", profile.Id, measured.ProfileRevision,
-                    AuthoringField.AudioAsset, v.PageId, new SlotTarget(profile.Id, v.Location, v.SlotId),
-                    v.VariantId, RuntimeAssets.Reference(v.Path, v.ContentSha256, 8)))
-                .ToImmutableArray();
+            ? [] : new EffectiveIssues { profile = profile } is var issues
+                ? [.. measured.Variants.Where(issues.IsCurrentError).Select(issues.ToIssue)] : [];
     public Task<ProfileExportResult> ExportInspectedProfileAsync(
         ProfileCopyReadiness inspected, string destination, bool overwrite = false,
         ImmutableArray<ProfileCopyDiagnostic> editorIssues = default,

@@ -23,7 +23,7 @@ public sealed partial class ApplicationSession
             storage = ApplicationStore8 ??
                 ApplicationStore7 ??
                 throw new InvalidOperationException("Complete Profile portability unavailable.");
-            if (entry.Kind == PortabilityOperationKind.Cover &&
+            if (entry.Kind is PortabilityRecoveryKind.Cover or PortabilityRecoveryKind.CoverOperation or PortabilityRecoveryKind.ProfileCover1 &&
                 (HasPendingCoverSave(entry.ProfileId) || coverAdmissions.Contains(entry.ProfileId)))
             {
                 return Task.FromResult(new PortabilityRecoveryResult(
@@ -51,12 +51,12 @@ public sealed partial class ApplicationSession
                     }
                     lock (gate)
                     {
-                        if (!closing && result.Outcome == CommitOutcome.Succeeded && result.Profile8 is { } profile8 &&
+                        if (!closing && result.Outcome == CommitOutcome.Committed && result.Profile8 is { } profile8 &&
                             !profiles.ContainsKey(profile8.Content.Id))
-                        { PublishPortability8(profile8); }
-                        if (!closing && !Profile8LifecycleEnabled && result.Outcome == CommitOutcome.Succeeded && result.Profile is { } profile7 &&
+                        { PublishPortability8(profile8, false); }
+                        if (!closing && !Profile8LifecycleEnabled && result.Outcome == CommitOutcome.Committed && result.Profile is { } profile7 &&
                             !profiles.ContainsKey(profile7.Content.Id))
-                        { PublishPortability7(profile7); }
+                        { PublishPortability7(profile7, false); }
                     }
                     return result;
                 }
@@ -206,9 +206,9 @@ public sealed partial class ApplicationSession
             a.Pages.Length == b.Pages.Length && a.Pages.Zip(b.Pages).All(x =>
                 x.First.Id == x.Second.Id && x.First.Name == x.Second.Name &&
                 x.First.Slots.Length == x.Second.Slots.Length && x.First.Slots.Zip(x.Second.Slots).All(s =>
-                    SameSlot(s.First, s.Second))) &&
+                    ExactIndependentSlotMatch(s.First, s.Second))) &&
             a.IndependentSlots.Length == b.IndependentSlots.Length && a.IndependentSlots.Zip(b.IndependentSlots).All(x =>
-                x.First.DirectBinding == x.Second.DirectBinding && SameSlot(x.First.Slot, x.Second.Slot));
+                x.First.DirectBinding == x.Second.DirectBinding && ExactIndependentSlotMatch(x.First.Slot, x.Second.Slot));
 
     public Task<(RestorationEvaluation evaluation, ApplicationCommandResult? reactivation,
         ApplicationCommandResult? clear)> RestoreProfile8StartupAsync(CancellationToken cancellation = default)
@@ -230,7 +230,7 @@ public sealed partial class ApplicationSession
         IAudioRecordingService? recording = null)
     {
         var opened = await OpenProfile8Async(audio, profiles, settings, ptt, cancellation,
-            recording, restorationProjection: true).ConfigureAwait(false);
+            recording).ConfigureAwait(false);
         if (opened.Session is not { } session)
             return new(opened, ImmutableDictionary<Guid, ProfileMigrationResult>.Empty,
                 new RestorationEvaluation(RestorationEligibility.Unavailable), null, null);
@@ -248,8 +248,8 @@ public sealed partial class ApplicationSession
         ArgumentNullException.ThrowIfNull(migrateRegisteredProfile);
         if (profiles is IProfile8ApplicationStore successor8 && successor8.Profile8ApplicationEnabled)
         {
-            return new(await OpenProfile8Async(audio, successor8, settings, ptt, cancellation, recording,
-                    restorationProjection: true).ConfigureAwait(false),
+            return new(await OpenProfile8Async(audio, successor8, settings, ptt, cancellation, recording
+                    ).ConfigureAwait(false),
                 ImmutableDictionary<Guid, ProfileMigrationResult>.Empty,
                 new RestorationEvaluation(RestorationEligibility.Unavailable), null, null);
         }
@@ -266,8 +266,7 @@ public sealed partial class ApplicationSession
                 new RestorationEvaluation(RestorationEligibility.Unavailable), null, null);
         }
         var opened = await OpenCoreAsync(audio, profiles, settings, ptt, cancellation, recording,
-            restorationProjection: true,
-            migrateProfile6: migrateRegisteredProfile, successor: false).ConfigureAwait(false);
+            migrateProfile6: migrateRegisteredProfile, successorLifecycle: true).ConfigureAwait(false);
         if (opened.Session is not { } session)
             return new(opened, ImmutableDictionary<Guid, ProfileMigrationResult>.Empty,
                 new RestorationEvaluation(RestorationEligibility.Unavailable), null, null);

@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Threading.Channels;
-using NorreVio.Core.Application.RuntimeBackends;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 
@@ -11,7 +10,7 @@ namespace NorreVio.Core.Application;
 public sealed partial class ApplicationSession : IAsyncDisposable
 {
     private async Task<ProfileDuplicateResult> DuplicateCaptureAsync(
-        ProfileSourceCapture capture,
+        CopyCapture capture,
         Guid profileId,
         Func<ProfileCopyNames> names,
         ProfileCopyWorkOrder work)
@@ -219,11 +218,11 @@ public sealed partial class ApplicationSession : IAsyncDisposable
                 profilePublication.Add(profile.Id,
                     new ProfilePublicationState(profile.Revision,
                         profile.Revision, ProfileValidationStatus.Accepted));
-                RefreshAssetHolds(profile.Id, fork: true);
+                RefreshAssetHolds(profile.Id);
                 Configure(profile);
                 SelectForEditing(profile.Id);
                 Publish(profile,
-                    saveState: saves[profile.Id].State);
+                    durability: saves[profile.Id].State);
                 return ProfileCopyPresentation.Carry(result,
                     new ProfileDuplicateResult(assessment,
                         result.Outcome, profile, result.Detail));

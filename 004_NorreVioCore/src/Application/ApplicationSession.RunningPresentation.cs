@@ -81,7 +81,7 @@ public sealed partial class ApplicationSession
     long hostRequestSequence;
     long interactionIntentSequence;
     long interactionEntryIntent;
-    (Task, long, long)? interactionGameplayReturn;
+    (Task Task, long WorkspaceRequest, long ActivationRequest)? interactionGameplayReturn;
     DesktopAppearanceEntry desktopAppearanceEntry;
     Task<ApplicationCommandResult>? desktopAppearanceOpening;
     OverlayHostRequest pendingVisibility;
@@ -100,7 +100,7 @@ public sealed partial class ApplicationSession
     OverlayRetirementReceipt lastQueuedHostRetirement;
     OverlayRetirementReceipt terminalHostRetirement;
     long overlayContentRevision;
-    (Guid, long, ImmutableArray<OverlaySizingPage>)? sizingPages;
+    (Guid ProfileId, long Revision, ImmutableArray<OverlaySizingPage> Pages)? sizingPages;
     Guid? editingImportCandidate;
     Guid? editingImportPage;
     ProfileTransitionClaim currentProfileTransition;
@@ -294,15 +294,15 @@ public sealed partial class ApplicationSession
         var status = persisted.Uncertain is not null ||
             state.LastOutcome == CommitOutcome.Uncertain && state.ErrorRevision is not null
             ? AppearanceSaveStatus.Uncertain : state.ErrorRevision is not null
-            ? AppearanceSaveStatus.Failed : state.RunningRevision is not null
-            ? AppearanceSaveStatus.Saving :
-            state.PendingRevision is not null ? AppearanceSaveStatus.Pending
+            ? AppearanceSaveStatus.SaveFailed : state.RunningRevision is not null
+            ? AppearanceSaveStatus.SaveRunning :
+            state.PendingRevision is not null ? AppearanceSaveStatus.SavePending
             : confirmed ? state.CleanupDetail is null
-                ? AppearanceSaveStatus.Confirmed : AppearanceSaveStatus.Cleaning
-            : AppearanceSaveStatus.Pending;
+                ? AppearanceSaveStatus.Saved : AppearanceSaveStatus.SavedWithCleanupWarning
+            : AppearanceSaveStatus.SavePending;
         var publication = profilePublication.GetValueOrDefault(id);
         var disagrees = publication is null ||
-            publication.Validation is not RestorationProfileStatus.Current ||
+            publication.Validation is not ProfileValidationStatus.Accepted ||
             CompleteProfile(profiles.GetValueOrDefault(id)) is not { } candidate ||
             CompleteProfile(effectiveProfiles.GetValueOrDefault(id)) is not { } effective ||
             !SameCompleteProfile(candidate, effective, true);
