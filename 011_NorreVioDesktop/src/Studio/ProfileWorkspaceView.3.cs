@@ -81,7 +81,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         presentedGlobalBindings = model.SettingsSnapshot.Bindings;
         var conflicts = presentedBindingResult?.Issues.Where(static i => i.BindingConflict is not null)
             .Select(static i => i.BindingConflict!).ToArray() ?? [];
-        var assignments = conflicts.SelectMany(static c => new[] { c.Incumbent, c.Candidate })
+        var assignments = conflicts.SelectMany(static c => new[] { c.Assignment, c.Other })
             .Where(RepresentsSameBindingAction).Distinct().ToArray();
         var attempted = new BindingKeyText(issue.AttemptedBinding);
         var localizedTitle = assignments.Length == 0
@@ -234,8 +234,8 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         foreach (var (title, destination, existing) in new[]
         {
             (WorkspaceText.T("Transfer.IndependentDestination"),
-                new ReorderCollection(profile.Id, ReorderCollectionKind.IndependentSlots, null), profile.IndependentSlots.Select(static slot => (SlotDocument)slot).ToArray()),
-        }.Concat(profile.Pages.Select(page => (WorkspaceText.T("Transfer.SkillDestination", WorkspaceText.Name(page.Label)),
+                new ReorderCollection(profile.Id, ReorderCollectionKind.IndependentSlots, null), profile.IndependentSlots.Select(static slot => slot.Slot).ToArray()),
+        }.Concat(profile.Pages.Select(page => (WorkspaceText.T("Transfer.SkillDestination", WorkspaceText.Name(page.Name)),
             new ReorderCollection(profile.Id, ReorderCollectionKind.PageSlots, page.Id), page.Slots.Cast<SlotDocument>().ToArray()))).Where(static row => row.Item3.Length >= 0))
         {
             var group = new MenuItem { HeaderTemplate = Loc.DirectionalTextTemplate };
@@ -274,7 +274,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             e.Effects = DragDropEffects.None;
             if (StudioCollectionReorder.TryGetOwnedVariantDrag(e, this))
             {
-                ShowTransferCollection();
+                ShowTransferCollection(null, variants: true);
                 AnnounceReorder(WorkspaceText.T("Move.Transfer.VariantsChooseSlot"));
             }
             return;
@@ -296,7 +296,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             AnnounceReorder(WorkspaceText.T("Transfer.Refused"));
             return;
         }
-        ShowTransferCollection(allowCollectionDrop: false);
+        ShowTransferCollection(null);
         e.Effects = DragDropEffects.Move;
         AnnounceReorder(WorkspaceText.T("Transfer.DropIndependent"));
     }

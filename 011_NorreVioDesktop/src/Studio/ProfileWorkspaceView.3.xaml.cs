@@ -169,7 +169,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 // The lock is explained WHERE it bites: a hover on a greyed action
                 // says why. ShowOnDisabled is what makes a disabled control report
                 // its tooltip at all.
-                locked.Bind(FrameworkElement.ToolTipProperty, "Workspace.CommunityLocked");
+                Loc.Bind(locked, FrameworkElement.ToolTipProperty, "Workspace.CommunityLocked");
                 ToolTipService.SetShowOnDisabled(locked, true);
             }
             else locked.ClearValue(FrameworkElement.ToolTipProperty);
@@ -177,14 +177,14 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         CommunityOriginBadges.Visibility = communityLocked ? Visibility.Visible : Visibility.Collapsed;
         if (origin is not null)
         {
-            CommunityBadgeLabel.Bind(TextBlock.TextProperty, "Profiles.Card.Community");
-            CommunityVersionLabel.Bind(TextBlock.TextProperty, "Community.VersionShort", origin.Version);
+            Loc.Bind(CommunityBadgeLabel, TextBlock.TextProperty, "Profiles.Card.Community");
+            Loc.Bind(CommunityVersionLabel, TextBlock.TextProperty, "Community.VersionShort", origin.Version);
             CommunityAuthorLabel.Visibility = string.IsNullOrEmpty(origin.AuthorName)
                 ? Visibility.Collapsed
                 : Visibility.Visible;
             if (origin.AuthorName is { Length: > 0 } author)
-                CommunityAuthorLabel.Bind(TextBlock.TextProperty, "Community.ByAuthor", author);
-            CommunityOriginBadges.Bind(AutomationProperties.HelpTextProperty, "Workspace.CommunityLocked");
+                Loc.Bind(CommunityAuthorLabel, TextBlock.TextProperty, "Community.ByAuthor", author);
+            Loc.Bind(CommunityOriginBadges, AutomationProperties.HelpTextProperty, "Workspace.CommunityLocked");
         }
         PublishProfile.Visibility = PublishSeparator.Visibility = available ? Visibility.Visible : Visibility.Collapsed;
         var published = workspace is null ? null : model.PublishedOriginOf(workspace.ProfileId);
