@@ -154,7 +154,7 @@ public partial class ProfileWorkspaceView
             || model.CaptureAuthoringContext()?.Workspace != intent.Workspace) return result;
         // A Defer publishes nothing and must present zero movement/focus change: selection
         // is not restored.
-        if (result.Disposition == ReorderDisposition.PendingValidation)
+        if (result.Disposition == ReorderDisposition.NoChange)
         {
             AnnounceReorder(WorkspaceText.T("Move.Unchanged"));
             return result;
