@@ -248,7 +248,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
 
     private object BindingExactText(BindingRow row)
     {
-        var key = new BindingKeyText(row.PhysicalBinding, drilldown: true);
+        var key = new BindingKeyText(row.PhysicalBinding, Exact: true);
         return row.Kind switch
         {
             WorkspaceBindingField.TacticalHold => WorkspaceText.T("Binding.HoldHint", key),
@@ -358,7 +358,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             () => CommittedBindingValue(row),
             () => CommitBinding(row),
             () => CancelKeyCapture(row),
-            () => Keyboard.FocusedElement == row.Field) { Margin = new(0, 2, 0, 2) };
+            () => Keyboard.FocusedElement == inlineBindings.GetValueOrDefault(row.Identity)?.Key) { Margin = new(0, 2, 0, 2) };
         Grid.SetColumn(field, stacked ? 0 : extraColumn);
         Grid.SetRow(field, stacked ? 1 : 0);
         grid.Children.Add(field);
@@ -370,6 +370,20 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         grid.Unloaded += OnInlineBindingUnloaded;
         RefreshInlineBinding(cell);
         return grid;
+
+        void Cell(object value, int column, bool authored = false)
+        {
+            var text = new TextBlock { TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 5, 4, 3), VerticalAlignment = VerticalAlignment.Top };
+            if (authored) text.SetResourceReference(FrameworkElement.StyleProperty, "Studio.DataText");
+            text.BindValue(TextBlock.TextProperty, value);
+            text.BindDirectionalToolTip(new BindingTextParts("\n", [authored && value is string authoredText ? WorkspaceText.Name(authoredText) : value, exact]));
+            text.BindValue(AutomationProperties.NameProperty, value);
+            text.BindValue(AutomationProperties.HelpTextProperty, exact);
+            text.SetResourceReference(TextBlock.FontSizeProperty, "Studio.SmallSize");
+            Grid.SetColumn(text, column);
+            Grid.SetRow(text, 0);
+            grid.Children.Add(text);
+        }
     }
 
     private void RefreshInlineBindings()
@@ -397,7 +411,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var currentIssue = (currentIssues ?? model.WorkspaceCurrentIssues)
             .FirstOrDefault(issue => issue.Difficulty == StudioNotificationDifficulty.BindingConfirmation);
         var issue = selected && currentResult && result is { Accepted: false }
-            ? result.Issues.FirstOrDefault(candidate => cell.Row.MatchesIssueField(candidate.Issue.Field))
+            ? result.Issues.FirstOrDefault(candidate => MatchesBinding(candidate, cell.Row))
             : null;
         var problem = currentIssue is not null
             ? StudioIssuePresentation.For(currentIssue).Problem
@@ -437,7 +451,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     private object SavePresentation()
     {
         var save = model.AuthoringState?.Save;
-        var summary = save?.State switch
+        object summary = save?.State switch
         {
             SaveState.Saved => WorkspaceText.T("Save.Saved"),
             SaveState.Pending => WorkspaceText.T("Save.Pending"),
