@@ -73,8 +73,8 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             factory.AddHandler(LoadedEvent, new RoutedEventHandler((sender, _) =>
             {
                 var cell = (ContentControl)sender;
-                var text = cell.DataContext is BindingRows columns
-                    ? columns.Name : PresentationText(cell.DataContext);
+                var text = cell.DataContext is BindingRow columns
+                    ? columns.Display : cell.DataContext?.ToString() ?? "";
                 if (cell.Content is null)
                     cell.Content = new TextBlock
                     {
@@ -85,7 +85,9 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 if (cell.Tag is null)
                 {
                     cell.Tag = true;
-                    cell.DataContextChanged += (_, _) => cell.Content = null;
+                    var inline = new InlineBindingCell { cell = cell, view = this };
+                    inline.Refresh();
+                    cell.DataContextChanged += inline.OnDataContextChanged;
                 }
             }));
             list.ItemTemplate = new DataTemplate { VisualTree = factory };

@@ -81,13 +81,14 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         presentedGlobalBindings = model.SettingsSnapshot.Bindings;
         var conflicts = presentedBindingResult?.Issues.Where(static i => i.BindingConflict is not null)
             .Select(static i => i.BindingConflict!).ToArray() ?? [];
+        var match = new sf { cell = cell, issue = issue, profile = displayed!, emp = this };
         var assignments = conflicts.SelectMany(static c => new[] { c.Assignment, c.Other })
             .Where(RepresentsSameBindingAction).Distinct().ToArray();
         var attempted = new BindingKeyText(issue.AttemptedBinding);
         var localizedTitle = assignments.Length == 0
             ? WorkspaceText.T("Binding.RefusedTitle")
             : WorkspaceText.T("Binding.ConflictTitle", attempted);
-        LocalizedMessage localizedBody = assignments.Length == 0 || displayed is not { } profile
+        object localizedBody = assignments.Length == 0 || displayed is not { } profile
             ? BindingIssueExplanation(issue)
             : WorkspaceText.T("Binding.ConflictDetail", attempted,
                 new BindingTextParts("; ", assignments.Select(BindingLocationDescription).ToArray()));
@@ -135,7 +136,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             BindingFeedback.IsOpen = false;
             if (GetBindingPresentation(issue)?.Cell is { } currentCell
                 && currentCell.Parent is not null
-                && currentCell.EditableName.IsEnabled
+                && currentCell.KeyButton.IsEnabled
                 && IsVisible && FocusManager.GetFocusScope(currentCell) is not null)
             {
                 StartBindingCapture(currentCell);
@@ -166,6 +167,14 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         Loc.BindLanguage(border);
         BindingFeedback.IsOpen = IsLoaded && cell.Key.IsLoaded;
         keep.Focus();
+
+        bool RepresentsSameBindingAction(BindingAssignment assignment) =>
+            !match.MatchesRow(assignment) && match.IsAttemptedBinding(assignment);
+        object BindingLocationDescription(BindingAssignment assignment) => match.OwnerDisplay(assignment);
+        FrameworkElement? BindingActionTarget(BindingConflict conflict) => match.OtherAssignment(conflict) is { } other
+            ? inlineBindings.Values.FirstOrDefault(binding =>
+                new sf { cell = binding, issue = issue, profile = match.profile, emp = this }.MatchesRow(other))?.Key
+            : null;
     }
     private void InitializeCollections()
     {

@@ -112,22 +112,8 @@ public partial class ProfileWorkspaceView
         if (!companionSliders.TryGetValue(id, out var entry) || rebinding) return;
         var box = editors[id];
         var value = StudioNumberText.Round((float)sliderValue);
-        var preceding = LastAction;
-        LastAction = RunAction(preceding, presentation =>
-        {
-            var submission = NorreVio.Core.Application.WorkspaceFieldSubmission.AtTextScale(
-                model.Revision,
-                EditorBoxTarget(box),
-                field,
-                value,
-                textScale);
-            if (OwnsNumberFieldSubmission(box, field))
-            {
-                AddProjectedGain(field, value);
-                ProjectCommittedValidatedValue(box, field, StudioNumberText.Format(value, NorreVio.Localization.LocalizationService.Current.Culture));
-            }
-            return submission;
-        });
+        if (ContextFor(projectedTargets.GetValueOrDefault(box)) is not { } context) return;
+        LastAction = SubmitEditor(context, id, box, session => session.SetWorkspaceNumber(context, field, value));
     }
 
     private string TimeoutText(double seconds) => StudioTimeoutText.Format((long)Math.Round(seconds * 1000), NorreVio.Localization.LocalizationService.Current.Culture);

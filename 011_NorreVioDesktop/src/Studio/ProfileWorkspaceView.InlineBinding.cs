@@ -34,4 +34,24 @@ public partial class ProfileWorkspaceView
             && ReferenceEquals(BindingFeedback.PlacementTarget, unloaded.Key))
             BindingFeedback.IsOpen = false;
     }
+
+    /// <summary>Takes the user to the shortcut that already holds the key: the feedback closes and that cell gets focus.</summary>
+    private void ShowBindingFeatureTarget(FrameworkElement target)
+    {
+        HideBindingFeedback();
+        target.BringIntoView();
+        target.Focus();
+    }
+
+    /// <summary>The shortcut cell a located issue belongs to, while that cell is shown.</summary>
+    private (StudioKeyCaptureField Cell, BindingRow Row)? GetBindingPresentation(NorreVio.Core.Application.LocatedAuthoringIssue issue) =>
+        inlineBindings.Values.FirstOrDefault(binding => MatchesBinding(issue, binding.Row)) is { } shown
+            ? (shown.Field, shown.Row) : null;
+
+    private void StartBindingCapture(StudioKeyCaptureField cell)
+    {
+        if (inlineBindings.Values.FirstOrDefault(binding => ReferenceEquals(binding.Field, cell)) is not { } binding) return;
+        binding.Key.Focus();
+        CommitBinding(binding.Row);
+    }
 }
