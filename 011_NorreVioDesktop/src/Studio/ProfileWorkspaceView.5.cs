@@ -233,6 +233,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         }
         var sources = files.ToArray();
         e.Effects = DragDropEffects.Copy;
+        fileDropTarget = (target.Context, target.Label);
         LastAction = ImportVariants(sources);
     }
 

@@ -72,7 +72,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable {
     StackPanel behaviorTimeoutGroup = default!;
     (long Revision, WorkspaceAuthoringResult Result, Action<WorkspaceAuthoringResult>? Then)? pendingSelection;
     bool? condensedSlotHeader;
-    WorkspaceAuthoringResult presentedBindingResult = WorkspaceAuthoringResult.Unavailable();
+    WorkspaceAuthoringResult? presentedBindingResult;
     ImmutableDictionary<GlobalAction, DomainBinding> presentedGlobalBindings = ImmutableDictionary<GlobalAction, DomainBinding>.Empty;
     Button moveSlot = default!;
     readonly DispatcherTimer originCollectionHover;
