@@ -21,11 +21,10 @@ public partial class ProfileWorkspaceView
             var variant = SelectedVariant;
             var culture = LocalizationService.Current.Culture;
             var editable = model.Workspace is { IsReadOnly: false };
-            Project("ProfilePitch", DecimalProcessing(profile?.Processing.PitchSemitones), profile is null ? null : Target(pageOnly: true));
-            Project("ProfileSpeed", DecimalProcessing(profile?.Processing.Speed), profile is null ? null : Target(pageOnly: true));
-            Project("SlotGain", slot is null ? "" : StudioNumberText.Format(slot.Defaults.Gain, culture), slot is null ? null : Target(slotOnly: true));
-            Project("VariantGain", variant?.Settings.Gain is { } gain ? StudioNumberText.Format(gain, culture) : "",
-                variant is null ? null : Target());
+            ProjectNumber("ProfilePitch", profile?.Processing.PitchSemitones, "0.0", Target(pageOnly: true)!);
+            ProjectNumber("ProfileSpeed", profile?.Processing.Speed, "0.0", Target(pageOnly: true)!);
+            ProjectStepNumber("SlotGain", slot?.Defaults.Gain, (slot is null ? null : Target(slotOnly: true))!);
+            ProjectStepNumber("VariantGain", variant?.Settings.Gain, (variant is null ? null : Target())!);
             if (profile is not null)
             {
                 ProjectSlider(pitchSlider, profile.Processing.PitchSemitones);
@@ -46,6 +45,7 @@ public partial class ProfileWorkspaceView
         }
         finally { rebinding = saved; }
         RefreshVariantContext();
+        RefreshWaveform();
         SetEnabled();
     }
 
@@ -86,6 +86,7 @@ public partial class ProfileWorkspaceView
         operationStatus.SetResourceReference(TextBlock.ForegroundProperty,
             model.AuthoringFailure is null ? "Studio.Secondary" : "Studio.Warning");
         draftNotice.Visibility = string.IsNullOrEmpty(draftNotice.Text) ? Visibility.Collapsed : Visibility.Visible;
+        PresentGroupedDiagnostics(model.AuthoringIssues);
         RefreshInlineBindings();
         SetEnabled();
     }
