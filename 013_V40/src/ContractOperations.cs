@@ -80,7 +80,7 @@ static class PostActivation
             if (role) use = DependencyUse.Identity;
             if (path == "Device" && name == "ancestry") use = DependencyUse.Contract;
             bool exempt = use != DependencyUse.Observation;
-            string classification = !exempt ? "AcceptedDrift" : activation == externalValue || compatible ? "RelevantReconciled" : use == DependencyUse.Contract ? "UnknownRelevant" : "RecoveryRequired";
+            string classification = !exempt ? "AcceptedDrift" : activation == externalValue || compatible || kind == "Security" && intended && activation == "null" ? "RelevantReconciled" : use == DependencyUse.Contract ? "UnknownRelevant" : "RecoveryRequired";
             drifts.Add(new(path, name, kind, cleanup, activation, externalValue, Evidence.Digest(cleanup), Evidence.Digest(externalValue), phase, intended, use, exempt, classification, "UNKNOWN"));
         }
         return drifts.ToArray();

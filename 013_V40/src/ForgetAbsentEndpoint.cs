@@ -86,7 +86,7 @@ internal static class ForgetAbsentEndpoint
         var strategy = Planner.Strategy(id, build, false) with { Interruption = "No endpoint activation: the endpoint is absent", Phases = ["ImmediateAbsentCAS", "Mutation", "ResourceRetirement", "AbsentStateVerified", "OwnerPublication"] };
         return new Plan(Guid.NewGuid().ToString("N"), OperationKind.Forget, id,
             owner.Run, owner.Generation, owner.Use, now, external, owner.Contract.Contract, resolution, new Mutation(values.ToArray(), trees.ToArray(), resources.ToArray(), false),
-            strategy, pins, Planner.Facts, "Exact owner/applied/current bytes and Created-resource attribution of an absent endpoint; no activation", DateTime.UtcNow);
+            strategy, pins, Planner.Facts, "Exact owner/applied/current bytes and Created-resource attribution of an absent endpoint; no activation", DateTime.UtcNow) { CandidateProfile = CandidateProfile.Identity };
     }
     internal static EngineActionResult Execute(Review review, IEndpointPlatform platform, string state, string output)
     {

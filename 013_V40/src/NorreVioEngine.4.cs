@@ -92,7 +92,7 @@ public sealed partial class NorreVioEngine : IDisposable {
         var audio=AudioJob(endpoint)??throw new IOException("Conflicting endpoint audio operation is active");
         try{return new ReviewedTransportLease(await environment.SuspendTransport(endpoint,cancellation).ConfigureAwait(false),audio);}catch{audio.Dispose();throw;}}
     public EngineStartup Startup { get; }
-    public Task Bootstrap { get; private set; } = Task.CompletedTask;
+    public Task Bootstrap { get; internal set; } = Task.CompletedTask;
     public Exception? ReconciliationFailure { get; private set; }
     public Exception? SnapshotPersistenceFailure { get; private set; }
     public event Action<EngineEndpointState>? StateChanged;

@@ -268,7 +268,7 @@ internal static class CreatedRegistryKeys
             System.Text.Json.Nodes.JsonNode node =
                     System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(file));
             System.Text.Json.Nodes.JsonNode result = node?["Result"];
-            if (node?["Id"]?.GetValue<string>() != p.Id ||
+            if (node?["Operation"]?.GetValue<string>() != p.Id ||
                     result?["Edit"]?["Path"]?.GetValue<string>() != fx) continue;
             System.Text.Json.Nodes.JsonNode observedNode = result["Observed"];
             Tree observed = observedNode is null ? null :
