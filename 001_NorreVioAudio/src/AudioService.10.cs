@@ -644,7 +644,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                 { Effect: OutputEffect.NotPublished } && terminal is
                 { Transmission: PcmTransmissionEnd.NotTransmitted, Cleanup:
                 { CompletionObserved: true, ManagedWorkJoined: true, NativeRetirement:
-                    PcmNativeRetirement.Retired, UnresolvedCount: 0, CountOverflowed: false } })
+                    PcmNativeRetirement.Complete, UnresolvedCount: 0, CountOverflowed: false } })
             {
                 var pttRelease = RetirePtt();
                 var replacementRelease = Task.WhenAll(pttRelease, preservationRelease);

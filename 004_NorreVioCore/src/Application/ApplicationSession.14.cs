@@ -98,9 +98,9 @@ public sealed partial class ApplicationSession {
         var facts = playback.Facts;
         var terminal = facts?.Terminal;
         bool retired = facts?.Retirement is not null || playback.Result is not null;
-        bool actuallyEnded = terminal?.Certainty == PcmTransmissionEnd.ConfirmedEnded;
+        bool actuallyEnded = terminal?.Certainty == PcmTransmissionEnd.Finished;
         bool failed = facts?.Creation == PlaybackCreationDisposition.Refused ||
-            facts?.Admission is { Disposition: not PcmAdmissionDisposition.Admitted, NativeOperationId: null };
+            facts?.Admission is { Disposition: not PcmAdmissionDisposition.Accepted, NativeOperationId: null };
         bool uncertain = terminal?.Certainty == PcmTransmissionEnd.Uncertain ||
             playback.ObservationError is not null || (!actuallyEnded && !failed &&
             (facts?.FirstPublication?.Effect == OutputEffect.Unknown ||
