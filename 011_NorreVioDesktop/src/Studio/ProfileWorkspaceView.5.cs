@@ -364,6 +364,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         Grid.SetRow(field, stacked ? 1 : 0);
         grid.Children.Add(field);
         var key = field.KeyButton;
+        field.ClearButton.Click += (_, _) => { SelectBindingRow(row); ClearSelectedBinding(); };
         Loc.BindDirectionalToolTip(key, exact);
         var cell = new InlineBinding(row, grid, field);
         inlineBindings[row.Identity] = cell;
