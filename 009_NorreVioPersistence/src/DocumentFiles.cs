@@ -304,6 +304,57 @@ internal sealed class DocumentFiles
         return true;
     }
 
+    /// <summary>
+    /// Publishes a staged profile tree under a destination that does not exist yet: every staged member except
+    /// profile.json moves across, then profile.json is projected (copied) last, so the profile becomes visible
+    /// complete. Answers whether the projection is ambiguous (it does not read back as the staged bytes).
+    /// </summary>
+    internal async Task<bool> MaterializeUniqueProjectionAndFlushParent(string stage, string destination,
+        CancellationToken cancellation = default)
+    {
+        CheckPath(stage);
+        CheckPath(destination);
+        if (Directory.Exists(destination) || File.Exists(destination))
+            throw new IOException("The destination already exists: " + destination);
+        var projection = await File.ReadAllBytesAsync(Path.Combine(stage, "profile.json"), cancellation).ConfigureAwait(false);
+        Directory.CreateDirectory(destination);
+        foreach (var entry in Directory.EnumerateFileSystemEntries(stage).ToArray())
+        {
+            var target = Path.Combine(destination, Path.GetFileName(entry));
+            if (Path.GetFileName(entry) == "profile.json") continue;
+            if (Directory.Exists(entry)) Directory.Move(entry, target);
+            else File.Move(entry, target);
+        }
+        var published = Path.Combine(destination, "profile.json");
+        var temporary = published + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 4096, FileOptions.Asynchronous))
+        {
+            await output.WriteAsync(projection, cancellation).ConfigureAwait(false);
+            output.Flush(true);
+        }
+        File.Move(temporary, published, false);
+        FlushDirectory(Path.GetFullPath(destination));
+        FlushDirectory(Path.GetDirectoryName(Path.GetFullPath(destination))!);
+        return !(await ReadBytes(published, cancellation).ConfigureAwait(false)).AsSpan().SequenceEqual(projection);
+    }
+
+    /// <summary>
+    /// Removes a tree whose import-origin.json marker holds exactly <paramref name="marker"/> and that holds no
+    /// link; an absent tree counts as removed. Answers whether the tree is gone.
+    /// </summary>
+    internal async Task<bool> DeleteInertMarkedTreeVerified(string directory, byte[] marker)
+    {
+        CheckPath(directory);
+        if (!Directory.Exists(directory)) return true;
+        var origin = Path.Combine(directory, "import-origin.json");
+        if (!File.Exists(origin) || !(await ReadBytes(origin).ConfigureAwait(false)).AsSpan().SequenceEqual(marker)) return false;
+        if (Directory.EnumerateFileSystemEntries(directory, "*", SearchOption.AllDirectories)
+            .Any(entry => File.GetAttributes(entry).HasFlag(FileAttributes.ReparsePoint))) return false;
+        Directory.Delete(directory, true);
+        FlushDirectory(Path.GetDirectoryName(Path.GetFullPath(directory))!);
+        return true;
+    }
+
     /// <summary>Makes the entries of a directory durable before its members are judged.</summary>
     internal Task EnsureComplete(string directory)
     {

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
@@ -26,111 +25,76 @@ public sealed partial class JsonProfileStore :
 
     private async Task<ImportPromotionWrite> PromoteImportCandidateCore(ImportCandidate snapshot,
         Func<ProfileCopyNames> currentNames, Func<ProfileDocument, bool> approvePublication,
-        Func<CompleteApplicationProfile, bool> approveProfile7, CancellationToken cancellation)
+        Func<CompleteApplicationProfile, bool>? approveProfile7, CancellationToken cancellation)
     {
         await InitializeCandidates(cancellation).ConfigureAwait(false);
         await EnsureReady(cancellation).ConfigureAwait(false);
-        var record = importCandidates.Values.FirstOrDefault(c =>
-            string.Equals(c.Phase5Origin?.PromotionNonce, snapshot.PromotionNonce, StringComparison.Ordinal) ||
-            string.Equals(c.Phase5Origin?.AttemptNonce, snapshot.PromotionNonce, StringComparison.Ordinal));
+        var record = importCandidates.GetValueOrDefault(snapshot.Id);
         if (record is null)
             return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import candidate is unavailable.");
         if (!CandidateSnapshotMatches(record, snapshot))
             return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import candidate authority changed.");
-        if (snapshot.Lifecycle != ImportCandidateLifecycle.CommittingPromotion || record.Phase != ImportCandidatePhase.PromotionIntent)
-            return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import candidate is not in exact Phase 6 promotion intent.");
-        if (snapshot.WarningCount > 0 && !snapshot.WarningsApproved)
-            return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import warnings require approval.");
+        if (snapshot.Phase is not (ImportCandidatePhase.Pending or ImportCandidatePhase.PreparingPromotion) || record.Phase != ImportCandidatePhase.Pending)
+            return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import candidate is not in exact promotion intent.");
+        if (snapshot.HasBlockingIssues)
+            return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import issues require repair.");
 
-        var freshNames = currentNames();
-        var origin = record.Phase5Origin!;
         string destinationDirectory = files.ProfileDirectory(record.Document.Id);
         if (Directory.Exists(destinationDirectory))
             return new ImportPromotionWrite(CommitOutcome.Failed, snapshot, null,
                 "Promotion target already exists and was preserved.");
-        var document = snapshot.CompleteProfile is { } full
-            ? await CompleteProfilePortability.MaterializeAsync(record.Document, record.Assets ?? [],
-                record.Appearance!, full, new ProfileStorage(files), cancellation).ConfigureAwait(false)
-            : record.Document with { Name = freshNames.Profile, Appearance = origin.Destination };
-        if (snapshot.ProfileFormatVersion is 7 or 8 && snapshot.CompleteProfile is not { } candidateFull)
+        var full = record.CompleteProfile;
+        var document = record.Document;
+        if (snapshot.ProfileFormatVersion is 7 or 8 && full is null)
             throw new InvalidDataException("Phase 18 promotion requires a complete exact profile.");
-        if (snapshot.ProfileFormatVersion is 7 or 8 && snapshot.CompleteProfile is not null &&
-            !approveProfile7(snapshot.CompleteProfile))
-            throw PresentationException.CreateWithText(CommitOutcome.NoChange,
-                PresentationText.Text("Portability.Import.Profile7RestorationConsentRequired",
-                    "Import PROFILE7 on the original release before choosing to restore links."),
-                "Import PROFILE7 on the original release before choosing to restore links.");
-        var schema6 = OptionalFormats.ReadSchema6Profile(record.Document.Extensions);
-        schema6 = schema6 is null ? null : schema6 with { ReEntryPoint = schema6.Transition is { } transition
-            ? new(transition.AttemptNonce, transition.Destination, "Promoted", DateTimeOffset.UtcNow, null)
-            : schema6.ReEntryPoint };
-        document = document with { Extensions = document.Extensions
-            .Replace(OptionalFormats.Profile5Extension, Profile5Migration.Encode(schema6))
-            .Replace(OptionalFormats.Profile6Extension, record.Document.Extensions.Get(OptionalFormats.Profile6Extension)) };
+        byte[] prepared = full is not null ? CompleteProfilePortability.Encode(full)
+            : record.Appearance is { } appearance ? Profile6Portability.EncodeV6(new Profile6Document(document, appearance))
+            : Profile6Portability.EncodeV5(document);
+        record = record with
+        {
+            Revision = checked(record.Revision + 1), Phase = ImportCandidatePhase.Promoting,
+            PreparedProfile = JsonSerializer.Deserialize<JsonElement>(prepared),
+            PreparedProfileFormatVersion = full?.FormatVersion ?? (record.Appearance is null ? 5 : 6),
+            PromotionAttempt = Guid.NewGuid(), DestinationCreated = false
+        };
         var assets = record.Assets ?? [];
-        string root = files.DataRoot();
+        var registered = new List<OwnedAsset>();
         try
         {
-            await profileDocumentLock.WaitAsync(cancellation).ConfigureAwait(false);
-            string stageDirectory = Path.Combine(root, ".candidates", ".promotion-" + snapshot.PromotionNonce);
+            await candidateGate.WaitAsync(cancellation).ConfigureAwait(false);
+            string stageDirectory = PromotionDirectory(record);
             try
             {
+                var intent = await WriteCandidate(record, cancellation, false).ConfigureAwait(false);
+                if (intent.Outcome != CommitOutcome.Committed)
+                    return new ImportPromotionWrite(intent.Outcome, snapshot, null, "Promotion intent was not retained: " + intent.Detail);
+                lock (lifetimeGate) importCandidates[record.Id] = record;
                 files.CheckPath(destinationDirectory);
+                files.CheckPath(stageDirectory);
                 Directory.CreateDirectory(stageDirectory);
                 await File.WriteAllBytesAsync(Path.Combine(stageDirectory, "profile.json"),
-                    JsonSerializer.SerializeToUtf8Bytes(document.WithCoverProjection(), ProfileJsonContext.Default.ProfileDocument), cancellation).ConfigureAwait(false);
+                    record.PreparedBytes, cancellation).ConfigureAwait(false);
                 await File.WriteAllBytesAsync(Path.Combine(stageDirectory, "import-origin.json"),
                     PromotionOrigin(record), cancellation).ConfigureAwait(false);
-                foreach (var asset in record.Assets ?? [])
+                foreach (var asset in assets)
                 {
-                    string name = ManagedAudioPath.FileName(asset.AssetId.Value, asset.GetManagedFormat() ??
-                        throw new IOException("Staged promotion audio format is invalid."));
-                    await files.ExportVerified(Path.Combine(files.AudioDirectory(snapshot.PromotionNonce), name),
-                        Path.Combine(stageDirectory, "audio", name), static _ => Task.FromResult(true), false, cancellation).ConfigureAwait(false);
+                    string name = asset.AudioFileName();
+                    await files.ExportVerified(CandidateAssetPath(record.Id, asset),
+                        Path.Combine(stageDirectory, "audio", name), async input => input.Length == asset.Length &&
+                            Convert.ToHexString(await SHA256.HashDataAsync(input, cancellation).ConfigureAwait(false)) == asset.Sha256,
+                        false, cancellation).ConfigureAwait(false);
+                    registered.Add(asset with { Retiring = false });
                 }
-                if (record.Document.Cover is { } cover)
+                if (record.Cover is { } cover)
                 {
-                    ValidateCoverPayload(cover, record.CoverPayload);
-                    await files.ExportVerified(ProfileCoverStore.PathFor(root, snapshot.PromotionNonce, cover.AssetId),
-                        Path.Combine(stageDirectory, "images",
-                            cover.AssetId.ToString("N") + "." + ProfileCoverStore.Extension),
-                        async input => { var bytes = new byte[input.Length]; await input.ReadExactlyAsync(bytes, cancellation).ConfigureAwait(false); return bytes.SequenceEqual(record.CoverPayload!); }, false, cancellation).ConfigureAwait(false);
+                    if (!CoverMatches(record.CoverAsset, cover))
+                        throw new IOException("Staged promotion cover differs from its owned inventory.");
+                    await files.ExportVerified(CandidateCoverPath(record.Id, cover),
+                        Path.Combine(stageDirectory, "images", cover.AssetId.ToString("N") + ".png"),
+                        async input => input.Length == cover.Length && Convert.ToHexString(await SHA256.HashDataAsync(input, cancellation).ConfigureAwait(false)) == cover.Sha256, false, cancellation).ConfigureAwait(false);
+                    registered.Add(record.CoverAsset! with { Retiring = false });
                 }
-                if (schema6 is not null)
-                {
-                    string relativeDestination = Path.Combine(files.ProfileDirectory(record.Document.Id),
-                        Profile6Availability.BackupNonceDirectory, schema6.PublicationNonce);
-                    try
-                    {
-                        await rootDocumentLock.WaitAsync(cancellation).ConfigureAwait(false);
-                        try
-                        {
-                            if (Directory.Exists(Path.Combine(root, relativeDestination))) throw
-                                PresentationException.CreateWithText(CommitOutcome.NoChange, PresentationText.Text("Profile6Availability.PublicationNonceExists", "This retained publication nonce already exists."), "This retained publication nonce already exists.");
-                            await ExportProfile6BackupTree(stageDirectory,
-                                Path.Combine(stageDirectory, Profile6Availability.BackupNonceDirectory,
-                                    schema6.PublicationNonce), cancellation).ConfigureAwait(false);
-                        }
-                        finally { rootDocumentLock.Release(); }
-                    }
-                    catch (IOException) { throw new PresentationException(CommitOutcome.NoChange,
-                        "Retained PROFILE6 members could not be promoted exactly.",
-                        PresentationText.Text("Profile6.Import.RetainedMemberPromotionFailed",
-                            "Retained PROFILE6 members could not be promoted exactly.")); }
-                    catch (ArgumentException) { throw new PresentationException(CommitOutcome.NoChange,
-                        "Retained PROFILE6 members become readable again after that exact backup disappears.",
-                        PresentationText.Text("Profile6.Import.RetainedBackupRequired",
-                            "Retained PROFILE6 members become readable again after that exact backup disappears.")); }
-                    catch (UnauthorizedAccessException) { throw new PresentationException(CommitOutcome.NoChange,
-                        "Retained PROFILE6 members become readable again after that exact backup disappears.",
-                        PresentationText.Text("Profile6.Import.RetainedBackupRequired",
-                            "Retained PROFILE6 members become readable again after that exact backup disappears.")); }
-                    catch (NotSupportedException) { throw new PresentationException(CommitOutcome.NoChange,
-                        "Retained PROFILE6 members become readable again after that exact backup disappears.",
-                        PresentationText.Text("Profile6.Import.RetainedBackupRequired",
-                            "Retained PROFILE6 members become readable again after that exact backup disappears.")); }
-                }
-                RequireExactPromotionMembers(stageDirectory, document, document.Cover);
+                RequireExactPromotionMembers(stageDirectory, document, record.Cover);
                 if (await files.MaterializeUniqueProjectionAndFlushParent(stageDirectory, destinationDirectory, cancellation).ConfigureAwait(false))
                 {
                     await files.DeleteVerified(Path.Combine(stageDirectory, "profile.json")).ConfigureAwait(false);
@@ -140,41 +104,46 @@ public sealed partial class JsonProfileStore :
                 if (Directory.EnumerateFileSystemEntries(stageDirectory).Any())
                     return new ImportPromotionWrite(CommitOutcome.Failed, snapshot, null, "Import promotion retained extra files.");
                 Directory.Delete(stageDirectory);
+                record = record with { DestinationCreated = true };
+
+                await catalogPublicationGate.WaitAsync(cancellation).ConfigureAwait(false);
+                try
+                {
+                    await registryGate.WaitAsync(cancellation).ConfigureAwait(false);
+                    try
+                    {
+                        if (registry.ContainsKey(document.Id))
+                            return new ImportPromotionWrite(CommitOutcome.Failed, snapshot, null, "Promotion target is already registered.");
+                        var registration = await WriteRegistry(new Dictionary<Guid, ProfileRegistration>(registry)
+                            {
+                                [document.Id] = new(document.Id, RegistrationState.Active, [.. registered])
+                            }, cancellation,
+                            () => full is not null ? approveProfile7!(full) : approvePublication(document)).ConfigureAwait(false);
+                        if (registration.Outcome != CommitOutcome.Committed)
+                            return new ImportPromotionWrite(registration.Outcome, snapshot, null,
+                                "Promoted profile was not registered: " + registration.Detail);
+                    }
+                    finally { registryGate.Release(); }
+                }
+                finally { catalogPublicationGate.Release(); }
+                RememberCover(document.Id, record.Cover);
+                record = record with { Revision = checked(record.Revision + 1), Phase = ImportCandidatePhase.ProfileCommitted };
+                if ((await WriteCandidate(record, cancellation, false).ConfigureAwait(false)).Outcome == CommitOutcome.Committed)
+                    lock (lifetimeGate) importCandidates[record.Id] = record;
             }
             catch (IOException exception)
             {
                 return new ImportPromotionWrite(CommitOutcome.Failed, snapshot, null, "Import promotion failed: " + exception.Message);
             }
-            finally { profileDocumentLock.Release(); }
+            finally { candidateGate.Release(); }
         }
         catch (OperationCanceledException) { throw; }
-        var profile = document.WithCoverProjection();
-        if (profile.Appearance != origin.Destination)
-            return new ImportPromotionWrite(CommitOutcome.Failed, snapshot, null, "Appearance changed during promotion.");
-        if (schema6 is not null)
+        return new ImportPromotionWrite(CommitOutcome.Committed, record.Public, document, null)
         {
-            string currentPath = Path.Combine(files.ProfileDirectory(document.Id), "profile.json");
-            var current = await DecodeExactProjection(document.Id, currentPath, await files.ReadBoundedBytes(currentPath,
-                ProfileCodec.MaximumDocumentCharacters), cancellation).ConfigureAwait(false);
-            var expectedDescriptor = schema6 with { ReEntryPoint = schema6.Transition is { } expectedTransition
-                ? new(expectedTransition.AttemptNonce, expectedTransition.Destination, "Promoted", DateTimeOffset.UtcNow, null)
-                : schema6.ReEntryPoint };
-            if (current is null || Profile5Migration.Decode(current.Document.Extensions) != expectedDescriptor)
-                return new ImportPromotionWrite(CommitOutcome.Failed, snapshot, null, "PROFILE6 promotion authority changed.");
-            return new ImportPromotionWrite(CommitOutcome.Committed, snapshot with
-            {
-                Lifecycle = ImportCandidateLifecycle.PromotedNotHandedOff,
-                Attempt = null,
-                PromotedProfile = new(document.Id, document.Revision, document.ProfileContentHash)
-            }, profile, null);
-        }
-        return new ImportPromotionWrite(CommitOutcome.Committed, snapshot with
-            {
-                Lifecycle = ImportCandidateLifecycle.PromotedNotHandedOff,
-                Attempt = null,
-                PromotedProfile = new(document.Id, document.Revision, document.ProfileContentHash)
-            },
-            profile, null);
+            Profile6 = full is null && record.Appearance is { } settings ? new Profile6Document(document, settings) : null,
+            Profile7 = full?.Profile7,
+            Profile8 = full?.Profile8
+        };
     }
 
     private static bool CandidateSnapshotMatches(StoredImportCandidate record, ImportCandidate snapshot)
@@ -232,7 +201,7 @@ public sealed partial class JsonProfileStore :
 
     private async Task<bool> CleanupPromotionTree(StoredImportCandidate candidate, string directory)
     {
-        var allowed = Encoding.UTF8.GetBytes($@"{{""candidateId"":""{candidate.Id:D}"",""attemptNonce"":""{candidate.Phase5Origin!.AttemptNonce:D}""}}");
+        var allowed = PromotionOrigin(candidate);
         return await files.DeleteInertMarkedTreeVerified(directory, allowed).ConfigureAwait(false);
     }
 
@@ -272,15 +241,14 @@ public sealed partial class JsonProfileStore :
         await InitializeCandidates(cancellation).ConfigureAwait(false);
         await EnsureReady(cancellation).ConfigureAwait(false);
         if (!importCandidates.TryGetValue(candidateId, out var candidate))
-            return new DocumentWrite(CommitOutcome.NoChange, PresentationText.Text("Portability.Import.CandidateUnknown",
-                "Import candidate is unknown."));
+            return PortabilityResultPresentation.Document(new DocumentWrite(CommitOutcome.NoChange,
+                "Import candidate is unknown."), "Portability.Import.CandidateUnknown");
         if (candidate.Revision != expectedRevision)
-            return new DocumentWrite(CommitOutcome.NoChange, PresentationText.Text("Portability.Import.CandidateRevisionMismatch",
-                "Import candidate revision does not match."));
+            return PortabilityResultPresentation.Document(new DocumentWrite(CommitOutcome.NoChange,
+                "Import candidate revision does not match."), "Portability.Import.CandidateRevisionMismatch");
         var result = await WriteCandidate(candidate with
         {
-            Phase = ImportCandidatePhase.ProfileRetired,
-            Lifecycle = ImportCandidateLifecycle.RetiredAfterPromotion
+            Phase = ImportCandidatePhase.ProfileRetired
         }, cancellation, false).ConfigureAwait(false);
         if (result.Outcome != CommitOutcome.Committed) return result;
         ScheduleCandidateCleanup(candidateId);

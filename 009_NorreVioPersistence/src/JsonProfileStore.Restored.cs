@@ -734,7 +734,7 @@ public sealed partial class JsonProfileStore
         {
             await InitializeCandidates(cancellation).ConfigureAwait(false);
             if (candidateIndexError is not null) return CandidateFailure(ImportIssue.DurabilityUnknown, candidateIndexError, null);
-            if (!importCandidates.TryGetValue(snapshot.Id, out var record) || record.Revision != expectedRevision || snapshot.Revision != expectedRevision)
+            if (!importCandidates.TryGetValue(snapshot.Id, out var record) || record.Revision != expectedRevision || snapshot.Revision != checked(expectedRevision + 1))
                 return CandidateFailure(ImportIssue.CandidateChanged, "The import candidate changed; review the current candidate.",
                     PresentationText.Text("Portability.Import.CandidateChanged", "The import candidate changed; review the current candidate."));
             if (snapshot.Profile.Id != record.Document.Id || profile8 != (record.ProfileVersion == 8))
@@ -746,6 +746,7 @@ public sealed partial class JsonProfileStore
             var next = record with
             {
                 Revision = checked(record.Revision + 1),
+                Phase = snapshot.Phase,
                 Profile = profile,
                 Diagnostics = [.. snapshot.Diagnostics.Select(StoredImportDiagnostic.From)],
             };
@@ -761,4 +762,21 @@ public sealed partial class JsonProfileStore
         }
         finally { candidateGate.Release(); }
     }
+
+    /// <summary>Reads the registry once; a registry that is preserved and unreadable refuses the operation.</summary>
+    private async Task EnsureReady(CancellationToken cancellation)
+    {
+        await registryGate.WaitAsync(cancellation).ConfigureAwait(false);
+        try
+        {
+            if (await InitializeRegistry(cancellation).ConfigureAwait(false) is { } failure) throw new IOException(failure);
+        }
+        finally { registryGate.Release(); }
+    }
+
+    /// <summary>
+    /// Fixed names of temporary children the store leaves in a candidate directory. The store keeps none: every
+    /// temporary it writes there carries a unique name and is removed by the write that made it.
+    /// </summary>
+    private static IEnumerable<string> OwnedCandidateTemporaryNames() => [];
 }

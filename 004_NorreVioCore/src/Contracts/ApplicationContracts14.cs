@@ -65,7 +65,9 @@ public enum CoverOmissionReason
 	DecoderFailure,
 	ResourceRefused,
 	OwnershipUnavailable,
-	Unreadable
+	Unreadable,
+	CodecUnresponsive,
+	Corrupt
 }
 
 public interface IProfile8ApplicationStore : IProfile7ApplicationStore,
