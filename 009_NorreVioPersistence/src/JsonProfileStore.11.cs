@@ -76,17 +76,17 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             foreach (var old in Assets(registeredShape.Content).DistinctBy(asset => asset.AssetId).Where(asset => !retainedAssets.Contains(asset.AssetId)))
             {
                 var retired = await RetireAsync(content.Id, old).ConfigureAwait(false);
-                if (retired.Outcome != CommitOutcome.Published || retired.Detail is not null)
+                if (retired.Outcome != CommitOutcome.Committed || retired.Detail is not null)
                 {
                     detailText = ProfileCopyPresentation.JoinDetail(detailText, PresentationText.Text("Persistence.ProfileWrite.AssetRetirement", "Profile7 committed; asset retirement: " + (retired.Detail ?? retired.Outcome.ToString()), "7", PortabilityResultPresentation.For(retired) ?? PresentationText.Raw(retired.Outcome.ToString())));
                     detail = JoinDetail(detail, "Profile7 committed; asset retirement: " + (retired.Detail ?? retired.Outcome.ToString()));
                 }
             }
-            return PortabilityResultPresentation.Document(new(CommitOutcome.Published, detail) { Profile7TargetSha256 = targetHash }, detailText);
+            return PortabilityResultPresentation.Document(new(CommitOutcome.Committed, detail) { Profile7TargetSha256 = targetHash }, detailText);
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
-            return PortabilityResultPresentation.Document(new(verified ? CommitOutcome.Published : outcome == CommitOutcome.Published ? CommitOutcome.IndeterminateDurability : outcome,
+            return PortabilityResultPresentation.Document(new(verified ? CommitOutcome.Committed : outcome == CommitOutcome.Committed ? CommitOutcome.IndeterminateDurability : outcome,
                 verified ? "Profile7 committed; cleanup: " + error.Message : error.Message) { Profile7TargetSha256 = targetHash },
                 verified ? PresentationText.Text("Persistence.ProfileWrite.Cleanup", "Profile7 committed; cleanup: " + error.Message, "7", ExceptionPresentation.For(error)) : ExceptionPresentation.For(error));
         }
@@ -163,7 +163,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     {
         if (!Profile7ApplicationEnabled) return Disabled7();
         var result = await DeleteCoverProfileAsync(expected).ConfigureAwait(false);
-        return PortabilityResultPresentation.Document(new(result.Status == CoverOperationStatus.Completed ? CommitOutcome.Published : result.Status is CoverOperationStatus.Denied or CoverOperationStatus.Conflict or CoverOperationStatus.ReceiptOnly or CoverOperationStatus.Failed ? CommitOutcome.Failed : CommitOutcome.IndeterminateDurability, result.Detail), CoverOperationPresentation.For(result));
+        return PortabilityResultPresentation.Document(new(result.Status == CoverOperationStatus.Completed ? CommitOutcome.Committed : result.Status is CoverOperationStatus.Denied or CoverOperationStatus.Conflict or CoverOperationStatus.ReceiptOnly or CoverOperationStatus.Failed ? CommitOutcome.Failed : CommitOutcome.IndeterminateDurability, result.Detail), CoverOperationPresentation.For(result));
     }
     private static ProfileCoverChangeResult DisabledCover7() => CoverResultPresentation.Change7(new(ProfileCoverChangeStatus.Failed, default, null, null, "Profile7 Application composition is not enabled."), PresentationText.Text("Cover.Operation.Application7Unavailable", "Profile7 Application composition is not enabled."));
     private static ProfileCoverChangeResult CoverResult7(CoverOperationResult result) => CoverResultPresentation.Change7(new(result.Status.ChangeStatus(), result.Receipt?.OperationId, result.Target?.Profile7, result.Receipt?.TargetDocument.Sha256, result.Detail), CoverOperationPresentation.For(result));

@@ -35,21 +35,21 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (registry.ContainsKey(snapshot.Content.Id)) return PortabilityResultPresentation.Document(new(CommitOutcome.AcknowledgedFalse, "Profile identity is already registered."), "Persistence.ProfileWrite.Registered");
             await files.CreateProfileDirectory(snapshot.Content.Id).ConfigureAwait(false);
             var write = await files.Write(files.ProfilePath(snapshot.Content.Id), 8, _ => false, () => encoded, cancellation).ConfigureAwait(false);
-            if (write.Outcome != CommitOutcome.Published) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = hash }, PortabilityResultPresentation.For(write));
+            if (write.Outcome != CommitOutcome.Committed) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = hash }, PortabilityResultPresentation.For(write));
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id), default).ConfigureAwait(false)).SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new(CommitOutcome.Ambiguous, "Created Profile8 could not be independently reopened."){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.ReopenCreated", "8");
             var candidate = new Dictionary<Guid, ProfileRegistration>(registry) { [snapshot.Content.Id] = new(snapshot.Content.Id, RegistrationState.Active, []) };
             var registered = await WriteRegistry(candidate, cancellation, null, registryBytes ?? []).ConfigureAwait(false);
             outcome = registered.Outcome;
-            if (outcome != CommitOutcome.Published) return PortabilityResultPresentation.Document(new(outcome, "Complete Profile8 retained without confirmed official registration. " + registered.Detail){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.RegistrationUnconfirmed", "8", PortabilityResultPresentation.For(registered));
+            if (outcome != CommitOutcome.Committed) return PortabilityResultPresentation.Document(new(outcome, "Complete Profile8 retained without confirmed official registration. " + registered.Detail){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.RegistrationUnconfirmed", "8", PortabilityResultPresentation.For(registered));
             MigrationOwnerLocked(snapshot.Content.Id, snapshot.Content, null);
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id), default).ConfigureAwait(false)).SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new(CommitOutcome.Ambiguous, "Created Profile8 changed before registered acknowledgement."){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.CreatedChanged", "8");
-            return PortabilityResultPresentation.Document(new(CommitOutcome.Published, JoinDetail(write.Detail, registered.Detail)){ Profile8TargetSha256 = hash }, ProfileCopyPresentation.JoinDetail(PortabilityResultPresentation.For(write), PortabilityResultPresentation.For(registered)));
+            return PortabilityResultPresentation.Document(new(CommitOutcome.Committed, JoinDetail(write.Detail, registered.Detail)){ Profile8TargetSha256 = hash }, ProfileCopyPresentation.JoinDetail(PortabilityResultPresentation.For(write), PortabilityResultPresentation.For(registered)));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return PortabilityResultPresentation.Document(new(outcome == CommitOutcome.Published ? CommitOutcome.Ambiguous : outcome, exception.Message){ Profile8TargetSha256 = hash }, ExceptionPresentation.For(exception));
+            return PortabilityResultPresentation.Document(new(outcome == CommitOutcome.Committed ? CommitOutcome.Ambiguous : outcome, exception.Message){ Profile8TargetSha256 = hash }, ExceptionPresentation.For(exception));
         }
         finally
         {
@@ -108,17 +108,17 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             foreach (var removed in Assets(previous.Content).DistinctBy(a => a.AssetId).Where(a => !after.Contains(a.AssetId)))
             {
                 var retirement = await RetireAsync(content.Id, removed).ConfigureAwait(false);
-                if (retirement.Outcome != CommitOutcome.Published || retirement.Detail != null)
+                if (retirement.Outcome != CommitOutcome.Committed || retirement.Detail != null)
                 {
                     detailText = ProfileCopyPresentation.JoinDetail(detailText, PresentationText.Text("Persistence.ProfileWrite.AssetRetirement", "Profile8 committed; asset retirement: " + (retirement.Detail ?? retirement.Outcome.ToString()), "8", PortabilityResultPresentation.For(retirement) ?? PresentationText.Raw(retirement.Outcome.ToString())));
                     detail = JoinDetail(detail, "Profile8 committed; asset retirement: " + (retirement.Detail ?? retirement.Outcome.ToString()));
                 }
             }
-            return PortabilityResultPresentation.Document(new(CommitOutcome.Published, detail){ Profile8TargetSha256 = targetHash }, detailText);
+            return PortabilityResultPresentation.Document(new(CommitOutcome.Committed, detail){ Profile8TargetSha256 = targetHash }, detailText);
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return PortabilityResultPresentation.Document(new(verified ? CommitOutcome.Published : outcome == CommitOutcome.Published ? CommitOutcome.Ambiguous : outcome, verified ? "Profile8 committed; cleanup: " + exception.Message : exception.Message){ Profile8TargetSha256 = targetHash }, verified ? PresentationText.Text("Persistence.ProfileWrite.Cleanup", "Profile8 committed; cleanup: " + exception.Message, "8", ExceptionPresentation.For(exception)) : ExceptionPresentation.For(exception));
+            return PortabilityResultPresentation.Document(new(verified ? CommitOutcome.Committed : outcome == CommitOutcome.Committed ? CommitOutcome.Ambiguous : outcome, verified ? "Profile8 committed; cleanup: " + exception.Message : exception.Message){ Profile8TargetSha256 = targetHash }, verified ? PresentationText.Text("Persistence.ProfileWrite.Cleanup", "Profile8 committed; cleanup: " + exception.Message, "8", ExceptionPresentation.For(exception)) : ExceptionPresentation.For(exception));
         }
         finally { foreach (var lease in held) lease.Dispose(); if (ordered) order.Release(); }
     }

@@ -1,0 +1,78 @@
+using System.Collections.Immutable;
+using System.Security.Cryptography;
+using NorreVio.Core.Contracts;
+using NorreVio.Core.Domain;
+using NorreVio.Persistence;
+
+namespace NorreVio.Tests.Persistence;
+
+public sealed class ProfileStoreTests : IDisposable
+{
+    private readonly string root = Path.Combine(Path.GetTempPath(), "norrevio-store-" + Guid.NewGuid().ToString("N"));
+
+    public ProfileStoreTests() => Directory.CreateDirectory(root);
+
+    public void Dispose()
+    {
+        try { Directory.Delete(root, true); } catch (IOException) { }
+    }
+
+    private JsonProfileStore Store(string? directory = null) =>
+        new(directory ?? Path.Combine(root, "data"), null!, enableProfile7Application: true, enableProfile8Application: true);
+
+    private string WaveFile(int tone)
+    {
+        var path = Path.Combine(root, "source-" + tone + ".wav");
+        File.WriteAllBytes(path, CvoPackageTests.Wave(tone));
+        return path;
+    }
+
+    private static string Sha(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
+
+    /// <summary>Creates a registered format-8 profile and saves it with one slot of two copied audio assets.</summary>
+    internal async Task<Profile8Document> SavedTwoAssetProfile(JsonProfileStore store)
+    {
+        var created = Profile8Document.Create(Guid.NewGuid(), Guid.NewGuid(), "Drums");
+        var create = await store.CreateProfile8Async(created);
+        Assert.True(create.Outcome == CommitOutcome.Committed, create.Outcome + " " + create.Detail);
+
+        var variants = ImmutableArray.CreateBuilder<VariantDocument>();
+        for (var tone = 1; tone <= 2; tone++)
+        {
+            var copy = await store.CopyAsync(created.Content.Id, WaveFile(tone), ManagedAudioFormat.Wav);
+            Assert.True(copy.Outcome == CommitOutcome.Committed && copy.Asset is not null, copy.Outcome + " " + copy.Detail);
+            variants.Add(new VariantDocument(Guid.NewGuid(), "Hit " + tone, copy.Asset, new VariantSettings()));
+        }
+        var slot = new SlotDocument(Guid.NewGuid(), "Kick", SelectionMode.Sequential, new GainSettings(), variants.ToImmutable());
+        var page = created.Content.Pages[0] with { Slots = [slot] };
+        var edited = created with { Content = created.Content with { Revision = 2, Pages = [page] } };
+        var save = await store.SaveProfile8Async(edited, create.Profile8TargetSha256!);
+        Assert.True(save.Outcome == CommitOutcome.Committed, save.Outcome + " " + save.Detail);
+        return edited;
+    }
+
+    [Fact]
+    public async Task A_format8_profile_with_two_audio_assets_is_created_saved_loaded_and_deleted()
+    {
+        var store = Store();
+        var saved = await SavedTwoAssetProfile(store);
+
+        var reopened = Store();
+        var load = await reopened.LoadProfile8Async(saved.Content.Id);
+        Assert.Equal(LoadStatus.Loaded, load.Status);
+        var slot = Assert.Single(load.Document!.Content.Pages[0].Slots);
+        Assert.Equal(2, slot.Variants.Length);
+        for (var index = 0; index < 2; index++)
+        {
+            using var input = reopened.OpenRead(slot.Variants[index].Asset);
+            using var bytes = new MemoryStream();
+            await input.CopyToAsync(bytes);
+            Assert.Equal(CvoPackageTests.Wave(index + 1), bytes.ToArray());
+        }
+
+        var delete = await reopened.DeleteProfile8Async(load.Document);
+        Assert.True(delete.Outcome == CommitOutcome.Committed, delete.Outcome + " " + delete.Detail);
+        Assert.NotEqual(LoadStatus.Loaded, (await Store().LoadProfile8Async(saved.Content.Id)).Status);
+        Assert.False(Directory.Exists(Path.Combine(root, "data", "profiles", saved.Content.Id.ToString("N"))));
+    }
+}
