@@ -62,12 +62,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     }
     private sealed record Copy7Receipt(
         int FormatVersion, Guid DestinationProfileId, Guid SourceProfileId, string SourceSha256,
-        OwnedAsset[] Audio, ProfileCoverReference? Cover, string PreparedProfile);
+        OwnedAsset[] Audio, ProfileCoverReference? Cover, string? PreparedProfile);
 
     private sealed record Export7Receipt(
         int FormatVersion, Guid OperationId, Guid ProfileId, long Revision, string SourceSha256,
         string Destination, string Temporary, string? PreviousSha256, string? ArchiveSha256,
-        long? ArchiveLength, CoverOmission OmittedCover,
+        long? ArchiveLength, CoverOmission? OmittedCover,
         [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         JsonElement? OmissionPresentation = null);
 

@@ -124,6 +124,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     files.CheckPath(target);
                     using (new WindowsFiles.DirectoryPins(target, true))
                     {
+                        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                     }
                     var temp = $"{target}.{Guid.NewGuid():N}.tmp";
                     await files.At(FileStage.BeforeAssetCopy, target).ConfigureAwait(false);

@@ -103,6 +103,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         CancellationToken cancellation)
     {
         files.CheckPath(destination);
+        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
         using var pins = new WindowsFiles.DirectoryPins(destination, true);
         await files.At(FileStage.BeforeAssetCopy, destination).ConfigureAwait(false);
         using var digest = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);

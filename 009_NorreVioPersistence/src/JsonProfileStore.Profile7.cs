@@ -158,7 +158,7 @@ public sealed partial class JsonProfileStore :
                 if (write.Outcome is not CommitOutcome.Committed)
                     return new(PortabilityResultPresentation.Import(new(write.Outcome, staged.Public, default, write.Detail), PortabilityResultPresentation.For(write)), omission);
                 transferred = true;
-                return new(new(CommitOutcome.Succeeded, final.Public, diagnostics, null), omission, new ImportSourcePins(pins));
+                return new(new(CommitOutcome.Committed, final.Public, diagnostics, null), omission, new ImportSourcePins(pins));
             }
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)

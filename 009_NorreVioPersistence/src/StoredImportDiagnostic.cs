@@ -20,7 +20,7 @@ internal sealed record StoredImportDiagnostic(
     Guid? SlotId,
     Guid? VariantId,
     Guid? AssetId,
-    Binding Binding,
+    Binding? Binding,
     string? Assignment,
     string? ConflictingAssignment,
     int? Position,

@@ -13,5 +13,5 @@ public sealed record ImportCandidateWrite(
     public Profile8Document? Profile8 { get; init; }
     public CompleteApplicationProfile? Profile => Profile8 is not null ? new CompleteApplicationProfile(Profile8) : Profile7 is not null ? new CompleteApplicationProfile(Profile7) : null;
     public CoverOmission? OmittedCover { get; init; }
-    public bool Success => Outcome == CommitOutcome.Executed && (Candidate is not null || Profile7 is not null || Profile8 is not null);
+    public bool Success => Outcome == CommitOutcome.Committed && (Candidate is not null || Profile7 is not null || Profile8 is not null);
 }

@@ -75,4 +75,52 @@ public sealed class ProfileStoreTests : IDisposable
         Assert.NotEqual(LoadStatus.Loaded, (await Store().LoadProfile8Async(saved.Content.Id)).Status);
         Assert.False(Directory.Exists(Path.Combine(root, "data", "profiles", saved.Content.Id.ToString("N"))));
     }
+
+    private static ProfileCopyNames NoNames() => new(ImmutableDictionary<Guid, string>.Empty, []);
+
+    private static async Task<byte[]> Bytes(JsonProfileStore store, AssetReference asset)
+    {
+        using var input = store.OpenRead(asset);
+        using var bytes = new MemoryStream();
+        await input.CopyToAsync(bytes);
+        return bytes.ToArray();
+    }
+
+    [Fact]
+    public async Task An_exported_cvo_imports_as_a_candidate_and_promotes_to_a_new_profile_with_the_same_pages_slots_and_audio()
+    {
+        var source = Store();
+        var saved = await SavedTwoAssetProfile(source);
+        var package = Path.Combine(root, "drums.cvo");
+        var export = await source.ExportAsync(saved, package, false, () => true);
+        Assert.True(export.Success, export.Status + " " + export.Detail);
+
+        var target = Store(Path.Combine(root, "other"));
+        using var stage = await target.StageProfile8ImportAsync(package,
+            (_, _) => Task.FromResult(ImmutableArray<ImportDiagnostic>.Empty));
+        var candidate = stage.Write.Candidate;
+        Assert.True(stage.Write.Success && candidate is not null, stage.Write.Outcome + " " + stage.Write.Detail);
+        Assert.False(candidate.HasBlockingIssues);
+        var intent = await target.SaveProfile8ImportCandidateAsync(candidate with
+        {
+            Revision = candidate.Revision + 1, Phase = ImportCandidatePhase.Pending
+        }, candidate.Revision);
+        Assert.True(intent.Success && intent.Candidate is not null, intent.Outcome + " " + intent.Detail);
+
+        var promotion = await target.PromoteImportCandidate8Async(intent.Candidate, NoNames, _ => true);
+        Assert.True(promotion.Success && promotion.Profile8 is not null, promotion.Outcome + " " + promotion.Detail);
+
+        var loaded = await Store(Path.Combine(root, "other")).LoadProfile8Async(promotion.Profile8.Content.Id);
+        Assert.Equal(LoadStatus.Loaded, loaded.Status);
+        var profile = loaded.Document!.Content;
+        Assert.NotEqual(saved.Content.Id, profile.Id);
+        Assert.Equal(saved.Content.Name, profile.Name);
+        Assert.Equal(saved.Content.Pages.Select(p => p.Id), profile.Pages.Select(p => p.Id));
+        var original = saved.Content.Pages[0].Slots.Single();
+        var imported = profile.Pages[0].Slots.Single();
+        Assert.Equal(original.Label, imported.Label);
+        Assert.Equal(original.Variants.Select(v => v.Label), imported.Variants.Select(v => v.Label));
+        for (var index = 0; index < 2; index++)
+            Assert.Equal(await Bytes(source, original.Variants[index].Asset), await Bytes(target, imported.Variants[index].Asset));
+    }
 }
