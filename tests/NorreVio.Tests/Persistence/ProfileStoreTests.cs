@@ -123,4 +123,29 @@ public sealed class ProfileStoreTests : IDisposable
         for (var index = 0; index < 2; index++)
             Assert.Equal(await Bytes(source, original.Variants[index].Asset), await Bytes(target, imported.Variants[index].Asset));
     }
+
+    [Fact]
+    public async Task A_duplicated_profile_is_a_new_registered_profile_with_its_own_copy_of_the_audio()
+    {
+        var store = Store();
+        var saved = await SavedTwoAssetProfile(store);
+
+        var duplicate = await store.DuplicateAsync(saved, NoNames, _ => true);
+        Assert.True(duplicate.Outcome == CommitOutcome.Committed && duplicate.Profile8 is not null, duplicate.Outcome + " " + duplicate.Detail);
+
+        var loaded = await Store().LoadProfile8Async(duplicate.Profile8.Content.Id);
+        Assert.Equal(LoadStatus.Loaded, loaded.Status);
+        var copy = loaded.Document!.Content;
+        Assert.NotEqual(saved.Content.Id, copy.Id);
+        Assert.Equal("Drums - Copia 1", copy.Name);
+        var original = saved.Content.Pages[0].Slots.Single();
+        var copied = copy.Pages[0].Slots.Single();
+        Assert.Equal(original.Label, copied.Label);
+        for (var index = 0; index < 2; index++)
+        {
+            Assert.Equal(copy.Id, copied.Variants[index].Asset.OwnerProfileId);
+            Assert.Equal(await Bytes(store, original.Variants[index].Asset), await Bytes(store, copied.Variants[index].Asset));
+        }
+        Assert.Equal(LoadStatus.Loaded, (await Store().LoadProfile8Async(saved.Content.Id)).Status);
+    }
 }
