@@ -111,7 +111,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 {
                     await files.At(FileStage.MigrationBeforeResult, path).ConfigureAwait(false);
                     await Migration7VerifyCurrent(profileId, main, current.Content, owner!, receipt!, historical, true).ConfigureAwait(false);
-                    return new(Profile7MigrationStatus.AlreadyMigrated, current, ProfileMigrationIssue.None, null, warning, null, MigrationReceiptCodec.Hash(main));
+                    return new(Profile7MigrationStatus.Current, current, ProfileMigrationIssue.None, null, warning, null, MigrationReceiptCodec.Hash(main));
                 }
                 if (!migrate) return await Fail(Profile7MigrationStatus.MigrationRequired, ProfileMigrationIssue.None, "Explicit migration/reconciliation is required; inspection does not publish a successor.").ConfigureAwait(false);
                 if (evidence is null)

@@ -148,4 +148,41 @@ public sealed class ProfileStoreTests : IDisposable
         }
         Assert.Equal(LoadStatus.Loaded, (await Store().LoadProfile8Async(saved.Content.Id)).Status);
     }
+
+    [Fact]
+    public async Task A_registered_format7_profile_migrates_to_format8_with_its_pages_slots_and_audio()
+    {
+        var data = Path.Combine(root, "data");
+        var store7 = new JsonProfileStore(data, null!, enableProfile7Application: true);
+        var created = Profile7Document.Create(Guid.NewGuid(), Guid.NewGuid(), "Voices");
+        var create = await store7.CreateProfile7Async(created);
+        Assert.True(create.Outcome == CommitOutcome.Committed, create.Outcome + " " + create.Detail);
+        var variants = ImmutableArray.CreateBuilder<VariantDocument>();
+        for (var tone = 1; tone <= 2; tone++)
+        {
+            var copy = await store7.CopyAsync(created.Content.Id, WaveFile(tone), ManagedAudioFormat.Wav);
+            Assert.True(copy.Asset is not null, copy.Outcome + " " + copy.Detail);
+            variants.Add(new VariantDocument(Guid.NewGuid(), "Line " + tone, copy.Asset, new VariantSettings()));
+        }
+        var slot = new SlotDocument(Guid.NewGuid(), "Hello", SelectionMode.Sequential, new GainSettings(), variants.ToImmutable());
+        var edited = created with { Content = created.Content with { Revision = 2, Pages = [created.Content.Pages[0] with { Slots = [slot] }] } };
+        var save = await store7.SaveProfile7Async(edited, create.Profile7TargetSha256!);
+        Assert.True(save.Outcome == CommitOutcome.Committed, save.Outcome + " " + save.Detail);
+
+        var store8 = Store();
+        var inspected = await store8.InspectRegisteredProfile8MigrationAsync(created.Content.Id);
+        Assert.False(inspected.Success);
+        var migration = await store8.LoadRegisteredProfile8ForMigrationAsync(created.Content.Id);
+        Assert.True(migration.Status == Profile8MigrationStatus.Migrated && migration.Document is not null,
+            migration.Status + " " + migration.Detail);
+
+        var loaded = await Store().LoadProfile8Async(created.Content.Id);
+        Assert.Equal(LoadStatus.Loaded, loaded.Status);
+        Assert.Equal(edited.Content.Name, loaded.Document!.Content.Name);
+        var migrated = loaded.Document.Content.Pages[0].Slots.Single();
+        Assert.Equal(slot.Variants.Select(v => v.Label), migrated.Variants.Select(v => v.Label));
+        for (var index = 0; index < 2; index++)
+            Assert.Equal(CvoPackageTests.Wave(index + 1), await Bytes(store8, migrated.Variants[index].Asset));
+        Assert.Equal(Profile8MigrationStatus.Current, (await Store().InspectRegisteredProfile8MigrationAsync(created.Content.Id)).Status);
+    }
 }
