@@ -43,7 +43,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             await InitializeCandidates(cancellation).ConfigureAwait(false);
             if (!importCandidates.TryGetValue(candidate.Id, out var stored)
                 || stored.Document.Id != candidate.Profile.Id
-                || (stored.Phase != ImportCandidatePhase.Pending
+                || (stored.Phase is not (ImportCandidatePhase.Pending or ImportCandidatePhase.Ready or ImportCandidatePhase.Staging)
                     && stored.Phase != ImportCandidatePhase.CopyBlocked
                     && !(stored.FormatVersion is 3 or 4 or 5 && stored.Phase == ImportCandidatePhase.Failed)))
                 return new ProfileCopySourceValidation(ImmutableArray.Create(new ProfileCopyDiagnostic(

@@ -737,10 +737,10 @@ public sealed partial class JsonProfileStore
             if (!importCandidates.TryGetValue(snapshot.Id, out var record) || record.Revision != expectedRevision || snapshot.Revision != checked(expectedRevision + 1))
                 return CandidateFailure(ImportIssue.CandidateChanged, "The import candidate changed; review the current candidate.",
                     PresentationText.Text("Portability.Import.CandidateChanged", "The import candidate changed; review the current candidate."));
-            if (snapshot.Profile.Id != record.Document.Id || profile8 != (record.ProfileVersion == 8))
+            if (snapshot.Profile.Id != record.Document.Id || snapshot.ProfileFormatVersion != record.ProfileVersion || profile8 && record.ProfileVersion != 8)
                 return CandidateFailure(ImportIssue.Refused, "An import candidate keeps its target identity and format.",
                     PresentationText.Text("Portability.Import.CandidateIdentity", "An import candidate keeps its target identity and format."));
-            var profile = profile8 ? StoredImportCandidate.EncodeProfile(snapshot.Profile8!)
+            var profile = record.ProfileVersion == 8 ? StoredImportCandidate.EncodeProfile(snapshot.Profile8!)
                 : record.FormatVersion == 3 ? StoredImportCandidate.EncodeProfile(snapshot.Profile7!)
                 : StoredImportCandidate.EncodeProfile(snapshot.Profile, snapshot.Appearance);
             var next = record with

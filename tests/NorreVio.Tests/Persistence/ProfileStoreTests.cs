@@ -185,4 +185,29 @@ public sealed class ProfileStoreTests : IDisposable
             Assert.Equal(CvoPackageTests.Wave(index + 1), await Bytes(store8, migrated.Variants[index].Asset));
         Assert.Equal(Profile8MigrationStatus.Current, (await Store().InspectRegisteredProfile8MigrationAsync(created.Content.Id)).Status);
     }
+
+    private sealed class SilentOutput : NorreVio.Audio.IPcmConsumer
+    {
+        public Task ConsumeAsync(NorreVio.Audio.ControlledPlayback playback, CancellationToken cancellation) => Task.CompletedTask;
+    }
+
+    [Fact]
+    public async Task The_portability_service_imports_an_exported_cvo_into_a_new_registered_profile()
+    {
+        var source = Store();
+        var saved = await SavedTwoAssetProfile(source);
+        var package = Path.Combine(root, "service.cvo");
+        Assert.True((await source.ExportAsync(saved, package, false, () => true)).Success);
+
+        var data = Path.Combine(root, "service");
+        var target = Store(data);
+        var audio = new NorreVio.Audio.AudioService(new NorreVio.Audio.WaveAssetDecoder(data, target), new SilentOutput(), null, null);
+        var service = new NorreVio.Core.Application.Profile8PortabilityService(target, target, audio, () => ApplicationSettings.Empty);
+        var imported = await service.ImportAsync(package, NoNames, _ => true);
+        Assert.True(imported.Outcome == CommitOutcome.Committed && imported.Profile is not null, imported.Outcome + " " + imported.Detail
+            + string.Join("; ", imported.Diagnostics.IsDefault ? [] : imported.Diagnostics.Select(d => d.Code + " " + d.Detail)));
+        var loaded = await Store(data).LoadProfile8Async(imported.Profile.Content.Id);
+        Assert.Equal(LoadStatus.Loaded, loaded.Status);
+        Assert.Equal(2, loaded.Document!.Content.Pages[0].Slots.Single().Variants.Length);
+    }
 }
