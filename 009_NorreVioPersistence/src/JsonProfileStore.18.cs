@@ -131,7 +131,7 @@ public sealed partial class JsonProfileStore :
                 if ((await WriteCandidate(record, cancellation, false).ConfigureAwait(false)).Outcome == CommitOutcome.Committed)
                     lock (lifetimeGate) importCandidates[record.Id] = record;
             }
-            catch (IOException exception)
+            catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
             {
                 return new ImportPromotionWrite(CommitOutcome.Failed, snapshot, null, "Import promotion failed: " + exception.Message);
             }

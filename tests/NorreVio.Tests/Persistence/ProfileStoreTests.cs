@@ -86,42 +86,91 @@ public sealed class ProfileStoreTests : IDisposable
         return bytes.ToArray();
     }
 
+    private sealed class SilentOutput : NorreVio.Audio.IPcmConsumer
+    {
+        public Task ConsumeAsync(NorreVio.Audio.ControlledPlayback playback, CancellationToken cancellation) => Task.CompletedTask;
+    }
+
+    private async Task<string> ExportedPackage(JsonProfileStore source, Profile8Document saved, string name)
+    {
+        var package = Path.Combine(root, name);
+        var export = await source.ExportAsync(saved, package, false, () => true);
+        Assert.True(export.Success, export.Status + " " + export.Detail);
+        return package;
+    }
+
     [Fact]
     public async Task An_exported_cvo_imports_as_a_candidate_and_promotes_to_a_new_profile_with_the_same_pages_slots_and_audio()
     {
         var source = Store();
         var saved = await SavedTwoAssetProfile(source);
-        var package = Path.Combine(root, "drums.cvo");
-        var export = await source.ExportAsync(saved, package, false, () => true);
-        Assert.True(export.Success, export.Status + " " + export.Detail);
+        var package = await ExportedPackage(source, saved, "drums.cvo");
 
-        var target = Store(Path.Combine(root, "other"));
-        using var stage = await target.StageProfile8ImportAsync(package,
-            (_, _) => Task.FromResult(ImmutableArray<ImportDiagnostic>.Empty));
-        var candidate = stage.Write.Candidate;
-        Assert.True(stage.Write.Success && candidate is not null, stage.Write.Outcome + " " + stage.Write.Detail);
-        Assert.False(candidate.HasBlockingIssues);
-        var intent = await target.SaveProfile8ImportCandidateAsync(candidate with
-        {
-            Revision = candidate.Revision + 1, Phase = ImportCandidatePhase.Pending
-        }, candidate.Revision);
-        Assert.True(intent.Success && intent.Candidate is not null, intent.Outcome + " " + intent.Detail);
+        var data = Path.Combine(root, "other");
+        var target = Store(data);
+        var audio = new NorreVio.Audio.AudioService(new NorreVio.Audio.WaveAssetDecoder(data, target), new SilentOutput(), null, null);
+        var service = new NorreVio.Core.Application.Profile8PortabilityService(target, target, audio, () => ApplicationSettings.Empty);
+        var imported = await service.ImportAsync(package, NoNames, _ => true);
+        Assert.True(imported.Outcome == CommitOutcome.Committed && imported.Profile is not null, imported.Outcome + " " + imported.Detail);
 
-        var promotion = await target.PromoteImportCandidate8Async(intent.Candidate, NoNames, _ => true);
-        Assert.True(promotion.Success && promotion.Profile8 is not null, promotion.Outcome + " " + promotion.Detail);
-
-        var loaded = await Store(Path.Combine(root, "other")).LoadProfile8Async(promotion.Profile8.Content.Id);
+        var loaded = await Store(data).LoadProfile8Async(imported.Profile.Content.Id);
         Assert.Equal(LoadStatus.Loaded, loaded.Status);
         var profile = loaded.Document!.Content;
         Assert.NotEqual(saved.Content.Id, profile.Id);
         Assert.Equal(saved.Content.Name, profile.Name);
         Assert.Equal(saved.Content.Pages.Select(p => p.Id), profile.Pages.Select(p => p.Id));
         var original = saved.Content.Pages[0].Slots.Single();
-        var imported = profile.Pages[0].Slots.Single();
-        Assert.Equal(original.Label, imported.Label);
-        Assert.Equal(original.Variants.Select(v => v.Label), imported.Variants.Select(v => v.Label));
+        var promoted = profile.Pages[0].Slots.Single();
+        Assert.Equal(original.Label, promoted.Label);
+        Assert.Equal(original.Variants.Select(v => v.Label), promoted.Variants.Select(v => v.Label));
         for (var index = 0; index < 2; index++)
-            Assert.Equal(await Bytes(source, original.Variants[index].Asset), await Bytes(target, imported.Variants[index].Asset));
+            Assert.Equal(await Bytes(source, original.Variants[index].Asset), await Bytes(target, promoted.Variants[index].Asset));
+    }
+
+    private static async Task<ImportCandidate> Staged(JsonProfileStore target, string package)
+    {
+        using var stage = await target.StageProfile8ImportAsync(package,
+            (_, _) => Task.FromResult(ImmutableArray<ImportDiagnostic>.Empty));
+        Assert.True(stage.Write.Success && stage.Write.Candidate is not null, stage.Write.Outcome + " " + stage.Write.Detail);
+        return stage.Write.Candidate;
+    }
+
+    private static async Task<ImportCandidate> Intended(JsonProfileStore target, ImportCandidate candidate)
+    {
+        var intent = await target.SaveProfile8ImportCandidateAsync(candidate with
+        {
+            Revision = candidate.Revision + 1, Phase = ImportCandidatePhase.Pending
+        }, candidate.Revision);
+        Assert.True(intent.Success && intent.Candidate is not null, intent.Outcome + " " + intent.Detail);
+        return intent.Candidate;
+    }
+
+    [Fact]
+    public async Task Promotion_registers_nothing_for_a_candidate_without_promotion_intent_or_with_changed_audio()
+    {
+        var source = Store();
+        var package = await ExportedPackage(source, await SavedTwoAssetProfile(source), "drums.cvo");
+        var data = Path.Combine(root, "other");
+        var target = Store(data);
+
+        var ready = await Staged(target, package);
+        var refused = await target.PromoteImportCandidate8Async(ready, NoNames, _ => true);
+        Assert.Equal(CommitOutcome.NoChange, refused.Outcome);
+
+        var intended = await Intended(target, ready);
+        var declined = await target.PromoteImportCandidate8Async(intended, NoNames, _ => false);
+        Assert.False(declined.Success);
+
+        var changed = await Intended(target, await Staged(target, package));
+        var staged = Directory.EnumerateFiles(Path.Combine(data, "imports", changed.Id.ToString("N"), "audio")).First();
+        var bytes = await File.ReadAllBytesAsync(staged);
+        bytes[^1] ^= 0x55;
+        await File.WriteAllBytesAsync(staged, bytes);
+        var failed = await target.PromoteImportCandidate8Async(changed, NoNames, _ => true);
+        Assert.Equal(CommitOutcome.Failed, failed.Outcome);
+
+        foreach (var candidate in new[] { ready, changed })
+            Assert.NotEqual(LoadStatus.Loaded, (await Store(data).LoadProfile8Async(candidate.Profile.Id)).Status);
     }
 
     [Fact]
@@ -186,28 +235,4 @@ public sealed class ProfileStoreTests : IDisposable
         Assert.Equal(Profile8MigrationStatus.Current, (await Store().InspectRegisteredProfile8MigrationAsync(created.Content.Id)).Status);
     }
 
-    private sealed class SilentOutput : NorreVio.Audio.IPcmConsumer
-    {
-        public Task ConsumeAsync(NorreVio.Audio.ControlledPlayback playback, CancellationToken cancellation) => Task.CompletedTask;
-    }
-
-    [Fact]
-    public async Task The_portability_service_imports_an_exported_cvo_into_a_new_registered_profile()
-    {
-        var source = Store();
-        var saved = await SavedTwoAssetProfile(source);
-        var package = Path.Combine(root, "service.cvo");
-        Assert.True((await source.ExportAsync(saved, package, false, () => true)).Success);
-
-        var data = Path.Combine(root, "service");
-        var target = Store(data);
-        var audio = new NorreVio.Audio.AudioService(new NorreVio.Audio.WaveAssetDecoder(data, target), new SilentOutput(), null, null);
-        var service = new NorreVio.Core.Application.Profile8PortabilityService(target, target, audio, () => ApplicationSettings.Empty);
-        var imported = await service.ImportAsync(package, NoNames, _ => true);
-        Assert.True(imported.Outcome == CommitOutcome.Committed && imported.Profile is not null, imported.Outcome + " " + imported.Detail
-            + string.Join("; ", imported.Diagnostics.IsDefault ? [] : imported.Diagnostics.Select(d => d.Code + " " + d.Detail)));
-        var loaded = await Store(data).LoadProfile8Async(imported.Profile.Content.Id);
-        Assert.Equal(LoadStatus.Loaded, loaded.Status);
-        Assert.Equal(2, loaded.Document!.Content.Pages[0].Slots.Single().Variants.Length);
-    }
 }
