@@ -15,8 +15,8 @@ public sealed partial class JsonProfileStore
         Guid id,
         CancellationToken cancellation = default) {
         var evidence = await ReadProfile7ApplicationEvidenceAsync(id, cancellation).ConfigureAwait(false);
-        if (evidence.Status == RestorationProfileStatus.Usable && evidence.Profile is not null)
-            return new DocumentLoad<Profile7Document>(LoadStatus.Available,
+        if (evidence.Status == RestorationProfileStatus.Loaded && evidence.Profile is not null)
+            return new DocumentLoad<Profile7Document>(LoadStatus.Loaded,
                 evidence.Profile, null);
         var status = evidence.Status switch {
             RestorationProfileStatus.Missing => LoadStatus.Missing,
@@ -38,7 +38,7 @@ public sealed partial class JsonProfileStore
             RestorationProfileStatus.Missing, null, null, null, null, null, null);
         var result = await InspectRegisteredProfile7MigrationAsync(id, cancellation).ConfigureAwait(false);
         if (result.Success && result.Document is not null)
-            return new Profile7ApplicationEvidence(RestorationProfileStatus.Usable, result.Document,
+            return new Profile7ApplicationEvidence(RestorationProfileStatus.Loaded, result.Document,
                 result.DurableSha256, 7, result.Document.Content.Revision, null, result.CleanupWarning)
                 { Summary = Summarize(result.Document.Content, 7) };
 

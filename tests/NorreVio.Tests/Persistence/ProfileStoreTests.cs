@@ -235,4 +235,24 @@ public sealed class ProfileStoreTests : IDisposable
         Assert.Equal(Profile8MigrationStatus.Current, (await Store().InspectRegisteredProfile8MigrationAsync(created.Content.Id)).Status);
     }
 
+
+    [Fact]
+    public async Task Writes_against_stale_durable_evidence_are_refused_and_leave_the_profile_as_it_was()
+    {
+        var data = Path.Combine(root, "data");
+        var store8 = Store();
+        var saved = await SavedTwoAssetProfile(store8);
+        var stale = Convert.ToHexString(SHA256.HashData(Profile8Codec.Encode(saved with { Content = saved.Content with { Revision = 1 } })));
+        var renamed = saved with { Content = saved.Content with { Revision = 3, Name = "Renamed" } };
+        var save = await store8.SaveProfile8Async(renamed, stale);
+        Assert.NotEqual(CommitOutcome.Committed, save.Outcome);
+        Assert.Equal("Drums", (await Store().LoadProfile8Async(saved.Content.Id)).Document!.Content.Name);
+
+        var store7 = new JsonProfileStore(data, null!, enableProfile7Application: true);
+        var created = Profile7Document.Create(Guid.NewGuid(), Guid.NewGuid(), "Voices");
+        Assert.Equal(CommitOutcome.Committed, (await store7.CreateProfile7Async(created)).Outcome);
+        var migration = await Store().LoadRegisteredProfile8ForMigrationAsync(created.Content.Id, new string('0', 64));
+        Assert.Equal(Profile8MigrationStatus.Conflicted, migration.Status);
+        Assert.Equal(LoadStatus.Loaded, (await new JsonProfileStore(data, null!, enableProfile7Application: true).LoadProfile7Async(created.Content.Id)).Status);
+    }
 }
