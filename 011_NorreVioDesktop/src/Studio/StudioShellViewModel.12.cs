@@ -10,19 +10,9 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using NorreVio.App.Application.Control;
-using NorreVio.App.Application.Designing;
-using NorreVio.App.Application.FirstRun;
-using NorreVio.App.Application.Profiles;
 using NorreVio.Core.Application;
-using NorreVio.Core.Application.Diagnostics;
-using NorreVio.Core.Application.Persistence;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Rendering;
-using NorreVio.Core.Runtime;
-using NorreVio.Application.Cover;
-using ProfileCoverResult = NorreVio.Core.Contracts.ProfileCoverResult;
 using NorreVio.MicrophoneIntegration;
 namespace NorreVio.Desktop.Studio;
 
@@ -30,6 +20,8 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
 {
     private sealed partial class abb
     {
+        public StudioShellViewModel ggs;
+        public long sequence;
         internal async Task ObserveDevicesAsync()
         {
             ggs.DeviceObservationDetails = null;

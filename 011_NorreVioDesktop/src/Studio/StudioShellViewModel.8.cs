@@ -2,15 +2,12 @@ using System.Collections.Immutable;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows;
-using NorreVio.Audio.File;
-using NorreVio.Audio.Selection;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using NorreVio.Desktop.Studio;
 using NorreVio.Input;
 using NorreVio.Localization;
-using NorreVio.Persistence.Assets;
 
 namespace NorreVio.Desktop.Studio;
 
@@ -323,7 +320,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             return null;
         }
         var state = session.GetProfileState(source.Collection.ProfileId);
-        if (state.Validation is not { Validation: not ValidationStatus.Blocked }
+        if (state.Validation is not { Validation: not ProfileValidationStatus.Invalid }
             || state.Effective?.Content.Revision != source.WorkingRevision)
         {
             return null;
@@ -395,7 +392,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             return null;
         }
         var state = session.GetProfileState(collection.ProfileId);
-        if (state.Validation is not { Validation: not ValidationStatus.Blocked }
+        if (state.Validation is not { Validation: not ProfileValidationStatus.Invalid }
             || state.Effective?.Content.Revision != context.WorkingRevision)
         {
             return null;
@@ -467,7 +464,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             return;
         }
         reportingDiscovery ??= DiscoverReportingAsync();
-        reportingUnread ??= ObserveReportingUnreadAsync();
+        reportingUnread ??= PeriodicallyRefreshReportingUnreadAsync();
     }
 
     internal async Task RefreshReportingUnreadAsync()
