@@ -101,7 +101,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (!importCandidates.TryGetValue(id, out StoredImportCandidate? record) ||
                 (record.AudioRetired &&
                  (record.FormatVersion is not (3 or 4 or 5) || record.CoverRetired)) ||
-                record.Phase is not ImportCandidatePhase.Failed and not ImportCandidatePhase.Discarded)
+                record.Phase is not ImportCandidatePhase.Failed and not ImportCandidatePhase.Discarded and not ImportCandidatePhase.ProfileRetired)
                 return;
             if (!candidateCleanupQueued.Add(id))
             {

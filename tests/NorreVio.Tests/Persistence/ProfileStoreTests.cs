@@ -255,4 +255,22 @@ public sealed class ProfileStoreTests : IDisposable
         Assert.Equal(Profile8MigrationStatus.Conflicted, migration.Status);
         Assert.Equal(LoadStatus.Loaded, (await new JsonProfileStore(data, null!, enableProfile7Application: true).LoadProfile7Async(created.Content.Id)).Status);
     }
+
+    [Fact]
+    public async Task An_abandoned_candidate_leaves_the_catalog_and_its_staged_audio_is_removed()
+    {
+        var source = Store();
+        var package = await ExportedPackage(source, await SavedTwoAssetProfile(source), "drums.cvo");
+        var data = Path.Combine(root, "other");
+        var target = Store(data);
+        var candidate = await Staged(target, package);
+
+        var abandon = await target.AbandonImportCandidateAsync(candidate.Id, candidate.Revision);
+        Assert.True(abandon.Outcome == CommitOutcome.Committed, abandon.Outcome + " " + abandon.Detail);
+        await target.JoinAssetWorkAsync();
+
+        var catalog = await Store(data).DiscoverImportCandidatesAsync();
+        Assert.DoesNotContain(catalog.Candidates, c => c.Id == candidate.Id);
+        Assert.False(Directory.Exists(Path.Combine(data, "imports", candidate.Id.ToString("N"))));
+    }
 }
