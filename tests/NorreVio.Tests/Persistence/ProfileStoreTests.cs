@@ -58,6 +58,9 @@ public sealed class ProfileStoreTests : IDisposable
         var saved = await SavedTwoAssetProfile(store);
 
         var reopened = Store();
+        var catalog = await reopened.DiscoverAsync();
+        Assert.True(catalog.Error is null, catalog.Error);
+        Assert.Contains(catalog.Entries, entry => entry.ProfileId == saved.Content.Id);
         var load = await reopened.LoadProfile8Async(saved.Content.Id);
         Assert.Equal(LoadStatus.Loaded, load.Status);
         var slot = Assert.Single(load.Document!.Content.Pages[0].Slots);
