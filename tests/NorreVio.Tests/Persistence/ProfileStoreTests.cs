@@ -116,8 +116,9 @@ public sealed class ProfileStoreTests : IDisposable
         var imported = await service.ImportAsync(package, NoNames, _ => true);
         Assert.True(imported.Outcome == CommitOutcome.Committed && imported.Profile is not null, imported.Outcome + " " + imported.Detail);
 
-        var loaded = await Store(data).LoadProfile8Async(imported.Profile.Content.Id);
+        var loaded = await target.LoadProfile8Async(imported.Profile.Content.Id);
         Assert.Equal(LoadStatus.Loaded, loaded.Status);
+        Assert.Equal(LoadStatus.Loaded, (await Store(data).LoadProfile8Async(imported.Profile.Content.Id)).Status);
         var profile = loaded.Document!.Content;
         Assert.NotEqual(saved.Content.Id, profile.Id);
         Assert.Equal(saved.Content.Name, profile.Name);
