@@ -41,7 +41,7 @@ public sealed class EngineHostTests : IDisposable
     [Fact]
     public async Task Integrated_endpoint_carries_the_processing_object_and_receives_the_played_pcm()
     {
-        await host.Reconciliation;
+        await engine.Bootstrap;
         Assert.Equal([Microphone, Line], engine.GetEndpoints().Select(e => e.Endpoint));
 
         var result = Integrate(Microphone);
@@ -61,7 +61,7 @@ public sealed class EngineHostTests : IDisposable
     [Fact]
     public async Task Pcm_reaches_no_endpoint_that_is_not_integrated_or_has_use_off()
     {
-        await host.Reconciliation;
+        await engine.Bootstrap;
         Assert.True(Integrate(Microphone).Usable);
         await engine.ReconcileAsync(Microphone);
         engine.SetUse(Microphone, false);
@@ -75,7 +75,7 @@ public sealed class EngineHostTests : IDisposable
     [Fact]
     public async Task Remove_restores_the_endpoint_and_forget_releases_one_whose_device_is_gone()
     {
-        await host.Reconciliation;
+        await engine.Bootstrap;
         Assert.True(Integrate(Microphone).Usable);
         await engine.ReconcileAsync(Microphone);
         var removed = engine.ExecuteReviewedAction(engine.PrepareRemove(Microphone), Path.Combine(directory, "evidence", "remove"));
