@@ -36,7 +36,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     {
         var reason = recordingObservation is null ? WorkspaceText.T("Recording.SelectSlot") : recordingAvailability is null ? WorkspaceText.T("Recording.CheckingInput") : recordingAvailability.Available ? WorkspaceText.T("Recording.ReadyInspection") : WorkspaceText.T("Recording.UnavailableInspection");
         var recording = model.Recording; var displayed = recording is { OperationId: var operation } && operation == detailRecordingOperation && recording.Target == slotTarget && recording.Processing == this.displayed?.Processing && detailRecordingSelection == selectionGeneration ? recording : null;
-        Loc.BindValue(recordingStatus, TextBlock.TextProperty, displayed is { Stage: RecordingStage.Completed, VariantId: var saved } && saved == variantId ? WorkspaceText.T("Recording.CompletedStatus", SavePresentation()) : displayed is { Stage: RecordingStage.Rejected } ? WorkspaceText.T("Recording.RejectedStatus") : displayed is { Stage: RecordingStage.Cancelled } ? WorkspaceText.T("Recording.CancelledStatus") : model.Recording?.IsActive == true ? WorkspaceText.T("Recording.ActiveStatus") : (object)"");
+        Loc.BindValue(recordingStatus, TextBlock.TextProperty, displayed is { Stage: RecordingStage.Published, VariantId: var saved } && saved == variantId ? WorkspaceText.T("Recording.CompletedStatus", SavePresentation()) : displayed is { Stage: RecordingStage.Rejected } ? WorkspaceText.T("Recording.RejectedStatus") : displayed is { Stage: RecordingStage.Cancelled } ? WorkspaceText.T("Recording.CancelledStatus") : model.Recording?.IsActive == true ? WorkspaceText.T("Recording.ActiveStatus") : (object)"");
         recordingInspectionIssue.PresentLocalized("RecordingAvailability", recordingAvailability is { Available: false } && recordingObservation is not null ? WorkspaceText.T("Recording.UnavailableTitle") : null, recordingAvailability is { Available: false } && recordingObservation is not null ? WorkspaceText.T("Recording.AvailabilityResolution", reason) : null);
     }
 
@@ -50,7 +50,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         {
             if (!float.TryParse(edit.Value, NumberStyles.Float, NumberDraftCulture(box), out var number) || !float.IsFinite(number)) { Reject(id, box, IssueCopy.Text("Workspace.Number.Invalid", "Enter a finite number. The last valid value is preserved.", NumberDraftCulture(box).NumberFormat.NumberDecimalSeparator)); return; }
             number = StudioNumberText.Round(number);
-            var field = id switch { "ProfilePitch" => WorkspaceNumberField.Pitch, "ProfileSpeed" => WorkspaceNumberField.Speed, "SlotGain" => WorkspaceNumberField.SlotGain, _ => WorkspaceNumberField.VariantGain };
+            var field = id switch { "ProfilePitch" => WorkspaceNumberField.PitchSemitones, "ProfileSpeed" => WorkspaceNumberField.Speed, "SlotGain" => WorkspaceNumberField.SlotGain, _ => WorkspaceNumberField.VariantGain };
             LastAction = SubmitEditor(context, id, box, session => session.SetWorkspaceNumber(context, field, number));
         }
         else
@@ -82,16 +82,16 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         {
             var invalidNumber = id is "ProfilePitch" or "ProfileSpeed" or "SlotGain" or "VariantGain" && (id != "VariantGain" || !string.IsNullOrWhiteSpace(box.Text)) && (!float.TryParse(box.Text, System.Globalization.NumberStyles.Float, NumberDraftCulture(box), out var probe) || !float.IsFinite(probe));
             if (box.HasUncommittedDraft && (box.RejectedDraftError is not null || invalidNumber)) model.ReportDraftLoss();
-            box.Project(projectedValues.GetValueOrDefault(box, ""));
+            box.Project(projectedValues.GetValueOrDefault(box, ""), projectedTargets.GetValueOrDefault(box)!);
         }
         projectedTargets.Clear(); draftAdmissions.Clear(); projectedSemanticValues.Clear(); projectedNumberCultures.Clear(); numberDraftCultures.Clear();
     }
 
-    private void Run(Func<WorkspaceAuthoringContext, Func<ApplicationSession, WorkspaceAuthoringResult>> action, bool profileOnly = false, string operation = "Edit", Action<WorkspaceAuthoringResult>? completed = null, bool pageOnly = false, bool slotOnly = false) { var context = profileOnly ? model.CaptureAuthoringContext() : ContextFor(Target(pageOnly, slotOnly)); if (context is null) return; var generation = selectionGeneration; LastAction = model.ExecuteAuthoringAsync(context, action(context), operation, result => { if (generation == selectionGeneration && model.IsAuthoringContextVisible(context) && completed is not null) completed(result); if (generation == selectionGeneration && !profileOnly && (!model.IsAuthoringContextVisible(context) || ContextFor(Target(pageOnly, slotOnly)) != context)) AnnounceReorder(WorkspaceText.T("Studio.Notice.RequestObsolete")); }); }
+    private void Run(Func<WorkspaceAuthoringContext, Func<ApplicationSession, WorkspaceAuthoringResult>> action, bool profileOnly = false, string operation = "Edit", Action<WorkspaceAuthoringResult>? completed = null, bool pageOnly = false, bool slotOnly = false) { var context = profileOnly ? model.CaptureAuthoringContext() : ContextFor(Target(pageOnly, slotOnly)); if (context is null) return; var generation = selectionGeneration; LastAction = new AuthoringExecution { view = this, context = context, action = action, operation = operation, generation = generation, completed = result => { if (generation == selectionGeneration && model.IsAuthoringContextVisible(context) && completed is not null) completed(result); if (generation == selectionGeneration && !profileOnly && (!model.IsAuthoringContextVisible(context) || ContextFor(Target(pageOnly, slotOnly)) != context)) AnnounceReorder(WorkspaceText.T("Studio.Notice.RequestObsolete")); } }.RunAsync(); }
     private void RunAsync(Func<WorkspaceAuthoringContext, Func<ApplicationSession, Task<WorkspaceAuthoringResult>>> action, string operation, bool slotOnly = false) { if (ContextFor(Target(false, slotOnly)) is not { } context) return; LastAction = model.ExecuteAuthoringAsync(context, action(context), operation); }
     private void PolicyChanged(object sender, SelectionChangedEventArgs e) { if (!rebinding && policyBox.SelectedValue is PlaybackPolicy value) Run(context => session => session.SetWorkspacePlaybackPolicy(context, value), true, "Playback policy"); }
-    private void ModeChanged(object sender, SelectionChangedEventArgs e) { if (!rebinding && modeBox.SelectedValue is SelectionMode value) Run(context => session => session.SetWorkspaceSelectionMode(context, value), false, "Selection mode", null, false, true); }
-    private void GainModeChanged(object sender, SelectionChangedEventArgs e) { if (rebinding || SelectedVariant is not { } variant || SelectedSlot is not { } slot || gainModeBox.SelectedIndex < 0) return; var value = gainModeBox.SelectedIndex == 0 ? null : (float?)variant.Settings.Gain ?? slot.Defaults.Gain; if (value == variant.Settings.Gain) return; Run(context => session => session.SetWorkspaceNumber(context, WorkspaceNumberField.VariantGain, value), false, "Variant Gain mode", _ => editors["VariantGain"].DiscardDraft()); ProjectFields(); }
+    private void ModeChanged(object sender, SelectionChangedEventArgs e) { if (!rebinding && modeBox.SelectedValue is NorreVio.Core.Domain.SelectionMode value) Run(context => session => session.SetWorkspaceSelectionMode(context, value), false, "Selection mode", null, false, true); }
+    private void GainModeChanged(object sender, SelectionChangedEventArgs e) { if (rebinding || SelectedVariant is not { } variant || SelectedSlot is not { } slot || gainModeBox.SelectedIndex < 0) return; var value = gainModeBox.SelectedIndex == 0 ? null : (float?)(variant.Settings.Gain ?? slot.Defaults.Gain); if (value == variant.Settings.Gain) return; Run(context => session => session.SetWorkspaceNumber(context, WorkspaceNumberField.VariantGain, value), false, "Variant Gain mode", _ => editors["VariantGain"].DiscardDraft()); ProjectFields(); }
 
     private void AddWav(bool replace)
     {
@@ -133,7 +133,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     }
 
     private bool PreviewInGameplay() => model.WorkspacePresentation.State == StudioProfileState.Gameplay;
-    private bool PreviewStartAllowed() => SelectedVariant is not null && !PreviewInGameplay() && !model.IsProfileTransitionPending && model.Workspace is { } workspace && (!workspace.IsReadOnly || workspace.Access is ProfileWorkspaceAccess.ReadOnly or ProfileWorkspaceAccess.PendingRemoval or ProfileWorkspaceAccess.TicketMissing);
+    private bool PreviewStartAllowed() => SelectedVariant is not null && !PreviewInGameplay() && !model.IsProfileTransitionPending && model.Workspace is { } workspace && (!workspace.IsReadOnly || workspace.Access is ProfileWorkspaceAccess.ReadOnly6 or ProfileWorkspaceAccess.ReadOnly7 or ProfileWorkspaceAccess.ReadOnly8);
     private void RefreshSourceRecheck()
     {
         var health = SelectedVariant is { } variant && displayed is { } profile ? model.Projection?.Health.GetValueOrDefault((profile.Id, variant.Id)) : null;

@@ -1,12 +1,6 @@
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Domain.ConfigurationValidation;
-using NorreVio.Core.Ports;
-using NorreVio.Desktop.Accessibility;
-using NorreVio.Desktop.Input;
-using NorreVio.Desktop.Interop;
-using NorreVio.Desktop.Visual;
-using NorreVio.Desktop.Visuals;
+using static NorreVio.Core.Domain.ConfigurationValidation;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 using Microsoft.Win32;
@@ -19,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
-using OverlayPreview = NorreVio.Desktop.Visuals.CompactOverlayPreview;
 namespace NorreVio.Desktop.Studio;
 
 /// <summary>Embedded configuration authoring surface.</summary>
@@ -29,7 +22,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     {
         behaviorProfileId = model.Workspace?.ProfileId;
         var publication = model.BehaviorPublication;
-        var behaviorAvailable = model.Workspace is { Access: ProfileWorkspaceAccess.Editable, IsReadOnly: false } && publication is not null;
+        var behaviorAvailable = model.Workspace is { Access: ProfileWorkspaceAccess.EditCapable8, IsReadOnly: false } && publication is not null;
         var tacticalEditable = publication?.Working.Visibility is OverlayVisibility.OnDemand;
         visibilityChoice.IsEnabled = timeoutSeconds.IsEnabled = behaviorAvailable;
         tacticalPreference.IsEnabled = behaviorAvailable && tacticalEditable;
@@ -50,7 +43,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         {
             timeoutSeconds.Text = timeoutProjection;
         }
-        ProjectCompanionSlider(nameof(OnDemandTimeoutSlider), publication?.Working.OnDemandTimeoutMilliseconds is { } timeoutMilliseconds
+        ProjectCompanionSlider("OnDemandTimeoutSlider", publication?.Working.OnDemandTimeoutMilliseconds is { } timeoutMilliseconds
             ? timeoutMilliseconds / 1000d
             : null, behaviorAvailable);
         object timeoutErrorText = timeout?.Error is null || behaviorId is not { } activeId ? "" : model.TimeoutErrorDisplay(activeId);
@@ -88,13 +81,14 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         presentedGlobalBindings = model.SettingsSnapshot.Bindings;
         var conflicts = presentedBindingResult?.Issues.Where(static i => i.BindingConflict is not null)
             .Select(static i => i.BindingConflict!).ToArray() ?? [];
-        var assignments = conflicts.SelectMany(static c => new[] { c.Incumbent, c.Candidate })
+        var match = new sf { cell = cell, issue = issue, profile = displayed!, emp = this };
+        var assignments = conflicts.SelectMany(static c => new[] { c.Assignment, c.Other })
             .Where(RepresentsSameBindingAction).Distinct().ToArray();
         var attempted = new BindingKeyText(issue.AttemptedBinding);
         var localizedTitle = assignments.Length == 0
             ? WorkspaceText.T("Binding.RefusedTitle")
             : WorkspaceText.T("Binding.ConflictTitle", attempted);
-        LocalizedMessage localizedBody = assignments.Length == 0 || displayed is not { } profile
+        object localizedBody = assignments.Length == 0 || displayed is not { } profile
             ? BindingIssueExplanation(issue)
             : WorkspaceText.T("Binding.ConflictDetail", attempted,
                 new BindingTextParts("; ", assignments.Select(BindingLocationDescription).ToArray()));
@@ -142,7 +136,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             BindingFeedback.IsOpen = false;
             if (GetBindingPresentation(issue)?.Cell is { } currentCell
                 && currentCell.Parent is not null
-                && currentCell.EditableName.IsEnabled
+                && currentCell.KeyButton.IsEnabled
                 && IsVisible && FocusManager.GetFocusScope(currentCell) is not null)
             {
                 StartBindingCapture(currentCell);
@@ -170,9 +164,17 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         };
         BindingFeedback.Child = border;
         BindingFeedback.PlacementTarget = cell.Key;
-        Loc.BindLanguage(border, syncImmediately: true);
+        Loc.BindLanguage(border);
         BindingFeedback.IsOpen = IsLoaded && cell.Key.IsLoaded;
         keep.Focus();
+
+        bool RepresentsSameBindingAction(BindingAssignment assignment) =>
+            !match.MatchesRow(assignment) && match.IsAttemptedBinding(assignment);
+        object BindingLocationDescription(BindingAssignment assignment) => match.OwnerDisplay(assignment);
+        FrameworkElement? BindingActionTarget(BindingConflict conflict) => match.OtherAssignment(conflict) is { } other
+            ? inlineBindings.Values.FirstOrDefault(binding =>
+                new sf { cell = binding, issue = issue, profile = match.profile, emp = this }.MatchesRow(other))?.Key
+            : null;
     }
     private void InitializeCollections()
     {
@@ -222,7 +224,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         {
             ShowDeck(1, Independent);
         }
-        ShowBindingTabFor(WorkspaceBindingField.TransferTarget);
+        ShowBindingTabFor(WorkspaceBindingField.IndependentSlot);
     }
     private ReorderIntent? CaptureSelectedSlotMove()
     {
@@ -237,13 +239,13 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             return;
         }
         var menu = new ContextMenu();
-        Loc.BindLanguage(menu, syncImmediately: true);
+        Loc.BindLanguage(menu);
         foreach (var (title, destination, existing) in new[]
         {
             (WorkspaceText.T("Transfer.IndependentDestination"),
-                new ReorderCollection(profile.Id, ReorderCollectionKind.Independent, null), profile.IndependentSlots.Select(static slot => (SlotDocument)slot).ToArray()),
-        }.Concat(profile.Pages.Select(page => (WorkspaceText.T("Transfer.SkillDestination", WorkspaceText.Name(page.Label)),
-            new ReorderCollection(profile.Id, ReorderCollectionKind.Page, page.Id), page.Slots.Cast<SlotDocument>().ToArray()))).Where(static row => row.Item3.Length >= 0))
+                new ReorderCollection(profile.Id, ReorderCollectionKind.IndependentSlots, null), profile.IndependentSlots.Select(static slot => slot.Slot).ToArray()),
+        }.Concat(profile.Pages.Select(page => (WorkspaceText.T("Transfer.SkillDestination", WorkspaceText.Name(page.Name)),
+            new ReorderCollection(profile.Id, ReorderCollectionKind.PageSlots, page.Id), page.Slots.Cast<SlotDocument>().ToArray()))).Where(static row => row.Item3.Length >= 0))
         {
             var group = new MenuItem { HeaderTemplate = Loc.DirectionalTextTemplate };
             Loc.BindValue(group, HeaderedItemsControl.HeaderProperty, title);
@@ -272,7 +274,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     }
     private SlotTransferIntent? IndependentDropIntent(DragEventArgs e) =>
         displayed is { } profile && StudioCollectionReorder.TryGetOwnedSlotDrag(e, this, out var source)
-            ? model.CaptureSlotTransfer(source, new ReorderCollection(profile.Id, ReorderCollectionKind.Independent, null), new ReorderDestination.AtEnd()) : null;
+            ? model.CaptureSlotTransfer(source, new ReorderCollection(profile.Id, ReorderCollectionKind.IndependentSlots, null), new ReorderDestination.AtEnd()) : null;
     private void CollectionOver(object sender, DragEventArgs e)
     {
         if (StudioCollectionReorder.IsVariantDrag(e))
@@ -281,7 +283,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             e.Effects = DragDropEffects.None;
             if (StudioCollectionReorder.TryGetOwnedVariantDrag(e, this))
             {
-                ShowTransferCollection();
+                ShowTransferCollection(null, variants: true);
                 AnnounceReorder(WorkspaceText.T("Move.Transfer.VariantsChooseSlot"));
             }
             return;
@@ -292,7 +294,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         }
         e.Handled = true;
         e.Effects = DragDropEffects.None;
-        if (StudioCollectionReorder.TryGetOwnedSlotDrag(e, this, out var source) && source.Collection.Kind is ReorderCollectionKind.Independent)
+        if (StudioCollectionReorder.TryGetOwnedSlotDrag(e, this, out var source) && source.Collection.Kind is ReorderCollectionKind.IndependentSlots)
         {
             QueueOriginCollectionReturn(IndependentCollection);
             return;
@@ -303,7 +305,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             AnnounceReorder(WorkspaceText.T("Transfer.Refused"));
             return;
         }
-        ShowTransferCollection(allowCollectionDrop: false);
+        ShowTransferCollection(null);
         e.Effects = DragDropEffects.Move;
         AnnounceReorder(WorkspaceText.T("Transfer.DropIndependent"));
     }

@@ -21,9 +21,6 @@ using System.Windows.Threading;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Validation;
-using NorreVio.Desktop.Windows;
-using NorreVio.Input.Contracts;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 using NorreVio.Persistence;
@@ -159,6 +156,17 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             }
         }
         return Hit(VariantPane) && slotTarget is { } saved ? Target(VariantPane, saved) : null;
+
+        bool Hit(FrameworkElement element)
+        {
+            if (!element.IsVisible) return false;
+            var point = e.GetPosition(element);
+            return point.X >= 0 && point.Y >= 0 && point.X < element.ActualWidth && point.Y < element.ActualHeight;
+        }
+
+        (FrameworkElement Panel, WorkspaceAuthoringContext Context, string Label)? Target(FrameworkElement panel, SlotTarget slot) =>
+            model.CaptureAuthoringContext(slot.Location is PageLocalLocation local ? local.PageId : null, slot) is { } context
+                ? (panel, context, SlotOwnership.FindSlot(displayed, slot)?.Label ?? "") : null;
     }
 
     private void FileOver(object sender, DragEventArgs e)
@@ -225,32 +233,29 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         }
         var sources = files.ToArray();
         e.Effects = DragDropEffects.Copy;
-        LastAction = ImportWavsAsync(
-            target.Panel,
-            sources,
-            clear: (Keyboard.Modifiers & ModifierKeys.Control) != 0,
-            target.Context);
+        fileDropTarget = (target.Context, target.Label);
+        LastAction = ImportVariants(sources);
     }
 
     private static object BindingOwnerText(BindingRow row) => row.Kind switch
     {
-        WorkspaceBindingField.OverlayTimeout => WorkspaceText.T("Binding.Position", row.Position),
-        WorkspaceBindingField.PageVoice => WorkspaceText.Name(row.OwnerLabel),
-        WorkspaceBindingField.HoldToOpen => WorkspaceText.T("Binding.HoldToOpen"),
-        WorkspaceBindingField.TacticalNextPage => WorkspaceText.T("Binding.NextPage"),
+        WorkspaceBindingField.Position => WorkspaceText.T("Binding.Position", row.Position),
+        WorkspaceBindingField.IndependentSlot => WorkspaceText.Name(row.OwnerLabel),
+        WorkspaceBindingField.TacticalHold => WorkspaceText.T("Binding.HoldToOpen"),
+        WorkspaceBindingField.TacticalNavigation => WorkspaceText.T("Binding.NextPage"),
         WorkspaceBindingField.HideOverlay => WorkspaceText.T("Binding.HideOverlay"),
         _ => WorkspaceText.T("Binding.ConventionalNextPage"),
     };
 
     private object BindingExactText(BindingRow row)
     {
-        var key = new BindingKeyText(row.PhysicalBinding, drilldown: true);
+        var key = new BindingKeyText(row.PhysicalBinding, Exact: true);
         return row.Kind switch
         {
-            WorkspaceBindingField.HoldToOpen => WorkspaceText.T("Binding.HoldHint", key),
-            WorkspaceBindingField.TacticalNextPage => WorkspaceText.T("Binding.TacticalNextHint", key),
+            WorkspaceBindingField.TacticalHold => WorkspaceText.T("Binding.HoldHint", key),
+            WorkspaceBindingField.TacticalNavigation => WorkspaceText.T("Binding.TacticalNextHint", key),
             WorkspaceBindingField.HideOverlay => WorkspaceText.Join(" ", key, WorkspaceText.T("Binding.HideOverlayHelp")),
-            WorkspaceBindingField.OverlayTimeout when displayed is { } profile => new BindingTextParts("\n", [
+            WorkspaceBindingField.Position when displayed is { } profile => new BindingTextParts("\n", [
                 key,
                 .. profile.Pages.Select(page => WorkspaceText.T(
                 "Binding.PageSlot",
@@ -320,10 +325,10 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     private FrameworkElement CreateInlineBindingRow(BindingRow row)
     {
         var grid = new Grid();
-        var position = row.Kind == WorkspaceBindingField.OverlayTimeout;
-        var stacked = row.Kind is WorkspaceBindingField.ConventionalNextPage
-            or WorkspaceBindingField.HoldToOpen
-            or WorkspaceBindingField.TacticalNextPage
+        var position = row.Kind == WorkspaceBindingField.Position;
+        var stacked = row.Kind is WorkspaceBindingField.PageNavigation
+            or WorkspaceBindingField.TacticalHold
+            or WorkspaceBindingField.TacticalNavigation
             or WorkspaceBindingField.HideOverlay;
         if (stacked)
         {
@@ -338,8 +343,8 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var exact = BindingExactText(row);
         object owner = position
             ? row.Position.ToString()
-            : row.Kind == WorkspaceBindingField.PageVoice ? row.OwnerLabel : BindingOwnerText(row);
-        Cell(owner, 0, row.Kind == WorkspaceBindingField.PageVoice);
+            : row.Kind == WorkspaceBindingField.IndependentSlot ? row.OwnerLabel : BindingOwnerText(row);
+        Cell(owner, 0, row.Kind == WorkspaceBindingField.IndependentSlot);
         var extraColumn = 1;
         if (position)
         {
@@ -354,11 +359,12 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             () => CommittedBindingValue(row),
             () => CommitBinding(row),
             () => CancelKeyCapture(row),
-            () => Keyboard.FocusedElement == row.Field) { Margin = new(0, 2, 0, 2) };
+            () => Keyboard.FocusedElement == inlineBindings.GetValueOrDefault(row.Identity)?.Key) { Margin = new(0, 2, 0, 2) };
         Grid.SetColumn(field, stacked ? 0 : extraColumn);
         Grid.SetRow(field, stacked ? 1 : 0);
         grid.Children.Add(field);
         var key = field.KeyButton;
+        field.ClearButton.Click += (_, _) => { SelectBindingRow(row); ClearSelectedBinding(); };
         Loc.BindDirectionalToolTip(key, exact);
         var cell = new InlineBinding(row, grid, field);
         inlineBindings[row.Identity] = cell;
@@ -366,6 +372,20 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         grid.Unloaded += OnInlineBindingUnloaded;
         RefreshInlineBinding(cell);
         return grid;
+
+        void Cell(object value, int column, bool authored = false)
+        {
+            var text = new TextBlock { TextWrapping = TextWrapping.NoWrap, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 5, 4, 3), VerticalAlignment = VerticalAlignment.Top };
+            if (authored) text.SetResourceReference(FrameworkElement.StyleProperty, "Studio.DataText");
+            text.BindValue(TextBlock.TextProperty, value);
+            text.BindDirectionalToolTip(new BindingTextParts("\n", [authored && value is string authoredText ? WorkspaceText.Name(authoredText) : value, exact]));
+            text.BindValue(AutomationProperties.NameProperty, value);
+            text.BindValue(AutomationProperties.HelpTextProperty, exact);
+            text.SetResourceReference(TextBlock.FontSizeProperty, "Studio.SmallSize");
+            Grid.SetColumn(text, column);
+            Grid.SetRow(text, 0);
+            grid.Children.Add(text);
+        }
     }
 
     private void RefreshInlineBindings()
@@ -393,14 +413,14 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var currentIssue = (currentIssues ?? model.WorkspaceCurrentIssues)
             .FirstOrDefault(issue => issue.Difficulty == StudioNotificationDifficulty.BindingConfirmation);
         var issue = selected && currentResult && result is { Accepted: false }
-            ? result.Issues.FirstOrDefault(candidate => cell.Row.MatchesIssueField(candidate.Issue.Field))
+            ? result.Issues.FirstOrDefault(candidate => MatchesBinding(candidate, cell.Row))
             : null;
         var problem = currentIssue is not null
             ? StudioIssuePresentation.For(currentIssue).Problem
             : issue is null ? null : BindingIssueExplanation(issue);
         var helpText = !selectedCapture
             ? problem ?? BindingExactText(cell.Row)
-            : WorkspaceText.T(cell.Row.Kind is WorkspaceBindingField.HoldToOpen ? "Binding.CaptureHold" : "Binding.CaptureCombination");
+            : WorkspaceText.T(cell.Row.Kind is WorkspaceBindingField.TacticalHold ? "Binding.CaptureHold" : "Binding.CaptureCombination");
         Loc.BindDirectionalToolTip(cell.Key, helpText);
         Loc.BindValue(cell.Key, AutomationProperties.HelpTextProperty, helpText);
         if (ReferenceEquals(BindingFeedback.PlacementTarget, cell.Key)
@@ -433,7 +453,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     private object SavePresentation()
     {
         var save = model.AuthoringState?.Save;
-        var summary = save?.State switch
+        object summary = save?.State switch
         {
             SaveState.Saved => WorkspaceText.T("Save.Saved"),
             SaveState.Pending => WorkspaceText.T("Save.Pending"),

@@ -11,8 +11,6 @@ namespace NorreVio.Desktop.Studio;
 
 public partial class ProfileWorkspaceView
 {
-    private (NorreVio.Core.Application.WorkspaceAuthoringContext Context, NorreVio.Core.Domain.AssetReference Source, long Generation)? trimDraft;
-    private bool trimSubmitting;
 
     private void BeginTrimDraft()
     {
@@ -25,8 +23,8 @@ public partial class ProfileWorkspaceView
     {
         var draft = trimDraft;
         trimDraft = null;
-        if (draft is not null && draft.Value.Generation == selectionGeneration
-            && draft.Value.Source == SelectedVariant?.Asset)
+        if (draft is not null && draft.Value.Selection == selectionGeneration
+            && draft.Value.Asset == SelectedVariant?.Asset)
             SubmitTrim(waveform!.Trim, draft.Value.Context);
         else
             ProjectWaveform();
@@ -44,7 +42,7 @@ public partial class ProfileWorkspaceView
         trimSubmitting = true;
         Loc.BindValue(trimFeedback!, TextBlock.TextProperty, WorkspaceText.T("Waveform.CheckingTrim"));
         ProjectWaveform();
-        LastAction = model.TrySetTrim(context, key!.Value.asset, trim);
+        LastAction = model.ExecuteAuthoringAsync(context, session => session.SetWorkspaceTrimAsync(context, trim), "Trim");
     }
 
     private void RefreshWaveformProgress()
@@ -110,7 +108,7 @@ public partial class ProfileWorkspaceView
         Pages.AddHandler(UIElement.MouseLeftButtonUpEvent, new System.Windows.Input.MouseButtonEventHandler((_, e) =>
         {
             if (e.OriginalSource is DependencyObject source && ItemsControl.ContainerFromElement(Pages, source) is ListBoxItem)
-                ShowBindingTabFor(NorreVio.Core.Application.WorkspaceBindingField.Page);
+                ShowBindingTabFor(NorreVio.Core.Application.WorkspaceBindingField.Position);
         }), true);
         TextBlock HeaderCell(string key)
         {
@@ -193,9 +191,9 @@ public partial class ProfileWorkspaceView
 
     private void ShowBindingTabFor(NorreVio.Core.Application.WorkspaceBindingField kind)
     {
-        if (!wideLayout || kind is not (NorreVio.Core.Application.WorkspaceBindingField.Page or NorreVio.Core.Application.WorkspaceBindingField.Independent))
+        if (!wideLayout || kind is not (NorreVio.Core.Application.WorkspaceBindingField.Position or NorreVio.Core.Application.WorkspaceBindingField.IndependentSlot))
             return;
-        var target = kind == NorreVio.Core.Application.WorkspaceBindingField.Independent ? IndependentSlotsTab : PagePositionsTab;
+        var target = kind == NorreVio.Core.Application.WorkspaceBindingField.IndependentSlot ? IndependentSlotsTab : PagePositionsTab;
         if (target.IsChecked != true)
         {
             target.IsChecked = true;
@@ -272,7 +270,7 @@ public partial class ProfileWorkspaceView
         MultiBinding CellBinding(VariantColumn column, VariantCellMode mode) => new()
         {
             Converter = new VariantCellConverter(this, column, mode),
-            Bindings = { new Binding(), new Binding(nameof(VariantTable.Revision)) { Source = variantTable }, new Binding(nameof(NorreVio.Localization.LocalizationService.Revision)) { Source = NorreVio.Localization.LocalizationService.Current } }
+            Bindings = { new Binding(), new Binding(nameof(VariantTableColumns.Revision)) { Source = variantTable }, new Binding(nameof(NorreVio.Localization.LocalizationService.Revision)) { Source = NorreVio.Localization.LocalizationService.Current } }
         };
         var cells = new FrameworkElementFactory(typeof(StackPanel));
         cells.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
@@ -280,7 +278,7 @@ public partial class ProfileWorkspaceView
         cells.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
         cells.SetValue(FrameworkElement.TagProperty, VariantCellsTag);
         cells.SetValue(AutomationProperties.AutomationIdProperty, "VariantTableCells");
-        cells.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(VariantTable.CellsVisibility)) { Source = variantTable });
+        cells.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(VariantTableColumns.CellsVisibility)) { Source = variantTable });
         for (var index = 0; index < 5; index++)
         {
             var column = (VariantColumn)index;
@@ -323,10 +321,10 @@ public partial class ProfileWorkspaceView
         var (health, validation) = VariantFacts(profile, variant);
         return column switch
         {
-            VariantColumn.Duration => (health?.OriginalDuration ?? validation?.SourceHealth?.OriginalDuration) is { } original ? WorkspaceText.T("Table.Seconds", original.Frames / (double)original.SampleRate) : "—",
-            VariantColumn.PlaysAs => validation?.OutputFrames is { } frames ? WorkspaceText.T("Table.Seconds", frames / 48_000.0) : ValidationPending ? "…" : "—",
-            VariantColumn.Trim => variant.Settings.Trim is { } trim ? WorkspaceText.T("Table.Range", trim.StartFrame / 48_000.0, trim.EndFrame / 48_000.0) : "—",
-            VariantColumn.Gain => variant.Settings.Gain is { } gain ? WorkspaceText.T("Table.GainCustom", new NorreVio.Desktop.Studio.Formatting.StudioNumberText.OneDecimal(gain)) : WorkspaceText.T("Table.GainSlot", new NorreVio.Desktop.Studio.Formatting.StudioNumberText.OneDecimal(SelectedSlot?.Defaults.Gain ?? 1)),
+            VariantColumn.Duration => (health?.OriginalDuration ?? validation?.SourceHealth?.OriginalDuration) is { } original ? WorkspaceText.T("Table.Seconds", original.Frames / (double)original.SampleRate).ToString() : "—",
+            VariantColumn.PlaysAs => validation?.OutputFrames is { } frames ? WorkspaceText.T("Table.Seconds", frames / 48_000.0).ToString() : ValidationPending ? "…" : "—",
+            VariantColumn.Trim => variant.Settings.Trim is { } trim ? WorkspaceText.T("Table.Range", trim.StartFrame / 48_000.0, trim.EndFrame / 48_000.0).ToString() : "—",
+            VariantColumn.Gain => variant.Settings.Gain is { } gain ? WorkspaceText.T("Table.GainCustom", new StudioNumberText.OneDecimal(gain)).ToString() : WorkspaceText.T("Table.GainSlot", new StudioNumberText.OneDecimal(SelectedSlot?.Defaults.Gain ?? 1)).ToString(),
             VariantColumn.Health => HealthKey(validation, health, ValidationPending) is { } key ? (accessible ? "" : "● ") + WorkspaceText.T(key) : accessible ? "" : "—",
             _ => "",
         };
@@ -345,7 +343,7 @@ public partial class ProfileWorkspaceView
         }) as System.Windows.Media.Brush;
     }
 
-    private static string? HealthKey(NorreVio.Core.Contracts.EffectiveVariantValidation? row, NorreVio.Core.Contracts.AssetHealth? health, bool pending) => health?.Status == NorreVio.Core.Contracts.HealthStatus.Broken ? "Table.SourceProblem" : row?.Eligibility switch
+    private static string? HealthKey(NorreVio.Core.Contracts.EffectiveVariantValidation? row, NorreVio.Core.Contracts.AssetHealth? health, bool pending) => health?.Status == NorreVio.Core.Contracts.HealthStatus.Fail ? "Table.SourceProblem" : row?.Eligibility switch
     {
         NorreVio.Core.Contracts.VariantGameplayEligibility.UsableAtReducedFidelity => "Table.Ready",
         NorreVio.Core.Contracts.VariantGameplayEligibility.OutputTooLong => "Table.TooLong",
