@@ -1,0 +1,86 @@
+using NorreVio.Audio;
+using NorreVio.Core.Application;
+using NorreVio.Core.Contracts;
+using NorreVio.Core.Domain;
+using NorreVio.Persistence;
+using NorreVio.Tests.Audio;
+
+namespace NorreVio.Tests.Application;
+
+/// <summary>The session as the controlled Desktop composition joins it: JSON stores and the audio service over one
+/// store root, playback delivered to a consumer-paced PCM sink (the output host).</summary>
+public sealed class SessionJobTests : IDisposable
+{
+    private readonly AudioInput input = new();
+    private readonly Sink sink = new();
+
+    private string Root => Path.Combine(input.Root, "data");
+
+    public void Dispose() => input.Dispose();
+
+    private Task<SessionOpenResult> OpenAsync()
+    {
+        var profiles = new JsonProfileStore(Root);
+        return ApplicationSession.OpenAsync(new AudioService(new WaveAssetDecoder(Root, profiles), sink, null, null),
+            profiles, new JsonApplicationSettingsStore(Root));
+    }
+
+    [Fact]
+    public async Task A_profile_is_authored_activated_played_stopped_and_restored_after_reopening()
+    {
+        var opened = await OpenAsync();
+        Assert.True(opened.Session is not null, opened.Error);
+        var session = opened.Session;
+
+        var profileId = await session.CreateProfileAsync("Drums");
+        var pageId = session.Profile(profileId).Pages[0].Id;
+        var slotId = session.AddSlot(profileId, pageId, "Kick");
+        var edit = await session.AddVariantAsync(profileId, pageId, slotId, "Hit",
+            input.Wave("hit.wav", 48_000, 1, 0.5, 0.4f));
+        session.SetPositionBinding(profileId, 1, new Binding(0x02));
+
+        Assert.True(await session.ActivateAsync(profileId), session.View.ActivationDiagnostic);
+        Assert.Equal(profileId, session.View.ActiveProfile);
+        var trigger = session.TriggerPosition(1);
+        Assert.Equal(TriggerDisposition.Admitted, trigger.Disposition);
+        var played = await trigger.Operation!.Completion.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(played.Started, played.Detail);
+        Assert.InRange(played.FramesConsumed, 24_000 - 600, 24_000 + 600);
+        Assert.Contains(sink.Delivered, sample => Math.Abs(sample) > 0.2f);
+        await session.StopPlaybackAsync().WaitAsync(TimeSpan.FromSeconds(30));
+
+        var shutdown = await session.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(shutdown.Saved, string.Join("; ", shutdown.OperationErrors));
+
+        var reopened = Assert.IsType<ApplicationSession>((await OpenAsync()).Session);
+        var restored = reopened.Profile(profileId);
+        var slot = Assert.Single(restored.Pages[0].Slots);
+        Assert.Equal(("Kick", edit.VariantId), (slot.Label, Assert.Single(slot.Variants).Id));
+        Assert.Equal(new Binding(0x02), restored.PositionBindings[1]);
+        await reopened.ShutdownAsync();
+    }
+
+    [Fact]
+    public async Task A_trigger_without_an_active_profile_plays_nothing()
+    {
+        var session = (await OpenAsync()).Session!;
+        var profileId = await session.CreateProfileAsync("Idle");
+        session.SetPositionBinding(profileId, 1, new Binding(0x02));
+
+        Assert.Equal(TriggerDisposition.NoActiveContext, session.TriggerPosition(1).Disposition);
+        Assert.Empty(sink.Delivered);
+        await session.ShutdownAsync();
+    }
+
+    private sealed class Sink : IPcmConsumer
+    {
+        public List<float> Delivered { get; } = [];
+
+        public Task ConsumeAsync(ControlledPlayback playback, CancellationToken cancellation)
+        {
+            for (var block = playback.Consume(4_800); !block.Samples.IsEmpty; block = playback.Consume(4_800))
+                lock (Delivered) Delivered.AddRange(block.Samples);
+            return Task.CompletedTask;
+        }
+    }
+}
