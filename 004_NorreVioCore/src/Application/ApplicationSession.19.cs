@@ -82,7 +82,7 @@ public sealed partial class ApplicationSession
             return "Last operating state could not be pinned to confirmed durable Profile data; prior Settings intent retained.";
         var acknowledgement = await operationResult.Completion.ConfigureAwait(false);
         return acknowledgement is { Status: SaveAcknowledgementStatus.Completed, Write.Outcome: CommitOutcome.Committed,
-            Write.SettingsVerification.Status: SettingsVerificationStatus.Verified }
+            Write.SettingsVerification.Status: SettingsVerificationStatus.ConfirmedCurrent }
             ? null : acknowledgement.Write?.Detail ?? "Last operating state was not durably acknowledged.";
     }
 

@@ -331,7 +331,7 @@ public sealed partial class ApplicationSession
             var verification=acknowledgement?.Write?.SettingsVerification;
             return acknowledgement is {Status:SaveAcknowledgementStatus.Completed}&&acknowledgement.Write?.Outcome==CommitOutcome.Committed&&verification is
             {
-                Status:SettingsVerificationStatus.VerifiedByIdentity,
+                Status:SettingsVerificationStatus.ConfirmedCurrent,
                 RequestedGeneration:var generation,RequestedRevision:var revision,ObservedGeneration:var observedGeneration,ObservedRevision:var observedRevision,
                 ExpectedSha256:var expected,ObservedSha256:var observed
             }&&generation==operation.RestoreGeneration&&revision==operation.SettingsRevision&&observedGeneration==operation.RestoreGeneration&&observedRevision==operation.SettingsRevision

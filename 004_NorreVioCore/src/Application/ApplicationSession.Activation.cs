@@ -6,8 +6,9 @@ namespace NorreVio.Core.Application;
 
 public sealed partial class ApplicationSession
 {
-    /// <summary>Makes an effective Profile the active one: its first Page takes input and its restoration
-    /// intent is recorded where the Settings store keeps one. Only the newest activation request is admitted.</summary>
+    /// <summary>Makes an effective Profile the active one: its Variants are validated for playback, its first Page
+    /// takes input and its restoration intent is recorded where the Settings store keeps one. Only the newest
+    /// activation request is admitted.</summary>
     private async Task<bool> ActivateCoreAsync(Guid id, long request, StartupActivation? restore,
         long? workspaceVersion = null, long? interactionIntent = null)
     {
@@ -21,6 +22,18 @@ public sealed partial class ApplicationSession
             }
             return false;
         }
+        Task<AssetHealth>[] validations;
+        lock (gate)
+        {
+            if (closing) return false;
+            validations = effectiveProfiles.TryGetValue(id, out var loaded)
+                ? [.. SlotOwnership.EnumerateSlots(loaded).SelectMany(s => s.Slot.Variants)
+                    .Where(v => health.GetValueOrDefault((id, v.Id)) is not { } known || known.Asset != v.Asset ||
+                        !audio.IsCurrentHealth(known))
+                    .Select(v => ValidateLocked(id, v))]
+                : [];
+        }
+        await Task.WhenAll(validations).ConfigureAwait(false);
         lock (gate)
         {
             if (closing) return false;

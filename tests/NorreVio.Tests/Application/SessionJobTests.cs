@@ -72,6 +72,61 @@ public sealed class SessionJobTests : IDisposable
         await session.ShutdownAsync();
     }
 
+    [Fact]
+    public async Task An_active_profile8_plays_and_is_deactivated()
+    {
+        var profileId = await AuthoredProfile8();
+        var session = (await OpenProfile8Async()).Session!;
+
+        var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
+        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
+        var trigger = session.TriggerPosition(1);
+        Assert.Equal(TriggerDisposition.Admitted, trigger.Disposition);
+        var played = await trigger.Operation!.Completion.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(played.Started, played.Stage + " " + played.Detail);
+
+        var deactivation = await session.RequestDeactivateProfileAsync(session.CaptureDeactivateIntent(profileId))
+            .WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(deactivation.Disposition == DeactivateDisposition.Accepted, deactivation.Diagnosis + " " + deactivation.Detail);
+        Assert.Null(session.View.ActiveProfile);
+        Assert.Equal(TriggerDisposition.NoActiveContext, session.TriggerPosition(1).Disposition);
+        var shutdown = await session.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(shutdown.Saved, string.Join("; ", shutdown.OperationErrors) + " | " + string.Join("; ", shutdown.Documents.Select(d => d.State + " " + d.Error)));
+    }
+
+    private JsonProfileStore Profiles8() => new(Root, null!, enableProfile7Application: true, enableProfile8Application: true);
+
+    private JsonApplicationSettingsStore Settings3() => new(Root, true, true, true, true);
+
+    private AudioService Audio(JsonProfileStore profiles) => new(new WaveAssetDecoder(Root, profiles), sink, null, null);
+
+    private Task<SessionOpenResult> OpenProfile8Async()
+    {
+        var profiles = Profiles8();
+        return ApplicationSession.OpenProfile8Async(Audio(profiles), profiles, Settings3(), discoverImportCandidates: false);
+    }
+
+    /// <summary>A registered format-8 Profile with one bound Slot of one copied WAV take.</summary>
+    private async Task<Guid> AuthoredProfile8()
+    {
+        var store = Profiles8();
+        var created = Profile8Document.Create(Guid.NewGuid(), Guid.NewGuid(), "Drums");
+        var create = await store.CreateProfile8Async(created);
+        Assert.True(create.Outcome == CommitOutcome.Committed, create.Detail);
+        var copy = await store.CopyAsync(created.Content.Id, input.Wave("take.wav", 48_000, 1, 0.5, 0.4f), ManagedAudioFormat.Wav);
+        Assert.True(copy.Outcome == CommitOutcome.Committed, copy.Detail);
+        var slot = new SlotDocument(Guid.NewGuid(), "Kick", SelectionMode.Sequential, new GainSettings(),
+            [new VariantDocument(Guid.NewGuid(), "Hit", copy.Asset!, new VariantSettings())]);
+        var content = created.Content with
+        {
+            Revision = 2, Pages = [created.Content.Pages[0] with { Slots = [slot] }],
+            PositionBindings = created.Content.PositionBindings.SetItem(1, new Binding(0x02)),
+        };
+        var save = await store.SaveProfile8Async(created with { Content = content }, create.Profile8TargetSha256!);
+        Assert.True(save.Outcome == CommitOutcome.Committed, save.Detail);
+        return created.Content.Id;
+    }
+
     private sealed class Sink : IPcmConsumer
     {
         public List<float> Delivered { get; } = [];
