@@ -133,7 +133,7 @@ public sealed partial class ApplicationSession
             lock (gate)
             {
                 if (result is not { Settings: { } adopted, Write.Outcome: CommitOutcome.Committed,
-                    Write.SettingsVerification.Status: SettingsVerificationStatus.Matched })
+                    Write.SettingsVerification.Status: SettingsVerificationStatus.ConfirmedCurrent })
                     return failed;
                 InitialShutdownFailure ??= failed;
                 settings = adopted; lastSettingsWriteSnapshot = adopted; lastSettingsWrite = result.Write;
