@@ -3,33 +3,33 @@ using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using NorreVio.Core.Contracts;
-using Engine = NorreVio_Engine.V40.NorreVioEngine;
-using Endpoint = NorreVio_Engine.V40.EngineEndpointState;
-using Prepared = NorreVio_Engine.V40.PreparedEngineBatch;
-using Target = NorreVio_Engine.V40.EngineBatchTarget;
-using Outcome = NorreVio_Engine.V40.EngineBatchOutcome;
-using Preparation = NorreVio_Engine.V40.PreparedEngineRecovery;
-using ReviewDescription = NorreVio_Engine.V40.EngineReviewDescription;
-using RecoveryReview = NorreVio_Engine.V40.EngineReviewText;
-using TextDescriptor = NorreVio_Engine.V40.EngineTextDescriptor;
-using EngineStructuralKind = NorreVio_Engine.V40.EngineStructuralKind;
-using EngineStructuralBatch = NorreVio_Engine.V40.EngineStructuralBatch;
-using AdmissionDisposition = NorreVio_Engine.V40.AdmissionDisposition;
-using PublicationEffect = NorreVio_Engine.V40.PublicationEffect;
-using PlaybackAdmission = NorreVio_Engine.V40.EnginePlaybackAdmission;
-using PlaybackContribution = NorreVio_Engine.V40.EnginePlaybackContribution;
-using PlaybackDiagnostic = NorreVio_Engine.V40.EnginePlaybackDiagnostic;
-using PlaybackOperation = NorreVio_Engine.V40.EnginePlaybackOperation;
+using Engine = V40.NorreVioEngine;
+using Endpoint = V40.EngineEndpointState;
+using Prepared = V40.PreparedEngineBatch;
+using Target = V40.EngineBatchTarget;
+using Outcome = V40.EngineBatchOutcome;
+using Preparation = V40.PreparedEngineRecovery;
+using ReviewDescription = V40.EngineReviewDescription;
+using RecoveryReview = V40.EngineReviewText;
+using TextDescriptor = V40.EngineTextDescriptor;
+using EngineStructuralKind = V40.EngineStructuralKind;
+using EngineStructuralBatch = V40.EngineStructuralBatch;
+using AdmissionDisposition = V40.AdmissionDisposition;
+using PublicationEffect = V40.PublicationEffect;
+using PlaybackAdmission = V40.EnginePlaybackAdmission;
+using PlaybackContribution = V40.EnginePlaybackContribution;
+using PlaybackDiagnostic = V40.EnginePlaybackDiagnostic;
+using PlaybackOperation = V40.EnginePlaybackOperation;
 namespace NorreVio.MicrophoneIntegration;
 public sealed class EngineMicrophoneConfiguration:IMicrophoneConfiguration,IDisposable{
     public event Action? Changed;readonly object gate=new();readonly Dictionary<string,Endpoint>rows=new(StringComparer.Ordinal);
     private const string ReplacementIdentityGap="Replace cannot execute: the Engine public review does not identify the displaced provider. A complete Engine-owned provider identity is required before displacement consent.";
     readonly Engine engine;
-    readonly Func<Prepared,CancellationToken,Task<NorreVio_Engine.V40.EngineBatchExecution?>> execute;
+    readonly Func<Prepared,CancellationToken,Task<V40.EngineBatchExecution?>> execute;
     public EngineMicrophoneConfiguration(
         Engine engine,
-        Func<Prepared,CancellationToken,Task<NorreVio_Engine.V40.EngineBatchExecution?>> execute,
-        Func<Preparation,CancellationToken,Task<NorreVio_Engine.V40.EngineActionResult>>? recover=null,
+        Func<Prepared,CancellationToken,Task<V40.EngineBatchExecution?>> execute,
+        Func<Preparation,CancellationToken,Task<V40.EngineActionResult>>? recover=null,
         string? recoveryEvidence=null)
     {
         this.engine=engine;
@@ -40,7 +40,7 @@ public sealed class EngineMicrophoneConfiguration:IMicrophoneConfiguration,IDisp
         foreach(var row in engine.GetEndpoints())Publish(row);
     }
     public IReadOnlyList<MicrophoneEndpoint>Snapshot(){lock(gate)return rows.Values.OrderBy(r=>r.Endpoint,StringComparer.Ordinal).Select(Project).ToArray();}
-    static MicrophonePermission Permission(NorreVio_Engine.V40.EnginePermission? value)=>new(value?.Allowed??false,value?.Reason??"Engine applicability is not yet published."){Display=value?.Code is not null?new PresentationText("Engine.Action.Reason."+value.Code,value.Reason,ImmutableArray<object?>.Empty):null};
+    static MicrophonePermission Permission(V40.EnginePermission? value)=>new(value?.Allowed??false,value?.Reason??"Engine applicability is not yet published."){Display=value?.Code is not null?new PresentationText("Engine.Action.Reason."+value.Code,value.Reason,ImmutableArray<object?>.Empty):null};
     static MicrophoneEndpoint Project(Endpoint row)
     {
         var integration=row.Actions?.IntegrateSelection??row.Actions?.Integrate;
@@ -139,7 +139,7 @@ public sealed class EngineMicrophoneConfiguration:IMicrophoneConfiguration,IDisp
     public static MicrophoneReview Describe(Prepared batch)=>new(batch.Id,batch.Actions.Select(a=>
     {
         var p=a.Presentation;var member=new MicrophoneReviewMember(p.Endpoint,p.Device,p.Operation,p.Kind,p.Change,p.Preservation,p.Resources,p.Activation,p.Restoration,p.Displacement,p.RecoveryConsequence,p.RequiresPrivilege);
-        member.DisplacedProviders=(p.DisplacedProviders.IsDefault?ImmutableArray<NorreVio_Engine.V40.EngineDisplacedProvider>.Empty:p.DisplacedProviders).Select(d=>new MicrophoneDisplacedProvider(d.Slot,d.Position,d.Clsid,d.BinarySha256){Identity=d.Identity is {} i?new(i.BinaryPath,i.ProductName,i.FileDescription,i.CompanyName,i.FileVersion):null}).ToArray();
+        member=member with{DisplacedProviders=(p.DisplacedProviders.IsDefault?ImmutableArray<V40.EngineDisplacedProvider>.Empty:p.DisplacedProviders).Select(d=>new MicrophoneDisplacedProvider(d.Slot,d.Position,d.Clsid,d.BinarySha256){Identity=d.Identity is {} i?new(i.BinaryPath,i.ProductName,i.FileDescription,i.CompanyName,i.FileVersion):null}).ToArray()};
         return Present(member,RecoveryReview.Describe(a));
     }).ToArray(),[.. batch.Unchanged.Select(u=>u.Endpoint)]){ExecutionBlockedReason=batch.Actions.Any(a=>{
         if(a.Kind!="Replace")return false;
@@ -221,7 +221,7 @@ private static bool SameRecoveryPublication(Endpoint expected,Endpoint current)=
         foreach(Action callback in Changed?.GetInvocationList()??[]){try{callback();}catch{}}
     }
     private readonly IDisposable subscription;
-    readonly Func<Preparation,CancellationToken,Task<NorreVio_Engine.V40.EngineActionResult>>recover;
+    readonly Func<Preparation,CancellationToken,Task<V40.EngineActionResult>>recover;
     public PlaybackTraceCapture? PlaybackTrace{get;set;}
     static MicrophoneReviewMember Present(MicrophoneReviewMember member,ReviewDescription display)
         =>MicrophoneReviewPresentation.Attach(member,new(
@@ -241,7 +241,7 @@ private static bool SameRecoveryPublication(Endpoint expected,Endpoint current)=
     {
         if(value is null or string or int or long or decimal or double){converted=value;return true;}
         if(value is TextDescriptor descriptor){converted=Map(descriptor);return true;}
-        if(value is NorreVio_Engine.V40.EngineTextSequence sequence)
+        if(value is V40.EngineTextSequence sequence)
         {
             var builder=ImmutableArray.CreateBuilder<object?>(sequence.Values.Length);
             foreach(var item in sequence.Values)
@@ -253,14 +253,14 @@ private static bool SameRecoveryPublication(Endpoint expected,Endpoint current)=
         }
         converted=null;return false;
     }
-    static void PresentPreparation(MicrophoneReviewMember member,NorreVio_Engine.V40.EngineRecoveryState state)
+    static void PresentPreparation(MicrophoneReviewMember member,V40.EngineRecoveryState state)
         =>MicrophoneReviewPresentation.Attach(member,new(
             PresentationText.Text("Microphones.Review.Preparation.Change",member.Change),
             PresentationText.Text("Microphones.Review.Preparation.Preservation",member.Preservation),
             PresentationText.Text("Microphones.Review.Preparation.Activation",member.Activation),
             PresentationText.Text("Microphones.Review.Preparation.Restoration",member.Restoration),
             Map(RecoveryReview.Describe(state))));
-    static void PresentRecovery(MicrophoneReviewMember member,Preparation token,NorreVio_Engine.V40.EngineRecoveryState state)
+    static void PresentRecovery(MicrophoneReviewMember member,Preparation token,V40.EngineRecoveryState state)
         =>MicrophoneReviewPresentation.Attach(member,new(
             Map(RecoveryReview.Describe(token)),
             PresentationText.Text("Microphones.Review.Continuation.Preservation",member.Preservation),
@@ -332,7 +332,7 @@ internal enum SampleEnd{Completed,EarlyStop,CallerCancelled}
             {
                 if (!cancelled)
                 {
-                    if (!contributions.Any(c => c.Effect == PublicationEffect.Delivered))
+                    if (!contributions.Any(c => c.Effect == PublicationEffect.Published))
                         return new(endpoint, "Try Sample", "Failed",
                             "Sample never published: " + string.Join("; ",
                                 contributions.Select(c => c.Cause ?? c.State)), false);
@@ -385,7 +385,7 @@ internal enum SampleEnd{Completed,EarlyStop,CallerCancelled}
                 trace.Record(attempt, "sample.intent", ("endpoint", endpoint));
         }
         trace?.Record(attempt, "sample.candidates", ("count", selected.Length));
-        if (selected.Length == 0) return SamplePresentation.Attach(new(
+        if (selected.Length == 0) return SamplePresentation.Attach(new MicrophoneSampleResult(
             [],"No Integrated + Use ON microphones. Configure Microphone Integration."),
             PresentationText.Text("Microphones.Sample.Engine.NoEnabledMicrophones",
                 "No Integrated + Use ON microphones. Configure Microphone Integration."));
@@ -504,7 +504,7 @@ internal enum SampleEnd{Completed,EarlyStop,CallerCancelled}
         var ordered = candidates.Where(members.ContainsKey).Select(e => members[e]).ToList();
         foreach (var missing in candidates.Where(e => !members.ContainsKey(e)))
             ordered.Add(new(missing, "Try Sample", "NotAdmitted", "Engine did not retain this candidate in current admission; its Integration or Use changed before dispatch.", false));
-        return SamplePresentation.Attach(new(ordered,
+        return SamplePresentation.Attach(new MicrophoneSampleResult(ordered,
             "Direct reference sample: Engine outcomes retained; native delivery and hearing are separate evidence."),
             PresentationText.Text("Microphones.Sample.Engine.Completed",
                 "Direct reference sample: Engine outcomes retained; native delivery and hearing are separate evidence."));

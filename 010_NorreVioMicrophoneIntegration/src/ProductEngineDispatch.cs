@@ -137,7 +137,7 @@ public static class ProductEngineDispatch
   var worker=Path.Combine(workerDirectory,"NorreVio.Desktop.exe");
   Need(File.Exists(worker),"Product worker executable is absent.");
   var scope=new{Endpoints=request.Endpoints,OperationId=request.Id,Kind=request.Kind,Recovery=request.Recovery,TokenSha256=Hash(token),SelectionSha256=Hash(selectionPath),
-    EngineHash="fd3e8cb28b2a09ef3879eedd1dda4ac2942e009a72aa8691b7d71d5df429efc2",StructuralMutation=true,ServiceControls=0,UnrelatedProcessControls=0,Authority=ProductAuthority};
+    EngineHash=ProductEngineSession.EngineSha256,StructuralMutation=true,ServiceControls=0,UnrelatedProcessControls=0,Authority=ProductAuthority};
   var scopeJson=JsonSerializer.Serialize(scope);
   var workerArgs=request.Recovery?new[]{"--p05-engine-worker",selectionPath,token,execution,"--recovery"}:new[]{"--p05-engine-worker",selectionPath,token,execution};
   var job="new RegisteredJob(\"STRUCTURAL_PRIVILEGED\","+Literal(op)+","+Literal(Relative(worker))+","+Literal(Hash(worker))+",JsonNode.Parse("+Literal(scopeJson)+")!.AsObject(),true,new Dictionary<string,string>{"
@@ -191,7 +191,7 @@ public static class ProductEngineDispatch
    File.WriteAllText(token,request.Json);Save(selectionPath,selection);
    var manifest=new ProductHostManifest(1,operationName,request.Id,request.Kind,request.Recovery,
      request.Endpoints,Hash(token),Hash(selectionPath),
-     "fd3e8cb28b2a09ef3879eedd1dda4ac2942e009a72aa8691b7d71d5df429efc2",
+     ProductEngineSession.EngineSha256,
      true,0,0,ProductAuthority);
    var manifestPath=Path.Combine(package,"manifest.json");Save(manifestPath,manifest);File.WriteAllText(manifestPath+".sha256",Hash(manifestPath));
    var receipt=Path.Combine(package,"host");
@@ -276,7 +276,7 @@ public static class ProductEngineDispatch
     if(RefuseWithoutPrivileges(evidence,ProductPrivileges.Missing(),ProductPrivileges.Diagnostics))return 3;
     ConsumeProductLedger(s,evidence);
     var o=ProductEngineSession.CreateOptions(s)with{EnableNativeTransport=false,StartReconciliation=false,PersistPresentationSnapshot=false};
-    using var e=V40.NorreVioEngine.Open(o);
+    using var e=ProductEngineSession.OpenEngine(s,o);
     if(recovery){var rr=V40.PreparedEngineRecovery.FromJson(tokenText);Save(Path.Combine(evidence,"product-recovery-result.json"),e.Recover(rr,Path.Combine(evidence,"recovery")));}
     else
     {

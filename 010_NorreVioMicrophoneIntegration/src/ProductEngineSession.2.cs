@@ -6,18 +6,17 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using NorreVio.Core.Contracts;
-using V40 = global::NorreVio.Engine;
 
 /// <summary>The product's single engine owner and boot disclosure.</summary>
 public sealed class ProductEngineSession : IProductEngineSession
 {
     public const string CableEndpoint = "{0.0.1.00000000}.{b3f18dfa-be72-449b-9d13-baef6a33e427}";
-    public const string EngineSha256 = "fd3e8cb28b2a09ef3879eedd1dda4ac2942e009a72aa8691b7d71d5df429efc2";
+    public const string EngineSha256 = BuildPins.EngineSha256;
     public const string AdapterSha256 = "1bcc4530a179cb59951fae8508ff234c966b8a7c8c80ae7a921e8043ef2c751e";
     public const string ApoSha256 = "9aca8afab0026bbd825db108191f68553f8cdbe3ef7506717b571416a00ace63";
     public const string ApoClass = "{08599fd6-4a89-4b97-b9c9-75402589dc70}";
-    public const string AudioCoreSha256 = "fcf493fc47a2f478a65303886b975fbdbf714cbb1f2d79f7fce97e4bb16b01a8";
-    public const string AudioWasapiSha256 = "618ef0e49d64e7a66dfe64bbf6ae81705b9d9683d8a9f321e5c3024d666bdf82";
+    public const string AudioCoreSha256 = BuildPins.AudioCoreSha256;
+    public const string AudioWasapiSha256 = BuildPins.AudioWasapiSha256;
     private readonly V40.NorreVioEngine engine;
     private readonly ProductEngineSessionSelection selection;
     private readonly object closeGate = new();
@@ -68,7 +67,16 @@ public sealed class ProductEngineSession : IProductEngineSession
     /// <summary>Opens native S4 off the UI thread after completing the exact preflight.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static Task<IProductEngineSession> OpenAsync(ProductEngineSessionSelection selection) =>
-        OpenAsync(selection, V40.NorreVioEngine.Open);
+        OpenAsync(selection, options => OpenEngine(selection, options));
+    /// <summary>Opens the Engine over the host the selection names (<see cref="ProductEngineSessionSelection.EngineHost"/>), else over Windows.</summary>
+    internal static V40.NorreVioEngine OpenEngine(ProductEngineSessionSelection selection, V40.EngineOptions options)
+    {
+        if (selection.EngineHost is null) return V40.NorreVioEngine.Open(options);
+        var host = Type.GetType(selection.EngineHost, throwOnError: true)!;
+        var open = host.GetMethod("Open", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static, [typeof(V40.EngineOptions)])
+            ?? throw new IOException("Engine host has no Open(EngineOptions): " + selection.EngineHost);
+        return open.CreateDelegate<Func<V40.EngineOptions, V40.NorreVioEngine>>()(options);
+    }
     internal static Task<IProductEngineSession> OpenAsync(
         ProductEngineSessionSelection selection,
         Func<V40.EngineOptions, V40.NorreVioEngine> open) =>
@@ -86,9 +94,12 @@ public sealed class ProductEngineSession : IProductEngineSession
             AudioCoreSha256, "Engine S3 NAudio.Core");
         RequireHash(System.Reflection.Assembly.Load(new System.Reflection.AssemblyName("NAudio.Wasapi")).Location,
             AudioWasapiSha256, "Engine S3 NAudio.Wasapi");
-        RequireHash(adapter, AdapterSha256, "native adapter");
-        RequireHash(installedApo, ApoSha256, "installed class-B APO");
-        RequireHash(installationWitness, selection.InstallationWitnessSha256, "installation witness");
+        if (selection.EngineHost is null)
+        {
+            RequireHash(adapter, AdapterSha256, "native adapter");
+            RequireHash(installedApo, ApoSha256, "installed class-B APO");
+            RequireHash(installationWitness, selection.InstallationWitnessSha256, "installation witness");
+        }
         var supplements = new Dictionary<string, string>(StringComparer.Ordinal);
         if (!selection.ConfigurationEnabled)
         {
@@ -110,7 +121,7 @@ public sealed class ProductEngineSession : IProductEngineSession
             EngineSha256, adapter, AdapterSha256, installedApo, ApoSha256,
             installationWitness, selection.InstallationWitnessSha256.ToLowerInvariant())
         { ApoClass = ApoClass };
-        V40.NorreVioEngine.VerifyCandidatePackage(candidate, requireRunningService: true);
+        if (selection.EngineHost is null) V40.NorreVioEngine.VerifyCandidatePackage(candidate, requireInstallation: true);
         if (selection.ConfigurationEnabled)
         {
             foreach (KeyValuePair<string, ProductEndpointProfile> item in selection.EndpointProfiles)
@@ -234,7 +245,7 @@ public sealed class ProductEngineSession : IProductEngineSession
         }
 
         bool clean = disposed && playback is not null &&
-            playback.ManagedWorkJoined && playback.NativeRetirement == V40.EnginePlaybackRetirement.None &&
+            playback.ManagedWorkJoined && playback.NativeRetirement == V40.EnginePlaybackRetirement.Confirmed &&
             playback.UnresolvedCount == 0;
         if (!clean && errors.Count == 0)
         {

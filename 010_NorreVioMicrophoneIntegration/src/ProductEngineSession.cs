@@ -21,6 +21,8 @@ public sealed record ProductEngineSessionSelection(
     public string? HostPreparationDirectory { get; init; }
     public string? OperationsDirectory { get; init; }
     public string? LedgerDirectory { get; init; }
+    /// <summary>Assembly-qualified type whose static Open(EngineOptions) hosts the Engine in place of Windows' audio stack (its native adapter and installed package), e.g. the engine host stand-in; null opens the Windows host.</summary>
+    public string? EngineHost { get; init; }
 }
 
 public sealed record ProductEndpointProfile(string Path, string Sha256);
