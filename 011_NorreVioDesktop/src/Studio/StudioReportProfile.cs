@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using NorreVio.Persistence.Directories;
 using NorreVio.Reporting.Client;
 using NorreVio.Reporting.Contracts;
 
@@ -57,7 +56,7 @@ internal static class StudioReportProfile
                     var fresh = subject with { };
                     var access = await client.AccessAsync(
                         subject.ItemId, accessCancellation.Token);
-                    fresh.SoundsReportable = access.Sounds;
+                    fresh = fresh with { SoundsReportable = access.Sounds };
                     subject = fresh;
                 }
                 catch (Exception exception) when (exception is not OutOfMemoryException)

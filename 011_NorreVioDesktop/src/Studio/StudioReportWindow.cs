@@ -542,6 +542,8 @@ internal sealed class StudioReportWindow : Window
                     Issues = [], Diagnostics = [],
                 };
             submission = new(report, StudioBugReport.Serialize(report), attachments.ToArray(), configuration.Protocol.NoticeVersion, tester, false);
+            if (currentSubject is { } recorded)
+                communityReports.RecordDraft(recorded, tester, Guid.Parse(report.ReportId), report.Classification?.ReasonId);
             reviewed = submission.Bytes;
         }
     }
@@ -700,7 +702,7 @@ internal sealed class StudioReportWindow : Window
         try
         {
             await ComposeAsync(operation.Token, true);
-            UpdateProgress(new(1, 1, ReportProgressStage.Uploading, 0, 0, 2, 2));
+            UpdateProgress(new(ReportProgressStage.Uploading));
             var progress = new Progress<ReportUploadProgress>(value =>
             {
                 if (busy && epoch == progressEpoch)
@@ -974,7 +976,7 @@ internal sealed class StudioReportWindow : Window
 
     private static InvalidDataException Invalid(LocalizedMessage display, string canonical)
         => ReportingPresentation.Attach(new InvalidDataException(canonical),
-            new(display.Key, display.Arguments));
+            new ReportingPresentationToken(display.Key, display.Arguments));
 
     private static object ErrorDisplay(Exception error)
         => ReportingText.Display(error, error.Message);
