@@ -37,7 +37,7 @@ public sealed partial class JsonProfileStore :
             try
             {
                 byte[] receiptBytes = await files.ReadBytes(Copy7ReceiptPath(destinationProfileId), cancellation).ConfigureAwait(false);
-                if (Representation.VersionStatus(receiptBytes, 1, null, null) != LoadStatus.Supported)
+                if (Representation.VersionStatus(receiptBytes, 1, null, null) != LoadStatus.Loaded)
                 {
                     throw new JsonException("Unsupported copy operation receipt.");
                 }
@@ -347,7 +347,7 @@ public sealed partial class JsonProfileStore :
             CvoCoverOmissionReason.CodecUnavailable => CoverOmissionReason.CodecUnavailable,
             _ => omitted.CodecFailure is CoverFailure.TimedOut or CoverFailure.WorkerExited
                 ? CoverOmissionReason.CodecUnresponsive
-                : CoverOmissionReason.CodecFailed,
+                : CoverOmissionReason.DecoderFailure,
         };
 
         return PortabilityResultPresentation.Omission(
