@@ -1,0 +1,189 @@
+using System.Collections.Immutable;
+using NorreVio.Core.Contracts;
+using NorreVio.EngineHost;
+using NorreVio.MicrophoneIntegration;
+using V40;
+
+namespace NorreVio.Tests.Microphones;
+
+/// <summary>The microphone integration over the engine host stand-in, as the program opens it through its engine selection.</summary>
+public sealed class EngineMicrophoneTests : IDisposable
+{
+    const string First = "{0.0.1.00000000}.{6a3c1f0e-2b44-4c1e-9d51-0f5e7a1b2c01}";
+    const string Second = "{0.0.1.00000000}.{6a3c1f0e-2b44-4c1e-9d51-0f5e7a1b2c02}";
+    static readonly TimeSpan Patience = TimeSpan.FromSeconds(20);
+    // Windows' "device default effects" audio-effects policy of the endpoints, beside which the engine integrates.
+    static readonly Dictionary<string, string> DefaultEffects = new() { ["{c876062a-a276-4ed6-b15b-3962e69007f8},2"] = "{00D5B26C-4D0F-4A83-BB69-C2F12DC5FB10}" };
+
+    readonly string root = Path.Combine(Path.GetTempPath(), "norrevio-mic-" + Guid.NewGuid().ToString("N"));
+    readonly List<IAsyncDisposable> owned = [];
+
+    string State => Path.Combine(root, "state");
+
+    ProductEngineSessionSelection Selection(string? engineHost = "NorreVio.EngineHost.InMemoryEngineHost, NorreVio.EngineHost")
+    {
+        new HostDescription([new(First, "Desk microphone") { Properties = DefaultEffects }, new(Second, "Headset microphone") { Properties = DefaultEffects }])
+            .Write(Path.Combine(State, HostDescription.FileName));
+        var host = Path.Combine(State, "engine-host");
+        return new ProductEngineSessionSelection(State, Path.Combine(root, "profile.json"), "",
+            Path.Combine(host, "NorreVio.Apo.dll"), Path.Combine(host, "installation.json"), "")
+        { ConfigurationEnabled = true, EngineHost = engineHost };
+    }
+
+    /// <summary>Opens the session through its own path, keeping the stand-in the selection names so that the test can read what arrived at it.</summary>
+    async Task<(IProductEngineSession Session, NorreVioEngine Engine, InMemoryEngineHost Host)> OpenAsync()
+    {
+        var selection = Selection();
+        InMemoryEngineHost? host = null;
+        NorreVioEngine? engine = null;
+        var session = await ProductEngineSession.OpenAsync(selection, options =>
+        {
+            host = new InMemoryEngineHost(options.StateDirectory, HostDescription.Read(Path.Combine(options.StateDirectory, HostDescription.FileName)).Endpoints);
+            return engine = host.OpenEngine(options.StartReconciliation, options.PersistPresentationSnapshot);
+        });
+        owned.Add(new Closing(session, host!));
+        await session.Ready;
+        await host!.Reconciliation;
+        return (session, engine!, host!);
+    }
+
+    /// <summary>The configuration the session builds, with the protected worker's step (EngineStructuralBatch.Execute over ExecuteReviewedAction) run in this process instead of elevated.</summary>
+    EngineMicrophoneConfiguration Configuration(NorreVioEngine engine) =>
+        new(engine, (batch, cancellation) => Task.Run<EngineBatchExecution?>(() =>
+            EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
+                action => engine.ExecuteReviewedAction(action, Path.Combine(root, "evidence", action.Operation))), cancellation));
+
+    static Task<MicrophoneReviewConsent> Accept(MicrophoneReview review, CancellationToken _) => Task.FromResult(new MicrophoneReviewConsent(true));
+
+    static async Task<T> Until<T>(Func<T?> read, Func<T, bool> done) where T : class
+    {
+        var deadline = DateTime.UtcNow + Patience;
+        while (true)
+        {
+            var value = read();
+            if (value is not null && done(value)) return value;
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not reached; last: " + value);
+            await Task.Delay(50);
+        }
+    }
+
+    static Task<MicrophoneEndpoint> Row(IMicrophoneConfiguration configuration, string endpoint, Func<MicrophoneEndpoint, bool> done) =>
+        Until(() => configuration.Snapshot().FirstOrDefault(e => e.Endpoint == endpoint), done);
+
+    [Fact]
+    public async Task OpenAsync_through_the_selection_setting_opens_the_built_engine_and_lists_the_hosts_endpoints()
+    {
+        var session = await ProductEngineSession.OpenAsync(Selection());
+        owned.Add(new Closing(session, null));
+        await session.Ready;
+        var rows = await Until(() => session.Configuration!.Snapshot(), r => r.Count == 2);
+        Assert.Equal([First, Second], rows.Select(r => r.Endpoint));
+        Assert.All(rows, r => Assert.False(r.Integrated));
+        Assert.True((await Row(session.Configuration!, First, r => r.Integrate.Allowed)).Integrate.Allowed);
+        Assert.Contains(ProductEngineSession.EngineSha256, session.Describe());
+    }
+
+    [Fact]
+    public void The_build_pins_the_engine_it_built_and_another_pin_is_refused()
+    {
+        var engine = typeof(NorreVioEngine).Assembly.Location;
+        ProductEngineSession.RequireHash(engine, ProductEngineSession.EngineSha256, "engine");
+        var error = Assert.Throws<IOException>(() => ProductEngineSession.RequireHash(engine, new string('0', 64), "engine"));
+        Assert.Contains("differs", error.Message);
+    }
+
+    [Fact]
+    public async Task Integrate_use_play_sample_remove_and_forget_one_endpoint()
+    {
+        var (session, engine, host) = await OpenAsync();
+        using var configuration = Configuration(engine);
+        await Row(configuration, First, r => r.Integrate.Allowed);
+
+        MicrophoneReview? shown = null;
+        var integrated = await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], (review, _) =>
+        {
+            shown = review;
+            return Task.FromResult(new MicrophoneReviewConsent(true));
+        });
+        var member = Assert.Single(integrated.Members);
+        Assert.True(member.UseActivated, member.Outcome + ": " + member.Reason);
+        Assert.Equal(First, Assert.Single(shown!.Members).Endpoint);
+        Assert.Equal([First], shown.SelectedEndpoints);
+        var row = await Row(configuration, First, r => r.Integrated && r.Use && r.TransportReady);
+        Assert.Contains(InMemoryEngineHost.ProcessingObjectClass, host.Endpoints.Single(e => e.Id == First).ProcessingObjects.Values, StringComparer.OrdinalIgnoreCase);
+        Assert.False((await Row(configuration, Second, _ => true)).Integrated);
+
+        var off = await configuration.SetUseAsync(First, false);
+        Assert.True(off.Succeeded, off.Reason);
+        Assert.False((await Row(configuration, First, r => !r.Use)).Use);
+        Assert.True((await configuration.SetUseAsync(First, true)).Succeeded);
+
+        var samples = ImmutableArray.CreateRange(Enumerable.Range(0, 4800).Select(n => MathF.Sin(n / 10f) * 0.5f));
+        var clip = new PcmClip(Guid.NewGuid(), 48_000, 1, samples);
+        var admission = session.Output.Admit(clip, [], CancellationToken.None);
+        Assert.Equal(PcmAdmissionDisposition.Admitted, admission.Disposition);
+        var operation = admission.Operation!;
+        Assert.Equal(PcmAuthorizationResult.Granted, operation.AuthorizePublication([]));
+        var completed = await operation.Completion.WaitAsync(Patience);
+        Assert.Equal(OutputEffect.Fired, completed.Effect);
+        var recording = await Until(() => host.Recordings(First).FirstOrDefault(r => r.Operation == operation.OperationId), r => r.Natural);
+        Assert.Equal(samples, recording.Frames);
+        Assert.Empty(host.Recordings(Second));
+
+        var sample = await configuration.TrySampleAsync();
+        var sent = Assert.Single(sample.Members);
+        Assert.Equal((First, "Sent"), (sent.Endpoint, sent.Outcome));
+        Assert.Equal(2, host.Recordings(First).Count);
+
+        var removed = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Remove, [First], Accept)).Members);
+        Assert.True(removed.Structural?.Usable, removed.Reason);
+        await Row(configuration, First, r => !r.Integrated && !r.Use);
+        Assert.DoesNotContain(InMemoryEngineHost.ProcessingObjectClass, host.Endpoints.Single(e => e.Id == First).ProcessingObjects.Values, StringComparer.OrdinalIgnoreCase);
+        var nothing = await configuration.TrySampleAsync();
+        Assert.Empty(nothing.Members);
+
+        Assert.True((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], Accept)).Members[0].UseActivated);
+        host.RemoveDevice(First);
+        await Row(configuration, First, r => r.Forget.Allowed);
+        var forgotten = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Forget, [First], Accept)).Members);
+        Assert.Equal("Forget", forgotten.Operation);
+        await Row(configuration, First, r => !r.Integrated && r.Ownership == "None");
+    }
+
+    [Fact]
+    public async Task A_declined_review_leaves_the_endpoint_as_it_was()
+    {
+        var (_, engine, host) = await OpenAsync();
+        using var configuration = Configuration(engine);
+        var before = await Row(configuration, First, r => r.Integrate.Allowed);
+        var processing = host.Endpoints.Single(e => e.Id == First).ProcessingObjects;
+
+        var result = await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First],
+            (_, _) => Task.FromResult(new MicrophoneReviewConsent(false)));
+
+        var member = Assert.Single(result.Members);
+        Assert.NotEqual(true, member.UseActivated);
+        Assert.Null(member.Structural);
+        var after = configuration.Snapshot().Single(r => r.Endpoint == First);
+        Assert.False(after.Integrated);
+        Assert.False(after.Use);
+        Assert.Equal(before.Ownership, after.Ownership);
+        Assert.Equal(processing, host.Endpoints.Single(e => e.Id == First).ProcessingObjects);
+        Assert.True(after.Integrate.Allowed);
+    }
+
+    sealed class Closing(IProductEngineSession session, InMemoryEngineHost? host) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync()
+        {
+            await session.CloseAsync();
+            host?.Dispose();
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (var item in owned) item.DisposeAsync().AsTask().Wait(Patience);
+        try { Directory.Delete(root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
