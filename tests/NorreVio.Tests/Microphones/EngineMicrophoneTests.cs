@@ -144,6 +144,7 @@ public sealed class EngineMicrophoneTests : IDisposable
 
         Assert.True((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], Accept)).Members[0].UseActivated);
         host.RemoveDevice(First);
+        await configuration.RefreshAsync([First]);
         await Row(configuration, First, r => r.Forget.Allowed);
         var forgotten = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Forget, [First], Accept)).Members);
         Assert.Equal("Forget", forgotten.Operation);
