@@ -83,9 +83,18 @@ public static class ProductInstallation
         else directory.Create(security);
         foreach (var child in new[] { LogsRoot, OperationsRoot, EvidenceRoot, LedgerRoot, StateRoot })
         {
-            var full = Path.Combine(root, Path.GetFileName(child));
-            Directory.CreateDirectory(full);
-            RequireNoReparse(full, Path.GetDirectoryName(root));
+            var full = new DirectoryInfo(Path.Combine(root, Path.GetFileName(child)));
+            full.Create();
+            RequireNoReparse(full.FullName, Path.GetDirectoryName(root));
+            // The studio runs unelevated: it prepares operation packages and keeps the Engine state; evidence and the
+            // single-use ledger stay with the elevated worker.
+            if (child == OperationsRoot || child == StateRoot)
+            {
+                var shared = full.GetAccessControl();
+                shared.AddAccessRule(new(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                    FileSystemRights.Modify, inherit, PropagationFlags.None, AccessControlType.Allow));
+                full.SetAccessControl(shared);
+            }
         }
     }
 
