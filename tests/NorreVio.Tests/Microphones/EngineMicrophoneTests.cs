@@ -67,6 +67,20 @@ public sealed class EngineMicrophoneTests : IDisposable
         }
     }
 
+    /// <summary>Refreshes the endpoint as the Studio does until its published row is as expected.</summary>
+    static async Task<MicrophoneEndpoint> Refreshed(EngineMicrophoneConfiguration configuration, string endpoint, Func<MicrophoneEndpoint, bool> done)
+    {
+        var deadline = DateTime.UtcNow + Patience;
+        while (true)
+        {
+            await configuration.RefreshAsync([endpoint]);
+            var row = configuration.Snapshot().FirstOrDefault(e => e.Endpoint == endpoint);
+            if (row is not null && done(row)) return row;
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not reached; last: " + row);
+            await Task.Delay(100);
+        }
+    }
+
     static Task<MicrophoneEndpoint> Row(IMicrophoneConfiguration configuration, string endpoint, Func<MicrophoneEndpoint, bool> done) =>
         Until(() => configuration.Snapshot().FirstOrDefault(e => e.Endpoint == endpoint), done);
 
@@ -92,13 +106,12 @@ public sealed class EngineMicrophoneTests : IDisposable
         Assert.Contains("differs", error.Message);
     }
 
-    [Fact]
-    public async Task Integrate_use_play_sample_remove_and_forget_one_endpoint()
+    /// <summary>Opens the session and integrates the first endpoint, accepting its review.</summary>
+    async Task<(IProductEngineSession Session, InMemoryEngineHost Host, EngineMicrophoneConfiguration Configuration, MicrophoneMemberResult Member, MicrophoneReview Review)> IntegratedAsync()
     {
         var (session, engine, host) = await OpenAsync();
-        using var configuration = Configuration(engine);
+        var configuration = Configuration(engine);
         await Row(configuration, First, r => r.Integrate.Allowed);
-
         MicrophoneReview? shown = null;
         var integrated = await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], (review, _) =>
         {
@@ -107,48 +120,91 @@ public sealed class EngineMicrophoneTests : IDisposable
         });
         var member = Assert.Single(integrated.Members);
         Assert.True(member.UseActivated, member.Outcome + ": " + member.Reason);
-        Assert.Equal(First, Assert.Single(shown!.Members).Endpoint);
-        Assert.Equal([First], shown.SelectedEndpoints);
-        var row = await Row(configuration, First, r => r.Integrated && r.Use && r.TransportReady);
-        Assert.Contains(InMemoryEngineHost.ProcessingObjectClass, host.Endpoints.Single(e => e.Id == First).ProcessingObjects.Values, StringComparer.OrdinalIgnoreCase);
-        Assert.False((await Row(configuration, Second, _ => true)).Integrated);
+        await Row(configuration, First, r => r.Integrated && r.Use && r.TransportReady);
+        return (session, host, configuration, member, shown!);
+    }
 
-        var off = await configuration.SetUseAsync(First, false);
-        Assert.True(off.Succeeded, off.Reason);
-        Assert.False((await Row(configuration, First, r => !r.Use)).Use);
-        Assert.True((await configuration.SetUseAsync(First, true)).Succeeded);
+    static ImmutableArray<float> Tone(int frames) => ImmutableArray.CreateRange(Enumerable.Range(0, frames).Select(n => MathF.Sin(n / 10f) * 0.5f));
 
-        var samples = ImmutableArray.CreateRange(Enumerable.Range(0, 4800).Select(n => MathF.Sin(n / 10f) * 0.5f));
-        var clip = new PcmClip(Guid.NewGuid(), 48_000, 1, samples);
-        var admission = session.Output.Admit(clip, [], CancellationToken.None);
-        Assert.Equal(PcmAdmissionDisposition.Admitted, admission.Disposition);
-        var operation = admission.Operation!;
-        Assert.Equal(PcmAuthorizationResult.Granted, operation.AuthorizePublication([]));
-        var completed = await operation.Completion.WaitAsync(Patience);
-        Assert.Equal(OutputEffect.Fired, completed.Effect);
-        var recording = await Until(() => host.Recordings(First).FirstOrDefault(r => r.Operation == operation.OperationId), r => r.Natural);
-        Assert.Equal(samples, recording.Frames);
-        Assert.Empty(host.Recordings(Second));
+    [Fact]
+    public async Task Integrate_with_an_agreeing_review_attaches_the_processing_object_and_turns_Use_on()
+    {
+        var (_, host, configuration, member, review) = await IntegratedAsync();
+        using (configuration)
+        {
+            Assert.Equal(First, Assert.Single(review.Members).Endpoint);
+            Assert.Equal([First], review.SelectedEndpoints);
+            Assert.True(member.IntegrationSucceeded);
+            Assert.True(member.Structural is { DirectEffect: true, Usable: true });
+            Assert.Contains(InMemoryEngineHost.ProcessingObjectClass, host.Endpoints.Single(e => e.Id == First).ProcessingObjects.Values, StringComparer.OrdinalIgnoreCase);
+            Assert.Empty(host.Endpoints.Single(e => e.Id == Second).ProcessingObjects);
+            Assert.False(configuration.Snapshot().Single(r => r.Endpoint == Second).Integrated);
+        }
+    }
 
-        var sample = await configuration.TrySampleAsync();
-        var sent = Assert.Single(sample.Members);
-        Assert.Equal((First, "Sent"), (sent.Endpoint, sent.Outcome));
-        Assert.Equal(2, host.Recordings(First).Count);
+    [Fact]
+    public async Task A_clip_played_through_the_session_arrives_unchanged_at_the_integrated_endpoint_while_Use_is_on()
+    {
+        var (session, host, configuration, _, _) = await IntegratedAsync();
+        using (configuration)
+        {
+            var off = await configuration.SetUseAsync(First, false);
+            Assert.True(off.Succeeded, off.Reason);
+            await Row(configuration, First, r => !r.Use);
+            Assert.Equal(PcmAdmissionDisposition.SkippedNoIntent, session.Output.Admit(new PcmClip(Guid.NewGuid(), 48_000, 1, Tone(960)), [], CancellationToken.None).Disposition);
+            Assert.True((await configuration.SetUseAsync(First, true)).Succeeded);
+            await Row(configuration, First, r => r.Use);
 
-        var removed = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Remove, [First], Accept)).Members);
-        Assert.True(removed.Structural?.Usable, removed.Reason);
-        await Row(configuration, First, r => !r.Integrated && !r.Use);
-        Assert.DoesNotContain(InMemoryEngineHost.ProcessingObjectClass, host.Endpoints.Single(e => e.Id == First).ProcessingObjects.Values, StringComparer.OrdinalIgnoreCase);
-        var nothing = await configuration.TrySampleAsync();
-        Assert.Empty(nothing.Members);
+            var samples = Tone(4800);
+            var admission = session.Output.Admit(new PcmClip(Guid.NewGuid(), 48_000, 1, samples), [], CancellationToken.None);
+            Assert.Equal(PcmAdmissionDisposition.Admitted, admission.Disposition);
+            var operation = admission.Operation!;
+            Assert.Equal(PcmAuthorizationResult.Granted, operation.AuthorizePublication([]));
+            Assert.Equal(OutputEffect.Fired, (await operation.Completion.WaitAsync(Patience)).Effect);
+            var recording = await Until(() => host.Recordings(First).FirstOrDefault(r => r.Operation == operation.OperationId), r => r.Natural);
+            Assert.Equal(samples, recording.Frames);
+            Assert.Single(host.Recordings(First));
+            Assert.Empty(host.Recordings(Second));
+        }
+    }
 
-        Assert.True((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], Accept)).Members[0].UseActivated);
-        host.RemoveDevice(First);
-        await configuration.RefreshAsync([First]);
-        await Row(configuration, First, r => r.Forget.Allowed);
-        var forgotten = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Forget, [First], Accept)).Members);
-        Assert.Equal("Forget", forgotten.Operation);
-        await Row(configuration, First, r => !r.Integrated && r.Ownership == "None");
+    [Fact]
+    public async Task Try_sample_is_sent_to_each_integrated_endpoint_with_Use_on()
+    {
+        var (_, host, configuration, _, _) = await IntegratedAsync();
+        using (configuration)
+        {
+            var sample = await configuration.TrySampleAsync();
+            var sent = Assert.Single(sample.Members);
+            Assert.Equal((First, "Sent"), (sent.Endpoint, sent.Outcome));
+            Assert.Single(host.Recordings(First));
+
+            Assert.True((await configuration.SetUseAsync(First, false)).Succeeded);
+            await Row(configuration, First, r => !r.Use);
+            Assert.Empty((await configuration.TrySampleAsync()).Members);
+            Assert.Single(host.Recordings(First));
+        }
+    }
+
+    [Fact]
+    public async Task Remove_restores_the_endpoint_and_forget_releases_it_once_its_device_is_gone()
+    {
+        var (_, host, configuration, _, _) = await IntegratedAsync();
+        using (configuration)
+        {
+            var removed = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Remove, [First], Accept)).Members);
+            Assert.True(removed.Structural?.Usable, removed.Reason);
+            await Row(configuration, First, r => !r.Integrated && !r.Use && r.Integrate.Allowed);
+            Assert.Empty(host.Endpoints.Single(e => e.Id == First).ProcessingObjects);
+
+            Assert.True((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], Accept)).Members[0].UseActivated);
+            await Row(configuration, First, r => r.Integrated && r.Use && r.TransportReady);
+            host.RemoveDevice(First);
+            await Refreshed(configuration, First, r => r.Forget.Allowed);
+            var forgotten = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Forget, [First], Accept)).Members);
+            Assert.Equal("Forget", forgotten.Operation);
+            await Row(configuration, First, r => !r.Integrated && r.Ownership == "None");
+        }
     }
 
     [Fact]
