@@ -20,14 +20,14 @@ public sealed class EngineMicrophoneTests : IDisposable
 
     string State => Path.Combine(root, "state");
 
-    ProductEngineSessionSelection Selection(string? engineHost = "NorreVio.EngineHost.InMemoryEngineHost, NorreVio.EngineHost")
+    ProductEngineSessionSelection Selection()
     {
         new HostDescription([new(First, "Desk microphone") { Properties = DefaultEffects }, new(Second, "Headset microphone") { Properties = DefaultEffects }])
             .Write(Path.Combine(State, HostDescription.FileName));
         var host = Path.Combine(State, "engine-host");
         return new ProductEngineSessionSelection(State, Path.Combine(root, "profile.json"), "",
             Path.Combine(host, "NorreVio.Apo.dll"), Path.Combine(host, "installation.json"), "")
-        { ConfigurationEnabled = true, EngineHost = engineHost };
+        { ConfigurationEnabled = true, EngineHost = "NorreVio.EngineHost.InMemoryEngineHost, NorreVio.EngineHost" };
     }
 
     /// <summary>Opens the session through its own path, keeping the stand-in the selection names so that the test can read what arrived at it.</summary>
