@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using NorreVio.Core.Application;
 using NorreVio.Core.Domain;
-using NorreVio.Desktop.Diagnostics;
 using NorreVio.Localization.Wpf;
 
 namespace NorreVio.Desktop.Studio;
@@ -18,11 +17,11 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var rows = new List<BindingRow>();
         if (displayed is { } profile)
         {
-            rows.Add(new(WorkspaceBindingField.NextPage, null, null,
+            rows.Add(new(WorkspaceBindingField.PageNavigation, null, null,
                 "Next Page · " + BindingPresentation.Format(profile.NextPageBinding), "Next Page",
                 "Profile Page navigation", BindingPresentation.Format(profile.NextPageBinding), BindingPresentation.Format(profile.NextPageBinding))
             { PhysicalBinding = profile.NextPageBinding });
-            if (model.Workspace?.Access is ProfileWorkspaceAccess.EditProfile or ProfileWorkspaceAccess.Read)
+            if (model.Workspace?.Access is ProfileWorkspaceAccess.EditCapable8 or ProfileWorkspaceAccess.ReadOnly8)
                 rows.Add(new(WorkspaceBindingField.HideOverlay, null, null, "Hide Overlay", "Hide Overlay",
                     "", BindingPresentation.Format(profile.HideOverlayBinding), "") { PhysicalBinding = profile.HideOverlayBinding });
             if (OverlayKeyBindings.Tactical(profile) is { } tactical)
@@ -44,20 +43,20 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 var value = BindingPresentation.Format(binding);
                 var details = $"{value}\n" + string.Join("\n", profile.Pages.Select(page =>
                     $"{page.Name}: {page.Slots.ElementAtOrDefault(position - 1)?.Label ?? "No Slot at this position"}"));
-                rows.Add(new(WorkspaceBindingField.PositionSlot, position, null, $"Position {position} · {value}",
+                rows.Add(new(WorkspaceBindingField.Position, position, null, $"Position {position} · {value}",
                     $"Position {position}", slots, value, details) { PhysicalBinding = binding });
             }
             rows.AddRange(profile.IndependentSlots.Select(state => new BindingRow(
-                WorkspaceBindingField.DirectSlot, null, state.Slot.Id,
+                WorkspaceBindingField.IndependentSlot, null, state.Slot.Id,
                 $"Independent · {state.Slot.Label} · {BindingPresentation.Format(state.DirectBinding)}",
                 state.Slot.Label, "Independent Slot", BindingPresentation.Format(state.DirectBinding), BindingPresentation.Format(state.DirectBinding))
                 { PhysicalBinding = state.DirectBinding }));
         }
-        pageNavigationRow = rows.FirstOrDefault(row => row.Kind == WorkspaceBindingField.NextPage);
+        pageNavigationRow = rows.FirstOrDefault(row => row.Kind == WorkspaceBindingField.PageNavigation);
         bindingSelection = rows.FirstOrDefault(row => row.Identity == selected)
             ?? pageNavigationRow ?? rows.FirstOrDefault();
-        Items(ProfileBindingsList, rows.Where(row => row.Kind == WorkspaceBindingField.PositionSlot));
-        Items(IndependentBindingsList, rows.Where(row => row.Kind == WorkspaceBindingField.DirectSlot));
+        Items(ProfileBindingsList, rows.Where(row => row.Kind == WorkspaceBindingField.Position));
+        Items(IndependentBindingsList, rows.Where(row => row.Kind == WorkspaceBindingField.IndependentSlot));
         EmptyPositionBindings.Visibility = ProfileBindingsList.Items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         EmptyIndependentBindings.Visibility = IndependentBindingsList.Items.Count == 0
             ? Visibility.Visible : Visibility.Collapsed;
@@ -74,8 +73,8 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
             factory.AddHandler(LoadedEvent, new RoutedEventHandler((sender, _) =>
             {
                 var cell = (ContentControl)sender;
-                var text = cell.DataContext is BindingRows columns
-                    ? columns.Name : PresentationText(cell.DataContext);
+                var text = cell.DataContext is BindingRow columns
+                    ? columns.Display : cell.DataContext?.ToString() ?? "";
                 if (cell.Content is null)
                     cell.Content = new TextBlock
                     {
@@ -86,16 +85,18 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                 if (cell.Tag is null)
                 {
                     cell.Tag = true;
-                    cell.DataContextChanged += (_, _) => cell.Content = null;
+                    var inline = new InlineBindingCell { cell = cell, view = this };
+                    inline.Refresh();
+                    cell.DataContextChanged += inline.OnDataContextChanged;
                 }
             }));
             list.ItemTemplate = new DataTemplate { VisualTree = factory };
         }
     }
     private WorkspaceAuthoringContext? BindingContext(BindingRow row) =>
-        row.Kind == WorkspaceBindingField.DirectSlot && displayed is { } profile && row.SlotId is { } slotId
+        row.Kind == WorkspaceBindingField.IndependentSlot && displayed is { } profile && row.SlotId is { } slotId
         ? model.CaptureAuthoringContext(slot: new SlotTarget(profile.Id, new IndependentLocation(), slotId))
-        : model.CaptureAuthoringContext(row.Kind == WorkspaceBindingField.PositionSlot ? pageId : null);
+        : model.CaptureAuthoringContext(row.Kind == WorkspaceBindingField.Position ? pageId : null);
 
     private void BindingTargetChanged(object sender, SelectionChangedEventArgs e)
     {
@@ -124,9 +125,9 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         try
         {
             ProfileBindingsList.SelectedItem =
-                bindingSelection?.Kind == WorkspaceBindingField.PositionSlot ? bindingSelection : null;
+                bindingSelection?.Kind == WorkspaceBindingField.Position ? bindingSelection : null;
             IndependentBindingsList.SelectedItem =
-                bindingSelection?.Kind == WorkspaceBindingField.DirectSlot ? bindingSelection : null;
+                bindingSelection?.Kind == WorkspaceBindingField.IndependentSlot ? bindingSelection : null;
         }
         finally { rebinding = saved; }
     }
@@ -172,7 +173,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         Grid.SetColumn(behaviorTimeoutGroup, 2);
         BehaviorFields.Children.Add(behaviorOptions);
         visibilityChoice = Choice(visibilityColumn, "OverlayVisibility", WorkspaceText.T("Behavior.Visibility"), [
-            OverlayVisibility.Toggle, OverlayVisibility.WhenHeld],
+            OverlayVisibility.AlwaysVisible, OverlayVisibility.OnDemand],
             (_, _) =>
             {
                 if (!rebinding && behaviorProfileId is { } id && model.BehaviorPublication is { } publication &&
@@ -182,7 +183,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
                         publication.Working with
                         {
                             Visibility = visibilityChoice.SelectedIndex == 0
-                                ? OverlayVisibility.Toggle : OverlayVisibility.WhenHeld
+                                ? OverlayVisibility.AlwaysVisible : OverlayVisibility.OnDemand
                         });
                 }
             });
@@ -202,8 +203,8 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         void TacticalPreferenceChanged(object sender, RoutedEventArgs args)
         {
             if (!rebinding && behaviorProfileId is { } id && model.BehaviorPublication is
-               { Working.Visibility: OverlayVisibility.WhenHeld } publication)
-                model.SetBehavior(id, ProfileBehaviorField.TacticalMouse,
+               { Working.Visibility: OverlayVisibility.OnDemand } publication)
+                model.SetBehavior(id, ProfileBehaviorField.TacticalMouseEnabled,
                    publication.Working with { TacticalMouseEnabled = tacticalPreference.IsChecked == true });
         }
         timeoutError = Text(behaviorTimeoutGroup, "OnDemandTimeoutError");

@@ -61,14 +61,14 @@ sealed class ChoiceLabelConverter : IMultiValueConverter
     }
     internal static string Label(object value) => value switch
     {
-        PlaybackPolicy.Ignore => WorkspaceText.T("Policy.Ignore").ToString(),
+        PlaybackPolicy.IgnoreWhilePlaying => WorkspaceText.T("Policy.Ignore").ToString(),
         PlaybackPolicy.Replace => WorkspaceText.T("Policy.Replace").ToString(),
         PlaybackPolicy.Concurrent => WorkspaceText.T("Policy.Concurrent").ToString(),
         NorreVio.Core.Domain.SelectionMode.Random => WorkspaceText.T("Selection.Random").ToString(),
         NorreVio.Core.Domain.SelectionMode.Sequential => WorkspaceText.T("Selection.Sequential").ToString(),
         VariantGainChoice.Inherit => WorkspaceText.T("Gain.UseSlot").ToString(),
         VariantGainChoice.Custom => WorkspaceText.T("Gain.CustomChoice").ToString(),
-        OverlayVisibility.Always => WorkspaceText.T("Behavior.Visibility.Always").ToString(),
+        OverlayVisibility.AlwaysVisible => WorkspaceText.T("Behavior.Visibility.Always").ToString(),
         OverlayVisibility.OnDemand => WorkspaceText.T("Behavior.Visibility.OnDemand").ToString(),
         _ => value?.ToString() ?? ""
     };
