@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace NorreVio.Desktop;
 
 public sealed record DesktopOptions(string StoreRoot, bool ControlledInput, int[]? ObservedKeys = null, bool WindowsPtt = false, string? NativeConfiguration = null, string? QualificationEvidenceDirectory = null, bool DynamicObservation = false)

@@ -116,7 +116,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
             ? PortabilityStatus
             : Profile is { } currentProfile && Snapshot!.ProfilePublication.TryGetValue(currentProfile.Id, out var state)
                 ? $"Working revision {state.WorkingRevision}: {state.Validation}. Gameplay revision: {state.EffectiveRevision?.ToString() ?? "none"}. " +
-                    (state.Validation == ProfileValidationStatus.Valid ? "Durability is reported separately." : "Working edits are memory-only until valid; closing discards them. " + state.Detail) +
+                    (state.Validation == ProfileValidationStatus.Accepted ? "Durability is reported separately." : "Working edits are memory-only until valid; closing discards them. " + state.Detail) +
                     " Pitch is in semitones; Speed controls duration. Preview permits complete decodable gameplay-invalid audio." + (state.PublishedValidationError is null ? "" : " " + state.PublishedValidationError)
                 : "No Profile selected.";
     public string DurabilityText => Snapshot is null ? "" : string.Join(Environment.NewLine,
@@ -317,13 +317,13 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     public void DeletePage()
     {
         var id = Page!.Id;
-        if (IsImportRepair) Repair(p => p with { Pages = p.Pages.RemoveAt(ImportEditorArray.FindIndex(p.Pages, x => x.Id == id)) });
+        if (IsImportRepair) Repair(p => p with { Pages = p.Pages.RemoveAt(ArraySearch.FindIndex(p.Pages, x => x.Id == id)) });
         else session.DeletePage(Profile!.Id, id);
     }
     public void MovePage(int destination)
     {
         var id = Page!.Id;
-        if (IsImportRepair) Repair(p => p with { Pages = RepairMove(p.Pages, ImportEditorArray.FindIndex(p.Pages, x => x.Id == id), destination) });
+        if (IsImportRepair) Repair(p => p with { Pages = RepairMove(p.Pages, ArraySearch.FindIndex(p.Pages, x => x.Id == id), destination) });
         else session.MovePage(Profile!.Id, id, destination);
     }
     public void NavigatePage() => session.NavigatePage(Page!.Id);
@@ -354,8 +354,8 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
         else Repair(p =>
         {
             if (target.Location is not PageLocalLocation page)
-                return p with { IndependentSlots = p.IndependentSlots.RemoveAt(ImportEditorArray.FindIndex(p.IndependentSlots, s => s.Slot.Id == target.SlotId)) };
-            return RepairPage(p, page.PageId, x => x with { Slots = x.Slots.RemoveAt(ImportEditorArray.FindIndex(x.Slots, s => s.Id == target.SlotId)) });
+                return p with { IndependentSlots = p.IndependentSlots.RemoveAt(ArraySearch.FindIndex(p.IndependentSlots, s => s.Slot.Id == target.SlotId)) };
+            return RepairPage(p, page.PageId, x => x with { Slots = x.Slots.RemoveAt(ArraySearch.FindIndex(x.Slots, s => s.Id == target.SlotId)) });
         });
     }
     public void DropSlot(EditorTarget source, int destination)
@@ -365,8 +365,8 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
         else Repair(p =>
         {
             if (target.Location is not PageLocalLocation page)
-                return p with { IndependentSlots = RepairMove(p.IndependentSlots, ImportEditorArray.FindIndex(p.IndependentSlots, s => s.Slot.Id == target.SlotId), destination) };
-            return RepairPage(p, page.PageId, x => x with { Slots = RepairMove(x.Slots, ImportEditorArray.FindIndex(x.Slots, s => s.Id == target.SlotId), destination) });
+                return p with { IndependentSlots = RepairMove(p.IndependentSlots, ArraySearch.FindIndex(p.IndependentSlots, s => s.Slot.Id == target.SlotId), destination) };
+            return RepairPage(p, page.PageId, x => x with { Slots = RepairMove(x.Slots, ArraySearch.FindIndex(x.Slots, s => s.Id == target.SlotId), destination) });
         });
     }
     public async Task AddVariant(string path)
@@ -378,21 +378,21 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     {
         var target = SelectedSlotTarget;
         var id = Variant!.Id;
-        if (IsImportRepair) Repair(p => RepairSlot(p, target, s => s with { Variants = s.Variants.RemoveAt(ImportEditorArray.FindIndex(s.Variants, v => v.Id == id)) }));
+        if (IsImportRepair) Repair(p => RepairSlot(p, target, s => s with { Variants = s.Variants.RemoveAt(ArraySearch.FindIndex(s.Variants, v => v.Id == id)) }));
         else session.DeleteVariant(target, id);
     }
     public void MoveVariant(int destination)
     {
         var target = SelectedSlotTarget;
         var id = Variant!.Id;
-        if (IsImportRepair) Repair(p => RepairSlot(p, target, s => s with { Variants = RepairMove(s.Variants, ImportEditorArray.FindIndex(s.Variants, v => v.Id == id), destination) }));
+        if (IsImportRepair) Repair(p => RepairSlot(p, target, s => s with { Variants = RepairMove(s.Variants, ArraySearch.FindIndex(s.Variants, v => v.Id == id), destination) }));
         else session.MoveVariant(target, id, destination);
     }
     public async Task ReplaceAsset(string path)
     {
         if (SelectedImport is { } repair) { await session.ReplaceImportAssetAsync(repair.Id, SelectedSlotTarget, Variant!.Id, path, false); return; }
         var health = await session.ReplaceAsset(SelectedSlotTarget, Variant!.Id, path);
-        if (health.Status == HealthStatus.Failed) throw new InvalidOperationException(health.Detail ?? "Audio replacement failed.");
+        if (health.Status == HealthStatus.Fail) throw new InvalidOperationException(health.Detail ?? "Audio replacement failed.");
     }
     public async Task Recheck()
     {
@@ -429,7 +429,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
             Repair(p =>
             {
                 var repaired = p with { IndependentSlots = p.IndependentSlots.SetItem(
-                    ImportEditorArray.FindIndex(p.IndependentSlots, s => s.Slot.Id == id),
+                    ArraySearch.FindIndex(p.IndependentSlots, s => s.Slot.Id == id),
                     p.IndependentSlots.First(s => s.Slot.Id == id) with { DirectBinding = value }) };
                 return repaired;
             });
@@ -441,8 +441,8 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     {
         var reviewed = Review ?? throw new InvalidOperationException("No pending review.");
         var result = session.ConfirmGlobalBinding(reviewed.Id, yes);
-        Review = result == BindingConfirmation.Changed ? session.ReviewGlobalBinding(reviewed.Action, reviewed.Binding) : null;
-        Status = result == BindingConfirmation.Changed ? "Assignments changed; review refreshed. Explicit confirmation is required again." : result.ToString();
+        Review = result == BindingConfirmation.RefreshRequired ? session.ReviewGlobalBinding(reviewed.Action, reviewed.Binding) : null;
+        Status = result == BindingConfirmation.RefreshRequired ? "Assignments changed; review refreshed. Explicit confirmation is required again." : result.ToString();
         NotifyAll();
         return result;
     }
@@ -465,14 +465,14 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     }
     public TriggerResult Run(int position)
     {
-        if (!PttModeAvailable()) return new(TriggerDisposition.Unavailable, null);
+        if (!PttModeAvailable()) return new(TriggerDisposition.InteractionDisabled, null);
         var result = session.TriggerPosition(position);
         Status = "Slot Run: " + result.Disposition;
         return ObserveTrigger(result);
     }
     public TriggerResult Route(NormalizedInput input)
     {
-        if (!PttModeAvailable()) return new(TriggerDisposition.Unavailable, null);
+        if (!PttModeAvailable()) return new(TriggerDisposition.InteractionDisabled, null);
         return ObserveTrigger(session.HandleInput(input));
     }
     public Task Stop() => session.StopPlaybackAsync();
@@ -487,7 +487,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
         else if (field == "PageName") session.RenamePage(resolved.Profile, resolved.Page!.Value, text);
         else if (field == "SlotLabel") session.RenameSlot(resolved.RequireSlot(), text);
         else if (field == "VariantLabel") session.RenameVariant(resolved.RequireSlot(), resolved.Variant!.Value, text);
-        else if (field is "ProfilePitch" or "ProfileSpeed") session.SetProfileProcessing(resolved.Profile, field == "ProfilePitch" ? ProfileProcessingField.Pitch : ProfileProcessingField.Speed, Number(text));
+        else if (field is "ProfilePitch" or "ProfileSpeed") session.SetProfileProcessing(resolved.Profile, field == "ProfilePitch" ? ProfileProcessingField.PitchSemitones : ProfileProcessingField.Speed, Number(text));
         else if (field == "SlotGain") session.SetSlotGain(resolved.RequireSlot(), Number(text));
         else if (field == "VariantGain") session.SetVariantGain(resolved.RequireSlot(), resolved.Variant!.Value, Optional(text));
         else throw new ArgumentException("Unknown editor field: " + field);
@@ -641,7 +641,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
         var changed = edit(original);
         if (target.Location is PageLocalLocation page)
         {
-            var pageIndex = ImportEditorArray.FindIndex(profile.Pages, p => p.Id == page.PageId);
+            var pageIndex = ArraySearch.FindIndex(profile.Pages, p => p.Id == page.PageId);
             var pageDocument = profile.Pages[pageIndex];
             return profile with
             {
@@ -651,12 +651,12 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
                 })
             };
         }
-        var independentIndex = ImportEditorArray.FindIndex(profile.IndependentSlots, s => s.Slot.Id == target.SlotId);
+        var independentIndex = ArraySearch.FindIndex(profile.IndependentSlots, s => s.Slot.Id == target.SlotId);
         return profile with { IndependentSlots = profile.IndependentSlots.SetItem(independentIndex, profile.IndependentSlots[independentIndex] with { Slot = changed }) };
     }
     private static ProfileDocument RepairPage(ProfileDocument profile, Guid id, Func<PageDocument, PageDocument> edit)
     {
-        var index = ImportEditorArray.FindIndex(profile.Pages, p => p.Id == id);
+        var index = ArraySearch.FindIndex(profile.Pages, p => p.Id == id);
         return profile with { Pages = profile.Pages.SetItem(index, edit(profile.Pages[index])) };
     }
     private static ImmutableArray<T> RepairMove<T>(ImmutableArray<T> array, int from, int to)
@@ -683,12 +683,12 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
             "SlotGain" => RepairSlot(profile, target.RequireSlot(), s => s with { Defaults = new(Number(text)) }),
             "VariantLabel" => RepairSlot(profile, target.RequireSlot(), s =>
             {
-                var index = ImportEditorArray.FindIndex(s.Variants, v => v.Id == target.Variant);
+                var index = ArraySearch.FindIndex(s.Variants, v => v.Id == target.Variant);
                 return s with { Variants = s.Variants.SetItem(index, s.Variants.First(v => v.Id == target.Variant) with { Label = text }) };
             }),
             "VariantGain" => RepairSlot(profile, target.RequireSlot(), s =>
             {
-                var index = ImportEditorArray.FindIndex(s.Variants, v => v.Id == target.Variant);
+                var index = ArraySearch.FindIndex(s.Variants, v => v.Id == target.Variant);
                 var variant = s.Variants.First(v => v.Id == target.Variant) with { Settings = new(string.IsNullOrWhiteSpace(text) ? null : Number(text)) };
                 return s with { Variants = s.Variants.SetItem(index, variant) };
             }),
@@ -812,7 +812,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     public Task RecordingTask { get; private set; } = Task.CompletedTask;
     public RecordingState Recording => session.Recording;
     public bool CanRecord => !closed && !IsImportRepair && Recording is not { IsActive: true } && recordingEditorError is null && recordingAvailability is { Available: true };
-    public bool CanStopRecording => !closed && Recording is { Stage: RecordingStage.Capturing or RecordingStage.Stopping };
+    public bool CanStopRecording => !closed && Recording is { Stage: RecordingStage.Capturing or RecordingStage.Finalizing };
     public bool CanCancelRecording => !closed && Recording is { IsActive: true };
     public string RecordingAvailabilityText => recordingEditorError ?? (Recording is { IsActive: true } ? "Recording is active for its captured Slot." : recordingAvailability?.Detail) ??
         (recordingAvailability is { Available: true } ? "Ready to record a new Variant from the configured microphone." :

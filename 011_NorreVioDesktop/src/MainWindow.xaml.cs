@@ -213,7 +213,7 @@ public partial class MainWindow : Window
             diagnostics.Add(new(error is null ? ProfileCopyIssue.ProcessingPending : ProfileCopyIssue.InvalidProcessing,
                 error ?? ("Finish the " + field + " edit with Enter or by leaving the field; the displayed text has not been published yet."),
                 Location: box.DraftTarget.Location ?? (box.DraftTarget.Page is { } page ? new PageLocalLocation(page) : null),
-                Slot: box.DraftTarget.Slot, Variant: box.DraftTarget.Variant));
+                SlotId: box.DraftTarget.Slot, VariantId: box.DraftTarget.Variant));
         }
         Model.SetCopyEditorIssues(diagnostics.ToImmutable());
     }
@@ -586,7 +586,7 @@ public partial class MainWindow : Window
         return bindings.SelectMany(binding => PlaybackCoordinator.BindingKeys(binding)).Distinct().Order().ToArray();
     }
 
-    private int[] RetainedPttKeys() => Model!.Initialization.Session.RequiredPttObservationKeys.ToArray();
+    private ImmutableArray<int> RetainedPttKeys() => Model!.Initialization.Session.RequiredPttObservationKeys;
 
     private string GameplayInputContext()
     {

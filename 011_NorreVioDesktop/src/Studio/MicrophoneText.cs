@@ -12,7 +12,7 @@ internal static class MicrophoneText {
  private const string ReasonPrefix="Engine.Action.Reason.";
  private static readonly HashSet<string> reasonCodes=new(StringComparer.Ordinal){"AwaitingReconciliation","DeploymentUnavailable","RecoveryPending","EndpointUnavailable","DefaultRole","ActivationUnavailable","OutsideScope","ForeignProcessing","ProcessingUnresolved","ReferenceProvenance","ReferenceUnavailable","IdentityUnknown","TechnicalIncomplete","FormatUnsupported","AttachmentChanged","PreviousGeneration","ReplaceUnavailable","OwnerNotCurrent","EndpointPresent","ForgetRestorationUnavailable","StrategiesExhausted","Unclassified"};
  private sealed record ChoiceDisplay(object Name,object Description);
- internal static T Choice<T>(T value,object name,object description) where T:class { choices.Add(value,new(name,description));return value; }
+ internal static T Choice<T>(this T value,object name,object description) where T:class { choices.Add(value,new(name,description));return value; }
  internal static object ChoiceLabel(object value,bool description){ if(choices.TryGetValue(value,out var display))return description?display.Description:display.Name;
   return value switch{StudioRecordingChoice choice=>description?choice.Label:choice.DisplayName,StudioOutputChoice choice=>description?choice.Label:choice.DisplayName,_=>value};}
  internal static NorreVio.Localization.LocalizedMessage T(string key,params object[]args)=>new("Microphones."+key,args);

@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.IO;
 using System.Windows.Threading;
 using NorreVio.Audio;
-using NorreVio.Audio.Wasapi;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Persistence;
@@ -22,9 +21,9 @@ public sealed class StudioControlledComposition : IAsyncDisposable
     public static async Task<StudioControlledComposition> OpenAsync(string storeRoot, Dispatcher dispatcher, IProfileCoverCodec? coverCodec = null, CancellationToken cancellation = default, ILocalAudioRenderer? previewRenderer = null, IAudioRecordingService? recording = null, Func<bool, Task>? captureScope = null, IMicrophoneConfiguration? microphones = null, Func<IReadOnlyList<LocalRenderEndpoint>>? outputDevices = null, bool controlledMicrophones = false, bool isolatedReview = false)
     {
         if (!Path.IsPathFullyQualified(storeRoot)) throw new ArgumentException("An absolute isolated Studio root is required.", nameof(storeRoot));
-        var profiles = new JsonProfileStore(Path.GetFullPath(storeRoot), coverCodec, publicMaterialization: true, expressiveState: true);
-        var settings = new JsonApplicationSettingsStore(Path.GetFullPath(storeRoot), canonicalProfiles: true, emotions: true, expressiveState: true);
-        var opened = await ApplicationSession.OpenProfile8Async(new AudioService(new WaveAssetDecoder(storeRoot, profiles), new UnavailableGameplay()) { PreviewRenderer = previewRenderer }, profiles, settings, cancellation: cancellation, recording: recording, microphonePi3: true).ConfigureAwait(false);
+        var profiles = new JsonProfileStore(Path.GetFullPath(storeRoot), coverCodec);
+        var settings = new JsonApplicationSettingsStore(Path.GetFullPath(storeRoot));
+        var opened = await ApplicationSession.OpenProfile8Async(new AudioService(new WaveAssetDecoder(storeRoot, profiles), new UnavailableGameplay()) { PreviewRenderer = previewRenderer }, profiles, settings, cancellation: cancellation, recording: recording).ConfigureAwait(false);
         var session = opened.Session ?? throw new InvalidOperationException(opened.Error ?? "Controlled Studio initialization failed.");
         StudioShellViewModel? model = null;
         try

@@ -3,10 +3,10 @@ namespace NorreVio.Desktop.Studio
     using System.Text.Json.Serialization;
     using NorreVio.Core.Domain;
 
-    public sealed record StudioRecordingChoice(EndpointIdentity Endpoint, string Label, bool Available)
+    public sealed record StudioRecordingChoice(EndpointIdentity? Endpoint, string Label, bool Available) : StudioMicrophoneChoice(Label, Available)
     {
         [JsonIgnore]
-        public string DisplaySearchText => MicrophoneText.ChoiceLabel(this).ToString() ?? "";
+        public override string DisplaySearchText => MicrophoneText.ChoiceLabel(this, false).ToString() ?? "";
 
         public string DisplayName
         {
@@ -27,16 +27,16 @@ namespace NorreVio.Desktop.Studio
         public override string ToString() => Label;
     }
 
-    public sealed record StudioOutputChoice(LocalOutputPreference Preference, string Label, bool Available)
+    public sealed record StudioOutputChoice(LocalOutputPreference Preference, string Label, bool Available) : StudioMicrophoneChoice(Label, Available)
     {
         [JsonIgnore]
-        public string DisplaySearchText => MicrophoneText.ChoiceLabel(this).ToString() ?? "";
+        public override string DisplaySearchText => MicrophoneText.ChoiceLabel(this, false).ToString() ?? "";
 
         public string DisplayName
         {
             get
             {
-                if (Preference.Mode == LocalOutputMode.Default)
+                if (Preference.Mode == LocalOutputMode.WindowsDefault)
                 {
                     return "Windows default";
                 }

@@ -35,7 +35,7 @@ public sealed class StudioIssuesWindow : System.Windows.Window
     internal string? NavigationTechnicalDetails { get; private set; }
 
     public StudioIssuesWindow(StudioShellViewModel model, System.Windows.Window owner, System.Func<StudioCurrentIssue, System.Threading.Tasks.Task<string?>> navigate)
-        : this(model, owner, async issue => await navigate(issue))
+        : this(model, owner, async issue => (object?)await navigate(issue))
     {
     }
 
@@ -328,6 +328,12 @@ public sealed class StudioIssuesWindow : System.Windows.Window
         public static readonly DependencyProperty FieldProperty = DependencyProperty.Register(
             nameof(Field), typeof(string), typeof(IssueCellText),
             new PropertyMetadata("", (target, _) => ((IssueCellText)target).Refresh()));
+
+        public string Field
+        {
+            get => (string)GetValue(FieldProperty);
+            set => SetValue(FieldProperty, value);
+        }
 
         public IssueCellText()
         {

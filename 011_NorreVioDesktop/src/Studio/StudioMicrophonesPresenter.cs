@@ -317,8 +317,8 @@ public sealed class StudioMicrophonesPresenter : INotifyPropertyChanged, IAsyncD
     internal static void ShowPrivilegeRefusalDialog(string details)
     {
         var owner = System.Windows.Application.Current?.MainWindow;
-        StudioDiagnosticDialog.Show(new("Microphones.PrivilegesUnavailable.Title"),
-            new("Microphones.PrivilegesUnavailable.Explanation"), details,
+        StudioDiagnosticDialog.Show(new LocalizedMessage("Microphones.PrivilegesUnavailable.Title"),
+            new LocalizedMessage("Microphones.PrivilegesUnavailable.Explanation"), details,
             owner is not null && owner.IsVisible ? owner : null);
     }
     private void RetainOperationIssue(MicrophoneMemberResult result, bool declined = false)
@@ -377,11 +377,11 @@ public sealed class StudioMicrophonesPresenter : INotifyPropertyChanged, IAsyncD
         if (!dispatcher.CheckAccess())
             return await await dispatcher.InvokeAsync(() => ReviewAsync(value, cancellation)).Task;
         if (disposed || consent is not null) return new(false, false, false, false);
-        var review = value with { };
-        review.Members = [.. value.Members.Select(m => NorreVio.Core.Contracts.MicrophoneReviewPresentation.Carry(m, m with { DisplacedProviders = [.. m.DisplacedProviders] }))];
-        review.SelectedEndpoints = [.. value.SelectedEndpoints];
-        review.UnchangedEndpoints = [.. value.UnchangedEndpoints];
-        review.NonExecutingMembers = [.. value.NonExecutingMembers];
+        var review = value with {
+        Members = [.. value.Members.Select(m => NorreVio.Core.Contracts.MicrophoneReviewPresentation.Carry(m, m with { DisplacedProviders = [.. m.DisplacedProviders] }))],
+        SelectedEndpoints = [.. value.SelectedEndpoints],
+        UnchangedEndpoints = [.. value.UnchangedEndpoints],
+        NonExecutingMembers = [.. value.NonExecutingMembers] };
         var reviewed = review.SelectedEndpoints.Count == 0
             ? review.Members.Select(m => m.Endpoint).Concat(review.UnchangedEndpoints).Concat(review.NonExecutingMembers.Select(m => m.Endpoint)).Distinct(StringComparer.Ordinal).ToArray()
             : review.SelectedEndpoints.ToArray();
@@ -491,7 +491,7 @@ public sealed class StudioMicrophonesPresenter : INotifyPropertyChanged, IAsyncD
                 }
                 catch (Exception exception) when (exception is not OutOfMemoryException)
                 {
-                    SampleResult = SampleResult! with { Local = SamplePresentation.Attach(new(Guid.Empty, null, null, "Local listening failed: " + exception, 0, 0, Stopwatch.GetTimestamp()), PresentationText.Text("Microphones.Sample.Local.Failed", "Local listening failed: " + exception, exception.ToString())) };
+                    SampleResult = SampleResult! with { Local = SamplePresentation.Attach(new SampleListeningResult(Guid.Empty, null, null, "Local listening failed: " + exception, 0, 0, Stopwatch.GetTimestamp()), PresentationText.Text("Microphones.Sample.Local.Failed", "Local listening failed: " + exception, exception.ToString())) };
                 }
                 SampleStatus();
             }

@@ -15,6 +15,7 @@ public sealed class StudioEndpointRow : INotifyPropertyChanged
    public bool Selected { get => selected; set { if (selected == value) return; selected = value; Notify(); onChanged(); } }
    public bool Pending { get; internal set; }
    public bool Use => State.Use;
+   public string Availability => State.Availability;
    public string UseLabel => State.Use ? "On" : "Off";
    public string CurrentnessLabel => State.Current ? "Current" : "Last known · unverified";
    public string ConnectionLabel

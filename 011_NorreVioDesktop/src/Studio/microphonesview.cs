@@ -11,6 +11,7 @@ using NorreVio.Core.Domain;
 using NorreVio.Localization;
 using NorreVio.Localization.Wpf;
 using System.Windows.Threading;
+using Binding = System.Windows.Data.Binding;
 
 namespace NorreVio.Desktop.Studio;
 
@@ -70,14 +71,14 @@ public partial class MicrophonesView : UserControl, IDisposable
     {
         var itemStyle = new Style(typeof(ComboBoxItem), (Style)FindResource(typeof(ComboBoxItem)));
         if (choice == LocalOutputBox) itemStyle.Setters.Add(new Setter(IsEnabledProperty, new Binding("Available")));
-        itemStyle.Setters.Add(new Setter(ToolTipProperty, MicrophoneText.Binding(nameof(StudioMicrophoneChoice.Description)))); itemStyle.Setters.Add(new Setter(AutomationProperties.NameProperty, MicrophoneText.Binding(nameof(StudioMicrophoneChoice.Description))));
+        itemStyle.Setters.Add(new Setter(ToolTipProperty, MicrophoneText.Binding(nameof(StudioMicrophoneChoice.Description), true))); itemStyle.Setters.Add(new Setter(AutomationProperties.NameProperty, MicrophoneText.Binding(nameof(StudioMicrophoneChoice.Description), true)));
         var root = new FrameworkElementFactory(typeof(Border)); root.SetValue(Border.PaddingProperty, new Thickness(8, 6, 8, 6));
         root.SetBinding(Border.BackgroundProperty, new Binding { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent), Path = new PropertyPath(Control.BackgroundProperty) });
         var lines = new FrameworkElementFactory(typeof(StackPanel)); root.AppendChild(lines);
         foreach (var (_, size, color) in new[] { ("DisplayName", "Studio.BodySize", "Studio.Text") })
         {
             var text = new FrameworkElementFactory(typeof(TextBlock));
-            text.SetBinding(TextBlock.TextProperty, MicrophoneText.Binding(nameof(StudioMicrophoneChoice.Name)));
+            text.SetBinding(TextBlock.TextProperty, MicrophoneText.Binding(nameof(StudioMicrophoneChoice.Name), true));
             text.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
             text.SetValue(FrameworkElement.MaxWidthProperty, 520.0);
             text.SetResourceReference(TextBlock.FontSizeProperty, size);
@@ -91,7 +92,7 @@ public partial class MicrophonesView : UserControl, IDisposable
         choice.ItemContainerStyle = itemStyle;
         choice.DisplayMemberPath = ""; TextSearch.SetTextPath(choice, nameof(StudioMicrophoneChoice.DisplaySearchText));
         var selected = new FrameworkElementFactory(typeof(TextBlock));
-        selected.SetBinding(TextBlock.TextProperty, MicrophoneText.Binding(nameof(StudioMicrophoneChoice.Name)));
+        selected.SetBinding(TextBlock.TextProperty, MicrophoneText.Binding(nameof(StudioMicrophoneChoice.Name), true));
         selected.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
         choice.ItemTemplate = new DataTemplate { VisualTree = selected };
         choice.DropDownOpened += (_, _) => FitDevicePopup(choice);
@@ -344,7 +345,7 @@ public partial class MicrophonesView : UserControl, IDisposable
                     _ => "Attention.SetupFailure"
                 }).Distinct(StringComparer.Ordinal).Select(key => T(key))]),
                 T("Attention.RefreshBeforeRetry")));
-        foreach (var issue in model.CurrentIssues.Where(i => i.Destination == StudioDestination.Microphones && i.Severity != AuthoringIssueSeverity.Valid && (i.Endpoint is null ? entries.Count == 0 : entries.All(e => e.Endpoint != i.Endpoint))))
+        foreach (var issue in model.CurrentIssues.Where(i => i.Destination == StudioDestination.Microphones && i.Severity != AuthoringIssueSeverity.Information && (i.Endpoint is null ? entries.Count == 0 : entries.All(e => e.Endpoint != i.Endpoint))))
         {
             var presentation = StudioIssuePresentation.For(issue);
             entries.Add(new(issue.Endpoint, issue.Endpoint is null ? presentation.AffectedItem :
