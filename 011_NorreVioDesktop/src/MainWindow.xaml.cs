@@ -1094,20 +1094,4 @@ public partial class MainWindow : Window
         public Task<KeyOperationResult> SetKeyAsync(int scanCode, bool down)
             => Task.FromResult(new KeyOperationResult(false, false, false, null, default, null, Guid.Empty, 0));
     }
-
-    private sealed class UnavailableNativeOutput : IAdmittedPcmOutput
-    {
-        private readonly string error;
-
-        public UnavailableNativeOutput(string error)
-        {
-            this.error = error;
-            Limits = new(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(1));
-        }
-
-        public AdmittedPcmLimits Limits { get; }
-
-        public PcmAdmission Admit(PcmClip clip, ImmutableArray<IAdmittedPcmOperation> predecessors, CancellationToken cancellation)
-            => new(PcmAdmissionDisposition.Rejected, null, error, ImmutableArray<IAdmittedPcmOperation>.Empty);
-    }
 }
