@@ -60,7 +60,8 @@ public partial class MicrophonesView : UserControl, IDisposable
         endpointIssue.DisclosureButton.SetResourceReference(Control.ForegroundProperty, "Studio.Secondary");
         InitializeEndpointDetails(); OutputIssueHost.Content = outputIssue;
         OperationIssueHost.Content = operationIssue;
-        Loaded += (_, _) => { Refresh(); LastAction = model.RecheckLocalDevicesAsync(); };
+        Loaded += (_, _) => { model.Changed -= ModelChanged; model.Changed += ModelChanged; Refresh(); LastAction = model.RecheckLocalDevicesAsync(); };
+        Unloaded += (_, _) => model.Changed -= ModelChanged; model.EditorNavigationRequested += EditorRequested;
         Dashboard.SizeChanged += (_, _) => Adapt(); OperationPanel.SizeChanged += (_, _) => Adapt();
         IntegrationHeading.SizeChanged += (_, _) => Adapt(); IntegrateButton.SizeChanged += (_, _) => Adapt();
         RemoveButton.SizeChanged += (_, _) => Adapt(); ForgetButton.SizeChanged += (_, _) => Adapt();
@@ -568,9 +569,17 @@ public partial class MicrophonesView : UserControl, IDisposable
         });
     }
 
+    private void ModelChanged(object? sender, EventArgs e) => Refresh();
+
+    private void EditorRequested(StudioDestination destination, string target)
+    {
+        if (destination == StudioDestination.Microphones && !disposed && !FocusEndpoint(target)) FocusEditor(target);
+    }
+
     public void Dispose()
     {
         disposed = true;
+        model.Changed -= ModelChanged; model.EditorNavigationRequested -= EditorRequested;
         reviewDialog?.Close();
     }
 }
