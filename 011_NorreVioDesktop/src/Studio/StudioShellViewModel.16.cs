@@ -61,7 +61,7 @@ namespace NorreVio.Desktop.Studio
                 }
 
                 var result = await ExecuteAuthoringAsync(context,
-                    c => c.ImportManagedAudioVariantAsync(context, path, cancellation), "Import audio");
+                    c => c.AddWorkspaceVariantAsync(context, System.IO.Path.GetFileNameWithoutExtension(path), path, cancellation: cancellation), "Import audio");
                 if (result is null)
                 {
                     results.Add(StudioWavImportPresentation.Attach(new StudioWavImportFile(path, null, false,
@@ -73,18 +73,18 @@ namespace NorreVio.Desktop.Studio
                 ProfileDocument? document = result.State.Working?.Content;
                 bool contains = result.AddedId is { } variant && document is not null
                     && SlotOwnership.FindSlot(document, slot) is { } target
-                    && target.Variants.Any(v => v.VariantId == variant);
+                    && target.Variants.Any(v => v.Id == variant);
                 results.Add(StudioWavImportPresentation.Attach(new StudioWavImportFile(path, contains ? result.AddedId : null, contains,
                     result.Disposition + ": " + string.Join("; ", result.Issues.Select(i => i.Detail))) {
                     UserDetail = contains ? "Added to this Slot."
-                        : result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded
+                        : result.Disposition is WorkspaceAuthoringDisposition.Stale
                             ? "The Profile changed or is no longer editable. Open the intended Slot before trying again."
                             : "This audio file could not be added. Check that it is readable and contains supported audio, then review any Slot warnings."
                 }, contains ? "Workspace.AudioImport.File.Added"
-                    : result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded ? "Workspace.AudioImport.File.ContextChanged" : "Workspace.AudioImport.File.Failed"));
+                    : result.Disposition is WorkspaceAuthoringDisposition.Stale ? "Workspace.AudioImport.File.ContextChanged" : "Workspace.AudioImport.File.Failed"));
                 long nextRevision = context.WorkingRevision + (contains ? 1 : 0);
                 if (document?.Revision != nextRevision || !IsAuthoringContextVisible(context)
-                    || result.Disposition is WorkspaceAuthoringDisposition.IdentityChanged or WorkspaceAuthoringDisposition.Superseded
+                    || result.Disposition is WorkspaceAuthoringDisposition.Stale
                     || result.State.Save?.State == SaveState.SaveFailed)
                 {
                     stopMessage = "Import stopped after a context or save-state change. Accepted Variants are retained; remaining files were not attempted.";
@@ -200,8 +200,8 @@ namespace NorreVio.Desktop.Studio
             await DeactivateAsync(intent);
             var result = session.Deactivation(intent.RequestId);
             if (session.View.ActiveProfile is null && !session.View.ProfileTransitionPending
-                && ((result is { Disposition: DeactivateDisposition.Deactivated, Cleanup: DeactivateCleanup.ReadyForEdit }
-                    or { Disposition: DeactivateDisposition.Stopped })))
+                && ((result is { Disposition: DeactivateDisposition.Accepted, Cleanup: DeactivateCleanup.Joined }
+                    or { Disposition: DeactivateDisposition.AlreadyInactive })))
                 return null;
             string? @internal = result?.Detail ?? lifecycleMessage?.Canonical;
             return IssueCopy.Text("Reporting.Open.Deactivation",
