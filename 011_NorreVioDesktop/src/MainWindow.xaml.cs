@@ -213,7 +213,7 @@ public partial class MainWindow : Window
             diagnostics.Add(new(error is null ? ProfileCopyIssue.ProcessingPending : ProfileCopyIssue.InvalidProcessing,
                 error ?? ("Finish the " + field + " edit with Enter or by leaving the field; the displayed text has not been published yet."),
                 Location: box.DraftTarget.Location ?? (box.DraftTarget.Page is { } page ? new PageLocalLocation(page) : null),
-                Slot: box.DraftTarget.Slot, Variant: box.DraftTarget.Variant));
+                SlotId: box.DraftTarget.Slot, VariantId: box.DraftTarget.Variant));
         }
         Model.SetCopyEditorIssues(diagnostics.ToImmutable());
     }
@@ -586,7 +586,7 @@ public partial class MainWindow : Window
         return bindings.SelectMany(binding => PlaybackCoordinator.BindingKeys(binding)).Distinct().Order().ToArray();
     }
 
-    private int[] RetainedPttKeys() => Model!.Initialization.Session.RequiredPttObservationKeys.ToArray();
+    private ImmutableArray<int> RetainedPttKeys() => Model!.Initialization.Session.RequiredPttObservationKeys;
 
     private string GameplayInputContext()
     {
@@ -1093,21 +1093,5 @@ public partial class MainWindow : Window
     {
         public Task<KeyOperationResult> SetKeyAsync(int scanCode, bool down)
             => Task.FromResult(new KeyOperationResult(false, false, false, null, default, null, Guid.Empty, 0));
-    }
-
-    private sealed class UnavailableNativeOutput : IAdmittedPcmOutput
-    {
-        private readonly string error;
-
-        public UnavailableNativeOutput(string error)
-        {
-            this.error = error;
-            Limits = new(TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(15), TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(1));
-        }
-
-        public AdmittedPcmLimits Limits { get; }
-
-        public PcmAdmission Admit(PcmClip clip, ImmutableArray<IAdmittedPcmOperation> predecessors, CancellationToken cancellation)
-            => new(PcmAdmissionDisposition.Rejected, null, error, ImmutableArray<IAdmittedPcmOperation>.Empty);
     }
 }
