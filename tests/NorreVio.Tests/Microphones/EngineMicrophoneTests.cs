@@ -43,7 +43,7 @@ public sealed class EngineMicrophoneTests : IDisposable
         });
         owned.Add(new Closing(session, host!));
         await session.Ready;
-        await host!.Reconciliation;
+        await engine!.Bootstrap;
         return (session, engine!, host!);
     }
 
