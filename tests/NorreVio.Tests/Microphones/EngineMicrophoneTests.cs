@@ -43,7 +43,6 @@ public sealed class EngineMicrophoneTests : IDisposable
         });
         owned.Add(new Closing(session, host!));
         await session.Ready;
-        await host!.Reconciliation;
         return (session, engine!, host!);
     }
 
