@@ -133,7 +133,7 @@ internal sealed class ActionReservation:IDisposable
         Evidence.Require(a7.Usable && a7.Operation==operation,"Cannot close reservation without exact usable A7");
         FilePin? evidence=null;
         if(evidenceDirectory is not null){string p=Path.Combine(evidenceDirectory,"a7.json");Evidence.Require(Evidence.Digest(Evidence.Read<A7Receipt>(p))==Evidence.Digest(a7),"Durable closure A7 differs");evidence=new(Path.GetFullPath(p),Evidence.FileHash(p));}
-        Evidence.Save(Path.Combine(directory,operation+".closed.json"),new{a7.Operation,a7.EffectHash,Revision=a7.PublicationRevision,Evidence=evidence,Time=DateTime.UtcNow});
+        Evidence.Save(Path.Combine(directory,operation+".closed.json"),new{a7.Operation,a7.EffectHash,a7.PublicationRevision,Evidence=evidence,Time=DateTime.UtcNow});
     }
     // Only preparation failures before side-effect evidence may reserve this outcome.
     internal void CloseUnmutated(ExecutionResult result)

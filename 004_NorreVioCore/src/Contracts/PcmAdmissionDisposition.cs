@@ -3,10 +3,8 @@ namespace NorreVio.Core.Contracts;
 public enum PcmAdmissionDisposition
 {
     Accepted,
-    Admitted,
     Queued,
     Busy,
-    Rejected,
     RefusedCapacity,
     RefusedStaleness,
     SkippedNoIntent,

@@ -2,7 +2,6 @@ namespace NorreVio.Core.Contracts;
 
 public enum PcmEndReason
 {
-    Normal,
     Natural,
     ExactCancellation,
     OwnedCancellation,
@@ -12,5 +11,4 @@ public enum PcmEndReason
     AllUnavailable,
     DispatchFailure,
     Backend,
-    Diagnostic
 }

@@ -3,7 +3,6 @@ namespace NorreVio.Core.Contracts;
 public enum PcmFunctionalOutcome
 {
     Success,
-    Succeeded,
     Completed,
     AudibleCompleted,
     Skipped,

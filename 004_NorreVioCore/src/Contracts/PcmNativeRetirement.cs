@@ -3,7 +3,6 @@ namespace NorreVio.Core.Contracts;
 public enum PcmNativeRetirement
 {
     NotAttempted,
-    Retired,
     Complete,
     ObservedWithSafe
 }

@@ -5,9 +5,6 @@ public enum PcmTransmissionEnd
     NotTransmitted,
     Uncertain,
     Certain,
-    ConfirmedEnded,
     Finished,
-    Completed,
     RetirementPending,
-    Cancelled
 }

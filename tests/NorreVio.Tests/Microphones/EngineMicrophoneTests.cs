@@ -156,9 +156,9 @@ public sealed class EngineMicrophoneTests : IDisposable
 
             var samples = Tone(4800);
             var admission = session.Output.Admit(new PcmClip(Guid.NewGuid(), 48_000, 1, samples), [], CancellationToken.None);
-            Assert.Equal(PcmAdmissionDisposition.Admitted, admission.Disposition);
+            Assert.Equal(PcmAdmissionDisposition.Accepted, admission.Disposition);
             var operation = admission.Operation!;
-            Assert.Equal(PcmAuthorizationResult.Granted, operation.AuthorizePublication([]));
+            Assert.Equal(PcmAuthorizationResult.Authorized, operation.AuthorizePublication([]));
             Assert.Equal(OutputEffect.Fired, (await operation.Completion.WaitAsync(Patience)).Effect);
             var recording = await Until(() => host.Recordings(First).FirstOrDefault(r => r.Operation == operation.OperationId), r => r.Natural);
             Assert.Equal(samples, recording.Frames);
