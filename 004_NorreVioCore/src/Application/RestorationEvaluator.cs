@@ -70,10 +70,10 @@ public static class RestorationEvaluator
             latest.Sha256 != first.Sha256)
             return new RestorationEvaluation(RestorationEligibility.ExternalChange, latest);
         RestorationEligibility eligibility = profile.Content.Pages.Length == 0
-            ? RestorationEligibility.EmptyProfile
+            ? RestorationEligibility.IndependentOnly
             : intent.OverlayVisible && !hostAvailable
-                ? RestorationEligibility.OverlayHostPending
-                : RestorationEligibility.Eligible;
+                ? RestorationEligibility.HostUnavailable
+                : RestorationEligibility.ExactProfile6;
         return new RestorationEvaluation(eligibility, latest);
     }
 
@@ -135,15 +135,15 @@ public static class RestorationEvaluator
             return new RestorationEvaluation(
                 RestorationEligibility.IneligibleEffectiveProfile, latest);
         RestorationEligibility status = profile.Content.Pages.Length == 0
-            ? RestorationEligibility.EmptyProfile
+            ? RestorationEligibility.IndependentOnly
             : intent.OverlayVisible && !hostAvailable &&
                 profile.Behavior?.Visibility != OverlayVisibility.OnDemand
-                ? RestorationEligibility.OverlayHostPending
+                ? RestorationEligibility.HostUnavailable
                 : profile.FormatVersion switch
                 {
-                    8 => RestorationEligibility.EligibleVersioned,
-                    7 => RestorationEligibility.EligibleVersioned7,
-                    _ => RestorationEligibility.Eligible
+                    8 => RestorationEligibility.ExactProfile8,
+                    7 => RestorationEligibility.ExactProfile7,
+                    _ => RestorationEligibility.ExactProfile6
                 };
         return new RestorationEvaluation(status, latest);
     }

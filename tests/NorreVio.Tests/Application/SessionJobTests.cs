@@ -94,6 +94,29 @@ public sealed class SessionJobTests : IDisposable
         Assert.True(shutdown.Saved, string.Join("; ", shutdown.OperationErrors) + " | " + string.Join("; ", shutdown.Documents.Select(d => d.State + " " + d.Error)));
     }
 
+    [Fact]
+    public async Task Gameplay_on_a_profile8_is_restored_when_the_session_reopens()
+    {
+        var profileId = await AuthoredProfile8();
+        var session = (await OpenProfile8Async()).Session!;
+        var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
+        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
+        session.ConfirmGameplayAdmission(session.InputContext);
+        for (var wait = 0; wait < 300 && session.Settings.RestoreIntent?.ProfileId != profileId; wait++)
+            await Task.Delay(100);
+        Assert.Equal(profileId, session.Settings.RestoreIntent?.ProfileId);
+        var shutdown = await session.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(shutdown.Saved, string.Join("; ", shutdown.OperationErrors));
+
+        var profiles = Profiles8();
+        var restored = await ApplicationSession.OpenProfile8WithRestorationAsync(Audio(profiles), profiles, Settings3());
+        Assert.True(restored.Activation?.Disposition == ApplicationCommandDisposition.Success,
+            restored.Restoration.Status + " " + restored.Activation?.DiagnosticCode);
+        Assert.Equal(profileId, restored.Open.Session!.View.ActiveProfile);
+        Assert.Equal(TriggerDisposition.Admitted, restored.Open.Session.TriggerPosition(1).Disposition);
+        await restored.Open.Session.ShutdownAsync();
+    }
+
     private JsonProfileStore Profiles8() => new(Root, null!, enableProfile7Application: true, enableProfile8Application: true);
 
     private JsonApplicationSettingsStore Settings3() => new(Root, true, true, true, true);
