@@ -61,6 +61,24 @@ public sealed class SessionJobTests : IDisposable
     }
 
     [Fact]
+    public async Task Deleting_the_active_profile_retires_it_and_its_document()
+    {
+        var session = (await OpenAsync()).Session!;
+        var kept = await session.CreateProfileAsync("Kept");
+        var deleted = await session.CreateProfileAsync("Deleted");
+        Assert.True(await session.ActivateAsync(deleted), session.View.ActivationDiagnostic);
+        Assert.False(await session.ActivateAsync(kept));
+
+        await session.DeleteProfileAsync(deleted).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Null(session.View.ActiveProfile);
+        Assert.DoesNotContain(deleted, session.View.Profiles);
+        Assert.True(await session.ActivateAsync(kept), session.View.ActivationDiagnostic);
+        await session.ShutdownAsync();
+        Assert.Equal(kept, Assert.Single((await OpenAsync()).Session!.View.Profiles));
+    }
+
+    [Fact]
     public async Task A_trigger_without_an_active_profile_plays_nothing()
     {
         var session = (await OpenAsync()).Session!;
