@@ -61,6 +61,24 @@ public sealed class SessionJobTests : IDisposable
     }
 
     [Fact]
+    public async Task Deleting_the_active_profile_retires_it_and_its_document()
+    {
+        var session = (await OpenAsync()).Session!;
+        var kept = await session.CreateProfileAsync("Kept");
+        var deleted = await session.CreateProfileAsync("Deleted");
+        Assert.True(await session.ActivateAsync(deleted), session.View.ActivationDiagnostic);
+        Assert.False(await session.ActivateAsync(kept));
+
+        await session.DeleteProfileAsync(deleted).WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Null(session.View.ActiveProfile);
+        Assert.DoesNotContain(deleted, session.View.Profiles);
+        Assert.True(await session.ActivateAsync(kept), session.View.ActivationDiagnostic);
+        await session.ShutdownAsync();
+        Assert.Equal(kept, Assert.Single((await OpenAsync()).Session!.View.Profiles));
+    }
+
+    [Fact]
     public async Task A_trigger_without_an_active_profile_plays_nothing()
     {
         var session = (await OpenAsync()).Session!;
@@ -92,6 +110,29 @@ public sealed class SessionJobTests : IDisposable
         Assert.Equal(TriggerDisposition.NoActiveContext, session.TriggerPosition(1).Disposition);
         var shutdown = await session.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.True(shutdown.Saved, string.Join("; ", shutdown.OperationErrors) + " | " + string.Join("; ", shutdown.Documents.Select(d => d.State + " " + d.Error)));
+    }
+
+    [Fact]
+    public async Task Gameplay_on_a_profile8_is_restored_when_the_session_reopens()
+    {
+        var profileId = await AuthoredProfile8();
+        var session = (await OpenProfile8Async()).Session!;
+        var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
+        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
+        session.ConfirmGameplayAdmission(session.InputContext);
+        for (var wait = 0; wait < 300 && session.Settings.RestoreIntent?.ProfileId != profileId; wait++)
+            await Task.Delay(100);
+        Assert.Equal(profileId, session.Settings.RestoreIntent?.ProfileId);
+        var shutdown = await session.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.True(shutdown.Saved, string.Join("; ", shutdown.OperationErrors));
+
+        var profiles = Profiles8();
+        var restored = await ApplicationSession.OpenProfile8WithRestorationAsync(Audio(profiles), profiles, Settings3());
+        Assert.True(restored.Activation?.Disposition == ApplicationCommandDisposition.Success,
+            restored.Restoration.Status + " " + restored.Activation?.DiagnosticCode);
+        Assert.Equal(profileId, restored.Open.Session!.View.ActiveProfile);
+        Assert.Equal(TriggerDisposition.Admitted, restored.Open.Session.TriggerPosition(1).Disposition);
+        await restored.Open.Session.ShutdownAsync();
     }
 
     private JsonProfileStore Profiles8() => new(Root, null!, enableProfile7Application: true, enableProfile8Application: true);
