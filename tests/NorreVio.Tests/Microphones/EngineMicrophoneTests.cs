@@ -159,7 +159,7 @@ public sealed class EngineMicrophoneTests : IDisposable
             Assert.Equal(PcmAdmissionDisposition.Accepted, admission.Disposition);
             var operation = admission.Operation!;
             Assert.Equal(PcmAuthorizationResult.Authorized, operation.AuthorizePublication([]));
-            Assert.Equal(OutputEffect.Fired, (await operation.Completion.WaitAsync(Patience)).Effect);
+            Assert.Equal(OutputEffect.Published, (await operation.Completion.WaitAsync(Patience)).Effect);
             var recording = await Until(() => host.Recordings(First).FirstOrDefault(r => r.Operation == operation.OperationId), r => r.Natural);
             Assert.Equal(samples, recording.Frames);
             Assert.Single(host.Recordings(First));
