@@ -1,3 +1,4 @@
+using System.IO;
 using NorreVio.Core.Contracts;
 using NorreVio.MicrophoneIntegration;
 
