@@ -6,6 +6,7 @@
  * exit. A failure after access is granted closes the splash, cleans up whatever was acquired, and
  * throws every collected error as one AggregateException.
  */
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using NorreVio.Core;

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.IO;
 using System.Windows.Threading;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
