@@ -28,7 +28,10 @@ public enum AuthoringField
 	TacticalMousePreference,
 	TacticalHoldBinding,
 	TacticalNavigationBinding,
-	HideOverlayBinding
+	HideOverlayBinding,
+	CurrentProfile,
+	Operation,
+	CurrentTarget
 }
 
 public enum AuthoringIssueCode

@@ -20,5 +20,6 @@ public enum BindingConfirmation
 	Applied,
 	Cancelled,
 	RefreshRequired,
-	AlreadyResolved
+	AlreadyResolved,
+	Failed
 }

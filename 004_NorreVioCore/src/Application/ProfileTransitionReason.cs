@@ -10,5 +10,6 @@ public enum ProfileTransitionReason
 	ProfileDeletion,
 	InvalidContext,
 	ProfileSelect,
-	LicenseSessionClear
+	LicenseSessionClear,
+	ClearActiveProfile
 }

@@ -7,5 +7,6 @@ public enum ReorderCollectionKind
 	Pages,
 	PageSlots,
 	IndependentSlots,
-	Variants
+	Variants,
+	Loop
 }

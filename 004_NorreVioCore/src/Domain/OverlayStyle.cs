@@ -5,5 +5,6 @@ public enum OverlayStyle
     Classic,
     Modern,
     Glass,
-    Tactical
+    Tactical,
+    CustomGif
 }

@@ -21,7 +21,7 @@ public static class StudioDiagnosticProjection
             ImportIssue.InvalidConfiguration => issue.Detail.StartsWith("$: ", StringComparison.Ordinal) ? issue.Detail[3..] : issue.Detail,
             ImportIssue.ConflictingShortcut when issue.Assignment is not null && issue.ConflictingAssignment is not null
                 => ImportRepairText.T("Explanation.Conflict", issue.Assignment, issue.ConflictingAssignment),
-            ImportIssue.UnsupportedShortcut => ImportRepairText.T("Explanation.Binding", issue.Assignment ?? ImportRepairText.T("Explanation.Shortcut")),
+            ImportIssue.UnsupportedShortcut => ImportRepairText.T("Explanation.Binding", (object?)issue.Assignment ?? ImportRepairText.T("Explanation.Shortcut")),
             ImportIssue.AudioTooLong when issue.Detail.Contains("gameplay permits at most", StringComparison.OrdinalIgnoreCase)
                 || issue.Detail.Contains("10 seconds", StringComparison.OrdinalIgnoreCase) => ImportRepairText.T("Explanation.Duration"),
             _ => ImportSummaryDisplay(issue.Code),
@@ -36,7 +36,7 @@ public static class StudioDiagnosticProjection
         ImportIssue.UnsupportedShortcut or ImportIssue.ConflictingShortcut => "Explanation.ShortcutRepair",
         ImportIssue.Interrupted => "Explanation.Interrupted",
         ImportIssue.OperationSafe => "Explanation.Changed",
-        ImportIssue.OperationCancelled => "Explanation.Cancelled",
+        ImportIssue.OperationCanceled => "Explanation.Cancelled",
         ImportIssue.OperationFilesRetained => "Explanation.Retained",
         ImportIssue.CoverOmitted => "Explanation.CoverOmitted",
         ImportIssue.DestinationUnavailable => "Explanation.Storage",
@@ -81,7 +81,7 @@ public static class StudioDiagnosticProjection
         ImportIssue.UnsupportedShortcut or ImportIssue.ConflictingShortcut => "A shortcut needs correction. Select the problem and clear or repair its binding.",
         ImportIssue.Interrupted => "This operation was interrupted. NorreVio checks its result automatically.",
         ImportIssue.OperationSafe => "The source changed. Choose the current file and try again.",
-        ImportIssue.OperationCancelled => "The operation was cancelled.",
+        ImportIssue.OperationCanceled => "The operation was cancelled.",
         ImportIssue.OperationFilesRetained => "NorreVio has kept the operation files while finishing its checks.",
         ImportIssue.CoverOmitted => "The exported copy does not include a cover.",
         ImportIssue.DestinationUnavailable => "The operation could not be saved. Check the destination and retry.",
@@ -91,62 +91,62 @@ public static class StudioDiagnosticProjection
     };
 
     public static IReadOnlyList<StudioIssueGroup> Group(ProfileDocument profile, IEnumerable<LocatedAuthoringIssue> issues)
-        => issues.Where(i => i.ProfileId == profile.Id && (i.ProfileRevision == profile.Revision || i.Field == AuthoringField.Publication) &&
+        => issues.Where(i => i.ProfileId == profile.Id && (i.ProfileRevision == profile.Revision || i.Field == AuthoringField.ProfilePublication) &&
             (i.VariantId is null || (i.Slot is not null && NorreVio.Core.Domain.SlotOwnership.FindSlot(profile, i.Slot) is { } current && current.Variants.Any(v => v.Id == i.VariantId && (i.Asset is null || v.Asset == i.Asset)))))
             .Distinct().GroupBy(i => (i.Code, i.Severity, i.AssetFailure)).Select(g => new StudioIssueGroup($"{profile.Id:N}-{g.Key.Code}-{g.Key.AssetFailure}", Summary(g.Key.Code, g.Count()), g.Key.Severity, g.ToArray(), string.Join("\n\n", g.Select(i => $"{Label(profile, i)}\n{Explanation(i)}\n{Technical(i)}"))))
             .OrderByDescending(g => g.Severity).ToArray();
     public static string Summary(AuthoringIssueCode code, int count = 1) => code switch
     {
-        AuthoringIssueCode.AudioTooLong => count == 1 ? "1 Variant exceeds the gameplay duration limit" : $"{count} Variants exceed the gameplay duration limit",
-        AuthoringIssueCode.VariantUnavailable => $"{count} {(count == 1 ? "Variant cannot" : "Variants cannot")} use the current audio processing",
-        AuthoringIssueCode.AssetUnavailable => $"{count} {(count == 1 ? "audio item needs" : "audio items need")} attention",
-        AuthoringIssueCode.Unavailable => "Gameplay cannot start until the Profile configuration is valid",
-        AuthoringIssueCode.Validating => "Checking the current Profile changes",
-        AuthoringIssueCode.PersistenceUnknown => "Profile changes could not be saved",
+        AuthoringIssueCode.GameplayDurationExceeded => count == 1 ? "1 Variant exceeds the gameplay duration limit" : $"{count} Variants exceed the gameplay duration limit",
+        AuthoringIssueCode.GameplayProcessingFailed => $"{count} {(count == 1 ? "Variant cannot" : "Variants cannot")} use the current audio processing",
+        AuthoringIssueCode.AssetFailure => $"{count} {(count == 1 ? "audio item needs" : "audio items need")} attention",
+        AuthoringIssueCode.ValidationFailed => "Gameplay cannot start until the Profile configuration is valid",
+        AuthoringIssueCode.ValidationPending => "Checking the current Profile changes",
+        AuthoringIssueCode.SaveFailed => "Profile changes could not be saved",
         AuthoringIssueCode.InvalidValue => "A configuration value needs correction",
         AuthoringIssueCode.BindingConflict => "A shortcut conflicts with another assignment",
-        AuthoringIssueCode.StaleCommand or AuthoringIssueCode.StaleResult => "The editing context changed; review the current value",
-        AuthoringIssueCode.Unsupported => "This editing operation is unavailable",
+        AuthoringIssueCode.StaleWorkspace or AuthoringIssueCode.StaleRevision => "The editing context changed; review the current value",
+        AuthoringIssueCode.OwnerUnavailable => "This editing operation is unavailable",
         _ => "The requested operation could not finish",
     };
     public static string Explanation(LocatedAuthoringIssue issue) => issue.Code switch
     {
-        AuthoringIssueCode.StaleCommand or AuthoringIssueCode.StaleResult or AuthoringIssueCode.Unsupported when issue.Field == AuthoringField.LocalPreview => "Preview was not started because the editing context changed. Select the intended Page, Slot and Variant, then try Preview again. This refusal does not indicate an audio-source problem.",
-        _ when issue.Field == AuthoringField.LocalPreview => "Local Preview could not start or finish. Review the Preview details and listening output before retrying. Audio-source health and Gameplay eligibility are reported separately.",
+        AuthoringIssueCode.StaleWorkspace or AuthoringIssueCode.StaleRevision or AuthoringIssueCode.OwnerUnavailable when issue.Field == AuthoringField.Preview => "Preview was not started because the editing context changed. Select the intended Page, Slot and Variant, then try Preview again. This refusal does not indicate an audio-source problem.",
+        _ when issue.Field == AuthoringField.Preview => "Local Preview could not start or finish. Review the Preview details and listening output before retrying. Audio-source health and Gameplay eligibility are reported separately.",
         AuthoringIssueCode.InvalidValue when issue.Field == AuthoringField.Speed => "Playback Speed must be a finite number greater than zero. Enter a value in 0.1 steps.",
-        AuthoringIssueCode.InvalidValue when issue.Field == AuthoringField.Pitch => "Pitch must be a finite number. Enter semitones in 0.1 steps; 0.0 is neutral.",
-        AuthoringIssueCode.AudioTooLong when issue.SelectedFrames is { } selected => System.FormattableString.Invariant($"The selected part of this Variant lasts {selected / 48000.0:0.00} seconds. Gameplay allows a maximum of 10 seconds. Trim the Variant to 10 seconds or less. The original audio is unchanged and can still be previewed in full."),
-        AuthoringIssueCode.AudioTooLong when issue.OutputFrames is { } output => System.FormattableString.Invariant($"This Variant lasts {output / 48000.0:0.00} seconds at the current playback speed. Gameplay allows a maximum of 10 seconds. Increase Playback Speed or choose another Variant. The original audio is unchanged; decodable audio can still be previewed in full."),
-        AuthoringIssueCode.VariantUnavailable => "This Variant cannot be prepared with the current Pitch and Playback Speed. Review those settings or choose another Variant. Other eligible content can continue.",
-        AuthoringIssueCode.AssetUnavailable when issue.VariantId is not null => "This Variant cannot be used in Gameplay because its audio could not be validated. Use Recheck after correcting the source, or Replace WAV. Other eligible content can continue.",
-        AuthoringIssueCode.PersistenceUnknown => "The accepted changes have not been confirmed on disk. Use Retry Save and check the save result.",
-        AuthoringIssueCode.Unavailable => "Correct the current Profile configuration before starting Gameplay. Your edits and the previous valid revision are preserved.",
-        AuthoringIssueCode.Validating => "Wait for validation to finish. This status does not mean the Profile is invalid.",
+        AuthoringIssueCode.InvalidValue when issue.Field == AuthoringField.PitchSemitones => "Pitch must be a finite number. Enter semitones in 0.1 steps; 0.0 is neutral.",
+        AuthoringIssueCode.GameplayDurationExceeded when issue.SelectedFrames is { } selected => System.FormattableString.Invariant($"The selected part of this Variant lasts {selected / 48000.0:0.00} seconds. Gameplay allows a maximum of 10 seconds. Trim the Variant to 10 seconds or less. The original audio is unchanged and can still be previewed in full."),
+        AuthoringIssueCode.GameplayDurationExceeded when issue.OutputFrames is { } output => System.FormattableString.Invariant($"This Variant lasts {output / 48000.0:0.00} seconds at the current playback speed. Gameplay allows a maximum of 10 seconds. Increase Playback Speed or choose another Variant. The original audio is unchanged; decodable audio can still be previewed in full."),
+        AuthoringIssueCode.GameplayProcessingFailed => "This Variant cannot be prepared with the current Pitch and Playback Speed. Review those settings or choose another Variant. Other eligible content can continue.",
+        AuthoringIssueCode.AssetFailure when issue.VariantId is not null => "This Variant cannot be used in Gameplay because its audio could not be validated. Use Recheck after correcting the source, or Replace WAV. Other eligible content can continue.",
+        AuthoringIssueCode.SaveFailed => "The accepted changes have not been confirmed on disk. Use Retry Save and check the save result.",
+        AuthoringIssueCode.ValidationFailed => "Correct the current Profile configuration before starting Gameplay. Your edits and the previous valid revision are preserved.",
+        AuthoringIssueCode.ValidationPending => "Wait for validation to finish. This status does not mean the Profile is invalid.",
         _ => $"{Summary(issue.Code)}. Review the affected setting before trying again.",
     };
     internal static object ExplanationDisplay(LocatedAuthoringIssue issue) => issue.Code switch
     {
-        AuthoringIssueCode.StaleCommand or AuthoringIssueCode.StaleResult or AuthoringIssueCode.Unsupported when issue.Field == AuthoringField.LocalPreview => new LocalizedMessage("Workspace.Diagnostic.PreviewContext"),
-        _ when issue.Field == AuthoringField.LocalPreview => new LocalizedMessage("Workspace.Diagnostic.PreviewFailure"),
+        AuthoringIssueCode.StaleWorkspace or AuthoringIssueCode.StaleRevision or AuthoringIssueCode.OwnerUnavailable when issue.Field == AuthoringField.Preview => new LocalizedMessage("Workspace.Diagnostic.PreviewContext"),
+        _ when issue.Field == AuthoringField.Preview => new LocalizedMessage("Workspace.Diagnostic.PreviewFailure"),
         AuthoringIssueCode.InvalidValue when issue.Field == AuthoringField.Speed => new LocalizedMessage("Workspace.Diagnostic.Speed"),
-        AuthoringIssueCode.InvalidValue when issue.Field == AuthoringField.Pitch => new LocalizedMessage("Workspace.Diagnostic.Pitch"),
-        AuthoringIssueCode.AudioTooLong when issue.SelectedFrames is { } selected => new LocalizedMessage("Workspace.Diagnostic.Selection", selected / 48000.0),
-        AuthoringIssueCode.AudioTooLong when issue.OutputFrames is { } output => new LocalizedMessage("Workspace.Diagnostic.Duration", output / 48000.0),
-        AuthoringIssueCode.VariantUnavailable => new LocalizedMessage("Workspace.Diagnostic.Processing"),
-        AuthoringIssueCode.AssetUnavailable when issue.VariantId is not null => new LocalizedMessage("Workspace.Diagnostic.VariantAsset"),
-        AuthoringIssueCode.PersistenceUnknown => new LocalizedMessage("Workspace.Diagnostic.Save"),
-        AuthoringIssueCode.Unavailable => new LocalizedMessage("Workspace.Diagnostic.Publication"),
-        AuthoringIssueCode.Validating => new LocalizedMessage("Workspace.Diagnostic.Checking"),
+        AuthoringIssueCode.InvalidValue when issue.Field == AuthoringField.PitchSemitones => new LocalizedMessage("Workspace.Diagnostic.Pitch"),
+        AuthoringIssueCode.GameplayDurationExceeded when issue.SelectedFrames is { } selected => new LocalizedMessage("Workspace.Diagnostic.Selection", selected / 48000.0),
+        AuthoringIssueCode.GameplayDurationExceeded when issue.OutputFrames is { } output => new LocalizedMessage("Workspace.Diagnostic.Duration", output / 48000.0),
+        AuthoringIssueCode.GameplayProcessingFailed => new LocalizedMessage("Workspace.Diagnostic.Processing"),
+        AuthoringIssueCode.AssetFailure when issue.VariantId is not null => new LocalizedMessage("Workspace.Diagnostic.VariantAsset"),
+        AuthoringIssueCode.SaveFailed => new LocalizedMessage("Workspace.Diagnostic.Save"),
+        AuthoringIssueCode.ValidationFailed => new LocalizedMessage("Workspace.Diagnostic.Publication"),
+        AuthoringIssueCode.ValidationPending => new LocalizedMessage("Workspace.Diagnostic.Checking"),
         _ => new LocalizedMessage("Workspace.Diagnostic.Retry", SingleSummaryDisplay(issue.Code)),
     };
     private static object SingleSummaryDisplay(AuthoringIssueCode code) => new LocalizedMessage(code switch
     {
-        AuthoringIssueCode.AudioTooLong => "Workspace.Diagnostic.Summary.Duration",
-        AuthoringIssueCode.AssetUnavailable => "Workspace.Diagnostic.Summary.Asset",
+        AuthoringIssueCode.GameplayDurationExceeded => "Workspace.Diagnostic.Summary.Duration",
+        AuthoringIssueCode.AssetFailure => "Workspace.Diagnostic.Summary.Asset",
         AuthoringIssueCode.InvalidValue => "Workspace.Diagnostic.Summary.Invalid",
         AuthoringIssueCode.BindingConflict => "Workspace.Diagnostic.Summary.Binding",
-        AuthoringIssueCode.StaleCommand or AuthoringIssueCode.StaleResult => "Workspace.Diagnostic.Summary.Context",
-        AuthoringIssueCode.Unsupported => "Workspace.Diagnostic.Summary.Unavailable",
+        AuthoringIssueCode.StaleWorkspace or AuthoringIssueCode.StaleRevision => "Workspace.Diagnostic.Summary.Context",
+        AuthoringIssueCode.OwnerUnavailable => "Workspace.Diagnostic.Summary.Unavailable",
         _ => "Workspace.Diagnostic.Summary.Failed",
     });
     public static string Label(ProfileDocument profile, LocatedAuthoringIssue issue)

@@ -18,7 +18,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     public BindingConfirmation? SettingsBindingConfirmation { get; private set; }
 
     public bool SettingsBindingNeedsAttention => SettingsBindingReview is not null ||
-        SettingsBindingConfirmation is BindingConfirmation.Superseded or BindingConfirmation.Failed ||
+        SettingsBindingConfirmation is BindingConfirmation.RefreshRequired or BindingConfirmation.Failed ||
         (SettingsTechnicalDetails is not null && settingsBindingStatus.Key is
             "Settings.Binding.Applied" or
             "Settings.Binding.CaptureFailed" or

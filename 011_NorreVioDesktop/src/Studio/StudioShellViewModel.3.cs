@@ -165,7 +165,7 @@ public sealed partial class StudioShellViewModel
                 && previewSlot.Variants.Any(v => v.Id == localPreview.Request.Variant.Id))
             {
                 var no = new LocatedAuthoringIssue(
-                    AuthoringIssueCode.CurrentTargetChanged,
+                    AuthoringIssueCode.OwnerUnavailable,
                     $"{localPreview}",
                     previewProfile.Id,
                     previewProfile.Revision,
@@ -174,17 +174,17 @@ public sealed partial class StudioShellViewModel
                     new SlotTarget(previewProfile.Id, localPreview.Request.Location, localPreview.Request.SlotId),
                     localPreview.Request.Variant.Id,
                     AuthoringIssueSeverity.Error,
-                    AuthoringIssueCurrentness.Unavailable,
+                    AuthoringIssueCurrentness.Uncertain,
                     localPreview.Request.Id,
                     localPreview.Request.Variant.Asset)
-                { Origin = AuthoringIssueOrigin.Workspace };
+                { Origin = AuthoringIssueOrigin.Operation };
                 var rowsForPreviewTarget = StudioCurrentIssueProjection.Authoring(previewProfile, [no]);
                 rows.AddRange(rowsForPreviewTarget);
             }
 
             var localRecording = Recording;
             if (localRecording is not null
-                && localRecording.Stage == RecordingStage.PublishFailed
+                && localRecording.Stage == RecordingStage.Rejected
                 && !rows.Any(r => r.Id == $"Audio/Recording/{localRecording.OperationId}"))
             {
                 Add(
@@ -376,16 +376,16 @@ public sealed partial class StudioShellViewModel
                 var gameplayProfile = session.GetProfileState(output.Target.ProfileId).Working?.Content;
                 var gameplaySlot = gameplayProfile is null ? null : SlotOwnership.FindSlot(gameplayProfile, output.Target);
                 var located = new LocatedAuthoringIssue(
-                    AuthoringIssueCode.CurrentTargetChanged,
+                    AuthoringIssueCode.OwnerUnavailable,
                     $"{output}",
                     output.Target.ProfileId,
                     gameplayProfile?.Revision ?? output.CapturedEffectiveRevision,
-                    Page: (output.Target.Location as PageLocalLocation)?.PageId,
-                    Target: output.Target,
-                    Request: output.PlaybackId,
+                    PageId: (output.Target.Location as PageLocalLocation)?.PageId,
+                    Slot: output.Target,
+                    OperationId: output.PlaybackId,
                     Severity: AuthoringIssueSeverity.Error,
-                    Currentness: AuthoringIssueCurrentness.Unavailable)
-                { Origin = AuthoringIssueOrigin.Workspace, Currentness = AuthoringIssueCurrentness.FindingStale };
+                    Currentness: AuthoringIssueCurrentness.Uncertain)
+                { Origin = AuthoringIssueOrigin.Operation, Currentness = AuthoringIssueCurrentness.Stale };
                 Add($"Audio/Gameplay/{output.ContextGeneration}/{output.PlaybackId}",
                     IssueCopy.Text("Issues.Audio.Gameplay.Category", "Gameplay transmission"),
                     AuthoringIssueSeverity.Error,
@@ -437,7 +437,7 @@ public sealed partial class StudioShellViewModel
                     profileId: lifecycleProblemProfile);
             }
 
-            if (DeactivationResult is { Disposition: DeactivateDisposition.Commit or DeactivateDisposition.Retiring }
+            if (DeactivationResult is { Disposition: DeactivateDisposition.FailedBeforeRetirement or DeactivateDisposition.Uncertain }
                    or { Cleanup: DeactivateCleanup.FailedOrUncertain }
                 && (session.View.ContextGeneration == DeactivationResult.OriginalContextGeneration
                     || session.View.ContextGeneration == DeactivationResult.CurrentContextGeneration))

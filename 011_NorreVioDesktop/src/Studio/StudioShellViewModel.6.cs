@@ -183,10 +183,10 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             var profile = deactivateTargetName ?? (result.TargetProfileId is { } target && cards.TryGetValue(target, out var card) ? card.Name : null) ?? "Profile";
             var outcome = result.Disposition switch
             {
-                DeactivateDisposition.RestorationPending when result.TargetProfileId is not null && Projection is { } restoring &&
+                DeactivateDisposition.Clearing when result.TargetProfileId is not null && Projection is { } restoring &&
                     restoring.Application.ActiveProfile == result.TargetProfileId && restoring.Application.ContextGeneration == result.OriginalContextGeneration =>
                     IssueCopy.Text("Lifecycle.Clearing", "Clearing restoration intent; Profile remains active until durable confirmation."),
-                DeactivateDisposition.RestorationPending => IssueCopy.Text("Lifecycle.WaitingOriginal",
+                DeactivateDisposition.Clearing => IssueCopy.Text("Lifecycle.WaitingOriginal",
                     $"Waiting for the original restoration operation. Current active Profile: {ActiveProfileName}.",
                     Projection?.Application.ActiveProfileName is { } activeName ? WorkspaceText.Name(activeName) : new LocalizedMessage("Studio.NoActiveProfile")),
                 DeactivateDisposition.Accepted when result.Cleanup == DeactivateCleanup.Pending =>

@@ -16,16 +16,16 @@ public sealed record StudioWorkspacePresentation(
     string PublicationText)
 {
     public bool AuthoringAvailable { get; init; }
-    public bool IsReadOnly => !AuthoringAvailable || Access is not (ProfileWorkspaceAccess.Current or ProfileWorkspaceAccess.Migrated);
+    public bool IsReadOnly => !AuthoringAvailable || Access is not (ProfileWorkspaceAccess.EditCapable8 or ProfileWorkspaceAccess.EditCapable7);
     public string AccessText => Access switch {
-        ProfileWorkspaceAccess.Current => "Profile8 workspace",
-        ProfileWorkspaceAccess.Migrated => "Historical Profile7 workspace",
+        ProfileWorkspaceAccess.EditCapable8 => "Profile8 workspace",
+        ProfileWorkspaceAccess.EditCapable7 => "Historical Profile7 workspace",
         ProfileWorkspaceAccess.ReadOnly7 => "Read-only Profile7",
         ProfileWorkspaceAccess.ReadOnly8 => "Read-only Profile8",
-        ProfileWorkspaceAccess.ReadOnlyFallback => "Read-only Profile6",
+        ProfileWorkspaceAccess.ReadOnly6 => "Read-only Profile6",
         ProfileWorkspaceAccess.RecoveryRequired => "Recovery required",
         ProfileWorkspaceAccess.Unsupported => "Unsupported Profile",
-        ProfileWorkspaceAccess.PendingSave => "Resolve pending changes",
+        ProfileWorkspaceAccess.NeedsDraftResolution => "Resolve pending changes",
         _ => "Workspace request superseded" };
     public int PageCount => Content?.Pages.Length ?? 0;
     public int IndependentSlotCount => Content?.IndependentSlots.Length ?? 0;
@@ -36,7 +36,7 @@ public sealed record StudioWorkspacePresentation(
         ProfileApplicationState state)
     {
         NorreVio.Core.Domain.ProfileDocument? content = result.Access switch {
-            ProfileWorkspaceAccess.Current or ProfileWorkspaceAccess.Migrated or ProfileWorkspaceAccess.ReadOnly8 => state.Working?.Content ?? result.Document?.Content,
+            ProfileWorkspaceAccess.EditCapable8 or ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.ReadOnly8 => state.Working?.Content ?? result.Document?.Content,
             _ => result.ReadOnly7?.Document.Content ?? result.ReadOnly?.Content };
         string pub = state.Validation is { } v
             ? $"Working r{v.WorkingRevision} · Effective r{v.EffectiveRevision} · {v.Validation}"
@@ -48,10 +48,10 @@ public sealed record StudioWorkspacePresentation(
             publication += $" · Save {state.Save.State}";
         return new StudioWorkspacePresentation(result.ProfileId, content?.Name ?? fallbackName, result.Access,
             result.Detail ?? result.Migration8?.Detail ?? result.Migration?.Detail ?? result.Access switch {
-                ProfileWorkspaceAccess.Current or ProfileWorkspaceAccess.Migrated => "Opened through the Application workspace contract.",
+                ProfileWorkspaceAccess.EditCapable8 or ProfileWorkspaceAccess.EditCapable7 => "Opened through the Application workspace contract.",
                 ProfileWorkspaceAccess.ReadOnly8 => "Enter Edit mode to change this Profile.",
                 ProfileWorkspaceAccess.ReadOnly7 => "The original Profile7 remains available for safe inspection.",
-                ProfileWorkspaceAccess.ReadOnlyFallback => "The original Profile6 remains available for safe inspection.",
+                ProfileWorkspaceAccess.ReadOnly6 => "The original Profile6 remains available for safe inspection.",
                 _ => "No editable workspace was admitted." },
             result.RetryAvailable, content, publication);
     }
