@@ -346,7 +346,7 @@ public sealed class KeyboardRouting
             // Consume only a pending accepted control.
             if (observation.ConsumptionReceipt is { IsOpen: true } receipt &&
                 (result.PrincipalKeyConsumed ||
-                    (result.Disposition == TriggerDisposition.Execute &&
+                    (result.Disposition == TriggerDisposition.Admitted &&
                      result.Operation?.Observation is { FirstPublication.Effect: OutputEffect.Active,
                          FirstPublication.CurrentPublication: true, Terminal: null, StopRequested: false }))) receipt.AcknowledgeConsumed();
             if (result.ProfileToggle is { } toggleIntent && ToggleActiveProfile is { } toggleActive)

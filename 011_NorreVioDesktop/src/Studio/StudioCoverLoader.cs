@@ -123,8 +123,7 @@ public sealed class StudioCoverLoader
                    Convert.ToHexString(SHA256.HashData(image.Png.AsSpan()))!=image.Sha256)
                     return StudioCoverResult.Failure(
                         PortabilityText.C("Cover.InvalidOutput","Normalized cover failed its bounded output check."));
-                var loaded=new StudioCoverResult(Preview(image));
-                loaded.HistoricalObservation=history;
+                var loaded=new StudioCoverResult(Preview(image)){HistoricalObservation=history};
                 return loaded;
             }
         }

@@ -1,6 +1,6 @@
 using System.Windows.Media;
 namespace NorreVio.Desktop.Studio;
-public sealed record StudioCoverResult(ImageSource? Image, string? Diagnostic)
+public sealed record StudioCoverResult(ImageSource? Image, string? Diagnostic = null)
 {
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<StudioCoverResult, object> displays = new();
     internal object DiagnosticDisplay => displays.TryGetValue(this, out var display) ? display : Diagnostic;

@@ -54,6 +54,95 @@ public sealed class StudioOperationDialog : Window
 
     public StudioCoverDraft? CoverDraft => cover;
 
+    /// <summary>One portability operation (Cover, Export, Import, Duplicate, Delete) on the Profile the Studio shows.</summary>
+    public StudioOperationDialog(StudioShellViewModel model, Window owner, string kind,
+        Func<ImmutableArray<ProfileCopyDiagnostic>>? draftIssues)
+    {
+        this.model = model;
+        this.kind = kind;
+        this.draftIssues = draftIssues ?? (() => ImmutableArray<ProfileCopyDiagnostic>.Empty);
+        returnFocus = Keyboard.FocusedElement;
+        Owner = owner;
+        if (kind != "Import")
+        {
+            intent = model.CaptureProfileIntent();
+            if (intent is null && kind == "Export") inspectionExport = model.CaptureInspectionExportIntent();
+            if (intent is null && kind is "Duplicate" or "Delete") inactive = model.CaptureInactiveProfileIntent();
+        }
+        this.BindValue(TitleProperty, PortabilityText.Title(kind).Display);
+        Width = 560;
+        SizeToContent = SizeToContent.Height;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        ShowInTaskbar = false;
+        ResizeMode = ResizeMode.NoResize;
+        SetResourceReference(BackgroundProperty, "Studio.Background");
+        body.Margin = new Thickness(20);
+        summary.TextWrapping = notice.TextWrapping = status.TextWrapping = durability.TextWrapping = TextWrapping.Wrap;
+        summary.Margin = notice.Margin = new Thickness(0, 0, 0, 10);
+        body.Children.Add(summary);
+        body.Children.Add(notice);
+        progress.IsIndeterminate = true;
+        progress.Height = 4;
+        progress.Margin = new Thickness(0, 0, 0, 10);
+        body.Children.Add(progress);
+        switch (kind)
+        {
+            case "Cover":
+                BuildCover();
+                break;
+            case "Export":
+                exportHelp = Label(PortabilityText.T("Help.Export"));
+                start = Button(buttons, "SelectExportDestination", PortabilityText.T("Action.Export"), () => Queue(ChooseExportAsync));
+                confirmOverwrite = Button(buttons, "ConfirmOverwriteExport", PortabilityText.T("Action.ConfirmOverwrite"), () => Queue(ExportSelectedAsync));
+                confirmOverwrite.Visibility = Visibility.Collapsed;
+                exportedFile = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 6) };
+                body.Children.Add(exportedFile);
+                showExported = Button(buttons, "ShowExportedProfile", PortabilityText.T("Action.ShowExported"), ShowExportedFile);
+                break;
+            case "Duplicate":
+                start = Button(buttons, "ConfirmDuplicateProfile", PortabilityText.T("Action.Duplicate"), () => Queue(DuplicateAsync));
+                repairCover = Button(buttons, "RepairDuplicateCover", PortabilityText.T("Action.ReplaceCover"), () =>
+                {
+                    if (cover is null) BuildCover();
+                    Refresh();
+                });
+                break;
+            case "Delete":
+                start = Button(buttons, "ConfirmDeleteProfile", PortabilityText.T("Action.Delete"), () => Queue(DeleteAsync));
+                break;
+            case "Import":
+                start = Button(buttons, "SelectImportSource", PortabilityText.T("Action.Import"), () => Queue(ChooseImportAsync));
+                break;
+        }
+        confirmOmission = Button(buttons, "ConfirmExportWithoutCover", PortabilityText.T("Action.ExportWithoutCover"), () => Queue(ConfirmOmissionAsync));
+        cancel = Button(buttons, "CancelPortabilityOperation", PortabilityText.T("Action.Cancel"), () =>
+        {
+            model.CancelPortability();
+            cover?.CancelSelection();
+        });
+        Button(buttons, "ClosePortabilityDialog", PortabilityText.T("Action.Close"), Close);
+        body.Children.Add(buttons);
+        details.BindValue(HeaderedContentControl.HeaderProperty, PortabilityText.T("Details.Heading"));
+        details.Content = new StackPanel { Children = { status, durability } };
+        details.Margin = new Thickness(0, 10, 0, 0);
+        body.Children.Add(details);
+        Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        model.Changed += Changed;
+        Closed += (_, _) =>
+        {
+            closed = true;
+            model.Changed -= Changed;
+            if (cover is not null)
+            {
+                cover.PropertyChanged -= CoverChanged;
+                cover.Dispose();
+            }
+            returnFocus?.Focus();
+        };
+        Refresh();
+    }
+
+
     private void BuildCover()
     {
         cover = model.BeginCoverEdit();
@@ -192,8 +281,8 @@ public sealed class StudioOperationDialog : Window
         confirmOverwrite!.Visibility = Visibility.Collapsed;
         destinationNotice = "";
         var operation = intent is not null
-            ? await model.ExportAsync(intent, destination, overwrite, draftIssues(), destinationObservation: destinationObservation)
-            : await model.ExportAsync(inspectionExport!, destination, overwrite, draftIssues(), destinationObservation: destinationObservation);
+            ? await model.ExportAsync(intent, destination, overwrite, draftIssues(), expectedDestination: destinationObservation)
+            : await model.ExportAsync(inspectionExport!, destination, overwrite, draftIssues(), expectedDestination: destinationObservation);
         omission = operation.Export?.Profile8?.OmissionAvailable ?? operation.Export?.Profile7?.OmissionAvailable;
         Refresh();
     }

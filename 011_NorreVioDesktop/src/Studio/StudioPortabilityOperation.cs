@@ -72,7 +72,7 @@ public sealed class StudioPortabilityOperation
 
     public bool Uncertain =>
         Recovery is not null
-            ? Recovery.Outcome == PortabilityRecoveryOutcome.Uncertain
+            ? Recovery.Outcome == CommitOutcome.Uncertain
             : UnresolvedPrior is not null ||
               Export?.Write.Outcome == CommitOutcome.Uncertain ||
               Duplicate?.Outcome == CommitOutcome.Uncertain ||
@@ -98,7 +98,7 @@ public sealed class StudioPortabilityOperation
     /// </summary>
     public bool NeedsAttention =>
         !Pending &&
-        Recovery is not { Outcome: PortabilityRecoveryOutcome.ConvergedClean } &&
+        Recovery is not { Outcome: CommitOutcome.Committed } &&
         (Uncertain ||
         Failure is not null ||
         (!Cancelled && !HasResult) ||
@@ -107,7 +107,7 @@ public sealed class StudioPortabilityOperation
         Duplicate is not null and not { Success: true } ||
         Import is not null and { Profile: null } ||
         Cover is not null and not { Accepted: true } ||
-        Recovery is not null and not { Outcome: PortabilityRecoveryOutcome.ConvergedClean });
+        Recovery is not null and not { Outcome: CommitOutcome.Committed });
 
     public string Summary => SummaryCopy.Canonical;
 

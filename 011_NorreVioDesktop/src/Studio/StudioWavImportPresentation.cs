@@ -2,7 +2,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
-using NorreVio.Core.Paths;
 using NorreVio.Input;
 using NorreVio.Localization;
 
