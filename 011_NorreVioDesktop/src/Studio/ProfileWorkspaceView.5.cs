@@ -411,7 +411,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var result = model.LastAuthoringResult;
         var currentResult = result is not null && BindingFeedbackIsCurrent(result);
         var currentIssue = (currentIssues ?? model.WorkspaceCurrentIssues)
-            .FirstOrDefault(issue => issue.Difficulty == StudioNotificationDifficulty.BindingConfirmation);
+            .FirstOrDefault(issue => issue.Authoring is { } located && MatchesBinding(located, cell.Row));
         var issue = selected && currentResult && result is { Accepted: false }
             ? result.Issues.FirstOrDefault(candidate => MatchesBinding(candidate, cell.Row))
             : null;

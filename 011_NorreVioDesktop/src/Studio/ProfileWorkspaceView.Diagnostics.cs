@@ -28,7 +28,7 @@ public partial class ProfileWorkspaceView
         projectedWorkspaceIssues = issues;
         WorkspaceIssueCounts.Text = StudioCurrentIssueProjection.Counts(issues);
         WorkspaceIssueSummary.Visibility = issues.Count == 0 ? Visibility.Hidden : Visibility.Visible;
-        pageNavigationIndicator.Present(issues.Where(i => i.Authoring?.PageId is { } page && model.WorkspacePresentation.PageNavigationItems.Any(item => item.PageId == page)).ToArray());
+        pageNavigationIndicator.Present(issues.Where(i => i.Authoring?.PageId is { } page && displayed?.Pages.Any(item => item.Id == page) == true).ToArray());
         foreach (var icon in issueIndicators) RefreshIndicator(icon);
     }
 
