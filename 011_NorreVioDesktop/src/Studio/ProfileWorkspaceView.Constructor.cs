@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using NorreVio.Localization.Wpf;
 
 namespace NorreVio.Desktop.Studio;
 
@@ -20,6 +21,10 @@ public partial class ProfileWorkspaceView
         transferPageSlots = new ListBox();
         transferPageTitle = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4) };
         InitializeComponent();
+        // The Pages navigation button carries the issues located on the Pages.
+        Loc.BindValue(pageNavigationLabel, TextBlock.TextProperty, WorkspaceText.T("Pages"));
+        pageNavigationIndicator.Click += (_, e) => { ReviewIssuesRequested?.Invoke(this, EventArgs.Empty); e.Handled = true; };
+        NavigationPages.Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { pageNavigationLabel, pageNavigationIndicator } };
         foreach (var list in new[] { Pages, Slots, Independent, Variants, ProfileBindingsList, IndependentBindingsList })
             ConfigureList(list);
         BuildAuthoringControls();
