@@ -43,7 +43,6 @@ public sealed class EngineMicrophoneTests : IDisposable
         });
         owned.Add(new Closing(session, host!));
         await session.Ready;
-        await host!.Reconciliation;
         return (session, engine!, host!);
     }
 
@@ -157,10 +156,10 @@ public sealed class EngineMicrophoneTests : IDisposable
 
             var samples = Tone(4800);
             var admission = session.Output.Admit(new PcmClip(Guid.NewGuid(), 48_000, 1, samples), [], CancellationToken.None);
-            Assert.Equal(PcmAdmissionDisposition.Admitted, admission.Disposition);
+            Assert.Equal(PcmAdmissionDisposition.Accepted, admission.Disposition);
             var operation = admission.Operation!;
-            Assert.Equal(PcmAuthorizationResult.Granted, operation.AuthorizePublication([]));
-            Assert.Equal(OutputEffect.Fired, (await operation.Completion.WaitAsync(Patience)).Effect);
+            Assert.Equal(PcmAuthorizationResult.Authorized, operation.AuthorizePublication([]));
+            Assert.Equal(OutputEffect.Published, (await operation.Completion.WaitAsync(Patience)).Effect);
             var recording = await Until(() => host.Recordings(First).FirstOrDefault(r => r.Operation == operation.OperationId), r => r.Natural);
             Assert.Equal(samples, recording.Frames);
             Assert.Single(host.Recordings(First));
