@@ -124,8 +124,8 @@ internal static class CommunityPreviewOverlay
         // The Tactical navigation binding is used only when the profile's
         // persisted style and pointer visibility ask for it, exactly as a live
         // show does.
-        var tactical = full is { Appearance.SelectedStyle: OverlayStyle.Static,
-                                 Behavior.Visibility: OverlayVisibility.Ready,
+        var tactical = full is { Appearance.SelectedStyle: OverlayStyle.Tactical,
+                                 Behavior.Visibility: OverlayVisibility.OnDemand,
                                  Behavior.TacticalMouseEnabled: true };
         var profile = full.Content;
         var slots = page.Slots.Select((slot, index) =>
@@ -148,7 +148,7 @@ internal static class CommunityPreviewOverlay
         return new OverlayView(sequence, sequence, profile.Id, profile.Revision, profile.Name,
             page.Id, page.Name, Array.IndexOf(profile.Pages.ToArray(), page) + 1, profile.Pages.Length,
             sequence, slots, label(next), full.Appearance, false, OverlayEligibility.Ready,
-            AppearanceEditorEligibility.NoProcessDescriptor, [], false, false, null, false, true,
+            AppearanceEditorEligibility.HostUnavailable, [], false, false, null, false, true,
             OverlayHostAvailability.Unavailable, true, null, null, null,
             new Durability(null, 0, 0, null, null, null, null,
                 SaveState.NoProfile, null), gameplay, owner, []) {
@@ -156,7 +156,7 @@ internal static class CommunityPreviewOverlay
             NavigationBindingIdentity = next,
             // One renderer serves the thumbnail and the board: it is sized by
             // every Page, so flicking between them cannot reflow the frame.
-            SizingPages = full.Appearance.SelectedStyle != OverlayStyle.Static || profile.Pages.Length < 2
+            SizingPages = full.Appearance.SelectedStyle != OverlayStyle.Tactical || profile.Pages.Length < 2
                 ? [] : [.. profile.Pages.Select(p =>
                     new OverlaySizingPage(p.Name, p.Slots.Select((slot, index) =>
                     {
@@ -164,7 +164,7 @@ internal static class CommunityPreviewOverlay
                         return new OverlaySlot(slot.Id, slot.Label, index + 1, label(binding),
                             binding, []);
                     }).ToImmutableArray()))],
-            VisibilityPreference = OverlayVisibility.Always,
+            VisibilityPreference = OverlayVisibility.AlwaysVisible,
         };
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.IO;
 using System.Windows.Threading;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
@@ -196,7 +197,7 @@ public sealed class StudioProductComposition : IAsyncDisposable {
     public async Task<(RestorationEvaluation Runs, ApplicationCommandResult? ColdStart,
         ApplicationCommandResult? DefaultLaunch)> RestoreStartupAsync(CancellationToken cancellation = default) {
         var restored = await Session.RestoreProfile8StartupAsync(cancellation).ConfigureAwait(false);
-        if (restored.ColdStart?.Disposition == ApplicationCommandDisposition.Succeeded) {
+        if (restored.reactivation?.Disposition == ApplicationCommandDisposition.Succeeded) {
             // Interaction state is applied on the dispatcher.
             await dispatcher.InvokeAsync(ApplyPostStartupState).Task.Unwrap().ConfigureAwait(false);
         }
