@@ -197,7 +197,7 @@ public sealed class StudioProductComposition : IAsyncDisposable {
     public async Task<(RestorationEvaluation Runs, ApplicationCommandResult? ColdStart,
         ApplicationCommandResult? DefaultLaunch)> RestoreStartupAsync(CancellationToken cancellation = default) {
         var restored = await Session.RestoreProfile8StartupAsync(cancellation).ConfigureAwait(false);
-        if (restored.ColdStart?.Disposition == ApplicationCommandDisposition.Succeeded) {
+        if (restored.reactivation?.Disposition == ApplicationCommandDisposition.Succeeded) {
             // Interaction state is applied on the dispatcher.
             await dispatcher.InvokeAsync(ApplyPostStartupState).Task.Unwrap().ConfigureAwait(false);
         }
