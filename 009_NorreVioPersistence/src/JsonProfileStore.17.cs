@@ -68,7 +68,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
       }
       var diagnostics = Assets(profile).Where(a=>!a.AssetId.HasValue || !byAsset.ContainsKey(a.AssetId.Value)).Distinct().Select(a=>new ImportDiagnostic(ImportIssue.MissingAsset,"Required managed audio was absent from the package; replace it manually.",ImportSeverity.Recoverable,AssetId:a.AssetId));
-      var complete = staged with {Phase=ImportCandidatePhase.Complete,Diagnostics=diagnostics.Select(StoredImportDiagnostic.From).ToArray()};
+      var complete = staged with {Phase=ImportCandidatePhase.Pending,Diagnostics=diagnostics.Select(StoredImportDiagnostic.From).ToArray()};
       var completion = await WriteCandidate(complete, cancellation, false).ConfigureAwait(false);
       var outcome = completion.Outcome; var candidate = outcome == CommitOutcome.Committed ? complete.Public : staged.Public; string detail = completion.Detail;
       return NorreVio.Core.Contracts.PortabilityResultPresentation.Import(new NorreVio.Core.Contracts.ImportCandidateWrite(outcome,candidate,default,detail),PortabilityResultPresentation.For(completion));

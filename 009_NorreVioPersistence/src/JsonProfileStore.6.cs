@@ -190,7 +190,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     private StoredImportCandidate? CandidateOwner(Guid profileId) => importCandidates.Values.FirstOrDefault(candidate =>
         candidate.Document.Id == profileId &&
         (candidate.Phase is ImportCandidatePhase.Source or ImportCandidatePhase.Staging ||
-         candidate.FormatVersion is >= 3 and <= 5 && candidate.Phase is ImportCandidatePhase.Pending or ImportCandidatePhase.Ready));
+         candidate.FormatVersion is >= 1 and <= 5 && candidate.Phase is ImportCandidatePhase.Pending or ImportCandidatePhase.Ready));
 
     private bool HasCandidateAsset((Guid ProfileId, Guid AssetId) key)
     {

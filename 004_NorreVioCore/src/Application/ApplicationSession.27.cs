@@ -284,7 +284,8 @@ public sealed partial class ApplicationSession
                     new ImportCandidateWrite(CommitOutcome.NotCommitted, null, default, "NorreVio is closing."),
                     PresentationText.Text("Portability.Import.Closing", "NorreVio is closing."));
             }
-            return await storage.ImportAsync(packagePath, progress, cancellation).ConfigureAwait(false);
+            return await new ImportCandidateScope { session = this, storage = storage, packagePath = packagePath,
+                progress = progress, cancellation = cancellation }.CreateAsync().ConfigureAwait(false);
         });
         lock (gate) TrackValidation(task, null);
         return await task.ConfigureAwait(false);

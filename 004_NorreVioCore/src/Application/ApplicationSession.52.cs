@@ -125,14 +125,14 @@ public sealed partial class ApplicationSession
                 lock (session.gate)
                 {
                     if (session.closing) return write;
-                    if (candidate.Phase is not (ImportCandidatePhase.Candidate or ImportCandidatePhase.Diagnosing))
+                    if (candidate.Phase is not (ImportCandidatePhase.Candidate or ImportCandidatePhase.Pending))
                         return write;
                     session.importCandidates.Add(candidate.Id, candidate);
                     session.importDurableRevisions.Add(candidate.Id, candidate.Revision);
                     session.editingImportCandidate = candidate.Id;
                     session.editingImportPage = candidate.Profile.Pages.FirstOrDefault()?.Id;
                     session.Publish();
-                    schedule = candidate.Phase == ImportCandidatePhase.Diagnosing
+                    schedule = candidate.Phase == ImportCandidatePhase.Pending
                         ? session.ScheduleImportLocked(candidate.Id, linked.Token) : Task.CompletedTask;
                 }
                 await schedule.ConfigureAwait(false);

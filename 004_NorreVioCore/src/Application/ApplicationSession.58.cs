@@ -17,6 +17,7 @@ public sealed partial class ApplicationSession
             settings = this.settings;
             capturedRequestGeneration = workspaceRequestGeneration;
         }
+        var scope = new PublicationScope { id = id, captured = captured, session = this, cancellation = cancellation, generation = generation };
         try
         {
             if (captured.Phase == ImportCandidatePhase.PreparingPromotion && ApplicationStore8 is not null
@@ -27,7 +28,7 @@ public sealed partial class ApplicationSession
                 var registered = (await recoveryStore.DiscoverImportCandidatesAsync(cancellation).ConfigureAwait(false)).Candidates.FirstOrDefault(item => item.Profile.Id == captured.Profile.Id);
                 if (registered is not null)
                 {
-                    var recoveredWrite = await recoveryStore.PromoteImportCandidate7Async(registered, () => { lock (gate) return PortabilityNamesLocked(); }, _ => false, cancellation).ConfigureAwait(false);
+                    var recoveredWrite = await recoveryStore.PromoteImportCandidate7Async(registered, scope.CaptureNames, new PublicationApproval { scope = scope, snapshot = registered }.Approve7, cancellation).ConfigureAwait(false);
                     lock (gate)
                     {
                         if (!ImportCurrent(id, generation, captured.Profile)) return;
@@ -107,26 +108,26 @@ public sealed partial class ApplicationSession
                         snapshot = importCandidates[id];
                     }
                 }
-                string? reserved = null; bool approved = false;
+                var approval = new PublicationApproval { scope = scope, snapshot = snapshot, capturedAudioProof = capturedAudioProof! };
                 try
                 {
                     var written = snapshot.Profile8 is not null && ApplicationStore8 is { } store8
                         ? await store8.PromoteImportCandidate8Async(
                             snapshot, () => { lock (gate) return PortabilityNamesLocked(); },
-                            _ => false, cancellation).ConfigureAwait(false)
+                            approval.Approve8, cancellation).ConfigureAwait(false)
                         : snapshot.Profile7 is not null && ApplicationStore7 is { } store7
                         ? await store7.PromoteImportCandidate7Async(
                             snapshot, () => { lock (gate) return PortabilityNamesLocked(); },
-                            _ => false, cancellation).ConfigureAwait(false)
+                            approval.Approve7, cancellation).ConfigureAwait(false)
                         : await Portability.PromoteImportCandidateAsync(
                             snapshot, () => { lock (gate) return PortabilityNamesLocked(); },
-                            _ => false, cancellation).ConfigureAwait(false);
+                            approval.Approve, cancellation).ConfigureAwait(false);
                     lock (gate)
                     {
-                        if (!written.Success || !approved && !written.RecoveredRegistration)
+                        if (!written.Success || !approval.approved && !written.RecoveredRegistration)
                         {
                             preserveAssetObligation = captured.Phase == ImportCandidatePhase.PreparingPromotion
-                                || approved && written.Outcome == CommitOutcome.Uncertain;
+                                || approval.approved && written.Outcome == CommitOutcome.Uncertain;
                             AddImportFailureLocked(id, written.Detail ?? "The candidate was not durably registered; it remains available for repair.", written.Outcome, ImportIssue.StorageFailure,
                                 PortabilityResultPresentation.For(written) ?? PresentationText.Text("Portability.Import.NotRegisteredRepairable", "The candidate was not durably registered; it remains available for repair.")); return;
                         }
@@ -157,7 +158,7 @@ public sealed partial class ApplicationSession
                     lock (gate)
                         if (!preserveAssetObligation)
                         {
-                            if (reserved is not null) duplicateNames.Remove(reserved);
+                            if (approval.reserved is not null) duplicateNames.Remove(approval.reserved);
                             importPublicationApproved.Remove(id);
                             if (importApprovedProfiles.Remove(captured.Profile.Id, out var original)) duplicateNames.Remove(original.Name);
                         }
