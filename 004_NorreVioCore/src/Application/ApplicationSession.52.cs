@@ -50,7 +50,7 @@ public sealed partial class ApplicationSession
                             expectedDestination, CopyCurrent, exportWithoutCover, progress, linked.Token).ConfigureAwait(false);
                     return new ProfileExportResult(readiness,
                         PortabilityResultPresentation.Export(
-                            new ProfileExportWrite(r.Status is Profile8ExportStatus.Committed ? CommitOutcome.Committed :
+                            new ProfileExportWrite(r.Status is Profile8ExportStatus.Exported ? CommitOutcome.Committed :
                                     r.Status is Profile8ExportStatus.Uncertain ? CommitOutcome.Uncertain : CommitOutcome.NotCommitted,
                                 r.Path, r.Detail), PortabilityResultPresentation.For(r)))
                     { Profile8 = r };
@@ -65,7 +65,7 @@ public sealed partial class ApplicationSession
                             expectedDestination, CopyCurrent, exportWithoutCover, progress, linked.Token).ConfigureAwait(false);
                     return new ProfileExportResult(readiness,
                         PortabilityResultPresentation.Export(
-                            new ProfileExportWrite(r.Status is Profile7ExportStatus.Committed ? CommitOutcome.Committed :
+                            new ProfileExportWrite(r.Status is Profile7ExportStatus.Success ? CommitOutcome.Committed :
                                     r.Status is Profile7ExportStatus.Uncertain ? CommitOutcome.Uncertain : CommitOutcome.NotCommitted,
                                 r.Path, r.Detail), PortabilityResultPresentation.For(r)))
                     { Profile7 = r };

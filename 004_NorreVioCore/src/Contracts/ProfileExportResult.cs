@@ -6,5 +6,5 @@ public sealed record ProfileExportResult(
 {
     public Profile7ExportWrite? Profile7 { get; init; }
     public Profile8ExportWrite? Profile8 { get; init; }
-    public bool Success => Write.Outcome == CommitOutcome.Executed && Write.Path is not null;
+    public bool Success => Write.Outcome == CommitOutcome.Committed && Write.Path is not null;
 }

@@ -9,7 +9,7 @@ namespace NorreVio.Tests.Application;
 
 /// <summary>The session as the controlled Desktop composition joins it: JSON stores and the audio service over one
 /// store root, playback delivered to a consumer-paced PCM sink (the output host).</summary>
-public sealed class SessionJobTests : IDisposable
+public sealed partial class SessionJobTests : IDisposable
 {
     private readonly AudioInput input = new();
     private readonly Sink sink = new();

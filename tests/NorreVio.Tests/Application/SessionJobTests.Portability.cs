@@ -1,25 +1,11 @@
-using NorreVio.Audio;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
-using NorreVio.Core.Domain;
-using NorreVio.Persistence;
-using NorreVio.Tests.Audio;
 
 namespace NorreVio.Tests.Application;
 
-public sealed class SessionPortabilityTests : IDisposable
+/// <summary>Export and import of a complete profile through the session, over the same composition.</summary>
+public sealed partial class SessionJobTests
 {
-    private readonly AudioInput input = new();
-    private string Root => Path.Combine(input.Root, "data");
-    public void Dispose() => input.Dispose();
-
-    private Task<SessionOpenResult> OpenAsync()
-    {
-        var profiles = new JsonProfileStore(Root);
-        return ApplicationSession.OpenAsync(new AudioService(new WaveAssetDecoder(Root, profiles), new Sink(), null, null),
-            profiles, new JsonApplicationSettingsStore(Root));
-    }
-
     [Fact]
     public async Task An_exported_profile_is_imported_through_the_session_as_a_new_profile()
     {
@@ -29,7 +15,8 @@ public sealed class SessionPortabilityTests : IDisposable
         var slotId = session.AddSlot(profileId, pageId, "Kick");
         await session.AddVariantAsync(profileId, pageId, slotId, "Hit", input.Wave("hit.wav", 48_000, 1, 0.5, 0.4f));
         var package = Path.Combine(input.Root, "drums.cvo");
-        Assert.True((await session.ExportProfileAsync(profileId, package)).Write.Outcome == CommitOutcome.Committed);
+        var export = await session.ExportProfileAsync(profileId, package);
+        Assert.True(export.Success, export.Write.Outcome + " " + export.Write.Detail);
         await session.DeleteProfileAsync(profileId).WaitAsync(TimeSpan.FromSeconds(30));
 
         var import = await session.ImportProfileAsync(package).WaitAsync(TimeSpan.FromSeconds(60));
@@ -45,12 +32,18 @@ public sealed class SessionPortabilityTests : IDisposable
         await session.ShutdownAsync();
     }
 
-    private sealed class Sink : IPcmConsumer
+    [Fact]
+    public async Task A_profile8_export_through_the_session_succeeds()
     {
-        public Task ConsumeAsync(ControlledPlayback playback, CancellationToken cancellation)
-        {
-            while (!playback.Consume(4_800).Samples.IsEmpty) { }
-            return Task.CompletedTask;
-        }
+        var profileId = await AuthoredProfile8();
+        var session = (await OpenProfile8Async()).Session!;
+        var package = Path.Combine(input.Root, "drums8.cvo");
+
+        var export = await session.ExportProfileAsync(profileId, package).WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.True(export.Success, export.Write.Outcome + " " + export.Profile8?.Status + " " + export.Write.Detail);
+        Assert.True(export.Profile8!.Success);
+        Assert.True(new FileInfo(package).Length > 0);
+        await session.ShutdownAsync();
     }
 }
