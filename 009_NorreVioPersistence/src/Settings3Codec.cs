@@ -50,7 +50,7 @@ public static class Settings3Codec
         settings=settings with { RecordingInput = f.RecordingInputId==null?null:new EndpointIdentity(f.RecordingInputId) };
         settings=settings with { OverlayLocal = new OverlayLocalPreferences(f.OverlayLocal.PreferredMonitor is Monitor m?new PreferredMonitor(m.DevicePath):null,f.OverlayLocal.TopmostStrategy) };
         settings=settings with { RestoreGeneration = f.RestoreGeneration };
-        settings=settings with { RestoreIntent = f.RestoreIntent is Intent i?new RestorationIntent(i.ProfileId,i.ProfileFormatVersion,i.ProfileRevision,i.ProfileSha256,i.OverlayVisible,ProfileOperatingMode.StandardLegacy):null };
+        settings=settings with { RestoreIntent = f.RestoreIntent is Intent i?new RestorationIntent(i.ProfileId,i.ProfileFormatVersion,i.ProfileRevision,i.ProfileSha256,i.OverlayVisible,ProfileOperatingMode.Unknown):null };
         var error=ConfigurationValidation.Error(settings);if(error!=null)throw new JsonException(error);
         return settings;
     }

@@ -34,7 +34,7 @@ public static class Settings3Schema2Codec
         value = value with { RestoreIntent = wire.RestoreIntent is null ? null : new RestorationIntent(
             wire.RestoreIntent.ProfileId, wire.RestoreIntent.ProfileFormatVersion,
             wire.RestoreIntent.ProfileRevision, wire.RestoreIntent.ProfileSha256,
-            wire.RestoreIntent.OverlayVisible, ProfileOperatingMode.ReadOnlyInspection) };
+            wire.RestoreIntent.OverlayVisible, ProfileOperatingMode.Unknown) };
         var error = ConfigurationValidation.Error(value);
         if (error is not null) throw new JsonException(error);
         return value;
