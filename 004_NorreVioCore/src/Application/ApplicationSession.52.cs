@@ -50,7 +50,7 @@ public sealed partial class ApplicationSession
                             expectedDestination, CopyCurrent, exportWithoutCover, progress, linked.Token).ConfigureAwait(false);
                     return new ProfileExportResult(readiness,
                         PortabilityResultPresentation.Export(
-                            new ProfileExportWrite(r.Status is Profile8ExportStatus.Committed ? CommitOutcome.Committed :
+                            new ProfileExportWrite(r.Status is Profile8ExportStatus.Exported ? CommitOutcome.Committed :
                                     r.Status is Profile8ExportStatus.Uncertain ? CommitOutcome.Uncertain : CommitOutcome.NotCommitted,
                                 r.Path, r.Detail), PortabilityResultPresentation.For(r)))
                     { Profile8 = r };
@@ -65,7 +65,7 @@ public sealed partial class ApplicationSession
                             expectedDestination, CopyCurrent, exportWithoutCover, progress, linked.Token).ConfigureAwait(false);
                     return new ProfileExportResult(readiness,
                         PortabilityResultPresentation.Export(
-                            new ProfileExportWrite(r.Status is Profile7ExportStatus.Committed ? CommitOutcome.Committed :
+                            new ProfileExportWrite(r.Status is Profile7ExportStatus.Success ? CommitOutcome.Committed :
                                     r.Status is Profile7ExportStatus.Uncertain ? CommitOutcome.Uncertain : CommitOutcome.NotCommitted,
                                 r.Path, r.Detail), PortabilityResultPresentation.For(r)))
                     { Profile7 = r };
@@ -125,14 +125,14 @@ public sealed partial class ApplicationSession
                 lock (session.gate)
                 {
                     if (session.closing) return write;
-                    if (candidate.Phase is not (ImportCandidatePhase.Candidate or ImportCandidatePhase.Diagnosing))
+                    if (candidate.Phase is not (ImportCandidatePhase.Candidate or ImportCandidatePhase.Pending))
                         return write;
                     session.importCandidates.Add(candidate.Id, candidate);
                     session.importDurableRevisions.Add(candidate.Id, candidate.Revision);
                     session.editingImportCandidate = candidate.Id;
                     session.editingImportPage = candidate.Profile.Pages.FirstOrDefault()?.Id;
                     session.Publish();
-                    schedule = candidate.Phase == ImportCandidatePhase.Diagnosing
+                    schedule = candidate.Phase == ImportCandidatePhase.Pending
                         ? session.ScheduleImportLocked(candidate.Id, linked.Token) : Task.CompletedTask;
                 }
                 await schedule.ConfigureAwait(false);
