@@ -192,7 +192,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     public bool RetirementRecheckAvailable =>
         retirementRecheck is not { IsCompleted: false }
         && (TransmissionEndUnconfirmed || PttReleaseUnconfirmed)
-        && DesktopState is not (DesktopLifetimeState.Exiting or DesktopLifetimeState.Closed);
+        && DesktopState is not DesktopLifetimeState.Exiting;
 
     /// <summary>Visible, user-invoked bounded re-check of retained retirement
     /// evidence; single-flight, so a repeated click cannot double-probe.</summary>
