@@ -42,15 +42,15 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 files.ProfilePath(content.Id), 6, static _ => false,
                     () => Profile6Codec.Encode(snapshot), cancellation, null, true)
                 .ConfigureAwait(false);
-            if (write.Outcome != CommitOutcome.ConfirmedSaved) return write;
+            if (write.Outcome != CommitOutcome.Committed) return write;
             var next = new Dictionary<Guid, ProfileRegistration>(registry!)
             {
                 [content.Id] = new(content.Id, RegistrationState.Active, [])
             };
             var published = await WriteRegistry(next, cancellation)
                 .ConfigureAwait(false);
-            return published.Outcome == CommitOutcome.ConfirmedSaved
-                ? new(CommitOutcome.ConfirmedSaved, JoinDetail(write.Detail, published.Detail))
+            return published.Outcome == CommitOutcome.Committed
+                ? new(CommitOutcome.Committed, JoinDetail(write.Detail, published.Detail))
                 : new(published.Outcome,
                     "Complete Profile6 retained without confirmed official registration. "
                     + published.Detail);
@@ -134,7 +134,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     },
                     publication: MigrationPublication)
                 .ConfigureAwait(false);
-            if (result.Outcome != CommitOutcome.ConfirmedSaved)
+            if (result.Outcome != CommitOutcome.Committed)
                 return result with { Profile6TargetSha256 = targetSha256 };
             committed = true;
             order.Release();
@@ -144,9 +144,9 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 .Where(a => !currentIds.Contains(a.AssetId)))
             {
                 var retire = await RetireAsync(content.Id, old).ConfigureAwait(false);
-                if (retire.Outcome != CommitOutcome.ConfirmedSaved || retire.Detail is not null)
+                if (retire.Outcome != CommitOutcome.Committed || retire.Detail is not null)
                     result = new(
-                        CommitOutcome.ConfirmedSaved,
+                        CommitOutcome.Committed,
                         JoinDetail(result.Detail,
                             "Profile6 committed; asset retirement: "
                             + (retire.Detail ?? retire.Outcome.ToString())));
@@ -155,7 +155,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return new(committed ? CommitOutcome.ConfirmedSaved : CommitOutcome.ConfirmedNotSaved,
+            return new(committed ? CommitOutcome.Committed : CommitOutcome.ConfirmedNotSaved,
                 committed ? "Profile6 committed; cleanup: " + exception.Message
                           : exception.Message) { Profile6TargetSha256 = targetSha256 };
         }

@@ -187,8 +187,8 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     {
         try {
             string receipt = entry.Kind switch {
-                PortabilityRecoveryKind.Export => Export7ReceiptPath(entry.OperationId),
-                PortabilityRecoveryKind.Duplicate => Copy7ReceiptPath(entry.OperationId),
+                PortabilityRecoveryKind.Profile7Export => Export7ReceiptPath(entry.OperationId),
+                PortabilityRecoveryKind.ProfileDuplicate => Copy7ReceiptPath(entry.OperationId),
                 _ => throw new ArgumentException("Automatic portability evidence is limited to Export and Duplicate.")
             };
             byte[] current = await files.ReadBytes(receipt, cancellation).ConfigureAwait(false);
@@ -239,7 +239,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         RestorationProfileEvidence evidence =
             await ReadRestorationProfileAsync(id, cancellation).ConfigureAwait(false);
         if (!Profile6ApplicationEnabled || evidence.Status !=
-            RestorationProfileStatus.CurrentApplication)
+            RestorationProfileStatus.Profile6Current)
             return evidence;
         try { await files.ReadBytes(files.ProfilePath(id), cancellation).ConfigureAwait(false); }
         catch (FileNotFoundException) {

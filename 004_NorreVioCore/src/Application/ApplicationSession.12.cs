@@ -251,7 +251,7 @@ public sealed partial class ApplicationSession
                 return new(RestorationProfileStatus.Unavailable, null, null, "Use RecheckActiveProfile7StructureAsync for complete Profile7; Settings3 restoration remains deferred to I06.");
         var evidence = await ((IProfile6ApplicationStore)store).ReadApplicationProfileEvidenceAsync(context.ProfileId.Value, cancellation).ConfigureAwait(false);
         lock (gate) if (!closing && !cancellation.IsCancellationRequested && context == restorationContext &&
-                evidence.Status is RestorationProfileStatus.MissingRegistration or RestorationProfileStatus.InvalidProfile)
+                evidence.Status is RestorationProfileStatus.Missing or RestorationProfileStatus.MissingProfile or RestorationProfileStatus.Unrecoverable)
             {
                 structurallyInvalidProfiles.Add(context.ProfileId.Value);
                 unavailableEffectiveProfiles.Add(context.ProfileId.Value);
@@ -273,7 +273,7 @@ public sealed partial class ApplicationSession
         lock (gate)
         {
             if (!closing && !cancellation.IsCancellationRequested && context == restorationContext &&
-                evidence.Status is RestorationProfileStatus.MissingRegistration or RestorationProfileStatus.InvalidProfile)
+                evidence.Status is RestorationProfileStatus.Missing or RestorationProfileStatus.Corrupt)
             {
                 structurallyInvalidProfiles.Add(context.ProfileId.Value);
                 unavailableEffectiveProfiles.Add(context.ProfileId.Value);

@@ -20,7 +20,7 @@ public sealed partial class ApplicationSession
         lock (gate)
         {
             if (!closing && !cancellation.IsCancellationRequested && context == restorationContext
-                && evidence.Status is RestorationProfileStatus.MissingRegistration or RestorationProfileStatus.InvalidProfile)
+                && evidence.Status is RestorationProfileStatus.Missing or RestorationProfileStatus.Invalid)
             {
                 structurallyInvalidProfiles.Add(context.ProfileId!.Value);
                 unavailableEffectiveProfiles.Add(context.ProfileId.Value);

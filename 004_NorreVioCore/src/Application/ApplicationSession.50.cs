@@ -119,7 +119,7 @@ public sealed partial class ApplicationSession : IAsyncDisposable
                     serial.Token).ConfigureAwait(false);
             }
             var result = write;
-            if (result.Outcome != CommitOutcome.Registered)
+            if (result.Outcome != CommitOutcome.Committed)
             {
                 var issues = result.Diagnostics.IsDefault
                     ? ImmutableArray<NorreVio.Core.Contracts.ProfileCopyDiagnostic>.Empty

@@ -37,8 +37,8 @@ public sealed partial class ApplicationSession
                     }
                     finally { portabilityOrder.Release(); }
                     diagnostics.AddRange(catalog.Diagnostics);
-                    foreach (var entry in catalog.Entries.Where(e => e.Kind is PortabilityRecoveryKind.Export
-                        or PortabilityRecoveryKind.Backup))
+                    foreach (var entry in catalog.Entries.Where(e => e.Kind is PortabilityRecoveryKind.Profile7Export
+                        or PortabilityRecoveryKind.ProfileDuplicate))
                     {
                         budget.Token.ThrowIfCancellationRequested();
                         var result = await ReconcilePortabilityAsync(entry, budget.Token).ConfigureAwait(false);

@@ -30,13 +30,13 @@ public static class RestorationEvaluator
         if (first.Status != RestorationProfileStatus.Profile6Current)
             return new RestorationEvaluation(first.Status switch
             {
-                RestorationProfileStatus.MissingRegistration =>
+                RestorationProfileStatus.MissingProfile =>
                     RestorationEligibility.MissingRegisteredProfile,
-                RestorationProfileStatus.RequiresMigration =>
+                RestorationProfileStatus.LegacyRequiresMigration =>
                     RestorationEligibility.RequiresMigration,
-                RestorationProfileStatus.MigrationUnresolved =>
+                RestorationProfileStatus.Ambiguous =>
                     RestorationEligibility.MigrationUnresolved,
-                RestorationProfileStatus.InvalidProfile =>
+                RestorationProfileStatus.Unrecoverable =>
                     RestorationEligibility.InvalidProfile,
                 RestorationProfileStatus.ExternalChange =>
                     RestorationEligibility.ExternalChange,
@@ -162,13 +162,13 @@ public static class RestorationEvaluator
         RestorationProfileStatus status) =>
         status switch
         {
-            RestorationProfileStatus.MissingRegistration =>
+            RestorationProfileStatus.Missing =>
                 RestorationEligibility.MissingRegisteredProfile,
-            RestorationProfileStatus.RequiresMigration =>
+            RestorationProfileStatus.NeedsMigration =>
                 RestorationEligibility.RequiresMigration,
-            RestorationProfileStatus.MigrationUnresolved =>
+            RestorationProfileStatus.MigrationPending =>
                 RestorationEligibility.MigrationUnresolved,
-            RestorationProfileStatus.InvalidProfile =>
+            RestorationProfileStatus.Invalid or RestorationProfileStatus.Corrupt =>
                 RestorationEligibility.InvalidProfile,
             RestorationProfileStatus.ExternalChange =>
                 RestorationEligibility.ExternalChange,

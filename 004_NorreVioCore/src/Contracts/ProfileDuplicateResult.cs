@@ -25,7 +25,7 @@ public sealed record ProfileDuplicateResult(ProfileCopyReadiness Readiness,
     /// True only when the commit succeeded and a profile was actually produced, so a successful
     /// outcome with no profile still counts as failure.
     /// </summary>
-    public bool Success => Outcome == CommitOutcome.Success && Profile is not null;
+    public bool Success => Outcome == CommitOutcome.Committed && Profile is not null;
 }
 
 public static class ProfileCopyPresentation

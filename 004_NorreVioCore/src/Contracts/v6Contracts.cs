@@ -33,7 +33,7 @@ public sealed record ProfileMigrationResult(ProfileMigrationStatus Status, Profi
     /// <summary>
     /// Gets a value indicating whether the operation was successful.
     /// </summary>
-    public bool Success => Status is ProfileMigrationStatus.Completed or ProfileMigrationStatus.AlreadyCurrent;
+    public bool Success => Status is ProfileMigrationStatus.Applied or ProfileMigrationStatus.AlreadyCurrent;
 }
 
 /// <summary>

@@ -46,4 +46,22 @@ public sealed partial class SessionJobTests
         Assert.True(new FileInfo(package).Length > 0);
         await session.ShutdownAsync();
     }
+
+    [Fact]
+    public async Task A_profile_duplicated_through_the_session_is_a_new_profile_with_its_slots()
+    {
+        var session = (await OpenAsync()).Session!;
+        var profileId = await session.CreateProfileAsync("Drums");
+        var pageId = session.Profile(profileId).Pages[0].Id;
+        var slotId = session.AddSlot(profileId, pageId, "Kick");
+        await session.AddVariantAsync(profileId, pageId, slotId, "Hit", input.Wave("hit.wav", 48_000, 1, 0.5, 0.4f));
+
+        var duplicate = await session.DuplicateProfileAsync(profileId).WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.True(duplicate.Success, duplicate.Outcome + " " + duplicate.Detail);
+        var copy = session.Profile(Assert.Single(session.View.Profiles, id => id != profileId));
+        var slot = Assert.Single(Assert.Single(copy.Pages).Slots);
+        Assert.Equal(("Kick", "Hit"), (slot.Label, Assert.Single(slot.Variants).Label));
+        await session.ShutdownAsync();
+    }
 }
