@@ -15,6 +15,8 @@ public sealed partial class SessionJobTests
         var slotId = session.AddSlot(profileId, pageId, "Kick");
         await session.AddVariantAsync(profileId, pageId, slotId, "Hit", input.Wave("hit.wav", 48_000, 1, 0.5, 0.4f));
         var package = Path.Combine(input.Root, "drums.cvo");
+        for (var wait = 0; wait < 300 && session.GetProfileState(profileId).Save?.State is not SaveState.Clean; wait++)
+            await Task.Delay(100);
         var export = await session.ExportProfileAsync(profileId, package);
         Assert.True(export.Success, export.Write.Outcome + " " + export.Write.Detail);
         await session.DeleteProfileAsync(profileId).WaitAsync(TimeSpan.FromSeconds(30));
