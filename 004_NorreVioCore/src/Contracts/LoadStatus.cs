@@ -4,13 +4,9 @@ public enum LoadStatus
 {
     NotLoaded,
     Loaded,
-    Success,
     Succeeded,
-    Complete,
     Current,
-    Ready,
     Readable,
-    Available,
     Supported,
     Missing,
     AbsentOrIncomplete,

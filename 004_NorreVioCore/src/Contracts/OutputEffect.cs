@@ -12,10 +12,7 @@ public enum OutputEffect
     Refused,
     BackendFailure,
     Active,
-    Fired,
-    Absent,
     Producer,
     NoEffect,
     SafeCollapse,
-    Failed
 }

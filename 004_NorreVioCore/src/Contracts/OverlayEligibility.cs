@@ -4,7 +4,6 @@ public enum OverlayEligibility
 {
     None,
     Eligible,
-    Available,
     Ready,
     NoActiveProfile,
     NoEffectiveProfile,

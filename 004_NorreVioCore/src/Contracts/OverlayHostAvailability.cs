@@ -4,8 +4,6 @@ public enum OverlayHostAvailability
 {
     Absent,
     Available,
-    Ready,
-    Attached,
     Unavailable,
     Faulted,
     Failed

@@ -4,8 +4,6 @@ public enum OverlayHostOperation
 {
     Show,
     Hide,
-    ShowDisplay,
-    HideDisplay,
     OpenEditor,
     CloseEditor,
     Retire

@@ -4,7 +4,6 @@ public enum Profile7MigrationStatus
 {
     Current,
     Migrated,
-    AlreadyMigrated,
     MigrationRequired,
     Missing,
     Unavailable,

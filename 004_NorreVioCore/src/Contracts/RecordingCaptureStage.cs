@@ -7,7 +7,6 @@ public enum RecordingCaptureStage
     Capturing,
     Stopping,
     Captured,
-    Completed,
     Cancelled,
     Failed
 }

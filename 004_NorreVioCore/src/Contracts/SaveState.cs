@@ -6,7 +6,6 @@ public enum SaveState
     Clean,
     Pristine,
     Unchanged,
-    UpToDate,
     Dirty,
     Pending,
     Saving,

@@ -3,12 +3,9 @@ namespace NorreVio.Core.Contracts;
 public enum SettingsVerificationStatus
 {
     Verified,
-    VerifiedByIdentity,
-    Confirmed,
     ConfirmedCurrent,
     ConfirmedPrevious,
     ConfirmedPreviousOrIntended,
-    Matched,
     ConflictingBytes,
     ContinuityViolation,
     UnknownRequired

@@ -3,7 +3,6 @@ namespace NorreVio.Core.Domain;
 public enum AppearanceFontWeight
 {
     Normal,
-    Medium,
     SemiBold,
     Bold
 }
