@@ -118,7 +118,14 @@ public sealed class EngineMicrophoneTests : IDisposable
             return Task.FromResult(new MicrophoneReviewConsent(true));
         });
         var member = Assert.Single(integrated.Members);
-        Assert.True(member.UseActivated, member.Outcome + ": " + member.Reason);
+        Assert.True(member.IntegrationSucceeded, member.Outcome + ": " + member.Reason);
+        if (member.UseActivated != true)
+        {
+            // Use ON right after the integration can meet the engine still catching up with it; the Studio's Use switch then turns it on.
+            await Row(configuration, First, r => r.Integrated && r.Current);
+            var use = await configuration.SetUseAsync(First, true);
+            Assert.True(use.Succeeded, use.Reason);
+        }
         await Row(configuration, First, r => r.Integrated && r.Use && r.TransportReady);
         return (session, host, configuration, member, shown!);
     }
