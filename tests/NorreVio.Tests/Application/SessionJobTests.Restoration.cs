@@ -9,14 +9,7 @@ public sealed partial class SessionJobTests
     [Fact]
     public async Task A_restoration_intent_for_a_profile8_whose_document_is_gone_is_reported_missing()
     {
-        var profileId = await AuthoredProfile8();
-        var session = (await OpenProfile8Async()).Session!;
-        var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
-        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
-        session.ConfirmGameplayAdmission(session.InputContext);
-        for (var wait = 0; wait < 300 && session.Settings.RestoreIntent?.ProfileId != profileId; wait++)
-            await Task.Delay(100);
-        Assert.Equal(profileId, session.Settings.RestoreIntent?.ProfileId);
+        var (profileId, session) = await ActiveProfile8WithRestoreIntentAsync();
         await session.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
         File.Delete(Path.Combine(Root, "profiles", profileId.ToString("N"), "profile.json"));
 
@@ -26,5 +19,19 @@ public sealed partial class SessionJobTests
         Assert.Equal(RestorationEligibility.MissingRegisteredProfile, restored.Restoration.Status);
         Assert.Null(restored.Open.Session!.View.ActiveProfile);
         await restored.Open.Session.ShutdownAsync();
+    }
+
+    /// <summary>A Profile8 activated for gameplay, once the settings hold its restoration intent.</summary>
+    async Task<(Guid ProfileId, ApplicationSession Session)> ActiveProfile8WithRestoreIntentAsync()
+    {
+        var profileId = await AuthoredProfile8();
+        var session = (await OpenProfile8Async()).Session!;
+        var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
+        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
+        session.ConfirmGameplayAdmission(session.InputContext);
+        for (var wait = 0; wait < 300 && session.Settings.RestoreIntent?.ProfileId != profileId; wait++)
+            await Task.Delay(100);
+        Assert.Equal(profileId, session.Settings.RestoreIntent?.ProfileId);
+        return (profileId, session);
     }
 }

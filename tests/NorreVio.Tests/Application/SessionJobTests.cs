@@ -115,14 +115,7 @@ public sealed partial class SessionJobTests : IDisposable
     [Fact]
     public async Task Gameplay_on_a_profile8_is_restored_when_the_session_reopens()
     {
-        var profileId = await AuthoredProfile8();
-        var session = (await OpenProfile8Async()).Session!;
-        var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
-        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
-        session.ConfirmGameplayAdmission(session.InputContext);
-        for (var wait = 0; wait < 300 && session.Settings.RestoreIntent?.ProfileId != profileId; wait++)
-            await Task.Delay(100);
-        Assert.Equal(profileId, session.Settings.RestoreIntent?.ProfileId);
+        var (profileId, session) = await ActiveProfile8WithRestoreIntentAsync();
         var shutdown = await session.ShutdownAsync().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.True(shutdown.Saved, string.Join("; ", shutdown.OperationErrors));
 
