@@ -110,7 +110,8 @@ public sealed class StudioProductComposition : IAsyncDisposable {
             throw new ArgumentException("Explicit absolute Profile and installation-local Settings roots are required.");
         }
         // Any caller-supplied product store must own the exact declared Profile root.
-        JsonProfileStore profiles = profileStore ?? new JsonProfileStore(profileRoot, coverCodec);
+        JsonProfileStore profiles = profileStore ?? new JsonProfileStore(profileRoot, coverCodec!,
+            enableProfile7Application: true, enableProfile8Application: true);
         if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(profileRoot)),
             profiles.RootDirectory, StringComparison.OrdinalIgnoreCase)) {
             throw new ArgumentException("The supplied Persistence instance must own the exact declared Profile root.", nameof(profileStore));
@@ -120,7 +121,7 @@ public sealed class StudioProductComposition : IAsyncDisposable {
             enableSettings6: enableSettings6, enableSettings7: enableSettings7);
         if (authorizeSettings3Migration) {
             DocumentWrite migration = await settings.MigrateSettings3To4Async(cancellation).ConfigureAwait(false);
-            if (migration.Outcome != CommitOutcome.Saved) {
+            if (migration.Outcome != CommitOutcome.Committed) {
                 throw new InvalidOperationException("Settings4 migration was not confirmed: " + migration.Detail);
             }
         }
