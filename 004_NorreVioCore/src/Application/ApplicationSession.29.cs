@@ -178,7 +178,7 @@ public sealed partial class ApplicationSession
                 {
                     try
                     {
-                        return await transition.Work.ConfigureAwait(false);
+                        return await SelectProfileForEditingAsync(owner, profileId, requestId, generation, cancellation).ConfigureAwait(false);
                     }
                     finally
                     {
