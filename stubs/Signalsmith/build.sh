@@ -5,7 +5,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 if command -v apt-get >/dev/null 2>&1 && [ ! -f /usr/include/rubberband/rubberband-c.h ]; then
-  apt-get install -y -qq librubberband-dev >/dev/null
+  apt-get update -qq && apt-get install -y -qq librubberband-dev >/dev/null
 fi
 mkdir -p bin
 flags=$(pkg-config --cflags --libs rubberband 2>/dev/null || echo -lrubberband)
