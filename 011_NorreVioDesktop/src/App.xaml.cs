@@ -67,7 +67,7 @@ public partial class App : Application
     async Task OpenProductAsync(ProductStartupOptions options,ProductLaunchRequest launch)
     {
         var log=new ProductStartupLog();
-        log.Write("Startup",(Environment.ProcessPath,Environment.Version.ToString()));
+        log.Write("Startup",new{Environment.ProcessPath,Version=Environment.Version.ToString()});
         StudioProductComposition? product=null;
         ITrayIconAdapter? tray=null;
         // Explicit mode stops the splash or access dialogs from ending the process when they close
@@ -77,7 +77,7 @@ public partial class App : Application
         // The flow receives a splash factory rather than a started splash, and any splash it
         // creates comes back as access.Splash.
         var access=await BetaAccessFlow.RunAsync(options.SettingsRoot,launch.Silent,()=>StartupSplash.TryStart(placement));
-        log.Write("BetaAccess",(access.Result,access.Dialogs,access.ElapsedMilliseconds,launch.Silent,access.Detail));
+        log.Write("BetaAccess",new{access.Result,access.Dialogs,access.ElapsedMilliseconds,launch.Silent,access.Detail});
         if(!access.Granted)
         {
             log.Write("BetaAccessClosed",null);Shutdown(0);return;
@@ -164,9 +164,11 @@ public partial class App : Application
                 Overlay=product.Overlay.GetType().FullName,
                 Input=product.Input.GetType().FullName,
                 product.ViewModel.Microphones.Status});
-            // The last active Profile comes back once the Studio exists; its outcome is logged.
+            // The last active Profile comes back once the Studio exists; its outcome is logged and shown in the
+            // Studio's restore row (this continuation runs on the dispatcher).
             var restored=await product.RestoreStartupAsync();
             log.Write("StartupRestore",new{restored.Runs.Status,ColdStart=restored.ColdStart?.Disposition,restored.ColdStart?.DiagnosticCode,DefaultLaunch=restored.DefaultLaunch?.Disposition});
+            product.ViewModel.ReportStartupRestoration(restored.Runs,restored.ColdStart!);
         }
         catch(Exception original)when(original is not OutOfMemoryException)
         {

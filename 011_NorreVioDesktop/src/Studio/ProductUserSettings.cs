@@ -39,8 +39,8 @@ internal static class StudioStartupLanguage
             var root = request is null ? ExplicitSettingsRoot(arguments) : ProductStartupOptions.Load(request.Configuration).SettingsRoot;
             if (root is not null)
             {
-                var document = await new JsonApplicationSettingsStore(root).LoadAsync();
-                if (document.Status == LoadStatus.Succeeded)
+                var document = await ProductSettings(root).LoadAsync();
+                if (document.Status == LoadStatus.Current)
                 {
                     preference = document.Document?.LanguagePreference;
                 }
@@ -66,8 +66,8 @@ internal static class StudioStartupLanguage
     {
         try
         {
-            var document = await new JsonApplicationSettingsStore(settingsRoot).LoadAsync();
-            return document.Status == LoadStatus.Succeeded ? document.Document?.LanguagePreference : null;
+            var document = await ProductSettings(settingsRoot).LoadAsync();
+            return document.Status == LoadStatus.Current ? document.Document?.LanguagePreference : null;
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
@@ -75,6 +75,10 @@ internal static class StudioStartupLanguage
             return null;
         }
     }
+
+    // The settings store as StudioProductComposition builds it for StudioNativeProduct.
+    private static JsonApplicationSettingsStore ProductSettings(string root) =>
+        new(root, enableSettings4: true, enableSettings5: true, enableSettings6: true, enableSettings7: true);
 
     private static string? ExplicitSettingsRoot(string[] args)
     {
