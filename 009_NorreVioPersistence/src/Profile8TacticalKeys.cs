@@ -10,7 +10,7 @@ internal static class Profile8TacticalKeys
     internal static void Write(Utf8JsonWriter writer, TacticalKeyBindings? keys)
     {
         if (keys is null) return;
-        if (!ConfigurationValidation.Valid(keys.Hold) || !ConfigurationValidation.Valid(keys.Navigation)) throw Invalid("Invalid Tactical keys.");
+        if (keys.Hold is not null && !ConfigurationValidation.Valid(keys.Hold) || keys.Navigation is not null && !ConfigurationValidation.Valid(keys.Navigation)) throw Invalid("Invalid Tactical keys.");
         writer.WriteStartObject("tacticalKeys");
         writer.WriteNumber("version", 1);
         WriteBinding(writer, "hold", keys.Hold);
@@ -30,19 +30,21 @@ internal static class Profile8TacticalKeys
             || !value.TryGetProperty("hold", out var hold)
             || !value.TryGetProperty("navigation", out var navigation))
             throw Invalid("Tactical keys require version1 with hold and navigation bindings.");
-        return new TacticalKeyBindings(ReadBinding(hold), ReadBinding(navigation));
+        return new TacticalKeyBindings(ReadBinding(hold)!, ReadBinding(navigation)!);
     }
 
-    private static void WriteBinding(Utf8JsonWriter writer, string name, Binding binding)
+    private static void WriteBinding(Utf8JsonWriter writer, string name, Binding? binding)
     {
+        if (binding is null) { writer.WriteNull(name); return; }
         writer.WriteStartObject(name);
         writer.WriteNumber("scanCode", binding.ScanCode);
         writer.WriteString("modifiers", binding.Modifiers.ToString());
         writer.WriteEndObject();
     }
 
-    private static Binding ReadBinding(JsonElement value)
+    private static Binding? ReadBinding(JsonElement value)
     {
+        if (value.ValueKind == JsonValueKind.Null) return null;
         if (value.ValueKind != JsonValueKind.Object
             || value.EnumerateObject().Count() != 2
             || !value.TryGetProperty("scanCode", out var scanValue)
