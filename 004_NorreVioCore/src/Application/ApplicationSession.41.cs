@@ -34,7 +34,7 @@ public sealed partial class ApplicationSession
             {
                 var source = TransferTarget(intent.Source, intent.SlotId);
                 var destination = TransferTarget(intent.Destination, intent.SlotId);
-                if (intent.Context.Slot != source || intent.Context.VariantId is null)
+                if (intent.Context.Slot != source || intent.Context.VariantId is not null)
                     return Transfer(ReorderDisposition.UnsupportedObject,
                         MoveText("TransferSourceMismatch", "The exact source Slot and authoring context must match."));
                 var sourceMembers = ReorderMembers(document, intent.Source);
