@@ -70,6 +70,8 @@ public sealed partial class SessionJobTests : IDisposable
     {
         var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
         Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
+        await session.LeavePreviewContextAsync();
+        await session.SetInteractionStateAsync(false);
         session.ConfirmGameplayAdmission(session.InputContext);
     }
 
@@ -82,30 +84,23 @@ public sealed partial class SessionJobTests : IDisposable
             ObservationSequence = ++keySequence,
         }, true, false, keySequence, 0, 0, session.InputContext, []));
 
-    /// <summary>The Studio over <see cref="Root"/> holding a Profile (<see cref="profileId"/>) as an earlier run left
-    /// it: one Slot of one copied WAV take, bound to position 1, written through the product's Profile store and read
-    /// by a restart.</summary>
+    /// <summary>The Studio over <see cref="Root"/> with a Profile (<see cref="profileId"/>) authored in its workspace as
+    /// the Studio's Edit, Add audio and key capture do: one Slot of one WAV take, bound to position 1.</summary>
     private async Task<StudioRoute> AuthoredAsync()
     {
-        await using (var earlier = await StudioRoute.OpenAsync(Root))
-        {
-            var store = earlier.Profiles;
-            var created = Profile8Document.Create(Guid.NewGuid(), Guid.NewGuid(), "Drums");
-            var create = await store.CreateProfile8Async(created);
-            Assert.True(create.Outcome == CommitOutcome.Committed, create.Detail);
-            var copy = await store.CopyAsync(created.Content.Id, input.Wave("take.wav", 48_000, 1, 0.5, 0.4f), ManagedAudioFormat.Wav);
-            Assert.True(copy.Outcome == CommitOutcome.Committed, copy.Detail);
-            var slot = new SlotDocument(Guid.NewGuid(), "Kick", SelectionMode.Sequential, new GainSettings(),
-                [new VariantDocument(Guid.NewGuid(), "Hit", copy.Asset!, new VariantSettings())]);
-            var content = created.Content with
-            {
-                Revision = 2, Pages = [created.Content.Pages[0] with { Slots = [slot] }],
-                PositionBindings = created.Content.PositionBindings.SetItem(1, new Binding(0x02)),
-            };
-            var save = await store.SaveProfile8Async(created with { Content = content }, create.Profile8TargetSha256!);
-            Assert.True(save.Outcome == CommitOutcome.Committed, save.Detail);
-            profileId = created.Content.Id;
-        }
-        return await StudioRoute.OpenAsync(Root);
+        var route = await StudioRoute.OpenAsync(Root);
+        var session = route.Session;
+        profileId = await session.CreateProfileAsync("Drums");
+        var observation = await session.InspectProfileWorkspaceAsync(profileId);
+        var capability = (await session.OpenProfileWorkspaceAsync(profileId, observation.Token, Guid.NewGuid())).Capability!;
+        await session.ResumeWorkspaceInteractionAsync(capability);
+        WorkspaceAuthoringContext At(Guid page, SlotTarget? slot = null) =>
+            new(capability, session.GetProfileState(profileId).Working.Content.Revision, page, slot);
+        var page = session.GetProfileState(profileId).Working.Content.Pages[0].Id;
+        var slot = new SlotTarget(profileId, new PageLocalLocation(page), session.AddWorkspaceSlot(At(page), "Kick", false).AddedId!.Value);
+        Assert.True((await session.AddWorkspaceVariantAsync(At(page, slot), "Hit", input.Wave("take.wav", 48_000, 1, 0.5, 0.4f))).Accepted);
+        Assert.True(session.SetWorkspaceBinding(At(page), WorkspaceBindingField.Position, new Binding(0x02), 1).Accepted);
+        await StudioRoute.Until(() => session.Durability(profileId), d => d.PersistedRevision == d.CurrentRevision);
+        return route;
     }
 }
