@@ -41,6 +41,7 @@ public sealed partial class JsonProfileStore
                 if (image is null || image.Length != cover.Length || image.Sha256 != cover.Sha256 || image.PixelWidth != cover.PixelWidth || image.PixelHeight != cover.PixelHeight || Convert.ToHexString(SHA256.HashData(image.Png.AsSpan())) != cover.Sha256 || !ManagedCoverPng.Verify(image.Png.AsSpan(), cover.PixelWidth, cover.PixelHeight))
                     return CoverOperationPresentation.Attach(new CoverOperationResult(CoverOperationStatus.Failed, receipt, null, "New bytes do not match the receipt."), "Cover.Operation.NewBytesMismatch");
                 var path = CoverPath(ownerId, cover); files.CheckPath(path);
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 using (var pins = new WindowsFiles.DirectoryPins(path, true))
                     if (!File.Exists(path))
                     {
