@@ -128,6 +128,8 @@ public sealed partial class JsonProfileStore :
                     }
                 }
 
+                await files.DeleteVerified(Copy7ReceiptPath(destinationProfileId),
+                    input => DocumentFiles.EqualBytes(input, receiptBytes), true).ConfigureAwait(false);
                 return new ProfileDuplicateWrite(
                     CommitOutcome.Committed,
                     full.Content,

@@ -322,6 +322,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                         expectedBytes: deletedRegistryBytes)
                     .ConfigureAwait(false);
                 commitOutcome = registryWrite.Outcome;
+                if (commitOutcome == CommitOutcome.Committed && copy7Receipt is not null)
+                {
+                    var finalReceipt = JsonSerializer.SerializeToUtf8Bytes(copy7Receipt, CvoPackage.Json);
+                    await files.DeleteVerified(Copy7ReceiptPath(destination),
+                        input => DocumentFiles.EqualBytes(input, finalReceipt), true).ConfigureAwait(false);
+                }
                 detail = ProfileCopyPresentation.JoinDetail(detail, ProfileCopyPresentation.RawDetail(registryWrite.Detail));
                 if (commitOutcome != CommitOutcome.Committed && failureDiagnostic is null)
                     failureDiagnostic = registryWrite.Detail is null
