@@ -300,27 +300,56 @@ public sealed partial class JsonProfileStore :
             }
 
             Profile7ExportStatus status =
-                receipt.ArchiveSha256 != null && actual == receipt.ArchiveSha256 ? Profile7ExportStatus.Committed
-                : actual == receipt.PreviousSha256 ? Profile7ExportStatus.Unchanged
+                receipt.ArchiveSha256 != null && actual == receipt.ArchiveSha256 ? Profile7ExportStatus.Success
+                : actual == receipt.PreviousSha256 || (actual == null && prior != null) ? Profile7ExportStatus.NotCommitted
                 : Profile7ExportStatus.Uncertain;
             if (prior != null && prior != receipt.PreviousSha256)
             {
                 status = Profile7ExportStatus.Uncertain;
             }
 
+            if (status != Profile7ExportStatus.Uncertain)
+            {
+                // A published package is finished (the replaced destination goes); an unpublished one is rolled back
+                // (the replaced destination returns). The attempt's temporary and its receipt go either way.
+                if (prior != null && status == Profile7ExportStatus.NotCommitted && actual == null)
+                {
+                    File.Move(priorPath, receipt.Destination);
+                }
+                else if (prior != null)
+                {
+                    File.Delete(priorPath);
+                }
+
+                if (File.Exists(receipt.Temporary))
+                {
+                    File.Delete(receipt.Temporary);
+                }
+
+                DocumentWrite cleared = await files.DeleteVerified(Export7ReceiptPath(operationId),
+                    input => DocumentFiles.EqualBytes(input, receiptBytes), true).ConfigureAwait(false);
+                if (cleared.Outcome != CommitOutcome.Committed)
+                {
+                    status = Profile7ExportStatus.Uncertain;
+                }
+            }
+
             return PortabilityResultPresentation.Export7(
                 new Profile7ExportWrite(
                     status,
-                    status == Profile7ExportStatus.Committed ? receipt.Destination : null,
+                    status == Profile7ExportStatus.Success ? receipt.Destination : null,
                     null,
                     receipt.OmittedCover,
-                    "Physical destination reconciled; retained attempt evidence is not replay authority."
-                        + (prior != null ? " Prior destination remains at " + priorPath + "." : ""))
+                    status == Profile7ExportStatus.Uncertain
+                        ? "Physical destination reconciled; retained attempt evidence is not replay authority."
+                            + (prior != null ? " Prior destination remains at " + priorPath + "." : "")
+                        : "Physical destination reconciled; the interrupted export was "
+                            + (status == Profile7ExportStatus.Success ? "finished." : "rolled back."))
                 {
                     OperationId = operationId,
                 },
-                prior != null ? "Portability.Export.ReconciledWithPrior" : "Portability.Export.Reconciled",
-                prior != null ? new object[] { priorPath } : Array.Empty<object>());
+                prior != null && status == Profile7ExportStatus.Uncertain ? "Portability.Export.ReconciledWithPrior" : "Portability.Export.Reconciled",
+                prior != null && status == Profile7ExportStatus.Uncertain ? new object[] { priorPath } : Array.Empty<object>());
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
