@@ -108,12 +108,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     }
     var cover = full8?.Cover ?? full7?.Cover; if (cover is not null) RememberCover(profile.Id,cover);
     if (Profile8PortabilityEnabled) { full8 ??= Profile8Portability.ConvertImport(full7 ?? Profile7Portability.ConvertImport(profile,successor?.Appearance));
-      return candidate with{FormatVersion=candidate.FormatVersion==5?5:4,Phase=ImportCandidatePhase.ResponsibilityReview,Profile=StoredImportCandidate.EncodeProfile(full8),PreparedProfileFormatVersion=candidate.PreparedVersion,Diagnostics=Candidate7Warnings(candidate)}; }
+      return candidate with{FormatVersion=candidate.FormatVersion==5?5:4,Phase=ImportCandidatePhase.Registered,Profile=StoredImportCandidate.EncodeProfile(full8),PreparedProfileFormatVersion=candidate.PreparedVersion,Diagnostics=Candidate7Warnings(candidate)}; }
     if (Profile7PortabilityEnabled) { full7 ??= Profile7Portability.ConvertImport(profile,successor?.Appearance);
-      return candidate with{FormatVersion=3,Phase=ImportCandidatePhase.ResponsibilityReview,Profile=StoredImportCandidate.EncodeProfile(full7),CoverAsset=candidate.CoverAsset,PreparedProfileFormatVersion=candidate.PreparedVersion,Diagnostics=Candidate7Warnings(candidate)}; }
+      return candidate with{FormatVersion=3,Phase=ImportCandidatePhase.Registered,Profile=StoredImportCandidate.EncodeProfile(full7),CoverAsset=candidate.CoverAsset,PreparedProfileFormatVersion=candidate.PreparedVersion,Diagnostics=Candidate7Warnings(candidate)}; }
     if (Profile6PortabilityEnabled) { var corrected=successor ?? Profile6Portability.ConvertImport5(profile);
-      return candidate with{FormatVersion=2,Phase=ImportCandidatePhase.ResponsibilityReview,Profile=StoredImportCandidate.EncodeProfile(corrected.Content,corrected.Appearance),PreparedProfileFormatVersion=candidate.PreparedVersion,Diagnostics=Array.Empty<StoredImportDiagnostic>()}; }
-    return candidate with{Phase=ImportCandidatePhase.ResponsibilityReview,Profile=StoredImportCandidate.EncodeProfile(profile),Diagnostics=Array.Empty<StoredImportDiagnostic>()};
+      return candidate with{FormatVersion=2,Phase=ImportCandidatePhase.Registered,Profile=StoredImportCandidate.EncodeProfile(corrected.Content,corrected.Appearance),PreparedProfileFormatVersion=candidate.PreparedVersion,Diagnostics=Array.Empty<StoredImportDiagnostic>()}; }
+    return candidate with{Phase=ImportCandidatePhase.Registered,Profile=StoredImportCandidate.EncodeProfile(profile),Diagnostics=Array.Empty<StoredImportDiagnostic>()};
   }
   async Task<bool> ClearPreparedCandidate(StoredImportCandidate candidate){
     if (candidate.PreparedProfile is null) return true; await registryGate.WaitAsync().ConfigureAwait(false);
