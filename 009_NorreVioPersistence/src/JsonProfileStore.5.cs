@@ -149,7 +149,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                             Volatile.Read(ref candidateCleanupAgain).Contains(id)) continue;
                     }
                     if (Volatile.Read(ref candidateCleanupAgain).Contains(id)) continue;
-                    await AddCandidateMembership(id, CancellationToken.None).ConfigureAwait(false);
+                    await RemoveCandidateMembership(id).ConfigureAwait(false);
                     if (!await files.RemoveAnchoredDurableTree(directory,
                         CandidatePath(id), [],
                         [.. OwnedCandidateTemporaryNames()],
@@ -406,9 +406,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException) { return false; }
     }
-    private async Task<DocumentWrite> AddCandidateMembership(Guid id, CancellationToken cancellation)
+    private Task<DocumentWrite> AddCandidateMembership(Guid id, CancellationToken cancellation) =>
+        WriteCandidateMembership(candidateIds.Append(id).ToArray(), cancellation);
+    private Task<DocumentWrite> RemoveCandidateMembership(Guid id) =>
+        WriteCandidateMembership(candidateIds.Where(candidate => candidate != id).ToArray(), CancellationToken.None);
+    private async Task<DocumentWrite> WriteCandidateMembership(Guid[] next, CancellationToken cancellation)
     {
-        Guid[] next = candidateIds.Append(id).ToArray();
         DocumentWrite result = await files.Write(CandidateIndexPath, 1, bytes =>
         {
             ImportCandidateIndex? loaded = JsonSerializer.Deserialize<ImportCandidateIndex>(bytes, CvoPackage.Json);
