@@ -26,7 +26,7 @@ public sealed partial class ApplicationSession
         return current;
     }
 
-    private bool ImportCurrent(Guid id, long generation, ProfileDocument profile) => !closing && importGenerations.GetValueOrDefault(id) == generation && importCandidates.GetValueOrDefault(id) is { } candidate && ReferenceEquals(candidate.Profile, profile) && candidate.Phase is ImportCandidatePhase.Pending or ImportCandidatePhase.PreparingPromotion;
+    private bool ImportCurrent(Guid id, long generation, ProfileDocument profile) => !closing && importGenerations.GetValueOrDefault(id) == generation && importCandidates.GetValueOrDefault(id) is { } candidate && ReferenceEquals(candidate.Profile, profile) && candidate.Phase is ImportCandidatePhase.Ready or ImportCandidatePhase.Pending or ImportCandidatePhase.PreparingPromotion;
 
     private void AddImportFailureLocked(Guid id, string detail, CommitOutcome outcome, ImportIssue code = ImportIssue.StorageFailure, PresentationText? presentation = null)
     {
