@@ -2,7 +2,6 @@ namespace NorreVio.Core.Contracts;
 
 public enum OverlayEligibility
 {
-    None,
     Eligible,
     Ready,
     NoActiveProfile,
