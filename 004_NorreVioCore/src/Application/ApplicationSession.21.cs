@@ -80,6 +80,7 @@ public sealed partial class ApplicationSession
             return desktopAppearanceOpening = TrackInteraction(async () =>
             {
                 await transition.ConfigureAwait(false);
+                Task<ApplicationCommandResult> answer;
                 lock (gate)
                 {
                     if (!ReferenceEquals(desktopAppearanceEntry, captured) || !AppearancePageCurrent(captured.Page) ||
@@ -99,15 +100,18 @@ public sealed partial class ApplicationSession
                         _ = shown.ContinueWith(_ => RetireDesktopAppearanceEntry(
                             captured, continueClosing: true),
                             TaskScheduler.Default);
-                        return shown.GetAwaiter().GetResult();
+                        answer = shown;
                     }
-                    var opening = OpenCapturedDesktopAppearanceLocked(
-                        captured, this, profileId, contextGeneration);
-                    if (!opening.IsCompleted)
-                        _ = opening.ContinueWith(
-                            _ => RetireDesktopAppearanceEntry(captured, continueClosing: true));
-                    return opening.GetAwaiter().GetResult();
+                    else
+                    {
+                        answer = OpenCapturedDesktopAppearanceLocked(
+                            captured, this, profileId, contextGeneration);
+                        if (!answer.IsCompleted)
+                            _ = answer.ContinueWith(
+                                _ => RetireDesktopAppearanceEntry(captured, continueClosing: true));
+                    }
                 }
+                return await answer.ConfigureAwait(false);
             });
         }
     }
