@@ -253,7 +253,7 @@ public sealed partial class ApplicationSession
     {
         lock (gate)
         {
-            if (radial is not { Phase: RadialSessionPhase.Navigating or RadialSessionPhase.Releasing }
+            if (radial is not { Phase: RadialSessionPhase.Opening or RadialSessionPhase.Selecting or RadialSessionPhase.Releasing }
                 || radial.Modifier is not { Category: Modifiers.Alt } shortcutModifier
                 || !RadialCurrent(radial) || originCurrent is not null && !originCurrent())
                 return null;

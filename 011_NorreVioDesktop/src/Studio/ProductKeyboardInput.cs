@@ -254,7 +254,7 @@ public sealed partial class ProductKeyboardInput : IAsyncDisposable
         var state = session.GetRadialSession();
         if (owned?.Running != true || !owned.MouseAvailable || state is null ||
             state.SessionId is not { } id || state.GeometryGeneration is null ||
-            state.Phase is not (RadialSessionPhase.Starting or RadialSessionPhase.Active))
+            state.Phase is not (RadialSessionPhase.Opening or RadialSessionPhase.Selecting))
             return;
         if (armedMouse == id) return;
         armedMouse = id;
@@ -280,7 +280,7 @@ public sealed partial class ProductKeyboardInput : IAsyncDisposable
             while (await timer.WaitForNextTickAsync(observerToken))
             {
                 var state = session.RadialInputView;
-                if (state is { Phase: RadialSessionPhase.ReleaseConfirming, SessionId: { } releasing })
+                if (state is { Phase: RadialSessionPhase.Releasing, SessionId: { } releasing })
                 {
                     try { await dispatcher.InvokeAsync(() => session.CancelExpiredRadialRelease(owned.Source, releasing)); }
                     catch (Exception error) when (error is not OutOfMemoryException and not OperationCanceledException) { ReportDeliveryFailure(error); }
@@ -295,7 +295,7 @@ public sealed partial class ProductKeyboardInput : IAsyncDisposable
                     {
                         var live = session.GetRadialSession();
                         if (!disposed && live.SessionId == releaseState.SessionId &&
-                            live.Phase is RadialSessionPhase.Starting or RadialSessionPhase.Active)
+                            live.Phase is RadialSessionPhase.Opening or RadialSessionPhase.Selecting)
                             session.CancelTacticalInput(owned.Source, reason);
                     });
                 }
