@@ -232,7 +232,13 @@ public sealed partial class ApplicationSession
         if (!entering && activeProfile is null && workspaceResult?.Capability is { } capability && WorkspaceEditingProfile == capability.ProfileId) {
             if (!workspaceResult.InteractionGameplayReturn || !IsWorkspaceCurrent(capability))
                 return ExitWorkspaceEditingCoreAsync(capability, true);
-            var ordinary = ActivateProfileAsync(capability.ProfileId, context);
+            var activation = ActivateProfileAsync(capability.ProfileId, context);
+            // The picked Profile returns to gameplay: interaction is left once it is active.
+            var ordinary = TrackInteraction(async () => {
+                if ((await activation.ConfigureAwait(false)).Disposition == ApplicationCommandDisposition.Accepted)
+                    await SetInteractionStateAsync(false).ConfigureAwait(false);
+                return true;
+            });
             interactionGameplayReturn = (ordinary, workspaceRequestGeneration, activationRequestSequence);
             return ordinary;
         }
