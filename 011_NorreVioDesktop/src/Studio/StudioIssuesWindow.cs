@@ -31,7 +31,8 @@ public sealed class StudioIssuesWindow : System.Windows.Window
     private System.Windows.Controls.Button? reportEntry;
     private DiagnosticDetailsArea? details;
     internal DiagnosticDetailsArea? Details => details;
-    private System.Windows.Controls.Button? restartInput, recheck, exitAnyway;
+    private System.Windows.Controls.Button? restartInput, recheck, exitAnyway, startTrace, saveTrace;
+    private readonly System.Windows.Controls.TextBlock traceStatus = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
     internal string? NavigationTechnicalDetails { get; private set; }
 
     public StudioIssuesWindow(StudioShellViewModel model, System.Windows.Window owner, System.Func<StudioCurrentIssue, System.Threading.Tasks.Task<string?>> navigate)
@@ -157,6 +158,8 @@ public sealed class StudioIssuesWindow : System.Windows.Window
         if (details is not null) actions.Children.Add(details.Copy);
         AddRecoveryActions(actions);
         footer.Children.Add(actions);
+        AutomationProperties.SetAutomationId(traceStatus, "IssuesTraceStatus");
+        footer.Children.Add(traceStatus);
         table.AutoGenerateColumns = false;
         table.IsReadOnly = true;
         table.CanUserAddRows = table.CanUserDeleteRows = table.CanUserReorderColumns = false;
@@ -462,6 +465,10 @@ public sealed class StudioIssuesWindow : System.Windows.Window
             Close();
             lifetime.ExitAnyway();
         };
+        startTrace = action("Issues.Trace.Start", "IssuesStartTrace");
+        startTrace.Click += (_, _) => model.StartRuntimeTrace();
+        saveTrace = action("Issues.Trace.Save", "IssuesSaveTrace");
+        saveTrace.Click += (_, _) => model.SaveRuntimeTrace();
     }
 
     internal static (bool Transmission, bool Ptt, bool Reports, bool Other) ExitAnywayLines(
@@ -482,11 +489,14 @@ public sealed class StudioIssuesWindow : System.Windows.Window
 
     private void RefreshRecoveryActions()
     {
-        if (restartInput is null || recheck is null || exitAnyway is null) return;
+        if (restartInput is null || recheck is null || exitAnyway is null || startTrace is null || saveTrace is null) return;
         restartInput.Visibility = model.InputRestartAvailable ? Visibility.Visible : Visibility.Collapsed;
         recheck.Visibility = model.RetirementRecheckAvailable ? Visibility.Visible : Visibility.Collapsed;
         exitAnyway.Visibility = Owner is StudioWindow { Lifetime.ExitAnywayAvailable: true }
             ? Visibility.Visible : Visibility.Collapsed;
+        startTrace.Visibility = model.RuntimeTraceEnabled ? Visibility.Collapsed : Visibility.Visible;
+        saveTrace.Visibility = model.RuntimeTraceEnabled ? Visibility.Visible : Visibility.Collapsed;
+        traceStatus.Text = model.RuntimeTraceDisplay.ToString();
     }
 
     private void SetNavigation(object? message)

@@ -145,16 +145,19 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     public Task<bool> SetMonitoringAsync(bool enabled) => ApplySettingsAsync(nameof(session.Settings.MonitoringEnabled), s => s.SetMonitoringEnabled(enabled));
     internal RuntimeDiagnostics RuntimeDiagnostics { get; set; }
     public bool RuntimeTraceEnabled => RuntimeDiagnostics?.Enabled == true;
-    public void StartRuntimeTrace() { RuntimeDiagnostics?.Start(); RuntimeTraceStatus = RuntimeDiagnostics is null ? "Runtime diagnostics are unavailable in this composition." : "Trace running · last 8192 events retained."; Notify(); }
+    private IssueCopy runtimeTraceCopy = IssueCopy.Text("Issues.Trace.Idle", "Start a bounded trace, reproduce the problem, then save. No audio or device action is initiated.");
+    internal object RuntimeTraceDisplay => runtimeTraceCopy.Display;
+    public void StartRuntimeTrace() { RuntimeDiagnostics?.Start(); RuntimeTraceStatus = (runtimeTraceCopy = RuntimeDiagnostics is null ? IssueCopy.Text("Issues.Trace.Unavailable", "Runtime diagnostics are unavailable in this composition.") : IssueCopy.Text("Issues.Trace.Running", "Trace running · last 8192 events retained.")).Canonical; Notify(); }
     public void SaveRuntimeTrace()
     {
         runtimeTraceError = null;
-        try { RuntimeTraceStatus = RuntimeDiagnostics is { } trace ? "Saved: " + trace.Save() : "Runtime diagnostics are unavailable."; }
+        try { runtimeTraceCopy = RuntimeDiagnostics is { } trace && trace.Save() is var path ? IssueCopy.Text("Issues.Trace.Saved", "Saved: " + path, path) : IssueCopy.Text("Issues.Trace.Unavailable", "Runtime diagnostics are unavailable."); }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             runtimeTraceError = exception.ToString();
-            RuntimeTraceStatus = "The diagnostic trace could not be saved. Review technical details and retry when the destination is available.";
+            runtimeTraceCopy = IssueCopy.Text("Issues.Trace.SaveFailed", "The diagnostic trace could not be saved. Review technical details and retry when the destination is available.");
         }
+        RuntimeTraceStatus = runtimeTraceCopy.Canonical;
         Notify();
     }
     public string StartupRestorationStatus => startupDisplayStatus.ToString();
