@@ -14,7 +14,7 @@ internal static readonly string[] Facts = ["Structural", "Ownership", "Intent", 
 internal static ActivationStrategy Strategy(string endpoint,string build,bool quiescent=false) => new("IPolicyConfig.SetEndpointVisibility",endpoint,"V39_CABLE_26200_RESEARCH; V40 live proof pending",build,["Exact active capture identity","Current consumed scope CAS","Undocumented interface preflight","Explicit qualification scope","Durable recovery journal"],"Endpoint streams may receive device invalidation; no continuity guarantee",["MutationOrQuiesce","DisableRequested","DisabledObserved","QuiescentMutationIfRequired","EnableRequested","ActiveObserved","FreshTransportRequired"],quiescent,"Retire endpoint applicability before mutation/cycle and again on return",["Exact stranded-disable obligation","External intent revalidation","No mutation replay","No AudioSrv fallback"]);
 internal static ResolutionDecision Resolve(ContractState state,IEnumerable<RecipeEnvelope>? recipes=null,bool discoveryOnly=false)=>RecipeKnowledge.Decide(state,discoveryOnly,[],recipes??[],[]);
 
-internal static string SharedConsumed(SharedRevision s)=>Evidence.Digest(s.Provenance!=ProvenanceKind.Created?s:s with{Consumers=Array.Empty<string>()});
+internal static string SharedConsumed(SharedRevision s)=>Evidence.Digest(s.Provenance==ProvenanceKind.Created?s:s with{Consumers=Array.Empty<string>()});
 internal static string ScopeHash(CurrentState s,EndpointContract? resolved=null)
 { JsonObject d=s.Contract.Device.DeepClone().AsObject();d.Remove("name");d.Remove("icon");
   var technical=s.Contract.Technical is { } t?t with{Effects=t.Effects.Select(e=>e with{Identity=null}).ToArray(),OpenFailures=null,OpenFailureProblems=null}:null;

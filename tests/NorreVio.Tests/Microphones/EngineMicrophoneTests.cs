@@ -214,6 +214,23 @@ public sealed class EngineMicrophoneTests : IDisposable
     }
 
     [Fact]
+    /// <summary>Each member's consumed scope is its own: the first attaching the shared processing object does not
+    /// make the second's prepared review stale.</summary>
+    public async Task Two_microphones_integrate_in_one_review()
+    {
+        var (_, engine, host) = await OpenAsync();
+        using var configuration = Configuration(engine);
+        await Row(configuration, First, r => r.Integrate.Allowed);
+        await Row(configuration, Second, r => r.Integrate.Allowed);
+
+        var result = await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First, Second], Accept);
+
+        Assert.Equal([First, Second], result.Members.Select(m => m.Endpoint));
+        Assert.All(result.Members, m => Assert.True(m.IntegrationSucceeded, m.Endpoint + " " + m.Outcome + ": " + m.Reason));
+        Assert.All([First, Second], id => Assert.Contains(InMemoryEngineHost.ProcessingObjectClass, host.Endpoints.Single(e => e.Id == id).ProcessingObjects.Values, StringComparer.OrdinalIgnoreCase));
+    }
+
+    [Fact]
     public async Task A_declined_review_leaves_the_endpoint_as_it_was()
     {
         var (_, engine, host) = await OpenAsync();
