@@ -68,6 +68,16 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                         {
                             terminal = terminalTask.Result;
                             notTransmitted = terminal?.Transmission == PcmTransmissionEnd.NotTransmitted;
+                            // An end the output cannot confirm is not transmitted when every consumer that read it
+                            // confirmed its end and the others never read it.
+                            if (terminal is { Effect: not OutputEffect.Refused, Cleanup: { CompletionObserved: true, ManagedWorkJoined: true, CountOverflowed: false } }
+                                && (terminal.Transmission == PcmTransmissionEnd.Uncertain || terminal.Cleanup.NativeRetirement != PcmNativeRetirement.Complete)
+                                && owner.ConsumptionProbe is { } probe && admittedOperation is not null)
+                            {
+                                try { notTransmitted = probe(admittedOperation).GetValueOrDefault(); }
+                                catch (Exception exception) when (exception is not OutOfMemoryException) { notTransmitted = false; }
+                                if (notTransmitted) owner.PlaybackTrace?.Record(Id, "audio.not-transmitted", ("nativeOperation", terminal.OperationId), ("reason", terminal.Reason));
+                            }
                         }
                     }
                 }
@@ -100,14 +110,16 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                         }
                         else if (first.Effect != OutputEffect.Published) ReleaseSelection();
                     }
+                    var unread = notTransmitted && first is not null && consumption != PcmConsumption.Indeterminate
+                        && failure is null && admittedCancelFailure is null;
                     if (terminal is not null && observation.Terminal is null)
                         Observe(observation with { Terminal = new TransmissionTerminalObserved(observation.NativeAttempt,
-                            terminal.OperationId, terminal.Reason, terminal.Functional, terminal.Transmission,
-                            terminal.CancellationRequested, terminal.Cleanup.FirstCause) });
+                            terminal.OperationId, terminal.Reason, terminal.Functional, unread ? PcmTransmissionEnd.NotTransmitted : terminal.Transmission,
+                            terminal.CancellationRequested, unread ? NotTransmittedDiagnostic + terminal.Cleanup.FirstCause : terminal.Cleanup.FirstCause) });
                     if (admission is null) return;
                     admittedResult = new AdmittedPcmResult(admission, authorization, first!, terminal!, consumption,
                         failure, admittedCancelFailure, activationResult) { PreviousAttempts = previousAttempts };
-                    admittedCleanup = refused || first is not null && terminal is not null
+                    admittedCleanup = refused || unread || first is not null && terminal is not null
                         && terminal.Effect != OutputEffect.Refused && terminal.Transmission != PcmTransmissionEnd.Uncertain
                         && terminal.Cleanup is { CompletionObserved: true, ManagedWorkJoined: true, UnresolvedCount: 0, CountOverflowed: false }
                         && terminal.Cleanup.NativeRetirement == PcmNativeRetirement.Complete
@@ -640,9 +652,9 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
             }
 
             admittedObservation = ObservedAdmission();
-            if (reprepare && !cancelled && failure is null && first is
+            if (reprepare && !cancelled && failure is null && notTransmitted && first is
                 { Effect: OutputEffect.NotPublished } && terminal is
-                { Transmission: PcmTransmissionEnd.NotTransmitted, Cleanup:
+                { Cleanup:
                 { CompletionObserved: true, ManagedWorkJoined: true, NativeRetirement:
                     PcmNativeRetirement.Complete, UnresolvedCount: 0, CountOverflowed: false } })
             {
