@@ -175,6 +175,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
         private readonly Dictionary<Guid, ConfiguredAsset> admitted;
         private readonly IPlaybackActivation activation;
         private readonly SemaphoreSlim outputTurn;
+        private readonly long sequence;
         private readonly CancellationTokenSource cancellation = new();
         private readonly TaskCompletionSource<PlaybackResult> completion = new(
             TaskCreationOptions.RunContinuationsAsynchronously);
@@ -299,6 +300,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
             this.cycle = cycle;
             this.admitted = admitted;
             this.activation = activation;
+            sequence = ++owner.operationSequence;
             observation = new(request.OperationId, 0,
                 PlaybackCreationDisposition.Pending, 0, null, null, null, false, null, null,
                 owner.admittedOutput is not null ? PlaybackObservationSource.AdmittedOutput
@@ -324,9 +326,9 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
 
         // A Preview is a short temporary overlay. It must not inherit, queue
         // behind, or remove an active Cue/Variant Sound.
-        private Operation[] Predecessors() => !request.Preview &&
-            request.Policy == PlaybackPolicy.InterruptGroup
-            ? owner.operations.Where(o => o != this && o.InGroup(request)).ToArray()
+        private Operation[] Predecessors() => !request.Preview && request.Policy is PlaybackPolicy.Replace or
+            PlaybackPolicy.RestartIfDifferentOtherwiseIgnore or PlaybackPolicy.InterruptGroup or PlaybackPolicy.InterruptBoth
+            ? owner.operations.Where(o => o.sequence < sequence && o.InGroup(request)).ToArray()
             : [];
 
         private static ImmutableArray<IAdmittedPcmOperation> Handles(
@@ -360,6 +362,8 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
         internal bool InGroup(PlaybackRequest other) =>
             !request.Preview && request.ProfileId == other.ProfileId &&
             request.GroupId == other.GroupId;
+
+        internal bool Plays(PlaybackRequest other) => InGroup(other) && request.Slot.Id == other.Slot.Id;
 
         internal bool BlocksSelection(SelectionCycle candidate) => cycle == candidate &&
             cycle.Mode == SelectionMode.Sequential && cycle.Members.Length > 1 &&

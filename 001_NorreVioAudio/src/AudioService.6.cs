@@ -127,7 +127,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
                 // its native completion finished with all cleanup observed and nothing unresolved.
                 // Otherwise it stays listed.
                 if (admittedOperation is null
-                    || finished is { Transmission: PcmTransmissionEnd.Finished, Cleanup: { CompletionObserved: true, ManagedWorkJoined: true, NativeRetirement: PcmNativeRetirement.NotAttempted, UnresolvedCount: 0, CountOverflowed: false } })
+                    || finished is { Transmission: PcmTransmissionEnd.Finished, Cleanup: { CompletionObserved: true, ManagedWorkJoined: true, NativeRetirement: PcmNativeRetirement.Complete, UnresolvedCount: 0, CountOverflowed: false } })
                     owner.operations.Remove(this);
                 ReleaseSelection();
                 // The token is disposed only after all work has ended.

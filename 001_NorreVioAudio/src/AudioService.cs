@@ -27,6 +27,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
 	private readonly Channel<PlaybackEvent> events = Channel.CreateUnbounded<PlaybackEvent>(
 		new UnboundedChannelOptions { AllowSynchronousContinuations = false });
 	private readonly HashSet<Operation> operations = [];
+	private long operationSequence;
 	private readonly ExternalAudioImporter sourceImporter = new();
 	private readonly ExternalAudioImporter compressingImporter = new() { CompressToOpus = true };
 	public TimeSpan ListenerAbsenceGrace { get; set; } = TimeSpan.FromMilliseconds(500);
@@ -199,9 +200,9 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
 			if (request.Preview && monitoring == null)
 				return new Rejected(request.OperationId, PlaybackStage.Failed,
 					"Controlled local Preview output is not configured.");
-			if (!request.Preview && request.Policy == PlaybackPolicy.RestartIfDifferentOtherwiseIgnore
-				&& (operations.Any() || localOutputs.Values.Any()))
-				return new Rejected(request.OperationId, PlaybackStage.Blocked, "Gameplay or its local Monitoring is Playing.");
+			if (!request.Preview && (request.Policy == PlaybackPolicy.IgnoreWhilePlaying && (operations.Any() || localOutputs.Values.Any())
+				|| request.Policy == PlaybackPolicy.RestartIfDifferentOtherwiseIgnore && operations.Any(o => o.Plays(request))))
+				return new Rejected(request.OperationId, PlaybackStage.IgnoredWhilePlaying, "Gameplay or its local Monitoring is Playing.");
 			var key = (request.ProfileId, request.Slot.Id);
 			var cycle = cycles.GetValueOrDefault(key);
 			if (cycle is null || !cycle.Matches(request.Slot) || !slots.ContainsKey(key)
