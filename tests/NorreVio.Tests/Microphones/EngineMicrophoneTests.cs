@@ -213,9 +213,9 @@ public sealed class EngineMicrophoneTests : IDisposable
         }
     }
 
-    [Fact]
     /// <summary>Each member's consumed scope is its own: the first attaching the shared processing object does not
     /// make the second's prepared review stale.</summary>
+    [Fact]
     public async Task Two_microphones_integrate_in_one_review()
     {
         var (_, engine, host) = await OpenAsync();
