@@ -98,7 +98,7 @@ public sealed partial class JsonProfileStore :
                 var local = external.WithCover(content, null);
                 var audio = payloads.Where(payload => payload.Role == CvoPayloadRole.Audio && actualPaths.Contains(payload.Path)).ToArray();
                 var inventory = audio.Select(payload => new OwnedAsset(
-                    ids[OwnedAssetPath.AssetId(payload.Path)], payload.Sha256, payload.Length, false, formats[OwnedAssetPath.AssetId(payload.Path)])).ToArray();
+                    ids[OwnedAssetPath.AssetId(payload.Path)], payload.Sha256, payload.Length, false, OwnedAudio.Stored(formats[OwnedAssetPath.AssetId(payload.Path)] ?? ManagedAudioFormat.Wav))).ToArray();
                 await files.At(FileStage.PortabilityIdsAllocated, CandidatePath(candidateId)).ConfigureAwait(false);
                 staged = new StoredImportCandidate(targetVersion == 8 ? 5 : targetVersion - 4, candidateId, 1,
                     StoredImportCandidate.EncodeProfile(local), ImportCandidatePhase.Staging,
