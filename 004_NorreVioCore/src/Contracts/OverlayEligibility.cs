@@ -3,7 +3,6 @@ namespace NorreVio.Core.Contracts;
 public enum OverlayEligibility
 {
     Eligible,
-    Ready,
     NoActiveProfile,
     NoEffectiveProfile,
     NoPages,

@@ -147,7 +147,7 @@ internal static class CommunityPreviewOverlay
             sequence, sequence, profile.Id, page.Id, owner, [], null);
         return new OverlayView(sequence, sequence, profile.Id, profile.Revision, profile.Name,
             page.Id, page.Name, Array.IndexOf(profile.Pages.ToArray(), page) + 1, profile.Pages.Length,
-            sequence, slots, label(next), full.Appearance, false, OverlayEligibility.Ready,
+            sequence, slots, label(next), full.Appearance, false, OverlayEligibility.Eligible,
             AppearanceEditorEligibility.HostUnavailable, [], false, false, null, false, true,
             OverlayHostAvailability.Unavailable, true, null, null, null,
             new Durability(null, 0, 0, null, null, null, null,
