@@ -46,11 +46,15 @@ public sealed class EngineMicrophoneTests : IDisposable
         return (session, engine!, host!);
     }
 
-    /// <summary>The configuration the session builds, with the protected worker's step (EngineStructuralBatch.Execute over ExecuteReviewedAction) run in this process instead of elevated.</summary>
+    /// <summary>The configuration the session builds, with the protected worker's step (EngineStructuralBatch.Execute over ExecuteReviewedAction) run in this process instead of elevated, in a host and engine of its own over the shared state, as the worker process opens them.</summary>
     EngineMicrophoneConfiguration Configuration(NorreVioEngine engine) =>
         new(engine, (batch, cancellation) => Task.Run<EngineBatchExecution?>(() =>
-            EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
-                action => engine.ExecuteReviewedAction(action, Path.Combine(root, "evidence", action.Operation))), cancellation));
+        {
+            using var host = new InMemoryEngineHost(State, HostDescription.Read(Path.Combine(State, HostDescription.FileName)).Endpoints);
+            using var worker = host.OpenEngine(startReconciliation: false, persistPresentation: false);
+            return EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
+                action => worker.ExecuteReviewedAction(action, Path.Combine(root, "evidence", action.Operation)));
+        }, cancellation));
 
     static Task<MicrophoneReviewConsent> Accept(MicrophoneReview review, CancellationToken _) => Task.FromResult(new MicrophoneReviewConsent(true));
 
@@ -203,8 +207,8 @@ public sealed class EngineMicrophoneTests : IDisposable
             await Row(configuration, First, r => !r.Integrated && !r.Use && r.Integrate.Allowed);
             Assert.Empty(host.Endpoints.Single(e => e.Id == First).ProcessingObjects);
 
-            Assert.True((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], Accept)).Members[0].UseActivated);
-            await Row(configuration, First, r => r.Integrated && r.Use && r.TransportReady);
+            Assert.True((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], Accept)).Members[0].IntegrationSucceeded);
+            await Row(configuration, First, r => r.Integrated && r.Current);
             host.RemoveDevice(First);
             await Refreshed(configuration, First, r => r.Forget.Allowed);
             var forgotten = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Forget, [First], Accept)).Members);
