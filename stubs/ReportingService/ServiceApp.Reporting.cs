@@ -20,9 +20,6 @@ public static partial class ServiceApp
                 if (!store.Devices.TryGetValue(Guid.Parse(request.DeviceId), out var device) || !ReportingStore.Matches(device.SecretHash, request.Secret))
                     return Error(401, "authentication_required");
                 var now = DateTimeOffset.UtcNow;
-                // A device holds one live token: the one an exchange replaces reads as expired.
-                foreach (var old in store.Tokens.Values.Where(g => g.Device == device.DeviceId && g.Expires > now).ToArray())
-                    store.Tokens[old.Token] = old with { Expires = now };
                 var grant = new Grant(ReportingStore.NewToken(), device.TesterId, device.DeviceId, now + ReportingStore.TokenLifetime);
                 store.Tokens[grant.Token] = grant;
                 return Reply(new AccessToken(grant.Token, grant.Tester, grant.Device, grant.Expires));

@@ -59,6 +59,23 @@ public class ReportUploadTests(ReportingServiceFixture service)
     }
 
     [Fact]
+    public async Task A_report_is_accepted_after_a_Community_listing_with_the_same_device()
+    {
+        var secret = Guid.NewGuid().ToString("N") + "-device-secret";
+        var token = await service.EnrolAsync(secret);
+        using ReportingApi api = service.Api(), communityApi = service.Api();
+        await api.Policy(token.Token, None);
+        // The Community window exchanges the device's credential for a token of its own, as StudioCommunity does.
+        var community = new CommunityClient(communityApi, async (_, _) => (await service.ExchangeAsync(token.DeviceId, secret)).Token);
+        await community.ListAsync(new CommunityQuery(), None);
+        var candidate = ReportingServiceFixture.Candidate(null);
+
+        var receipt = await ReportingServiceFixture.SubmitAsync(api, token.Token, candidate);
+
+        Assert.Equal((candidate.MetadataHash, token.TesterId), (receipt.MetadataSha256, receipt.TesterId));
+    }
+
+    [Fact]
     public async Task An_interrupted_upload_resumes_from_the_confirmed_prefix()
     {
         var token = await service.EnrolAsync();
