@@ -16,9 +16,9 @@ public sealed partial class NorreVioEngine : IDisposable
             && result.DirectEffect && result.Usable, "Exact usable Re-adapt/Replace completion required");
         var reservation = Evidence.Read<JsonObject>(ActionReservation.Started(environment.StateDirectory, plan.Endpoint, plan.Id));
         Evidence.Require(reservation["Endpoint"]?.GetValue<string>() == plan.Endpoint
-            && reservation["operation"]?.GetValue<string>() == plan.Id
+            && reservation["Id"]?.GetValue<string>() == plan.Id
             && reservation["PlanHash"]?.GetValue<string>() == review.PlanHash
-            && Path.GetFullPath(reservation["evidence"]!.GetValue<string>()) == Path.GetFullPath(result.EvidenceDirectory), "Post-action reservation/evidence differs");
+            && Path.GetFullPath(reservation["Evidence"]!.GetValue<string>()) == Path.GetFullPath(result.EvidenceDirectory), "Post-action reservation/evidence differs");
         var exact = Evidence.Read<ExecutionResult>(Path.Combine(result.EvidenceDirectory, "result.json"));
         Evidence.Require(Evidence.Serialize(Evidence.Read<Review>(Path.Combine(result.EvidenceDirectory, "review.json")))
             == Evidence.Serialize(review) && exact.Activation.Operation == plan.Id && exact.Activation.Endpoint == plan.Endpoint

@@ -50,7 +50,7 @@ public sealed partial class NorreVioEngine : IDisposable {
         Evidence.Require(s.Phase=="Prepared"&&result.Endpoint==s.Endpoint&&result.Operation==review.Plan.Id,"Candidate operation identity differs");
         Planner.Verify(review,true);
         var reservation=Evidence.Read<JsonObject>(ActionReservation.Started(environment.StateDirectory,s.Endpoint,result.Operation));
-        Evidence.Require(reservation["Endpoint"]?.GetValue<string>()==s.Endpoint&&reservation["operation"]?.GetValue<string>()==result.Operation&&reservation["PlanHash"]?.GetValue<string>()==review.PlanHash&&Path.GetFullPath(reservation["evidence"]!.GetValue<string>())==Path.GetFullPath(result.EvidenceDirectory),"Candidate reservation/evidence directory differs");
+        Evidence.Require(reservation["Endpoint"]?.GetValue<string>()==s.Endpoint&&reservation["Id"]?.GetValue<string>()==result.Operation&&reservation["PlanHash"]?.GetValue<string>()==review.PlanHash&&Path.GetFullPath(reservation["Evidence"]!.GetValue<string>())==Path.GetFullPath(result.EvidenceDirectory),"Candidate reservation/evidence directory differs");
         var execution=Evidence.Read<ExecutionResult>(Path.Combine(result.EvidenceDirectory,"result.json"));
         Evidence.Require(Evidence.Serialize(Evidence.Read<Review>(Path.Combine(result.EvidenceDirectory,"review.json")))==Evidence.Serialize(review)&&execution.Activation.Operation==review.Plan.Id&&execution.Activation.Endpoint==s.Endpoint&&execution.Activation.Status==result.Status&&(execution.Effect is not null)==result.DirectEffect,"Candidate result does not bind exact maintained operation evidence");
         string reason;string message;bool quiescentRestoration=false;
