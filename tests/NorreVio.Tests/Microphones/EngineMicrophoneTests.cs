@@ -3,6 +3,7 @@ using NorreVio.Core.Contracts;
 using NorreVio.EngineHost;
 using NorreVio.MicrophoneIntegration;
 using V40;
+using static NorreVio.Tests.Application.StudioRoute;
 
 namespace NorreVio.Tests.Microphones;
 
@@ -57,18 +58,6 @@ public sealed class EngineMicrophoneTests : IDisposable
         }, cancellation));
 
     static Task<MicrophoneReviewConsent> Accept(MicrophoneReview review, CancellationToken _) => Task.FromResult(new MicrophoneReviewConsent(true));
-
-    static async Task<T> Until<T>(Func<T?> read, Func<T, bool> done) where T : class
-    {
-        var deadline = DateTime.UtcNow + Patience;
-        while (true)
-        {
-            var value = read();
-            if (value is not null && done(value)) return value;
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("Condition not reached; last: " + value);
-            await Task.Delay(50);
-        }
-    }
 
     /// <summary>Refreshes the endpoint as the Studio does until its published row is as expected.</summary>
     static async Task<MicrophoneEndpoint> Refreshed(EngineMicrophoneConfiguration configuration, string endpoint, Func<MicrophoneEndpoint, bool> done)
