@@ -43,8 +43,12 @@ public sealed partial class JsonProfileStore :
         if (Directory.Exists(destinationDirectory))
             return new ImportPromotionWrite(CommitOutcome.Failed, snapshot, null,
                 "Promotion target already exists and was preserved.");
-        var full = record.CompleteProfile;
-        var document = record.Document;
+        var freshNames = currentNames();
+        var used = freshNames.EffectiveNames.Values.Concat(freshNames.ReservedNames).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        string profileName = record.Document.Name;
+        for (long copy = 1; used.Contains(profileName); copy++) profileName = $"{record.Document.Name} - Copia {copy}";
+        var document = record.Document with { Name = profileName };
+        var full = record.CompleteProfile?.WithContent(document);
         if (snapshot.ProfileFormatVersion is 7 or 8 && full is null)
             throw new InvalidDataException("Phase 18 promotion requires a complete exact profile.");
         byte[] prepared = full is not null ? CompleteProfilePortability.Encode(full)

@@ -187,19 +187,15 @@ public sealed class PortabilityJobTests : IDisposable
     public async Task A_candidate_whose_binding_is_global_where_it_is_imported_is_repaired_and_registered()
     {
         var key = new Binding(0x3C);
-        string package;
-        await using (var source = await StudioRoute.OpenAsync())
-        {
-            var intent = await AuthoredAsync(source.Session);
-            // Tactical keys first: a Profile8 binding is saved only with both of them set.
-            foreach (var (field, value) in new[] { (WorkspaceBindingField.TacticalHold, new Binding(42)),
-                (WorkspaceBindingField.TacticalNavigation, new Binding(0x3B)), (WorkspaceBindingField.Position, key) })
-                Assert.True(source.Session.SetWorkspaceBinding(new(intent.Workspace,
-                    source.Session.GetProfileState(intent.Workspace.ProfileId).Working.Content.Revision), field, value, 1).Accepted);
-            package = await ExportedAsync(source.Session, await SavedAsync(source.Session, intent.Workspace));
-        }
         await using var route = await StudioRoute.OpenAsync();
         var session = route.Session;
+        var intent = await AuthoredAsync(session);
+        // Tactical keys first: a Profile8 binding is saved only with both of them set.
+        foreach (var (field, value) in new[] { (WorkspaceBindingField.TacticalHold, new Binding(42)),
+            (WorkspaceBindingField.TacticalNavigation, new Binding(0x3B)), (WorkspaceBindingField.Position, key) })
+            Assert.True(session.SetWorkspaceBinding(new(intent.Workspace,
+                session.GetProfileState(intent.Workspace.ProfileId).Working.Content.Revision), field, value, 1).Accepted);
+        var package = await ExportedAsync(session, await SavedAsync(session, intent.Workspace));
         Assert.Equal(BindingConfirmation.Applied, session.ConfirmGlobalBinding(session.ReviewGlobalBinding(GlobalAction.StopPlayback, key).Id, true));
 
         var import = await session.ImportProfileAsync(package);
