@@ -34,6 +34,9 @@ public sealed partial class JsonProfileStore :
             return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import candidate is unavailable.");
         if (!CandidateSnapshotMatches(record, snapshot))
             return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import candidate authority changed.");
+        if (record.Phase == ImportCandidatePhase.Registered)
+            return new ImportPromotionWrite(CommitOutcome.Committed, record.Public, record.Document, null)
+                { RecoveredRegistration = true, Profile7 = record.Profile7, Profile8 = record.Profile8 };
         if (snapshot.Phase is not (ImportCandidatePhase.Pending or ImportCandidatePhase.PreparingPromotion) || record.Phase != ImportCandidatePhase.Pending)
             return new ImportPromotionWrite(CommitOutcome.NoChange, snapshot, null, "Import candidate is not in exact promotion intent.");
         if (snapshot.HasBlockingIssues)
