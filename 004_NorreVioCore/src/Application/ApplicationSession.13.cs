@@ -93,7 +93,7 @@ public sealed partial class ApplicationSession
     public ShutdownResult? InitialShutdownFailure { get; private set; }
     private bool OnlyExitSettingsConflict(ShutdownResult result) => !result.Saved && settingsStore is ISettingsConflictStore
         && settingsSave.State.State is NorreVio.Core.Contracts.SaveState.Failed && lastSettingsWrite?.SettingsVerification is
-        { Status: SettingsVerificationStatus.ConflictingBytes } && result.Documents.Where(d => d.ProfileId is null).All(d => d.State == NorreVio.Core.Contracts.SaveState.Clean) && result.OperationErrors.All(MatchesLastSettingsWrite);
+        { Status: SettingsVerificationStatus.UnknownRequired } && result.Documents.Where(d => d.ProfileId is not null).All(d => d.State is NorreVio.Core.Contracts.SaveState.Clean or NorreVio.Core.Contracts.SaveState.Deleted) && result.OperationErrors.All(MatchesLastSettingsWrite);
     public async Task<ExitSettingsConflict?> InspectExitSettingsConflictAsync()
     {
         ApplicationSettings local;

@@ -30,7 +30,7 @@ public sealed partial class ApplicationSession
         internal bool IsUnsavedOrDeleted(NorreVio.Core.Contracts.Durability d)
         {
             var state = d.State;
-            return state == SaveState.None || state == SaveState.Deleted;
+            return state == SaveState.Clean || state == SaveState.Deleted;
         }
 
         internal bool IsLoadable(NorreVio.Core.Contracts.CatalogEntry e)
@@ -46,7 +46,7 @@ public sealed partial class ApplicationSession
         internal bool IsNotPersisted(NorreVio.Core.Contracts.Durability d)
         {
             var state = d.State;
-            return state == SaveState.None || state == SaveState.Deleted;
+            return state == SaveState.Clean || state == SaveState.Deleted;
         }
 
         internal bool IsWarning(NorreVio.Core.Contracts.ImportDiagnostic d) { return d.Severity == ImportSeverity.Warning; }

@@ -2,11 +2,9 @@ namespace NorreVio.Core.Contracts;
 
 public enum SettingsVerificationStatus
 {
-    Verified,
     ConfirmedCurrent,
     ConfirmedPrevious,
     ConfirmedPreviousOrIntended,
-    ConflictingBytes,
     ContinuityViolation,
     UnknownRequired
 }

@@ -253,7 +253,7 @@ public sealed class DesktopLifetime
             if (!result.Saved && ExitNeedsUserDecision(result))
             {
                 var detail = string.Join("\n", result.Documents
-                    .Where(d => d.State is not (SaveState.Saved or SaveState.NotOpen))
+                    .Where(d => d.State is not (SaveState.Clean or SaveState.Deleted))
                     .Select(d => (d.ProfileId?.ToString() ?? "Settings") + ": " + d.State + "; current " + d.CurrentRevision + ", persisted " + d.PersistedRevision + "; " + d.Error)) +
                     "\n" + string.Join("\n", result.OperationErrors);
                 FailExit(result, "Exit requires recovery. The Application has stopped admission; unresolved saves or resource retirement remain recorded. " + detail, new LocalizedMessage("Lifetime.Exit.Recovery", detail));
@@ -289,7 +289,7 @@ public sealed class DesktopLifetime
         }
     }
     internal static bool ExitNeedsUserDecision(ShutdownResult result) =>
-        result.Documents.IsDefaultOrEmpty || result.Documents.Any(d => d.State is not (SaveState.Saved or SaveState.NotOpen));
+        result.Documents.IsDefaultOrEmpty || result.Documents.Any(d => d.State is not (SaveState.Clean or SaveState.Deleted));
     public bool ExitAnywayAvailable => State == DesktopLifetimeState.ExitIssue && exit?.IsCompleted == true;
     public Func<bool>? ConfirmExitAnyway { get; set; }
     public event Action<DesktopExitResult>? ExitForced;

@@ -455,15 +455,15 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         var save = model.AuthoringState?.Save;
         object summary = save?.State switch
         {
-            SaveState.Saved => WorkspaceText.T("Save.Saved"),
-            SaveState.Pending => WorkspaceText.T("Save.Pending"),
+            SaveState.Clean => WorkspaceText.T("Save.Saved"),
+            SaveState.Saving => WorkspaceText.T("Save.Pending"),
             SaveState.Failed => WorkspaceText.T(save.LastOutcome == CommitOutcome.Uncertain
                 ? "Save.Uncertain" : "Save.Failed"),
             _ => string.Empty,
         };
         if (model.AuthoringState?.Validation?.Validation == ProfileValidationStatus.Invalid)
         {
-            summary = save?.State == SaveState.Saved
+            summary = save?.State == SaveState.Clean
                 ? WorkspaceText.T("Save.InvalidSaved")
                 : WorkspaceText.T("Save.Invalid", summary);
         }

@@ -144,7 +144,7 @@ public partial class ProfileWorkspaceView
             RefreshRecordingPresentation();
             RefreshSaveText();
             Loc.BindValue(SaveSummary, ToolTipProperty, WorkspaceText.T("Save.Hint"));
-            RetrySaveButton.Visibility = model.AuthoringState?.Save?.State == SaveState.RetryAvailable ? Visibility.Visible : Visibility.Collapsed;
+            RetrySaveButton.Visibility = model.AuthoringState?.Save?.State == SaveState.Failed ? Visibility.Visible : Visibility.Collapsed;
             Loc.BindValue(PageHeading, TextBlock.TextProperty, WorkspaceText.T("PageHeading", workspace.PageCount));
             Loc.BindValue(IndependentHeading, TextBlock.TextProperty, WorkspaceText.T("IndependentHeading", workspace.IndependentSlotCount));
             Loc.BindDirectionalValue(SlotsHeading,

@@ -37,7 +37,7 @@ public sealed class StudioControlledComposition : IAsyncDisposable
     }
     public Task<ShutdownResult> ShutdownAsync() { lock (closeGate) return close ??= CloseCoreAsync(); }
     public async Task CloseAsync()
-    { var result = await ShutdownAsync().ConfigureAwait(false); if (!result.Saved) throw new InvalidOperationException("Application shutdown requires recovery: " + string.Join("; ", result.Documents.Where(d => d.State is not SaveState.Clean and not SaveState.Missing).Select(d => d.Error)) + "; " + string.Join("; ", result.OperationErrors)); }
+    { var result = await ShutdownAsync().ConfigureAwait(false); if (!result.Saved) throw new InvalidOperationException("Application shutdown requires recovery: " + string.Join("; ", result.Documents.Where(d => d.State is not SaveState.Clean and not SaveState.Deleted).Select(d => d.Error)) + "; " + string.Join("; ", result.OperationErrors)); }
     private async Task<ShutdownResult> CloseCoreAsync()
     {
         string? inputFailure = null; try { await dispatcher.InvokeAsync(ViewModel.RetireInputAsync).Task.Unwrap().ConfigureAwait(false); } catch (Exception ex) when (ex is not OutOfMemoryException) { inputFailure = "Input retirement failed or is uncertain: " + ex; }

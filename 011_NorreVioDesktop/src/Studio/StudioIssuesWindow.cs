@@ -471,7 +471,7 @@ public sealed class StudioIssuesWindow : System.Windows.Window
         var transmission = transmissionNow || !application.OutputRetirementErrors.IsEmpty;
         var ptt = pttNow || application.PttRetirementError is not null
             || application.OperationErrors.Any(e => e.Contains(PttDisposalFailure, StringComparison.Ordinal));
-        var reports = application.Documents.Any(d => d.State is not (SaveState.Saved or SaveState.Discarded));
+        var reports = application.Documents.Any(d => d.State is not (SaveState.Clean or SaveState.Deleted));
         var other = application.OperationErrors.Any(e => !application.OutputRetirementErrors.Contains(e)
             && e != application.PttRetirementError && !e.Contains(PttDisposalFailure, StringComparison.Ordinal));
         return (transmission, ptt, reports, other || (!transmission && !ptt && !reports));

@@ -508,7 +508,7 @@ public sealed class StudioOperationDialog : Window
             if (coverResult is not null)
             {
                 return coverResult.Accepted
-                    ? state?.Save?.State == SaveState.Durable
+                    ? state?.Save?.State == SaveState.Clean
                         && coverResult.Revision is { } revision
                         && state.Save.CurrentRevision == revision
                         && state.Save.PersistedRevision == revision

@@ -253,7 +253,7 @@ public sealed class StudioProductComposition : IAsyncDisposable {
             if (pttRelease.All(release => release.Released) && result.PttRetirementError is { } pttError) {
                 ImmutableArray<string> remaining = result.OperationErrors.Remove(pttError);
                 result = result with { OperationErrors = remaining, PttRetirementError = null,
-                    Saved = remaining.IsEmpty && result.Documents.All(document => document.State is SaveState.Saved or SaveState.Unchanged) };
+                    Saved = remaining.IsEmpty && result.Documents.All(document => document.State is SaveState.Clean or SaveState.Deleted) };
             }
         }
         await Cleanup(() => Input.DisposeAsync().AsTask(), "Input owner");

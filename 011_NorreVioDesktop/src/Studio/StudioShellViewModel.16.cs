@@ -46,7 +46,7 @@ namespace NorreVio.Desktop.Studio
                     stopKey = "Workspace.AudioImport.Stop.ContextChanged";
                     break;
                 }
-                if (state.Save?.State == SaveState.SaveFailed)
+                if (state.Save?.State == SaveState.Failed)
                 {
                     stopMessage = "Import stopped because saving failed or is uncertain. Review the current save state before importing again.";
                     stopKey = "Workspace.AudioImport.Stop.SaveFailed";
@@ -85,7 +85,7 @@ namespace NorreVio.Desktop.Studio
                 long nextRevision = context.WorkingRevision + (contains ? 1 : 0);
                 if (document?.Revision != nextRevision || !IsAuthoringContextVisible(context)
                     || result.Disposition is WorkspaceAuthoringDisposition.Stale
-                    || result.State.Save?.State == SaveState.SaveFailed)
+                    || result.State.Save?.State == SaveState.Failed)
                 {
                     stopMessage = "Import stopped after a context or save-state change. Accepted Variants are retained; remaining files were not attempted.";
                     stopKey = "Workspace.AudioImport.Stop.ChangedAfter";

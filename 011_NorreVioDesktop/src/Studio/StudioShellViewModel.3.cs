@@ -46,7 +46,7 @@ public sealed partial class StudioShellViewModel
                 rows.AddRange(StudioCurrentIssueProjection.Authoring(doc, authoring));
             }
 
-            if (SettingsDurability.State == SaveState.Conflict)
+            if (SettingsDurability.State == SaveState.Failed)
             {
                 Add(
                     $"Persistence/Settings/{SettingsDurability.ErrorRevision}",

@@ -184,16 +184,16 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     }
     public string SettingsSaveSummary => SettingsDurability.State switch
     {
-        SaveState.Saved => Loc.Text("Settings.Save.Saved"),
-        SaveState.Pending => Loc.Text("Settings.Save.Pending"),
+        SaveState.Clean => Loc.Text("Settings.Save.Saved"),
+        SaveState.Saving => Loc.Text("Settings.Save.Pending"),
         SaveState.Failed => SettingsDurability.LastOutcome == CommitOutcome.Uncertain ? Loc.Text("Settings.Save.Uncertain") : Loc.Text("Settings.Save.Failed"),
         _ => Loc.Text("Settings.Save.Other", SettingsDurability.State)
     };
     public bool IsSettingsPending(string field) => pendingSettings.Contains(field);
     private string SettingsSaveDiagnostic => SettingsDurability.State switch
     {
-        SaveState.Saved => "Settings saved",
-        SaveState.Pending => "Settings applied · saving…",
+        SaveState.Clean => "Settings saved",
+        SaveState.Saving => "Settings applied · saving…",
         SaveState.Failed => SettingsDurability.LastOutcome == CommitOutcome.Uncertain
             ? "Settings applied · save uncertain. Retry is available."
             : "Settings applied · save failed. Retry is available.",

@@ -150,10 +150,10 @@ public partial class MicrophonesView : UserControl, IDisposable
             var state = model.SettingsDurability;
             Text(SaveStatus, new LocalizedMessage(state.State switch
             {
-                SaveState.Pristine => "Settings.Save.Saved",
-                SaveState.Dirty => "Settings.Save.Pending",
-                SaveState.Committing when state.LastOutcome == CommitOutcome.Unknown => "Settings.Save.Uncertain",
-                SaveState.Committing => "Settings.Save.Failed",
+                SaveState.Clean => "Settings.Save.Saved",
+                SaveState.Saving => "Settings.Save.Pending",
+                SaveState.Failed when state.LastOutcome == CommitOutcome.Unknown => "Settings.Save.Uncertain",
+                SaveState.Failed => "Settings.Save.Failed",
                 _ => "Settings.Save.Other"
             }, state.State));
             Text(MasterSummary, T("MasterSummary", model.SettingsSnapshot.MasterGain,
