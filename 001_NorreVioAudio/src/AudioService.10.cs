@@ -67,7 +67,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                         if (terminalTask.IsCompletedSuccessfully)
                         {
                             terminal = terminalTask.Result;
-                            notTransmitted = terminal?.Transmission == PcmTransmissionEnd.NotTransmitted;
+                            notTransmitted = terminal?.Transmission == PcmTransmissionEnd.Finished;
                         }
                     }
                 }
@@ -108,7 +108,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                     admittedResult = new AdmittedPcmResult(admission, authorization, first!, terminal!, consumption,
                         failure, admittedCancelFailure, activationResult) { PreviousAttempts = previousAttempts };
                     admittedCleanup = refused || first is not null && terminal is not null
-                        && terminal.Effect != OutputEffect.Refused && terminal.Transmission != PcmTransmissionEnd.Uncertain
+                        && terminal.Transmission != PcmTransmissionEnd.Uncertain
                         && terminal.Cleanup is { CompletionObserved: true, ManagedWorkJoined: true, UnresolvedCount: 0, CountOverflowed: false }
                         && terminal.Cleanup.NativeRetirement == PcmNativeRetirement.Complete
                         ? null
@@ -642,7 +642,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
             admittedObservation = ObservedAdmission();
             if (reprepare && !cancelled && failure is null && first is
                 { Effect: OutputEffect.NotPublished } && terminal is
-                { Transmission: PcmTransmissionEnd.NotTransmitted, Cleanup:
+                { Transmission: PcmTransmissionEnd.Finished, Cleanup:
                 { CompletionObserved: true, ManagedWorkJoined: true, NativeRetirement:
                     PcmNativeRetirement.Complete, UnresolvedCount: 0, CountOverflowed: false } })
             {
@@ -710,7 +710,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                 unheardCompleted = failure is null && error is null &&
                     (listenerAbsentEnd && terminal is null ||
                         listenerStopIssued && terminal is not null &&
-                        (notTransmitted || terminal.Transmission == PcmTransmissionEnd.NotTransmitted));
+                        (notTransmitted || terminal.Transmission == PcmTransmissionEnd.Finished));
             }
 
             if (unheardCompleted)

@@ -9,7 +9,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 {
 	private bool UnheardRefusal(Operation self, PcmAdmission admission)
 	{
-		if (admission.Disposition is not (PcmAdmissionDisposition.RefusedCapacity or PcmAdmissionDisposition.RefusedStaleness)) return false;
+		if (admission.Disposition is not (PcmAdmissionDisposition.SkippedCapability or PcmAdmissionDisposition.AllUnavailable)) return false;
 		var exclusions = admission.Exclusions;
 		if (exclusions.IsDefaultOrEmpty || exclusions.Any(e => e.Reason is not NoConsumerExclusion and not LanesOwnedExclusion)) return false;
 		if (!exclusions.Any(e => e.Reason == LanesOwnedExclusion)) return true;

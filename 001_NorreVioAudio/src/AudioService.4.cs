@@ -48,9 +48,9 @@ public sealed partial class AudioService :
       {
         if (
           state.Stage is PreviewStage.Stopped or PreviewStage.Cancelled
-          or PreviewStage.Superseded or PreviewStage.Failed || cancelled.HasValue)
+          or PreviewStage.Replaced or PreviewStage.Failed || cancelled.HasValue)
           return;
-        cancelled = outcome == PreviewStage.Superseded ? outcome : PreviewStage.Cancelled;
+        cancelled = outcome == PreviewStage.Replaced ? outcome : PreviewStage.Cancelled;
         state = state with { Stage = PreviewStage.Cancelling };
         cancellation.Cancel();
         ((IMonitoringPlayback?)render)?.Cancel();
@@ -129,7 +129,7 @@ public sealed partial class AudioService :
                 lock (sync)
                 {
                   if (!cancelled && started.Started &&
-                      request.Policy == PlaybackPolicy.InterruptBoth)
+                      request.Policy == PlaybackPolicy.Replace)
                     foreach (var operation in replaced)
                       operation.Cancel();
                   if (!cancelled)

@@ -325,7 +325,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
         // A Preview is a short temporary overlay. It must not inherit, queue
         // behind, or remove an active Cue/Variant Sound.
         private Operation[] Predecessors() => !request.Preview &&
-            request.Policy == PlaybackPolicy.InterruptGroup
+            request.Policy == PlaybackPolicy.Replace
             ? owner.operations.Where(o => o != this && o.InGroup(request)).ToArray()
             : [];
 

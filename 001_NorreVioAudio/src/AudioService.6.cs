@@ -127,7 +127,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
                 // its native completion finished with all cleanup observed and nothing unresolved.
                 // Otherwise it stays listed.
                 if (admittedOperation is null
-                    || finished is { Transmission: PcmTransmissionEnd.Finished, Cleanup: { CompletionObserved: true, ManagedWorkJoined: true, NativeRetirement: PcmNativeRetirement.NotAttempted, UnresolvedCount: 0, CountOverflowed: false } })
+                    || finished is { Transmission: PcmTransmissionEnd.Finished, Cleanup: { CompletionObserved: true, ManagedWorkJoined: true, NativeRetirement: PcmNativeRetirement.Complete, UnresolvedCount: 0, CountOverflowed: false } })
                     owner.operations.Remove(this);
                 ReleaseSelection();
                 // The token is disposed only after all work has ended.
@@ -206,7 +206,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
             if (handle is null || result?.Completion is not { } finished) return null;
             // Any ambiguity, failure or incomplete cleanup in the recorded result gives false
             // without calling the probe.
-            if (result.FirstPublication is null || result.Consumption == PcmConsumption.Ambiguous || finished.Effect == OutputEffect.BackendFailure
+            if (result.FirstPublication is null || finished.Effect == OutputEffect.Unknown
                 || !finished.Cleanup.CompletionObserved || !finished.Cleanup.ManagedWorkJoined || finished.Cleanup.CountOverflowed
                 || result.Failure != null || result.CancellationFailure != null)
                 return false;
@@ -222,7 +222,7 @@ public sealed partial class AudioService : IAudioPreview, IAudioSampleListening,
             {
                 // Only a terminal still marked RetirementPending is upgraded. Its earlier
                 // diagnostic is kept after the new prefix.
-                if (observation.Terminal is { Certainty: PcmTransmissionEnd.RetirementPending } terminal)
+                if (observation.Terminal is { Certainty: PcmTransmissionEnd.Uncertain } terminal)
                     Observe(observation with { Terminal = terminal with { Certainty = PcmTransmissionEnd.Finished, Diagnostic = "Native retirement confirmed by the output owner on recheck. Sealed: " + terminal.Diagnostic } });
             }
             // Recorded even when no terminal needed upgrading.

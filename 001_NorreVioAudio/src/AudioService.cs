@@ -199,7 +199,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
 			if (request.Preview && monitoring == null)
 				return new Rejected(request.OperationId, PlaybackStage.Failed,
 					"Controlled local Preview output is not configured.");
-			if (!request.Preview && request.Policy == PlaybackPolicy.RestartIfDifferentOtherwiseIgnore
+			if (!request.Preview && request.Policy == PlaybackPolicy.IgnoreWhilePlaying
 				&& (operations.Any() || localOutputs.Values.Any()))
 				return new Rejected(request.OperationId, PlaybackStage.Blocked, "Gameplay or its local Monitoring is Playing.");
 			var key = (request.ProfileId, request.Slot.Id);

@@ -10,14 +10,9 @@ public enum CoverOperationStatus
     Completed,
     CleanupPending,
     Conflict,
-    Denied,
     Failed,
     Cancelled,
     Unresolved,
-    ReceiptOnly,
-    RecoveryNeeded,
-    PublicationInvalidated,
-    RetentionFailed,
 }
 
 internal static class CoverOperationStatuses
@@ -28,11 +23,10 @@ internal static class CoverOperationStatuses
         CoverOperationStatus.Prepared => ProfileCoverChangeStatus.Prepared,
         CoverOperationStatus.Admitted => ProfileCoverChangeStatus.Admitted,
         CoverOperationStatus.Completed or CoverOperationStatus.CleanupPending => ProfileCoverChangeStatus.Committed,
-        CoverOperationStatus.Conflict or CoverOperationStatus.Denied or CoverOperationStatus.PublicationInvalidated => ProfileCoverChangeStatus.Conflict,
+        CoverOperationStatus.Conflict => ProfileCoverChangeStatus.Conflict,
         CoverOperationStatus.Failed => ProfileCoverChangeStatus.Failed,
-        CoverOperationStatus.Cancelled or CoverOperationStatus.ReceiptOnly => ProfileCoverChangeStatus.NotStarted,
-        CoverOperationStatus.RecoveryNeeded => ProfileCoverChangeStatus.OutcomeUnknown,
-        CoverOperationStatus.RetentionFailed => ProfileCoverChangeStatus.MetadataFailedAfterCommit,
+        CoverOperationStatus.Cancelled => ProfileCoverChangeStatus.NotStarted,
+        CoverOperationStatus.Unresolved => ProfileCoverChangeStatus.OutcomeUnknown,
         _ => ProfileCoverChangeStatus.Indeterminate,
     };
 }

@@ -287,7 +287,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             Revision = checked(record.Revision + 1),
             Profile = StoredImportCandidate.EncodeProfile(upgraded.Content, upgraded.Appearance)
         };
-        candidate = candidate with { Phase = clearPrepared && record.Phase == ImportCandidatePhase.Prepared
+        candidate = candidate with { Phase = clearPrepared && record.Phase == ImportCandidatePhase.Promoting
             ? ImportCandidatePhase.Validated : record.Phase };
         candidate = candidate with { PreparedProfile = clearPrepared ? null : record.PreparedProfile };
         candidate =

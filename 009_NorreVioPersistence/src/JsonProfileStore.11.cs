@@ -103,7 +103,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         if (!Profile7ApplicationEnabled) throw ExceptionPresentation.Attach(new InvalidOperationException("Profile7 Application composition is not enabled."), PresentationText.Text("Cover.Operation.Application7Unavailable", "Profile7 Application composition is not enabled."));
         if (document?.Content is not { } content || content.Id == Guid.Empty) throw new ArgumentException("An exact Profile owner identity is required.");
         if (document.Cover is not { } cover) return new Profile7EmptyLease();
-        var shapeError = Profile7Validation.Error(new(new(content.Id, 1, "Cover reference hold", ImmutableArray<PageDocument>.Empty, ImmutableDictionary<int, Binding>.Empty, null, PlaybackPolicy.FollowOutput), AppearancePresets.Create(), cover));
+        var shapeError = Profile7Validation.Error(new(new(content.Id, 1, "Cover reference hold", ImmutableArray<PageDocument>.Empty, ImmutableDictionary<int, Binding>.Empty, null, PlaybackPolicy.IgnoreWhilePlaying), AppearancePresets.Create(), cover));
         if (shapeError is not null) throw new ArgumentException(shapeError);
         var key = (content.Id, cover.AssetId);
         lock (lifetimeGate)
@@ -163,7 +163,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     {
         if (!Profile7ApplicationEnabled) return Disabled7();
         var result = await DeleteCoverProfileAsync(expected).ConfigureAwait(false);
-        return PortabilityResultPresentation.Document(new(result.Status == CoverOperationStatus.Completed ? CommitOutcome.Committed : result.Status is CoverOperationStatus.Denied or CoverOperationStatus.Conflict or CoverOperationStatus.ReceiptOnly or CoverOperationStatus.Failed ? CommitOutcome.Failed : CommitOutcome.IndeterminateDurability, result.Detail), CoverOperationPresentation.For(result));
+        return PortabilityResultPresentation.Document(new(result.Status == CoverOperationStatus.Completed ? CommitOutcome.Committed : result.Status is CoverOperationStatus.Conflict or CoverOperationStatus.Failed ? CommitOutcome.Failed : CommitOutcome.IndeterminateDurability, result.Detail), CoverOperationPresentation.For(result));
     }
     private static ProfileCoverChangeResult DisabledCover7() => CoverResultPresentation.Change7(new(ProfileCoverChangeStatus.Failed, default, null, null, "Profile7 Application composition is not enabled."), PresentationText.Text("Cover.Operation.Application7Unavailable", "Profile7 Application composition is not enabled."));
     private static ProfileCoverChangeResult CoverResult7(CoverOperationResult result) => CoverResultPresentation.Change7(new(result.Status.ChangeStatus(), result.Receipt?.OperationId, result.Target?.Profile7, result.Receipt?.TargetDocument.Sha256, result.Detail), CoverOperationPresentation.For(result));

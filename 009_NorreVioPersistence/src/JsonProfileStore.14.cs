@@ -13,13 +13,10 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
 {
     private static Profile7MigrationStatus MapMigrationStatus(ProfileMigrationStatus status) => status switch
     {
-        ProfileMigrationStatus.BlockedNewerVersion => Profile7MigrationStatus.BlockedNewerVersion,
-        ProfileMigrationStatus.BlockedUnresolved => Profile7MigrationStatus.BlockedUnresolved,
+        ProfileMigrationStatus.UnsupportedVersion => Profile7MigrationStatus.BlockedNewerVersion,
         ProfileMigrationStatus.BlockedConflict => Profile7MigrationStatus.BlockedConflict,
-        ProfileMigrationStatus.BlockedInvalidLineage => Profile7MigrationStatus.BlockedInvalidLineage,
-        ProfileMigrationStatus.BlockedMigratableCorpus => Profile7MigrationStatus.BlockedMigratableCorpus,
-        ProfileMigrationStatus.Conflicted => Profile7MigrationStatus.Conflicted,
-        ProfileMigrationStatus.Unavailable => Profile7MigrationStatus.Unavailable,
+        ProfileMigrationStatus.OwnershipConflict => Profile7MigrationStatus.Conflicted,
+        ProfileMigrationStatus.Retryable => Profile7MigrationStatus.Unavailable,
         _ => Profile7MigrationStatus.Cancelled
     };
     private static void Migration7History(Guid id, MigrationEvidence? old, byte[] source6)

@@ -20,9 +20,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             CommitOutcome outcome = cover.Status switch
             {
                 CoverOperationStatus.Completed => CommitOutcome.Committed,
-                CoverOperationStatus.RecoveryNeeded or
-                    CoverOperationStatus.PublicationInvalidated or
-                    CoverOperationStatus.RetentionFailed or
+                CoverOperationStatus.Unresolved or
                     CoverOperationStatus.CleanupPending
                     => CommitOutcome.RecoveryNeeded,
                 _ => CommitOutcome.DefinitelyNotWritten
@@ -106,7 +104,7 @@ public async Task<Profile8ImportStage> StageProfile8ImportAsync(
                 Revision = checked(record.Revision + 1),
                 Profile = StoredImportCandidate.EncodeProfile(source)
             };
-            updated = updated with { Phase = clearPrepared && record.Phase == ImportCandidatePhase.Prepared
+            updated = updated with { Phase = clearPrepared && record.Phase == ImportCandidatePhase.Promoting
                 ? ImportCandidatePhase.Staged
                 : record.Phase };
             updated = updated with { PreparedProfile = clearPrepared ? null : record.PreparedProfile };

@@ -153,7 +153,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         {
             return new RestorationProfileEvidence(
                 captured ? RestorationProfileStatus.VanishedBeforeCommit
-                : ex.Status == ProfileMigrationStatus.Missing ? RestorationProfileStatus.MissingProfile :
+                : ex.Status == ProfileMigrationStatus.ExactIdentityMissing ? RestorationProfileStatus.MissingProfile :
                     RestorationProfileStatus.Unrecoverable, null, null, ex.Message);
         }
         catch (Exception ex) when (ex is

@@ -102,7 +102,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                             var bytes = await ahl.files.ReadBytes(file, cancellation).ConfigureAwait(false);
                             Guid profileId;
                             string summary;
-                            if (kind == PortabilityRecoveryKind.Cover)
+                            if (kind == PortabilityRecoveryKind.ProfileCover1)
                             {
                                 var cover = CoverReceiptCodec.Decode(bytes);
                                 if (cover.OperationId != operation || cover.OwnerProfileId != owner)
@@ -111,7 +111,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                                 profileId = cover.OwnerProfileId;
                                 summary = "Cover · " + cover.Phase.ToString();
                             }
-                            else if (kind == PortabilityRecoveryKind.Export)
+                            else if (kind == PortabilityRecoveryKind.Profile7Export)
                             {
                                 if (Representation.VersionStatus(bytes, 2, 1, null) != LoadStatus.Loaded)
                                     throw new JsonException("Unsupported operation receipt.");

@@ -35,7 +35,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         {
             await InitializeCandidates(cancellation).ConfigureAwait(false);
             if(!Path.IsPathFullyQualified(sourcePath)||!importCandidates.TryGetValue(candidateId,out var candidate)||
-                candidate.Phase is not (ImportCandidatePhase.Open or ImportCandidatePhase.Prepared))
+                candidate.Phase is not (ImportCandidatePhase.Open or ImportCandidatePhase.Promoting))
                 return new(CommitOutcome.Conflicted,null,
                     "Candidate is unavailable or source is not an absolute regular file.");
             if(candidate.PreparedProfile is not null)

@@ -31,7 +31,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 if (currentProfile8)
                 {
                     var change8 = await RecoverProfile8CoverChangeAsync(entry.ProfileId, entry.OperationId).ConfigureAwait(false);
-                    var coverOutcome8 = change8.Status is ProfileCoverChangeStatus.Committed or ProfileCoverChangeStatus.AlreadyCommitted
+                    var coverOutcome8 = change8.Status is ProfileCoverChangeStatus.Committed
                         ? CommitOutcome.Committed
                         : CommitOutcome.Conflict;
                     return PortabilityResultPresentation.Recovery(
@@ -39,7 +39,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                         PresentationText.Text("Cover.Operation.RecoveryDetail", $"{change8.Status}: {change8.Detail}", change8.Status.ToString(), CoverResultPresentation.For(change8)));
                 }
                 var change = await RecoverProfileCoverChangeAsync(entry.ProfileId, entry.OperationId).ConfigureAwait(false);
-                var coverOutcome = change.Status is ProfileCoverChangeStatus.Committed or ProfileCoverChangeStatus.AlreadyCommitted
+                var coverOutcome = change.Status is ProfileCoverChangeStatus.Committed
                     ? CommitOutcome.Committed
                     : CommitOutcome.Conflict;
                 return PortabilityResultPresentation.Recovery(
@@ -51,10 +51,10 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 if (current8)
                 {
                     var export8 = await RecoverProfile8ExportAsync(entry.OperationId, cancellation).ConfigureAwait(false);
-                    return PortabilityResultPresentation.Recovery(new(export8.Status == Profile8ExportStatus.Exported ? CommitOutcome.Committed : export8.Status == Profile8ExportStatus.Unknown ? CommitOutcome.Unknown : CommitOutcome.Conflict, export8.Detail ?? export8.Status.ToString()) { Export8 = export8 }, PortabilityResultPresentation.For(export8) ?? PresentationText.Raw(export8.Status.ToString()));
+                    return PortabilityResultPresentation.Recovery(new(export8.Status == Profile8ExportStatus.Committed ? CommitOutcome.Committed : export8.Status == Profile8ExportStatus.Uncertain ? CommitOutcome.Unknown : CommitOutcome.Conflict, export8.Detail ?? export8.Status.ToString()) { Export8 = export8 }, PortabilityResultPresentation.For(export8) ?? PresentationText.Raw(export8.Status.ToString()));
                 }
                 var export = await RecoverProfile7ExportAsync(entry.OperationId, cancellation).ConfigureAwait(false);
-                return PortabilityResultPresentation.Recovery(new(export.Status == Profile7ExportStatus.Success ? CommitOutcome.Committed : export.Status == Profile7ExportStatus.Unknown ? CommitOutcome.Unknown : CommitOutcome.Conflict, export.Detail ?? export.Status.ToString(), Export: export), PortabilityResultPresentation.For(export) ?? PresentationText.Raw(export.Status.ToString()));
+                return PortabilityResultPresentation.Recovery(new(export.Status == Profile7ExportStatus.Committed ? CommitOutcome.Committed : export.Status == Profile7ExportStatus.Uncertain ? CommitOutcome.Unknown : CommitOutcome.Conflict, export.Detail ?? export.Status.ToString(), Export: export), PortabilityResultPresentation.For(export) ?? PresentationText.Raw(export.Status.ToString()));
             }
             byte[] receiptBytes = await files.ReadBytes(receiptPath, cancellation).ConfigureAwait(false);
             var receiptDocument = JsonSerializer.Deserialize<Copy7Receipt>(receiptBytes, CvoPackage.Json);

@@ -101,7 +101,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             if (!importCandidates.TryGetValue(id, out StoredImportCandidate? record) ||
                 (record.AudioRetired &&
                  (record.FormatVersion is not (3 or 4 or 5) || record.CoverRetired)) ||
-                record.Phase is not ImportCandidatePhase.Failed and not ImportCandidatePhase.Discarded and not ImportCandidatePhase.ProfileRetired)
+                record.Phase is not ImportCandidatePhase.ProfileRetired)
                 return;
             if (!candidateCleanupQueued.Add(id))
             {
@@ -188,7 +188,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             await InitializeCandidates(cancellation).ConfigureAwait(false);
             if (!importCandidates.TryGetValue(snapshot.Id, out StoredImportCandidate? current) ||
                 current.Revision != snapshot.Revision ||
-                current.Phase is not (ImportCandidatePhase.Ready or ImportCandidatePhase.AudioInProgress) ||
+                current.Phase is not (ImportCandidatePhase.Ready or ImportCandidatePhase.Open) ||
                 snapshot.CompleteProfile is not { } snapshotProfile ||
                 current.CompleteProfile is not { } exactProfile ||
                 !CompleteProfilePortability.Encode(snapshotProfile, true)

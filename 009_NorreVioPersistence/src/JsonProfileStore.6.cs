@@ -48,7 +48,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                         ImportSeverity.Warning));
                         continue;
                     }
-                    if (record.Phase == ImportCandidatePhase.Destination) continue;
+                    if (record.Phase == ImportCandidatePhase.ProfileCommitted) continue;
                     if (record.Phase == ImportCandidatePhase.Promoting && !Profile6PortabilityEnabled)
                         continue;
                     if (registry.ContainsKey(record.Document.Id))
@@ -104,7 +104,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 {
                     try
                     {
-                        if (record.PreparedProfile.HasValue && (record.Phase != ImportCandidatePhase.Destination))
+                        if (record.PreparedProfile.HasValue && (record.Phase != ImportCandidatePhase.ProfileCommitted))
                         {
                             if (!await ClearPreparedCandidate(record).ConfigureAwait(false))
                             {
@@ -115,10 +115,10 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                             }
                         }
                         var upgraded = Profile8PortabilityEnabled
-                            ? UpgradeCandidate8(record, record.Phase != ImportCandidatePhase.Destination)
+                            ? UpgradeCandidate8(record, record.Phase != ImportCandidatePhase.ProfileCommitted)
                             : Profile7PortabilityEnabled
-                                ? UpgradeCandidate7(record, record.Phase != ImportCandidatePhase.Destination)
-                                : UpgradeCandidate(record, record.Phase != ImportCandidatePhase.Destination);
+                                ? UpgradeCandidate7(record, record.Phase != ImportCandidatePhase.ProfileCommitted)
+                                : UpgradeCandidate(record, record.Phase != ImportCandidatePhase.ProfileCommitted);
                         var write = await WriteCandidate(upgraded, cancellation, false).ConfigureAwait(false);
                         if (write.Outcome != CommitOutcome.Committed)
                             issues = issues.Add(new(ImportIssue.AttemptResidue,
@@ -139,7 +139,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 membership.Contains(candidate.Id) && !unavailable.Contains(candidate.Id)))
                 ScheduleCandidateCleanup(record.Id);
             return new(importCandidates.Values.Where(candidate => membership.Contains(candidate.Id) &&
-                !unavailable.Contains(candidate.Id) && candidate.Phase != ImportCandidatePhase.Destination)
+                !unavailable.Contains(candidate.Id) && candidate.Phase != ImportCandidatePhase.ProfileCommitted)
                 .Select(c => c.Public).ToImmutableArray(), issues);
         }
         finally { candidateGate.Release(); }

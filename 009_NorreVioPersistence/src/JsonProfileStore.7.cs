@@ -43,9 +43,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             await InitializeCandidates(cancellation).ConfigureAwait(false);
             if (!importCandidates.TryGetValue(candidate.Id, out var stored)
                 || stored.Document.Id != candidate.Profile.Id
-                || (stored.Phase is not (ImportCandidatePhase.Pending or ImportCandidatePhase.Ready or ImportCandidatePhase.Staging)
-                    && stored.Phase != ImportCandidatePhase.CopyBlocked
-                    && !(stored.FormatVersion is 3 or 4 or 5 && stored.Phase == ImportCandidatePhase.Failed)))
+                || (stored.Phase is not (ImportCandidatePhase.Pending or ImportCandidatePhase.Ready or ImportCandidatePhase.Staging)))
                 return new ProfileCopySourceValidation(ImmutableArray.Create(new ProfileCopyDiagnostic(
                     ProfileCopyIssue.CandidateLifetimeUnavailable, "Candidate lifetime is no longer pending.")));
             var inventory = stored.Assets.ToDictionary(asset => asset.Id);

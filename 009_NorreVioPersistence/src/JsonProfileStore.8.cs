@@ -131,7 +131,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     private void Release((Guid Profile, Guid Id) key) {
         bool cleanup = false; Guid? candidateCleanup = null;
         lock (lifetimeGate) { var next = leases[key] - 1; if (next > 0) leases[key] = next; else { leases.Remove(key); cleanup = registry.TryGetValue(key.Profile, out var owner) && (owner.State == RegistrationState.Retiring || owner.Assets.Any(a => a.Id == key.Id && a.Retiring)); }
-            candidateCleanup = importCandidates.Values.FirstOrDefault(c => c.Document.Id == key.Profile && !c.AudioRetired && c.Phase is ImportCandidatePhase.ProfileCommitted or ImportCandidatePhase.Cleanup)?.Id; }
+            candidateCleanup = importCandidates.Values.FirstOrDefault(c => c.Document.Id == key.Profile && !c.AudioRetired && c.Phase is ImportCandidatePhase.ProfileCommitted or ImportCandidatePhase.ProfileRetired)?.Id; }
         if (cleanup) ScheduleCleanup(key);
         if (candidateCleanup is { } id) ScheduleCandidateCleanup(id);
     }

@@ -43,11 +43,10 @@ public sealed partial class JsonProfileStore
                 { Summary = Summarize(result.Document.Content, 7) };
 
         var status = result.Status switch {
-            Profile7MigrationStatus.Missing => RestorationProfileStatus.Missing,
             Profile7MigrationStatus.Cancelled => RestorationProfileStatus.Cancelled,
             Profile7MigrationStatus.Unsupported => RestorationProfileStatus.Unsupported,
-            Profile7MigrationStatus.Corrupt or Profile7MigrationStatus.Invalid => RestorationProfileStatus.Corrupt,
-            Profile7MigrationStatus.SourceStale or Profile7MigrationStatus.TargetFilesystemUnsupported =>
+            Profile7MigrationStatus.Corrupt or Profile7MigrationStatus.TargetRejected => RestorationProfileStatus.Corrupt,
+            Profile7MigrationStatus.MigrationRequired or Profile7MigrationStatus.RecoveryPending =>
                 RestorationProfileStatus.MigrationPending,
             _ => RestorationProfileStatus.Unavailable
         };

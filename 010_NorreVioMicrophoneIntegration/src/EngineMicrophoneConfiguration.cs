@@ -409,7 +409,7 @@ internal enum SampleEnd{Completed,EarlyStop,CallerCancelled}
         }
         Exclusions(trace, attempt, admission);
         var results = new Dictionary<string, MicrophoneMemberResult>(StringComparer.Ordinal);
-        if (admission.Disposition is AdmissionDisposition.Executing or AdmissionDisposition.Joined)
+        if (admission.Disposition is AdmissionDisposition.Cancelled)
         {
             lifetimeSource.Dispose();
             trace?.Record(attempt, "sample.admission",

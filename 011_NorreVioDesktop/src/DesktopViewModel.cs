@@ -127,7 +127,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
         ? $"{health.Status}: Original asset (last assessed). {health.Detail}"
         : "Unknown — Original asset has no current Audio evidence. Preview does not publish source health.";
     public PreviewState? Preview => Snapshot?.Application.Preview;
-    public bool SelectedPreviewActive => Variant is { } v && Profile is { } profile && Preview is { } state && state.Request.ProfileId == profile.Id && state.Request.Variant.Id == v.Id && state.Stage is PreviewStage.Ready or PreviewStage.Playing or PreviewStage.Finalizing;
+    public bool SelectedPreviewActive => Variant is { } v && Profile is { } profile && Preview is { } state && state.Request.ProfileId == profile.Id && state.Request.Variant.Id == v.Id && state.Stage is PreviewStage.Rendering or PreviewStage.Playing or PreviewStage.Cancelling;
     public string PreviewButtonText => SelectedPreviewActive ? "Stop Preview" : "Preview Variant";
     public string PreviewText => Preview is not { } state
         ? "Preview available for the selected Variant. Uses current editor values and the global local output."
@@ -151,7 +151,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
         $"Missing positions: {(c.MissingPositions.Length == 0 ? "none" : string.Join(", ", c.MissingPositions))}; Page navigation: {(p.Pages.IsEmpty ? "not applicable (no Pages)" : c.MissingPageNavigation ? "unbound" : "bound")}. " +
         "Unbound Independent Slots: " + (c.MissingIndependentSlots.IsEmpty ? "none" : string.Join(", ", c.MissingIndependentSlots.Select(id => p.IndependentSlots.FirstOrDefault(x => x.Slot.Id == id)?.Slot.Label ?? id.ToString()))) + ". Incomplete Profiles remain usable.";
     public string CatalogText => $"Settings initialization: {Initialization.SettingsStatus}. {Initialization.Error}\n" +
-        string.Join("\n", Initialization.Profiles.Where(p => p.Status is not LoadStatus.Loaded and not LoadStatus.SelectionConflict).Select(p => $"{p.DocumentName}: {p.Status} — {p.Detail}")) +
+        string.Join("\n", Initialization.Profiles.Where(p => p.Status is not LoadStatus.Loaded and not LoadStatus.Conflict).Select(p => $"{p.DocumentName}: {p.Status} — {p.Detail}")) +
         (Snapshot is null ? "" : string.Concat(Snapshot.Profiles.Values.Select(p =>
         {
             var error = ConfigurationValidation.Error(p, Snapshot.Settings);
@@ -517,7 +517,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     public bool CanCancelPortability => portabilityBusy;
     public bool IsProfile6Portability => Profile is { } current && Snapshot!.Application.PortabilityProfiles6.ContainsKey(current.Id);
     public bool CanActivateSelected => Profile is not null && !IsImportRepair && !IsProfile6Portability;
-    public bool CanRepairSelected => !IsProfile6Portability && SelectedImport is not { Phase: ImportCandidatePhase.AwaitingCorrection } and not { Phase: ImportCandidatePhase.Ready, HasBlockingIssues: false };
+    public bool CanRepairSelected => !IsProfile6Portability && SelectedImport is not { Phase: ImportCandidatePhase.Ready, HasBlockingIssues: false };
     public Guid? ImportAbandonReview { get; private set; }
     public string ImportAbandonText => ImportAbandonReview is { } id ? "Abandon pending import " + id + " and retire its owned candidate data? The external .cvo and registered Profiles are preserved." : "";
     public string PortabilityStatus =>

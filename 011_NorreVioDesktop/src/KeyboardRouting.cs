@@ -347,7 +347,7 @@ public sealed class KeyboardRouting
             if (observation.ConsumptionReceipt is { IsOpen: true } receipt &&
                 (result.PrincipalKeyConsumed ||
                     (result.Disposition == TriggerDisposition.Admitted &&
-                     result.Operation?.Observation is { FirstPublication.Effect: OutputEffect.Active,
+                     result.Operation?.Observation is { FirstPublication.Effect: OutputEffect.Published,
                          FirstPublication.CurrentPublication: true, Terminal: null, StopRequested: false }))) receipt.AcknowledgeConsumed();
             if (result.ProfileToggle is { } toggleIntent && ToggleActiveProfile is { } toggleActive)
             {

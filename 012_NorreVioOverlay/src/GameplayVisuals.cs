@@ -26,7 +26,7 @@ public sealed class GameplayVisuals
    long terminal=owner.LatestTransmissionTerminal?.Sequence??0;
    if(!seed&&owner.LatestAcceptedImpulseSequence>entry.Impulse)entry.PulseUntil=nowMilliseconds+180;
    if(!seed&&failure>entry.Failure)entry.FailureUntil=Math.Max(entry.FailureUntil,nowMilliseconds+480);
-   if(!seed&&terminal>entry.Terminal&&entry.WasEmphasized&&!activity&&owner.UncertainTerminalPlaybackIds.IsEmpty&&owner.LatestTransmissionTerminal?.Certainty==PcmTransmissionEnd.Certain)entry.FadeStart=nowMilliseconds;
+   if(!seed&&terminal>entry.Terminal&&entry.WasEmphasized&&!activity&&owner.UncertainTerminalPlaybackIds.IsEmpty&&owner.LatestTransmissionTerminal?.Certainty==PcmTransmissionEnd.Finished)entry.FadeStart=nowMilliseconds;
    if(activity||!owner.UncertainTerminalPlaybackIds.IsEmpty||seed)entry.FadeStart=double.NegativeInfinity;
    entry.Impulse=owner.LatestAcceptedImpulseSequence;entry.Failure=failure;entry.Terminal=terminal;entry.WasEmphasized=activity||retained;
   }

@@ -53,7 +53,7 @@ static class PostActivation
         }
         if (recovery is not null)
             Check("ReconstructedRetirement", recovery.Operation == p.Id, "Reconstructed retirement belongs to another operation");
-        var removed = notices?.FirstOrDefault(n => n.Endpoint == p.Endpoint && n.Kind is NoticeKind.Removed or NoticeKind.NotPresent);
+        var removed = notices?.FirstOrDefault(n => n.Endpoint == p.Endpoint && n.Kind is NoticeKind.Removed);
         Check("Source", removed is null, "Endpoint disappeared or source coverage failed during activation");
         var drift = Drift(p, expected, actual, set, phase, false);
         var unreconciled = drift.Where(d => d.Disposition is "UnknownRelevant" or "RecoveryRequired").ToArray();

@@ -1,13 +1,13 @@
 namespace V40;
 
 /// <summary>The kind of one reviewed endpoint operation (plans, journals and recovery).</summary>
-public enum OperationKind { Integrate, ReAdapt, Replace, Remove, Forget, Repair, RollbackIntegration, PriorProviderRevert, Baseline, PackageTransition }
+public enum OperationKind { Integrate, ReAdapt, Replace, Remove, Forget, Baseline, PackageTransition }
 
 /// <summary>The structural action a batch member carries.</summary>
 public enum EngineStructuralKind { Integrate, Remove, ReAdapt, Replace, Forget }
 
 /// <summary>What one source notice tells. Existence..PropertyChange are the structural endpoint notices.</summary>
-public enum NoticeKind { Existence, Added, Removed, NotPresent, State, Default, DefaultChanged, Topology, Vanished, Capability, Lifecycle, Property, PropertyChange, Unavailable, Transport, Metadata, Authority, NamespaceChanged, SourceFailure, SourceRecovered, RegistryEvent, SessionEvent }
+public enum NoticeKind { Added, Removed, State, Default, Property, Unavailable, Transport, NamespaceChanged, SourceFailure, SourceRecovered, RegistryEvent, SessionEvent }
 
 /// <summary>The family of facts an endpoint's truth is pending on.</summary>
 public enum FactKind { Structural, Runtime, Ownership, Intent, Operational, Recovery }

@@ -10,7 +10,7 @@ public enum FirstPublicationState { Pending, NoEffect, Published, Unknown }
 public enum AuthorizationResult { Accepted, AlreadyAuthorized, AlreadyTerminal, InvalidReplacementSet, PublicationConditionChanged, RejectedNoViableMember }
 
 /// <summary>Why a logical playback ended.</summary>
-public enum EndReason { Natural, CallerCancelled, UserStop, ForceAfterGrace, SessionClosing, AuthorizationExpired, LifecycleFault, MembersFailed, Replaced }
+public enum EndReason { Natural, CallerCancelled, UserStop, SessionClosing, AuthorizationExpired, LifecycleFault, MembersFailed, Replaced }
 
 /// <summary>The functional outcome of a logical playback.</summary>
 public enum FunctionalOutcome { NaturalEnd, Cancelled, NotPublished, Failed }
@@ -22,4 +22,4 @@ public enum TransmissionEnd { Complete, Indeterminate }
 public enum EnginePlaybackRetirement { Confirmed, Retaining }
 
 /// <summary>What became of a playback admission.</summary>
-public enum AdmissionDisposition { Admitted, Queued, SkippedNoIntent, SkippedCapability, DispatchFailure, Cancelled, AllUnavailable, Executing, Joined }
+public enum AdmissionDisposition { Admitted, Queued, SkippedNoIntent, SkippedCapability, DispatchFailure, Cancelled, AllUnavailable }

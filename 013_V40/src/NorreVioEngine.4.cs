@@ -118,9 +118,9 @@ public sealed partial class NorreVioEngine : IDisposable {
         // Metadata can arrive before the later exact formal/diagnostic result. Advancing
         // the question generation prevents that older in-flight read from publishing.
         lock (gate) { if (disposed) return; var instance=notice.SourceInstance??notice.Continuity;
-            if(sources.TryGetValue(id,out var knownInstance)){if(knownInstance!=instance)return;}else sources[id]=instance;var k=(id,notice.Kind==NoticeKind.Transport?"Transport":notice.Kind==NoticeKind.Metadata?"Metadata":notice.Kind==NoticeKind.Authority?"Publication:"+notice.Property:"Structural");if(notice.SourceSequence<=sourceSequences.GetValueOrDefault(k))return;sourceSequences[k]=notice.SourceSequence;if(notice.Kind!=NoticeKind.Transport){work[id]=work.GetValueOrDefault(id)+1;dirty.Add(id);} }
+            if(sources.TryGetValue(id,out var knownInstance)){if(knownInstance!=instance)return;}else sources[id]=instance;var k=(id,notice.Kind==NoticeKind.Transport?"Transport":notice.Kind==NoticeKind.Unavailable?"Metadata":notice.Kind==NoticeKind.NamespaceChanged?"Publication:"+notice.Property:"Structural");if(notice.SourceSequence<=sourceSequences.GetValueOrDefault(k))return;sourceSequences[k]=notice.SourceSequence;if(notice.Kind!=NoticeKind.Transport){work[id]=work.GetValueOrDefault(id)+1;dirty.Add(id);} }
         this.TraceLatency("Source.Accepted."+notice.Kind,id,notice.Qpc==0?null:notice.Qpc);
-        if (notice.Kind == NoticeKind.Metadata) { QueueCatchup(id); return; }
+        if (notice.Kind == NoticeKind.Unavailable) { QueueCatchup(id); return; }
         if (notice.Kind == NoticeKind.Transport) {
             if (Observation(id) is {} observation) {
                 // Consumer lifecycle change without format/device/data change; no replan.
@@ -131,9 +131,9 @@ public sealed partial class NorreVioEngine : IDisposable {
         }
         if (Observation(id) is { } current) {
             // Scoped authority changes DResolve/applicability/Recovery for the endpoint.
-            if (notice.Kind == NoticeKind.Authority && notice.Property is "Formal" or "Diagnostic") { QueueCatchup(id); return; }
+            if (notice.Kind == NoticeKind.NamespaceChanged && notice.Property is "Formal" or "Diagnostic") { QueueCatchup(id); return; }
             RetireEnvironment(id,"Source "+notice.Kind);
-            var recipeChanged = notice.Kind == NoticeKind.Authority && notice.Property == "Intent";
+            var recipeChanged = notice.Kind == NoticeKind.NamespaceChanged && notice.Property == "Intent";
             var state = current.State;
             if (notice.State is not null || notice.Kind==NoticeKind.Removed) { var device = state.Contract.Device.DeepClone().AsObject(); device["state"] = notice.State ?? 4; state = state with { Contract = state.Contract with { Device = device } }; }
             // Previous no-longer-authoritative native coordinates/format/A0 remain only history; no cache eligibility.

@@ -223,7 +223,7 @@ public sealed partial class NorreVioEngine
     private void StopPlayback(PlaybackState s,EndReason reason,long now)
     {
         if(s.Sealed||s.Stopped)return;
-        s.Stopped=true;s.Reason=reason;s.Cancelled=reason is EndReason.UserStop or EndReason.ForceAfterGrace or EndReason.SessionClosing;
+        s.Stopped=true;s.Reason=reason;s.Cancelled=reason is EndReason.UserStop or EndReason.SessionClosing;
         foreach(var m in s.Members)if(!m.Terminal||!m.Safe)RetirePlayback(m,reason.ToString(),now);
     }
 

@@ -3,7 +3,7 @@ namespace V40;
 static class QuiescentRollback
 {
     internal static bool Integrate(Plan plan)=>plan.Kind==OperationKind.Integrate&&plan.Before.Owner==null&&(DefaultRolePreservation.MayRollbackIntegrate(plan)||(ForeignOwnership.UnownedAttachment(plan.Before)&&Evidence.Serialize(ForeignOwnership.IntegrationExternal(plan.Before))==Evidence.Serialize(plan.External)));
-    internal static bool Supported(Plan plan)=>plan.Kind is OperationKind.Remove or OperationKind.PriorProviderRevert||Integrate(plan)||plan.PriorRemoval!=null;
+    internal static bool Supported(Plan plan)=>plan.Kind is OperationKind.Remove||Integrate(plan)||plan.PriorRemoval!=null;
     internal static void RequireMutation(Plan plan,int state){Evidence.Require(Supported(plan)&&state==2,"Quiescent mutation requires exact reviewed Disabled endpoint");Evidence.Require(plan.Mutation.Resources.All(r=>r.Action=="Create"),"Changed-resource retirement/handoff has no qualified old-file rollback identity");}
     internal static void ValidateRestored(Plan plan,CurrentState current,string? journal=null,bool enhancementFallback=false)
     {

@@ -16,9 +16,9 @@ sealed class TruthBook {
         return fact.Status=="On"?Effective.On:fact.Status=="Off"?Effective.Off:Effective.Pending;}
     void RetireLegacyRuntime(string id,string evidence){var fact=Get(id,FactKind.Runtime);if(fact?.Status is "On"or "Off")Publish(Begin(id,FactKind.Runtime),"Stale",evidence,fact.Generation,fact.Applicability,fact.RuntimeTicket);}
     internal void SourceNotice(Notice notice){
-        if(notice.Kind==NoticeKind.Metadata)return;
+        if(notice.Kind==NoticeKind.Unavailable)return;
         var evidence=Evidence.Digest(notice);RetireLegacyRuntime(notice.Endpoint,evidence);
-        if(notice.Kind is NoticeKind.Property or >= NoticeKind.Existence and <= NoticeKind.PropertyChange)Pending(notice.Endpoint,FactKind.Structural,evidence);}
+        if(notice.Kind is NoticeKind.Property or <= NoticeKind.Property)Pending(notice.Endpoint,FactKind.Structural,evidence);}
     internal void Direct(ActionEffectReceipt effect,long boundary){
         var evidence=Evidence.Digest(effect);var generation=effect.Successor?.Generation;
         Publish(Begin(effect.Endpoint,FactKind.Structural),effect.Successor==null?"NotIntegrated":"Integrated",evidence,generation);Publish(Begin(effect.Endpoint,FactKind.Ownership),effect.Successor==null?"None":"Owned",evidence,generation);

@@ -39,11 +39,11 @@ internal sealed class SourceAccounting(Applicability applicability, string defau
  internal Notice Ingress(string id, NoticeKind kind, int? state = null, string? property = null) {
   Notice notice;
   lock (gate) {
-   if (kind is NoticeKind.Property or NoticeKind.Topology or NoticeKind.Vanished or NoticeKind.Capability or NoticeKind.Lifecycle)
+   if (kind is NoticeKind.Property)
     applicability.Retire(id, "Source " + kind + " " + state + " " + property);
    if (kind == NoticeKind.SourceRecovered) applicability.Retire(id, "Source continuity recovered; fresh truth required");
    notice = NewNotice(id, kind, state, property);
-   if (kind != NoticeKind.Metadata) endpointSequences[id] = notice.SourceSequence;
+   if (kind != NoticeKind.Unavailable) endpointSequences[id] = notice.SourceSequence;
    notices.Add(notice);
   }
   Observed?.Invoke(notice);
@@ -51,7 +51,7 @@ internal sealed class SourceAccounting(Applicability applicability, string defau
  }
  internal Notice[] Since(long n) { lock (gate) return notices.Where(x=>x.SourceSequence>n).ToArray(); }
  internal long Sequence { get { lock (gate) return sequence; } }
- internal static string Classify(Notice n,string target,string phase)=>n.Endpoint!=target?"UNRELATED_ENDPOINT":n.Kind!=NoticeKind.Lifecycle?"INDEPENDENT_NOTICE":n.State==2&&(phase=="DisableRequested"||phase=="DisabledObserved")?"EXPECTED_DISABLED_OBSERVATION":n.State==1&&(phase=="EnableRequested"||phase=="ActiveObserved")?"EXPECTED_ACTIVE_OBSERVATION":"UNEXPLAINED_LIFECYCLE";
+ internal static string Classify(Notice n,string target,string phase)=>n.Endpoint!=target?"UNRELATED_ENDPOINT":n.Kind!=NoticeKind.State?"INDEPENDENT_NOTICE":n.State==2&&(phase=="DisableRequested"||phase=="DisabledObserved")?"EXPECTED_DISABLED_OBSERVATION":n.State==1&&(phase=="EnableRequested"||phase=="ActiveObserved")?"EXPECTED_ACTIVE_OBSERVATION":"UNEXPLAINED_LIFECYCLE";
 }
 internal static class LocalPublicationLock {
  internal static FileStream Open(string path) {

@@ -95,7 +95,7 @@ sealed class ActivationExecutor
                     try { stillActive = platform.State(p.Endpoint) == 1; }
                     catch (Exception error) when (error is IOException or COMException or InvalidOperationException) { stillActive = false; }
                     if (!stillActive || CaptureOpenCheck.Timeout(open.HResult) || platform.Source.Since(startNotice).Any(n => n.Endpoint == p.Endpoint &&
-                            (n.Kind is NoticeKind.Removed or NoticeKind.DefaultChanged)))
+                            (n.Kind is NoticeKind.Removed or NoticeKind.SourceFailure)))
                     {
                         Phase("OpenFailureNotAttributable",
                             stillActive ? "Timeout or endpoint/source change during the check" : "Endpoint no longer Active");
@@ -110,7 +110,7 @@ sealed class ActivationExecutor
                 CaptureOpenCheck.Require(open);
             }
             Evidence.Require(!platform.Source.Since(startNotice).Any(n => n.Endpoint == p.Endpoint &&
-                n.Kind is NoticeKind.Removed or NoticeKind.DefaultChanged), "Endpoint disappeared/source coverage failed during activation");
+                n.Kind is NoticeKind.Removed or NoticeKind.SourceFailure), "Endpoint disappeared/source coverage failed during activation");
             platform.RetireResources(p, s => Phase(s), null);
             Phase("ResourcesRetired");
             last = platform.Read(p.Endpoint); Observe(last, "Final");

@@ -202,7 +202,7 @@ public void Apply(Plan p,Action<string>phase){Protected();ValidateClassMigration
  }
 public void Rollback(Plan plan,Action<string>phase){
  ValidateClassMigration(plan);Protected();ResearchActivation.RequireOperation(inputs,plan.Kind);
- var journal=resourceJournal??throw new IOException("Durable rollback journal required");Evidence.Require(!Source.Notices.Any(n=>n.Endpoint==plan.Endpoint&&n.Kind is NoticeKind.Removed or NoticeKind.NotPresent),"Endpoint/source coverage lost; automatic rollback requires reviewed Recovery");
+ var journal=resourceJournal??throw new IOException("Durable rollback journal required");Evidence.Require(!Source.Notices.Any(n=>n.Endpoint==plan.Endpoint&&n.Kind is NoticeKind.Removed),"Endpoint/source coverage lost; automatic rollback requires reviewed Recovery");
  bool priorFailedOpen=QuiescentRollback.AfterFailedOpen(Path.GetDirectoryName((priorRollbackJournal??journal).DirectoryPath)!);var disabled=ReadDisabled(plan);QuiescentRollback.ValidateUntouched(plan,disabled,2,(priorRollbackJournal??journal).DirectoryPath,priorFailedOpen);
  if(executedPrivate is{} evicted)ForeignPrivateEviction.Rollback(evicted,new WindowsForeignPrivateStore(true,null),(name,data)=>{journal.Record(name,data);phase(name);});
  using var root=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64);

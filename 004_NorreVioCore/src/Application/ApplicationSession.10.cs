@@ -169,7 +169,7 @@ public sealed partial class ApplicationSession
             var value = validation.Variants.FirstOrDefault(v =>
                 v.Location == target.Location && v.SlotId == target.SlotId &&
                 v.VariantId == variant.Id && v.Asset == variant.Asset);
-            if (value is null || value.Eligibility == VariantGameplayEligibility.Unvalidated)
+            if (value is null || value.Eligibility == VariantGameplayEligibility.Unknown)
                 return false;
             eligible |= value.Eligibility == VariantGameplayEligibility.Eligible;
         }

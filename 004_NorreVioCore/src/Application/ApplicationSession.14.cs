@@ -9,15 +9,14 @@ public sealed partial class ApplicationSession {
         GameplayOwner owner, PlaybackRequest request, IAudioOperation operation, TriggerDisposition disposition,
         PlaybackObservationSnapshot? facts, string? observationError) {
         var creation = facts?.Creation ?? PlaybackCreationDisposition.Unknown;
-        bool ignored = disposition == TriggerDisposition.IgnoredWhilePlaying ||
-            creation == PlaybackCreationDisposition.Ignored;
+        bool ignored = disposition == TriggerDisposition.IgnoredWhilePlaying;
         bool failed = disposition == TriggerDisposition.TemporarilyReserved ||
-            creation == PlaybackCreationDisposition.Refused;
+            creation == PlaybackCreationDisposition.FailedToCreate;
         PlaybackResult? operationResult = operation.Completion.IsCompletedSuccessfully
             ? operation.Completion.Result : null;
         if (creation == PlaybackCreationDisposition.Unknown && operationResult?.Stage is
-            PlaybackStage.NoPlayableVariants
-            or PlaybackStage.RouteRejected or PlaybackStage.EndpointUnavailable) failed = true;
+            PlaybackStage.AssetInvalid
+            or PlaybackStage.Rejected or PlaybackStage.EndpointUnavailable) failed = true;
         var disposition2 = ignored ? GameplayAttemptDisposition.Ignored
             : failed ? GameplayAttemptDisposition.Failed : GameplayAttemptDisposition.AcceptedForPreparation;
         var attempt = new GameplayAttempt(request.OperationId, owner.Target, owner.Context,
@@ -99,7 +98,7 @@ public sealed partial class ApplicationSession {
         var terminal = facts?.Terminal;
         bool retired = facts?.Retirement is not null || playback.Result is not null;
         bool actuallyEnded = terminal?.Certainty == PcmTransmissionEnd.Finished;
-        bool failed = facts?.Creation == PlaybackCreationDisposition.Refused ||
+        bool failed = facts?.Creation == PlaybackCreationDisposition.FailedToCreate ||
             facts?.Admission is { Disposition: not PcmAdmissionDisposition.Accepted, NativeOperationId: null };
         bool uncertain = terminal?.Certainty == PcmTransmissionEnd.Uncertain ||
             playback.ObservationError is not null || (!actuallyEnded && !failed &&
@@ -118,9 +117,9 @@ public sealed partial class ApplicationSession {
             diagnostic = $"Output {terminal.FunctionalOutcome}: {terminal.EndReason}";
         diagnostic ??= facts?.Retirement?.CleanupDiagnostic ?? playback.Result?.CleanupError;
         if (facts?.Retirement?.Outcome is PlaybackStage.Failed or PlaybackStage.Cancelled
-                or PlaybackStage.RouteRejected or PlaybackStage.EndpointUnavailable ||
+                or PlaybackStage.Rejected or PlaybackStage.EndpointUnavailable ||
             playback.Result?.Stage is PlaybackStage.Failed or PlaybackStage.Cancelled
-                or PlaybackStage.RouteRejected or PlaybackStage.EndpointUnavailable)
+                or PlaybackStage.Rejected or PlaybackStage.EndpointUnavailable)
             diagnostic ??= facts?.Retirement?.Detail ?? playback.Result?.Detail ?? "Playback failed.";
         return new(playback.Operation.Id, playback.Attempt.AttemptId, playback.Attempt.Target,
             playback.Attempt.ContextGeneration, playback.Attempt.CapturedEffectiveRevision, facts?.Sequence ?? 0,
@@ -227,7 +226,7 @@ public sealed partial class ApplicationSession {
             var snapshot = importCandidates[id];
             if (importPublicationApproved.Contains(id))
                 throw new InvalidOperationException("This exact import registration is already committing; wait for its durable result.");
-            if (snapshot.Phase is not (ImportCandidatePhase.Pending or ImportCandidatePhase.Invalid))
+            if (snapshot.Phase is not (ImportCandidatePhase.Pending or ImportCandidatePhase.Ready))
                 throw new InvalidOperationException("Only a pending complete candidate is available for repair.");
             var repaired = edit(snapshot.Profile);
             if (repaired.Id != snapshot.Profile.Id)

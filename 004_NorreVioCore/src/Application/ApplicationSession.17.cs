@@ -48,7 +48,7 @@ public sealed partial class ApplicationSession {
                 var input = new NormalizedInput(primary, (Modifiers)modifiers, false, false);
                 var target = SelectInput(candidates, input);
                 bool intent = target is not null && (interactionOnly || interactionState || interactionTransition) &&
-                    target is not GlobalInputTarget { Action: GlobalAction.PasteProfiles or GlobalAction.PasteAssets };
+                    target is not GlobalInputTarget { Action: GlobalAction.ToggleInteraction or GlobalAction.StopPlayback };
                 decisions[modifiers] = (intent ? null : target, intent);
             }
             var relevant = Modifiers.None;

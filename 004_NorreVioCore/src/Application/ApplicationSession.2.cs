@@ -157,7 +157,7 @@ public sealed partial class ApplicationSession
     {get{lock(gate)return[..operations.Where(o=>!o.Retirement.IsCompleted).Select(o=>o.CapturedPttBinding)
         .OfType<Binding>().SelectMany(b=>PlaybackCoordinator.BindingKeys(b))
         .Concat(playbackCoordinator.State.Where(p=>p.Demands>0||p.OwnedDown||p.PhysicalHeld
-            ||p.AutomatedRequired||p.Satisfaction==KeySatisfaction.Uncertain).Select(p=>p.ScanCode))
+            ||p.AutomatedRequired).Select(p=>p.ScanCode))
         .Distinct().Order()];}}
     private void PttFailed(ImmutableArray<Guid>affected,string error)
     {lock(gate){lifecycleError=error;if(!closing)Publish();}}
@@ -168,7 +168,7 @@ public sealed partial class ApplicationSession
         {
             var stage=op.Stage;
             if(!op.Completion.IsCompleted&&stage is PlaybackStage.Starting or PlaybackStage.Active
-                or PlaybackStage.WaitingForPttStop)
+                or PlaybackStage.Cancelling)
                 playbacks.Add(new(op.Id,stage));
         }
         var playback=playbacks.ToImmutable();

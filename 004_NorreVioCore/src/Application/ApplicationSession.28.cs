@@ -11,7 +11,7 @@ public sealed partial class ApplicationSession
 {
     private Task ScheduleImportLocked(Guid id, CancellationToken cancellation = default)
     {
-        if (importCandidates[id].Phase is ImportCandidatePhase.Deleting) return Task.CompletedTask;
+        if (importCandidates[id].Phase is ImportCandidatePhase.Abandoned) return Task.CompletedTask;
         var generation = importGenerations[id] = importGenerations.GetValueOrDefault(id) + 1;
         var prior = importWork.GetValueOrDefault(id) ?? Task.CompletedTask;
         Task current = Task.Run(async () =>

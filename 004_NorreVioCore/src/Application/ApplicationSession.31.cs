@@ -80,7 +80,7 @@ public sealed partial class ApplicationSession
         {
             var owned=ownedRecording;
             if(owned==null||owned.State.OperationId!=state.Request.Id||owned.Cancellation.IsCancellationRequested||owned.State.Stage==RecordingStage.Validating) return;
-            var next=state.Stage switch{RecordingCaptureStage.Recording=>RecordingStage.Capturing,RecordingCaptureStage.Starting=>RecordingStage.Starting,_=>RecordingStage.Finalizing};
+            var next=state.Stage switch{RecordingCaptureStage.Capturing=>RecordingStage.Capturing,RecordingCaptureStage.Starting=>RecordingStage.Starting,_=>RecordingStage.Finalizing};
             var changed=owned.State.Stage!=next;if(changed)owned.Trace(next.ToString());
             owned.State=owned.State with{Stage=next,ElapsedSeconds=state.SampleRate>0?(double)state.CapturedFrames/state.SampleRate:0,Detail=state.Detail,Signal=state.Signal};
             recordingState=owned.State;
@@ -236,7 +236,7 @@ public sealed partial class ApplicationSession
             if(store is not IRestorationProfileStore restorationStore)return null;
             var read=await restorationStore.ReadRestorationProfileAsync(id,cancellation).ConfigureAwait(false);
             var rejected=read.Status is not (RestorationProfileStatus.Loaded or RestorationProfileStatus.Profile6Current)||read.Complete==null||read.Complete.Content.Id!=id||!Settings3Validation.ValidHash(read.Sha256)||read.Complete.ValidationError()!=null||settingsStore is not ISettings3Store settings3||!Settings3Capabilities.SupportsProfile(settings3.SettingsSchemaRevision,read.Complete.FormatVersion);
-            if(!rejected)rejected=operatingState?.Mode is not (ProfileOperatingMode.Authoring or ProfileOperatingMode.Configuring)&&read.Complete!.Content.Pages.Length==0&&read.Complete.Content.IndependentSlots.Length==0;
+            if(!rejected)rejected=operatingState?.Mode is not (ProfileOperatingMode.Interaction or ProfileOperatingMode.InactiveEditing)&&read.Complete!.Content.Pages.Length==0&&read.Complete.Content.IndependentSlots.Length==0;
             if(rejected||operatingState==null&&overlayVisible&&read.Complete!.Content.Pages.Length==0)return null;
             profile=read.Complete!;
             intent=new(id,profile.FormatVersion,profile.Content.Revision,read.Sha256,overlayVisible&&profile.Content.Pages.Length>0,operatingState?.Mode??ProfileOperatingMode.Unknown);

@@ -23,7 +23,7 @@ public sealed partial class ApplicationSession
             storage = ApplicationStore8 ??
                 ApplicationStore7 ??
                 throw new InvalidOperationException("Complete Profile portability unavailable.");
-            if (entry.Kind is PortabilityRecoveryKind.Cover or PortabilityRecoveryKind.CoverOperation or PortabilityRecoveryKind.ProfileCover1 &&
+            if (entry.Kind is PortabilityRecoveryKind.ProfileCover1 &&
                 (HasPendingCoverSave(entry.ProfileId) || coverAdmissions.Contains(entry.ProfileId)))
             {
                 return Task.FromResult(new PortabilityRecoveryResult(

@@ -36,7 +36,7 @@ public sealed partial class ApplicationSession
         internal bool IsLoadable(NorreVio.Core.Contracts.CatalogEntry e)
         {
             var status = e.Status;
-            return status == LoadStatus.Loaded || status == LoadStatus.MigrationRequired || status == LoadStatus.RecoveryAvailable;
+            return status == LoadStatus.Loaded || status == LoadStatus.MigrationPending || status == LoadStatus.CommittedCleanupPendingOrRepair;
         }
 
         internal Guid AudioOperationId(NorreVio.Core.Contracts.IAudioOperation o) { return o.Id; }

@@ -125,7 +125,7 @@ public sealed partial class ApplicationSession
                 lock (session.gate)
                 {
                     if (session.closing) return write;
-                    if (candidate.Phase is not (ImportCandidatePhase.Candidate or ImportCandidatePhase.Pending))
+                    if (candidate.Phase is not (ImportCandidatePhase.Ready or ImportCandidatePhase.Pending))
                         return write;
                     session.importCandidates.Add(candidate.Id, candidate);
                     session.importDurableRevisions.Add(candidate.Id, candidate.Revision);

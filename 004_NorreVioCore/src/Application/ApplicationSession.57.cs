@@ -149,10 +149,9 @@ public sealed partial class ApplicationSession
                 }
                 var access8 = migrated8.Safe7 is not null ? ProfileWorkspaceAccess.ReadOnly7 :
                     safeSummary8 is not null ? ProfileWorkspaceAccess.ReadOnly6 :
-                    migrated8.Status == Profile8MigrationStatus.UnsupportedVersion
+                    migrated8.Status == Profile8MigrationStatus.BlockedNewerVersion
                         ? ProfileWorkspaceAccess.Unsupported :
                     migrated8.Status is Profile8MigrationStatus.StorageError
-                        or Profile8MigrationStatus.TemporarilyUnavailable
                         ? ProfileWorkspaceAccess.Retryable : ProfileWorkspaceAccess.RecoveryRequired;
                 lock (gate)
                     workspaceAccess[id] = access8;
@@ -178,9 +177,9 @@ public sealed partial class ApplicationSession
                 }
             }
             var access = migrated.Safe6 is not null ? ProfileWorkspaceAccess.ReadOnly6 :
-                migrated.Status == Profile7MigrationStatus.UnsupportedVersion
+                migrated.Status == Profile7MigrationStatus.Unsupported
                     ? ProfileWorkspaceAccess.Unsupported :
-                migrated.Status is Profile7MigrationStatus.StorageError or Profile7MigrationStatus.TemporarilyUnavailable
+                migrated.Status is Profile7MigrationStatus.Unavailable
                     ? ProfileWorkspaceAccess.Retryable : ProfileWorkspaceAccess.RecoveryRequired;
             lock (gate)
                 workspaceAccess[id] = access;

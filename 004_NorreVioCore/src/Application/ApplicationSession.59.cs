@@ -47,8 +47,8 @@ public sealed partial class ApplicationSession {
     }
     if (!evaluation.ProfileEligible) return (evaluation, null, null);
     if (initial.SettingsSchemaRevision is 4 or 5 or 6 or 7
-        && initial.RestoreIntent!.OperatingMode is ProfileOperatingMode.Compatibility6
-          or ProfileOperatingMode.Manual6) {
+        && initial.RestoreIntent!.OperatingMode is ProfileOperatingMode.Interaction
+          or ProfileOperatingMode.InactiveEditing) {
       return await RestoreStartupInteractionAsync(initial, context, evaluation,
           () => Attached(inputIntent), cancellation).ConfigureAwait(false);
     }
@@ -97,8 +97,7 @@ public sealed partial class ApplicationSession {
         var ready = full.Profile8 is not null && effectiveProfiles.TryGetValue(full.Content.Id, out successor)
           && CompleteProfile(successor) is { } active && SameCompleteProfile(active, full, true)
           && !unavailableEffectiveProfiles.Contains(full.Content.Id) && ConfigurationValidation.Error(successor, settings) is null;
-        return Task.FromResult(ready && (initial.RestoreIntent?.OperatingMode is ProfileOperatingMode.Play or ProfileOperatingMode.Work
-          || SuccessorEligibilityError(successor!) is null));
+        return Task.FromResult(ready && SuccessorEligibilityError(successor!) is null);
       }
     }
     Task<bool> LoadReadinessAsync(Profile6Document full) {

@@ -18,7 +18,7 @@ public sealed partial class ApplicationSession
             TriggerResult Dispatch() {
             if (early!=null && target is not (PositionInputTarget or HideOverlayInputTarget)) return new(TriggerDisposition.Unbound);
             if (target is null) return new(TriggerDisposition.Unbound);
-            if ((interactionOnly || interactionState || interactionTransition) && target is not GlobalInputTarget { Action: GlobalAction.PlayPause or GlobalAction.CycleTimingMode })
+            if ((interactionOnly || interactionState || interactionTransition) && target is not GlobalInputTarget { Action: GlobalAction.ToggleInteraction or GlobalAction.StopPlayback })
                 return new(TriggerDisposition.InteractionDisabled);
             if (radial is { } open && input.ScanCode==open.Start.Input.ScanCode && target is not (GlobalInputTarget or NavigationInputTarget or HideOverlayInputTarget))
                 return new(TriggerDisposition.Unbound);
@@ -145,13 +145,13 @@ public sealed partial class ApplicationSession
         }
         facts=ReadGameplayFacts(owned,out observationError);
         PlaybackTrace?.Record(captured.OperationId,"application.audio-created",("stage",owned.Stage),("creation",facts?.Creation),("observationError",observationError));
-        if(owned.Stage==PlaybackStage.IgnoredWhilePlaying)
+        if(owned.Stage==PlaybackStage.Blocked)
         {
             ReleaseAssets(holds);
             attempt=RegisterGameplayAttempt(owner,captured,owned,TriggerDisposition.IgnoredWhilePlaying,facts,observationError);
             Publish();return new(TriggerDisposition.IgnoredWhilePlaying){Attempt=attempt};
         }
-        if(owned.Stage==PlaybackStage.TemporarilyReserved)
+        if(owned.Stage==PlaybackStage.Rejected)
         {
             ReleaseAssets(holds);
             attempt=RegisterGameplayAttempt(owner,captured,owned,TriggerDisposition.TemporarilyReserved,facts,observationError);

@@ -52,7 +52,7 @@ public sealed partial class ApplicationSession
                     Guid[] candidates;
                     lock (gate) candidates = [.. importCandidates.Values
                         .Where(c => c.Phase is ImportCandidatePhase.Ready
-                            or ImportCandidatePhase.DraftReady).Select(c => c.Id)];
+                            or ImportCandidatePhase.Pending).Select(c => c.Id)];
                     foreach (var id in candidates)
                     {
                         budget.Token.ThrowIfCancellationRequested();

@@ -38,7 +38,7 @@ public static class RestorationEvaluator
                     RestorationEligibility.MigrationUnresolved,
                 RestorationProfileStatus.Unrecoverable =>
                     RestorationEligibility.InvalidProfile,
-                RestorationProfileStatus.ExternalChange =>
+                RestorationProfileStatus.VanishedBeforeCommit =>
                     RestorationEligibility.ExternalChange,
                 _ => RestorationEligibility.Unavailable
             }, first);
@@ -119,8 +119,8 @@ public static class RestorationEvaluator
             return new RestorationEvaluation(RestorationEligibility.StaleRevision, first);
         if (first.Sha256 != intent.ProfileSha256)
             return new RestorationEvaluation(RestorationEligibility.HashMismatch, first);
-        if (intent.OperatingMode is not (ProfileOperatingMode.HotkeyInput or
-            ProfileOperatingMode.VoiceCommand) && profile.Content.Pages.Length == 0 &&
+        if (intent.OperatingMode is not (ProfileOperatingMode.Interaction or
+            ProfileOperatingMode.InactiveEditing) && profile.Content.Pages.Length == 0 &&
             profile.Content.IndependentSlots.Length == 0)
             return new RestorationEvaluation(RestorationEligibility.EmptyProfile, first);
         bool eligible = await effectiveEligibility(profile).ConfigureAwait(false);
@@ -170,7 +170,7 @@ public static class RestorationEvaluator
                 RestorationEligibility.MigrationUnresolved,
             RestorationProfileStatus.Invalid or RestorationProfileStatus.Corrupt =>
                 RestorationEligibility.InvalidProfile,
-            RestorationProfileStatus.ExternalChange =>
+            RestorationProfileStatus.VanishedBeforeCommit =>
                 RestorationEligibility.ExternalChange,
             _ => RestorationEligibility.Unavailable
         };

@@ -3,6 +3,4 @@ namespace NorreVio.Core.Contracts;
 public enum KeySatisfaction
 {
     Simulated,
-    Uncertain,
-    Retiring
 }

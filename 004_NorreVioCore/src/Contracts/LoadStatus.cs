@@ -4,10 +4,8 @@ public enum LoadStatus
 {
     NotLoaded,
     Loaded,
-    Succeeded,
     Current,
     Readable,
-    Supported,
     Missing,
     AbsentOrIncomplete,
     AbsentSafeDefaults,
@@ -18,7 +16,6 @@ public enum LoadStatus
     Closed,
     Cancelled,
     Conflict,
-    SelectionConflict,
     Failed,
     StorageFailure,
     PersistenceFailed,
@@ -32,8 +29,6 @@ public enum LoadStatus
     Unsupported,
     UnsupportedVersion,
     ProfileIdentityMismatch,
-    MigrationRequired,
     MigrationPending,
-    RecoveryAvailable,
     CommittedCleanupPendingOrRepair
 }

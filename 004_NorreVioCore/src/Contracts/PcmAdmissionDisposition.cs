@@ -5,8 +5,6 @@ public enum PcmAdmissionDisposition
     Accepted,
     Queued,
     Busy,
-    RefusedCapacity,
-    RefusedStaleness,
     SkippedNoIntent,
     SkippedCapability,
     AllUnavailable,

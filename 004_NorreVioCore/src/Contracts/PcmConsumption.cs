@@ -2,10 +2,7 @@ namespace NorreVio.Core.Contracts;
 
 public enum PcmConsumption
 {
-    Indeterminate,
-    NotStarted,
     NotAccepted,
     Consumed,
     ExactConsume,
-    Ambiguous
 }

@@ -7,7 +7,6 @@ public enum PcmEndReason
     OwnedCancellation,
     Preempted,
     ControlLoss,
-    ListenerAbsent,
     AllUnavailable,
     DispatchFailure,
     Backend,

@@ -3,7 +3,6 @@ namespace NorreVio.Core.Contracts;
 public enum PcmFunctionalOutcome
 {
     Success,
-    Completed,
     AudibleCompleted,
     Skipped,
     Cancelled,

@@ -2,7 +2,6 @@ namespace NorreVio.Core.Contracts;
 
 public enum PcmNativeRetirement
 {
-    NotAttempted,
     Complete,
     ObservedWithSafe
 }

@@ -5,8 +5,5 @@ public enum PcmPublicationState
     Unknown,
     Pending,
     Established,
-    Fired,
-    Absent,
     CancelledBeforeCommit,
-    Failed
 }

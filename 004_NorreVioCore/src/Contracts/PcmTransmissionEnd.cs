@@ -2,9 +2,6 @@ namespace NorreVio.Core.Contracts;
 
 public enum PcmTransmissionEnd
 {
-    NotTransmitted,
     Uncertain,
-    Certain,
-    Finished,
-    RetirementPending,
+    Finished
 }

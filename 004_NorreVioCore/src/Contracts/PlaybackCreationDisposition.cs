@@ -4,8 +4,6 @@ public enum PlaybackCreationDisposition
 {
     Unknown,
     Pending,
-    Ignored,
-    Refused,
     CancelledBeforeCreation,
     FailedToCreate
 }

@@ -4,10 +4,8 @@ public enum Profile8ExportStatus
 {
     Committed,
     Exported,
-    Written,
     NotCommitted,
     Uncertain,
-    Unknown,
     Unsupported,
     Cancelled,
     CoverOmissionRequired

@@ -12,8 +12,6 @@ public enum ProfileCopyIssue
     WriteFailed,
     Cancelled,
     CaptureCancelled,
-    StateNotCurrent,
-    RevisionMismatch,
     SourceChanged,
     SourceInvalid,
     SourceOwnershipChanged,
@@ -48,7 +46,5 @@ public enum ProfileCopyIssue
     CandidateAssetMissing,
     CandidateAssetUnreadable,
     CandidateAssetIntegrityMismatch,
-    CoverBlocksCopy,
-    CoverReplacementRequired,
-    ExportDestinationChanged
+    CoverBlocksCopy
 }

@@ -3,7 +3,6 @@ namespace NorreVio.Core.Contracts;
 public enum RecordingCaptureStage
 {
     Starting,
-    Recording,
     Capturing,
     Stopping,
     Captured,

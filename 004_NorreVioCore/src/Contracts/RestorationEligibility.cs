@@ -3,9 +3,6 @@ namespace NorreVio.Core.Contracts;
 public enum RestorationEligibility
 {
     NoIntent,
-    Eligible,
-    EligibleVersioned,
-    EligibleVersioned7,
     ExactProfile6,
     ExactProfile7,
     ExactProfile8,
@@ -14,7 +11,6 @@ public enum RestorationEligibility
     EmptyProfile,
     Unavailable,
     HostUnavailable,
-    OverlayHostPending,
     SettingsPendingOrUncertain,
     UnknownOperatingMode,
     MissingRegisteredProfile,

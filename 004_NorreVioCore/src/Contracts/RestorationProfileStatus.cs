@@ -2,18 +2,14 @@ namespace NorreVio.Core.Contracts;
 
 public enum RestorationProfileStatus
 {
-    Current,
-    CurrentApplication,
     Profile6Current,
     Loaded,
     Missing,
     MissingProfile,
-    MissingRegistration,
     Unavailable,
     VanishedBeforeCommit,
     Cancelled,
     Invalid,
-    InvalidProfile,
     Corrupt,
     Unsupported,
     Unrecoverable,
@@ -21,10 +17,7 @@ public enum RestorationProfileStatus
     Ambiguous,
     Inconclusive,
     Conflict,
-    ExternalChange,
-    RequiresMigration,
     NeedsMigration,
     LegacyRequiresMigration,
     MigrationPending,
-    MigrationUnresolved
 }

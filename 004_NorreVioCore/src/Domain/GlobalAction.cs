@@ -6,8 +6,4 @@ public enum GlobalAction
     StopPlayback,
     ToggleInteraction,
     ToggleActiveProfile,
-    PlayPause,
-    CycleTimingMode,
-    PasteProfiles,
-    PasteAssets
 }

@@ -5,9 +5,4 @@ public enum PlaybackPolicy
     IgnoreWhilePlaying,
     Replace,
     Concurrent,
-    Flood,
-    RestartIfDifferentOtherwiseIgnore,
-    InterruptGroup,
-    InterruptBoth,
-    FollowOutput
 }

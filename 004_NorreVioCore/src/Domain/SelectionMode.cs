@@ -4,5 +4,4 @@ public enum SelectionMode
 {
     Sequential,
     Random,
-    Repeat
 }

@@ -518,7 +518,7 @@ internal sealed class CommunityPreviewPanel : Border, IAsyncDisposable
         var part = rowParts[index];
         switch (stage)
         {
-            case PreviewStage.Sounding:
+            case PreviewStage.Playing:
                 RecordPlayed();
                 for (int i = 0; i < rowParts.Count; i++)
                     rowParts[i].Border.SetResourceReference(Border.BorderBrushProperty, i == index ? "Studio.Accent" : "Studio.Border");
@@ -533,7 +533,7 @@ internal sealed class CommunityPreviewPanel : Border, IAsyncDisposable
                     Present(shownPage, null);
                 break;
 
-            case PreviewStage.Rejected:
+            case PreviewStage.Completed:
                 part.Bar.Visibility = Visibility.Collapsed;
                 part.Mark.Content = ReportingIcons.Create("check", 16);
                 part.Mark.FlowDirection = FlowDirection.LeftToRight;
@@ -547,7 +547,7 @@ internal sealed class CommunityPreviewPanel : Border, IAsyncDisposable
                 AutomationProperties.SetHelpText(part.Border, Loc.Text("Community.Preview.SoundFailed"));
                 break;
 
-            case PreviewStage.Interrupted:
+            case PreviewStage.Cancelling:
             case PreviewStage.Cancelled:
                 // The member keeps its ordinal or decision mark; only the
                 // progress and the highlight go.

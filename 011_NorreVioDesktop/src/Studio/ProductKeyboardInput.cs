@@ -439,7 +439,7 @@ public sealed partial class ProductKeyboardInput : IAsyncDisposable
     internal static string? PttRestartBlocker(ApplicationSession session) =>
         session.RequiredPttObservationKeys.IsEmpty && session.CurrentPttRetirement is null &&
         !session.Ptt.Any(static p => p.Demands > 0 || p.OwnedDown ||
-            p.AutomatedRequired || p.Satisfaction == KeySatisfaction.Retiring || p.Error is not null)
+            p.AutomatedRequired || p.Error is not null)
             ? null
             : "Push-to-talk is in use or its release is not yet confirmed. Try again when no sound is playing and the push-to-talk key is released.";
 

@@ -40,7 +40,7 @@ internal static class StudioStartupLanguage
             if (root is not null)
             {
                 var document = await new JsonApplicationSettingsStore(root).LoadAsync();
-                if (document.Status == LoadStatus.Succeeded)
+                if (document.Status == LoadStatus.Loaded)
                 {
                     preference = document.Document?.LanguagePreference;
                 }
@@ -67,7 +67,7 @@ internal static class StudioStartupLanguage
         try
         {
             var document = await new JsonApplicationSettingsStore(settingsRoot).LoadAsync();
-            return document.Status == LoadStatus.Succeeded ? document.Document?.LanguagePreference : null;
+            return document.Status == LoadStatus.Loaded ? document.Document?.LanguagePreference : null;
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {

@@ -122,7 +122,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
 
     private void Preview()
     {
-        if (model.Preview is { Stage: PreviewStage.Pending or PreviewStage.Playing or PreviewStage.Stopping, Request: var request }
+        if (model.Preview is { Stage: PreviewStage.Preparing or PreviewStage.Playing or PreviewStage.Cancelling, Request: var request }
             && (request.ProfileId == displayed?.Id && request.Variant.Id == variantId || SelectedVariant is null || !PreviewStartAllowed()))
         { LastAction = model.StopPreviewAsync(); return; }
         if (!PreviewStartAllowed()) return;

@@ -26,7 +26,7 @@ public partial class ProfileWorkspaceView: IDisposable
         if(currentDetail != detailContext)
         {
             var previousProfile = detailContext?.Profile;
-            if(previousProfile is { } profile && currentDetail?.Profile != profile && model.Preview is { Stage: PreviewStage.Starting or PreviewStage.Playing } preview && preview.Request.ProfileId == profile)
+            if(previousProfile is { } profile && currentDetail?.Profile != profile && model.Preview is { Stage: PreviewStage.Preparing or PreviewStage.Playing } preview && preview.Request.ProfileId == profile)
                 LastAction = model.StopPreviewAsync();
             detailContext = currentDetail;
             requestedPreviewContext = null;

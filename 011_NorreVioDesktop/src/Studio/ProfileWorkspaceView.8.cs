@@ -50,7 +50,7 @@ public partial class ProfileWorkspaceView
         if (waveform is null)
             return;
         RefreshSourceRecheck();
-        if (CurrentDetailPreview() is { Stage: NorreVio.Core.Contracts.PreviewStage.Available, Preparation: { } prepared } preview)
+        if (CurrentDetailPreview() is { Stage: NorreVio.Core.Contracts.PreviewStage.Playing, Preparation: { } prepared } preview)
         {
             if (waveformPreview != preview.Request.Id)
             {
@@ -345,11 +345,11 @@ public partial class ProfileWorkspaceView
 
     private static string? HealthKey(NorreVio.Core.Contracts.EffectiveVariantValidation? row, NorreVio.Core.Contracts.AssetHealth? health, bool pending) => health?.Status == NorreVio.Core.Contracts.HealthStatus.Fail ? "Table.SourceProblem" : row?.Eligibility switch
     {
-        NorreVio.Core.Contracts.VariantGameplayEligibility.UsableAtReducedFidelity => "Table.Ready",
-        NorreVio.Core.Contracts.VariantGameplayEligibility.OutputTooLong => "Table.TooLong",
-        NorreVio.Core.Contracts.VariantGameplayEligibility.Unavailable => "Table.SourceProblem",
+        NorreVio.Core.Contracts.VariantGameplayEligibility.Eligible => "Table.Ready",
+        NorreVio.Core.Contracts.VariantGameplayEligibility.DurationExceeded => "Table.TooLong",
+        NorreVio.Core.Contracts.VariantGameplayEligibility.SourceUnavailable => "Table.SourceProblem",
         NorreVio.Core.Contracts.VariantGameplayEligibility.ProcessingFailed => "Table.ProcessingFailed",
-        NorreVio.Core.Contracts.VariantGameplayEligibility.Rendering => "Table.Checking",
+        NorreVio.Core.Contracts.VariantGameplayEligibility.Unknown => "Table.Checking",
         _ => pending ? "Table.Checking" : null,
     };
 }

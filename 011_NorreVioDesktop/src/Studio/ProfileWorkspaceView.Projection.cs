@@ -68,7 +68,7 @@ public partial class ProfileWorkspaceView
         Enable("RecordVariant", editable && SelectedSlot is not null && !recording && recordingAvailability is not { Available: false });
         Enable("DeleteVariant", editable && SelectedVariant is not null && !recording);
         Enable("ReplaceVariantAsset", editable && SelectedVariant is not null && !recording);
-        Enable("PreviewVariant", PreviewStartAllowed() || model.Preview is { Stage: PreviewStage.Pending or PreviewStage.Playing });
+        Enable("PreviewVariant", PreviewStartAllowed() || model.Preview is { Stage: PreviewStage.Preparing or PreviewStage.Playing });
         policyBox.IsEnabled = editable;
         modeBox.IsEnabled = editable && SelectedSlot is not null;
         gainModeBox.IsEnabled = editable && SelectedVariant is not null;

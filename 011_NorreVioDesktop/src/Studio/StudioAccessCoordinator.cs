@@ -28,7 +28,6 @@ internal enum CommunityAccessState
     Ready = 0,
     NotConfigured = 1,
     NotAuthorized = 2,
-    Unavailable = 3,
-    StoragePending = 4
+    Unavailable = 3
 }
 

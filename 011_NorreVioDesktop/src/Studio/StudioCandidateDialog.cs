@@ -170,7 +170,7 @@ public sealed partial class StudioCandidateDialog : Window
         refreshing = true;
         issues.ItemsSource = candidate.Diagnostics;
         issues.SelectedItem = candidate.Diagnostics.FirstOrDefault(d => d == old)
-            ?? candidate.Diagnostics.FirstOrDefault(d => d is { Code: ImportIssue.ProfileRootSlotMissing, Location: not null, SlotId: not null, VariantId: not null })
+            ?? candidate.Diagnostics.FirstOrDefault(d => d is { Code: ImportIssue.AssetMissing, Location: not null, SlotId: not null, VariantId: not null })
             ?? candidate.Diagnostics.FirstOrDefault();
         refreshing = false;
         RenderIssue();

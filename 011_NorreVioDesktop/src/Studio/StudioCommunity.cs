@@ -49,7 +49,7 @@ internal sealed class StudioCommunity : IDisposable
             var configuration = await Task.Run(() => ReportDeliveryConfiguration.Load(null), ct);
             if (configuration.Protocol is null)
             {
-                Access = configuration.StoragePending ? CommunityAccessState.StoragePending : CommunityAccessState.Unavailable;
+                Access = configuration.StoragePending ? CommunityAccessState.Unavailable : CommunityAccessState.NotConfigured;
                 return null;
             }
             api ??= new ReportingApi(configuration.Protocol);

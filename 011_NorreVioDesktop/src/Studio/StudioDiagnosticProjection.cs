@@ -19,10 +19,10 @@ public static class StudioDiagnosticProjection
             ImportIssue.InvalidConfiguration when issue.Detail.StartsWith("behavior.onDemandTimeoutMilliseconds:", StringComparison.Ordinal)
                 => ImportRepairText.T("Explanation.Timeout"),
             ImportIssue.InvalidConfiguration => issue.Detail.StartsWith("$: ", StringComparison.Ordinal) ? issue.Detail[3..] : issue.Detail,
-            ImportIssue.ConflictingShortcut when issue.Assignment is not null && issue.ConflictingAssignment is not null
+            ImportIssue.BindingConflict or ImportIssue.ConflictingAssignments when issue.Assignment is not null && issue.ConflictingAssignment is not null
                 => ImportRepairText.T("Explanation.Conflict", issue.Assignment, issue.ConflictingAssignment),
-            ImportIssue.UnsupportedShortcut => ImportRepairText.T("Explanation.Binding", (object?)issue.Assignment ?? ImportRepairText.T("Explanation.Shortcut")),
-            ImportIssue.AudioTooLong when issue.Detail.Contains("gameplay permits at most", StringComparison.OrdinalIgnoreCase)
+            ImportIssue.InvalidBinding => ImportRepairText.T("Explanation.Binding", (object?)issue.Assignment ?? ImportRepairText.T("Explanation.Shortcut")),
+            ImportIssue.EffectiveAudioInvalid when issue.Detail.Contains("gameplay permits at most", StringComparison.OrdinalIgnoreCase)
                 || issue.Detail.Contains("10 seconds", StringComparison.OrdinalIgnoreCase) => ImportRepairText.T("Explanation.Duration"),
             _ => ImportSummaryDisplay(issue.Code),
         };
@@ -31,17 +31,17 @@ public static class StudioDiagnosticProjection
     {
         ImportIssue.AssetMissing => "Explanation.AssetMissing",
         ImportIssue.AssetInvalid => "Explanation.AssetInvalid",
-        ImportIssue.AudioTooLong => "Explanation.Audio",
+        ImportIssue.EffectiveAudioInvalid => "Explanation.Audio",
         ImportIssue.InvalidConfiguration => "Explanation.Configuration",
-        ImportIssue.UnsupportedShortcut or ImportIssue.ConflictingShortcut => "Explanation.ShortcutRepair",
-        ImportIssue.Interrupted => "Explanation.Interrupted",
-        ImportIssue.OperationSafe => "Explanation.Changed",
+        ImportIssue.InvalidBinding or ImportIssue.BindingConflict or ImportIssue.ConflictingAssignments => "Explanation.ShortcutRepair",
+        ImportIssue.DurabilityUnknown => "Explanation.Interrupted",
+        ImportIssue.Changed or ImportIssue.CandidateChanged => "Explanation.Changed",
         ImportIssue.OperationCanceled => "Explanation.Cancelled",
-        ImportIssue.OperationFilesRetained => "Explanation.Retained",
-        ImportIssue.CoverOmitted => "Explanation.CoverOmitted",
-        ImportIssue.DestinationUnavailable => "Explanation.Storage",
-        ImportIssue.UnsupportedScope or ImportIssue.UnsupportedPrivacyCategory or ImportIssue.UnsupportedFeature => "Explanation.Unsupported",
-        ImportIssue.ContentLimitExceeded => "Explanation.Limit",
+        ImportIssue.AttemptResidue => "Explanation.Retained",
+        ImportIssue.UnsupportedCover => "Explanation.CoverOmitted",
+        ImportIssue.StorageFailure or ImportIssue.ProfileStorageUnavailable or ImportIssue.UnavailableApplicationStore => "Explanation.Storage",
+        ImportIssue.UnsupportedFormat or ImportIssue.VersionUnsupported or ImportIssue.UnsupportedSchemaVersion or ImportIssue.UnsupportedManifestVersion or ImportIssue.UnsupportedCvoVersion or ImportIssue.ProfileFormatUnsupported => "Explanation.Unsupported",
+        ImportIssue.ResourceLimitExceeded or ImportIssue.Limit or ImportIssue.MetadataLimit or ImportIssue.PackageTooLarge => "Explanation.Limit",
         _ => "Explanation.Invalid",
     });
     /// <summary>Human problem text for a validation finding, never a replacement value.</summary>
@@ -49,9 +49,9 @@ public static class StudioDiagnosticProjection
     {
         ImportIssue.InvalidConfiguration when issue.Detail.StartsWith("behavior.onDemandTimeoutMilliseconds:", StringComparison.Ordinal) => "On Demand timeout must be greater than zero, with millisecond precision. Enter the time in seconds.",
         ImportIssue.InvalidConfiguration => issue.Detail.StartsWith("$: ", StringComparison.Ordinal) ? issue.Detail[3..] : issue.Detail,
-        ImportIssue.ConflictingShortcut when issue.Assignment is not null && issue.ConflictingAssignment is not null => $"{issue.Assignment} and {issue.ConflictingAssignment} use the same shortcut. Clear the affected Profile binding here, then choose a new shortcut in Studio.",
-        ImportIssue.UnsupportedShortcut => $"{issue.Assignment ?? "This shortcut"} is not supported. Clear it here, then choose a new shortcut in Studio.",
-        ImportIssue.AudioTooLong when issue.Detail.Contains("gameplay permits at most", StringComparison.OrdinalIgnoreCase)
+        ImportIssue.BindingConflict or ImportIssue.ConflictingAssignments when issue.Assignment is not null && issue.ConflictingAssignment is not null => $"{issue.Assignment} and {issue.ConflictingAssignment} use the same shortcut. Clear the affected Profile binding here, then choose a new shortcut in Studio.",
+        ImportIssue.InvalidBinding => $"{issue.Assignment ?? "This shortcut"} is not supported. Clear it here, then choose a new shortcut in Studio.",
+        ImportIssue.EffectiveAudioInvalid when issue.Detail.Contains("gameplay permits at most", StringComparison.OrdinalIgnoreCase)
             || issue.Detail.Contains("10 seconds", StringComparison.OrdinalIgnoreCase) => "This audio exceeds the 10-second Gameplay limit at the current Playback Speed. Increase Speed or replace the affected WAV; the original audio is preserved.",
         _ => ImportSummary(issue.Code),
     };
@@ -76,17 +76,17 @@ public static class StudioDiagnosticProjection
     {
         ImportIssue.AssetMissing => "Required audio is missing. Select the affected item and Replace WAV.",
         ImportIssue.AssetInvalid => "Required audio could not be validated. Select the affected item and Replace WAV.",
-        ImportIssue.AudioTooLong => "Audio cannot use the imported processing settings. Review Pitch and Speed or replace the affected audio.",
+        ImportIssue.EffectiveAudioInvalid => "Audio cannot use the imported processing settings. Review Pitch and Speed or replace the affected audio.",
         ImportIssue.InvalidConfiguration => "A Profile setting needs correction. Select the problem and apply a repair.",
-        ImportIssue.UnsupportedShortcut or ImportIssue.ConflictingShortcut => "A shortcut needs correction. Select the problem and clear or repair its binding.",
-        ImportIssue.Interrupted => "This operation was interrupted. NorreVio checks its result automatically.",
-        ImportIssue.OperationSafe => "The source changed. Choose the current file and try again.",
+        ImportIssue.InvalidBinding or ImportIssue.BindingConflict or ImportIssue.ConflictingAssignments => "A shortcut needs correction. Select the problem and clear or repair its binding.",
+        ImportIssue.DurabilityUnknown => "This operation was interrupted. NorreVio checks its result automatically.",
+        ImportIssue.Changed or ImportIssue.CandidateChanged => "The source changed. Choose the current file and try again.",
         ImportIssue.OperationCanceled => "The operation was cancelled.",
-        ImportIssue.OperationFilesRetained => "NorreVio has kept the operation files while finishing its checks.",
-        ImportIssue.CoverOmitted => "The exported copy does not include a cover.",
-        ImportIssue.DestinationUnavailable => "The operation could not be saved. Check the destination and retry.",
-        ImportIssue.UnsupportedScope or ImportIssue.UnsupportedPrivacyCategory or ImportIssue.UnsupportedFeature => "This content format is not supported by this version.",
-        ImportIssue.ContentLimitExceeded => "The import exceeds a supported content limit. Choose a smaller Profile export.",
+        ImportIssue.AttemptResidue => "NorreVio has kept the operation files while finishing its checks.",
+        ImportIssue.UnsupportedCover => "The exported copy does not include a cover.",
+        ImportIssue.StorageFailure or ImportIssue.ProfileStorageUnavailable or ImportIssue.UnavailableApplicationStore => "The operation could not be saved. Check the destination and retry.",
+        ImportIssue.UnsupportedFormat or ImportIssue.VersionUnsupported or ImportIssue.UnsupportedSchemaVersion or ImportIssue.UnsupportedManifestVersion or ImportIssue.UnsupportedCvoVersion or ImportIssue.ProfileFormatUnsupported => "This content format is not supported by this version.",
+        ImportIssue.ResourceLimitExceeded or ImportIssue.Limit or ImportIssue.MetadataLimit or ImportIssue.PackageTooLarge => "The import exceeds a supported content limit. Choose a smaller Profile export.",
         _ => "The import file could not be validated. Choose a valid NorreVio Profile export.",
     };
 

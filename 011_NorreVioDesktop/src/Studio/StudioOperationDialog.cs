@@ -373,7 +373,7 @@ public sealed class StudioOperationDialog : Window
 
         if (repairCover is not null)
         {
-            repairCover.Visibility = intent is not null && model.PortabilityOperation?.Duplicate?.Readiness.Diagnostics.Any(d => d.Code == ProfileCopyIssue.CoverReplacementRequired) == true ? Visibility.Visible : Visibility.Collapsed;
+            repairCover.Visibility = intent is not null && model.PortabilityOperation?.Duplicate?.Readiness.Diagnostics.Any(d => d.Code == ProfileCopyIssue.CoverBlocksCopy) == true ? Visibility.Visible : Visibility.Collapsed;
             repairCover.IsEnabled = current && !working;
         }
 
@@ -472,8 +472,8 @@ public sealed class StudioOperationDialog : Window
         }
     }
 
-    private static bool ProfileChanged(ProfileExportResult result) => !result.Readiness.Diagnostics.IsDefaultOrEmpty && result.Readiness.Diagnostics.Any(d => d.Code is ProfileCopyIssue.RevisionMismatch or ProfileCopyIssue.StateNotCurrent);
-    private static bool WriteFailure(ProfileExportResult result) => result.Readiness.Diagnostics.IsDefaultOrEmpty || result.Readiness.Diagnostics.All(d => d.Code == ProfileCopyIssue.ExportDestinationChanged);
+    private static bool ProfileChanged(ProfileExportResult result) => !result.Readiness.Diagnostics.IsDefaultOrEmpty && result.Readiness.Diagnostics.Any(d => d.Code is ProfileCopyIssue.SourceChanged);
+    private static bool WriteFailure(ProfileExportResult result) => result.Readiness.Diagnostics.IsDefaultOrEmpty;
 
     private IssueCopy Summary(StudioPortabilityOperation? operation, NorreVio.Core.Application.ProfileApplicationState? state)
     {

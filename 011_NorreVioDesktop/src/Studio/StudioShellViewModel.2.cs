@@ -24,7 +24,7 @@ namespace NorreVio.Desktop.Studio
             var origins = Origins?.Snapshot() ??
                 Array.Empty<KeyValuePair<Guid, CommunityOrigin>>();
             var candidates = session.ImportCandidates
-                .Where(c => c.Phase is not (ImportCandidatePhase.Completed or ImportCandidatePhase.Discarded))
+                .Where(c => c.Phase is not (ImportCandidatePhase.Registered or ImportCandidatePhase.Abandoned))
                 .Select(c => c.Profile.Id)
                 .ToHashSet();
             return origins.Any(p => p.Value.Kind == CommunityOriginKind.Published &&

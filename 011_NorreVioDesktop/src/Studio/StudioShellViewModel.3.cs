@@ -318,7 +318,7 @@ public sealed partial class StudioShellViewModel
             }
 
             var monitoring = Projection?.Application.LastMonitoring;
-            if (monitoring?.State?.Stage == MonitoringStage.Faulted
+            if (monitoring?.State?.Stage == MonitoringStage.Failed
                 && session.Settings.MonitoringEnabled
                 && monitoring.State.Output == session.Settings.LocalOutput
                 && Projection!.Application.Monitoring.IsEmpty)

@@ -100,12 +100,12 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     }
     private static string MonitoringStageLabel(MonitoringStage stage) => stage switch
     {
-        MonitoringStage.Accepted or MonitoringStage.Preparing => "Local listening is preparing.",
+        MonitoringStage.Pending or MonitoringStage.Starting => "Local listening is preparing.",
         MonitoringStage.Playing => "Local listening is playing.",
-        MonitoringStage.Stopping => "Local listening is stopping.",
+        MonitoringStage.Cancelling => "Local listening is stopping.",
         MonitoringStage.Completed => "Local listening completed.",
-        MonitoringStage.Stopped => "Local listening stopped.",
-        MonitoringStage.Skipped => "Local listening did not start. Check Listening output in Microphones.",
+        MonitoringStage.Cancelled => "Local listening stopped.",
+        MonitoringStage.Retired => "Local listening did not start. Check Listening output in Microphones.",
         _ => "Local listening failed. Check Listening output in Microphones.",
     };
     internal object MonitoringDisplay
@@ -123,12 +123,12 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     }
     private static object MonitoringStageDisplay(MonitoringStage stage) => MicrophoneText.T(stage switch
     {
-        MonitoringStage.Accepted or MonitoringStage.Preparing => "Monitoring.Preparing",
+        MonitoringStage.Pending or MonitoringStage.Starting => "Monitoring.Preparing",
         MonitoringStage.Playing => "Monitoring.Playing",
-        MonitoringStage.Stopping => "Monitoring.Stopping",
+        MonitoringStage.Cancelling => "Monitoring.Stopping",
         MonitoringStage.Completed => "Monitoring.Completed",
-        MonitoringStage.Stopped => "Monitoring.Stopped",
-        MonitoringStage.Skipped => "Monitoring.Skipped",
+        MonitoringStage.Cancelled => "Monitoring.Stopped",
+        MonitoringStage.Retired => "Monitoring.Skipped",
         _ => "Monitoring.Failed",
     });
     public string MonitoringTechnicalDetails => string.Join("\n", Projection?.Application.Monitoring.Select(m => m.ToString()) ?? Array.Empty<string>()) + "\nPrevious: " + Projection?.Application.LastMonitoring;

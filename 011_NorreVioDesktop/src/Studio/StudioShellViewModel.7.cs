@@ -54,8 +54,8 @@ if(!disposed)Notify();}}
     public StudioPortabilityOperation? PortabilityOperation{get;private set;}
     public System.Collections.Generic.IReadOnlyList<ImportCandidate> Candidates=>session.ImportCandidates;
     public System.Collections.Generic.IReadOnlyList<ImportCandidate> ContentRepairCandidates =>
-        session.ImportCandidates.Where(c=>c.Phase is ImportCandidatePhase.Rejected or ImportCandidatePhase.Diagnosed
-            &&c.Diagnostics.Any(d=>d.Severity==ImportSeverity.Error&&d.Code is ImportIssue.AudioTooLarge or ImportIssue.AudioFrameTooLarge or ImportIssue.AudioIncomplete or ImportIssue.AudioUnsupported or ImportIssue.AudioUnreadable or ImportIssue.AudioAmbiguous)).ToArray();
+        session.ImportCandidates.Where(c=>c.Phase is ImportCandidatePhase.Pending
+            &&c.Diagnostics.Any(d=>d.Severity==ImportSeverity.Error&&d.Code is ImportIssue.AssetInvalid or ImportIssue.AssetIncomplete or ImportIssue.AssetValidationFailed or ImportIssue.EffectiveAudioInvalid)).ToArray();
     public long PresentationGeneration=>navigationGeneration;
     public bool CoverProcessingAvailable=>covers is not null;
 
@@ -97,7 +97,7 @@ if(!disposed)Notify();}}
     void RefreshAutomaticPortability(){
         foreach(var operation in portabilityHistory.Concat(PortabilityOperation is null?[]:[PortabilityOperation]))if(!operation.Pending&&operation.Recovery?.Outcome!=CommitOutcome.Confirmed){
             var operationId=operation.Duplicate?.DestinationProfileId??operation.Export?.Profile8?.OperationId??operation.Export?.Profile7?.OperationId;
-            var kind=operation.Duplicate is null?PortabilityRecoveryKind.ProfileExport:PortabilityRecoveryKind.ProfileDuplicate;
+            var kind=operation.Duplicate is null?PortabilityRecoveryKind.Profile7Export:PortabilityRecoveryKind.ProfileDuplicate;
             var confirmation=operation.Export is { Write.Outcome: CommitOutcome.NotCommitted }||operation.Duplicate is { Outcome: CommitOutcome.NotCommitted };
             if(confirmation&&operationId is not null){
                 var observed=session.AutomaticPortabilityRecovery.Operations.FirstOrDefault(o=>o.Entry.Kind==kind&&o.Entry.OperationId==operationId);

@@ -131,7 +131,6 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
                                        && p.Value.ItemId == item && cards.ContainsKey(p.Key))
             .Select(p => new CommunityLocalCopy(p.Key, cards[p.Key].Name, p.Value)).ToArray();
         var candidates = session.ImportCandidates
-            .Where(c => c.Phase is not (ImportCandidatePhase.RuntimeInvalid or ImportCandidatePhase.Conflict))
             .Select(c => c.Profile.Id).ToHashSet();
         // An update is waiting when a downloaded origin of this item belongs to an import
         // candidate that has no card yet.
@@ -379,25 +378,24 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     public string TacticalConfigurationDescription
         => BehaviorPublication is not { } publication ? "" : (publication.WorkingConfiguration ?? publication.Configuration).Status switch
         {
-            TacticalMouseConfigurationStatus.Disabled => "",
-            TacticalMouseConfigurationStatus.UnsupportedStyle => "Tactical Mouse is enabled, but requires the Tactical style." + (publication.Working.Visibility == OverlayVisibility.OnDemand ? "" : " On Demand visibility is also required."),
-            TacticalMouseConfigurationStatus.UnsupportedVisibility => "Tactical Mouse requires On Demand visibility.",
-            TacticalMouseConfigurationStatus.MissingPageSize => "Add a Page to use Tactical Mouse.",
-            TacticalMouseConfigurationStatus.IncompleteKeys => "Choose a hold key and a Next Page key.",
-            TacticalMouseConfigurationStatus.DefaultMapping => "Choose a hold key and a Next Page key.",
-            TacticalMouseConfigurationStatus.Verified => "",
-            TacticalMouseConfigurationStatus.KeyConflict => "Tactical keys conflict with an existing assignment. Choose another key.",
+            TacticalMouseConfigurationStatus.PreferenceOff => "",
+            TacticalMouseConfigurationStatus.DormantStyle => "Tactical Mouse is enabled, but requires the Tactical style." + (publication.Working.Visibility == OverlayVisibility.OnDemand ? "" : " On Demand visibility is also required."),
+            TacticalMouseConfigurationStatus.DormantVisibility => "Tactical Mouse requires On Demand visibility.",
+            TacticalMouseConfigurationStatus.DormantNoPages => "Add a Page to use Tactical Mouse.",
+            TacticalMouseConfigurationStatus.DormantNoPageBinding => "Choose a hold key and a Next Page key.",
+            TacticalMouseConfigurationStatus.ConfigurationEligible => "",
+            TacticalMouseConfigurationStatus.BindingConflict => "Tactical keys conflict with an existing assignment. Choose another key.",
             _ => "Review this Profile's Tactical Mouse settings.",
         };
     internal static object TacticalDescriptionDisplay(NorreVio.Core.Application.ProfileBehaviorPublication? publication)
         => publication is null ? "" : (publication.WorkingConfiguration ?? publication.Configuration).Status switch
         {
-            TacticalMouseConfigurationStatus.Disabled or TacticalMouseConfigurationStatus.Verified => "",
-            TacticalMouseConfigurationStatus.UnsupportedStyle => WorkspaceText.T(publication.Working.Visibility == OverlayVisibility.OnDemand ? "Behavior.Tactical.Style" : "Behavior.Tactical.StyleAndVisibility"),
-            TacticalMouseConfigurationStatus.UnsupportedVisibility => WorkspaceText.T("Behavior.Tactical.Visibility"),
-            TacticalMouseConfigurationStatus.MissingPageSize => WorkspaceText.T("Behavior.Tactical.AddPage"),
-            TacticalMouseConfigurationStatus.IncompleteKeys or TacticalMouseConfigurationStatus.DefaultMapping => WorkspaceText.T("Behavior.Tactical.Keys"),
-            TacticalMouseConfigurationStatus.KeyConflict => WorkspaceText.T("Behavior.Tactical.Conflict"),
+            TacticalMouseConfigurationStatus.PreferenceOff or TacticalMouseConfigurationStatus.ConfigurationEligible => "",
+            TacticalMouseConfigurationStatus.DormantStyle => WorkspaceText.T(publication.Working.Visibility == OverlayVisibility.OnDemand ? "Behavior.Tactical.Style" : "Behavior.Tactical.StyleAndVisibility"),
+            TacticalMouseConfigurationStatus.DormantVisibility => WorkspaceText.T("Behavior.Tactical.Visibility"),
+            TacticalMouseConfigurationStatus.DormantNoPages => WorkspaceText.T("Behavior.Tactical.AddPage"),
+            TacticalMouseConfigurationStatus.DormantNoPageBinding => WorkspaceText.T("Behavior.Tactical.Keys"),
+            TacticalMouseConfigurationStatus.BindingConflict => WorkspaceText.T("Behavior.Tactical.Conflict"),
             _ => WorkspaceText.T("Behavior.Tactical.Review"),
         };
     internal object TacticalConfigurationDisplay => TacticalDescriptionDisplay(BehaviorPublication);

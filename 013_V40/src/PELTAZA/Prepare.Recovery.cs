@@ -21,7 +21,7 @@ internal static class CaptureOpenCheck
             "finished as an integration; it needs a separately reviewed restoration";
 
     internal static bool Applies(Plan plan) =>
-        plan.Kind is OperationKind.Repair or OperationKind.Integrate or OperationKind.RollbackIntegration;
+        plan.Kind is OperationKind.Integrate;
 
     internal static bool Transient(int hr) => (uint)hr is 0x80070490 or 0x88890004 or 0x88890010 or 0x88890026;
 

@@ -219,7 +219,7 @@ internal sealed class HostEndpointPlatform : IEndpointPlatform
     {
         Self.ValidateClassMigration(plan); Protected();
         var journal = resourceJournal ?? throw new IOException("Durable rollback journal required");
-        Evidence.Require(!Source.Notices.Any(n => n.Endpoint == plan.Endpoint && n.Kind is NoticeKind.Removed or NoticeKind.NotPresent),
+        Evidence.Require(!Source.Notices.Any(n => n.Endpoint == plan.Endpoint && n.Kind is NoticeKind.Removed),
             "Endpoint/source coverage lost; automatic rollback requires reviewed Recovery");
         var recordedJournal = priorRollbackJournal ?? journal;
         bool priorFailedOpen = QuiescentRollback.AfterFailedOpen(Path.GetDirectoryName(recordedJournal.DirectoryPath)!);

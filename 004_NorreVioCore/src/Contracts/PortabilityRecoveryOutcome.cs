@@ -1,7 +1,0 @@
-namespace NorreVio.Core.Contracts;
-
-public enum PortabilityRecoveryOutcome
-{
-    ConvergedClean,
-    Uncertain
-}
