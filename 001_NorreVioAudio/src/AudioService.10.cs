@@ -70,7 +70,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                             notTransmitted = terminal?.Transmission == PcmTransmissionEnd.NotTransmitted;
                             // An end the output cannot confirm is not transmitted when every consumer that read it
                             // confirmed its end and the others never read it.
-                            if (terminal is { Effect: not OutputEffect.Refused, Cleanup: { CompletionObserved: true, ManagedWorkJoined: true, CountOverflowed: false } }
+                            if (terminal is { Cleanup: { CompletionObserved: true, ManagedWorkJoined: true, CountOverflowed: false } }
                                 && (terminal.Transmission == PcmTransmissionEnd.Uncertain || terminal.Cleanup.NativeRetirement != PcmNativeRetirement.Complete)
                                 && owner.ConsumptionProbe is { } probe && admittedOperation is not null)
                             {
@@ -110,7 +110,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                         }
                         else if (first.Effect != OutputEffect.Published) ReleaseSelection();
                     }
-                    var unread = notTransmitted && first is not null && consumption != PcmConsumption.Indeterminate
+                    var unread = notTransmitted && first is not null
                         && failure is null && admittedCancelFailure is null;
                     if (terminal is not null && observation.Terminal is null)
                         Observe(observation with { Terminal = new TransmissionTerminalObserved(observation.NativeAttempt,
@@ -120,7 +120,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                     admittedResult = new AdmittedPcmResult(admission, authorization, first!, terminal!, consumption,
                         failure, admittedCancelFailure, activationResult) { PreviousAttempts = previousAttempts };
                     admittedCleanup = refused || unread || first is not null && terminal is not null
-                        && terminal.Effect != OutputEffect.Refused && terminal.Transmission != PcmTransmissionEnd.Uncertain
+                        && terminal.Transmission != PcmTransmissionEnd.Uncertain
                         && terminal.Cleanup is { CompletionObserved: true, ManagedWorkJoined: true, UnresolvedCount: 0, CountOverflowed: false }
                         && terminal.Cleanup.NativeRetirement == PcmNativeRetirement.Complete
                         ? null

@@ -202,7 +202,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
 					"Controlled local Preview output is not configured.");
 			if (!request.Preview && (request.Policy == PlaybackPolicy.IgnoreWhilePlaying && (operations.Any() || localOutputs.Values.Any())
 				|| request.Policy == PlaybackPolicy.RestartIfDifferentOtherwiseIgnore && operations.Any(o => o.Plays(request))))
-				return new Rejected(request.OperationId, PlaybackStage.IgnoredWhilePlaying, "Gameplay or its local Monitoring is Playing.");
+				return new Rejected(request.OperationId, PlaybackStage.Blocked, "Gameplay or its local Monitoring is Playing.");
 			var key = (request.ProfileId, request.Slot.Id);
 			var cycle = cycles.GetValueOrDefault(key);
 			if (cycle is null || !cycle.Matches(request.Slot) || !slots.ContainsKey(key)

@@ -30,13 +30,13 @@ public sealed partial class ApplicationSession
         internal bool IsUnsavedOrDeleted(NorreVio.Core.Contracts.Durability d)
         {
             var state = d.State;
-            return state == SaveState.None || state == SaveState.Deleted;
+            return state == SaveState.Clean || state == SaveState.Deleted;
         }
 
         internal bool IsLoadable(NorreVio.Core.Contracts.CatalogEntry e)
         {
             var status = e.Status;
-            return status == LoadStatus.Loaded || status == LoadStatus.MigrationRequired || status == LoadStatus.RecoveryAvailable;
+            return status == LoadStatus.Loaded || status == LoadStatus.MigrationPending || status == LoadStatus.CommittedCleanupPendingOrRepair;
         }
 
         internal Guid AudioOperationId(NorreVio.Core.Contracts.IAudioOperation o) { return o.Id; }
@@ -46,7 +46,7 @@ public sealed partial class ApplicationSession
         internal bool IsNotPersisted(NorreVio.Core.Contracts.Durability d)
         {
             var state = d.State;
-            return state == SaveState.None || state == SaveState.Deleted;
+            return state == SaveState.Clean || state == SaveState.Deleted;
         }
 
         internal bool IsWarning(NorreVio.Core.Contracts.ImportDiagnostic d) { return d.Severity == ImportSeverity.Warning; }

@@ -145,13 +145,13 @@ public sealed partial class ApplicationSession
         }
         facts=ReadGameplayFacts(owned,out observationError);
         PlaybackTrace?.Record(captured.OperationId,"application.audio-created",("stage",owned.Stage),("creation",facts?.Creation),("observationError",observationError));
-        if(owned.Stage==PlaybackStage.IgnoredWhilePlaying)
+        if(owned.Stage==PlaybackStage.Blocked)
         {
             ReleaseAssets(holds);
             attempt=RegisterGameplayAttempt(owner,captured,owned,TriggerDisposition.IgnoredWhilePlaying,facts,observationError);
             Publish();return new(TriggerDisposition.IgnoredWhilePlaying){Attempt=attempt};
         }
-        if(owned.Stage==PlaybackStage.TemporarilyReserved)
+        if(owned.Stage==PlaybackStage.Rejected)
         {
             ReleaseAssets(holds);
             attempt=RegisterGameplayAttempt(owner,captured,owned,TriggerDisposition.TemporarilyReserved,facts,observationError);

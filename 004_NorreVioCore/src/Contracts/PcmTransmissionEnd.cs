@@ -2,9 +2,7 @@ namespace NorreVio.Core.Contracts;
 
 public enum PcmTransmissionEnd
 {
-    NotTransmitted,
     Uncertain,
-    Certain,
-    Finished,
-    RetirementPending,
+    NotTransmitted,
+    Finished
 }

@@ -46,7 +46,7 @@ public sealed partial class StudioShellViewModel
                 rows.AddRange(StudioCurrentIssueProjection.Authoring(doc, authoring));
             }
 
-            if (SettingsDurability.State == SaveState.Conflict)
+            if (SettingsDurability.State == SaveState.Failed)
             {
                 Add(
                     $"Persistence/Settings/{SettingsDurability.ErrorRevision}",
@@ -318,7 +318,7 @@ public sealed partial class StudioShellViewModel
             }
 
             var monitoring = Projection?.Application.LastMonitoring;
-            if (monitoring?.State?.Stage == MonitoringStage.Faulted
+            if (monitoring?.State?.Stage == MonitoringStage.Failed
                 && session.Settings.MonitoringEnabled
                 && monitoring.State.Output == session.Settings.LocalOutput
                 && Projection!.Application.Monitoring.IsEmpty)
