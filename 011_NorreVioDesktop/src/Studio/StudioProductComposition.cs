@@ -198,7 +198,7 @@ public sealed class StudioProductComposition : IAsyncDisposable {
     public async Task<(RestorationEvaluation Runs, ApplicationCommandResult? ColdStart,
         ApplicationCommandResult? DefaultLaunch)> RestoreStartupAsync(CancellationToken cancellation = default) {
         var restored = await Session.RestoreProfile8StartupAsync(cancellation).ConfigureAwait(false);
-        if (restored.reactivation?.Disposition == ApplicationCommandDisposition.Succeeded) {
+        if (restored.reactivation?.Disposition == ApplicationCommandDisposition.Success) {
             // Interaction state is applied on the dispatcher.
             await dispatcher.InvokeAsync(ApplyPostStartupState).Task.Unwrap().ConfigureAwait(false);
         }

@@ -166,7 +166,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     internal void ReportStartupRestoration(RestorationEvaluation evaluation, ApplicationCommandResult activation)
     {
         dispatcher.VerifyAccess();
-        startupSeverity = evaluation.Status == RestorationEligibility.NoIntent || activation?.Disposition is ApplicationCommandDisposition.Accepted or ApplicationCommandDisposition.NoOperation
+        startupSeverity = evaluation.Status == RestorationEligibility.NoIntent || activation?.Disposition is ApplicationCommandDisposition.Success
             ? AuthoringIssueSeverity.Information : AuthoringIssueSeverity.Warning;
         startupSummary = evaluation.Status == RestorationEligibility.NoIntent ? "No saved operating mode was requested." :
             startupSeverity == AuthoringIssueSeverity.Information ? "The saved operating mode was restored." :

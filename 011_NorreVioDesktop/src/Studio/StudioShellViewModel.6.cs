@@ -277,11 +277,11 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         {
             var result = await session.ExitWorkspaceEditingAsync(token);
             Keyboard.RetireGameplayObservations();
-            lifecycleMessage = result.Disposition == ApplicationCommandDisposition.Applied
+            lifecycleMessage = result.Disposition == ApplicationCommandDisposition.Accepted
                 ? IssueCopy.Text("Lifecycle.EditingEnded", "Editing ended. Profile is inactive.")
                 : IssueCopy.Text("Lifecycle.EditingEndRefused", "Editing could not be ended. Review Issues before retrying.");
             activationDetail = result.ToString();
-            if (result.Disposition is not (ApplicationCommandDisposition.Applied or ApplicationCommandDisposition.Noop or ApplicationCommandDisposition.Superseded))
+            if (result.Disposition is not (ApplicationCommandDisposition.Accepted or ApplicationCommandDisposition.Superseded))
                 ObserveLifecycleProblem();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)

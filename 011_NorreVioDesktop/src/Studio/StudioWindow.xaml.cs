@@ -156,7 +156,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         var navigation = navigationGeneration;
         var result = await session.OpenAppearanceFromDesktopAsync(workspace.ProfileId, projection.Application.ContextGeneration);
         if (disposed || navigation != navigationGeneration || Workspace?.ProfileId != workspace.ProfileId) return;
-        if (result.Disposition is ApplicationCommandDisposition.Succeeded or ApplicationCommandDisposition.Superseded) Diagnostic = null;
+        if (result.Disposition is ApplicationCommandDisposition.Accepted or ApplicationCommandDisposition.Superseded) Diagnostic = null;
         else ReportStudioMessage(IssueCopy.Text("Studio.Notice.AppearanceOpenFailed", "Appearance could not open for the selected Profile. Check its editing eligibility and Review Issues."), ((object)result).ToString(), true);
         Notify();
     }
