@@ -110,9 +110,12 @@ public sealed class PortabilityJobTests : IDisposable
         await using var route = await StudioRoute.OpenAsync();
         var session = route.Session;
 
-        var duplicate = await session.DuplicateProfileAsync(await AuthoredAsync(session));
+        var original = await AuthoredAsync(session);
+        var duplicate = await session.DuplicateProfileAsync(original);
 
         Assert.True(duplicate.Success, duplicate.Outcome + " " + duplicate.Detail);
+        var copy = session.EffectiveProfile8(Assert.Single(session.View.Profiles, id => id != original.Workspace.ProfileId));
+        Assert.Equal("Kick", Assert.Single(copy!.Content.Pages[0].Slots).Label);
         Assert.Empty((await session.DiscoverPortabilityRecoveryAsync()).Entries);
     }
 
