@@ -110,24 +110,34 @@ internal sealed class StudioRoute : IAsyncDisposable
     }
 
     /// <summary>Integrates the first microphone as the Microphones page does, accepting its review, with the protected
-    /// worker's step (EngineStructuralBatch.Execute over ExecuteReviewedAction) run in this process; Use ends on.</summary>
+    /// worker's step (EngineStructuralBatch.Execute over ExecuteReviewedAction) run in a host and engine of its own over
+    /// the shared state, as the worker process opens them; Use ends on.</summary>
     public async Task<EngineMicrophoneConfiguration> IntegrateAsync()
     {
         var configuration = new EngineMicrophoneConfiguration(Engine, (batch, cancellation) => Task.Run<EngineBatchExecution?>(() =>
-            EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
-                action => Engine.ExecuteReviewedAction(action, Path.Combine(Root, "evidence", action.Operation))), cancellation));
-        await Until(() => configuration.Snapshot().FirstOrDefault(e => e.Endpoint == Microphone), r => r.Integrate.Allowed);
+        {
+            using var host = new InMemoryEngineHost(EngineState, HostDescription.Read(Path.Combine(EngineState, HostDescription.FileName)).Endpoints);
+            using var worker = host.OpenEngine(startReconciliation: false, persistPresentation: false);
+            return EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
+                action => worker.ExecuteReviewedAction(action, Path.Combine(Root, "evidence", action.Operation)));
+        }, cancellation));
+        MicrophoneEndpoint? Row() => configuration.Snapshot().FirstOrDefault(e => e.Endpoint == Microphone);
+        await Until(Row, r => r.Integrate.Allowed);
         var member = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [Microphone],
             (_, _) => Task.FromResult(new MicrophoneReviewConsent(true)))).Members);
         Assert.True(member.IntegrationSucceeded, member.Outcome + ": " + member.Reason);
-        if (member.UseActivated != true)
+        // Use ON right after the integration can meet the engine still catching up with the worker's publications: the
+        // Microphones page refreshes the row, and its Use switch turns Use on once the row is current. Ready is taken
+        // once it has held for a second.
+        var deadline = DateTime.UtcNow + Patience;
+        for (var held = 0; held < 10; held = Row() is { Integrated: true, Use: true, TransportReady: true, Current: true } ? held + 1 : 0)
         {
-            // Use ON right after the integration can meet the engine still catching up; the Use switch then turns it on.
-            await Until(() => configuration.Snapshot().FirstOrDefault(e => e.Endpoint == Microphone), r => r.Integrated && r.Current);
-            var use = await configuration.SetUseAsync(Microphone, true);
-            Assert.True(use.Succeeded, use.Reason);
+            var row = Row();
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The microphone did not become ready; last: " + row);
+            if (row is { Integrated: true, Current: true, Use: false }) await configuration.SetUseAsync(Microphone, true);
+            await Task.Delay(100);
+            await configuration.RefreshAsync([Microphone]);
         }
-        await Until(() => configuration.Snapshot().FirstOrDefault(e => e.Endpoint == Microphone), r => r.Integrated && r.Use && r.TransportReady);
         return configuration;
     }
 
