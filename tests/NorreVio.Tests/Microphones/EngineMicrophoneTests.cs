@@ -112,14 +112,17 @@ public sealed class EngineMicrophoneTests : IDisposable
         });
         var member = Assert.Single(integrated.Members);
         Assert.True(member.IntegrationSucceeded, member.Outcome + ": " + member.Reason);
-        if (member.UseActivated != true)
+        // Use ON right after the integration can meet the engine still catching up with it; the Studio's Use switch then
+        // turns it on once the row is current. Ready is taken once it has held for a second.
+        var deadline = DateTime.UtcNow + Patience;
+        for (var held = 0; held < 10; held = configuration.Snapshot().FirstOrDefault(e => e.Endpoint == First) is { Integrated: true, Use: true, TransportReady: true, Current: true } ? held + 1 : 0)
         {
-            // Use ON right after the integration can meet the engine still catching up with it; the Studio's Use switch then turns it on.
-            await Row(configuration, First, r => r.Integrated && r.Current);
-            var use = await configuration.SetUseAsync(First, true);
-            Assert.True(use.Succeeded, use.Reason);
+            var row = configuration.Snapshot().FirstOrDefault(e => e.Endpoint == First);
+            if (DateTime.UtcNow > deadline) throw new TimeoutException("The microphone did not become ready; last: " + row);
+            if (row is { Integrated: true, Current: true, Use: false }) await configuration.SetUseAsync(First, true);
+            await Task.Delay(100);
+            await configuration.RefreshAsync([First]);
         }
-        await Row(configuration, First, r => r.Integrated && r.Use && r.TransportReady);
         return (session, host, configuration, member, shown!);
     }
 
