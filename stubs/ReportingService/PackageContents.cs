@@ -6,7 +6,7 @@ namespace NorreVio.ReportingService;
 
 /// <summary>
 /// What the service reads out of a published Profile package (the .cvo archive: manifest.json,
-/// profile.json, audio/*.wav, images/*.png): the counts shown in the listing, the cover, and the
+/// profile.json, audio/*.wav|.ogg|.opus, images/*.png): the counts shown in the listing, the cover, and the
 /// preview bundle of up to six short sounds that Community hands out before a download.
 /// </summary>
 internal sealed record PackageContents(int Pages, int Slots, int Variants, byte[]? Cover, string? CoverSha256, byte[]? Preview, string? PreviewSha256)
@@ -53,13 +53,14 @@ internal sealed record PackageContents(int Pages, int Slots, int Variants, byte[
                         // One sound per slot: its first variant whose audio is short enough to preview.
                         if (!first || reel.Count == PreviewSounds) continue;
                         var asset = variant.GetProperty("asset").GetProperty("path").GetString();
-                        if (asset is null || !asset.EndsWith(".wav", StringComparison.Ordinal) || !entries.TryGetValue(asset, out var audio) || audio.Size is < 1 or > SoundLimit)
+                        var extension = Path.GetExtension(asset);
+                        if (asset is null || extension is not (".wav" or ".ogg" or ".opus") || !entries.TryGetValue(asset, out var audio) || audio.Size is < 1 or > SoundLimit)
                             continue;
                         var bytes = ReadEntry(audio);
-                        if (WaveSeconds(bytes) is not { } seconds || seconds is not (> 0 and <= SecondsLimit)) continue;
+                        if ((extension == ".wav" ? WaveSeconds(bytes) : OggSeconds(bytes)) is not { } seconds || seconds is not (> 0 and <= SecondsLimit)) continue;
                         first = false;
                         var id = variant.GetProperty("id").GetGuid();
-                        reel.Add((new CommunityPreviewSound(id.ToString("N") + ".wav", ReportingStore.Hash(bytes), bytes.Length,
+                        reel.Add((new CommunityPreviewSound(id.ToString("N") + extension, ReportingStore.Hash(bytes), bytes.Length,
                             page is null ? "independent" : "page", page, slot.GetProperty("id").GetGuid(), id, seconds), bytes));
                     }
                 }
@@ -101,6 +102,28 @@ internal sealed record PackageContents(int Pages, int Slots, int Variants, byte[
             at += 8 + (int)size + (int)(size & 1);
         }
         return null;
+    }
+
+    /// <summary>Duration of an Ogg Opus or Vorbis stream from its last granule position: less the OpusHead pre-skip at
+    /// 48 kHz, or at the rate of the Vorbis identification header; null when the pages don't run to the end.</summary>
+    internal static double? OggSeconds(byte[] ogg)
+    {
+        long granule = -1;
+        int rate = 0, preSkip = 0, at = 0;
+        while (at + 27 <= ogg.Length && ogg.AsSpan(at, 4).SequenceCompareTo("OggS"u8) == 0)
+        {
+            var body = at + 27 + ogg[at + 26];
+            if (body > ogg.Length) return null;
+            var length = 0;
+            for (var i = at + 27; i < body; i++) length += ogg[i];
+            if (body + length > ogg.Length) return null;
+            var head = ogg.AsSpan(body, length);
+            if (at == 0 && head.Length >= 19 && head.StartsWith("OpusHead"u8)) (rate, preSkip) = (48000, BitConverter.ToUInt16(head[10..]));
+            if (at == 0 && head.Length >= 16 && head.StartsWith("\u0001vorbis"u8)) rate = BitConverter.ToInt32(head[12..]);
+            if (BitConverter.ToInt64(ogg, at + 6) >= 0) granule = BitConverter.ToInt64(ogg, at + 6);
+            at = body + length;
+        }
+        return at != ogg.Length || rate <= 0 || granule < preSkip ? null : (granule - preSkip) / (double)rate;
     }
 
     static byte[] Bundle(byte[] profile, List<(CommunityPreviewSound Sound, byte[] Bytes)> reel)
