@@ -47,7 +47,7 @@ public sealed partial class AudioService :
       lock (sync)
       {
         if (
-          state.Stage is PreviewStage.Stopped or PreviewStage.Cancelled
+          state.Stage is PreviewStage.Completed or PreviewStage.Stopped or PreviewStage.Cancelled
           or PreviewStage.Replaced or PreviewStage.Failed || cancelled.HasValue)
           return;
         cancelled = outcome == PreviewStage.Replaced ? outcome : PreviewStage.Cancelled;
