@@ -3,6 +3,8 @@ using NorreVio.Core;
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
+using NorreVio.Desktop.Studio;
+using NorreVio.LocalOutput;
 using NorreVio.Persistence;
 using NorreVio.Reporting.Client;
 using NorreVio.Tests.Application;
@@ -17,16 +19,6 @@ public class CommunityServiceTests(ReportingServiceFixture service)
     static readonly CancellationToken None = CancellationToken.None;
 
     CommunityClient Client(ReportingApi api, AccessToken token) => new(api, (_, _) => Task.FromResult(token.Token));
-
-    /// <summary>WASAPI's local output, behind the preview panel's InnerRenderer: takes each sound whole and ends it.</summary>
-    sealed class Speaker : ILocalAudioRenderer, ILocalRenderPlayback
-    {
-        public List<int> Frames { get; } = [];
-        public Task<LocalRenderStart> Started { get; } = Task.FromResult(new LocalRenderStart(true, "speakers"));
-        public Task<LocalRenderResult> Completion { get; } = Task.FromResult(new LocalRenderResult(true, false, "speakers", null, 0, 0, 0, true));
-        public ILocalRenderPlayback Start(string id, ProcessedPcm source, LocalOutputPreference output) { Frames.Add(source.Samples.Length); return this; }
-        public void Cancel() { }
-    }
 
     /// <summary>A profile of one page with a slot per length of take, authored and exported to .cvo as in the Studio.</summary>
     static async Task<(string Package, Dictionary<Guid, double> Seconds)> ExportedAsync(AudioInput input, params double[] takes)
@@ -87,26 +79,21 @@ public class CommunityServiceTests(ReportingServiceFixture service)
         Assert.Empty((await viewer.ListAsync(new CommunityQuery(Text: metadata.Title), None)).Items);
         Assert.Equal(404, (await Assert.ThrowsAsync<ReportingApiException>(() => viewer.DetailAsync(listed.ItemId, None))).Status);
 
-        // The reel as the detail window plays it (CommunityPreviewData.Create, CommunityReelPlayer over CreateAudio's
-        // service), then stopped after its end as Play again and the window's close stop it.
-        var speaker = new Speaker();
-        // CreateAudio's gameplay sink is one that fails if reached; a preview never reaches it.
-        var audio = new AudioService(new WaveAssetDecoder(null, null), (IPcmConsumer)null!, null, null) { PreviewRenderer = speaker };
-        var profile = Profile8Codec.Decode(preview.ProfileJson).Content;
-        IPreviewOperation? last = null;
-        foreach (var sound in preview.Manifest.Reel)
+        // The reel as the detail window plays it (CommunityPreviewPanel: CommunityPreviewData.Create, the reel player over
+        // CreateAudio), played to its end, then Play again, and the window's close after that end.
+        var device = new LocalOutputDevice();
+        using var data = CommunityPreviewData.Create(preview, input.Root);
+        var player = new CommunityReelPlayer(CommunityReelPlayer.CreateAudio(new CommunityPreviewRenderer(device)), data.Content.Id,
+            data.Content.Revision, data.Reel, () => (1f, new LocalOutputPreference(LocalOutputMode.WindowsDefault)));
+        var finished = new SemaphoreSlim(0);
+        player.Finished += _ => finished.Release();
+        for (var round = 0; round < 2; round++)
         {
-            var file = Path.Combine(input.Root, Path.GetFileName(sound.File));
-            await File.WriteAllBytesAsync(file, preview.Sounds[sound.File]);
-            var slot = profile.Pages[0].Slots.Single(s => s.Id == sound.SlotId);
-            last = audio.CreatePreview(new PreviewRequest(Guid.NewGuid(), profile.Id, profile.Revision, new PageLocalLocation(profile.Pages[0].Id), slot.Id,
-                slot.Variants[0] with { Asset = new AssetReference(file, 0) }, 1f, slot.Variants[0].Settings.Resolve(slot.Defaults, profile.Processing),
-                new LocalOutputPreference(LocalOutputMode.WindowsDefault)), last?.Completion ?? Task.CompletedTask, _ => { });
-            Assert.Equal(PreviewStage.Completed, (await last.Completion).State.Stage);
+            player.Play(0);
+            Assert.True(await finished.WaitAsync(TimeSpan.FromSeconds(30)));
         }
-        last!.Cancel(PreviewStage.Cancelled);
-        Assert.Equal(PreviewStage.Completed, last.State.Stage);
-        Assert.Equal(seconds.Values.Select(s => (int)(s * 48_000)), speaker.Frames);
+        await player.DisposeAsync();
+        Assert.Equal([.. seconds.Values, .. seconds.Values], device.Played.Select(p => p.Length / 48_000.0));
     }
 
     [Fact]
