@@ -102,6 +102,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
                     context == session.View.ContextGeneration);
             }
             else if (session.Workspace?.Capability is { } token) await Keyboard.EnterWorkspaceEditing(token);
+            else await Keyboard.EnterEditing();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

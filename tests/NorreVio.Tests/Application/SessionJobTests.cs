@@ -64,6 +64,32 @@ public sealed partial class SessionJobTests : IDisposable
         Assert.Equal(kept, Assert.Single(reopened.Session.View.Profiles));
     }
 
+    [Fact]
+    public async Task The_workspace_mode_button_takes_the_active_profile_to_interaction_and_back_more_than_once()
+    {
+        await using var route = await StudioRoute.OpenAsync(Root);
+        var session = route.Session;
+        var profileId = await session.CreateProfileAsync("Drums");
+        // Edit (StudioShellViewModel.EnterWorkspaceEditingAsync), then Activate: the return to Gameplay ends the workspace's capability.
+        var observation = await session.InspectProfileWorkspaceAsync(profileId);
+        await session.ResumeWorkspaceInteractionAsync((await session.OpenProfileWorkspaceAsync(profileId, observation.Token, Guid.NewGuid())).Capability!);
+        await EnterGameplayAsync(session, profileId);
+        for (var round = 0; round < 2; round++)
+        {
+            Assert.False(session.View.InteractionState);
+            // StudioShellViewModel.ChangeInputModeAsync in Gameplay: the workspace's capability, else KeyboardRouting.EnterEditing.
+            await (session.Workspace?.Capability is { } token ? session.ResumeWorkspaceInteractionAsync(token) : session.SetInteractionStateAsync(true));
+            Assert.True(session.View.InteractionState);
+            // ... and in Interaction: KeyboardRouting.ReturnToGameplay.
+            await session.SetInteractionStateAsync(true);
+            await session.LeavePreviewContextAsync();
+            await session.SetInteractionStateAsync(false);
+            session.ConfirmGameplayAdmission(session.InputContext);
+        }
+        Assert.False(session.View.InteractionState);
+        Assert.Equal(profileId, session.View.ActiveProfile);
+    }
+
     /// <summary>Activate as the Studio's Gameplay button does (StudioShellViewModel.ActivateWorkspaceAsync), then the
     /// keyboard's return to Gameplay (KeyboardRouting confirms the Gameplay admission).</summary>
     internal static async Task EnterGameplayAsync(ApplicationSession session, Guid profileId)
