@@ -43,15 +43,25 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
-    public async Task An_earlier_installs_settings3_are_migrated_when_the_start_authorizes_it()
+    public async Task An_earlier_installs_settings3_are_migrated_by_the_shipped_start_and_a_changed_setting_is_saved()
     {
         var earlier = new JsonApplicationSettingsStore(Path.Combine(root, "Settings"), true, true, true);
         var write = await earlier.SaveAsync(ApplicationSettings.Empty with { Revision = 1, MasterGain = 0.5f, SettingsSchemaRevision = 3 });
         Assert.True(write.Outcome == CommitOutcome.Committed, write.Detail);
+        // The shipped runtime file beside the program, read as App reads it.
+        var repository = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(repository.FullName, "NorreVio.sln"))) repository = repository.Parent!;
+        var runtime = Path.Combine(root, "norrevio.runtime.json");
+        File.Copy(Path.Combine(repository.FullName, "011_NorreVioDesktop", "src", "norrevio.runtime.json"), runtime);
 
-        await using var route = await StudioRoute.OpenAsync(root, authorizeSettings3Migration: true);
-
+        await using var route = await StudioRoute.OpenAsync(root, ProductStartupOptions.Load(runtime).AuthorizeSettings3Migration);
         Assert.Equal((7, 0.5f), (route.Session.Settings.SettingsSchemaRevision, route.Session.Settings.MasterGain));
+        await Task.Run(() => route.Session.SetMasterGain(0.25f));
+
+        Assert.Equal(SaveState.Clean, (await StudioRoute.Until(() => route.Session.Durability(), d => d.State != SaveState.Saving)).State);
+        var exit = await route.CloseAsync();
+        Assert.True(exit.Saved, string.Join("; ", exit.OperationErrors));
+        Assert.Equal(0.25f, (await route.Settings.LoadAsync()).Document!.MasterGain);
     }
 
     /// <summary>A run of the Studio that creates a Profile and takes it to Gameplay, waits until the settings hold its
