@@ -206,7 +206,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 			catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
 			catch (Exception error) when (error is not OutOfMemoryException)
 			{
-				var preservable = error is PcmProcessingException processing && processing.Failure is PcmProcessingFailure.Budget or PcmProcessingFailure.CallbackCancelled;
+				var preservable = error is PcmProcessingException processing && processing.Failure is PcmProcessingFailure.ResourceLimit or PcmProcessingFailure.Cancelled;
 				var message = "Pitch/Speed processing could not be measured: " + error.Message;
 				rows[i] = row with { Error = message };
 				RememberEffective(profile.Id, row.VariantId, known, profile.Processing, null, message, trims[row.VariantId], preservable);

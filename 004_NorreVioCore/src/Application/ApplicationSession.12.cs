@@ -14,7 +14,7 @@ public sealed partial class ApplicationSession
             request = new(candidate, effectiveProfiles[candidate.Id], restorationContext, profileIntentSequence, [], []);
             effectiveRetirements[candidate.Id] = request;
         }
-        if (request.Status != EffectiveRetirementStatus.NotStarted) return true;
+        if (request.Status != EffectiveRetirementStatus.Started) return true;
         if (currentProfileTransition is not null)
         {
             CompleteRetirement(request, EffectiveRetirementStatus.Blocked,

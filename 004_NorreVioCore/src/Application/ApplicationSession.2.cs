@@ -167,7 +167,7 @@ public sealed partial class ApplicationSession
         foreach(var op in operations)
         {
             var stage=op.Stage;
-            if(!op.Completion.IsCompleted&&stage is PlaybackStage.Starting or PlaybackStage.Active
+            if(!op.Completion.IsCompleted&&stage is PlaybackStage.Starting or PlaybackStage.Prepared or PlaybackStage.Playing
                 or PlaybackStage.Cancelling)
                 playbacks.Add(new(op.Id,stage));
         }

@@ -298,7 +298,7 @@ public sealed partial class ApplicationSession
         var transition = !closing && !querySwitch && activeProfile is Guid active &&
             activePage is not null && !unavailableEffectiveProfiles.Contains(active) &&
             currentProfileTransition is { Reason:
-            ProfileTransitionReason.ProfileSelect or ProfileTransitionReason.LicenseSessionClear
+            ProfileTransitionReason.Activation or ProfileTransitionReason.LicenseSessionClear
         } claim && claim.TargetProfileId == active && claim.ContextGeneration == GameplayContext;
         var eligibilityLost = OverlayEligibilityLocked() != default && !transition;
         var switched = FenceOrdinaryContext(querySwitch, eligibilityLost);

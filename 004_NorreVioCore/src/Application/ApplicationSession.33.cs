@@ -61,7 +61,7 @@ public sealed partial class ApplicationSession
         if (prepared is not Guid operation ||
             ownedRecording is not { } record ||
             record.State.OperationId != operation ||
-            record.State.Stage != RecordingStage.Requested ||
+            record.State.Stage != RecordingStage.Ready ||
             record.State.Target != context.Slot ||
             record.State.Target.ProfileId != context.Workspace.ProfileId)
             return;

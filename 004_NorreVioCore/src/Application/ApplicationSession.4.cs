@@ -158,7 +158,7 @@ public sealed partial class ApplicationSession
             var observed = await InspectProfileWorkspaceAsync(id).ConfigureAwait(false);
             var opened = await OpenProfileWorkspaceAsync(id, observed.Token, Guid.NewGuid()).ConfigureAwait(false);
             var access = opened.Access;
-            return access is ProfileWorkspaceAccess.Missing or ProfileWorkspaceAccess.EditCapable8;
+            return access is ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8;
         }
         lock (gate)
             if (!closing && portabilityProfiles6.ContainsKey(id)) { SelectForEditing(id); return true; }
@@ -208,7 +208,7 @@ public sealed partial class ApplicationSession
             if (deletedProfiles.Contains(id)) return Task.CompletedTask;
             if (ProfileTransitionBlocked(id)
                 || (workspaceAccess.TryGetValue(id, out var access)
-                    && access is not (ProfileWorkspaceAccess.Missing or ProfileWorkspaceAccess.EditCapable8)))
+                    && access is not (ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8)))
                 throw new InvalidOperationException("Profile deletion cannot cross a pending workspace transition or read-only recovery capability.");
             if (profiles.ContainsKey(id))
             {

@@ -17,8 +17,6 @@ public sealed record WorkspaceAuthoringResult(
 {
     public bool Accepted => Disposition is
         WorkspaceAuthoringDisposition.Applied or
-        WorkspaceAuthoringDisposition.CreatedRecording or
-        WorkspaceAuthoringDisposition.QueuedPreview or
         WorkspaceAuthoringDisposition.OpenedMissing;
 }
 

@@ -59,6 +59,7 @@ public sealed class PlaybackJobTests : IDisposable
             var (horn, bell) = await ActiveSlotsAsync(session, policy, 1.5);
             var first = session.TriggerSlot(horn);
             await StudioRoute.Until(() => first.Operation, o => o.Stage == PlaybackStage.Playing);
+            Assert.Contains(session.View.Playbacks, p => p.Id == first.Operation!.Id);
             TriggerResult[] triggers = [first, session.TriggerSlot(horn), session.TriggerSlot(bell)];
 
             var outcomes = new List<string>();
