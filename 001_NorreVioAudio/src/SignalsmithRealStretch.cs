@@ -14,8 +14,6 @@ public enum PcmProcessingFailure
     DependencyUnavailable,
     ProcessingFailed,
     NonFiniteOutput,
-    Budget,
-    CallbackCancelled,
 }
 public enum PcmProcessingPath
 {

@@ -25,7 +25,5 @@ public enum WorkspaceAuthoringDisposition
 	RequiresExplicitReset,
 	NoEffectNoRevision,
 	PendingCommit,
-	CreatedRecording,
-	QueuedPreview,
 	OpenedMissing
 }

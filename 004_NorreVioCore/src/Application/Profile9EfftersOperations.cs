@@ -22,7 +22,6 @@ public enum DeactivateDisposition { Accepted, AlreadyInactive, Clearing, Stale, 
 
 public enum EffectiveRetirementStatus {
 	Validating, Clearing, Blocked, Invalid, Stale, Cancelled, Accepted,
-	NotStarted,
 	Started,
 	Failed,
 	RetrySave,

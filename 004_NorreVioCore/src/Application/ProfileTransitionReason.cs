@@ -9,7 +9,6 @@ public enum ProfileTransitionReason
 	ProtectedEmpty,
 	ProfileDeletion,
 	InvalidContext,
-	ProfileSelect,
 	LicenseSessionClear,
 	ClearActiveProfile
 }

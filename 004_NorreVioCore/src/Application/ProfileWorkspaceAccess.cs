@@ -14,6 +14,5 @@ public enum ProfileWorkspaceAccess
 	EditCapable8,
 	ReadOnly7,
 	ReadOnly8,
-	Missing,
 	Retryable
 }

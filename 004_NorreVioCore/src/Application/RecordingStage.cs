@@ -14,7 +14,6 @@ public enum RecordingStage
 	Published,
 	Rejected,
 	Cancelled,
-	Requested,
 	Options,
 	Review,
 	Blocked

@@ -14,6 +14,5 @@ public enum ImportCandidatePhase
     Promoting,
     ProfileCommitted,
     ProfileRetired,
-    Abandoned,
-    ResponsibilityReview
+    Abandoned
 }

@@ -2,7 +2,6 @@ namespace NorreVio.Core.Contracts;
 
 public enum Profile8ExportStatus
 {
-    Committed,
     Exported,
     NotCommitted,
     Uncertain,
