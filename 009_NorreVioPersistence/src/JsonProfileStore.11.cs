@@ -58,7 +58,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             var write = await files.Write(path, 7, current => current.AsSpan().SequenceEqual(original), () => encoded, cancellation,
                 afterMove: Current, publication: () => Migration7Publication(content.Id, historicalBefore, receiptBefore, encoded)).ConfigureAwait(false);
             outcome = write.Outcome;
-            if (outcome == CommitOutcome.Failed)
+            if (outcome == CommitOutcome.NotCommitted)
                 return PortabilityResultPresentation.Document(write with { Profile7TargetSha256 = targetHash }, PortabilityResultPresentation.For(write));
             using (await Migration7Publication(content.Id, historicalBefore, receiptBefore, encoded).ConfigureAwait(false))
             {

@@ -121,7 +121,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     receipt = Profile7MigrationReceiptCodec.Encode(evidence.Receipt);
                     var capture = await files.Write(receiptPath, 2, _ => false, () => receipt!, cancellation, null, true, () => Migration7Approve(profileId, source!, content, owner!, null!, historical!), () => Migration7Publication(profileId, null, null, source!)).ConfigureAwait(false);
                     warning = JoinDetail(warning, capture.Detail);
-                    if (capture.Outcome != CommitOutcome.Committed) return await Fail(capture.Outcome == CommitOutcome.Unknown ? Profile7MigrationStatus.MigrationRequired : Profile7MigrationStatus.RecoveryRequired, MigrationIssue(capture.Detail), "Prepared2 capture was not confirmed; target replacement was not entered. " + capture.Detail).ConfigureAwait(false);
+                    if (capture.Outcome != CommitOutcome.Committed) return await Fail(capture.Outcome == CommitOutcome.Uncertain ? Profile7MigrationStatus.MigrationRequired : Profile7MigrationStatus.RecoveryRequired, MigrationIssue(capture.Detail), "Prepared2 capture was not confirmed; target replacement was not entered. " + capture.Detail).ConfigureAwait(false);
                 }
                 await files.At(FileStage.MigrationReceiptReopen, receiptPath).ConfigureAwait(false);
                 await Migration7RequireBytes(receiptPath, receipt!).ConfigureAwait(false);

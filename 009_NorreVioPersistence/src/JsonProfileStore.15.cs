@@ -93,7 +93,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             AssertProfile8Target(path, content);
             var write = await files.Write(path, 8, source => source.SequenceEqual(original), () => { AssertProfile8Target(path, content); return encoded; }, cancellation, null, false, () => { AssertProfile8Target(path, content); return true; }, () => Migration7Publication(content.Id, null, null, null)).ConfigureAwait(false);
             outcome = write.Outcome;
-            if (outcome == CommitOutcome.AcknowledgedFalse) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = targetHash }, PortabilityResultPresentation.For(write));
+            if (outcome == CommitOutcome.NotCommitted) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = targetHash }, PortabilityResultPresentation.For(write));
             using (await Migration7Publication(content.Id, null, null, encoded).ConfigureAwait(false))
             {
                 AssertProfile8Target(path, content);

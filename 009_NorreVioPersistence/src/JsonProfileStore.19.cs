@@ -56,7 +56,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             {
                 cancellation.ThrowIfCancellationRequested(); recordBytes = MigrationReceiptCodec.Encode(evidence.Receipt);
                 DocumentWrite captured = await files.Write(receiptPath, 1, _ => false, () => recordBytes, cancellation, allowMissing: true).ConfigureAwait(false);
-                if (captured.Outcome != CommitOutcome.Committed) return new(captured.Outcome == CommitOutcome.Unknown ? ProfileMigrationStatus.Retryable : ProfileMigrationStatus.Failed, null, MigrationIssue(captured.Detail), "Prepared capture not confirmed; main replacement was not entered. " + captured.Detail);
+                if (captured.Outcome != CommitOutcome.Committed) return new(captured.Outcome == CommitOutcome.Uncertain ? ProfileMigrationStatus.Retryable : ProfileMigrationStatus.Failed, null, MigrationIssue(captured.Detail), "Prepared capture not confirmed; main replacement was not entered. " + captured.Detail);
                 persistenceWarning = JoinDetail(persistenceWarning, captured.Detail); receiptPresent = true;
             }
             await files.At(FileStage.MigrationReceiptReopen, receiptPath).ConfigureAwait(false); await MigrationRequireReceipt(profileId, recordBytes).ConfigureAwait(false);
