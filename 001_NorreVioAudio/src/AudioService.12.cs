@@ -44,7 +44,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                     Evidence!.WriteSource(path, new(prepared.OriginalDuration.Frames, prepared.OriginalDuration.SampleRate, prepared.Frames, health.SourceSha256!));
             }
         }
-        catch (AssetException error) { health = new(owner, variant, asset, HealthStatus.Missing, error.Reason, error.Message, id, error.OriginalDuration, sequence, null, null); }
+        catch (AssetException error) { health = new(owner, variant, asset, HealthStatus.Fail, error.Reason, error.Message, id, error.OriginalDuration, sequence, null, null); }
         finally { prepared = null; }
 
         lock (gate)
@@ -54,7 +54,7 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
             if (current is not null && current.Asset == asset && current.Id == id && current.ValidationSequence == sequence)
             {
                 this.health[(owner, variant, asset)] = health;
-                current.Failed = health.Status == HealthStatus.Missing;
+                current.Failed = health.Status == HealthStatus.Fail;
                 current.AutomaticRecoveryFailed = false;
             }
             else if (id == Guid.Empty && asset.IsValidManagedReference(owner) && health.Status == HealthStatus.Good)

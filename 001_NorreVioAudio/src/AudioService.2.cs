@@ -84,7 +84,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 	private bool HasGameplayExclusion(Guid profile, VariantDocument variant, ProfileProcessing processing)
 	{
 		var known = CurrentHealth(profile, variant.Id, variant.Asset);
-		if (known?.Status == HealthStatus.Rejected) return true;
+		if (known?.Status == HealthStatus.Fail) return true;
 		if (known?.Status == HealthStatus.Good && variant.Settings.Trim is { } stored && (known.PreparedFrames is not { } prepared || !stored.Fits(prepared))) return true;
 		if (known?.Status == HealthStatus.Good && variant.Settings.Trim?.Frames is { } selected && SelectionError(selected) is not null) return true;
 		var evidence = effectiveEvidence.GetValueOrDefault((profile, variant.Id));

@@ -196,12 +196,12 @@ public sealed partial class AudioService : IAudioService, IAudioSourceImporter, 
             } : previous with
             {
                 EvidenceRevision = ++configured.ValidationSequence,
-                Status = HealthStatus.Blocked, Reason = failure.Reason,
+                Status = HealthStatus.Fail, Reason = failure.Reason,
                 Detail = failure.Message, OriginalDuration = failure.OriginalDuration,
                 PreparedFrames = null, SourceSha256 = null
             };
             health[(updated.ProfileId, updated.VariantId, updated.Asset)] = updated;
-            configured.Failed = updated.Status == HealthStatus.Blocked;
+            configured.Failed = updated.Status == HealthStatus.Fail;
             Publish(new PlaybackEvent(Guid.Empty, PlaybackStage.ConfiguredVariants, updated.VariantId, updated));
         }
     }

@@ -25,8 +25,5 @@ public enum HealthStatus
 {
 	Unknown,
 	Good,
-	Fail,
-	Missing,
-	Blocked,
-	Rejected
+	Fail
 }

@@ -6,8 +6,6 @@ public enum GlobalAction
     StopPlayback,
     ToggleInteraction,
     ToggleActiveProfile,
-    PlayPause,
-    CycleTimingMode,
     PasteProfiles,
     PasteAssets
 }

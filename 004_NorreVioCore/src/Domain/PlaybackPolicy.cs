@@ -5,7 +5,6 @@ public enum PlaybackPolicy
     IgnoreWhilePlaying,
     Replace,
     Concurrent,
-    Flood,
     RestartIfDifferentOtherwiseIgnore,
     InterruptGroup,
     InterruptBoth,

@@ -3,6 +3,5 @@ namespace NorreVio.Core.Domain;
 public enum SelectionMode
 {
     Sequential,
-    Random,
-    Repeat
+    Random
 }

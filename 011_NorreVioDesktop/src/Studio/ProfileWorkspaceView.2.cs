@@ -137,6 +137,6 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     private void RefreshSourceRecheck()
     {
         var health = SelectedVariant is { } variant && displayed is { } profile ? model.Projection?.Health.GetValueOrDefault((profile.Id, variant.Id)) : null;
-        actions["RecheckVariant"].Visibility = SelectedVariant is not null && (health is { Status: HealthStatus.Missing, Asset: var missing } && missing == SelectedVariant.Asset || waveformKey is { Item2: var id, Item3: var asset } && id == SelectedVariant.Id && asset == SelectedVariant.Asset && (waveformData?.Error is not null || waveformFailedKey == waveformKey)) ? Visibility.Visible : Visibility.Collapsed;
+        actions["RecheckVariant"].Visibility = SelectedVariant is not null && (health is { Status: HealthStatus.Fail, Asset: var missing } && missing == SelectedVariant.Asset || waveformKey is { Item2: var id, Item3: var asset } && id == SelectedVariant.Id && asset == SelectedVariant.Asset && (waveformData?.Error is not null || waveformFailedKey == waveformKey)) ? Visibility.Visible : Visibility.Collapsed;
     }
 }

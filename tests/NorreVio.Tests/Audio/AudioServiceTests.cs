@@ -96,7 +96,7 @@ public sealed class AudioServiceTests : IDisposable
 
         var health = await service.ValidateAsync(service.CaptureValidation(profileId, variant.Id, variant.Asset));
 
-        Assert.Equal((HealthStatus.Missing, AssetFailure.FileMissing), (health.Status, health.Reason));
+        Assert.Equal((HealthStatus.Fail, AssetFailure.FileMissing), (health.Status, health.Reason));
     }
 
     [Fact]
