@@ -77,8 +77,8 @@ internal static class EngineRecoveryPresentation
         if (starts.Length == 0) return EngineReviewText.RecoveryState(new(endpoint, "None", null, "None", "No unresolved operation"), "Engine.Recovery.Reason.None");
         Evidence.Require(starts.Length == 1, "Multiple reservations require explicit reconciliation");
         var node = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(starts[0]))!;
-        var operation = (string)node["operation"]!;
-        var evidence = (string)node["evidence"]!;
+        var operation = (string)node["Id"]!;
+        var evidence = (string)node["Evidence"]!;
         Evidence.Require((string)node["Endpoint"]! == endpoint, "Recovery reservation identity differs");
         var packageState = NorreVioEngine.PackageRecoveryDetails(endpoint, evidence);
         if (packageState is not null) { Evidence.Require(packageState.Operation == operation, "Package Recovery reservation differs"); return packageState; }

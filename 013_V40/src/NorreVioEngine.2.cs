@@ -482,8 +482,8 @@ public sealed partial class NorreVioEngine : IDisposable
         if (open.Length == 0) return null;
         Evidence.Require(open.Length == 1, "More than one unresolved action requires explicit evidence reconciliation");
         var record = JsonNode.Parse(File.ReadAllText(open[0]))!;
-        var operation = record["operation"]!.GetValue<string>();
-        var evidence = record["evidence"]!.GetValue<string>();
+        var operation = record["Id"]!.GetValue<string>();
+        var evidence = record["Evidence"]!.GetValue<string>();
         Evidence.Require(record["Endpoint"]!.GetValue<string>() == id,
             "Recovery reservation target differs");
         return (operation, evidence, PinRecovery(open[0]));

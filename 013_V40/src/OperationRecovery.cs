@@ -75,7 +75,7 @@ internal static class OperationRecovery
         JsonNode started = JsonNode.Parse(File.ReadAllText(startedPath))!;
         Evidence.Require(started["operation"]?.GetValue<string>() == plan.Id
             && started["endpoint"]?.GetValue<string>() == plan.Endpoint
-            && started["PlanHash"]?.GetValue<string>() == review.PlanHash,
+            && started["planHash"]?.GetValue<string>() == review.PlanHash,
             "Started receipt identity/seal differs");
 
         string[] phaseFiles = OperationJournal.PhaseFiles(request.FailedDirectory);

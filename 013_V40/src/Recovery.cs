@@ -54,7 +54,7 @@ internal static class Recovery
     JsonNode started = JsonNode.Parse(File.ReadAllText(startedPath))!;
     Evidence.Require(started["operation"]?.GetValue<string>() == p.Id &&
       started["endpoint"]?.GetValue<string>() == p.Endpoint &&
-      started["PlanHash"]?.GetValue<string>() == original.PlanHash, "Consumed Remove identity/seal differs");
+      started["planHash"]?.GetValue<string>() == original.PlanHash, "Consumed Remove identity/seal differs");
     string[] phaseFiles = OperationJournal.PhaseFiles(interruptedDirectory);
     PhaseEvidence[] phases = phaseFiles.Select(OperationJournal.ReadPhase).ToArray();
     int mutation = Array.FindIndex(phases, x => x.Phase == "MutationCompleted");

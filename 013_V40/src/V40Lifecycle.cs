@@ -125,7 +125,7 @@ internal sealed class ActionReservation:IDisposable
     }
     internal void CloseRecovered(string original,A7Receipt a7)
     {
-        Evidence.Require(a7.Usable && a7.Operation==operation && a7.NextKind==OperationKind.Baseline && File.Exists(Path.Combine(directory,operation+".closed.json")),"Recovery successor must be durably usable first");
+        Evidence.Require(a7.Usable && a7.Operation==operation && a7.NextKind==OperationKind.Integrate && File.Exists(Path.Combine(directory,operation+".closed.json")),"Recovery successor must be durably usable first");
         Evidence.Save(Path.Combine(directory,original+".closed.json"),new{Operation=original,Status="RESTORED_BY_REVIEWED_RECOVERY",Recovery=operation,a7.EffectHash,a7.PublicationRevision,Time=DateTime.UtcNow});
     }
     internal void Complete(A7Receipt a7,string? evidenceDirectory=null)
