@@ -1,7 +1,7 @@
 namespace V40;
 
 /// <summary>The kind of one reviewed endpoint operation (plans, journals and recovery).</summary>
-public enum OperationKind { Integrate, ReAdapt, Replace, Remove, Forget, Baseline, PackageTransition }
+public enum OperationKind { Integrate, ReAdapt, Replace, Remove, Forget, PackageTransition }
 
 /// <summary>The structural action a batch member carries.</summary>
 public enum EngineStructuralKind { Integrate, Remove, ReAdapt, Replace, Forget }
@@ -40,7 +40,7 @@ public enum CaptureOpenOutcome { Opened, Failed, NotVerifiable }
 public enum Effective { NotApplicable, Pending, On, Off }
 
 /// <summary>Native terminal reason of one transport lane.</summary>
-public enum TerminalReason : long { None = 0, EndpointEnded = 1 }
+public enum TerminalReason : long { EndpointEnded = 1 }
 
 /// <summary>Which dispatch path the transport preconditions allow.</summary>
 public enum TransportPreconditionFacts { NotReady, OrdinaryDispatch, PostOrderDispatchIsReady }
