@@ -61,7 +61,7 @@ internal sealed class HostMachine
         if (Monitor.IsEntered(gate)) return body();
         lock (gate)
         {
-            using var file = LocalPublicationLock.Open(lockPath);
+            using var file = OpenLock();
             Load();
             written = false;
             try { return body(); }
@@ -70,6 +70,15 @@ internal sealed class HostMachine
     }
 
     internal void Use(Action body) => Use(() => { body(); return 0; });
+
+    /// <summary>The machine's file lock, waited for while a host of another process holds it (LocalPublicationLock
+    /// waits only on Windows' sharing violation; elsewhere the held lock fails at once).</summary>
+    FileStream OpenLock()
+    {
+        for (var started = System.Diagnostics.Stopwatch.StartNew(); ; Thread.Sleep(1))
+            try { return LocalPublicationLock.Open(lockPath); }
+            catch (IOException) when (started.Elapsed < TimeSpan.FromSeconds(3)) { }
+    }
 
     internal HostEndpoint? Device(string id) => devices.FirstOrDefault(d => d.Id == id);
 
@@ -179,7 +188,8 @@ internal sealed class HostMachine
         var pending = imagePath + ".pending";
         File.WriteAllText(pending, JsonSerializer.Serialize(new Image(sequence, [.. devices], Registry.Image(), [.. changes], [.. files.Values])));
         File.Move(pending, imagePath, true);
-        File.WriteAllText(sequencePath, sequence.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        File.WriteAllText(sequencePath + ".pending", sequence.ToString(System.Globalization.CultureInfo.InvariantCulture));
+        File.Move(sequencePath + ".pending", sequencePath, true);
         loaded = sequence;
     }
 }
