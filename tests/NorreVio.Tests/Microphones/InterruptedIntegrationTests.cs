@@ -16,9 +16,9 @@ public sealed class InterruptedIntegrationTests
     /// run as NorreVio.ProductHost runs it: a process of its own over the shared state.</summary>
     static EngineMicrophoneConfiguration Configuration(StudioRoute route, string? killAt = null) => new(route.Engine,
         async (batch, cancellation) => JsonSerializer.Deserialize<EngineBatchExecution>(
-            await WorkerStep.RunAsync(route, "p05-" + batch.Id, batch.ToJson(), false, killAt, cancellation)),
+            await WorkerStep.RunAsync(route, "p05-" + batch.Id, batch.ToJson(), false, [.. batch.Actions.Select(a => a.Endpoint)], killAt, cancellation)),
         async (recovery, cancellation) => JsonSerializer.Deserialize<EngineActionResult>(
-            await WorkerStep.RunAsync(route, "p05-" + recovery.Attempt, recovery.ToJson(), true, null, cancellation))!,
+            await WorkerStep.RunAsync(route, "p05-" + recovery.Attempt, recovery.ToJson(), true, [recovery.Endpoint], null, cancellation))!,
         Path.Combine(route.EngineState, "product-recovery-review"));
 
     /// <summary>The review dialog accepted with the consents it asks for.</summary>
@@ -60,9 +60,15 @@ static class WorkerStep
     const string Flag = "--engine-worker-step";
 
     /// <summary>Runs the step and returns its result file's text. When <paramref name="killAt"/> names a phase, the
-    /// process is killed by its PID once that phase's file appears in its evidence folder. A worker without a result
-    /// throws as the product's dispatch does.</summary>
-    internal static async Task<string> RunAsync(StudioRoute route, string operation, string token, bool recovery, string? killAt, CancellationToken cancellation)
+    /// process is killed by its PID as that phase's file appears in its evidence folder. As ProductEngineDispatch does,
+    /// a worker without a result throws, and the session's engine is reconciled with the endpoints afterwards.</summary>
+    internal static async Task<string> RunAsync(StudioRoute route, string operation, string token, bool recovery, string[] endpoints, string? killAt, CancellationToken cancellation)
+    {
+        try { return await RunAsync(route, operation, token, recovery, killAt, cancellation); }
+        finally { foreach (var endpoint in endpoints) await route.Engine.ReconcileAsync(endpoint); }
+    }
+
+    static async Task<string> RunAsync(StudioRoute route, string operation, string token, bool recovery, string? killAt, CancellationToken cancellation)
     {
         var tokenPath = Path.Combine(Directory.CreateDirectory(Path.Combine(route.Root, "operations", operation)).FullName, "token.json");
         var execution = Directory.CreateDirectory(Path.Combine(route.Root, "evidence", operation, "execution")).FullName;
@@ -72,13 +78,11 @@ static class WorkerStep
         foreach (var argument in new[] { "exec", assembly, Flag, route.EngineState, tokenPath, execution, recovery ? "recovery" : "batch" })
             info.ArgumentList.Add(argument);
         info.Environment["DOTNET_STARTUP_HOOKS"] = assembly;
-        using var process = Process.Start(info)!;
-        if (killAt is not null)
-        {
-            while (!process.HasExited && !Directory.EnumerateFiles(execution, "*-" + killAt + ".json", SearchOption.AllDirectories).Any())
-                await Task.Delay(1, cancellation);
-            if (!process.HasExited) process.Kill();
-        }
+        using var process = new Process { StartInfo = info };
+        // The journal publishes a phase by renaming its pending file into place.
+        using var watcher = new FileSystemWatcher(execution, "*-" + killAt + ".json") { IncludeSubdirectories = true, EnableRaisingEvents = killAt is not null };
+        watcher.Renamed += (_, _) => { try { process.Kill(); } catch (InvalidOperationException) { } };
+        process.Start();
         await process.WaitForExitAsync(cancellation);
         var result = Path.Combine(execution, recovery ? "product-recovery-result.json" : "product-batch-result.json");
         if (process.ExitCode != 0 || !File.Exists(result))
