@@ -151,7 +151,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
         $"Missing positions: {(c.MissingPositions.Length == 0 ? "none" : string.Join(", ", c.MissingPositions))}; Page navigation: {(p.Pages.IsEmpty ? "not applicable (no Pages)" : c.MissingPageNavigation ? "unbound" : "bound")}. " +
         "Unbound Independent Slots: " + (c.MissingIndependentSlots.IsEmpty ? "none" : string.Join(", ", c.MissingIndependentSlots.Select(id => p.IndependentSlots.FirstOrDefault(x => x.Slot.Id == id)?.Slot.Label ?? id.ToString()))) + ". Incomplete Profiles remain usable.";
     public string CatalogText => $"Settings initialization: {Initialization.SettingsStatus}. {Initialization.Error}\n" +
-        string.Join("\n", Initialization.Profiles.Where(p => p.Status is not LoadStatus.Loaded and not LoadStatus.Conflict).Select(p => $"{p.DocumentName}: {p.Status} — {p.Detail}")) +
+        string.Join("\n", Initialization.Profiles.Where(p => p.Status is not LoadStatus.NotLoaded and not LoadStatus.Conflict).Select(p => $"{p.DocumentName}: {p.Status} — {p.Detail}")) +
         (Snapshot is null ? "" : string.Concat(Snapshot.Profiles.Values.Select(p =>
         {
             var error = ConfigurationValidation.Error(p, Snapshot.Settings);

@@ -9,6 +9,5 @@ public enum ProfileTransitionReason
 	ProtectedEmpty,
 	ProfileDeletion,
 	InvalidContext,
-	LicenseSessionClear,
-	ClearActiveProfile
+	LicenseSessionClear
 }

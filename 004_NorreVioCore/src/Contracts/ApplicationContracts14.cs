@@ -47,11 +47,8 @@ public enum CoverHealth
 	Unavailable,
 	Corrupt,
 	Valid,
-	UnsupportedFormat,
 	Unsupported,
-	Ready,
-	Oversized,
-	Invalid
+	Oversized
 }
 
 public enum CoverOmissionReason

@@ -415,7 +415,7 @@ public sealed partial class StudioCandidateDialog : Window
         await model.CandidateActionAsync(captured, async session =>
         {
             var result = await session.AbandonImportCandidateAsync(captured);
-            if (result.Outcome is not CommitOutcome.Saved)
+            if (result.Outcome is not CommitOutcome.Committed)
                 throw new InvalidOperationException($"{result.Outcome}: {result.Detail}");
         }, "Abandon Candidate");
     }

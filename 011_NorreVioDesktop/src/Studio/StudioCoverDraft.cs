@@ -76,7 +76,7 @@ public sealed class StudioCoverDraft : INotifyPropertyChanged, IDisposable
             ProfileApplicationState state = this.model.ProfileState(Intent.Copy.Workspace.ProfileId);
             CoverObservation observed = await this.model.ObserveCoverAsync(Intent.Copy.Workspace.ProfileId, cancel.Token);
             CompleteApplicationProfile? full = state.Effective;
-            StudioCoverResult? sideOnly = full is not null && this.loader is not null && observed.Health == CoverHealth.Ready
+            StudioCoverResult? sideOnly = full is not null && this.loader is not null && observed.Health == CoverHealth.Valid
                 ? await Task.Run(() => this.loader!.LoadAsync(full, cancel.Token))
                 : null;
             if (!Current || own != generation) return;

@@ -525,7 +525,7 @@ public sealed class StudioOperationDialog : Window
                 : cover.Health.Health switch
                 {
                     CoverHealth.Absent => PortabilityText.C("Summary.CoverAbsent", "No cover. Studio default artwork is used."),
-                    CoverHealth.Available => PortabilityText.C("Summary.CoverAvailable", "Current cover is available. Choose another image to replace it."),
+                    CoverHealth.Valid => PortabilityText.C("Summary.CoverAvailable", "Current cover is available. Choose another image to replace it."),
                     _ => PortabilityText.C("Summary.CoverRetry", "Cover unavailable. Replace it or retry the check.")
                 };
         }

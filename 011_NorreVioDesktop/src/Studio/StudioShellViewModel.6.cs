@@ -145,7 +145,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         (IsWorkspaceActive || session.Eligibility(selected.ProfileId).CanActivate) &&
         ((IsWorkspaceActive && !session.View.InteractionState) ||
         session.GameplayAdmissionDiagnostic(selected.ProfileId) is null) && (Projection.Application.ProfileTransition is null ||
-        (!IsWorkspaceActive && Projection.Application.ProfileTransition.Reason is ProfileTransitionReason.Deactivation or ProfileTransitionReason.ClearActiveProfile));
+        (!IsWorkspaceActive && Projection.Application.ProfileTransition.Reason is ProfileTransitionReason.Deactivation));
     internal IssueCopy? WorkspaceReadinessCopy
     {
         get
@@ -162,7 +162,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             var durability = state.Save;
             return durability is { State: SaveState.Failed }
                 ? new(diagnostic ?? durability.Error ?? "The Profile save failed.", WorkspaceText.T(
-                    durability.LastOutcome == CommitOutcome.Unknown ? "Save.Uncertain" : "Save.Failed"))
+                    durability.LastOutcome == CommitOutcome.Uncertain ? "Save.Uncertain" : "Save.Failed"))
                 : null;
         }
     }

@@ -28,14 +28,14 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
                 if (complete.TryGetValue(id, out var application) && application.Effective is { } effective && published?.Cover == effective.Cover && !ReferenceEquals(application.Cover, card.ObservedCoverHealth)) {
                     var changed = application.Cover != card.ObservedCoverHealth;
                     card.ObservedCoverHealth = application.Cover;
-                    if (application.Cover.Health is CoverHealth.Missing or CoverHealth.Oversized or CoverHealth.UnsupportedFormat or CoverHealth.Corrupt or CoverHealth.Invalid) {
+                    if (application.Cover.Health is CoverHealth.Missing or CoverHealth.Oversized or CoverHealth.Unsupported or CoverHealth.Corrupt) {
                         if (changed) {
                             CancelCover(card);
                             card.Cover = null;
                             card.LoadedCover = published?.Cover;
                         }
                         card.CoverDiagnosticCopy = PortabilityText.C("Cover.CardState", $"Profile cover · {application.Cover.Health}: {application.Cover.Diagnostic} {application.Cover.Detail}", PortabilityText.Health(application.Cover.Health), application.Cover.Diagnostic, PortabilityText.CoverDetail(CoverResultPresentation.For(application.Cover)));
-                    } else if (changed && application.Cover.Health == CoverHealth.Available && card.Cover is null) {
+                    } else if (changed && application.Cover.Health == CoverHealth.Valid && card.Cover is null) {
                         card.LoadedCover = null;
                         card.CoverDiagnostic = null;
                     }

@@ -152,7 +152,7 @@ public partial class MicrophonesView : UserControl, IDisposable
             {
                 SaveState.Clean => "Settings.Save.Saved",
                 SaveState.Saving => "Settings.Save.Pending",
-                SaveState.Failed when state.LastOutcome == CommitOutcome.Unknown => "Settings.Save.Uncertain",
+                SaveState.Failed when state.LastOutcome == CommitOutcome.Uncertain => "Settings.Save.Uncertain",
                 SaveState.Failed => "Settings.Save.Failed",
                 _ => "Settings.Save.Other"
             }, state.State));
