@@ -33,7 +33,7 @@ static class UnwrittenCandidateRecovery {
         var review_path=Path.Combine(failed,"review.json");Evidence.Require(Evidence.Digest(Evidence.Read<Review>(review_path))==Evidence.Digest(review),"Consumed worker review differs");
         var resources=new ResourceJournal(review,failed);Evidence.Require(Directory.Exists(resources.DirectoryPath)&&resources.NoWriteIntents,"A durable write intent excludes unwritten-enable Recovery");
         var phase_files=OperationJournal.PhaseFiles(failed);var phases=phase_files.Select(OperationJournal.ReadPhase).ToArray();
-        Evidence.Require(phases.Any(v=>v.Phase=="DisabledObserved")&&!phases.Any(v=>v.Phase is "MutationCompleted"or "ResourceCreateRequested"or "ConfigWriteRequested"or "ValueWriteRequested"),"Unwritten disabled boundary is not established");
+        Evidence.Require(phases.Any(v=>v.Phase=="DisableReturned")&&!phases.Any(v=>v.Phase is "MutationCompleted"or "ResourceCreateRequested"or "ConfigWriteRequested"or "ValueWriteRequested"),"Unwritten disabled boundary is not established");
         Evidence.Require(Directory.EnumerateFiles(resources.DirectoryPath,"*-QuiescentWriteAhead.json").Count()==1,"Exact quiescent write-ahead is missing or ambiguous");
         QuiescentRollback.ValidateUntouched(plan,current,2);foreach(var edit in plan.Mutation.Values)Evidence.Require(((edit.Path==Structural.Fx(plan.Endpoint)?current.Contract.Snapshot.Fx:current.Contract.Properties).Values.GetValueOrDefault(edit.Name))==edit.Before,"Reviewed value differs from unwritten before state");
         foreach(var edit in plan.Mutation.Trees)Evidence.Require(RegistryState.Equal(current.Contract.Snapshot.Config,edit.Before),"Reviewed configuration differs from unwritten before state");
