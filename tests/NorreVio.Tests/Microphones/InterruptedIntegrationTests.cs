@@ -28,11 +28,15 @@ public sealed class InterruptedIntegrationTests
     static MicrophoneEndpoint? Row(EngineMicrophoneConfiguration configuration) =>
         configuration.Snapshot().FirstOrDefault(e => e.Endpoint == Microphone);
 
-    [Fact]
-    public async Task An_integrate_whose_worker_is_killed_after_its_writes_is_recovered_from_the_Microphones_page_after_a_restart()
+    /// <summary>Killed after its writes, the recovery completes the integration; killed after disabling the endpoint and
+    /// before any write, it restores the endpoint unwritten.</summary>
+    [Theory]
+    [InlineData("MutationCompleted", "RECOVERED_ENABLE_NO_REPLAY", true)]
+    [InlineData("DisableReturned", "RESTORED_UNWRITTEN_CANDIDATE_DISABLE", false)]
+    public async Task An_integrate_whose_worker_is_killed_mid_way_is_recovered_from_the_Microphones_page_after_a_restart(string killAt, string outcome, bool integrated)
     {
         await using var route = await StudioRoute.OpenAsync();
-        using (var configuration = Configuration(route, killAt: "MutationCompleted"))
+        using (var configuration = Configuration(route, killAt))
         {
             await Until(() => Row(configuration), r => r.Integrate.Allowed);
             var killed = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [Microphone], Accept)).Members);
@@ -46,8 +50,10 @@ public sealed class InterruptedIntegrationTests
             // The page offers Recover through its Integrate button; the review runs through the worker step.
             await Until(() => Row(configuration), r => r.Recover.Allowed);
             var recovered = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [Microphone], Accept)).Members);
-            Assert.Equal(("Recovery", "RECOVERED_ENABLE_NO_REPLAY"), (recovered.Operation, recovered.Outcome));
-            await Until(() => Row(configuration), r => r is { Recovery: "None", Integrated: true, Use: true } && r.Remove.Allowed);
+            Assert.Equal(("Recovery", outcome), (recovered.Operation, recovered.Outcome));
+            await Until(() => Row(configuration), r => r.Recovery == "None" && (integrated
+                ? r is { Integrated: true, Use: true } && r.Remove.Allowed
+                : !r.Integrated && r.Integrate.Allowed));
         }
     }
 }
