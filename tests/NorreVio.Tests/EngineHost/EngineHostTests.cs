@@ -35,6 +35,13 @@ public sealed class EngineHostTests : IDisposable
         return played.Operation is { } operation ? await operation.Completion : played;
     }
 
+    /// <summary>Reconciled, and current with no recovery pending: the engine's catch-up after an action may still be running.</summary>
+    async Task SettledAsync(string endpoint)
+    {
+        await engine.ReconcileAsync(endpoint);
+        await NorreVio.Tests.Application.StudioRoute.Until(() => engine.GetEndpointState(endpoint), e => e.Current && e.Recovery == "None");
+    }
+
     EngineActionResult Integrate(string endpoint, string name = "integrate") =>
         engine.ExecuteReviewedAction(engine.PrepareIntegrate(endpoint), Path.Combine(directory, "evidence", name));
 
@@ -49,7 +56,7 @@ public sealed class EngineHostTests : IDisposable
         Assert.Contains(InMemoryEngineHost.ProcessingObjectClass, host.Endpoints.Single(e => e.Id == Microphone).ProcessingObjects.Values);
         Assert.Empty(host.Endpoints.Single(e => e.Id == Line).ProcessingObjects);
 
-        await engine.ReconcileAsync(Microphone);
+        await SettledAsync(Microphone);
         engine.SetUse(Microphone, true);
         var clip = Clip(4_800);
         Assert.All((await Play(Microphone, clip)).Members, m => Assert.Equal("Sent", m.Outcome));
@@ -63,7 +70,7 @@ public sealed class EngineHostTests : IDisposable
     {
         await engine.Bootstrap;
         Assert.True(Integrate(Microphone).Usable);
-        await engine.ReconcileAsync(Microphone);
+        await SettledAsync(Microphone);
         engine.SetUse(Microphone, false);
 
         Assert.Empty((await Play(Microphone, Clip(960))).Members);
@@ -77,7 +84,7 @@ public sealed class EngineHostTests : IDisposable
     {
         await engine.Bootstrap;
         Assert.True(Integrate(Microphone).Usable);
-        await engine.ReconcileAsync(Microphone);
+        await SettledAsync(Microphone);
         var removed = engine.ExecuteReviewedAction(engine.PrepareRemove(Microphone), Path.Combine(directory, "evidence", "remove"));
         Assert.True(removed.DirectEffect, removed.Status);
         Assert.Empty(host.Endpoints.Single(e => e.Id == Microphone).ProcessingObjects);
