@@ -29,7 +29,7 @@ if(WorkspaceCurrent(profileId)&&Keyboard.Epoch==inputEpoch)await Keyboard.Return
 if(disposed)return;
 lifecycleMessage=result.Disposition is ApplicationCommandDisposition.Accepted?null:IssueCopy.Text("Lifecycle.NamedGameplayFailed",name+" could not enter Gameplay. Review its current issues before retrying.",WorkspaceText.Name(name));
 activationDetail="Activate "+name+": "+result.Disposition+". "+result.DiagnosticCode;
-var publicBarrier=result.Disposition is ApplicationCommandDisposition.Accepted or ApplicationCommandDisposition.StaleContext or ApplicationCommandDisposition.Busy;
+var publicBarrier=result.Disposition is ApplicationCommandDisposition.Accepted or ApplicationCommandDisposition.Stale or ApplicationCommandDisposition.Busy;
 if(!publicBarrier)ObserveLifecycleProblem();
 if(lastDeactivateIntent is null)Notify();}
 catch(Exception ex) when(ex is not OutOfMemoryException) {
