@@ -114,13 +114,19 @@ internal sealed class StudioRoute : IAsyncDisposable
     /// the shared state, as the worker process opens them; Use ends on.</summary>
     public async Task<EngineMicrophoneConfiguration> IntegrateAsync()
     {
-        var configuration = new EngineMicrophoneConfiguration(Engine, (batch, cancellation) => Task.Run<EngineBatchExecution?>(() =>
+        var configuration = new EngineMicrophoneConfiguration(Engine, async (batch, cancellation) =>
         {
-            using var host = new InMemoryEngineHost(EngineState, HostDescription.Read(Path.Combine(EngineState, HostDescription.FileName)).Endpoints);
-            using var worker = host.OpenEngine(startReconciliation: false, persistPresentation: false);
-            return EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
-                action => worker.ExecuteReviewedAction(action, Path.Combine(Root, "evidence", action.Operation)));
-        }, cancellation));
+            var executed = await Task.Run<EngineBatchExecution?>(() =>
+            {
+                using var host = new InMemoryEngineHost(EngineState, HostDescription.Read(Path.Combine(EngineState, HostDescription.FileName)).Endpoints);
+                using var worker = host.OpenEngine(startReconciliation: false, persistPresentation: false);
+                return EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
+                    action => worker.ExecuteReviewedAction(action, Path.Combine(Root, "evidence", action.Operation)));
+            }, cancellation);
+            // As ProductEngineDispatch.ExecuteAsync: the session's engine is reconciled with each endpoint after the step.
+            foreach (var action in batch.Actions) await Engine.ReconcileAsync(action.Endpoint);
+            return executed;
+        });
         MicrophoneEndpoint? Row() => configuration.Snapshot().FirstOrDefault(e => e.Endpoint == Microphone);
         await Until(Row, r => r.Integrate.Allowed);
         var member = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [Microphone],

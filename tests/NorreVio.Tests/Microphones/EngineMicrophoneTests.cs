@@ -49,13 +49,19 @@ public sealed class EngineMicrophoneTests : IDisposable
 
     /// <summary>The configuration the session builds, with the protected worker's step (EngineStructuralBatch.Execute over ExecuteReviewedAction) run in this process instead of elevated, in a host and engine of its own over the shared state, as the worker process opens them.</summary>
     EngineMicrophoneConfiguration Configuration(NorreVioEngine engine) =>
-        new(engine, (batch, cancellation) => Task.Run<EngineBatchExecution?>(() =>
+        new(engine, async (batch, cancellation) =>
         {
-            using var host = new InMemoryEngineHost(State, HostDescription.Read(Path.Combine(State, HostDescription.FileName)).Endpoints);
-            using var worker = host.OpenEngine(startReconciliation: false, persistPresentation: false);
-            return EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
-                action => worker.ExecuteReviewedAction(action, Path.Combine(root, "evidence", action.Operation)));
-        }, cancellation));
+            var executed = await Task.Run<EngineBatchExecution?>(() =>
+            {
+                using var host = new InMemoryEngineHost(State, HostDescription.Read(Path.Combine(State, HostDescription.FileName)).Endpoints);
+                using var worker = host.OpenEngine(startReconciliation: false, persistPresentation: false);
+                return EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
+                    action => worker.ExecuteReviewedAction(action, Path.Combine(root, "evidence", action.Operation)));
+            }, cancellation);
+            // As ProductEngineDispatch.ExecuteAsync: the session's engine is reconciled with each endpoint after the step.
+            foreach (var action in batch.Actions) await engine.ReconcileAsync(action.Endpoint);
+            return executed;
+        });
 
     static Task<MicrophoneReviewConsent> Accept(MicrophoneReview review, CancellationToken _) => Task.FromResult(new MicrophoneReviewConsent(true));
 
@@ -196,10 +202,11 @@ public sealed class EngineMicrophoneTests : IDisposable
         {
             var removed = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Remove, [First], Accept)).Members);
             Assert.True(removed.Structural?.Usable, removed.Reason);
-            await Row(configuration, First, r => !r.Integrated && !r.Use && r.Integrate.Allowed);
+            await Refreshed(configuration, First, r => !r.Integrated && !r.Use && r.Integrate.Allowed);
             Assert.Empty(host.Endpoints.Single(e => e.Id == First).ProcessingObjects);
 
-            Assert.True((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], Accept)).Members[0].IntegrationSucceeded);
+            var again = (await configuration.ExecuteAsync(MicrophoneAction.Integrate, [First], Accept)).Members[0];
+            Assert.True(again.IntegrationSucceeded, again.Reason);
             await Row(configuration, First, r => r.Integrated && r.Current);
             host.RemoveDevice(First);
             await Refreshed(configuration, First, r => r.Forget.Allowed);
