@@ -109,24 +109,29 @@ internal sealed class StudioRoute : IAsyncDisposable
         (Session, Profiles, Settings, OpenedProfiles) = (opened.Session, profiles, settings, opened.Profiles);
     }
 
-    /// <summary>Integrates the first microphone as the Microphones page does, accepting its review, with the protected
-    /// worker's step (EngineStructuralBatch.Execute over ExecuteReviewedAction) run in a host and engine of its own over
-    /// the shared state, as the worker process opens them; Use ends on.</summary>
-    public async Task<EngineMicrophoneConfiguration> IntegrateAsync()
-    {
-        var configuration = new EngineMicrophoneConfiguration(Engine, async (batch, cancellation) =>
+    /// <summary>The configuration the session builds, with the protected worker's step (EngineStructuralBatch.Execute over
+    /// ExecuteReviewedAction) run in this process instead of elevated, in a host and engine of its own over the shared
+    /// state, as the worker process opens them; the session's engine is then reconciled with each endpoint, as
+    /// ProductEngineDispatch.ExecuteAsync does.</summary>
+    public static EngineMicrophoneConfiguration WorkerConfiguration(NorreVioEngine engine, string state, string root) =>
+        new(engine, async (batch, cancellation) =>
         {
             var executed = await Task.Run<EngineBatchExecution?>(() =>
             {
-                using var host = new InMemoryEngineHost(EngineState, HostDescription.Read(Path.Combine(EngineState, HostDescription.FileName)).Endpoints);
+                using var host = new InMemoryEngineHost(state, HostDescription.Read(Path.Combine(state, HostDescription.FileName)).Endpoints);
                 using var worker = host.OpenEngine(startReconciliation: false, persistPresentation: false);
                 return EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
-                    action => worker.ExecuteReviewedAction(action, Path.Combine(Root, "evidence", action.Operation)));
+                    action => worker.ExecuteReviewedAction(action, Path.Combine(root, "evidence", action.Operation)));
             }, cancellation);
-            // As ProductEngineDispatch.ExecuteAsync: the session's engine is reconciled with each endpoint after the step.
-            foreach (var action in batch.Actions) await Engine.ReconcileAsync(action.Endpoint);
+            foreach (var action in batch.Actions) await engine.ReconcileAsync(action.Endpoint);
             return executed;
         });
+
+    /// <summary>Integrates the first microphone as the Microphones page does, accepting its review, with the worker's
+    /// step as <see cref="WorkerConfiguration"/> runs it; Use ends on.</summary>
+    public async Task<EngineMicrophoneConfiguration> IntegrateAsync()
+    {
+        var configuration = WorkerConfiguration(Engine, EngineState, Root);
         MicrophoneEndpoint? Row() => configuration.Snapshot().FirstOrDefault(e => e.Endpoint == Microphone);
         await Until(Row, r => r.Integrate.Allowed);
         var member = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Integrate, [Microphone],

@@ -47,21 +47,7 @@ public sealed class EngineMicrophoneTests : IDisposable
         return (session, engine!, host!);
     }
 
-    /// <summary>The configuration the session builds, with the protected worker's step (EngineStructuralBatch.Execute over ExecuteReviewedAction) run in this process instead of elevated, in a host and engine of its own over the shared state, as the worker process opens them.</summary>
-    EngineMicrophoneConfiguration Configuration(NorreVioEngine engine) =>
-        new(engine, async (batch, cancellation) =>
-        {
-            var executed = await Task.Run<EngineBatchExecution?>(() =>
-            {
-                using var host = new InMemoryEngineHost(State, HostDescription.Read(Path.Combine(State, HostDescription.FileName)).Endpoints);
-                using var worker = host.OpenEngine(startReconciliation: false, persistPresentation: false);
-                return EngineStructuralBatch.Execute(PreparedEngineBatch.FromJson(batch.ToJson()),
-                    action => worker.ExecuteReviewedAction(action, Path.Combine(root, "evidence", action.Operation)));
-            }, cancellation);
-            // As ProductEngineDispatch.ExecuteAsync: the session's engine is reconciled with each endpoint after the step.
-            foreach (var action in batch.Actions) await engine.ReconcileAsync(action.Endpoint);
-            return executed;
-        });
+    EngineMicrophoneConfiguration Configuration(NorreVioEngine engine) => WorkerConfiguration(engine, State, root);
 
     static Task<MicrophoneReviewConsent> Accept(MicrophoneReview review, CancellationToken _) => Task.FromResult(new MicrophoneReviewConsent(true));
 
