@@ -89,7 +89,6 @@ public enum CommitOutcome
 	Invalid,
 	DefinitelyNotCommitted,
 	Conflicted,
-	Confirmed,
 	CommitAttemptedGuarantineRequired,
 	Ambiguous,
 	PossiblyCommitted,

@@ -95,7 +95,7 @@ if(!disposed)Notify();}}
         Notify();
         return operation;}
     void RefreshAutomaticPortability(){
-        foreach(var operation in portabilityHistory.Concat(PortabilityOperation is null?[]:[PortabilityOperation]))if(!operation.Pending&&operation.Recovery?.Outcome!=CommitOutcome.Confirmed){
+        foreach(var operation in portabilityHistory.Concat(PortabilityOperation is null?[]:[PortabilityOperation]))if(!operation.Pending&&operation.Recovery?.Outcome!=CommitOutcome.Committed){
             var operationId=operation.Duplicate?.DestinationProfileId??operation.Export?.Profile8?.OperationId??operation.Export?.Profile7?.OperationId;
             var kind=operation.Duplicate is null?PortabilityRecoveryKind.Profile7Export:PortabilityRecoveryKind.ProfileDuplicate;
             var confirmation=operation.Export is { Write.Outcome: CommitOutcome.NotCommitted }||operation.Duplicate is { Outcome: CommitOutcome.NotCommitted };
@@ -103,7 +103,7 @@ if(!disposed)Notify();}}
                 var observed=session.AutomaticPortabilityRecovery.Operations.FirstOrDefault(o=>o.Entry.Kind==kind&&o.Entry.OperationId==operationId);
                 if(observed is not null){operation.Recovery=observed.Result;continue;}}
             if(operation.Import?.Candidate is {} candidate&&session.ImportCandidate(candidate.Id) is null&&session.GetProfileState(candidate.Profile.Id).Durable?.Profile8 is {} imported)
-                operation.Recovery=new(CommitOutcome.Confirmed,"Official imported Profile registration confirmed.",null,
+                operation.Recovery=new(CommitOutcome.Committed,"Official imported Profile registration confirmed.",null,
                     null,null,null){Profile8=imported};}}
 
     async System.Threading.Tasks.Task RunPortability(StudioPortabilityOperation operation,Func<System.Threading.Tasks.Task> work){
