@@ -148,7 +148,8 @@ public sealed partial class NorreVioEngine : IDisposable
         using var restorationPlatform = environment.RecoveryPlatform(id, authority);
         restorationPlatform.BindRecoveryReview(original);
         current = restorationPlatform.Read(id); var activation = environment.Activation(id, OperationKind.Remove); Evidence.Require(restorationPlatform.Preflight(activation, out string? strategyFailure), strategyFailure!);
-        var review = OperationRecovery.RestorePlan(authority, current, Environment.OSVersion.Version.ToString(), [.. environment.Pins(id), .. authority.Evidence, pending.Item3], activation);
+        var review = OperationRecovery.RestorePlan(authority, current, Environment.OSVersion.Version.ToString(), [.. environment.Pins(id), .. authority.Evidence, pending.Item3], activation)
+            with { EvidenceClass = environment.ReviewEvidenceClass };
         Evidence.Save(Path.Combine(evidenceDirectory, "review.json"), review);
         return new(original, review, authority, [.. pins, .. authority.Evidence], pending.Item2, Planner.ScopeHash(current), "Restoration");
         ReconstructedResourceRetirement? RequireKnownMutationReconstruction(CurrentState state, ref (string Operation, string Evidence, FilePin Pin) pending)

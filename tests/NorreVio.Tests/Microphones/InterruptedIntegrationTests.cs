@@ -29,10 +29,12 @@ public sealed class InterruptedIntegrationTests
         configuration.Snapshot().FirstOrDefault(e => e.Endpoint == Microphone);
 
     /// <summary>Killed after its writes, the recovery completes the integration; killed after disabling the endpoint and
-    /// before any write, it restores the endpoint unwritten.</summary>
+    /// before any write, it restores the endpoint unwritten; killed once the endpoint is active again before the effect is
+    /// known, it restores the endpoint's before-state (its successor is a fresh Integrate).</summary>
     [Theory]
     [InlineData("MutationCompleted", "RECOVERED_ENABLE_NO_REPLAY", true)]
     [InlineData("DisableReturned", "RESTORED_UNWRITTEN_CANDIDATE_DISABLE", false)]
+    [InlineData("ActiveObserved", "RESTORED_NO_REPLAY", false)]
     public async Task An_integrate_whose_worker_is_killed_mid_way_is_recovered_from_the_Microphones_page_after_a_restart(string killAt, string outcome, bool integrated)
     {
         await using var route = await StudioRoute.OpenAsync();
