@@ -103,7 +103,7 @@ public sealed partial class JsonProfileStore :
                 staged = new StoredImportCandidate(targetVersion == 8 ? 5 : targetVersion - 4, candidateId, 1,
                     StoredImportCandidate.EncodeProfile(local), ImportCandidatePhase.Staging,
                     [StoredImportDiagnostic.From(new ImportDiagnostic(ImportIssue.MigrationIncomplete,
-                        "Required staging is incomplete; no ordinary registration is permitted.", ImportSeverity.Error))],
+                        "Required staging is incomplete; no ordinary registration is permitted.", ImportSeverity.Blocking))],
                     inventory, null, false, null, false, null,
                     ProfileFormatVersion: targetVersion == 8 ? 8 : null);
                 var write = await WriteCandidate(staged, cancellation, true).ConfigureAwait(false);
@@ -174,7 +174,7 @@ public sealed partial class JsonProfileStore :
             };
             return new(PortabilityResultPresentation.Import(new(CommitOutcome.ImportFailed,
                 indexed ? staged?.Public : null,
-                [PortabilityResultPresentation.Diagnostic(new(issue, exception.Message, ImportSeverity.Error), ExceptionPresentation.For(exception))], exception.Message),
+                [PortabilityResultPresentation.Diagnostic(new(issue, exception.Message, ImportSeverity.Blocking), ExceptionPresentation.For(exception))], exception.Message),
                 ExceptionPresentation.For(exception)));
         }
         finally

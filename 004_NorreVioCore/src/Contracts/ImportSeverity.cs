@@ -6,5 +6,6 @@ public enum ImportSeverity
     NonBlocking,
     Recoverable,
     Blocking,
+    // Written as Blocking now; kept so that import candidates stored with "Error" (by name) still read back.
     Error
 }

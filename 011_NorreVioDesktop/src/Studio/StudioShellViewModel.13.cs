@@ -33,7 +33,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         await Task.Run(() => action(session));
         ImportCandidate? candidate = session.ImportCandidate(context.Snapshot.Id);
         operation.CandidateAfterAction = candidate;
-        operation.CandidateActionCompleted = candidate is null || !candidate.Diagnostics.Any(d => d.Severity == ImportSeverity.Error && d.Code is >= ImportIssue.AssetMissing and <= ImportIssue.AssetIncomplete);
+        operation.CandidateActionCompleted = candidate is null || !candidate.Diagnostics.Any(d => d.Severity == ImportSeverity.Blocking && d.Code is >= ImportIssue.AssetMissing and <= ImportIssue.AssetIncomplete);
         operation.CandidateNeedsRepair = candidate is not null && candidate.Diagnostics.Length > 0;
         if (candidate is null) operation.UnresolvedPrior = null;
         operation.StatusCopy = candidate is not null

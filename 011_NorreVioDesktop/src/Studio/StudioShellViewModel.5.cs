@@ -74,7 +74,7 @@ var application=Projection?.Application;
 if(application is{}presentation)
 {foreach(var issue in presentation.ImportDiagnostics.GroupBy(i=>(i.Code,i.Severity)))
 rows.Add(new StudioDiagnosticRow("import-"+issue.Key.Code,$"{issue.Count()} import / recovery: {StudioDiagnosticProjection.ImportSummary(issue.Key.Code)}",
-string.Join("\n",issue.Select(i=>i.ToString())),StudioDestination.Profiles,null){Severity=issue.Key.Severity==ImportSeverity.Error?AuthoringIssueSeverity.Error:AuthoringIssueSeverity.Warning});
+string.Join("\n",issue.Select(i=>i.ToString())),StudioDestination.Profiles,null){Severity=issue.Key.Severity==ImportSeverity.Blocking?AuthoringIssueSeverity.Error:AuthoringIssueSeverity.Warning});
 if(presentation.ImportCandidates.Length>0)rows.Add(new StudioDiagnosticRow("candidates","Imported Profiles",ContentRepairCandidates.Count+" imported Profiles need content corrections. Choose Review imported Profiles in your library.",StudioDestination.Profiles));
 }
 return rows;}}

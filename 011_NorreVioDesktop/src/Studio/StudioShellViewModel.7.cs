@@ -55,7 +55,7 @@ if(!disposed)Notify();}}
     public System.Collections.Generic.IReadOnlyList<ImportCandidate> Candidates=>session.ImportCandidates;
     public System.Collections.Generic.IReadOnlyList<ImportCandidate> ContentRepairCandidates =>
         session.ImportCandidates.Where(c=>c.Phase is ImportCandidatePhase.Pending
-            &&c.Diagnostics.Any(d=>d.Severity==ImportSeverity.Error&&d.Code is ImportIssue.AssetInvalid or ImportIssue.AssetIncomplete or ImportIssue.AssetValidationFailed or ImportIssue.EffectiveAudioInvalid)).ToArray();
+            &&c.Diagnostics.Any(d=>d.Severity==ImportSeverity.Blocking&&d.Code is ImportIssue.AssetInvalid or ImportIssue.AssetIncomplete or ImportIssue.AssetValidationFailed or ImportIssue.EffectiveAudioInvalid)).ToArray();
     public long PresentationGeneration=>navigationGeneration;
     public bool CoverProcessingAvailable=>covers is not null;
 

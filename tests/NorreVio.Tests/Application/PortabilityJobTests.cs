@@ -3,7 +3,9 @@ using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
 using NorreVio.Cover.Windows;
+using NorreVio.Persistence;
 using NorreVio.Tests.Audio;
+using NorreVio.Tests.Persistence;
 using SkiaSharp;
 
 namespace NorreVio.Tests.Application;
@@ -210,5 +212,24 @@ public sealed class PortabilityJobTests : IDisposable
         await session.EditImportCandidateAsync(session.CaptureImportCandidate(held.Id)!, p => p with { PositionBindings = p.PositionBindings.Remove(1) });
         Assert.Empty(session.ImportCandidates);
         Assert.Equal("Kick", Assert.Single(session.GetProfileState(held.Profile.Id).Durable.Content.Pages[0].Slots).Label);
+    }
+
+    [Fact]
+    public async Task An_imported_profile_whose_audio_is_not_decodable_is_a_content_repair_candidate()
+    {
+        await using var route = await StudioRoute.OpenAsync();
+        var (profile, audio) = CvoPackageTests.TwoAssetProfile();
+        audio[audio.Keys.First()] = "RIFF, and no wave after it"u8.ToArray();
+        var package = Path.Combine(input.Root, "broken.cvo");
+        await using (var output = File.Create(package))
+            await CvoProfile7Package.WriteAsync(output, profile, [.. audio.Select(a => new CvoArchiveSource(a.Key, new MemoryStream(a.Value), a.Value.Length))]);
+
+        var import = await route.Session.ImportProfileAsync(package);
+
+        Assert.False(import.Success);
+        var held = await StudioRoute.Until(() => route.Session.ImportCandidate(import.Candidate!.Id), c => c.Phase == ImportCandidatePhase.Pending);
+        // The predicate of StudioShellViewModel.ContentRepairCandidates (the WPF view model does not run here).
+        Assert.Contains(held.Diagnostics, d => d.Severity == ImportSeverity.Blocking && d.Code is ImportIssue.AssetInvalid
+            or ImportIssue.AssetIncomplete or ImportIssue.AssetValidationFailed or ImportIssue.EffectiveAudioInvalid);
     }
 }
