@@ -98,7 +98,7 @@ public sealed class JsonApplicationSettingsStore : ISettings3Store, IApplication
    if(!observed){knownBytes=before;observed=true;}
    if(uncertainBytes is not null){
     if(Same(before,uncertainBytes))knownBytes=before;
-    else if(!Same(before,knownBytes))return Reconcile(CommitOutcome.CommitAttemptedGuarantineRequired,SettingsVerificationStatus.UnknownRequired,before,PresentationText.Text("Persistence.Settings.UncertainBytes","Uncertain Settings differs from both previous and intended bytes."));
+    else if(!Same(before,knownBytes))return Reconcile(CommitOutcome.Uncertain,SettingsVerificationStatus.UnknownRequired,before,PresentationText.Text("Persistence.Settings.UncertainBytes","Uncertain Settings differs from both previous and intended bytes."));
     uncertainBytes=null;
    }
    if(!Same(before,knownBytes))return Reconcile(CommitOutcome.Failed,actual:before,status:SettingsVerificationStatus.UnknownRequired,detail:PresentationText.Text("Persistence.Settings.ForeignBytes","Settings changed outside the current writer; exact foreign bytes retained."));
@@ -113,8 +113,8 @@ public sealed class JsonApplicationSettingsStore : ISettings3Store, IApplication
    var actual=await OptionalSettings().ConfigureAwait(false);
    if(Same(actual,expected)){knownBytes=actual;uncertainBytes=null;return Reconcile(CommitOutcome.Committed,actual:actual,status:SettingsVerificationStatus.ConfirmedCurrent,detail:PortabilityResultPresentation.For(write));}
    if(Same(actual,before)){uncertainBytes=null;return Reconcile(CommitOutcome.Failed,actual:actual,status:SettingsVerificationStatus.ConfirmedPrevious,detail:PortabilityResultPresentation.For(write)??PresentationText.Text("Persistence.Settings.PreviousBytes","Previous Settings bytes remain."));}
-   return Reconcile(CommitOutcome.CommitAttemptedGuarantineRequired,actual:actual,status:SettingsVerificationStatus.UnknownRequired,detail:PresentationText.Text("Persistence.Settings.ReopenConflict","Settings reopen differs from old and intended bytes. "+write.Detail,PortabilityResultPresentation.For(write)??PresentationText.Raw("")));
-  }catch(Exception ex)when(ex is not OutOfMemoryException){return Reconcile(write is null?CommitOutcome.Failed:CommitOutcome.CommitAttemptedGuarantineRequired,write is null?SettingsVerificationStatus.ContinuityViolation:SettingsVerificationStatus.ConfirmedPreviousOrIntended,null,BoundedPresentation(ex));}
+   return Reconcile(CommitOutcome.Uncertain,actual:actual,status:SettingsVerificationStatus.UnknownRequired,detail:PresentationText.Text("Persistence.Settings.ReopenConflict","Settings reopen differs from old and intended bytes. "+write.Detail,PortabilityResultPresentation.For(write)??PresentationText.Raw("")));
+  }catch(Exception ex)when(ex is not OutOfMemoryException){return Reconcile(write is null?CommitOutcome.Failed:CommitOutcome.Uncertain,write is null?SettingsVerificationStatus.ContinuityViolation:SettingsVerificationStatus.ConfirmedPreviousOrIntended,null,BoundedPresentation(ex));}
   finally{if(entered)settingsOrder.Release();}
   DocumentWrite Reconcile(CommitOutcome outcome,SettingsVerificationStatus status,byte[]? actual,PresentationText? detail=null){
    ApplicationSettings? visible=null;try{if(actual!=null)visible=DecodeEnabled(actual);}catch(Exception ex)when(ex is not OutOfMemoryException){}
@@ -158,9 +158,9 @@ public sealed class JsonApplicationSettingsStore : ISettings3Store, IApplication
    DocumentWrite? legacyDiagnostics=null;
    if(choice==SettingsConflictChoice.Local)legacyDiagnostics=await files.Write(files.SettingsPath,SettingsSchemaRevision,bytes=>Same(bytes,remoteBytes),()=>expected,cancellation,SettingsSchemaRevision==7?remote.SettingsSchemaRevision:SettingsSchemaRevision==6?5:SettingsSchemaRevision==5?4:default(int?),false,()=>Same(OptionalSettings().GetAwaiter().GetResult(),remoteBytes),null,SettingsSchemaRevision==6?4:default(int?),null).ConfigureAwait(false);
    var actual=await OptionalSettings().ConfigureAwait(false);
-   if(!Same(actual,expected))return new(new(legacyDiagnostics is null?CommitOutcome.Failed:CommitOutcome.CommitAttemptedGuarantineRequired,"The selected settings could not be confirmed. Both alternatives remain preserved."),null);
+   if(!Same(actual,expected))return new(new(legacyDiagnostics is null?CommitOutcome.Failed:CommitOutcome.Uncertain,"The selected settings could not be confirmed. Both alternatives remain preserved."),null);
    knownBytes=actual;uncertainBytes=null;this.observed=true;
    return new(new(CommitOutcome.Committed,"Selected settings confirmed; both alternatives preserved."){SettingsVerification=new SettingsVerification(selected.RestoreGeneration,selected.Revision,Hash(expected),legacyDiagnostics?.Outcome,SettingsVerificationStatus.ConfirmedCurrent,selected.Revision,selected.RestoreGeneration,Hash(actual!))},selected);
-  }catch(Exception ex)when(ex is not OutOfMemoryException){return new(new(CommitOutcome.CommitAttemptedGuarantineRequired,ex.Message),null);}finally{settingsOrder.Release();}
+  }catch(Exception ex)when(ex is not OutOfMemoryException){return new(new(CommitOutcome.Uncertain,ex.Message),null);}finally{settingsOrder.Release();}
  }
 }

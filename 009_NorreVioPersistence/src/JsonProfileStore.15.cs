@@ -37,19 +37,19 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
             var write = await files.Write(files.ProfilePath(snapshot.Content.Id), 8, _ => false, () => encoded, cancellation).ConfigureAwait(false);
             if (write.Outcome != CommitOutcome.Committed) return PortabilityResultPresentation.Document(write with { Profile8TargetSha256 = hash }, PortabilityResultPresentation.For(write));
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id), default).ConfigureAwait(false)).SequenceEqual(encoded))
-                return PortabilityResultPresentation.Document(new(CommitOutcome.Ambiguous, "Created Profile8 could not be independently reopened."){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.ReopenCreated", "8");
+                return PortabilityResultPresentation.Document(new(CommitOutcome.Uncertain, "Created Profile8 could not be independently reopened."){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.ReopenCreated", "8");
             var candidate = new Dictionary<Guid, ProfileRegistration>(registry) { [snapshot.Content.Id] = new(snapshot.Content.Id, RegistrationState.Active, []) };
             var registered = await WriteRegistry(candidate, cancellation, null, registryBytes ?? []).ConfigureAwait(false);
             outcome = registered.Outcome;
             if (outcome != CommitOutcome.Committed) return PortabilityResultPresentation.Document(new(outcome, "Complete Profile8 retained without confirmed official registration. " + registered.Detail){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.RegistrationUnconfirmed", "8", PortabilityResultPresentation.For(registered));
             MigrationOwnerLocked(snapshot.Content.Id, snapshot.Content, null);
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id), default).ConfigureAwait(false)).SequenceEqual(encoded))
-                return PortabilityResultPresentation.Document(new(CommitOutcome.Ambiguous, "Created Profile8 changed before registered acknowledgement."){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.CreatedChanged", "8");
+                return PortabilityResultPresentation.Document(new(CommitOutcome.Uncertain, "Created Profile8 changed before registered acknowledgement."){ Profile8TargetSha256 = hash }, "Persistence.ProfileWrite.CreatedChanged", "8");
             return PortabilityResultPresentation.Document(new(CommitOutcome.Committed, JoinDetail(write.Detail, registered.Detail)){ Profile8TargetSha256 = hash }, ProfileCopyPresentation.JoinDetail(PortabilityResultPresentation.For(write), PortabilityResultPresentation.For(registered)));
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return PortabilityResultPresentation.Document(new(outcome == CommitOutcome.Committed ? CommitOutcome.Ambiguous : outcome, exception.Message){ Profile8TargetSha256 = hash }, ExceptionPresentation.For(exception));
+            return PortabilityResultPresentation.Document(new(outcome == CommitOutcome.Committed ? CommitOutcome.Uncertain : outcome, exception.Message){ Profile8TargetSha256 = hash }, ExceptionPresentation.For(exception));
         }
         finally
         {
@@ -99,7 +99,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 AssertProfile8Target(path, content);
                 var actual = await files.ReadBytes(path, default).ConfigureAwait(false);
                 if (!actual.SequenceEqual(encoded) || Profile8Codec.Decode(actual).Content.Id != content.Id)
-                    return PortabilityResultPresentation.Document(new(CommitOutcome.Ambiguous, "Profile8 publication was not independently confirmed as the exact target. " + write.Detail){ Profile8TargetSha256 = targetHash }, "Persistence.ProfileWrite.PublicationUnconfirmed", "8", PortabilityResultPresentation.For(write));
+                    return PortabilityResultPresentation.Document(new(CommitOutcome.Uncertain, "Profile8 publication was not independently confirmed as the exact target. " + write.Detail){ Profile8TargetSha256 = targetHash }, "Persistence.ProfileWrite.PublicationUnconfirmed", "8", PortabilityResultPresentation.For(write));
             }
             verified = true;
             order.Release(); ordered = false;
@@ -118,7 +118,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            return PortabilityResultPresentation.Document(new(verified ? CommitOutcome.Committed : outcome == CommitOutcome.Committed ? CommitOutcome.Ambiguous : outcome, verified ? "Profile8 committed; cleanup: " + exception.Message : exception.Message){ Profile8TargetSha256 = targetHash }, verified ? PresentationText.Text("Persistence.ProfileWrite.Cleanup", "Profile8 committed; cleanup: " + exception.Message, "8", ExceptionPresentation.For(exception)) : ExceptionPresentation.For(exception));
+            return PortabilityResultPresentation.Document(new(verified ? CommitOutcome.Committed : outcome == CommitOutcome.Committed ? CommitOutcome.Uncertain : outcome, verified ? "Profile8 committed; cleanup: " + exception.Message : exception.Message){ Profile8TargetSha256 = targetHash }, verified ? PresentationText.Text("Persistence.ProfileWrite.Cleanup", "Profile8 committed; cleanup: " + exception.Message, "8", ExceptionPresentation.For(exception)) : ExceptionPresentation.For(exception));
         }
         finally { foreach (var lease in held) lease.Dispose(); if (ordered) order.Release(); }
     }

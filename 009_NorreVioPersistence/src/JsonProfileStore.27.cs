@@ -51,10 +51,10 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 if (current8)
                 {
                     var export8 = await RecoverProfile8ExportAsync(entry.OperationId, cancellation).ConfigureAwait(false);
-                    return PortabilityResultPresentation.Recovery(new(export8.Status == Profile8ExportStatus.Exported ? CommitOutcome.Committed : export8.Status == Profile8ExportStatus.NotCommitted ? CommitOutcome.NotCommitted : export8.Status == Profile8ExportStatus.Uncertain ? CommitOutcome.Unknown : CommitOutcome.Conflict, export8.Detail ?? export8.Status.ToString()) { Export8 = export8 }, PortabilityResultPresentation.For(export8) ?? PresentationText.Raw(export8.Status.ToString()));
+                    return PortabilityResultPresentation.Recovery(new(export8.Status == Profile8ExportStatus.Exported ? CommitOutcome.Committed : export8.Status == Profile8ExportStatus.NotCommitted ? CommitOutcome.NotCommitted : export8.Status == Profile8ExportStatus.Uncertain ? CommitOutcome.Uncertain : CommitOutcome.Conflict, export8.Detail ?? export8.Status.ToString()) { Export8 = export8 }, PortabilityResultPresentation.For(export8) ?? PresentationText.Raw(export8.Status.ToString()));
                 }
                 var export = await RecoverProfile7ExportAsync(entry.OperationId, cancellation).ConfigureAwait(false);
-                return PortabilityResultPresentation.Recovery(new(export.Status == Profile7ExportStatus.Success ? CommitOutcome.Committed : export.Status == Profile7ExportStatus.NotCommitted ? CommitOutcome.NotCommitted : export.Status == Profile7ExportStatus.Uncertain ? CommitOutcome.Unknown : CommitOutcome.Conflict, export.Detail ?? export.Status.ToString(), Export: export), PortabilityResultPresentation.For(export) ?? PresentationText.Raw(export.Status.ToString()));
+                return PortabilityResultPresentation.Recovery(new(export.Status == Profile7ExportStatus.Success ? CommitOutcome.Committed : export.Status == Profile7ExportStatus.NotCommitted ? CommitOutcome.NotCommitted : export.Status == Profile7ExportStatus.Uncertain ? CommitOutcome.Uncertain : CommitOutcome.Conflict, export.Detail ?? export.Status.ToString(), Export: export), PortabilityResultPresentation.For(export) ?? PresentationText.Raw(export.Status.ToString()));
             }
             byte[] receiptBytes = await files.ReadBytes(receiptPath, cancellation).ConfigureAwait(false);
             var receiptDocument = JsonSerializer.Deserialize<Copy7Receipt>(receiptBytes, CvoPackage.Json);

@@ -89,8 +89,6 @@ public enum CommitOutcome
 	Invalid,
 	DefinitelyNotCommitted,
 	Conflicted,
-	CommitAttemptedGuarantineRequired,
-	Ambiguous,
 	PossiblyCommitted,
 	IndeterminateDurability,
 	UnknownAfterInterruption,

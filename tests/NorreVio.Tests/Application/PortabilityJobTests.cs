@@ -146,6 +146,29 @@ public sealed class PortabilityJobTests : IDisposable
     }
 
     [Fact]
+    public async Task An_interrupted_export_whose_destination_another_file_took_is_uncertain_on_restart()
+    {
+        await using var route = await StudioRoute.OpenAsync();
+        string receipt = null!; byte[] written = null!;
+        var package = await ExportedAsync(route.Session, await AuthoredAsync(route.Session), new At(p =>
+        {
+            if (p.Stage != "Writing") return;
+            receipt = Assert.Single(Directory.GetFiles(Path.Combine(route.ProfileRoot, "export-operations")));
+            written = File.ReadAllBytes(receipt);
+        }));
+        await route.CloseAsync();
+        // The process ended while the package was being written; since then another file has taken the destination.
+        File.WriteAllBytes(package, [1, 2, 3]);
+        File.WriteAllBytes(receipt, written);
+
+        await using var reopened = await StudioRoute.OpenAsync(route.Root);
+        await reopened.Session.AutomaticPortabilityRecoveryCompletion;
+
+        var recovered = Assert.Single(reopened.Session.AutomaticPortabilityRecovery.Operations).Result;
+        Assert.True(recovered.Outcome == CommitOutcome.Uncertain, recovered.Outcome + " " + recovered.Detail);
+    }
+
+    [Fact]
     public async Task An_import_interrupted_while_staging_is_abandoned_leaving_no_candidate_and_a_usable_catalog()
     {
         await using var route = await StudioRoute.OpenAsync();
