@@ -32,7 +32,7 @@ public sealed partial class ApplicationSession
                     }
                     if (!CanContinueRestorationRetirement(clear))
                     {
-                        var notCommitted = publication.Write?.Outcome == CommitOutcome.NotCommitted;
+                        var notCommitted = publication.Write?.Outcome == CommitOutcome.Failed;
                         FinishDeactivation(request, notCommitted ? DeactivateDisposition.Refused : DeactivateDisposition.Uncertain, notCommitted ? DeactivateDiagnosis.SettingsFailed : DeactivateDiagnosis.SettingsUncertain, (publication.Write is { } w ? PortabilityResultPresentation.For(w) : null) ?? PresentationText.Text("Deactivation.Detail.ProofUnconfirmed", "The protective acknowledgement and latest current null Settings proof are not both confirmed."));
                         return request.Result.LogicalRetirementOccurred;
                     }

@@ -65,6 +65,23 @@ public sealed partial class SessionJobTests : IDisposable
     }
 
     [Fact]
+    public async Task A_deactivation_whose_settings_another_writer_changed_is_refused_not_uncertain()
+    {
+        await using var route = await StudioRoute.OpenAsync(Root);
+        var session = route.Session;
+        var profileId = await session.CreateProfileAsync("Drums");
+        await EnterGameplayAsync(session, profileId);
+        await StudioRoute.Until(() => session.Durability(), d => d is { State: SaveState.Clean, RunningRevision: null, PendingRevision: null });
+        File.AppendAllText(Assert.Single(Directory.GetFiles(route.SettingsRoot, "*.json")), " ");
+
+        var deactivation = await session.RequestDeactivateProfileAndJoinAsync(session.CaptureDeactivateIntent(profileId))
+            .WaitAsync(StudioRoute.Patience);
+
+        Assert.True(deactivation.Disposition == DeactivateDisposition.Refused, deactivation.Diagnosis + " " + deactivation.Detail);
+        Assert.Equal(DeactivateDiagnosis.SettingsFailed, deactivation.Diagnosis);
+    }
+
+    [Fact]
     public async Task The_workspace_mode_button_takes_the_active_profile_to_interaction_and_back_more_than_once()
     {
         await using var route = await StudioRoute.OpenAsync(Root);
