@@ -195,7 +195,8 @@ public sealed class EngineMicrophoneTests : IDisposable
             Assert.True(again.IntegrationSucceeded, again.Reason);
             await Row(configuration, First, r => r.Integrated && r.Current);
             host.RemoveDevice(First);
-            await Refreshed(configuration, First, r => r.Forget.Allowed);
+            // The row stays current until the engine hears of the removal, so the page refreshes nothing and waits for its publication.
+            await Row(configuration, First, r => r.Forget.Allowed);
             var forgotten = Assert.Single((await configuration.ExecuteAsync(MicrophoneAction.Forget, [First], Accept)).Members);
             Assert.Equal("Forget", forgotten.Operation);
             await Row(configuration, First, r => !r.Integrated && r.Ownership == "None");
