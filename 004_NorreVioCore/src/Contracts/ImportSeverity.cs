@@ -5,7 +5,5 @@ public enum ImportSeverity
     Warning,
     NonBlocking,
     Recoverable,
-    Blocking,
-    // Written as Blocking now; kept so that import candidates stored with "Error" (by name) still read back.
-    Error
+    Blocking
 }

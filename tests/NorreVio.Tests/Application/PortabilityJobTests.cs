@@ -125,14 +125,7 @@ public sealed class PortabilityJobTests : IDisposable
     public async Task An_export_interrupted_before_its_move_is_rolled_back_on_restart_leaving_no_entry()
     {
         await using var route = await StudioRoute.OpenAsync();
-        string receipt = null!; byte[] written = null!;
-        var package = await ExportedAsync(route.Session, await AuthoredAsync(route.Session), new At(p =>
-        {
-            if (p.Stage != "Writing") return;
-            receipt = Assert.Single(Directory.GetFiles(Path.Combine(route.ProfileRoot, "export-operations")));
-            written = File.ReadAllBytes(receipt);
-        }));
-        await route.CloseAsync();
+        var (package, receipt, written) = await ExportedThenClosedAsync(route);
         // What the export leaves when the process ends after its package is written and before the package moves.
         var temporary = package + "." + Path.GetFileNameWithoutExtension(receipt) + ".tmp";
         File.Move(package, temporary);
@@ -147,10 +140,9 @@ public sealed class PortabilityJobTests : IDisposable
         Assert.Empty((await reopened.Session.DiscoverPortabilityRecoveryAsync()).Entries);
     }
 
-    [Fact]
-    public async Task An_interrupted_export_whose_destination_another_file_took_is_uncertain_on_restart()
+    /// <summary>An export whose receipt is kept as it stood while the package was being written, then the product closed.</summary>
+    async Task<(string Package, string Receipt, byte[] Written)> ExportedThenClosedAsync(StudioRoute route)
     {
-        await using var route = await StudioRoute.OpenAsync();
         string receipt = null!; byte[] written = null!;
         var package = await ExportedAsync(route.Session, await AuthoredAsync(route.Session), new At(p =>
         {
@@ -159,6 +151,14 @@ public sealed class PortabilityJobTests : IDisposable
             written = File.ReadAllBytes(receipt);
         }));
         await route.CloseAsync();
+        return (package, receipt, written);
+    }
+
+    [Fact]
+    public async Task An_interrupted_export_whose_destination_another_file_took_is_uncertain_on_restart()
+    {
+        await using var route = await StudioRoute.OpenAsync();
+        var (package, receipt, written) = await ExportedThenClosedAsync(route);
         // The process ended while the package was being written; since then another file has taken the destination.
         File.WriteAllBytes(package, [1, 2, 3]);
         File.WriteAllBytes(receipt, written);
