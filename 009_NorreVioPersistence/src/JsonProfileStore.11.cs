@@ -65,7 +65,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 Current();
                 var observed = await files.ReadBytes(path).ConfigureAwait(false);
                 if (!observed.AsSpan().SequenceEqual(encoded) || Profile7Codec.Decode(observed).Content.Id != content.Id)
-                    return PortabilityResultPresentation.Document(new(CommitOutcome.IndeterminateDurability, "Profile7 publication was not independently confirmed as the exact target. " + write.Detail) { Profile7TargetSha256 = targetHash }, "Persistence.ProfileWrite.PublicationUnconfirmed", ["7", PortabilityResultPresentation.For(write)]);
+                    return PortabilityResultPresentation.Document(new(CommitOutcome.Uncertain, "Profile7 publication was not independently confirmed as the exact target. " + write.Detail) { Profile7TargetSha256 = targetHash }, "Persistence.ProfileWrite.PublicationUnconfirmed", ["7", PortabilityResultPresentation.For(write)]);
             }
             verified = true;
             order.Release();
@@ -86,7 +86,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
         catch (Exception error) when (error is not OutOfMemoryException)
         {
-            return PortabilityResultPresentation.Document(new(verified ? CommitOutcome.Committed : outcome == CommitOutcome.Committed ? CommitOutcome.IndeterminateDurability : outcome,
+            return PortabilityResultPresentation.Document(new(verified ? CommitOutcome.Committed : outcome == CommitOutcome.Committed ? CommitOutcome.Uncertain : outcome,
                 verified ? "Profile7 committed; cleanup: " + error.Message : error.Message) { Profile7TargetSha256 = targetHash },
                 verified ? PresentationText.Text("Persistence.ProfileWrite.Cleanup", "Profile7 committed; cleanup: " + error.Message, "7", ExceptionPresentation.For(error)) : ExceptionPresentation.For(error));
         }
@@ -163,7 +163,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     {
         if (!Profile7ApplicationEnabled) return Disabled7();
         var result = await DeleteCoverProfileAsync(expected).ConfigureAwait(false);
-        return PortabilityResultPresentation.Document(new(result.Status == CoverOperationStatus.Completed ? CommitOutcome.Committed : result.Status is CoverOperationStatus.Conflict or CoverOperationStatus.Failed ? CommitOutcome.Failed : CommitOutcome.IndeterminateDurability, result.Detail), CoverOperationPresentation.For(result));
+        return PortabilityResultPresentation.Document(new(result.Status == CoverOperationStatus.Completed ? CommitOutcome.Committed : result.Status is CoverOperationStatus.Conflict or CoverOperationStatus.Failed ? CommitOutcome.Failed : CommitOutcome.Uncertain, result.Detail), CoverOperationPresentation.For(result));
     }
     private static ProfileCoverChangeResult DisabledCover7() => CoverResultPresentation.Change7(new(ProfileCoverChangeStatus.Failed, default, null, null, "Profile7 Application composition is not enabled."), PresentationText.Text("Cover.Operation.Application7Unavailable", "Profile7 Application composition is not enabled."));
     private static ProfileCoverChangeResult CoverResult7(CoverOperationResult result) => CoverResultPresentation.Change7(new(result.Status.ChangeStatus(), result.Receipt?.OperationId, result.Target?.Profile7, result.Receipt?.TargetDocument.Sha256, result.Detail), CoverOperationPresentation.For(result));

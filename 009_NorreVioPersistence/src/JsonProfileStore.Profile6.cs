@@ -121,7 +121,7 @@ public sealed partial class JsonProfileStore
                 write with { Profile7TargetSha256 = hash }, PortabilityResultPresentation.For(write));
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id)).ConfigureAwait(false)).AsSpan().SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new DocumentWrite(
-                    CommitOutcome.PossiblyCommitted, "Created Profile7 could not be independently reopened.")
+                    CommitOutcome.Uncertain, "Created Profile7 could not be independently reopened.")
                     { Profile7TargetSha256 = hash }, "Persistence.ProfileWrite.ReopenCreated", "7");
             var next = new Dictionary<Guid, ProfileRegistration>(registry) {
                 [snapshot.Content.Id] = new ProfileRegistration(snapshot.Content.Id,
@@ -135,7 +135,7 @@ public sealed partial class JsonProfileStore
                     PortabilityResultPresentation.For(registered));
             MigrationOwnerLocked(snapshot.Content.Id, snapshot.Content, null);
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id)).ConfigureAwait(false)).AsSpan().SequenceEqual(encoded))
-                return PortabilityResultPresentation.Document(new DocumentWrite(CommitOutcome.PossiblyCommitted,
+                return PortabilityResultPresentation.Document(new DocumentWrite(CommitOutcome.Uncertain,
                     "Created Profile7 changed before registered acknowledgement.")
                     { Profile7TargetSha256 = hash }, "Persistence.ProfileWrite.CreatedChanged", "7");
             return PortabilityResultPresentation.Document(new DocumentWrite(CommitOutcome.Committed,
@@ -144,7 +144,7 @@ public sealed partial class JsonProfileStore
                     PortabilityResultPresentation.For(registered)));
         } catch (Exception ex) when (!(ex is OutOfMemoryException)) {
             return PortabilityResultPresentation.Document(new DocumentWrite(
-                outcome == CommitOutcome.Committed ? CommitOutcome.PossiblyCommitted : outcome, ex.Message)
+                outcome == CommitOutcome.Committed ? CommitOutcome.Uncertain : outcome, ex.Message)
                 { Profile7TargetSha256 = hash }, ExceptionPresentation.For(ex));
         } finally {
             if (registryHeld) registryGate.Release();

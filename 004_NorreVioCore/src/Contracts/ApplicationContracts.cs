@@ -89,8 +89,6 @@ public enum CommitOutcome
 	Invalid,
 	DefinitelyNotCommitted,
 	Conflicted,
-	PossiblyCommitted,
-	IndeterminateDurability,
 	UnknownAfterInterruption,
 	Rejected,
 	PreCommitFailure,
