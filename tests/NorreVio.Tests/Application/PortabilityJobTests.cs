@@ -76,6 +76,20 @@ public sealed class PortabilityJobTests : IDisposable
         return package;
     }
 
+    /// <summary>An export whose receipt is kept as it stood while the package was being written, then the product closed.</summary>
+    async Task<(string Package, string Receipt, byte[] Written)> ExportedThenClosedAsync(StudioRoute route)
+    {
+        string receipt = null!; byte[] written = null!;
+        var package = await ExportedAsync(route.Session, await AuthoredAsync(route.Session), new At(p =>
+        {
+            if (p.Stage != "Writing") return;
+            receipt = Assert.Single(Directory.GetFiles(Path.Combine(route.ProfileRoot, "export-operations")));
+            written = File.ReadAllBytes(receipt);
+        }));
+        await route.CloseAsync();
+        return (package, receipt, written);
+    }
+
     static byte[] Picture(SKEncodedImageFormat format)
     {
         using var bitmap = new SKBitmap(64, 48);
@@ -138,20 +152,6 @@ public sealed class PortabilityJobTests : IDisposable
         Assert.True(recovered.Outcome == CommitOutcome.NotCommitted, recovered.Outcome + " " + recovered.Detail);
         Assert.False(File.Exists(temporary) || File.Exists(package) || File.Exists(receipt));
         Assert.Empty((await reopened.Session.DiscoverPortabilityRecoveryAsync()).Entries);
-    }
-
-    /// <summary>An export whose receipt is kept as it stood while the package was being written, then the product closed.</summary>
-    async Task<(string Package, string Receipt, byte[] Written)> ExportedThenClosedAsync(StudioRoute route)
-    {
-        string receipt = null!; byte[] written = null!;
-        var package = await ExportedAsync(route.Session, await AuthoredAsync(route.Session), new At(p =>
-        {
-            if (p.Stage != "Writing") return;
-            receipt = Assert.Single(Directory.GetFiles(Path.Combine(route.ProfileRoot, "export-operations")));
-            written = File.ReadAllBytes(receipt);
-        }));
-        await route.CloseAsync();
-        return (package, receipt, written);
     }
 
     [Fact]
