@@ -62,7 +62,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
     {
         var operation = StartPortability(label, context.Snapshot.Profile.Name, context.Snapshot.Id,
             context.Snapshot.Profile.Id);
-        await RunPortability(operation, () => action(session));
+        await RunPortability(operation, () => RunCandidateActionAsync(context, operation, action));
         return operation;
     }
 
