@@ -83,7 +83,7 @@ public sealed partial class JsonProfileStore :
                     record.PreparedBytes, cancellation).ConfigureAwait(false);
                 await File.WriteAllBytesAsync(Path.Combine(stageDirectory, "import-origin.json"),
                     PromotionOrigin(record), cancellation).ConfigureAwait(false);
-                foreach (var asset in assets)
+                foreach (var asset in assets.Where(a => Assets(document).Any(r => r.AssetId == a.Id)))
                 {
                     string name = asset.AudioFileName();
                     await files.ExportVerified(CandidateAssetPath(record.Id, asset),
