@@ -639,7 +639,7 @@ public sealed partial class JsonProfileStore
                     var asset = new OwnedAsset(assetId, sha256, length, false, OwnedAudio.Stored(format));
                     written = true;
                     await CopyCandidateBytes(input, target, asset, cancellation).ConfigureAwait(false);
-                    var next = record with { Revision = checked(record.Revision + 1), Assets = [.. record.Assets, asset] };
+                    var next = record with { Assets = [.. record.Assets, asset] };
                     var write = await WriteCandidate(next, cancellation).ConfigureAwait(false);
                     if (write.Outcome != CommitOutcome.Committed)
                         return new CandidateAssetWrite(write.Outcome, null, "Copied audio is not recorded in the candidate: " + write.Detail);

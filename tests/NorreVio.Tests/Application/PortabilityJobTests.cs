@@ -238,21 +238,40 @@ public sealed class PortabilityJobTests : IDisposable
     }
 
     [Fact]
-    public async Task An_imported_profile_whose_audio_is_not_decodable_is_a_content_repair_candidate()
+    public async Task An_imported_profile_whose_take_is_not_decodable_is_repaired_by_replacing_the_take_and_plays_it()
     {
         await using var route = await StudioRoute.OpenAsync();
+        var session = route.Session;
         var (profile, audio) = CvoPackageTests.TwoAssetProfile();
         audio[audio.Keys.First()] = "RIFF, and no wave after it"u8.ToArray();
         var package = Path.Combine(input.Root, "broken.cvo");
         await using (var output = File.Create(package))
             await CvoProfile7Package.WriteAsync(output, profile, [.. audio.Select(a => new CvoArchiveSource(a.Key, new MemoryStream(a.Value), a.Value.Length))]);
 
-        var import = await route.Session.ImportProfileAsync(package);
+        var import = await session.ImportProfileAsync(package);
 
         Assert.False(import.Success);
-        var held = await StudioRoute.Until(() => route.Session.ImportCandidate(import.Candidate!.Id), c => c.Phase == ImportCandidatePhase.Pending);
-        // The predicate of StudioShellViewModel.ContentRepairCandidates (the WPF view model does not run here).
-        Assert.Contains(held.Diagnostics, d => d.Severity == ImportSeverity.Blocking && d.Code is ImportIssue.AssetInvalid
-            or ImportIssue.AssetIncomplete or ImportIssue.AssetValidationFailed or ImportIssue.EffectiveAudioInvalid);
+        var held = await StudioRoute.Until(() => session.ImportCandidate(import.Candidate!.Id), c => c.Phase == ImportCandidatePhase.Pending);
+        var broken = Assert.Single(held.Diagnostics);
+        Assert.Equal((ImportIssue.AssetInvalid, ImportSeverity.Blocking), (broken.Code, broken.Severity));
+        // "Review imported Profiles" enters repair (ProfilesCatalogView); the dialog's Replace audio on the finding's take.
+        await session.EnterImportRepairAsync();
+        var slot = new SlotTarget(held.Profile.Id, broken.Location!, broken.SlotId!.Value);
+        await session.ReplaceImportAssetAsync(session.CaptureImportCandidate(held.Id)!, slot, broken.VariantId!.Value,
+            input.Wave("new.wav", 48_000, 1, 0.5, 0.4f));
+        // The replacement's edit validates the candidate and, with nothing left to repair, registers it.
+        Assert.Empty(session.ImportCandidates);
+        Assert.NotNull(session.GetProfileState(held.Profile.Id).Durable);
+
+        using var microphone = await route.IntegrateAsync();
+        var activation = await session.ActivateProfileAsync(held.Profile.Id, session.ContextGeneration);
+        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
+        await session.LeavePreviewContextAsync();
+        await session.SetInteractionStateAsync(false);
+        session.ConfirmGameplayAdmission(session.InputContext);
+        Assert.Equal(TriggerDisposition.Admitted, session.TriggerSlot(slot).Disposition);
+        var recording = await StudioRoute.Until(() => route.Host.Recordings(StudioRoute.Microphone).FirstOrDefault(), r => r.Natural);
+        Assert.Equal(24_000, recording.TotalFrames); // the new take, first of the slot's sequence
+        Assert.True(AudioInput.Rms(recording.Frames) > 0.2, "The new take did not arrive at the microphone.");
     }
 }
