@@ -71,7 +71,7 @@ public sealed partial class ApplicationSession
         if (effectiveValidationCancellation.Remove(candidate.Id, out var obsolete)) TrackValidation(CancelValidation(obsolete), candidate.Id);
         var cancellation = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
         effectiveValidationCancellation[candidate.Id] = cancellation;
-        if (validatedRecording is not null) { AcceptEffective(candidate, deferTechnical: true); profilePublication[candidate.Id] = profilePublication[candidate.Id] with { Issues = EffectiveAuthoringIssues(candidate, validatedRecording), AudioValidation = validatedRecording }; return; }
+        if (validatedRecording is not null) { var before = effectiveProfiles.GetValueOrDefault(candidate.Id); AcceptEffective(candidate, deferTechnical: true); profilePublication[candidate.Id] = profilePublication[candidate.Id] with { Issues = EffectiveAuthoringIssues(candidate, validatedRecording), AudioValidation = validatedRecording }; RefreshAssetHolds(candidate.Id, true); Configure(candidate, before); return; }
         var structural = ProcessingError(candidate.Processing);
         var terminalError = structural ?? (SuccessorLifecycleEnabled ? CompleteProfileError(candidate) : null);
         if (terminalError is not null)

@@ -32,7 +32,7 @@ public sealed record RecordingState(
     Guid? VariantId = null)
 {
     public double RemainingSeconds => Math.Max(0, MaximumSeconds - ElapsedSeconds);
-    public bool IsActive => Stage is RecordingStage.Starting or RecordingStage.Capturing or RecordingStage.Blocked or RecordingStage.Finalizing;
+    public bool IsActive => Stage is RecordingStage.Ready or RecordingStage.Starting or RecordingStage.Capturing or RecordingStage.Finalizing or RecordingStage.Validating;
     public string? EndpointName { get; init; }
     public RecordingSignal? Signal { get; init; }
 }

@@ -100,10 +100,106 @@ public sealed class EditingJobTests : IDisposable
     }
 
     [Fact]
+    public async Task A_take_recorded_in_the_workspace_is_published_as_a_variant_and_its_slots_key_plays_it_and_the_others()
+    {
+        var capture = new Capture(input.Wave("voice.wav", 48_000, 1, 0.5, 0.4f));
+        await using var route = await StudioRoute.OpenAsync(recording: capture);
+        var session = route.Session;
+        var profileId = await session.CreateProfileAsync("Voices");
+        var observation = await session.InspectProfileWorkspaceAsync(profileId);
+        var capability = Assert.IsType<ProfileWorkspaceToken>((await session.OpenProfileWorkspaceAsync(profileId, observation.Token, Guid.NewGuid())).Capability);
+        await session.ResumeWorkspaceInteractionAsync(capability);
+        WorkspaceAuthoringContext At(SlotTarget? slot = null) => new(capability, session.GetProfileState(profileId).Working.Content.Revision, null, slot);
+        var slot = new SlotTarget(profileId, new IndependentLocation(), session.AddWorkspaceSlot(At(), "Hello", true).AddedId!.Value);
+        Assert.True((await session.AddWorkspaceVariantAsync(At(slot), "hello", input.Wave("hello.wav", 48_000, 1, 0.25, 0.4f))).Accepted);
+        Assert.True(session.SetWorkspaceBinding(At(slot), WorkspaceBindingField.IndependentSlot, F5).Accepted);
+        session.SetRecordingInput(Capture.Input.Id); // Microphones → Recording input
+
+        // ProfileWorkspaceView: Record prepares; Start (RecordingPrimary) starts an active Ready take of its Slot; Finish take
+        // (StudioShellViewModel.StopRecordingTake) stops it once it captures.
+        Assert.True((await session.PrepareWorkspaceRecordingAsync(At(slot))).Accepted);
+        var prepared = session.Recording;
+        Assert.True(prepared is { IsActive: true, Stage: RecordingStage.Ready } && prepared.Target == slot, prepared.ToString());
+        var started = session.StartPreparedWorkspaceRecordingAsync(At(slot), prepared.OperationId);
+        await StudioRoute.Until(() => session.Recording, r => r is { IsActive: true, Stage: RecordingStage.Capturing });
+        session.StopRecording(prepared.OperationId);
+        var recorded = await started.WaitAsync(StudioRoute.Patience);
+        Assert.True(recorded.Accepted, recorded.Disposition + ": " + string.Join("; ", recorded.Issues.Select(i => i.Detail)));
+        var take = Assert.IsType<Guid>(session.Recording.VariantId);
+        Assert.Contains(session.GetProfileState(profileId).Working.Content.IndependentSlots.Single().Slot.Variants, v => v.Id == take);
+
+        await route.IntegrateAsync();
+        var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
+        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
+        await session.LeavePreviewContextAsync();
+        await session.SetInteractionStateAsync(false);
+        session.ConfirmGameplayAdmission(session.InputContext);
+        for (var press = 0; press < 2; press++) // Sequential: the first take, then the recorded one
+        {
+            var trigger = session.HandleInput(new NormalizedInput(F5.ScanCode, Modifiers.None));
+            Assert.Equal(PlaybackStage.Completed, (await trigger.Operation!.Completion.WaitAsync(StudioRoute.Patience)).Stage);
+            await trigger.Operation.Retirement.WaitAsync(StudioRoute.Patience);
+        }
+        var played = route.Host.Recordings(StudioRoute.Microphone);
+        Assert.Equal([12_000, 24_000], played.Select(r => r.TotalFrames).Order());
+        Assert.All(played, r => Assert.True(AudioInput.Rms(r.Frames) > 0.1, "A take of the Slot did not arrive at the microphone."));
+    }
+
+    [Fact]
     public void Tactical_keys_with_an_unassigned_member_survive_the_profile8_codec()
     {
         var created = Profile8Document.Create(Guid.NewGuid(), Guid.NewGuid(), "Keys");
         var keys = new TacticalKeyBindings(Shift, null!);
         Assert.Equal(keys, Profile8Codec.Decode(Profile8Codec.Encode(created with { Content = created.Content with { TacticalKeys = keys } })).Content.TacticalKeys);
+    }
+}
+
+/// <summary>Stands in for WASAPI capture (Windows-only) behind IAudioRecordingService: one input whose signal is the WAV it
+/// is given; a take captures it from Start and, once stopped, hands over a copy as the finalized recording.</summary>
+sealed class Capture(string signal) : IAudioRecordingService
+{
+    public static readonly RecordingEndpoint Input = new(new("{0.0.1.00000000}.{6a3c1f0e-2b44-4c1e-9d51-0f5e7a1b2c03}"), "Desk microphone", true);
+
+    public IReadOnlyList<RecordingEndpoint> EnumerateInputs() => [Input];
+
+    public IAudioRecordingOperation CreateRecording(RecordingCaptureRequest request, Action<RecordingCaptureState> changed) =>
+        new Take(request, changed, signal);
+
+    sealed class Take : IAudioRecordingOperation
+    {
+        readonly TaskCompletionSource<RecordingCaptureResult> done = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        readonly string signal;
+
+        public Take(RecordingCaptureRequest request, Action<RecordingCaptureState> changed, string signal)
+        {
+            (Request, this.signal) = (request, signal);
+            using (var reader = new NAudio.Wave.WaveFileReader(signal))
+                State = new(request, RecordingCaptureStage.Capturing, 0, reader.WaveFormat.SampleRate, RecordingDuration.MaximumFrames(request.Speed, reader.WaveFormat.SampleRate));
+            _ = Task.Run(() => changed(State));
+        }
+
+        public RecordingCaptureRequest Request { get; }
+        public RecordingCaptureState State { get; private set; }
+        public Task<RecordingCaptureResult> Completion => done.Task;
+
+        public void Stop()
+        {
+            var path = Path.Combine(Directory.CreateTempSubdirectory("norrevio-capture-").FullName, "capture.wav");
+            File.Copy(signal, path);
+            using var reader = new NAudio.Wave.WaveFileReader(path);
+            State = State with { Stage = RecordingCaptureStage.Captured, CapturedFrames = reader.SampleCount };
+            done.TrySetResult(new(State, new Source(path, reader.SampleCount, reader.WaveFormat.SampleRate, reader.WaveFormat.Channels)));
+        }
+
+        public void Cancel()
+        {
+            State = State with { Stage = RecordingCaptureStage.Cancelled };
+            done.TrySetResult(new(State));
+        }
+    }
+
+    sealed record Source(string Path, long Frames, int SampleRate, int Channels) : IRecordedAudioSource
+    {
+        public void Dispose() => Directory.Delete(System.IO.Path.GetDirectoryName(Path)!, true);
     }
 }

@@ -14,7 +14,8 @@ namespace NorreVio.Tests.Application;
 /// <summary>The Studio's session composed line for line as StudioNativeProduct.OpenAsync and
 /// StudioProductComposition.OpenCurrentAsync compose it (same constructors, same flags), up to the WPF parts (view
 /// model, keyboard input, overlay window). The engine is opened from its selection over stubs/EngineHost; the
-/// Windows-only parts (WASAPI recording and preview, SendInput push-to-talk) are left out, as their parameters allow.</summary>
+/// Windows-only parts (WASAPI recording and preview, SendInput push-to-talk) are left out, as their parameters allow;
+/// a test may hand in a capture where StudioNativeProduct hands in WASAPI recording.</summary>
 internal sealed class StudioRoute : IAsyncDisposable
 {
     public const string Microphone = "{0.0.1.00000000}.{6a3c1f0e-2b44-4c1e-9d51-0f5e7a1b2c01}";
@@ -43,14 +44,14 @@ internal sealed class StudioRoute : IAsyncDisposable
     public IProductEngineSession EngineSession => engineSession!;
 
     /// <summary>Opens the product over a new temporary root, or over <paramref name="root"/> again (a restart).</summary>
-    public static async Task<StudioRoute> OpenAsync(string? root = null, bool authorizeSettings3Migration = false)
+    public static async Task<StudioRoute> OpenAsync(string? root = null, bool authorizeSettings3Migration = false, IAudioRecordingService? recording = null)
     {
         var route = new StudioRoute(root ?? Directory.CreateTempSubdirectory("norrevio-studio-").FullName, root is null);
-        await route.OpenCoreAsync(authorizeSettings3Migration);
+        await route.OpenCoreAsync(authorizeSettings3Migration, recording);
         return route;
     }
 
-    async Task OpenCoreAsync(bool authorizeSettings3Migration)
+    async Task OpenCoreAsync(bool authorizeSettings3Migration, IAudioRecordingService? recording)
     {
         Directory.CreateDirectory(ProfileRoot);
         Directory.CreateDirectory(SettingsRoot);
@@ -103,7 +104,7 @@ internal sealed class StudioRoute : IAsyncDisposable
         }
         SessionOpenResult opened = await ApplicationSession.OpenProfile8Async(createAudio(profiles),
             (IProfile8ApplicationStore)profiles, (ISettings3Store)settings, null, default,
-            null, true);
+            recording, true);
         Assert.True(opened.Session is not null, opened.Error);
         _ = profiles.RecoverStartupInventoryAsync();
         (Session, Profiles, Settings, OpenedProfiles) = (opened.Session, profiles, settings, opened.Profiles);
