@@ -15,6 +15,5 @@ public enum RecordingStage
 	Rejected,
 	Cancelled,
 	Options,
-	Review,
-	Blocked
+	Review
 }
