@@ -21,6 +21,8 @@ public class StringTableCoverageTests
         (new(@"\bPortabilityText\.(?:T|C)\(\s*""([^""]+)""(?!\s*\+)"), "Portability."),
         (new(@"\bMicrophoneText\.T\(\s*""([^""]+)""(?!\s*\+)"), "Microphones."),
         (new(@"\bImportRepairText\.T\(\s*""([^""]+)""(?!\s*\+)"), "ImportRepair."),
+        (new(@"(?<=\b(?:Outcome|new\s+ReportingPresentationToken)\((?:[^,;()]*[?:])?\s*)""([^""]+)""(?!\s*\+)"), ""),
+        (new(@"\bReportingPresentation\.Attach(?:<\w+>)?\([^;]*?,\s*""([A-Z][A-Za-z0-9]*(?:\.[A-Za-z0-9_]+)+)""\s*[,)]"), ""),
     ];
 
     private static readonly Regex KeyShape = new(@"^[A-Z][A-Za-z0-9]*(\.[A-Za-z0-9_]+)+$");
@@ -33,7 +35,7 @@ public class StringTableCoverageTests
         Assert.NotNull(root);
 
         var named = new SortedSet<string>(StringComparer.Ordinal);
-        foreach (var part in new[] { "004_NorreVioCore", "006_NorreVioLocalizationWpf", "011_NorreVioDesktop", "012_NorreVioOverlay" })
+        foreach (var part in new[] { "002_NorreVioReportingClient", "004_NorreVioCore", "006_NorreVioLocalizationWpf", "008_NorreVioReportingContracts", "011_NorreVioDesktop", "012_NorreVioOverlay" })
         {
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root.FullName, part), "*.cs", SearchOption.AllDirectories))
             {
