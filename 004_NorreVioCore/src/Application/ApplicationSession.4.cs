@@ -208,7 +208,7 @@ public sealed partial class ApplicationSession
             if (deletedProfiles.Contains(id)) return Task.CompletedTask;
             if (ProfileTransitionBlocked(id)
                 || (workspaceAccess.TryGetValue(id, out var access)
-                    && access is not (ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8)))
+                    && access is not (ProfileWorkspaceAccess.EditCapable7 or ProfileWorkspaceAccess.EditCapable8 or ProfileWorkspaceAccess.ReadOnly8)))
                 throw new InvalidOperationException("Profile deletion cannot cross a pending workspace transition or read-only recovery capability.");
             if (profiles.ContainsKey(id))
             {

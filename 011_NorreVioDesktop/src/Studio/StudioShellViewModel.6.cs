@@ -102,7 +102,6 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
                     context == session.View.ContextGeneration);
             }
             else if (session.Workspace?.Capability is { } token) await Keyboard.EnterWorkspaceEditing(token);
-            else await Keyboard.EnterEditing();
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

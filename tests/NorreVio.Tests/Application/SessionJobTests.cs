@@ -10,6 +10,7 @@ namespace NorreVio.Tests.Application;
 public sealed partial class SessionJobTests : IDisposable
 {
     private static readonly Guid InputSource = Guid.NewGuid();
+    private const int F8 = 0x42;
     private readonly AudioInput input = new();
     private long keySequence;
     private Guid profileId;
@@ -65,6 +66,33 @@ public sealed partial class SessionJobTests : IDisposable
     }
 
     [Fact]
+    public async Task A_profile_taken_to_interaction_and_back_is_deleted_once_inactive()
+    {
+        await using var route = await StudioRoute.OpenAsync(Root);
+        var session = route.Session;
+        var profileId = await session.CreateProfileAsync("Drums");
+        // Toggle Interaction bound to F8 as the Studio's Settings confirm it; F8 in and out as KeyboardRouting delivers it.
+        Assert.Equal(BindingConfirmation.Applied, session.ConfirmGlobalBinding(
+            session.ReviewGlobalBinding(GlobalAction.ToggleInteraction, new Binding(F8)).Id, true));
+        session.RegisterTacticalInput(InputSource, false);
+        await EnterGameplayAsync(session, profileId);
+        await Press(session, F8).InteractionCompletion!.WaitAsync(StudioRoute.Patience);
+        Assert.True(session.View.InteractionState);
+        await Press(session, F8).InteractionCompletion!.WaitAsync(StudioRoute.Patience);
+        session.ConfirmGameplayAdmission(session.InputContext);
+        var deactivation = await session.RequestDeactivateProfileAndJoinAsync(session.CaptureDeactivateIntent(profileId))
+            .WaitAsync(StudioRoute.Patience);
+        Assert.True(deactivation.Disposition == DeactivateDisposition.Accepted, deactivation.Diagnosis + " " + deactivation.Detail);
+        var folder = Path.Combine(route.ProfileRoot, "profiles", profileId.ToString("N"));
+        Assert.True(Directory.Exists(folder));
+
+        await session.DeleteProfileAsync(profileId).WaitAsync(StudioRoute.Patience);
+
+        Assert.Empty(session.View.Profiles);
+        Assert.False(Directory.Exists(folder));
+    }
+
+    [Fact]
     public async Task A_deactivation_whose_settings_another_writer_changed_is_refused_not_uncertain()
     {
         await using var route = await StudioRoute.OpenAsync(Root);
@@ -81,32 +109,6 @@ public sealed partial class SessionJobTests : IDisposable
         Assert.Equal(DeactivateDiagnosis.SettingsFailed, deactivation.Diagnosis);
     }
 
-    [Fact]
-    public async Task The_workspace_mode_button_takes_the_active_profile_to_interaction_and_back_more_than_once()
-    {
-        await using var route = await StudioRoute.OpenAsync(Root);
-        var session = route.Session;
-        var profileId = await session.CreateProfileAsync("Drums");
-        // Edit (StudioShellViewModel.EnterWorkspaceEditingAsync), then Activate: the return to Gameplay ends the workspace's capability.
-        var observation = await session.InspectProfileWorkspaceAsync(profileId);
-        await session.ResumeWorkspaceInteractionAsync((await session.OpenProfileWorkspaceAsync(profileId, observation.Token, Guid.NewGuid())).Capability!);
-        await EnterGameplayAsync(session, profileId);
-        for (var round = 0; round < 2; round++)
-        {
-            Assert.False(session.View.InteractionState);
-            // StudioShellViewModel.ChangeInputModeAsync in Gameplay: the workspace's capability, else KeyboardRouting.EnterEditing.
-            await (session.Workspace?.Capability is { } token ? session.ResumeWorkspaceInteractionAsync(token) : session.SetInteractionStateAsync(true));
-            Assert.True(session.View.InteractionState);
-            // ... and in Interaction: KeyboardRouting.ReturnToGameplay.
-            await session.SetInteractionStateAsync(true);
-            await session.LeavePreviewContextAsync();
-            await session.SetInteractionStateAsync(false);
-            session.ConfirmGameplayAdmission(session.InputContext);
-        }
-        Assert.False(session.View.InteractionState);
-        Assert.Equal(profileId, session.View.ActiveProfile);
-    }
-
     /// <summary>Activate as the Studio's Gameplay button does (StudioShellViewModel.ActivateWorkspaceAsync), then the
     /// keyboard's return to Gameplay (KeyboardRouting confirms the Gameplay admission).</summary>
     internal static async Task EnterGameplayAsync(ApplicationSession session, Guid profileId)
@@ -118,10 +120,10 @@ public sealed partial class SessionJobTests : IDisposable
         session.ConfirmGameplayAdmission(session.InputContext);
     }
 
-    /// <summary>A press of the key bound to position 1 (scan code 2), as ProductKeyboardInput's observer hands it to
-    /// the session (KeyboardRouting: HandleObservedKey).</summary>
-    private TriggerResult Press(ApplicationSession session) => session.HandleObservedKey(new RadialKeyObservation(
-        new NormalizedInput(0x02, Modifiers.None)
+    /// <summary>A press of the key bound to position 1 (scan code 2), or of <paramref name="scan"/>, as
+    /// ProductKeyboardInput's observer hands it to the session (KeyboardRouting: HandleObservedKey).</summary>
+    private TriggerResult Press(ApplicationSession session, int scan = 0x02) => session.HandleObservedKey(new RadialKeyObservation(
+        new NormalizedInput(scan, Modifiers.None)
         {
             AcquiredTimestamp = TimeProvider.System.GetTimestamp(), ObservationSource = InputSource,
             ObservationSequence = ++keySequence,
