@@ -129,11 +129,7 @@ public sealed class EditingJobTests : IDisposable
         Assert.Contains(session.GetProfileState(profileId).Working.Content.IndependentSlots.Single().Slot.Variants, v => v.Id == take);
 
         await route.IntegrateAsync();
-        var activation = await session.ActivateProfileAsync(profileId, session.ContextGeneration);
-        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
-        await session.LeavePreviewContextAsync();
-        await session.SetInteractionStateAsync(false);
-        session.ConfirmGameplayAdmission(session.InputContext);
+        await SessionJobTests.EnterGameplayAsync(session, profileId);
         for (var press = 0; press < 2; press++) // Sequential: the first take, then the recorded one
         {
             var trigger = session.HandleInput(new NormalizedInput(F5.ScanCode, Modifiers.None));

@@ -264,11 +264,7 @@ public sealed class PortabilityJobTests : IDisposable
         Assert.NotNull(session.GetProfileState(held.Profile.Id).Durable);
 
         using var microphone = await route.IntegrateAsync();
-        var activation = await session.ActivateProfileAsync(held.Profile.Id, session.ContextGeneration);
-        Assert.True(activation.Disposition == ApplicationCommandDisposition.Accepted, activation.DiagnosticCode);
-        await session.LeavePreviewContextAsync();
-        await session.SetInteractionStateAsync(false);
-        session.ConfirmGameplayAdmission(session.InputContext);
+        await SessionJobTests.EnterGameplayAsync(session, held.Profile.Id);
         Assert.Equal(TriggerDisposition.Admitted, session.TriggerSlot(slot).Disposition);
         var recording = await StudioRoute.Until(() => route.Host.Recordings(StudioRoute.Microphone).FirstOrDefault(), r => r.Natural);
         Assert.Equal(24_000, recording.TotalFrames); // the new take, first of the slot's sequence
