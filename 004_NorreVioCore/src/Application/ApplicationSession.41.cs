@@ -125,8 +125,8 @@ public sealed partial class ApplicationSession
                 return Transfer(profilePublication[profileId].Validation switch
                 {
                     ProfileValidationStatus.Accepted => ReorderDisposition.Applied,
-                    ProfileValidationStatus.Pending => ReorderDisposition.WarningMarkBefore,
-                    _ => ReorderDisposition.WarningMarkAfter
+                    ProfileValidationStatus.Pending => ReorderDisposition.PendingValidation,
+                    _ => ReorderDisposition.Refused
                 }, profilePublication[profileId].Detail is { } detail
                     ? NorreVio.Core.Contracts.PresentationText.Raw(detail)
                     : MoveText("SlotApplied", "Slot moved. Saving is reported separately."),

@@ -17,8 +17,6 @@ public enum ReorderDisposition
 	UnsupportedObject,
 	BlockingIssue,
 	InvalidArgument,
-	WarningMarkBefore,
-	WarningMarkAfter,
 	StateUnavailable,
 	RevisionError,
 	Recovered,
