@@ -1,6 +1,7 @@
 using NorreVio.Core.Application;
 using NorreVio.Core.Contracts;
 using NorreVio.Core.Domain;
+using NorreVio.LocalCapture;
 using NorreVio.Persistence;
 using NorreVio.Tests.Audio;
 
@@ -147,55 +148,5 @@ public sealed class EditingJobTests : IDisposable
         var created = Profile8Document.Create(Guid.NewGuid(), Guid.NewGuid(), "Keys");
         var keys = new TacticalKeyBindings(Shift, null!);
         Assert.Equal(keys, Profile8Codec.Decode(Profile8Codec.Encode(created with { Content = created.Content with { TacticalKeys = keys } })).Content.TacticalKeys);
-    }
-}
-
-/// <summary>Stands in for WASAPI capture (Windows-only) behind IAudioRecordingService: one input whose signal is the WAV it
-/// is given; a take captures it from Start and, once stopped, hands over a copy as the finalized recording.</summary>
-sealed class Capture(string signal) : IAudioRecordingService
-{
-    public static readonly RecordingEndpoint Input = new(new("{0.0.1.00000000}.{6a3c1f0e-2b44-4c1e-9d51-0f5e7a1b2c03}"), "Desk microphone", true);
-
-    public IReadOnlyList<RecordingEndpoint> EnumerateInputs() => [Input];
-
-    public IAudioRecordingOperation CreateRecording(RecordingCaptureRequest request, Action<RecordingCaptureState> changed) =>
-        new Take(request, changed, signal);
-
-    sealed class Take : IAudioRecordingOperation
-    {
-        readonly TaskCompletionSource<RecordingCaptureResult> done = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        readonly string signal;
-
-        public Take(RecordingCaptureRequest request, Action<RecordingCaptureState> changed, string signal)
-        {
-            (Request, this.signal) = (request, signal);
-            using (var reader = new NAudio.Wave.WaveFileReader(signal))
-                State = new(request, RecordingCaptureStage.Capturing, 0, reader.WaveFormat.SampleRate, RecordingDuration.MaximumFrames(request.Speed, reader.WaveFormat.SampleRate));
-            _ = Task.Run(() => changed(State));
-        }
-
-        public RecordingCaptureRequest Request { get; }
-        public RecordingCaptureState State { get; private set; }
-        public Task<RecordingCaptureResult> Completion => done.Task;
-
-        public void Stop()
-        {
-            var path = Path.Combine(Directory.CreateTempSubdirectory("norrevio-capture-").FullName, "capture.wav");
-            File.Copy(signal, path);
-            using var reader = new NAudio.Wave.WaveFileReader(path);
-            State = State with { Stage = RecordingCaptureStage.Captured, CapturedFrames = reader.SampleCount };
-            done.TrySetResult(new(State, new Source(path, reader.SampleCount, reader.WaveFormat.SampleRate, reader.WaveFormat.Channels)));
-        }
-
-        public void Cancel()
-        {
-            State = State with { Stage = RecordingCaptureStage.Cancelled };
-            done.TrySetResult(new(State));
-        }
-    }
-
-    sealed record Source(string Path, long Frames, int SampleRate, int Channels) : IRecordedAudioSource
-    {
-        public void Dispose() => Directory.Delete(System.IO.Path.GetDirectoryName(Path)!, true);
     }
 }
