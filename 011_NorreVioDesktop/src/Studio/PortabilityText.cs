@@ -15,9 +15,9 @@ internal static class PortabilityText
         => identity switch
         {
             "Import" => T("Operation.Import"),
-            "Export" => T("Operation.Export"),
-            "Cover" => T("Operation.Cover"),
-            "Duplicate" => T("Operation.Duplicate"),
+            "Export" or "Profile7Export" => T("Operation.Export"),
+            "Cover" or "ProfileCover1" => T("Operation.Cover"),
+            "Duplicate" or "ProfileDuplicate" => T("Operation.Duplicate"),
             "Delete" => T("Operation.Delete"),
             "Remove cover" => T("Operation.RemoveCover"),
             "Replace cover" => T("Operation.ReplaceCover"),
