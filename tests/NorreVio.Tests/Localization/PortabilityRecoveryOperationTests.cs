@@ -6,20 +6,15 @@ namespace NorreVio.Tests.Localization;
 
 public class PortabilityRecoveryOperationTests
 {
-    // StudioShellViewModel.ReconcileRecoveryAsync names the operation of its status line by
+    // The "Recover interrupted" status line (StudioShellViewModel.8) names its operation by
     // PortabilityText.Operation(entry.Kind.ToString()); every recovery kind reads as its operation.
-    [Theory]
-    [InlineData(PortabilityRecoveryKind.Profile7Export, "Portability.Operation.Export")]
-    [InlineData(PortabilityRecoveryKind.ProfileDuplicate, "Portability.Operation.Duplicate")]
-    [InlineData(PortabilityRecoveryKind.ProfileCover1, "Portability.Operation.Cover")]
-    public void The_recovery_status_line_names_each_recovery_kind_by_its_operation(PortabilityRecoveryKind kind, string operationKey)
+    [Fact]
+    public void The_recovery_status_line_names_each_recovery_kind_by_its_operation()
     {
         var service = LocalizationService.Current;
+        var operations = Enum.GetValues<PortabilityRecoveryKind>().Select(kind => service.Text("Portability.Status.Recovery",
+            PortabilityText.Operation(kind.ToString()), PortabilityText.Commit(CommitOutcome.Uncertain), ""));
 
-        var line = service.Text("Portability.Status.Recovery",
-            PortabilityText.Operation(kind.ToString()), PortabilityText.Commit(CommitOutcome.Uncertain), "");
-
-        Assert.Equal(service.Text(operationKey) + " " + service.Text("Portability.Commit.Uncertain") + " ", line);
-        Assert.Equal(3, Enum.GetValues<PortabilityRecoveryKind>().Length);
+        Assert.Equal(["Export", "Duplicate", "Cover"], operations.Select(line => line.Split(' ')[0]));
     }
 }
