@@ -5,8 +5,6 @@ using NorreVio.Core.Contracts;
 
 namespace NorreVio.LocalCapture;
 
-/// <summary>Stands in for WASAPI capture (Windows-only) behind IAudioRecordingService: one input whose signal is the WAV it
-/// is given; a take captures it from Start and, once stopped, hands over a copy as the finalized recording.</summary>
 public sealed class Capture(string signal) : IAudioRecordingService
 {
     public static readonly RecordingEndpoint Input = new(new("{0.0.1.00000000}.{6a3c1f0e-2b44-4c1e-9d51-0f5e7a1b2c03}"), "Desk microphone", true);
