@@ -68,7 +68,14 @@ internal sealed class AudioImportStaging : IDisposable
 
             using (held)
             {
-                DeletePayload(dir);
+                try
+                {
+                    DeletePayload(dir);
+                }
+                catch (IOException)
+                {
+                    continue;
+                }
             }
 
             TryRemoveLeaseDirectory(dir);
