@@ -600,6 +600,13 @@ public sealed partial class AudioService : IAudioService, IAudioPreview, IAudioS
                         await Task.WhenAny(wakes).ConfigureAwait(false);
                     }
 
+                    lock (owner.gate)
+                    {
+                        reprepare = !cancelled && failure is null &&
+                            first is { Effect: OutputEffect.NotPublished } &&
+                            notTransmitted && cycle.ReplacementCandidate(eligible.ToHashSet()) is not null;
+                    }
+
                     if (!reprepare)
                     {
                         CloseTransmission();
