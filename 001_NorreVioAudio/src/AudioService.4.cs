@@ -129,7 +129,7 @@ public sealed partial class AudioService :
                 lock (sync)
                 {
                   if (!cancelled && started.Started &&
-                      request.Policy == PlaybackPolicy.InterruptBoth)
+                      request.Policy == PlaybackPolicy.Replace)
                     foreach (var operation in replaced)
                       operation.Cancel();
                   if (!cancelled)
