@@ -22,6 +22,20 @@ public sealed partial class AudioService
                     pttRetirementPresentation = PlaybackResultPresentation.Join(pttRetirementPresentation,
                         PresentationText.Text("Audio.Retirement.Ptt",
                             "PTT retirement: " + cause, [ExceptionPresentation.ForTechnical(cause)])); }
+                if (preservationRelease.IsFaulted || preservationRelease.IsCanceled)
+                {
+                    try { string released = await ptt.ConfigureAwait(false);
+                        lock (owner.gate) { pttRetirementError = Combine(pttRetirementError, released);
+                            pttRetirementPresentation = PlaybackResultPresentation.Join(pttRetirementPresentation,
+                                StringTaskPresentation.For(ptt)); } }
+                    catch (Exception pttCause)
+                    {
+                        lock (owner.gate) { pttRetirementError = Combine(pttRetirementError, "PTT retirement: " + pttCause);
+                            pttRetirementPresentation = PlaybackResultPresentation.Join(pttRetirementPresentation,
+                                PresentationText.Text("Audio.Retirement.Ptt",
+                                    "PTT retirement: " + pttCause, [ExceptionPresentation.ForTechnical(pttCause)])); }
+                    }
+                }
             }
         }
         /// <summary>Awaits client cancellation callbacks, recording any callback fault.</summary>
