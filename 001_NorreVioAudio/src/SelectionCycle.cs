@@ -64,7 +64,7 @@ internal sealed class SelectionCycle
         var desired=SequentialOrder().FirstOrDefault(id=>eligible.Contains(id)&&!consumed.Contains(id));
         if(desired==Guid.Empty&&eligible.Count==1) desired=eligible.Single();
         if(desired==Guid.Empty) return Reserved(operation);
-        var previous=reservations[operation];
+        if(!reservations.TryGetValue(operation,out var previous)) return null;
         var occupied=reservations.FirstOrDefault(p=>p.Key!=operation&&p.Value==desired);
         if(occupied.Key!=Guid.Empty) reservations[occupied.Key]=previous;
         reservations[operation]=desired;
