@@ -30,7 +30,7 @@ internal static class ReportingPresentation
 
     internal static ReportingPresentationToken? For(object? value)
     {
-        return values.TryGetValue(value!, out var token) ? token : null;
+        return value is not null && values.TryGetValue(value, out var token) ? token : null;
     }
 
     internal static T Carry<T>(object? original, T value) where T : class
