@@ -44,6 +44,7 @@ public sealed partial class ApplicationSession
             if (closing) return Task.FromResult(false);
             if (profiles.ContainsKey(id)) return Task.FromResult(true);
             if (deletedProfiles.Contains(id)) return Task.FromResult(false);
+            if (loadWork.FirstOrDefault(w => w.Value == id).Key is Task<bool> pending) return pending;
             var load = Task.Run(() => LoadProfileAsync(id, cancellation));
             loadWork.Add(load, id);
             _ = load.ContinueWith(_ =>
