@@ -17,7 +17,14 @@ public sealed partial class ApplicationSession
         ProfileId id, ReadOnlyMemory<byte>? source, bool newCover, CancellationToken cancellation)
     {
         CoverAdmission admission = coverAdmissions.GetOrAdd(id, _ => new CoverAdmission());
-        if (!await admission.Gate.WaitAsync(TimeSpan.Zero, cancellation).ConfigureAwait(false))
+        bool acquired = await admission.Gate.WaitAsync(TimeSpan.Zero, cancellation).ConfigureAwait(false);
+        bool admitted;
+        lock (gate)
+            admitted = acquired && coverAdmissions.TryGetValue(id, out CoverAdmission? held)
+                && ReferenceEquals(held, admission);
+        if (acquired && !admitted)
+            admission.Gate.Release();
+        if (!admitted)
             return CoverResultPresentation.Edit(
                 new ProfileCoverEditResult(false, default, default, default, default,
                     "Another cover operation owns this profile."), "Cover.Edit.Busy");
