@@ -74,7 +74,7 @@ public sealed partial class ApplicationSession {
       ? ApplicationCommandDisposition.Success
       : ApplicationCommandDisposition.RestoreFailed, id,
       context.ContextGeneration,
-      activated ? "RestoredProfile" : activationDiagnostic ?? lifecycleError ?? "RestorationActivationFailed");
+      activated && activeProfile == id ? "RestoredProfile" : activationDiagnostic ?? lifecycleError ?? "RestorationActivationFailed");
     ApplicationCommandResult? visibility = null;
     if (activated &&
         initial.RestoreIntent.OverlayVisible &&
