@@ -88,7 +88,8 @@ public sealed partial class ApplicationSession
                     ApplicationCommandDisposition.Applied)
                 throw new InvalidOperationException(
                     "The deleted Profile's editing context did not retire successfully.");
-            await interactionExit!.ConfigureAwait(false);
+            if (interactionExit is not null)
+                await interactionExit.ConfigureAwait(false);
             await JoinOwnedAssetTasks(retiring).ConfigureAwait(false);
             if (ManagedAssets is not null)
                 await Task.WhenAll(affected.Select(o => o.Retirement))
