@@ -148,7 +148,7 @@ internal sealed class DocumentSaveQueue<T>
             catch (Exception exception)
             {
                 result = PortabilityResultPresentation.Document(
-                    new DocumentWrite(removing && !invoked ? CommitOutcome.EffectUnknown : CommitOutcome.Rejected, exception.Message),
+                    new DocumentWrite(removing && invoked ? CommitOutcome.EffectUnknown : CommitOutcome.Rejected, exception.Message),
                     ExceptionPresentation.For(exception));
             }
             finally { if (item is not null) { foreach (IDisposable held in item.Held) { held.Dispose(); } } }
