@@ -68,7 +68,7 @@ public static class AudioImportFormats
     public const string DialogFilter = "Audio files (*.wav;*.mp3;*.flac;*.ogg;*.oga;*.opus)|" +
         "*.wav;*.mp3;*.flac;*.ogg;*.oga;*.opus|All files (*.*)|*.*";
     public static bool HasSupportedExtension(string? path) => System.IO.Path.GetExtension(path)
-        .ToLowerInvariant() is ".wav" or ".mp3" or ".flac" or ".ogg" or ".oga" or ".opus";
+        ?.ToLowerInvariant() is ".wav" or ".mp3" or ".flac" or ".ogg" or ".oga" or ".opus";
 }
 public static class CoverResultPresentation
 {
