@@ -29,7 +29,7 @@ public sealed record BatchProgress
     public BatchProgress ReconstructionCompleted(Evidence serviceEvidence)
     {
         serviceEvidence.Validate(); Integrity.Require(ReconstructionPending, "No planned reconstruction boundary pending");
-        Integrity.Require(Transactions.Values.All(t=>t.State!=EndpointProgress.Reserved && t.State!=EndpointProgress.Mutated),"Resolve every planned write or prewrite closure before reconstruction");
+        Integrity.Require(Transactions.Values.All(t=>t.State!=EndpointProgress.Reserved),"Resolve every planned write or prewrite closure before reconstruction");
         var trs=Transactions;
         foreach (var id in ReconstructionImpact)
         {
