@@ -97,6 +97,8 @@ internal sealed class CoverWorkerReceipts
                 && !candidate.HasExited;
         }
         catch (ArgumentException) { return false; }
+        catch (InvalidOperationException) { return false; }
+        catch (System.ComponentModel.Win32Exception) { return false; }
     }
 
     internal async Task<CoverCodecResult> Recover(Guid operation)
