@@ -137,7 +137,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     if (rearmed is null) return new(Profile7MigrationStatus.RecoveryPending, null, ProfileMigrationIssue.None, "Main missing after publication attempt; retain both receipts.");
                     if (rearmed.AsSpan().SequenceEqual(evidence.Source)) { await Migration7VerifyCurrent(profileId, rearmed, source6!.Content, owner!, receipt!, historical, false).ConfigureAwait(false); return await Fail(write.Outcome == CommitOutcome.Corrupted ? Profile7MigrationStatus.RecoveryRequired : Profile7MigrationStatus.MigrationRequired, MigrationIssue(write.Detail), "Exact original B6 remains current; Prepared2 retained. " + write.Detail).ConfigureAwait(false); }
                     if (!rearmed.AsSpan().SequenceEqual(evidence.Target)) return new(Profile7MigrationStatus.Corrupt, null, ProfileMigrationIssue.None, "Main is neither exact B6 nor N7 after publication; no restore is authorized. " + write.Detail);
-                    current = Profile7Codec.Decode(rearmed);
+                    targetEntered = true; current = Profile7Codec.Decode(rearmed);
                 }
                 else { targetEntered = true; }
                 await Migration7VerifyCurrent(profileId, evidence.Target, current.Content, owner!, receipt!, historical, true).ConfigureAwait(false);
