@@ -330,6 +330,12 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 RestorationProfileStatus.Invalid, null, null, null, null, null,
                 "The registered Profile directory is missing.");
         }
+        catch (OperationCanceledException exception)
+        {
+            return new Profile8ApplicationEvidence(
+                RestorationProfileStatus.Unavailable, null, null, null, null, null,
+                JoinDetail(result.Detail, exception.Message));
+        }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             return new Profile8ApplicationEvidence(
