@@ -204,7 +204,8 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 : new DocumentWrite(published.Outcome, "Complete Profile exists but official registration did not " +
                     "commit; retained without adoption: " + files.ProfilePath(snapshot.Id) + ". " + published.Detail);
         }
-        catch (Exception exception) when (exception is not OutOfMemoryException)
+        catch (Exception exception) when (exception is not OutOfMemoryException
+                                          and not OperationCanceledException)
         {
             return new DocumentWrite(CommitOutcome.Invalid, exception.Message);
         }
