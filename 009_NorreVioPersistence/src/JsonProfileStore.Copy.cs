@@ -128,9 +128,9 @@ public sealed partial class JsonProfileStore
             // Re-encoding the decoded Profile6 compares canonical encodings rather than raw file
             // bytes with a fresh encoding.
             byte[] registered = appearance == null ? Profile5Codec.Encode(current) : Profile6Codec.Encode(Profile6Codec.Decode(original));
-            // Byte-level comparison happens only for Profile6 at equal revision, where it catches
+            // Byte-level comparison happens for both versions at equal revision, where it catches
             // differences in content or appearance that did not raise the revision.
-            if (appearance != null && current.Revision == source.Revision && !registered.AsSpan().SequenceEqual(requested))
+            if (current.Revision == source.Revision && !registered.AsSpan().SequenceEqual(requested))
                 return (null, ProfileCopyPresentation.Diagnostic("ProfileCopy.RegisteredContentChanged", ProfileCopyIssue.RegisteredChanged,
                     "Equal-revision registered content or appearance differs from the captured source."));
             // The proof keeps the stored bytes, the requested encoding and the portability
