@@ -119,6 +119,7 @@ public sealed partial class JsonProfileStore
                 _ => false, () => encoded, cancellation).ConfigureAwait(false);
             if (write.Outcome != CommitOutcome.Committed) return PortabilityResultPresentation.Document(
                 write with { Profile7TargetSha256 = hash }, PortabilityResultPresentation.For(write));
+            outcome = CommitOutcome.Committed;
             if (!(await files.ReadBytes(files.ProfilePath(snapshot.Content.Id)).ConfigureAwait(false)).AsSpan().SequenceEqual(encoded))
                 return PortabilityResultPresentation.Document(new DocumentWrite(
                     CommitOutcome.Uncertain, "Created Profile7 could not be independently reopened.")
