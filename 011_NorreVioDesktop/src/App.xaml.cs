@@ -106,7 +106,8 @@ public partial class App : Application
             // ends.
             async Task JoinedExitAsync()
             {
-                if(playbackTrace!=null)await playbackTrace.FinishAsync();
+                try{if(playbackTrace!=null)await playbackTrace.FinishAsync();}
+                catch(Exception exception)when(exception is not OutOfMemoryException){log.Write("PlaybackTraceFailure",exception.ToString());}
                 log.Write("JoinedExit",null);Shutdown();
             }
             var lifetime=product.AttachLifetime(tray,()=>_=JoinedExitAsync());
