@@ -21,6 +21,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     private bool closed; private string status = "Opening...";
     private Guid? slot, variant;
     private (Guid ProfileId, Guid SlotId)? newlyAddedIndependent;
+    private (Guid CandidateId, Guid PageId, Guid SlotId, SlotLocation Location, Guid? VariantId)? pendingDiagnosticSelection;
     private SlotLocation? slotLocation;
     private CancellationTokenSource? portabilityCancellation;
     private bool portabilityBusy;
@@ -207,6 +208,12 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
                     (!IndependentSelected && locationImportPage != Snapshot.Application.EditingImportPage) ||
                     (!IndependentSelected && locationPage != Snapshot.Application.EditingPage))
                 { slot = null; slotLocation = null; variant = null; }
+                if (pendingDiagnosticSelection is { } pending && Snapshot.Application.EditingImportCandidate == pending.CandidateId &&
+                    Snapshot.Application.EditingImportPage == pending.PageId)
+                {
+                    slot = pending.SlotId; slotLocation = pending.Location; variant = pending.VariantId;
+                    pendingDiagnosticSelection = null;
+                }
                 if (newlyAddedIndependent is { } added && Profile?.Id == added.ProfileId &&
                     Profile.IndependentSlots.Any(x => x.Slot.Id == added.SlotId))
                 {
@@ -496,7 +503,8 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     {
         if (Shutdown is not null) return Shutdown;
         closed = true; recordingTimer?.Stop(); CancelPortability();
-        await PortabilityTask; await JoinImportRepairs(); await CloseCopyReadinessAsync();
+        try { await PortabilityTask; } catch (Exception ex) when (ex is not OutOfMemoryException) { }
+        await JoinImportRepairs(); await CloseCopyReadinessAsync();
         Shutdown = await session.ShutdownAsync();
         await JoinRecordingPresentationAsync();
         await publications; subscription.Dispose();
@@ -550,6 +558,8 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     {
         var candidate = SelectedImport;
         if (candidate is null) return;
+        pendingDiagnosticSelection = diagnostic.Location is PageLocalLocation target && diagnostic.SlotId is { } pendingSlot && target.PageId != Snapshot!.Application.EditingImportPage
+            ? (candidate.Id, target.PageId, pendingSlot, target, diagnostic.VariantId) : null;
         if (diagnostic.Location is PageLocalLocation page) session.SelectImportCandidate(candidate.Id, page.PageId);
         if (diagnostic.SlotId is { } slotId) { slot = slotId; slotLocation = diagnostic.Location; }
         if (diagnostic.VariantId is { } variantId) variant = variantId;
@@ -632,7 +642,7 @@ public sealed class DesktopViewModel : INotifyPropertyChanged
     }
     public async Task JoinImportRepairs()
     {
-        await Task.WhenAll(candidateEdits);
+        try { await Task.WhenAll(candidateEdits); } catch (Exception ex) when (ex is not OutOfMemoryException) { }
         if (SelectedImport is { } candidate) await session.ImportWork(candidate.Id);
     }
     private static ProfileDocument RepairSlot(ProfileDocument profile, SlotTarget target, Func<SlotDocument, SlotDocument> edit)
