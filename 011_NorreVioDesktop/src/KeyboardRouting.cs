@@ -94,7 +94,7 @@ public sealed class KeyboardRouting
         return ScopeTransition = ApplyAsync();
         async Task ApplyAsync()
         {
-            await prior;
+            await Quiesce(prior);
             try
             {
                 if (UpdateCaptureScope is { } update)
