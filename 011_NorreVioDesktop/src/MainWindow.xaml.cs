@@ -143,7 +143,7 @@ public partial class MainWindow : Window
     private void ProjectOutputs(LocalOutputPreference selected)
     {
         if (!outputChoices.Any(c => c.Preference == selected))
-            outputChoices.Add(new("Configured output (availability not observed): " + selected.Endpoint!.Value, selected));
+            outputChoices.Add(new(selected.Endpoint is null ? "Windows default (Multimedia)" : "Configured output (availability not observed): " + selected.Endpoint!.Value, selected));
         LocalOutputBox.ItemsSource = outputChoices.ToArray();
         LocalOutputBox.SelectedItem = outputChoices.Single(c => c.Preference == selected);
     }
