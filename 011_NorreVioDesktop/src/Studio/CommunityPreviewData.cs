@@ -63,7 +63,7 @@ internal sealed class CommunityPreviewData : IDisposable
                 var variant = slot.Variants.FirstOrDefault(v => v.Id == sound.VariantId)
                     ?? throw new InvalidDataException("A reel entry names an unknown Variant.");
 
-                var path = Path.Combine(folder, Path.GetFileName(sound.File).Replace('/', '-'));
+                var path = Path.Combine(folder, $"{entries.Count}-" + Path.GetFileName(sound.File).Replace('/', '-'));
                 File.WriteAllBytes(path, content.Sounds[sound.File]);
                 var extracted = variant with { Asset = new AssetReference(path, 0) };
                 entries.Add(new CommunityReelEntry(
