@@ -574,8 +574,7 @@ internal sealed class CommunityPreviewPanel : Border, IAsyncDisposable
         {
             if (RecordOverride is { } record)
             {
-                await record(deadline.Token);
-                Previewed = true;
+                Previewed = await record(deadline.Token);
                 return;
             }
             if (client is not null)
