@@ -83,8 +83,7 @@ internal sealed class CommunityReelPlayer : IAsyncDisposable
             Changed?.Invoke(mine, index, result.State.Stage);
             // A failed or cancelled sound stops the reel rather than walking the
             // community's picks past whatever just went wrong.
-            if (result.State.Stage is PreviewStage.Failed or PreviewStage.Cancelled) break;
-            if (index == reel.Length - 1)
+            if (result.State.Stage is PreviewStage.Failed or PreviewStage.Cancelled || index == reel.Length - 1)
             {
                 lock (gate) if (mine == run) Playing = null;
                 Finished?.Invoke(mine);
