@@ -71,7 +71,7 @@ public partial class ProfileWorkspaceView
         {
             SelectBindingRow(row); ClearSelectedBinding();
         }
-        var inline = new InlineBinding(row, -row_index,
+        var inline = new InlineBinding(row, row_index,
             120, 24, IsCaptureTarget, BeginKeyCapture, CancelKeyCapture);
         var key = new Button { BorderThickness = new Thickness(1), BorderBrush = FindResource("Studio.Border") as Brush,
             Background = Brushes.Transparent, Focusable = true, HorizontalAlignment = HorizontalAlignment.Left,
