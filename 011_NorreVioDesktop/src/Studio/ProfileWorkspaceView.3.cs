@@ -118,17 +118,18 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         }
         var keep = Action(WorkspaceText.T("Binding.KeepExisting"), "BindingConflictKeep", () =>
             {
-                if (BindingFeedbackIsCurrent(model.LastAuthoringResult!))
+                if (ReferenceEquals(model.LastAuthoringResult, presentedBindingResult) && BindingFeedbackIsCurrent(model.LastAuthoringResult!)
+                    && conflicts.Select(BindingActionTarget).FirstOrDefault(target => target is not null) is { } featureTarget)
                 {
                     UpdateLayout();
-                    ShowBindingFeatureTarget(conflicts.Select(BindingActionTarget).First(target => target is not null)!);
+                    ShowBindingFeatureTarget(featureTarget);
                     return;
                 }
                 HideBindingFeedback();
             });
         Action(WorkspaceText.T("Binding.ChooseAnother"), "BindingConflictRetry", () =>
         {
-            if (!BindingFeedbackIsCurrent(model.LastAuthoringResult!))
+            if (!ReferenceEquals(model.LastAuthoringResult, presentedBindingResult) || !BindingFeedbackIsCurrent(model.LastAuthoringResult!))
             {
                 HideBindingFeedback();
                 return;
