@@ -23,6 +23,7 @@ namespace NorreVio.Desktop.Studio;
 
 public partial class ProfileWorkspaceView : UserControl, IDisposable
 {
+    bool transferPreviewVariants;
     void InitializeReordering()
     {
         FrameworkElementFactory data = new(typeof(TextBlock));
@@ -176,7 +177,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         PageDocument? selected = page is { } id ? displayed.Pages.FirstOrDefault(p => p.Id == id) : null;
         if (page is not null && selected is null) return;
         Loc.BindDirectionalValue(transferPageTitle, WorkspaceText.T(variants ? "Move.Transfer.PreviewVariants" : "Move.Transfer.Preview", selected is not null ? WorkspaceText.Name(selected.Name) : WorkspaceText.T("Move.Collection.Independent")));
-        transferPageId = page; transferIndependent = page is null;
+        transferPageId = page; transferIndependent = page is null; transferPreviewVariants = variants;
         IEnumerable<SlotDocument> members = selected?.Slots ?? displayed.IndependentSlots.Select(s => s.Slot);
         if (transferPageSlots.ItemsSource is not IEnumerable<SlotDocument> current || !current.SequenceEqual(members, ReferenceEqualityComparer.Instance))
             transferPageSlots.ItemsSource = members.ToArray();
@@ -245,7 +246,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
     void RefreshReordering()
     {
         foreach (NorreVio.Desktop.Studio.StudioCollectionReorder o in reorderers.Values) o.Refresh();
-        if (transferPageSurface.IsVisible && (transferPageId is not null || transferIndependent)) ShowTransferCollection(transferPageId);
+        if (transferPageSurface.IsVisible && (transferPageId is not null || transferIndependent)) ShowTransferCollection(transferPageId, transferPreviewVariants);
         RestoreReorderFocus();
     }
 }
