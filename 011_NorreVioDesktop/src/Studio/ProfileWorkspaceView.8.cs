@@ -252,7 +252,7 @@ public partial class ProfileWorkspaceView
                 : 0;
             variantHeaderName.Padding = new Thickness(textOffset, 0, 0, 0);
             for (var i = 0; i < variantHeaderCells.Length; i++)
-                variantHeaderCells[i].Padding = new Thickness(i == 0 ? 10 : 0, 0, 0, 0);
+                variantHeaderCells[i].Padding = new Thickness(10, 0, 0, 0);
         });
     }
 
