@@ -207,7 +207,7 @@ public sealed partial class StudioCandidateDialog : Window
                     : ImportRepairText.T("Owner.Independent"),
                 parent.Label, variant is null ? "" : variant.Label)
             : ImportRepairText.T("Owner.Profile");
-        if (parent is not null && variant is null && diagnostic?.TacticalHold != true &&
+        if (parent is not null && variant is null && diagnostic?.HideOverlay != true && diagnostic?.TacticalHold != true &&
             diagnostic?.TacticalNavigation != true && diagnostic?.PageNavigation != true)
         {
             owner = WorkspaceText.Join(" / ",
