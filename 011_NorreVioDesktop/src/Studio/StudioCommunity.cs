@@ -138,7 +138,8 @@ internal sealed class StudioCommunity : IDisposable
     internal async Task<ImageSource?> CoverAsync(StudioCoverLoader loader, CommunityEntry entry, CancellationToken ct)
     {
         var sha = entry.CoverSha256;
-        if (sha is null || loader is null || client is null)
+        var community = client;
+        if (sha is null || loader is null || community is null)
         {
             return null;
         }
@@ -165,7 +166,7 @@ internal sealed class StudioCommunity : IDisposable
         }
         if (bytes is null)
         {
-            bytes = await client.CoverAsync(entry.ItemId, entry.Version, sha, ct);
+            bytes = await community.CoverAsync(entry.ItemId, entry.Version, sha, ct);
             // written beside the cache, then moved into place: a concurrent reader (another
             // window) must never see a half-written file, and two writers cannot collide
             try
