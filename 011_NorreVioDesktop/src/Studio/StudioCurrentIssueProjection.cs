@@ -176,7 +176,9 @@ public static class StudioCurrentIssueProjection
             "Tactical next Page key" => "Tactical Next Page",
             "Global PushToTalk" => "Push to Talk",
             "Global StopPlayback" => "Stop playback",
+            "Hide Overlay" => "Hide Overlay",
             "Global ToggleInteraction" => "Toggle Interaction",
+            "Global ToggleActiveProfile" => "Toggle Active Profile",
             _ => "another shortcut"
         };
     }
