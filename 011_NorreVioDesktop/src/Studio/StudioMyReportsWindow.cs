@@ -422,6 +422,7 @@ internal sealed class StudioMyReportsWindow : Window
                 ? await inbox.TicketsAfterAsync(next!, lifetime.Token)
                 : await inbox.TicketsAsync(lifetime.Token);
             if (requestEpoch != epoch) { return; }
+            if (!append) { tickets.Clear(); }
             tickets.AddRange(page.Items.Where(t => t.Status != "Closed" && tickets.All(x => x.ReportId != t.ReportId)));
             next = page.Next;
             RenderList();
