@@ -400,6 +400,7 @@ internal sealed class StudioReportWindow : Window
             await Task.Run(() => delivery.RemoveExpiredBytes(selected.Id));
             if (!closed)
             {
+                SetBusy(false);
                 NewDraft();
                 SetText(status, T("Reporting.Send.ExpiredRemoved"));
                 await RefreshPendingAsync();
