@@ -57,7 +57,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            if (!this.disposed)
+            if (!this.disposed && this.SettingsBindingReview?.Id == reviewId)
             {
                 this.SettingsBindingReview = null;
                 this.CapturedGlobalAction = null;
