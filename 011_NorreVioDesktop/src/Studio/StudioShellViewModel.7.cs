@@ -77,7 +77,7 @@ if(!disposed)Notify();}}
     internal ProfileApplicationState?ProfileState(Guid id)=>session.GetProfileState(id);
     internal System.Threading.Tasks.Task<CoverObservation> ObserveCoverAsync(Guid id,System.Threading.CancellationToken token)
         =>covers is not null?System.Threading.Tasks.Task.Run(()=>session.ObserveProfileCoverAsync(id,covers.Codec,token),token)
-            :System.Threading.Tasks.Task.FromResult(session.GetProfileState(id).Effective is null||session.GetProfileState(id).Effective!.Cover is not null
+            :System.Threading.Tasks.Task.FromResult(session.GetProfileState(id).Effective is null||session.GetProfileState(id).Effective?.Cover is not null
                 ?CoverResultPresentation.Observation(new(CoverHealth.Unavailable,"CoverCodecUnavailable","Image processing is unavailable in this session."),PresentationText.Text("Cover.Edit.CodecUnavailable","Image processing is unavailable in this session."))
                 :new(CoverHealth.Absent,null,null));
     StudioPortabilityOperation StartPortability(string kind,string target,Guid? recoverCandidate=null,Guid? profileId=null){
