@@ -530,6 +530,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             if (!disposed)
             {
                 PendingReportingCount = -1;
+                Notify();
             }
         }
     }
