@@ -84,7 +84,7 @@ internal sealed class PopupDiagnostics:IDisposable {
   var exists=popup!=nint.Zero&&NativeWindow.IsWindow(popup);
   var bounds=!exists?Rect.Empty:NativeWindow.Bounds(popup);
   var probe=!exists?nint.Zero:WindowFromPoint(new(){X=(int)(bounds.Left+bounds.Width/2),Y=(int)(bounds.Top+Math.Min(15,bounds.Height/2))});
-  return new{DropDown=box.IsDropDownOpen,PopupOpen=Popup(box)?.IsOpen,ComboFocus=box.IsKeyboardFocusWithin,Count=box.Items.Count,Selected=box.SelectedIndex,Mouse=Identity(Mouse.Captured),Capture=GetCapture().ToInt64(),Keyboard=Identity(Keyboard.FocusedElement),Popup=popup.ToInt64(),Exists=exists,Visible=exists&&NativeWindow.IsWindowVisible(popup),Bounds=bounds.ToString(),Owner=exists?GetWindow(popup,3).ToInt64():0,WindowFromPoint=probe.ToInt64(),Editor=new WindowInteropHelper(editor).Handle.ToInt64(),Foreground=NativeWindow.GetForegroundWindow().ToInt64()};
+  return new{DropDown=box.IsDropDownOpen,PopupOpen=Popup(box)?.IsOpen,ComboFocus=box.IsKeyboardFocusWithin,Count=box.Items.Count,Selected=box.SelectedIndex,Mouse=Identity(Mouse.Captured),Capture=GetCapture().ToInt64(),Keyboard=Identity(Keyboard.FocusedElement),Popup=popup.ToInt64(),Exists=exists,Visible=exists&&NativeWindow.IsWindowVisible(popup),Bounds=bounds.ToString(),Owner=exists?GetWindow(popup,4).ToInt64():0,WindowFromPoint=probe.ToInt64(),Editor=new WindowInteropHelper(editor).Handle.ToInt64(),Foreground=NativeWindow.GetForegroundWindow().ToInt64()};
  }
  public void Dispose(){foreach(var action in detach)action();detach.Clear();sources.Clear();}
 }
