@@ -65,7 +65,7 @@ public static class OverlayLayoutEngine
         var visuallyClipped = initial.Cells.Count(c => c.Fit.StartsWith("terminal ellipsis", StringComparison.Ordinal));
         foreach (var heading in new[] { initial.ProfileHeading, initial.PageHeading }.OfType<OverlayText>())
         {
-            var formatted = Text(heading.Glyphs.Text, face, heading.FontSizeDip, Brush(style.TextRgb), pixelsPerDip);
+            var formatted = Text(heading.Glyphs.Text, ReferenceEquals(heading, initial.ProfileHeading) ? new Typeface(face.FontFamily, face.Style, FontWeights.SemiBold, face.Stretch) : face, heading.FontSizeDip, Brush(style.TextRgb), pixelsPerDip);
             formatted.MaxTextWidth = heading.Glyphs.MaxTextWidth;
             if (formatted.Height > heading.Glyphs.Height + .1) visuallyClipped++;
         }
