@@ -16,7 +16,7 @@ public sealed class RadialCursorVisual:FrameworkElement
     }
     public Guid?HighlightedSlotId{get;private set;}
     internal void Present(Core.Contracts.OverlayView view,OverlayLayout measured){accepted=view;layout=measured;InvalidateVisual();}
-    internal void Clear(){accepted=null;LastRendered=null;InvalidateVisual();}
+    internal void Clear(){accepted=null;LastRendered=null;HighlightedSlotId=null;emphasized=null;InvalidateVisual();}
     public event Action<RadialRenderObservation>? Rendered;
     public RadialRenderObservation?LastRendered{get;private set;}
     public static Point?Position(Core.Contracts.OverlayView view,OverlayLayout layout,long? windowGeneration)
