@@ -51,8 +51,8 @@ internal sealed class ScopedRegistrySource : IDisposable {
             // container's value set but not descendants; inclusion also keeps
             // the container's last-write timestamp, which must not be required.
             valuesOnly = directValues && Exact;
-            Snapshot = SnapshotOf(root, path);
-            Arm();
+            try { Snapshot = SnapshotOf(root, path); Arm(); }
+            catch { Dispose(); throw; }
         }
         internal void Arm() {
             var status = RegNotifyChangeKeyValue(Key.Handle, !valuesOnly,
