@@ -30,7 +30,7 @@ internal sealed class ResourceJournal(Review review, string output, Action<strin
         }
         var intent = new ResourceIntent(crq.Plan.Id, crq.PlanHash, Evidence.Digest(crq), crq.Plan.Endpoint, edit.Path, "PersistentSampleIpc",
             ProvenanceKind.Created, File.Exists(edit.Path), edit.Payload,
-            grantNative ? "Inherited ACL plus LocalService/AuthenticatedUsers Modify" : "Fixture inherited ACL", observations.ToArray(), DateTime.UtcNow);
+            grantNative ? "Inherited ACL plus LocalService Modify, AuthenticatedUsers Read" : "Fixture inherited ACL", observations.ToArray(), DateTime.UtcNow);
         Record("CreateIntent", intent);
         Evidence.Require(!intent.PriorExists, "Created-resource path already exists; intent is not ownership");
         try {
