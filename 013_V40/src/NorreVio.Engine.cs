@@ -64,8 +64,8 @@ internal static class EngineOperations
     }
     internal static void Worker(string reviewPath,string hash,string inputPath,string? qualificationSpec=null)
     {
-        Evidence.Require(Evidence.Digest(Evidence.Read<Review>(reviewPath))==hash,"Outer review seal changed");using var id=WindowsIdentity.GetCurrent();Evidence.Require(new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator),"No protected operation without UAC token");
-        var review=Evidence.Read<Review>(reviewPath);Evidence.Require(review.EvidenceClass=="READ_ONLY_LIVE_PREPARATION","Fixture review cannot authorize a Windows mutation");var inputs=Evidence.Read<WindowsInputs>(inputPath);
+        var review=Evidence.Read<Review>(reviewPath);Evidence.Require(Evidence.Digest(review)==hash,"Outer review seal changed");using var id=WindowsIdentity.GetCurrent();Evidence.Require(new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator),"No protected operation without UAC token");
+        Evidence.Require(review.EvidenceClass=="READ_ONLY_LIVE_PREPARATION","Fixture review cannot authorize a Windows mutation");var inputs=Evidence.Read<WindowsInputs>(inputPath);
         var directory=Path.Combine(Path.GetDirectoryName(reviewPath)!,"operation-"+review.Plan.Id);using var passive=new PassiveObservation(Path.Combine(directory,"passive-observation.json"));
         var owners=new OwnerStore(Path.Combine(inputs.StateDirectory,"owners"));
         var applicability=new Applicability(Path.Combine(inputs.StateDirectory,"applicability"));
