@@ -5,7 +5,7 @@ namespace V40;
 static class Planner
 { internal static bool RetainsCreatedReference(OperationKind kind, CurrentState now, ResourceAuthority resource) =>
     resource.Provenance == ProvenanceKind.Created && resource.CreationReceipt != null &&
-    (kind == OperationKind.Integrate || (kind == OperationKind.ReAdapt ? now.Owner : (kind is OperationKind.Integrate or OperationKind.Replace) ? now.Owner ?? now.ForeignHistory?.Owner : null) is
+    ((kind == OperationKind.ReAdapt ? now.Owner : (kind is OperationKind.Integrate or OperationKind.Replace) ? now.Owner ?? now.ForeignHistory?.Owner : null) is
             { } owner && owner.Resources.Any(r => Evidence.Serialize(r) == Evidence.Serialize(resource))); internal static string? ReferenceInputReason(OperationKind kind, CurrentState now, bool payload)
     => now.Resources.Length == 0 ? payload ? null : "Pinned diagnostic reference payload is unavailable" :
         now.Resources.Any(r => (r.Provenance != ProvenanceKind.Borrowed || r.PreservationReceipt == null) && !RetainsCreatedReference(kind, now, r)) ?
