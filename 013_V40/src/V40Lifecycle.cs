@@ -14,7 +14,7 @@ internal static class RecoveryContinuation
         foreach(var receiptPath in Directory.EnumerateFiles(directory,operation+"-publication-*.consumed.json")){
             var receipt=JsonNode.Parse(File.ReadAllText(receiptPath))!; var continuation=receipt["continuationDirectory"]?.GetValue<string>();
             if(continuation is null || !File.Exists(Path.Combine(continuation,"effect.json"))) continue;
-            Evidence.Require(receipt["endpoint"]?.GetValue<string>()==endpoint && receipt["operation"]?.GetValue<string>()==operation &&
+            Evidence.Require(receipt["endpoint"]?.GetValue<string>()==endpoint && receipt["original"]?.GetValue<string>()==operation &&
                 receipt["mode"]?.GetValue<string>() is "CompleteActiveRemoval" or "EnableKnownMutation","Continuation receipt identity/mode differs");
             var effect=Evidence.Read<ActionEffectReceipt>(Path.Combine(continuation,"effect.json")); var result=Evidence.Read<ExecutionResult>(Path.Combine(continuation,"result.json")); var rev=Evidence.Read<Review>(Path.Combine(originalDirectory,"review.json"));
             Evidence.Require(effect.Operation==operation && effect.Endpoint==endpoint && effect.PlanHash==rev.PlanHash &&
