@@ -131,7 +131,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
             Trace("Context.TransportEnd",id);
         }
         return result;
-        } catch { platform.Dispose(); throw; }
+        } catch { contexts.Remove(id); platform.Dispose(); throw; }
         } finally { Trace("Context.Release",id); }
         }
     }
@@ -237,7 +237,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
         if (disposed) return;
         try
         {
-            foreach (var key in current.Keys) UpdateBinding(key);
+            foreach (var key in current.Keys) if (contexts.ContainsKey(key)) UpdateBinding(key);
             enrollment?.Pump();
             PublishTransportChanges(current, (enrollment?.Ready() ?? []).Select(e=>e.Connection.Binding.Endpoint).ToHashSet(StringComparer.Ordinal),
                 (id,ready)=>Notify(contexts[id].Platform.Source.ObserveUnowned(id, NoticeKind.Transport, ready ? 1 : 0)));
@@ -338,7 +338,7 @@ internal sealed class WindowsEngineEnvironment : IEngineEnvironment, IDisposable
         try
         {
             var watch = Stopwatch.StartNew();
-            while (lease is not null && !lease.IsQuiesced) { cancellation.ThrowIfCancellationRequested(); enrollment!.Pump();Evidence.Require(watch.Elapsed < TimeSpan.FromSeconds(3),"Exact native transport retirement awaits ACK/process exit; protected dispatch not started"); await Task.Delay(20, cancellation).ConfigureAwait(false); }
+            while (lease is not null && !lease.IsQuiesced) { cancellation.ThrowIfCancellationRequested(); lock (gate) enrollment!.Pump();Evidence.Require(watch.Elapsed < TimeSpan.FromSeconds(3),"Exact native transport retirement awaits ACK/process exit; protected dispatch not started"); await Task.Delay(20, cancellation).ConfigureAwait(false); }
             return (IDisposable?)lease ?? new EngineEmptyLease();
         } catch { lease?.Dispose(); throw; }
     }
