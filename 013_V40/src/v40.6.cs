@@ -99,6 +99,9 @@ internal static class ResearchActivation
         if (inputs.ActivationResearch is null)
         {
             Qualification(inputs);
+            Evidence.Require(!(inputs.GenericDiscovery && inputs.CurrentEndpointBinding
+                && kind == OperationKind.PackageTransition),
+                "Operation outside current endpoint binding scope");
             return;
         }
         Qualification(inputs);
