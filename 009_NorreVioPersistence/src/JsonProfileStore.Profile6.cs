@@ -79,6 +79,9 @@ public sealed partial class JsonProfileStore
         } catch (DirectoryNotFoundException) {
             return new Profile7ApplicationEvidence(RestorationProfileStatus.Corrupt, null, null, null, null, null,
                 "The registered Profile directory is missing.");
+        } catch (OperationCanceledException ex) {
+            return new Profile7ApplicationEvidence(RestorationProfileStatus.Cancelled, null, null, null, null, null,
+                JoinDetail(result.Detail, ex.Message));
         } catch (Exception ex) when (ex is not OutOfMemoryException) {
             return new Profile7ApplicationEvidence(status, null, null, null, null, null,
                 JoinDetail(result.Detail, ex.Message));
