@@ -261,6 +261,21 @@ public sealed class ProfileStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task A_create_cancelled_by_its_caller_reports_cancellation_and_registers_nothing()
+    {
+        var store = new JsonProfileStore(Path.Combine(root, "data"), false);
+        var profile = new ProfileDocument(Guid.NewGuid(), 1, "Drums",
+            [new PageDocument(Guid.NewGuid(), "Page 1", ImmutableArray<SlotDocument>.Empty)],
+            ImmutableDictionary<int, Binding>.Empty, null, PlaybackPolicy.IgnoreWhilePlaying);
+        using var cancelled = new CancellationTokenSource();
+        cancelled.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => store.CreateAsync(profile, cancelled.Token));
+        var create = await store.CreateAsync(profile);
+        Assert.True(create.Outcome == CommitOutcome.Committed, create.Outcome + " " + create.Detail);
+    }
+
+    [Fact]
     public async Task An_abandoned_candidate_leaves_the_catalog_and_its_staged_audio_is_removed()
     {
         var source = Store();
