@@ -162,7 +162,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable {
     ControlTemplate fixedSlotConfiguration = default!;
     readonly VariantTableColumns variantTable = new();
     DockPanel variantTableHeader = default!;
-    readonly TextBlock[] variantHeaderCells = new TextBlock[8];
+    readonly TextBlock[] variantHeaderCells = new TextBlock[5];
     TextBlock variantHeaderName = default!;
     StackPanel waveformGroup = default!;
     DispatcherOperation? variantTableAlignment;
