@@ -97,6 +97,35 @@ public class CommunityServiceTests(ReportingServiceFixture service)
     }
 
     [Fact]
+    public async Task Reel_sounds_that_share_a_file_name_in_different_folders_each_play_their_own_sound()
+    {
+        var token = await service.EnrolAsync();
+        using var api = service.Api();
+        var client = Client(api, token);
+        using var input = new AudioInput();
+        var (package, seconds) = await ExportedAsync(input, 0.5, 1.25);
+        var session = await client.PublishAsync(package, new CommunityMetadata(CommunityMetadata.Version, "Two takes " + Guid.NewGuid().ToString("N")[..6], "memes", "en", "Horns", "Two takes."), null, null, None);
+        var preview = Assert.IsType<CommunityPreviewContent>(await client.PreviewAsync(session.ItemId!.Value, 1, None));
+        // The same preview with each sound under its own folder and one file name for both.
+        var foldered = preview with
+        {
+            Manifest = preview.Manifest with { Reel = [.. preview.Manifest.Reel.Select((s, i) => s with { File = $"take{i}/take.opus" })] },
+            Sounds = preview.Manifest.Reel.Select((s, i) => ($"take{i}/take.opus", preview.Sounds[s.File])).ToDictionary(),
+        };
+
+        var device = new LocalOutputDevice();
+        using var data = CommunityPreviewData.Create(foldered, input.Root);
+        var player = new CommunityReelPlayer(CommunityReelPlayer.CreateAudio(new CommunityPreviewRenderer(device)), data.Content.Id,
+            data.Content.Revision, data.Reel, () => (1f, new LocalOutputPreference(LocalOutputMode.WindowsDefault)));
+        var finished = new SemaphoreSlim(0);
+        player.Finished += _ => finished.Release();
+        player.Play(0);
+        Assert.True(await finished.WaitAsync(TimeSpan.FromSeconds(30)));
+        await player.DisposeAsync();
+        Assert.Equal(preview.Manifest.Reel.Select(s => seconds[s.SlotId]), device.Played.Select(p => p.Length / 48_000.0));
+    }
+
+    [Fact]
     public async Task A_package_that_holds_no_profile_is_rejected_and_not_listed()
     {
         var token = await service.EnrolAsync();
