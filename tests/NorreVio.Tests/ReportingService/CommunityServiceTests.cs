@@ -126,6 +126,35 @@ public class CommunityServiceTests(ReportingServiceFixture service)
     }
 
     [Fact]
+    public async Task A_reel_sound_that_fails_to_play_ends_the_reel_and_leaves_nothing_playing()
+    {
+        var token = await service.EnrolAsync();
+        using var api = service.Api();
+        var client = Client(api, token);
+        using var input = new AudioInput();
+        var (package, _) = await ExportedAsync(input, 0.5, 1.25);
+        var session = await client.PublishAsync(package, new CommunityMetadata(CommunityMetadata.Version, "Broken take " + Guid.NewGuid().ToString("N")[..6], "memes", "en", "Horns", "Two takes."), null, null, None);
+        var preview = Assert.IsType<CommunityPreviewContent>(await client.PreviewAsync(session.ItemId!.Value, 1, None));
+        // The first sound arrives cut short, so its preview fails on its own.
+        var first = preview.Manifest.Reel[0].File;
+        var damaged = preview with { Sounds = preview.Sounds.ToDictionary(p => p.Key, p => p.Key == first ? p.Value[..64] : p.Value) };
+
+        var device = new LocalOutputDevice();
+        using var data = CommunityPreviewData.Create(damaged, input.Root);
+        var player = new CommunityReelPlayer(CommunityReelPlayer.CreateAudio(new CommunityPreviewRenderer(device)), data.Content.Id,
+            data.Content.Revision, data.Reel, () => (1f, new LocalOutputPreference(LocalOutputMode.WindowsDefault)));
+        var stages = new List<PreviewStage>();
+        var finished = new SemaphoreSlim(0);
+        player.Changed += (_, _, stage) => { lock (stages) stages.Add(stage); };
+        player.Finished += _ => finished.Release();
+        player.Play(0);
+        Assert.True(await finished.WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.Equal((PreviewStage.Failed, (int?)null), (stages[^1], player.Playing));
+        await player.DisposeAsync();
+        Assert.Empty(device.Played);
+    }
+
+    [Fact]
     public async Task A_package_that_holds_no_profile_is_rejected_and_not_listed()
     {
         var token = await service.EnrolAsync();
