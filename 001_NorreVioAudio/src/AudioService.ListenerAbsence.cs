@@ -9,8 +9,8 @@ public sealed partial class AudioService
     {
         private async Task<bool> MonitorListenerAbsence()
         {
-            var probe = vg.owner.ListenerAbsenceProbe;
-            var admitted = vg.admittedOperation;
+            var probe = operation.owner.ListenerAbsenceProbe;
+            var admitted = operation.admittedOperation;
             if (probe is null || admitted is null || terminalTask?.IsCompleted != false || failure is not null) return false;
             bool Present()
             {
@@ -18,39 +18,39 @@ public sealed partial class AudioService
                 catch (Exception exception) when (exception is not OutOfMemoryException) { return false; }
             }
             if (!Present()) return false;
-            await Task.Delay(ListenerAbsenceConfirm, vg.owner.timeProvider).ConfigureAwait(false);
-            if (terminalTask?.IsCompleted != false || failure is not null || vg.cancelled || !Present()) return false;
-            vg.owner.PlaybackTrace?.Record(vg.Id, "audio.listener-absent", ("nativeOperation", admitted.OperationId));
+            await Task.Delay(ListenerAbsenceConfirm, operation.owner.timeProvider).ConfigureAwait(false);
+            if (terminalTask?.IsCompleted != false || failure is not null || operation.cancelled || !Present()) return false;
+            operation.owner.PlaybackTrace?.Record(operation.Id, "audio.listener-absent", ("nativeOperation", admitted.OperationId));
             listenerStopIssued = true;
             RequestStop();
-            var issued = vg.owner.timeProvider.GetTimestamp();
+            var issued = operation.owner.timeProvider.GetTimestamp();
             (bool Terminal, bool Natural)? observed;
             for (;;)
             {
-                lock (vg.owner.gate) if (terminalTask?.IsCompleted != false || failure is not null
-                    || vg.admittedCancelFailure is not null) return false;
+                lock (operation.owner.gate) if (terminalTask?.IsCompleted != false || failure is not null
+                    || operation.admittedCancelFailure is not null) return false;
                 try { observed = probe(admitted, true); }
                 catch (Exception exception) when (exception is not OutOfMemoryException) { observed = null; }
                 if (observed is { Terminal: true }) break;
-                if (vg.owner.timeProvider.GetElapsedTime(issued) >= ListenerStopObservation) return false;
-                await Task.Delay(TimeSpan.FromMilliseconds(15), vg.owner.timeProvider).ConfigureAwait(false);
+                if (operation.owner.timeProvider.GetElapsedTime(issued) >= ListenerStopObservation) return false;
+                await Task.Delay(TimeSpan.FromMilliseconds(15), operation.owner.timeProvider).ConfigureAwait(false);
             }
             lock (observationGate)
             {
                 if (terminalObserved) return false;
-                lock (vg.owner.gate)
+                lock (operation.owner.gate)
                 {
-                    vg.listenerAbsentEnd = true;
-                    vg.Observe(vg.observation with
+                    operation.listenerAbsentEnd = true;
+                    operation.Observe(operation.observation with
                     {
-                        Terminal = new TransmissionTerminalObserved(vg.observation.NativeAttempt, admitted.OperationId,
+                        Terminal = new TransmissionTerminalObserved(operation.observation.NativeAttempt, admitted.OperationId,
                             PcmEndReason.ListenerAbsent, observed.Value.Natural
                             ? PcmFunctionalOutcome.Completed : PcmFunctionalOutcome.Failed,
                             PcmTransmissionEnd.Completed, true, NotTransmittedDiagnostic + PcmEndReason.ListenerAbsent)
                     });
                 }
             }
-            vg.owner.PlaybackTrace?.Record(vg.Id, "audio.listener-absent-ended",
+            operation.owner.PlaybackTrace?.Record(operation.Id, "audio.listener-absent-ended",
                 ("nativeOperation", admitted.OperationId), ("natural", observed.Value.Natural));
             return true;
         }
