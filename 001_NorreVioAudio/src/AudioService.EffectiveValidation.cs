@@ -32,7 +32,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 	{
 		if (trim is null) return original;
 		if (original.SampleRate != 48_000 || !trim.Fits(original.Frames)) throw new ArgumentException("The trim interval is outside the decoded original audio. Reset Trim or choose a valid range.");
-		return new(original.SampleRate, original.Channels, original.Samples.Slice(trim.StartFrame * original.Channels, trim.Frames * original.Channels), new((long)trim.Frames, original.SampleRate));
+		return new(original.SampleRate, original.Channels, original.Samples.Slice(trim.StartFrame * original.Channels, trim.Frames * original.Channels), new(trim.Frames, original.SampleRate));
 	}
 
 	public async Task<AudioWaveform> InspectWaveformAsync(AssetReference asset, CancellationToken cancellation)
@@ -117,7 +117,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 				continue;
 			}
 			if (source.PreparedFrames is not { } preparedFrames || source.OriginalDuration is not { } original) { unknown = true; continue; }
-			var (plannedValue, failure, reason) = PcmProcessor.PlanOutput(trim?.Frames ?? preparedFrames, trim is null ? original : new((long)trim.Frames, 48_000), profile.Processing.PitchSemitones, profile.Processing.Speed);
+			var (plannedValue, failure, reason) = PcmProcessor.PlanOutput(trim?.Frames ?? preparedFrames, trim is null ? original : new(trim.Frames, 48_000), profile.Processing.PitchSemitones, profile.Processing.Speed);
 			var plannedError = plannedValue is { } planned ? CapacityError(planned, profile.Processing) : $"Pitch/Speed processing: {failure}: {reason}";
 			rows[index] = row with { OutputFrames = plannedValue, Error = plannedError };
 			RememberEffective(profile.Id, row.VariantId, source, profile.Processing, plannedValue, plannedError, trim, false);
@@ -198,7 +198,7 @@ public sealed partial class AudioService : IAudioService, IAudioSampleListening,
 					return;
 				}
 				if (known.PreparedFrames is not { } frames || known.OriginalDuration is not { } original) { Interlocked.Increment(ref incomplete); return; }
-				var (plannedValue, failure, reason) = PcmProcessor.PlanOutput(trim?.Frames ?? frames, trim is null ? original : new((long)trim.Frames, 48_000), profile.Processing.PitchSemitones, profile.Processing.Speed);
+				var (plannedValue, failure, reason) = PcmProcessor.PlanOutput(trim?.Frames ?? frames, trim is null ? original : new(trim.Frames, 48_000), profile.Processing.PitchSemitones, profile.Processing.Speed);
 				var plannedError = plannedValue is { } planned ? CapacityError(planned, profile.Processing) : $"Pitch/Speed processing: {failure}: {reason}";
 				rows[i] = row with { OutputFrames = plannedValue, Error = plannedError };
 				RememberEffective(profile.Id, row.VariantId, known, profile.Processing, plannedValue, plannedError, trim, false);

@@ -53,7 +53,7 @@ public sealed partial class AudioService :
         cancelled = outcome == PreviewStage.Replaced ? outcome : PreviewStage.Cancelled;
         state = state with { Stage = PreviewStage.Cancelling };
         cancellation.Cancel();
-        ((IMonitoringPlayback?)render)?.Cancel();
+        render?.Cancel();
       }
     }
 
