@@ -234,7 +234,7 @@ public sealed partial class ApplicationSession
                     "Portability.Export.Ineligible")));
             }
             var storage = Portability;
-            var run = new im { edh = this, storage = storage, capture = capture, destination = destination,
+            var run = new ExportRun { session = this, storage = storage, capture = capture, destination = destination,
                 expectedDestination = expectedDestination, exportWithoutCover = exportWithoutCover, overwrite = overwrite,
                 progress = progress, cancellation = cancellation };
             var task = Task.Run(run.ExportAsync);

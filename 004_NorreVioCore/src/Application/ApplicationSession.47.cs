@@ -249,7 +249,7 @@ public sealed partial class ApplicationSession
         {
         }
 
-        internal ReorderResult Respond(ReorderDisposition disposition, PresentationText reason, [System.Runtime.InteropServices.Optional] long? accepted, ref bi a) { return WorkspaceMovePresentation.Attach(a.dpw.ReorderResponse(reorder, disposition, reason.Canonical, accepted), reason); }
+        internal ReorderResult Respond(ReorderDisposition disposition, PresentationText reason, [System.Runtime.InteropServices.Optional] long? accepted, ref SelectionReorderFrame a) { return WorkspaceMovePresentation.Attach(a.session.ReorderResponse(reorder, disposition, reason.Canonical, accepted), reason); }
 
         internal bool IsUnselected(System.Guid m) { return !selected.Contains(m); }
     }
@@ -282,9 +282,9 @@ public sealed partial class ApplicationSession
 
         internal SlotTransferResult Respond(ReorderDisposition disposition, PresentationText reason, long? accepted = null)
         {
-            ApplicationSession.bm a;
+            ApplicationSession.SlotTransferFrame a;
             a.state = transfer.session.GetProfileState(id);
-            return WorkspaceMovePresentation.Attach(new SlotTransferResult(transfer.intent.RequestId, disposition, reason.Canonical, summary, ApplicationSession.bxa(transfer.intent.Collection, ref a), ApplicationSession.bxa(transfer.destination, ref a), a.state, new ReorderDurability(transfer.intent.RequestId, accepted, a.state.Save, a.state.Durable?.Content.Revision, a.state.DurableSha256)), reason);
+            return WorkspaceMovePresentation.Attach(new SlotTransferResult(transfer.intent.RequestId, disposition, reason.Canonical, summary, ApplicationSession.SlotTransferMembers(transfer.intent.Collection, ref a), ApplicationSession.SlotTransferMembers(transfer.destination, ref a), a.state, new ReorderDurability(transfer.intent.RequestId, accepted, a.state.Save, a.state.Durable?.Content.Revision, a.state.DurableSha256)), reason);
         }
 
         internal NorreVio.Core.Domain.SlotDocument ResolveSourceSlot(System.Guid s) { return NorreVio.Core.Domain.SlotOwnership.FindSlot(profile, ApplicationSession.TransferTarget(transfer.intent.Collection, s)) ?? throw ApplicationSession.MoveInvalidOperation("TransferSlotGone", "The Slot no longer belongs to the captured source."); }
@@ -312,7 +312,7 @@ public sealed partial class ApplicationSession
         {
         }
 
-        internal ReorderResult Respond(ReorderDisposition disposition, PresentationText reason, [System.Runtime.InteropServices.Optional] long? accepted, ref bo a) { return WorkspaceMovePresentation.Attach(a.dqh.ReorderResponse(reorder, disposition, reason.Canonical, accepted), reason); }
+        internal ReorderResult Respond(ReorderDisposition disposition, PresentationText reason, [System.Runtime.InteropServices.Optional] long? accepted, ref VariantReorderFrame a) { return WorkspaceMovePresentation.Attach(a.session.ReorderResponse(reorder, disposition, reason.Canonical, accepted), reason); }
 
         internal NorreVio.Core.Domain.VariantDocument FindVariant(System.Guid v) { return sourceSlot.Variants.Single((NorreVio.Core.Domain.VariantDocument x) => { return x.Id == v; }); }
     }
@@ -353,9 +353,9 @@ public sealed partial class ApplicationSession
 
         internal SlotTransferResult Respond(ReorderDisposition disposition, PresentationText reason, long? accepted = null)
         {
-            ApplicationSession.bw a;
+            ApplicationSession.TransferResultFrame a;
             a.state = session.GetProfileState(intent.Context.Workspace.ProfileId);
-            return WorkspaceMovePresentation.Attach(new SlotTransferResult(intent.RequestId, disposition, reason.Canonical, intent, ApplicationSession.bxb(intent.Source, ref a), ApplicationSession.bxb(intent.Destination, ref a), a.state, new ReorderDurability(intent.RequestId, accepted, a.state.Save, a.state.Durable?.Content.Revision, a.state.DurableSha256)), reason);
+            return WorkspaceMovePresentation.Attach(new SlotTransferResult(intent.RequestId, disposition, reason.Canonical, intent, ApplicationSession.TransferResultMembers(intent.Source, ref a), ApplicationSession.TransferResultMembers(intent.Destination, ref a), a.state, new ReorderDurability(intent.RequestId, accepted, a.state.Save, a.state.Durable?.Content.Revision, a.state.DurableSha256)), reason);
         }
 
         internal bool IsDestinationPage(NorreVio.Core.Domain.PageDocument p) { return p.Id == intent.Destination.PageId; }

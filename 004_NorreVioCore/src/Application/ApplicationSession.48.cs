@@ -13,9 +13,9 @@ namespace NorreVio.Core.Application;
 
 public sealed partial class ApplicationSession
 {
-    private sealed partial class hc
+    private sealed partial class DesktopAppearanceEntryRun
     {
-        internal partial struct qn : IAsyncStateMachine
+        internal partial struct EditorOpening : IAsyncStateMachine
         {
             void IAsyncStateMachine.MoveNext()
             {
@@ -29,26 +29,26 @@ public sealed partial class ApplicationSession
                 }
                 catch (Exception exception)
                 {
-                    fuu = -2;
-                    fuv.SetException(exception);
+                    phase = -2;
+                    builder.SetException(exception);
                     return;
                 }
 
-                fuu = -2;
-                fuv.SetResult(result);
+                phase = -2;
+                builder.SetResult(result);
             }
 
             private bool Advance(out ApplicationCommandResult result)
             {
-                int state = fuu;
-                hc scope = fuw;
+                int state = phase;
+                DesktopAppearanceEntryRun scope = run;
                 result = null!;
                 ConfiguredTaskAwaitable<ApplicationCommandResult>.ConfiguredTaskAwaiter dispatchAwaiter;
                 if (state == 1)
                 {
-                    dispatchAwaiter = fuy;
-                    fuy = default;
-                    fuu = -1;
+                    dispatchAwaiter = pendingDispatch;
+                    pendingDispatch = default;
+                    phase = -1;
                 }
                 else
                 {
@@ -60,72 +60,72 @@ public sealed partial class ApplicationSession
                             transitionAwaiter = scope.transition.ConfigureAwait(false).GetAwaiter();
                             if (!transitionAwaiter.IsCompleted)
                             {
-                                fuu = 0;
-                                fux = transitionAwaiter;
-                                fuv.AwaitUnsafeOnCompleted(ref transitionAwaiter, ref this);
+                                phase = 0;
+                                pendingTransition = transitionAwaiter;
+                                builder.AwaitUnsafeOnCompleted(ref transitionAwaiter, ref this);
                                 return false;
                             }
                         }
                         else
                         {
-                            transitionAwaiter = fux;
-                            fux = default;
-                            fuu = -1;
+                            transitionAwaiter = pendingTransition;
+                            pendingTransition = default;
+                            phase = -1;
                         }
 
                         transitionAwaiter.GetResult();
                     }
                     catch (Exception ex) when (ex is not OutOfMemoryException)
                     {
-                        lock (scope.eae.gate)
+                        lock (scope.session.gate)
                         {
-                            result = scope.eae.CommandResult(ApplicationCommandDisposition.Failed, scope.profileId, scope.contextGeneration, $"InteractionFailed: {ex.Message}");
+                            result = scope.session.CommandResult(ApplicationCommandDisposition.Failed, scope.profileId, scope.contextGeneration, $"InteractionFailed: {ex.Message}");
                         }
 
                         return true;
                     }
 
                     Task<ApplicationCommandResult> task;
-                    lock (scope.eae.gate)
+                    lock (scope.session.gate)
                     {
-                        if ((object)scope.eae.desktopAppearanceEntry != scope.captured || !scope.eae.AppearancePageCurrent(scope.captured.Page) || scope.captured.ProfileIntent != scope.eae.profileIntentSequence || scope.captured.ActivationRequest != scope.eae.activationRequestSequence || scope.captured.Host != scope.eae.overlayHostToken || scope.captured.InteractionIntent != scope.eae.interactionIntentSequence)
+                        if ((object)scope.session.desktopAppearanceEntry != scope.captured || !scope.session.AppearancePageCurrent(scope.captured.Page) || scope.captured.ProfileIntent != scope.session.profileIntentSequence || scope.captured.ActivationRequest != scope.session.activationRequestSequence || scope.captured.Host != scope.session.overlayHostToken || scope.captured.InteractionIntent != scope.session.interactionIntentSequence)
                         {
-                            result = scope.eae.CommandResult(ApplicationCommandDisposition.Stale, scope.profileId, scope.contextGeneration, "StaleDesktopAppearanceRequest");
+                            result = scope.session.CommandResult(ApplicationCommandDisposition.Stale, scope.profileId, scope.contextGeneration, "StaleDesktopAppearanceRequest");
                             return true;
                         }
 
-                        if (!scope.eae.interactionState || scope.eae.interactionTransition)
+                        if (!scope.session.interactionState || scope.session.interactionTransition)
                         {
-                            result = scope.eae.CommandResult(ApplicationCommandDisposition.Refused, scope.profileId, scope.contextGeneration, "InteractionNotCompleted");
+                            result = scope.session.CommandResult(ApplicationCommandDisposition.Refused, scope.profileId, scope.contextGeneration, "InteractionNotCompleted");
                             return true;
                         }
 
-                        var appearanceEditResult = scope.eae.BeginAppearanceEdit(scope.profileId, scope.contextGeneration, AppearanceEditKind.Editor);
+                        var appearanceEditResult = scope.session.BeginAppearanceEdit(scope.profileId, scope.contextGeneration, AppearanceEditKind.Editor);
                         if (appearanceEditResult.Base is null)
                         {
-                            result = scope.eae.CommandResult(ApplicationCommandDisposition.Refused, scope.profileId, scope.contextGeneration, (appearanceEditResult.Detail ?? appearanceEditResult.Disposition.ToString()));
+                            result = scope.session.CommandResult(ApplicationCommandDisposition.Refused, scope.profileId, scope.contextGeneration, (appearanceEditResult.Detail ?? appearanceEditResult.Disposition.ToString()));
                             return true;
                         }
 
-                        scope.eae.hostEditorToken = appearanceEditResult.Base.EditToken;
-                        scope.eae.pendingVisibility = (scope.eae.pendingEditor = null);
-                        var request = new OverlayHostRequest(Guid.NewGuid(), scope.captured.Host, scope.profileId, scope.contextGeneration, OverlayHostOperation.OpenEditor, scope.eae.hostEditorToken)
+                        scope.session.hostEditorToken = appearanceEditResult.Base.EditToken;
+                        scope.session.pendingVisibility = (scope.session.pendingEditor = null);
+                        var request = new OverlayHostRequest(Guid.NewGuid(), scope.captured.Host, scope.profileId, scope.contextGeneration, OverlayHostOperation.OpenEditor, scope.session.hostEditorToken)
                         {
-                            RequestSequence = ++scope.eae.hostRequestSequence,
+                            RequestSequence = ++scope.session.hostRequestSequence,
                             Purpose = OverlayPresentationPurpose.AppearanceEditor,
-                            TemporaryPresentation = !scope.eae.visibleConfirmed && scope.eae.Complete8(scope.eae.effectiveProfiles.GetValueOrDefault(scope.profileId)!)?.Behavior.Visibility == OverlayVisibility.OnDemand
+                            TemporaryPresentation = !scope.session.visibleConfirmed && scope.session.Complete8(scope.session.effectiveProfiles.GetValueOrDefault(scope.profileId)!)?.Behavior.Visibility == OverlayVisibility.OnDemand
                         };
-                        scope.eae.pendingEditor = request;
-                        scope.eae.Publish();
-                        task = scope.eae.DispatchHostLocked(request, scope.eae.overlayHost);
+                        scope.session.pendingEditor = request;
+                        scope.session.Publish();
+                        task = scope.session.DispatchHostLocked(request, scope.session.overlayHost);
                     }
 
                     dispatchAwaiter = task.ConfigureAwait(continueOnCapturedContext: false).GetAwaiter();
                     if (!dispatchAwaiter.IsCompleted)
                     {
-                        fuu = 1;
-                        fuy = dispatchAwaiter;
-                        fuv.AwaitUnsafeOnCompleted(ref dispatchAwaiter, ref this);
+                        phase = 1;
+                        pendingDispatch = dispatchAwaiter;
+                        builder.AwaitUnsafeOnCompleted(ref dispatchAwaiter, ref this);
                         return false;
                     }
                 }
@@ -137,7 +137,7 @@ public sealed partial class ApplicationSession
             [DebuggerHidden]
             void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine)
             {
-                fuv.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
     }

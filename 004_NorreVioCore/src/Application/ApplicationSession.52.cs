@@ -6,7 +6,7 @@ namespace NorreVio.Core.Application;
 
 public sealed partial class ApplicationSession
 {
-    private sealed partial class im
+    private sealed partial class ExportRun
     {
         internal async Task<ProfileExportResult> ExportAsync()
         {
@@ -15,7 +15,7 @@ public sealed partial class ApplicationSession
             bool granted = false;
             try
             {
-                await edh.portabilityOrder.WaitAsync(linked.Token).ConfigureAwait(false);
+                await session.portabilityOrder.WaitAsync(linked.Token).ConfigureAwait(false);
                 granted = true;
                 if (expectedDestination is not null &&
                     (!StringComparer.OrdinalIgnoreCase.Equals(
@@ -26,7 +26,7 @@ public sealed partial class ApplicationSession
                             new ProfileExportWrite(CommitOutcome.NotCommitted, null,
                                 "The destination observation does not match the requested path or explicit overwrite permission."),
                             "Portability.Export.ObservationMismatch"));
-                readiness = await edh.AssessCapturedCopyAsync(capture, linked.Token).ConfigureAwait(false);
+                readiness = await session.AssessCapturedCopyAsync(capture, linked.Token).ConfigureAwait(false);
                 if (!readiness.Ready) return new ProfileExportResult(readiness,
                     PortabilityResultPresentation.Export(
                         new ProfileExportWrite(CommitOutcome.NotCommitted, null,
@@ -34,19 +34,19 @@ public sealed partial class ApplicationSession
                         "Portability.Export.CorrectDiagnostics"));
                 bool CopyCurrent()
                 {
-                    lock (edh.gate)
+                    lock (session.gate)
                     {
-                        return !linked.IsCancellationRequested && edh.CopySourceCurrent(readiness.Source)
-                                                               && edh.CopyAudioCurrent(capture);
+                        return !linked.IsCancellationRequested && session.CopySourceCurrent(readiness.Source)
+                                                               && session.CopyAudioCurrent(capture);
                     }
                 }
                 if (readiness.Source8 is not null)
                 {
                     Profile8ExportWrite r = expectedDestination is null
-                        ? await edh.ApplicationStore8.ExportAsync(readiness.Source8, destination,
+                        ? await session.ApplicationStore8.ExportAsync(readiness.Source8, destination,
                             overwrite, CopyCurrent, exportWithoutCover, progress,
                             linked.Token).ConfigureAwait(false)
-                        : await edh.ApplicationStore8.ExportAsync(readiness.Source8,
+                        : await session.ApplicationStore8.ExportAsync(readiness.Source8,
                             expectedDestination, CopyCurrent, exportWithoutCover, progress, linked.Token).ConfigureAwait(false);
                     return new ProfileExportResult(readiness,
                         PortabilityResultPresentation.Export(
@@ -58,10 +58,10 @@ public sealed partial class ApplicationSession
                 if (readiness.Source7 is not null)
                 {
                     Profile7ExportWrite r = expectedDestination is null
-                        ? await edh.ApplicationStore7.ExportAsync(readiness.Source7, destination,
+                        ? await session.ApplicationStore7.ExportAsync(readiness.Source7, destination,
                             overwrite, CopyCurrent, exportWithoutCover, progress,
                             linked.Token).ConfigureAwait(false)
-                        : await edh.ApplicationStore7.ExportAsync(readiness.Source7,
+                        : await session.ApplicationStore7.ExportAsync(readiness.Source7,
                             expectedDestination, CopyCurrent, exportWithoutCover, progress, linked.Token).ConfigureAwait(false);
                     return new ProfileExportResult(readiness,
                         PortabilityResultPresentation.Export(
@@ -72,7 +72,7 @@ public sealed partial class ApplicationSession
                 }
                 if (readiness.Source6 is not null)
                 {
-                    ProfileExportWrite r = await edh.Portability6.ExportAsync(
+                    ProfileExportWrite r = await session.Portability6.ExportAsync(
                         readiness.Source6, destination, overwrite, CopyCurrent,
                         progress, linked.Token).ConfigureAwait(false);
                     return new ProfileExportResult(readiness, r);
@@ -98,10 +98,10 @@ public sealed partial class ApplicationSession
             }
             finally
             {
-                if (granted) edh.portabilityOrder.Release();
+                if (granted) session.portabilityOrder.Release();
                 ReleaseAssets(capture.Reads);
                 ReleaseAssets(capture.Held);
-                edh.ScheduleAutomaticPortabilityRecovery();
+                session.ScheduleAutomaticPortabilityRecovery();
                 linked.Dispose();
             }
         }

@@ -8,9 +8,9 @@ namespace NorreVio.Core.Application;
 public sealed partial class ApplicationSession
 {
     /// <summary>Captured state of one complete-copy export run (see <c>ExportAsync</c>).</summary>
-    private sealed partial class im
+    private sealed partial class ExportRun
     {
-        public ApplicationSession edh = null!;
+        public ApplicationSession session = null!;
         public IProfilePortabilityStore storage = null!;
         public CopyCapture capture = null!;
         public string destination = null!;
@@ -21,22 +21,22 @@ public sealed partial class ApplicationSession
         public CancellationToken cancellation;
     }
 
-    /// <summary>Captured state of one desktop Appearance entry (its continuation is <c>qn</c>).</summary>
-    private sealed partial class hc
+    /// <summary>Captured state of one desktop Appearance entry (its continuation is <c>EditorOpening</c>).</summary>
+    private sealed partial class DesktopAppearanceEntryRun
     {
-        public ApplicationSession eae = null!;
+        public ApplicationSession session = null!;
         public Guid profileId;
         public long contextGeneration;
         public DesktopAppearanceEntry captured = null!;
         public Task transition = null!;
 
-        internal partial struct qn
+        internal partial struct EditorOpening
         {
-            public int fuu;
-            public AsyncTaskMethodBuilder<ApplicationCommandResult> fuv;
-            public hc fuw;
-            public ConfiguredTaskAwaitable.ConfiguredTaskAwaiter fux;
-            public ConfiguredTaskAwaitable<ApplicationCommandResult>.ConfiguredTaskAwaiter fuy;
+            public int phase;
+            public AsyncTaskMethodBuilder<ApplicationCommandResult> builder;
+            public DesktopAppearanceEntryRun run;
+            public ConfiguredTaskAwaitable.ConfiguredTaskAwaiter pendingTransition;
+            public ConfiguredTaskAwaitable<ApplicationCommandResult>.ConfiguredTaskAwaiter pendingDispatch;
         }
     }
 
@@ -46,14 +46,14 @@ public sealed partial class ApplicationSession
     }
 
     // Frames the closures in ApplicationSession.47.cs take by reference.
-    private struct bi { public ApplicationSession dpw; }
-    private struct bo { public ApplicationSession dqh; }
-    private struct bm { public ProfileApplicationState state; }
-    private struct bw { public ProfileApplicationState state; }
+    private struct SelectionReorderFrame { public ApplicationSession session; }
+    private struct VariantReorderFrame { public ApplicationSession session; }
+    private struct SlotTransferFrame { public ProfileApplicationState state; }
+    private struct TransferResultFrame { public ProfileApplicationState state; }
 
-    private static ImmutableArray<Guid> bxa(ReorderCollection collection, ref bm a)
+    private static ImmutableArray<Guid> SlotTransferMembers(ReorderCollection collection, ref SlotTransferFrame a)
         => SafeReorderMembers(collection, in a.state);
 
-    private static ImmutableArray<Guid> bxb(ReorderCollection collection, ref bw a)
+    private static ImmutableArray<Guid> TransferResultMembers(ReorderCollection collection, ref TransferResultFrame a)
         => SafeReorderMembers(collection, in a.state);
 }

@@ -24,17 +24,17 @@ public sealed partial class ApplicationSession
         }
     }
 
-    /// <summary>Opens the Appearance editor for a captured desktop entry; the continuation is <see cref="hc.qn"/>.</summary>
+    /// <summary>Opens the Appearance editor for a captured desktop entry; the continuation is <see cref="DesktopAppearanceEntryRun.EditorOpening"/>.</summary>
     private Task<ApplicationCommandResult> OpenCapturedDesktopAppearanceLocked(DesktopAppearanceEntry captured,
         ApplicationSession session, Guid profileId, long contextGeneration)
     {
-        var scope = new hc
+        var scope = new DesktopAppearanceEntryRun
         {
-            eae = session, profileId = profileId, contextGeneration = contextGeneration, captured = captured,
+            session = session, profileId = profileId, contextGeneration = contextGeneration, captured = captured,
             transition = Task.CompletedTask,
         };
-        var machine = new hc.qn { fuw = scope, fuv = AsyncTaskMethodBuilder<ApplicationCommandResult>.Create(), fuu = -1 };
-        machine.fuv.Start(ref machine);
-        return machine.fuv.Task;
+        var machine = new DesktopAppearanceEntryRun.EditorOpening { run = scope, builder = AsyncTaskMethodBuilder<ApplicationCommandResult>.Create(), phase = -1 };
+        machine.builder.Start(ref machine);
+        return machine.builder.Task;
     }
 }
