@@ -163,7 +163,7 @@ public sealed partial class ApplicationSession
             System.Nullable<System.Guid> checkpoint = null;
             System.Nullable<System.Guid> requestedPage = null;
             NorreVio.Core.Domain.ProfileDocument updated;
-            var local = new CurrentPageClosure();
+            var currentPage = new CurrentPageClosure();
             switch (intent.Collection.Kind)
             {
                 case NorreVio.Core.Application.ReorderCollectionKind.Pages:
@@ -171,25 +171,25 @@ public sealed partial class ApplicationSession
                         checkpoint = current;
                     else
                         checkpoint = intent.Selected[0];
-                    if (session.editingProfile == document.Id && session.editingPage is { } local0)
+                    if (session.editingProfile == document.Id && session.editingPage is { } editedPage)
                     {
-                        local.current = local0;
-                        if (extra.removed.Contains(local.current))
+                        currentPage.current = editedPage;
+                        if (extra.removed.Contains(currentPage.current))
                         {
-                            var local1 = ArraySearch.FindIndex<NorreVio.Core.Domain.PageDocument>(document.Pages, new System.Func<NorreVio.Core.Domain.PageDocument, bool>(local.IsCurrent));
-                            var local2 = document.Pages.Skip(local1 + 1).FirstOrDefault(extra.IsKeptPage);
-                            if (local2 is null)
-                                requestedPage = (document.Pages.Take(local1).LastOrDefault(extra.IsKeptPageBefore) is { } local3 ? local3.Id : null);
+                            var removedIndex = ArraySearch.FindIndex<NorreVio.Core.Domain.PageDocument>(document.Pages, currentPage.IsCurrent);
+                            var following = document.Pages.Skip(removedIndex + 1).FirstOrDefault(extra.IsKeptPage);
+                            if (following is null)
+                                requestedPage = (document.Pages.Take(removedIndex).LastOrDefault(extra.IsKeptPageBefore) is { } preceding ? preceding.Id : null);
                             else
-                                requestedPage = local2.Id;
+                                requestedPage = following.Id;
                         }
                     }
                     updated = document with { Pages = document.Pages.RemoveAll(extra.IsRemovedPage) };
                     break;
                 case NorreVio.Core.Application.ReorderCollectionKind.PageSlots:
-                    var local4 = ArraySearch.FindIndex<NorreVio.Core.Domain.PageDocument>(document.Pages, pageMatch ??= IsSelectedPage);
-                    var pg = document.Pages[local4];
-                    updated = document with { Pages = document.Pages.SetItem(local4, pg with { Slots = pg.Slots.RemoveAll(extra.IsRemovedSlot) }) };
+                    var pageIndex = ArraySearch.FindIndex<NorreVio.Core.Domain.PageDocument>(document.Pages, pageMatch ??= IsSelectedPage);
+                    var page = document.Pages[pageIndex];
+                    updated = document with { Pages = document.Pages.SetItem(pageIndex, page with { Slots = page.Slots.RemoveAll(extra.IsRemovedSlot) }) };
                     break;
                 case NorreVio.Core.Application.ReorderCollectionKind.IndependentSlots:
                     updated = document with { IndependentSlots = document.IndependentSlots.RemoveAll(extra.IsRemovedIndependentSlot) };
