@@ -6,13 +6,13 @@ using NorreVio.Core.Domain;
 
 namespace NorreVio.Core.Application;
 
-/// <summary>The only mutable core application state: one immutable, current Application epoch (implementation.md §10).</summary>
+/// <summary>The only mutable core application state: one immutable, current Application epoch.</summary>
 public sealed partial class ApplicationSession
 {
-    /// <summary>App-orchestrated transfer (specification.md §2.9.3): withdraw the selected Variants from their
+    /// <summary>App-orchestrated transfer: withdraw the selected Variants from their
     /// source Slot—anchored by the captured relative placement—and insert them at <paramref name="destination"/>,
-    /// in one immutable revision. Every Slot of the Profile is resolved through absolute ownership admission
-    /// (specification.md §7.1), so a foreign or replaced Slot is refused, never corrupted.</summary>
+    /// in one immutable revision. Every Slot of the Profile is resolved through absolute ownership admission,
+    /// so a foreign or replaced Slot is refused, never corrupted.</summary>
     public ReorderResult TransferWorkspaceVariants(
         WorkspaceSelectionIntent intent, SlotTarget destination, ImmutableArray<Guid> destinationVariants)
     {
@@ -164,8 +164,8 @@ public sealed partial class ApplicationSession
             => [.. order.Select(member => items.Single(item => id(item) == member))];
     }
 
-    /// <summary>Captures one Slot relocation as an immutable intent: the Variants travel with it
-    /// (specification.md §2.9.3, §6.1; implementation.md §11.1). No mutation—the App submits the value.</summary>
+    /// <summary>Captures one Slot relocation as an immutable intent: the Variants travel with it.
+    /// No mutation—the App submits the value.</summary>
     public SlotTransferIntent CaptureWorkspaceSlotTransfer(ReorderIntent source, ReorderCollection destination,
         ReorderDestination position)
     {

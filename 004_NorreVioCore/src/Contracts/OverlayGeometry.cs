@@ -1,5 +1,4 @@
 /// <summary>
-/// File: src/NorreVio.Core/Contracts/OverlayGeometry.cs.
 /// Purpose: Shared immutable Tactical-Space and sector-hit-test geometry.
 /// Audit checklist: no Windows Forms dependency; 2pi-safe containment; finite page circle.
 /// </summary>

@@ -1,5 +1,4 @@
 /// <summary>
-/// File: src/NorreVio.Core/Contracts/OverlayHostResult.cs.
 /// Purpose: Generation-stamped reply from the STA overlay-host task.
 /// </summary>
 

@@ -1,5 +1,4 @@
 /// <summary>
-/// File: src/NorreVio.Core/Contracts/OverlayPresentation.cs.
 /// Purpose: Attaches presentation text to overlay-host failure results.
 /// </summary>
 using System.Collections.Immutable;

@@ -3,7 +3,7 @@ namespace NorreVio.Core.Contracts;
 using System.Collections.Immutable;
 using NorreVio.Core.Domain;
 
-/// <summary>Privacy-safe result of the slice 15 startup recovery sweep.</summary>
+/// <summary>Privacy-safe result of the startup recovery sweep.</summary>
 /// <param name="Outcome">Recovery fact; Committed means the journal is complete.</param>
 /// <param name="Detail">Privacy-safe recovery summary.</param>
 /// <param name="Profile">Active Profile supplied to disclosure recovery.</param>
@@ -45,7 +45,7 @@ public sealed record Profile7ExportWrite(Profile7ExportStatus Status, string? Pa
 {
     /// <summary>Whether a package exists at the destination.</summary>
     public bool Success => Status == Profile7ExportStatus.Success && Path is not null;
-    /// <summary>Unique operation identity recorded by slice 14.</summary>
+    /// <summary>Unique operation identity recorded by the export.</summary>
     public System.Guid? OperationId { get; init; }
 }
 
