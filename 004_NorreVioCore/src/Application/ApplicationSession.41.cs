@@ -220,7 +220,7 @@ public sealed partial class ApplicationSession
                 throw new InvalidOperationException("The selected audio source changed.");
             if (audio is not IAudioWaveform inspector)
                 return Task.FromResult(WaveformPresentation.Attach(
-                    new AudioWaveform(expectedAsset, 0, 48000,
+                    new AudioWaveform(expectedAsset, 0, GameplayAudioLimits.SampleRate,
                         null, [], "Waveform inspection is unavailable in this composition."),
                     NorreVio.Core.Contracts.PresentationText.Text(
                         "Audio.Waveform.Unavailable", "Waveform inspection is unavailable in this composition.")));

@@ -31,8 +31,8 @@ public sealed record EffectiveVariantValidation(
     public VariantGameplayEligibility Eligibility =>
         SourceHealth?.Status == HealthStatus.Fail
             ? VariantGameplayEligibility.SourceUnavailable
-            : SelectedFrames > 480000
-                || OutputFrames > 480000
+            : SelectedFrames > GameplayAudioLimits.MaximumFrames
+                || OutputFrames > GameplayAudioLimits.MaximumFrames
                 ? VariantGameplayEligibility.DurationExceeded
                 : Error is not null
                     ? VariantGameplayEligibility.ProcessingFailed

@@ -9,7 +9,7 @@ public sealed record ProfileBehavior(
 {
     public const long DefaultTimeoutMilliseconds = 3000;
     public const long MaxTimeoutMilliseconds = 922337203685477;
-    public static ProfileBehavior Default { get; } = new(OverlayVisibility.AlwaysVisible, 3000, false);
+    public static ProfileBehavior Default { get; } = new(OverlayVisibility.AlwaysVisible, DefaultTimeoutMilliseconds, false);
 }
 
 public sealed record Profile8Document(ProfileDocument Content, ProfileAppearance Appearance, ProfileCoverReference Cover, ProfileBehavior Behavior)
