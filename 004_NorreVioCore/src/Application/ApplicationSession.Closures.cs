@@ -45,7 +45,7 @@ public sealed partial class ApplicationSession
         public ProfileDocument target = null!;
     }
 
-    // Frames the closures in ApplicationSession.47.cs take by reference.
+    // Frames the reorder and transfer closures take by reference.
     private struct SelectionReorderFrame { public ApplicationSession session; }
     private struct VariantReorderFrame { public ApplicationSession session; }
     private struct SlotTransferFrame { public ProfileApplicationState state; }
