@@ -6,7 +6,7 @@ namespace NorreVio.Tests.Localization;
 
 public class PortabilityRecoveryOperationTests
 {
-    // The "Recover interrupted" status line (StudioShellViewModel.8) names its operation by
+    // The "Recover interrupted" status line (StudioShellViewModel.InputAndTransfers) names its operation by
     // PortabilityText.Operation(entry.Kind.ToString()); every recovery kind reads as its operation.
     [Fact]
     public void The_recovery_status_line_names_each_recovery_kind_by_its_operation()
