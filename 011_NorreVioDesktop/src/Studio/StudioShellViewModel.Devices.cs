@@ -137,7 +137,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
         dispatcher.VerifyAccess();
         if (disposed || deviceObservationPending) return deviceObservation;
         deviceObservationPending = true;
-        deviceObservation = new abb { ggs = this, sequence = ++deviceObservationSequence }.ObserveDevicesAsync();
+        deviceObservation = new DeviceObservation { owner = this, sequence = ++deviceObservationSequence }.ObserveDevicesAsync();
         return deviceObservation;
     }
     public Task<bool> SelectRecordingInputAsync(EndpointIdentity endpoint) => ApplySettingsAsync(nameof(session.Settings.RecordingInput), s => s.SetRecordingInput(endpoint));

@@ -18,35 +18,35 @@ namespace NorreVio.Desktop.Studio;
 
 public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyncDisposable
 {
-    private sealed partial class abb
+    private sealed partial class DeviceObservation
     {
-        public StudioShellViewModel ggs;
+        public StudioShellViewModel owner;
         public long sequence;
         internal async Task ObserveDevicesAsync()
         {
-            ggs.DeviceObservationDetails = null;
-            ggs.deviceObservationCopy = IssueCopy.Text(
+            owner.DeviceObservationDetails = null;
+            owner.deviceObservationCopy = IssueCopy.Text(
                 "Microphones.Device.Checking",
                 "Checking local recording and listening device availability…");
-            ggs.Notify(null);
+            owner.Notify(null);
             try
             {
                 var observation = await Task.Run(() =>
                 {
-                    var inputs = ggs.recordingDevices?.EnumerateInputs().ToArray() ??
+                    var inputs = owner.recordingDevices?.EnumerateInputs().ToArray() ??
                         Array.Empty<RecordingEndpoint>();
-                    var outputs = ggs.outputDevices?.Invoke().ToArray() ??
+                    var outputs = owner.outputDevices?.Invoke().ToArray() ??
                         Array.Empty<LocalRenderEndpoint>();
                     return (inputs, outputs);
                 });
-                if (ggs.disposed || sequence != ggs.deviceObservationSequence)
+                if (owner.disposed || sequence != owner.deviceObservationSequence)
                 {
                     return;
                 }
 
-                ggs.recordingEndpoints = observation.inputs;
-                ggs.outputEndpoints = observation.outputs;
-                ggs.deviceObservationCopy = ggs.recordingDevices is null && ggs.outputDevices is null
+                owner.recordingEndpoints = observation.inputs;
+                owner.outputEndpoints = observation.outputs;
+                owner.deviceObservationCopy = owner.recordingDevices is null && owner.outputDevices is null
                     ? IssueCopy.Text(
                         "Microphones.Device.CannotCheck",
                         "Local devices cannot be checked right now. Your saved choices are retained.")
@@ -56,19 +56,19 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             }
             catch (Exception error) when (error is not OutOfMemoryException)
             {
-                ggs.recordingEndpoints = Array.Empty<RecordingEndpoint>();
-                ggs.outputEndpoints = Array.Empty<LocalRenderEndpoint>();
-                ggs.DeviceObservationDetails = error.ToString();
-                ggs.deviceObservationCopy = IssueCopy.Text(
+                owner.recordingEndpoints = Array.Empty<RecordingEndpoint>();
+                owner.outputEndpoints = Array.Empty<LocalRenderEndpoint>();
+                owner.DeviceObservationDetails = error.ToString();
+                owner.deviceObservationCopy = IssueCopy.Text(
                     "Microphones.Device.Failed",
                     "Recording and listening devices could not be checked. Reconnect your device if needed, then try Check devices again.");
             }
             finally
             {
-                ggs.deviceObservationPending = false;
-                if (!ggs.disposed)
+                owner.deviceObservationPending = false;
+                if (!owner.disposed)
                 {
-                    ggs.Notify();
+                    owner.Notify();
                 }
             }
         }
@@ -211,7 +211,7 @@ public sealed partial class StudioShellViewModel : INotifyPropertyChanged, IAsyn
             owner.Progress(operation, p);
         }
     }
-    private sealed partial class abt
+    private sealed partial class ProfileImport
     {
         public StudioPortabilityOperation operation;
         public StudioShellViewModel owner;

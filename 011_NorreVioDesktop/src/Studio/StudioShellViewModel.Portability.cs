@@ -166,7 +166,7 @@ var operation=StartPortability("Delete",intent.Name,profileId:intent.Copy.Worksp
 
     public async System.Threading.Tasks.Task<StudioPortabilityOperation>ImportAsync(string path){
 var operation=StartPortability("Import",Path.GetFileName(path));
-        await RunPortability(operation,new abt{owner=this,operation=operation,path=path}.RunAsync);
+        await RunPortability(operation,new ProfileImport{owner=this,operation=operation,path=path}.RunAsync);
         return operation;}
     public ImportCandidateContext?CaptureCandidate(Guid id){var value=session.CaptureImportCandidate(id);if(value is not null)candidatePresentation=(value,navigationGeneration);return value;}
     public System.Threading.Tasks.Task EnterCandidateRecoveryAsync()=>session.EnterImportRepairAsync();
