@@ -81,7 +81,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         presentedGlobalBindings = model.SettingsSnapshot.Bindings;
         var conflicts = presentedBindingResult?.Issues.Where(static i => i.BindingConflict is not null)
             .Select(static i => i.BindingConflict!).ToArray() ?? [];
-        var match = new sf { cell = cell, issue = issue, profile = displayed!, emp = this };
+        var match = new BindingConflictMatch { cell = cell, issue = issue, profile = displayed!, view = this };
         var assignments = conflicts.SelectMany(static c => new[] { c.Assignment, c.Other })
             .Where(RepresentsSameBindingAction).Distinct().ToArray();
         var attempted = new BindingKeyText(issue.AttemptedBinding);
@@ -174,7 +174,7 @@ public partial class ProfileWorkspaceView : UserControl, IDisposable
         object BindingLocationDescription(BindingAssignment assignment) => match.OwnerDisplay(assignment);
         FrameworkElement? BindingActionTarget(BindingConflict conflict) => match.OtherAssignment(conflict) is { } other
             ? inlineBindings.Values.FirstOrDefault(binding =>
-                new sf { cell = binding, issue = issue, profile = match.profile, emp = this }.MatchesRow(other))?.Key
+                new BindingConflictMatch { cell = binding, issue = issue, profile = match.profile, view = this }.MatchesRow(other))?.Key
             : null;
     }
     private void InitializeCollections()

@@ -13,41 +13,41 @@ using static NorreVio.Core.Domain.ConfigurationValidation;
 namespace NorreVio.Desktop.Studio;
 
 public partial class ProfileWorkspaceView : System.Windows.Controls.UserControl, IDisposable {
-    private sealed partial class rd {
+    private sealed partial class ProcessingSliderHandlers {
         internal void OnValueChanged(){
-            if(ejx.rebinding)return;
-            var context=ejx.sliderDrafts.TryGetValue(slider,out ProcessingDraft? draft)?draft.Context:ejx.model.CaptureAuthoringContext(null,null,null);
+            if(view.rebinding)return;
+            var context=view.sliderDrafts.TryGetValue(slider,out ProcessingDraft? draft)?draft.Context:view.model.CaptureAuthoringContext(null,null,null);
             if(context is null)return;
-            var profile=ejx.model.Workspace?.Content;
+            var profile=view.model.Workspace?.Content;
             if(profile is null)return;
-            if(draft==null)ejx.sliderDrafts[slider]=draft=new ProcessingDraft(context,field==WorkspaceNumberField.Speed?profile.Processing.Speed:profile.Processing.PitchSemitones);
+            if(draft==null)view.sliderDrafts[slider]=draft=new ProcessingDraft(context,field==WorkspaceNumberField.Speed?profile.Processing.Speed:profile.Processing.PitchSemitones);
             draft.PrecedingNumericValue=focusNumericValue;
             draft.Value=ProfileProcessingEdit.Quantize((float)slider.Value);
             draft.Version++;
             string editorKey=field==WorkspaceNumberField.Speed?"ProfileSpeed":"ProfilePitch";
-            ejx.ProjectEditorText(ejx.editors[editorKey],DecimalProcessing(draft.Value),new EditorTarget(profile.Id,null,null,null));
+            view.ProjectEditorText(view.editors[editorKey],DecimalProcessing(draft.Value),new EditorTarget(profile.Id,null,null,null));
         }
         internal void Submit(){
-            if(ejx.rebinding||!ejx.sliderDrafts.TryGetValue(slider,out ProcessingDraft? draft))return;
+            if(view.rebinding||!view.sliderDrafts.TryGetValue(slider,out ProcessingDraft? draft))return;
             draft.ReadyVersion=draft.Version;
             if(draft.Submitting)return;
             draft.Submitting=true;
             var precedingEdit=focusSubmission;
             focusSubmission=Task.CompletedTask;
-            ejx.LastAction=SubmitAsync(draft,precedingEdit);
+            view.LastAction=SubmitAsync(draft,precedingEdit);
         }
         private async Task SubmitAsync(ProcessingDraft draft,Task precedingEdit){
             await precedingEdit;
             if(draft.PrecedingNumericValue is float preceding){
-                var stored=ejx.model.AuthoringState?.Working?.Content.Processing;
+                var stored=view.model.AuthoringState?.Working?.Content.Processing;
                 if((field==WorkspaceNumberField.Speed?stored?.Speed:stored?.PitchSemitones)==preceding)draft.Original=preceding;
                 draft.PrecedingNumericValue=null;
                 focusNumericValue=null;
             }
             try{
-                while(ReferenceEquals(ejx.sliderDrafts.GetValueOrDefault(slider),draft)){
-                    var current=ejx.model.CaptureAuthoringContext(null,null,null);
-                    var working=ejx.model.AuthoringState?.Working?.Content;
+                while(ReferenceEquals(view.sliderDrafts.GetValueOrDefault(slider),draft)){
+                    var current=view.model.CaptureAuthoringContext(null,null,null);
+                    var working=view.model.AuthoringState?.Working?.Content;
                     var processing=working?.Processing;
                     if(current is not null&&working is not null)current=current with{WorkingRevision=working.Revision};
                     float? persisted=field==WorkspaceNumberField.Speed?processing?.Speed:processing?.PitchSemitones;
@@ -55,38 +55,38 @@ public partial class ProfileWorkspaceView : System.Windows.Controls.UserControl,
                     long version=draft.Version;
                     float value=draft.Value;
                     draft.SubmittedValue=value;
-                    var result=await ejx.model.ExecuteAuthoringAsync(current,session=>session.SetWorkspaceNumber(current,field,value),"Set "+field);
-                    if(!ReferenceEquals(ejx.sliderDrafts.GetValueOrDefault(slider),draft))return;
+                    var result=await view.model.ExecuteAuthoringAsync(current,session=>session.SetWorkspaceNumber(current,field,value),"Set "+field);
+                    if(!ReferenceEquals(view.sliderDrafts.GetValueOrDefault(slider),draft))return;
                     if(result?.Accepted!=true)break;
                     draft.Original=value;
                     draft.SubmittedValue=null;
                     draft.AcceptedRevision=result.State.Working?.Content.Revision??current!.WorkingRevision;
                     draft.AcceptedVersion=version;
                     if(draft.Version==version){
-                        if(ejx.model.Workspace?.Content?.Revision<draft.AcceptedRevision)return;
+                        if(view.model.Workspace?.Content?.Revision<draft.AcceptedRevision)return;
                         break;
                     }
                     if(draft.ReadyVersion<=version)return;
                 }
-                if(ReferenceEquals(ejx.sliderDrafts.GetValueOrDefault(slider),draft))ejx.sliderDrafts.Remove(slider);
+                if(ReferenceEquals(view.sliderDrafts.GetValueOrDefault(slider),draft))view.sliderDrafts.Remove(slider);
             }finally{
                 draft.Submitting=false;
-                ejx.ProjectFields();
+                view.ProjectFields();
             }
         }
         internal void Revert(){
-            if(!ejx.sliderDrafts.TryGetValue(slider,out ProcessingDraft? draft))return;
+            if(!view.sliderDrafts.TryGetValue(slider,out ProcessingDraft? draft))return;
             if(draft.Submitting||draft.AcceptedRevision>0){
                 draft.Value=draft.SubmittedValue??draft.Original;
                 draft.Version=draft.ReadyVersion;
-            }else ejx.sliderDrafts.Remove(slider);
-            ejx.ProjectFields();
+            }else view.sliderDrafts.Remove(slider);
+            view.ProjectFields();
         }
         internal void OnKeyUp(object sender,KeyEventArgs e){
             if(e.Key is >= Key.PageUp and <= Key.Down)Submit();
         }
         internal void OnLostKeyboardFocus(object sender,KeyboardFocusChangedEventArgs e){
-            if(ejx.sliderDrafts.TryGetValue(slider,out ProcessingDraft? draft)&&!draft.Submitting&&ejx.sliderDrafts.Remove(slider))ejx.ProjectFields();
+            if(view.sliderDrafts.TryGetValue(slider,out ProcessingDraft? draft)&&!draft.Submitting&&view.sliderDrafts.Remove(slider))view.ProjectFields();
         }
     }
     private sealed class LifecycleHandlers {
@@ -191,11 +191,11 @@ public partial class ProfileWorkspaceView : System.Windows.Controls.UserControl,
         public Guid id;
         internal bool Matches(VariantDocument variant)=>variant.Id==id;
     }
-    private sealed partial class sf {
+    private sealed partial class BindingConflictMatch {
         public InlineBinding cell=null!;
         public LocatedAuthoringIssue issue=null!;
         public ProfileDocument profile=null!;
-        public ProfileWorkspaceView emp=null!;
+        public ProfileWorkspaceView view=null!;
         public WrapPanel buttons=null!;
         internal bool MatchesRow(BindingAssignment assignment)=>cell.Row.Kind switch{
             WorkspaceBindingField.Position=>assignment.Position==cell.Row.Position,

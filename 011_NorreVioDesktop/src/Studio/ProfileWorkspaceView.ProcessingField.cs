@@ -24,9 +24,9 @@ public partial class ProfileWorkspaceView
         return model.ExecuteAuthoringAsync(context, session => session.SetWorkspaceNumber(context, field, number), $"Set {field}");
     }
 
-    private sealed partial class rd
+    private sealed partial class ProcessingSliderHandlers
     {
-        public ProfileWorkspaceView ejx = null!;
+        public ProfileWorkspaceView view = null!;
         public Slider slider = null!;
         public WorkspaceNumberField field;
         public Task focusSubmission = Task.CompletedTask;
