@@ -13,9 +13,9 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
     IProfile6ApplicationStore, IRestorationProfileStore, IProfile7ApplicationStore, IProfile7PortabilityStore,
     IProfile8ApplicationStore, IProfile8PortabilityStore
 {
-    private sealed partial class at
+    private sealed partial class Profile7MigrationRun
     {
-        public JsonProfileStore agt = null!;
+        public JsonProfileStore store = null!;
         public Guid profileId;
         public bool targetEntered, receiptObserved;
         public byte[]? source, receipt, historical;
@@ -23,21 +23,21 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         public ProfileRegistration? owner;
         public string receiptPath = "";
         public string? warning;
-        public async Task<Profile7MigrationResult> ah(Profile7MigrationStatus status, string detail, ProfileMigrationIssue issue = ProfileMigrationIssue.None)
+        public async Task<Profile7MigrationResult> Fail(Profile7MigrationStatus status, string detail, ProfileMigrationIssue issue = ProfileMigrationIssue.None)
         {
             SafeProfile6Inspection? safe = null;
             if (!targetEntered && source is not null && source6 is not null && owner is not null)
             {
                 try
                 {
-                    var current = await agt.MigrationOptional(receiptPath).ConfigureAwait(false);
+                    var current = await store.MigrationOptional(receiptPath).ConfigureAwait(false);
                     if (current is null ? receiptObserved : receipt is null || !current.AsSpan().SequenceEqual(receipt)) throw new IOException("Receipt2 currentness changed.");
                     if (current is not null)
                     {
                         var evidence = Profile7MigrationReceiptCodec.Decode(current, profileId);
                         if (evidence.Receipt.Phase != "Prepared" || !evidence.Source.AsSpan().SequenceEqual(source)) throw new IOException("Receipt2 does not identify safe original6.");
                     }
-                    await agt.Migration7VerifyCurrent(profileId, source, source6.Content, owner, current, historical, false).ConfigureAwait(false);
+                    await store.Migration7VerifyCurrent(profileId, source, source6.Content, owner, current, historical, false).ConfigureAwait(false);
                     safe = new SafeProfile6Inspection(source6.Content, source6.Appearance, MigrationReceiptCodec.Hash(source), current is not null);
                 }
                 catch (MigrationFailure inspectionFailure)
@@ -55,40 +55,40 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
     }
 
-    private sealed class au
+    private sealed class Profile7MigrationWrites
     {
-        public at aha = null!;
+        public Profile7MigrationRun run = null!;
         public ProfileDocument content = null!;
         public Profile7MigrationEvidence evidence = null!;
         public byte[]? verified;
         public Profile7Document? current;
-        public bool ahb() => aha.agt.Migration7Approve(aha.profileId, aha.source, content, aha.owner, null, aha.historical);
-        public bool ahc(byte[] bytes) => bytes.AsSpan().SequenceEqual(evidence.Source);
-        public byte[] ahd() => evidence.Target;
-        public bool ahe() => aha.agt.Migration7Approve(aha.profileId, evidence.Source, content, aha.owner, aha.receipt, aha.historical);
-        public byte[] ahf() => verified!;
-        public bool ahg() => aha.agt.Migration7Approve(aha.profileId, evidence.Target, current!.Content, aha.owner, aha.receipt, aha.historical);
-        public Task<IDisposable> ahh() => aha.agt.Migration7Publication(aha.profileId, aha.historical, null, evidence.Target);
+        public bool ApproveReceiptWrite() => run.store.Migration7Approve(run.profileId, run.source, content, run.owner, null, run.historical);
+        public bool IsSource(byte[] bytes) => bytes.AsSpan().SequenceEqual(evidence.Source);
+        public byte[] Target() => evidence.Target;
+        public bool ApproveDocumentWrite() => run.store.Migration7Approve(run.profileId, evidence.Source, content, run.owner, run.receipt, run.historical);
+        public byte[] Verified() => verified!;
+        public bool ApproveAcknowledgment() => run.store.Migration7Approve(run.profileId, evidence.Target, current!.Content, run.owner, run.receipt, run.historical);
+        public Task<IDisposable> AcknowledgmentPublication() => run.store.Migration7Publication(run.profileId, run.historical, null, evidence.Target);
     }
 
-    private sealed class aw
+    private sealed class LiveAssetMatch
     {
         public AssetReference asset = null!;
-        internal bool ahk(OwnedAsset a) => a.Id == asset.AssetId && !a.Retiring;
+        internal bool Matches(OwnedAsset a) => a.Id == asset.AssetId && !a.Retiring;
     }
 
-    private sealed class ax
+    private sealed class RecoveryInventory
     {
-        public JsonProfileStore ahl = null!;
+        public JsonProfileStore store = null!;
         public CancellationToken cancellation;
         public ImmutableArray<PortabilityRecoveryEntry>.Builder entries = null!;
         public ImmutableArray<string>.Builder diagnostics = null!;
 
-        internal async Task ahm(string directory, PortabilityRecoveryKind kind, Guid? owner = null)
+        internal async Task Add(string directory, PortabilityRecoveryKind kind, Guid? owner = null)
         {
             try
             {
-                ahl.files.CheckPath(directory);
+                store.files.CheckPath(directory);
                 if (!Directory.Exists(directory)) return;
                 using (new WindowsFiles.DirectoryPins(Path.Combine(directory, "observation"), false))
                 {
@@ -99,7 +99,7 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                         {
                             if (!Guid.TryParseExact(Path.GetFileNameWithoutExtension(file), "N", out var operation) || operation == Guid.Empty)
                                 throw new JsonException("Noncanonical operation receipt name.");
-                            var bytes = await ahl.files.ReadBytes(file, cancellation).ConfigureAwait(false);
+                            var bytes = await store.files.ReadBytes(file, cancellation).ConfigureAwait(false);
                             Guid profileId;
                             string summary;
                             if (kind == PortabilityRecoveryKind.ProfileCover1)
@@ -155,30 +155,30 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
     }
 
-    private sealed class ay
+    private sealed class CoverAssetMatch
     {
         public ProfileCoverReference cover = null!;
-        internal bool ahn(OwnedAsset a) => a.Id == cover.AssetId;
+        internal bool Matches(OwnedAsset a) => a.Id == cover.AssetId;
     }
 
-    private sealed class bb
+    private sealed class ProfileSaveWrite
     {
         public ProfileRegistration owner = null!;
         public byte[] original = null!, encoded = null!;
         public HashSet<Guid?> ids = null!;
-        public ba ahr = null!;
-        public bool aht() { ahr.ahp.MigrationOwnerLocked(ahr.content.Id, ahr.content, owner); return true; }
-        public bool ahu(byte[] bytes) => bytes.AsSpan().SequenceEqual(original);
-        public byte[] ahv() => encoded;
-        public Func<AssetReference, bool> ahs = null!;
-        public bool ahw(AssetReference a) => !ids.Contains(a.AssetId);
+        public ProfileSaveRun run = null!;
+        public bool ApproveOwner() { run.store.MigrationOwnerLocked(run.content.Id, run.content, owner); return true; }
+        public bool IsOriginal(byte[] bytes) => bytes.AsSpan().SequenceEqual(original);
+        public byte[] Encoded() => encoded;
+        public Func<AssetReference, bool> unlistedFilter = null!;
+        public bool IsUnlisted(AssetReference a) => !ids.Contains(a.AssetId);
     }
 
-    private sealed class ba { public JsonProfileStore ahp = null!; public ProfileDocument content = null!; public Task<IDisposable> ahq() => ahp.Migration7Publication(content.Id, null, null, null); }
+    private sealed class ProfileSaveRun { public JsonProfileStore store = null!; public ProfileDocument content = null!; public Task<IDisposable> Publication() => store.Migration7Publication(content.Id, null, null, null); }
 
-    private sealed class bf
+    private sealed class Profile8MigrationRun
     {
-        public JsonProfileStore aid = null!;
+        public JsonProfileStore store = null!;
         public Guid id;
         public ProfileRegistration? owner;
         public byte[]? receipt2;
@@ -191,20 +191,20 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         public bool receiptObserved;
         public string? warning;
 
-        internal byte[]? aie() => receipt;
-        internal Task<IDisposable> aif() => aid.Migration8Publication(id, null, receipt2, receipt1, source);
-        internal Task<IDisposable> aig() => aid.Migration8Publication(id, receipt, receipt2, receipt1, null);
-        internal void aih() => targetEntered = true;
-        internal bool aii(byte[] b) => b.AsSpan().SequenceEqual(receipt);
+        internal byte[]? Receipt() => receipt;
+        internal Task<IDisposable> SourcePublication() => store.Migration8Publication(id, null, receipt2, receipt1, source);
+        internal Task<IDisposable> ReceiptPublication() => store.Migration8Publication(id, receipt, receipt2, receipt1, null);
+        internal void EnterTarget() => targetEntered = true;
+        internal bool IsReceipt(byte[] b) => b.AsSpan().SequenceEqual(receipt);
 
-        internal async Task<Profile8MigrationResult> aij(Profile8MigrationStatus status, string detail, ProfileMigrationIssue issue = ProfileMigrationIssue.None)
+        internal async Task<Profile8MigrationResult> Fail(Profile8MigrationStatus status, string detail, ProfileMigrationIssue issue = ProfileMigrationIssue.None)
         {
             SafeProfile7Inspection? safe = null;
             if (!targetEntered && source is not null && source7 is not null && owner is not null)
             {
                 try
                 {
-                    var current = await aid.MigrationOptional(receiptPath).ConfigureAwait(false);
+                    var current = await store.MigrationOptional(receiptPath).ConfigureAwait(false);
                     if (current is not null)
                     {
                         var evidence = Profile8MigrationReceiptCodec.Decode(current, id);
@@ -215,9 +215,9 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                     {
                         throw new IOException("Consumed Receipt3 disappeared.");
                     }
-                    using (await aid.Migration8Publication(id, current, receipt2, receipt1, source).ConfigureAwait(false))
+                    using (await store.Migration8Publication(id, current, receipt2, receipt1, source).ConfigureAwait(false))
                     {
-                        aid.Migration8Approve(id, source, source7.Content, owner, current, receipt2, receipt1);
+                        store.Migration8Approve(id, source, source7.Content, owner, current, receipt2, receipt1);
                         safe = new SafeProfile7Inspection(source7, Hash7(source), current is not null);
                     }
                 }
@@ -230,36 +230,36 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         }
     }
 
-    private sealed class bg
+    private sealed class Profile8MigrationWrites
     {
         public Dictionary<Guid, byte[]> coverPins = null!;
         public ProfileDocument content = null!;
         public Profile8MigrationEvidence evidence = null!;
         public byte[]? verified;
-        public bf aik = null!;
+        public Profile8MigrationRun run = null!;
 
-        internal void ail()
+        internal void RequireCoverAuthority()
         {
-            var receipts = aik.aid.ReadCoverReceipts(aik.id).GetAwaiter().GetResult();
-            if (receipts.Count != coverPins.Count || receipts.Any(aim))
+            var receipts = run.store.ReadCoverReceipts(run.id).GetAwaiter().GetResult();
+            if (receipts.Count != coverPins.Count || receipts.Any(CoverPinChanged))
                 throw new IOException("Consumed cover operation authority changed during migration.");
         }
-        internal bool aim(CoverOperationReceipt r) => !coverPins.TryGetValue(r.OperationId, out var pinned) || !CoverReceiptCodec.Encode(r).AsSpan().SequenceEqual(pinned);
-        internal bool ain(byte[] bytes, byte[]? expectedReceipt)
+        internal bool CoverPinChanged(CoverOperationReceipt r) => !coverPins.TryGetValue(r.OperationId, out var pinned) || !CoverReceiptCodec.Encode(r).AsSpan().SequenceEqual(pinned);
+        internal bool Approve(byte[] bytes, byte[]? expectedReceipt)
         {
-            ail();
-            return aik.aid.Migration8Approve(aik.id, bytes, content, aik.owner, expectedReceipt, aik.receipt2, aik.receipt1);
+            RequireCoverAuthority();
+            return run.store.Migration8Approve(run.id, bytes, content, run.owner, expectedReceipt, run.receipt2, run.receipt1);
         }
-        internal bool aio() => ain(aik.source!, null);
-        internal bool aip(byte[] b) => b.AsSpan().SequenceEqual(evidence.Source);
-        internal byte[] aiq() => evidence.Target;
-        internal bool air() => ain(evidence.Source, aik.receipt);
-        internal byte[] ais() => verified!;
-        internal bool ait() => ain(evidence.Target, aik.receipt);
-        internal Task<IDisposable> aiu() => aik.aid.Migration8Publication(aik.id, null, aik.receipt2, aik.receipt1, evidence.Target);
+        internal bool ApproveReceiptWrite() => Approve(run.source!, null);
+        internal bool IsSource(byte[] b) => b.AsSpan().SequenceEqual(evidence.Source);
+        internal byte[] Target() => evidence.Target;
+        internal bool ApproveDocumentWrite() => Approve(evidence.Source, run.receipt);
+        internal byte[] Verified() => verified!;
+        internal bool ApproveAcknowledgment() => Approve(evidence.Target, run.receipt);
+        internal Task<IDisposable> AcknowledgmentPublication() => run.store.Migration8Publication(run.id, null, run.receipt2, run.receipt1, evidence.Target);
     }
 
-    private sealed class bm
+    private sealed class DuplicatePublication
     {
         public CompleteApplicationProfile? complete7;
         public Func<ProfileDocument, bool> approvePublication = null!;
@@ -270,8 +270,8 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
         public ProfileCoverReference? copiedCover;
         public ProfileCopyDiagnostic? failureDiagnostic;
 
-        internal byte[] aja() => profileBytes;
-        internal bool ajb()
+        internal byte[] ProfileBytes() => profileBytes;
+        internal bool ApprovePublication()
         {
             if (complete7 is null
                 ? CopyProfileCurrent(held) && approvePublication(duplicate)
@@ -281,37 +281,37 @@ public sealed partial class JsonProfileStore : IProfileStore, IProfileAssetStore
                 "Captured source or duplicate-name applicability changed before registration.", null, null, null, null);
             return false;
         }
-        internal IOException ajc(ProfileCopyIssue code, PresentationText message, AssetReference? asset = null)
+        internal IOException Fail(ProfileCopyIssue code, PresentationText message, AssetReference? asset = null)
         {
             failureDiagnostic = ProfileCopyPresentation.Attach(new ProfileCopyDiagnostic(code, message.Canonical, asset, null, null, null), message);
             return ExceptionPresentation.Attach(new IOException(message.Canonical), message);
         }
     }
 
-    private sealed class bn
+    private sealed class DuplicateAssetPlan
     {
         public (Dictionary<Guid, OwnedAsset>, ProfileCopyDiagnostic) capture;
         public Dictionary<Guid, Guid> plannedIds = null!;
         public ProfileRegistration current = null!;
 
-        internal OwnedAsset ajd(AssetReference a) => capture.Item1[a.AssetId!.Value] with { Id = plannedIds[a.AssetId.Value] };
-        internal bool aje(KeyValuePair<Guid, OwnedAsset> pair) =>
+        internal OwnedAsset Planned(AssetReference a) => capture.Item1[a.AssetId!.Value] with { Id = plannedIds[a.AssetId.Value] };
+        internal bool IsMissing(KeyValuePair<Guid, OwnedAsset> pair) =>
             !current.Assets.Any(a => a.Id == pair.Key && a.Sha256 == pair.Value.Sha256 && a.Length == pair.Value.Length);
     }
 
-    private sealed class bp
+    private sealed class AssetRemap
     {
         public Dictionary<Guid, AssetReference> assets = null!;
 
-        internal SlotDocument ajg(SlotDocument slot) =>
+        internal SlotDocument RemapSlot(SlotDocument slot) =>
             slot with { Variants = slot.Variants.Select(v => v with { Asset = assets[v.Asset.AssetId!.Value] }).ToImmutableArray() };
-        internal PageDocument aji(PageDocument p) => p with { Slots = p.Slots.Select(ajg).ToImmutableArray() };
-        internal IndependentSlotDocument ajj(IndependentSlotDocument s) => s with { Slot = ajg(s.Slot) };
+        internal PageDocument RemapPage(PageDocument p) => p with { Slots = p.Slots.Select(RemapSlot).ToImmutableArray() };
+        internal IndependentSlotDocument RemapIndependentSlot(IndependentSlotDocument s) => s with { Slot = RemapSlot(s.Slot) };
     }
 
-    private sealed partial class bq
+    private sealed partial class DuplicateStagingCleanup
     {
-        public JsonProfileStore ajk = null!;
+        public JsonProfileStore store = null!;
         public PresentationText? detail;
     }
 }
