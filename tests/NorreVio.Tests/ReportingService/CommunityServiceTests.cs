@@ -97,7 +97,7 @@ public class CommunityServiceTests(ReportingServiceFixture service)
     }
 
     [Fact]
-    public async Task Reel_sounds_that_share_a_file_name_in_different_folders_each_play_their_own_sound()
+    public async Task Reel_sounds_play_their_own_files_and_a_sound_that_fails_ends_the_reel()
     {
         var token = await service.EnrolAsync();
         using var api = service.Api();
@@ -106,52 +106,38 @@ public class CommunityServiceTests(ReportingServiceFixture service)
         var (package, seconds) = await ExportedAsync(input, 0.5, 1.25);
         var session = await client.PublishAsync(package, new CommunityMetadata(CommunityMetadata.Version, "Two takes " + Guid.NewGuid().ToString("N")[..6], "memes", "en", "Horns", "Two takes."), null, null, None);
         var preview = Assert.IsType<CommunityPreviewContent>(await client.PreviewAsync(session.ItemId!.Value, 1, None));
-        // The same preview with each sound under its own folder and one file name for both.
-        var foldered = preview with
+
+        // The reel as the detail window plays it, to its end.
+        async Task<(LocalOutputDevice Device, PreviewStage Last, int? Playing)> PlayedAsync(CommunityPreviewContent content)
+        {
+            var device = new LocalOutputDevice();
+            using var data = CommunityPreviewData.Create(content, input.Root);
+            var player = new CommunityReelPlayer(CommunityReelPlayer.CreateAudio(new CommunityPreviewRenderer(device)), data.Content.Id,
+                data.Content.Revision, data.Reel, () => (1f, new LocalOutputPreference(LocalOutputMode.WindowsDefault)));
+            var stages = new List<PreviewStage>();
+            var finished = new SemaphoreSlim(0);
+            player.Changed += (_, _, stage) => { lock (stages) stages.Add(stage); };
+            player.Finished += _ => finished.Release();
+            player.Play(0);
+            Assert.True(await finished.WaitAsync(TimeSpan.FromSeconds(30)));
+            var playing = player.Playing;
+            await player.DisposeAsync();
+            return (device, stages[^1], playing);
+        }
+
+        // Each sound under its own folder and one file name for both: each plays its own sound.
+        var foldered = await PlayedAsync(preview with
         {
             Manifest = preview.Manifest with { Reel = [.. preview.Manifest.Reel.Select((s, i) => s with { File = $"take{i}/take.opus" })] },
             Sounds = preview.Manifest.Reel.Select((s, i) => ($"take{i}/take.opus", preview.Sounds[s.File])).ToDictionary(),
-        };
+        });
+        Assert.Equal(preview.Manifest.Reel.Select(s => seconds[s.SlotId]), foldered.Device.Played.Select(p => p.Length / 48_000.0));
 
-        var device = new LocalOutputDevice();
-        using var data = CommunityPreviewData.Create(foldered, input.Root);
-        var player = new CommunityReelPlayer(CommunityReelPlayer.CreateAudio(new CommunityPreviewRenderer(device)), data.Content.Id,
-            data.Content.Revision, data.Reel, () => (1f, new LocalOutputPreference(LocalOutputMode.WindowsDefault)));
-        var finished = new SemaphoreSlim(0);
-        player.Finished += _ => finished.Release();
-        player.Play(0);
-        Assert.True(await finished.WaitAsync(TimeSpan.FromSeconds(30)));
-        await player.DisposeAsync();
-        Assert.Equal(preview.Manifest.Reel.Select(s => seconds[s.SlotId]), device.Played.Select(p => p.Length / 48_000.0));
-    }
-
-    [Fact]
-    public async Task A_reel_sound_that_fails_to_play_ends_the_reel_and_leaves_nothing_playing()
-    {
-        var token = await service.EnrolAsync();
-        using var api = service.Api();
-        var client = Client(api, token);
-        using var input = new AudioInput();
-        var (package, _) = await ExportedAsync(input, 0.5, 1.25);
-        var session = await client.PublishAsync(package, new CommunityMetadata(CommunityMetadata.Version, "Broken take " + Guid.NewGuid().ToString("N")[..6], "memes", "en", "Horns", "Two takes."), null, null, None);
-        var preview = Assert.IsType<CommunityPreviewContent>(await client.PreviewAsync(session.ItemId!.Value, 1, None));
-        // The first sound arrives cut short, so its preview fails on its own.
+        // The first sound arrives cut short, so its preview fails on its own: the reel ends there with nothing playing.
         var first = preview.Manifest.Reel[0].File;
-        var damaged = preview with { Sounds = preview.Sounds.ToDictionary(p => p.Key, p => p.Key == first ? p.Value[..64] : p.Value) };
-
-        var device = new LocalOutputDevice();
-        using var data = CommunityPreviewData.Create(damaged, input.Root);
-        var player = new CommunityReelPlayer(CommunityReelPlayer.CreateAudio(new CommunityPreviewRenderer(device)), data.Content.Id,
-            data.Content.Revision, data.Reel, () => (1f, new LocalOutputPreference(LocalOutputMode.WindowsDefault)));
-        var stages = new List<PreviewStage>();
-        var finished = new SemaphoreSlim(0);
-        player.Changed += (_, _, stage) => { lock (stages) stages.Add(stage); };
-        player.Finished += _ => finished.Release();
-        player.Play(0);
-        Assert.True(await finished.WaitAsync(TimeSpan.FromSeconds(30)));
-        Assert.Equal((PreviewStage.Failed, (int?)null), (stages[^1], player.Playing));
-        await player.DisposeAsync();
-        Assert.Empty(device.Played);
+        var damaged = await PlayedAsync(preview with { Sounds = preview.Sounds.ToDictionary(p => p.Key, p => p.Key == first ? p.Value[..64] : p.Value) });
+        Assert.Equal((PreviewStage.Failed, (int?)null), (damaged.Last, damaged.Playing));
+        Assert.Empty(damaged.Device.Played);
     }
 
     [Fact]
