@@ -18,24 +18,23 @@ public sealed partial class AudioService
                             StringTaskPresentation.For(ptt))); } }
             catch (Exception cause)
             {
-                lock (owner.gate) { pttRetirementError = Combine(pttRetirementError, "PTT retirement: " + cause);
-                    pttRetirementPresentation = PlaybackResultPresentation.Join(pttRetirementPresentation,
-                        PresentationText.Text("Audio.Retirement.Ptt",
-                            "PTT retirement: " + cause, [ExceptionPresentation.ForTechnical(cause)])); }
+                RecordFault(cause);
                 if (preservationRelease.IsFaulted || preservationRelease.IsCanceled)
                 {
                     try { string released = await ptt.ConfigureAwait(false);
                         lock (owner.gate) { pttRetirementError = Combine(pttRetirementError, released);
                             pttRetirementPresentation = PlaybackResultPresentation.Join(pttRetirementPresentation,
                                 StringTaskPresentation.For(ptt)); } }
-                    catch (Exception pttCause)
-                    {
-                        lock (owner.gate) { pttRetirementError = Combine(pttRetirementError, "PTT retirement: " + pttCause);
-                            pttRetirementPresentation = PlaybackResultPresentation.Join(pttRetirementPresentation,
-                                PresentationText.Text("Audio.Retirement.Ptt",
-                                    "PTT retirement: " + pttCause, [ExceptionPresentation.ForTechnical(pttCause)])); }
-                    }
+                    catch (Exception pttCause) { RecordFault(pttCause); }
                 }
+            }
+
+            void RecordFault(Exception cause)
+            {
+                lock (owner.gate) { pttRetirementError = Combine(pttRetirementError, "PTT retirement: " + cause);
+                    pttRetirementPresentation = PlaybackResultPresentation.Join(pttRetirementPresentation,
+                        PresentationText.Text("Audio.Retirement.Ptt",
+                            "PTT retirement: " + cause, [ExceptionPresentation.ForTechnical(cause)])); }
             }
         }
         /// <summary>Awaits client cancellation callbacks, recording any callback fault.</summary>
