@@ -120,8 +120,8 @@ sealed class ActivationExecutor
                     new ContractProvenance(CandidateClassMigration.RestorationBaseline(p), last.Contract, p.Contract),
                     platform.Resources(p.Endpoint), SharedAuthority.Borrow(last.Shared, p.Endpoint), "pending-effect-hash", p.Kind == OperationKind.Replace || p.Before.Owner?.PermanentDisplacement == true);
             Phase("DirectEffectKnown");
-            committed = true;
             platform.CommitResources(p);
+            committed = true;
         }
         catch (SimulatedCrash)
         {
