@@ -153,7 +153,7 @@ public sealed partial class StudioShellViewModel
             }
 
             var localPreview = Preview;
-            if (localPreview is not null && localPreview.Stage == PreviewStage.Completed
+            if (localPreview is not null && localPreview.Stage == PreviewStage.Failed
                 && session.GetProfileState(localPreview.Request.ProfileId).Working?.Content is { } previewProfile
                 && previewProfile.Revision == localPreview.Request.ProfileRevision
                 && localPreview.Request.Output == session.Settings.LocalOutput
