@@ -11,6 +11,7 @@ public sealed partial class SessionJobTests : IDisposable
 {
     private static readonly Guid InputSource = Guid.NewGuid();
     private const int F8 = 0x42;
+    private const int F9 = 0x43;
     private readonly AudioInput input = new();
     private long keySequence;
     private Guid profileId;
@@ -90,6 +91,28 @@ public sealed partial class SessionJobTests : IDisposable
 
         Assert.Empty(session.View.Profiles);
         Assert.False(Directory.Exists(folder));
+    }
+
+    [Fact]
+    public async Task Toggle_active_profile_enters_the_selected_profile_and_leaves_it_on_the_next_press()
+    {
+        await using var route = await StudioRoute.OpenAsync(Root);
+        var session = route.Session;
+        var profileId = await session.CreateProfileAsync("Drums");
+        Assert.Equal(BindingConfirmation.Applied, session.ConfirmGlobalBinding(
+            session.ReviewGlobalBinding(GlobalAction.ToggleActiveProfile, new Binding(F9)).Id, true));
+        session.RegisterTacticalInput(InputSource, false);
+
+        // KeyboardRouting hands the press's intent to StudioShellViewModel, which asks with the selected Profile.
+        var entered = await session.ToggleActiveProfileAsync(Press(session, F9).ProfileToggle!, profileId)
+            .WaitAsync(StudioRoute.Patience);
+        Assert.True(entered.Activated, entered.Message);
+        Assert.Equal(profileId, session.View.ActiveProfile);
+        session.ConfirmGameplayAdmission(session.InputContext);
+        var left = await session.ToggleActiveProfileAsync(Press(session, F9).ProfileToggle!, profileId)
+            .WaitAsync(StudioRoute.Patience);
+        Assert.True(left is { Succeeded: true, Activated: false }, left.Message);
+        Assert.Null(session.View.ActiveProfile);
     }
 
     [Fact]
